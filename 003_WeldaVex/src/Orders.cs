@@ -1,0 +1,1034 @@
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace WeldaVex;
+
+internal static class Orders
+{
+	internal const int None = 0;
+
+	internal const int Follow = 1;
+
+	internal const int Circle = 2;
+
+	internal const int Scout = 3;
+
+	internal const int Roll = 4;
+
+	internal const int Loop = 5;
+
+	internal const int Dive = 6;
+
+	internal const int Eight = 7;
+
+	internal const int Candle = 8;
+
+	internal const int Leaf = 9;
+
+	internal const int Immelmann = 10;
+
+	internal const int Hammer = 11;
+
+	internal const int Skim = 12;
+
+	internal const int Waves = 13;
+
+	internal const int Chase = 14;
+
+	internal const int Fetch = 15;
+
+	internal const int Ship = 16;
+
+	internal const int Beast = 17;
+
+	internal const int Count = 18;
+
+	internal const string KeyH = "RavenWatch_OrdH";
+
+	internal const string KeyM = "RavenWatch_OrdM";
+
+	internal const string DistH = "RavenWatch_OrdDH";
+
+	internal const string DistM = "RavenWatch_OrdDM";
+
+	/// <summary>
+	/// Trick orders are 4 to 13; these are the same values IsTrick accepts.
+	/// </summary>
+	internal static readonly int[] Tricks = new int[10] { 4, 5, 6, 7, 8, 9, 10, 11, 12, 13 };
+
+	internal static float Cost = 1f;
+
+	internal static float ScoutCost = 10f;
+
+	internal static float HungerStay = 2.5f;
+
+	internal static float HungerTrick = 1.25f;
+
+	internal static float HungerChase = 5f;
+
+	internal static float LastSeconds = 300f;
+
+	internal static float ScoutRange = 95f;
+
+	internal static float ScoutMarkSeconds = 25f;
+
+	internal static float ScoutPace = 7f;
+
+	private static readonly Vector3[] ScoutDir = new Vector3[2];
+
+	internal static float ScoutWait = 180f;
+
+	internal static float TrickWait = 5f;
+
+	internal static float ChaseWait = 120f;
+
+	internal static float BeastWait = 60f;
+
+	internal static float ChaseMin = 90f;
+
+	internal static float ChaseMax = 150f;
+
+	internal static float ChaseTalk = 0.4f;
+
+	internal static float ChaseTalkGap = 20f;
+
+	private static float _chaseSaidAt = -100f;
+
+	internal static readonly string[] NamesSrc = Lang.Keys("", "Лети поруч", "Кружляй наді мною", "Облетіти", "Бочка", "Петля", "Пікірування", "Вісімка", "Свічка", "Падаючий лист", "Імельман", "Гірка", "Бриючий проліт", "Хвилі", "Догонялки", "Принести", "За кормою", "Гратися зі звіром");
+
+	private static readonly string[] DescSrc = Lang.Keys("", "Летить поруч, трохи позаду й вище свого плеча, скільки триває наказ або доки не скажеш «Повернись».", "Кружляє над тобою, скільки триває наказ або доки не скажеш «Повернись».", "Облітає місцину: летить майже по прямій туди, куди ти дивишся, так далеко, як дозволяє вишкіл, і плавно повертається на плече. Вороги й входи під землю попереду — на карті на 10 с.", "Бочка: летить уздовж твого шляху, обертаючись навколо себе.", "Повне коло вгору й через голову.", "Злітає високо, круто пірнає перед тобою й виходить над самою землею.", "Вісімка над тобою, з креном у кожному повороті.", "Тугою спіраллю вгору метрів на дванадцять, а тоді довго ширяє донизу широким колом.", "Падає з висоти, гойдаючись з боку в бік, як листок, і перед самою землею ловить повітря.", "Півпетлі вгору й переворот нагорі: летить назад, вище, ніж був.", "Стрімко вгору до зупинки, розворот на місці, донизу й назад до тебе.", "Низько над землею далеко вперед, розворот із підйомом і назад до тебе.", "Кружляє довкола тебе низько, пірнаючи й злітаючи, як на гойдалці.", "Обидва ворони грають у квача довкола тебе: хто наздогнав — розвертається й тікає, тепер ловлять його. Близько двох хвилин.", "Летить до дрібниці, на яку ти дивишся, хапає одну штуку й приносить тобі в сумку.", "Граються парою за кормою корабля: три фігури, а тоді додому.", "Грається з твоїм прирученим звіром у квача: смикає за хвіст, тікає, тоді сам ганяється за звіром.");
+
+	internal static readonly string[] Plans = new string[18]
+	{
+		"", "слідом", "коло", "розвідка", "бочка", "петля", "пікірування", "вісімка", "свічка", "лист", "імельман",
+		"гірка", "бриючий", "хвилі", "догонялки", "принести", "за кормою", "гра зі звіром"
+	};
+
+	internal static float SpeakGap = 8f;
+
+	internal static float TrickSpeaks = 0.5f;
+
+	private static readonly float[] SpokeAt = new float[2] { -100f, -100f };
+
+	private static readonly float[] Until = new float[2];
+
+	private static readonly float[] Span = new float[2] { 1f, 1f };
+
+	private static readonly Dictionary<int, float> ReadyAt = new Dictionary<int, float>();
+
+	internal static float PlayMin = 30f;
+
+	internal static float PlayMax = 60f;
+
+	internal static float PlayHunger = 2f;
+
+	private static readonly string[] _flyNote = new string[2];
+
+	private static float _chaseFor = 0f;
+
+	private static bool _play;
+
+	private static float _pinsUntil;
+
+	private static readonly List<Minimap.PinData> Pins = new List<Minimap.PinData>();
+
+	/// <summary>
+	/// Scout costs ScoutCost (10) and every other order costs Cost (1), before the trust multiplier
+	/// is applied.
+	/// </summary>
+	internal static float CostOf(bool munin, int order)
+	{
+		return ((order == 3) ? ScoutCost : Cost) * Norov.CostMul(Trust.Worn(munin));
+	}
+
+	internal static float HungerOf(int order)
+	{
+		switch (order)
+		{
+		case 1:
+		case 2:
+			return HungerStay;
+		case 17:
+			return HungerTrick * 2f;
+		case 14:
+			return HungerChase;
+		default:
+			if (!IsTrick(order) && order != Fetch)
+			{
+				return 0f;
+			}
+			return HungerTrick;
+		}
+	}
+
+	internal static string PriceText(bool munin, int order)
+	{
+		float num = CostOf(munin, order);
+		// The satiety shown is the order's own hunger, scaled by trust, plus a share of the power
+		// cost. For example, hunger 1.25 × mul 1 + cost 1 × GiftShare 0.5 gives 1.75, which rounds
+		// to 1.8.
+		float num2 = HungerOf(order) * Satiety.HungerMul(Trust.Worn(munin)) + num * Satiety.GiftShare;
+		float num3 = WaitOf(order);
+		// The cooldown part is left off when WaitOf is 0. Follow and Circle have no wait.
+		return Lang.F("{0} сили · ситість −{1}{2}", Mathf.RoundToInt(Power.Price(munin, num)), Satiety.Num(Mathf.Round(num2 * 10f) / 10f), (!(num3 > 0f)) ? "" : Lang.F(" · чекати {0} с", Mathf.RoundToInt(num3)));
+	}
+
+	internal static string[] Names => Lang.Arr(Orders.NamesSrc);
+
+	internal static string[] Desc => Lang.Arr(Orders.DescSrc);
+
+	private static void Say(Player p, bool munin, string text)
+	{
+		if ((UnityEngine.Object)(object)p != (UnityEngine.Object)null)
+		{
+			p.Message((MessageHud.MessageType)1, Grammar.Fix(text, p), 0, RavenItem.Icon(munin));
+		}
+	}
+
+	private static bool Hungry(ItemDrop.ItemData item)
+	{
+		return Satiety.Zone(Satiety.Value(item)) <= 1;
+	}
+
+	/// <summary>
+	/// Chase, Fetch, Ship and Beast fall inside 4..17 but are not tricks, so they are excluded
+	/// here.
+	/// </summary>
+	internal static bool IsTrick(int o)
+	{
+		// Values outside the range of 4 up to Count are also rejected, so None and Follow are
+		// never treated as tricks.
+		return o >= 4 && o < 18 && o != 14 && o != 15 && o != 16 && o != 17;
+	}
+
+	private static void Voice(Player p, bool munin, int order)
+	{
+		string tag = ((order == 14) ? "order_chase" : ((order == 3) ? "order_scout" : ((order == 2) ? "order_circle" : ((order == 1) ? "order_follow" : "order_trick"))));
+		Speak(p, munin, tag, IsTrick(order) ? Names[order] : null, IsTrick(order) ? TrickSpeaks : 1f);
+	}
+
+	/// <summary>
+	/// Each raven has its own SpokeAt slot. A line is dropped if that raven spoke less than
+	/// SpeakGap seconds ago or if the random roll misses chance.
+	/// </summary>
+	private static void Speak(Player p, bool munin, string tag, string trick, float chance)
+	{
+		int num = (munin ? 1 : 0);
+		if ((UnityEngine.Object)(object)p == (UnityEngine.Object)null || Time.time - SpokeAt[num] < SpeakGap || UnityEngine.Random.value >= chance)
+		{
+			return;
+		}
+		string text = ((trick != null) ? Satiety.Say(p, munin, tag, "trick", trick) : Satiety.Say(p, munin, tag, new string[0]));
+		if (!string.IsNullOrEmpty(text))
+		{
+			// The timestamp is only updated when a line was actually produced, so an empty line
+			// does not start the gap.
+			SpokeAt[num] = Time.time;
+			RavenSkills.SayFromShoulder(p, munin, text);
+		}
+	}
+
+	internal static bool Busy(Player p, bool munin)
+	{
+		if ((UnityEngine.Object)(object)p != (UnityEngine.Object)null)
+		{
+			return Of(p, munin) != 0;
+		}
+		return false;
+	}
+
+	internal static string BusyText(Player p, bool munin)
+	{
+		int num = (((UnityEngine.Object)(object)p != (UnityEngine.Object)null) ? Of(p, munin) : 0);
+		if (num == 0)
+		{
+			return "";
+		}
+		return Lang.F("виконує «{0}»", Names[num]);
+	}
+
+	internal static float TimeLeft(bool munin)
+	{
+		return Mathf.Max(0f, Until[munin ? 1 : 0] - Time.time);
+	}
+
+	internal static float TimeShare(bool munin)
+	{
+		int num = (munin ? 1 : 0);
+		// The 0.01 floor keeps this from dividing by zero when Span was set to 0 seconds.
+		return Mathf.Clamp01(TimeLeft(munin) / Mathf.Max(0.01f, Span[num]));
+	}
+
+	internal static int Of(Player p, bool munin)
+	{
+		return NetFlag.Mode(p, munin ? "RavenWatch_OrdM" : "RavenWatch_OrdH");
+	}
+
+	internal static float RingOf(Player p, bool munin)
+	{
+		return NetFlag.Ring(p, munin ? "RavenWatch_OrdM" : "RavenWatch_OrdH");
+	}
+
+	private static void Set(Player p, bool munin, int order)
+	{
+		NetFlag.SetMode(p, munin ? "RavenWatch_OrdM" : "RavenWatch_OrdH", order);
+	}
+
+	/// <summary>
+	/// Adding 100 keeps the two ravens' cooldown keys apart. This holds because every order value
+	/// is below 100.
+	/// </summary>
+	private static int Slot(bool munin, int order)
+	{
+		return (munin ? 100 : 0) + order;
+	}
+
+	/// <summary>
+	/// This is the cooldown after an order is given. It is 0 for None, Follow, Circle and Ship.
+	/// </summary>
+	internal static float WaitOf(int order)
+	{
+		switch (order)
+		{
+		case 17:
+			return BeastWait;
+		case 14:
+			return ChaseWait;
+		case 3:
+			return ScoutWait;
+		default:
+			if (!IsTrick(order) && order != Fetch)
+			{
+				return 0f;
+			}
+			return TrickWait;
+		}
+	}
+
+	internal static float LeftOf(bool munin, int order)
+	{
+		if (!ReadyAt.TryGetValue(Slot(munin, order), out var value))
+		{
+			return 0f;
+		}
+		return Mathf.Max(0f, value - Time.time);
+	}
+
+	/// <summary>
+	/// Returns null when the order may be given; otherwise it returns the first blocking reason.
+	/// The checks run in priority order, so moving one changes which message the player sees.
+	/// </summary>
+	internal static string Why(Player p, bool munin, int order)
+	{
+		if ((UnityEngine.Object)(object)p == (UnityEngine.Object)null || p.IsDead())
+		{
+			return Lang.T("ти не тут");
+		}
+		ItemDrop.ItemData itemData = RavenSeat.On(p, munin);
+		if (itemData == null)
+		{
+			return Lang.T("не на плечі");
+		}
+		if (!Trust.Active(itemData))
+		{
+			return Lang.T("ще спить");
+		}
+		if (Trust.Stranger(itemData, p))
+		{
+			return Lang.T("не твій");
+		}
+		// A perched raven blocks orders only after its away time has run out.
+		if (Perches.On(itemData) && Trust.AwayLeft(itemData) <= 0f)
+		{
+			if (!Perches.OnSpot(itemData))
+			{
+				return Perches.OnWord(itemData);
+			}
+			return Lang.T("сидить окремо");
+		}
+		if (Trust.Away(itemData))
+		{
+			return Trust.AwayWord(munin, itemData);
+		}
+		// Only Hugin is blocked by Shoulder.HuginAway.
+		if (!munin && Shoulder.HuginAway)
+		{
+			return Lang.T("на розвідці");
+		}
+		if (Hungry(itemData))
+		{
+			if (!Trust.Starving(itemData))
+			{
+				return Lang.T("голодний — не полетить");
+			}
+			return Lang.T("голодує — не полетить");
+		}
+		string text = Quirks.OrderBlock(p, munin, order);
+		if (text != null)
+		{
+			return text;
+		}
+		int num = Of(p, munin);
+		if (num == order)
+		{
+			return Lang.T("уже виконує");
+		}
+		GameObject go = Shoulder.ModelOf(p, munin);
+		if ((UnityEngine.Object)(object)go == (UnityEngine.Object)null)
+		{
+			return Lang.T("не видно");
+		}
+		ShoulderPin shoulderPin = go.GetComponent<ShoulderPin>();
+		if ((UnityEngine.Object)(object)shoulderPin == (UnityEngine.Object)null || !((Behaviour)shoulderPin).enabled)
+		{
+			return Lang.T("зайнятий");
+		}
+		if (shoulderPin.Arriving)
+		{
+			return Lang.T("ще прилітає");
+		}
+		RavenAct ravenAct = AnimDirector.Of(go);
+		// Raven actions numbered above 5 count as busy for orders. Only Strike and Dome get their
+		// own wording; every other one reads as flying off.
+		if ((int)ravenAct > 5)
+		{
+			return Lang.F("зайнятий ({0})", (ravenAct == RavenAct.Strike) ? Lang.T("удар") : ((ravenAct != RavenAct.Dome) ? Lang.T("відлітає") : Lang.T("купол")));
+		}
+		if (Outing.Indoors())
+		{
+			return Lang.T("під дахом не полетить");
+		}
+		float num2 = LeftOf(munin, order);
+		if (num2 > 0f)
+		{
+			return Lang.F("ще {0} с", Mathf.CeilToInt(num2));
+		}
+		// Power is compared against the raven-adjusted price, which is the same amount Power.Spend
+		// is asked to take in Give.
+		if (Power.Get(itemData) < Power.Price(munin, CostOf(munin, order)))
+		{
+			return Lang.T("мало сили");
+		}
+		return null;
+	}
+
+	/// <summary>
+	/// Gives one raven an order. Any refusal is announced and returns false. On success, power and
+	/// satiety are spent, the order flag is set, the timers are started, and the order is
+	/// announced.
+	/// </summary>
+	internal static bool Give(Player p, bool munin, int order)
+	{
+		string text = Why(p, munin, order);
+		if (text != null)
+		{
+			Say(p, munin, Lang.F("{0}: {1} — {2}", Plugin.RavenName(munin), Lang.Lower(Names[order]), text));
+			ItemDrop.ItemData itemData = (((UnityEngine.Object)(object)p != (UnityEngine.Object)null) ? RavenSeat.On(p, munin) : null);
+			// A hungry raven pecks the player whenever an order is refused, whatever the actual
+			// reason was.
+			if (itemData != null && Hungry(itemData))
+			{
+				Trust.OrderPeck(p, munin, itemData);
+			}
+			// The sleepy line is added only when the refusal text came from Quirks' scout block,
+			// not from an earlier check.
+			if (order == 3 && Quirks.AsleepForScout(p, munin) && text == Quirks.OrderBlock(p, munin, order))
+			{
+				Quirks.SaySleepy(p, munin);
+			}
+			return false;
+		}
+		if (!Power.Spend(p, munin, CostOf(munin, order)))
+		{
+			return false;
+		}
+		_play = false;
+		if (order == 3)
+		{
+			Nicks.OnScout(p, munin);
+		}
+		Satiety.Flew(munin, HungerOf(order));
+		Trust.Ordered(munin);
+		GameObject go = Shoulder.ModelOf(p, munin);
+		ShoulderPin shoulderPin = (((UnityEngine.Object)(object)go != (UnityEngine.Object)null) ? go.GetComponent<ShoulderPin>() : null);
+		float num = (((UnityEngine.Object)(object)shoulderPin != (UnityEngine.Object)null) ? shoulderPin.FigureLeft : 0f);
+		// The chase length is rolled only for Hugin. When both are ordered, Munin reuses the same
+		// _chaseFor, so their tag ends together.
+		if (order == 14 && !munin)
+		{
+			_chaseFor = UnityEngine.Random.Range(ChaseMin, ChaseMax);
+		}
+		float num2 = 0f;
+		// The scout reach is stored on the player's ZDO so other clients can read it through
+		// ScoutReach. The flat forward direction is kept so Report scans along the heading at the
+		// moment of the order, not at its end.
+		if (order == 3)
+		{
+			num2 = Strike.RangeOf(RavenSeat.On(p, munin));
+			ZDO zDO = NetFlag.Zdo(p, own: true);
+			if (zDO != null)
+			{
+				zDO.Set(munin ? "RavenWatch_OrdDM" : "RavenWatch_OrdDH", num2);
+			}
+			Vector3 vector = Vector3.ProjectOnPlane(((Component)p).transform.forward, Vector3.up);
+			// Looking straight up or down leaves no flat direction, so world forward is used
+			// instead.
+			ScoutDir[munin ? 1 : 0] = ((vector.sqrMagnitude > 0.0001f) ? vector.normalized : Vector3.forward);
+		}
+		// These are read before Set, because after Set, Of returns the new order and a tag being
+		// left would no longer be detected.
+		bool num3 = order != 14 && Of(p, munin) == 14;
+		bool flag = ArmPerch.Stage(p, munin);
+		Set(p, munin, order);
+		if (num3)
+		{
+			NoTagAlone(p, munin);
+		}
+		Outing.LastAt = Time.time;
+		float[] until = Until;
+		int num4 = (munin ? 1 : 0);
+		// The order's time starts after the current figure ends. For scout, the length is 8 +
+		// range / ScoutPace; for example, a range of 70 gives 8 + 70 / 7 = 18 s.
+		float num5 = Time.time + num;
+		float num6 = ((order == 1 || order == 2) ? LastSeconds : ((order == 15) ? RavenFetch.Seconds(p, munin) : ((order == 14) ? _chaseFor : ((order != 3) ? TrickPlan.Seconds(order) : (8f + num2 / ScoutPace)))));
+		until[num4] = num5 + num6;
+		// Span includes the remaining figure time, so TimeShare starts at 1.
+		Span[munin ? 1 : 0] = Until[munin ? 1 : 0] - Time.time;
+		float num7 = WaitOf(order);
+		if (num7 > 0f)
+		{
+			ReadyAt[Slot(munin, order)] = Time.time + num7;
+		}
+		Say(p, munin, Plugin.RavenName(munin) + ": " + Names[order]);
+		// No hand gesture is played when ArmPerch staged one.
+		if (!flag)
+		{
+			BodyClips.Gesture(p, munin, (order == 2) ? "order_circle_" : ((order == 1) ? "order_follow_" : "order_send_"));
+		}
+		// Chase, Fetch and Beast do not use the order voice line.
+		if (order != 14 && order != 15 && order != 17)
+		{
+			Voice(p, munin, order);
+		}
+		return true;
+	}
+
+	/// <summary>
+	/// Runs the normal Give, then replaces the duration with exactly the given number of seconds.
+	/// </summary>
+	internal static bool GiveFor(Player p, bool munin, int order, float seconds)
+	{
+		if (!Give(p, munin, order))
+		{
+			return false;
+		}
+		Until[munin ? 1 : 0] = Time.time + seconds;
+		Span[munin ? 1 : 0] = seconds;
+		return true;
+	}
+
+	/// <summary>
+	/// Tag needs two players. If the other raven is still in chase and is not in a joint game, it
+	/// is returned silently.
+	/// </summary>
+	private static void NoTagAlone(Player p, bool munin)
+	{
+		if (!JointPlay.InGame(p, munin) && Of(p, !munin) == 14)
+		{
+			Return(p, !munin, speak: false);
+		}
+	}
+
+	internal static string WhyBoth(Player p, int order)
+	{
+		string text = Why(p, munin: false, order);
+		string text2 = Why(p, munin: true, order);
+		if (text == null && text2 == null)
+		{
+			return null;
+		}
+		// Produces "Hugin: x; Munin: y", leaving out whichever raven has no reason.
+		return ((text != null) ? Lang.F("Хугін: {0}", text) : "") + ((text != null && text2 != null) ? "; " : "") + ((text2 != null) ? Lang.F("Мунін: {0}", text2) : "");
+	}
+
+	internal static bool GiveBoth(Player p, int order)
+	{
+		string text = WhyBoth(p, order);
+		if (text != null)
+		{
+			// The icon belongs to the raven that is blocked. If Hugin is free, Munin's icon is
+			// shown.
+			Say(p, Why(p, munin: false, order) == null, Names[order] + " — " + text);
+			return false;
+		}
+		bool flag = Give(p, munin: false, order);
+		bool num = flag && Give(p, munin: true, order);
+		// If Hugin took the order but Munin failed, Hugin is recalled so the pair never splits.
+		if (flag && !num)
+		{
+			Return(p, munin: false, speak: false);
+			return false;
+		}
+		if (!flag)
+		{
+			return false;
+		}
+		// Each Give already rolled its own voice line; one more line comes from a randomly chosen
+		// raven.
+		Voice(p, UnityEngine.Random.value < 0.5f, order);
+		return true;
+	}
+
+	/// <summary>
+	/// Starts an idle game of tag for the local player. It only happens when both ravens are idle,
+	/// ready, fed and owned. No power is spent and no cooldown is set.
+	/// </summary>
+	internal static bool Play(Player p)
+	{
+		if ((UnityEngine.Object)(object)p == (UnityEngine.Object)null || !object.ReferenceEquals(p, Player.m_localPlayer) || Of(p, munin: false) != 0 || Of(p, munin: true) != 0 || !Outing.CanGo(p))
+		{
+			return false;
+		}
+		if (!Outing.ReadyRaven(p, munin: false) || !Outing.ReadyRaven(p, munin: true))
+		{
+			return false;
+		}
+		for (int i = 0; i < 2; i++)
+		{
+			bool munin = i == 1;
+			ItemDrop.ItemData itemData = RavenSeat.On(p, munin);
+			if (itemData == null || Hungry(itemData) || Trust.Stranger(itemData, p))
+			{
+				return false;
+			}
+		}
+		float num = UnityEngine.Random.Range(PlayMin, PlayMax);
+		for (int j = 0; j < 2; j++)
+		{
+			bool munin2 = j == 1;
+			Satiety.Flew(munin2, PlayHunger);
+			Set(p, munin2, 14);
+			// Munin may end up to 2 s later so the two do not land at the same instant.
+			Until[j] = Time.time + num + (munin2 ? UnityEngine.Random.Range(0f, 2f) : 0f);
+			Span[j] = Until[j] - Time.time;
+		}
+		_play = true;
+		Outing.LastAt = Time.time;
+		if (Director.May(Director.Voice.Shoulder))
+		{
+			Speak(p, UnityEngine.Random.value < 0.5f, "order_chase", null, 1f);
+			Director.Spoke(Director.Voice.Shoulder, 4f);
+		}
+		return true;
+	}
+
+	/// <summary>
+	/// The rate is limited by both ChaseTalkGap and a ChaseTalk roll. In 40% of cases the raven
+	/// that was caught speaks instead of the catcher.
+	/// </summary>
+	internal static void ChaseCaught(Player p, bool catcherMunin)
+	{
+		if ((UnityEngine.Object)(object)p == (UnityEngine.Object)null || !object.ReferenceEquals(p, Player.m_localPlayer) || Time.time - _chaseSaidAt < ChaseTalkGap || UnityEngine.Random.value >= ChaseTalk)
+		{
+			return;
+		}
+		_chaseSaidAt = Time.time;
+		bool num = UnityEngine.Random.value < 0.4f;
+		Speak(p, munin: num ? (!catcherMunin) : catcherMunin, num ? "chase_got" : "chase_caught", null, 1f);
+	}
+
+	internal static void StartShip(Player p, bool munin, float seconds)
+	{
+		if (!((UnityEngine.Object)(object)p == (UnityEngine.Object)null))
+		{
+			Set(p, munin, 16);
+			Until[munin ? 1 : 0] = Time.time + seconds;
+			Span[munin ? 1 : 0] = seconds;
+			Outing.LastAt = Time.time;
+		}
+	}
+
+	internal static void StartBeast(Player p, bool munin, float seconds)
+	{
+		if (!((UnityEngine.Object)(object)p == (UnityEngine.Object)null))
+		{
+			Set(p, munin, 17);
+			Until[munin ? 1 : 0] = Time.time + seconds;
+			Span[munin ? 1 : 0] = seconds;
+			Outing.LastAt = Time.time;
+		}
+	}
+
+	internal static void FlyWith(Player p, bool munin, float seconds)
+	{
+		FlyWith(p, munin, seconds, 1);
+	}
+
+	/// <summary>
+	/// Sets the order with no checks of cost, cooldown or hunger. A refusal is only logged, never
+	/// shown to the player.
+	/// </summary>
+	internal static void FlyWith(Player p, bool munin, float seconds, int order)
+	{
+		if ((UnityEngine.Object)(object)p == (UnityEngine.Object)null)
+		{
+			return;
+		}
+		string arg = (munin ? Lang.T("Мунін") : Lang.T("Хугін"));
+		ItemDrop.ItemData itemData = RavenSeat.On(p, munin);
+		if (itemData == null || !Trust.Active(itemData) || Trust.Away(itemData))
+		{
+			FlyNote(munin, Lang.F("{0} не летить за спину: {1}", arg, (itemData == null) ? Lang.T("не на плечі") : (Trust.Active(itemData) ? Trust.AwayWord(munin, itemData) : Lang.T("спить"))));
+			return;
+		}
+		GameObject gameObject = Shoulder.ModelOf(p, munin);
+		ShoulderPin shoulderPin = ((!((UnityEngine.Object)(object)gameObject != (UnityEngine.Object)null)) ? null : gameObject.GetComponent<ShoulderPin>());
+		if ((UnityEngine.Object)(object)shoulderPin == (UnityEngine.Object)null || !((Behaviour)shoulderPin).enabled || (int)AnimDirector.Of(gameObject) > 5)
+		{
+			FlyNote(munin, Lang.F("{0} не летить за спину: {1}", arg, ((UnityEngine.Object)(object)shoulderPin == (UnityEngine.Object)null) ? Lang.T("нема моделі") : (((Behaviour)shoulderPin).enabled ? Lang.F("зайнятий ({0})", AnimDirector.Of(gameObject)) : Lang.T("зайнятий"))));
+			return;
+		}
+		FlyNote(munin, Lang.F("{0} летить за спину", arg));
+		Set(p, munin, order);
+		Until[munin ? 1 : 0] = Time.time + seconds;
+		Span[munin ? 1 : 0] = seconds;
+		Outing.LastAt = Time.time;
+	}
+
+	internal static void FlyWithEnd(Player p, bool munin)
+	{
+		FlyWithEnd(p, munin, 1);
+	}
+
+	/// <summary>
+	/// Clears the order only if it is still the one this flight set, so a newer order is left
+	/// alone.
+	/// </summary>
+	internal static void FlyWithEnd(Player p, bool munin, int order)
+	{
+		if (!((UnityEngine.Object)(object)p == (UnityEngine.Object)null) && Of(p, munin) == order)
+		{
+			Set(p, munin, 0);
+			Until[munin ? 1 : 0] = 0f;
+		}
+	}
+
+	/// <summary>
+	/// Logs a note only when it differs from the last one for that raven, so per-frame calls do not
+	/// flood the log.
+	/// </summary>
+	private static void FlyNote(bool munin, string text)
+	{
+		int num = (munin ? 1 : 0);
+		if (!(_flyNote[num] == text))
+		{
+			_flyNote[num] = text;
+			PAnimLog.Event(text);
+		}
+	}
+
+	internal static void Return(Player p, bool munin)
+	{
+		Return(p, munin, speak: true);
+	}
+
+	internal static void ReturnQuiet(Player p, bool munin)
+	{
+		Return(p, munin, speak: false);
+	}
+
+	private static void Return(Player p, bool munin, bool speak)
+	{
+		if ((UnityEngine.Object)(object)p == (UnityEngine.Object)null)
+		{
+			return;
+		}
+		int num = Of(p, munin);
+		if (num != 0)
+		{
+			Set(p, munin, 0);
+			Until[munin ? 1 : 0] = 0f;
+			Ended(p, munin, num, Lang.T("— повертаюсь на плече"));
+			if (speak)
+			{
+				Speak(p, munin, "order_return", null, 1f);
+			}
+		}
+	}
+
+	/// <summary>
+	/// The order is random. Only the first raven that actually had an order speaks its return line.
+	/// </summary>
+	internal static void ReturnBoth(Player p)
+	{
+		bool flag = UnityEngine.Random.value < 0.5f;
+		bool num = false;
+		bool[] array = new bool[2] { flag, !flag };
+		foreach (bool flag2 in array)
+		{
+			bool flag3 = Of(p, flag2) != 0;
+			Return(p, flag2, !num);
+			num = num || flag3;
+		}
+	}
+
+	/// <summary>
+	/// Tricks end silently; other orders announce that they were cut short.
+	/// </summary>
+	internal static void GiveWay(Player p, bool munin, string what)
+	{
+		int num = Of(p, munin);
+		if (num != 0)
+		{
+			Set(p, munin, 0);
+			Until[munin ? 1 : 0] = 0f;
+			if (!IsTrick(num))
+			{
+				Ended(p, munin, num, Lang.F("перервано — {0}", what));
+			}
+			if (num == 14)
+			{
+				NoTagAlone(p, munin);
+			}
+		}
+	}
+
+	/// <summary>
+	/// Reacts only for the local player's own raven. The order is cleared even when it was None.
+	/// </summary>
+	internal static void Interrupted(GameObject model, RavenAct by)
+	{
+		ShoulderPin shoulderPin = (((UnityEngine.Object)(object)model != (UnityEngine.Object)null) ? model.GetComponent<ShoulderPin>() : null);
+		if (!((UnityEngine.Object)(object)shoulderPin == (UnityEngine.Object)null) && object.ReferenceEquals(shoulderPin.Player, Player.m_localPlayer))
+		{
+			int num = Of(shoulderPin.Player, shoulderPin.Munin);
+			Set(shoulderPin.Player, shoulderPin.Munin, 0);
+			Until[shoulderPin.Munin ? 1 : 0] = 0f;
+			if (num != 0 && !IsTrick(num))
+			{
+				if (num == 14)
+				{
+					NoTagAlone(shoulderPin.Player, shoulderPin.Munin);
+				}
+				Ended(shoulderPin.Player, shoulderPin.Munin, num, Lang.F("перервано — {0}", (by == RavenAct.Strike) ? Lang.T("лечу в атаку") : ((by == RavenAct.FlyOff) ? Lang.T("відлітаю") : ((by != RavenAct.Dome) ? ((object)by).ToString() : Lang.T("кружляю над куполом")))));
+			}
+		}
+	}
+
+	/// <summary>
+	/// The range check keeps Names from being indexed with an order outside 1..17.
+	/// </summary>
+	private static void Ended(Player p, bool munin, int o, string how)
+	{
+		if (!((UnityEngine.Object)(object)p == (UnityEngine.Object)null) && o > 0 && o < 18)
+		{
+			Say(p, munin, Plugin.RavenName(munin) + ": «" + Names[o] + "» " + how);
+		}
+	}
+
+	/// <summary>
+	/// Runs each frame. Expired scout pins are removed first, even when there is no local player.
+	/// </summary>
+	internal static void Tick()
+	{
+		if (Time.time >= _pinsUntil && Pins.Count > 0)
+		{
+			ClearPins();
+		}
+		Player player = Player.m_localPlayer;
+		RavenFetch.Tick(player);
+		if ((UnityEngine.Object)(object)player == (UnityEngine.Object)null)
+		{
+			return;
+		}
+		string text = null;
+		// The first matching condition supplies the reason, and a set reason cancels both orders
+		// whatever their remaining time.
+		if (player.IsDead())
+		{
+			text = Lang.T("ти загину{в|ла}");
+		}
+		else if (Outing.Indoors())
+		{
+			text = Lang.T("ти зайш{ов|ла} під дах");
+		}
+		else if (Senses.Jumped)
+		{
+			text = Lang.T("ти раптом далеко");
+		}
+		else if (Senses.Swimming)
+		{
+			text = Lang.T("ти плаваєш");
+		}
+		else if (Senses.Sleeping)
+		{
+			text = Lang.T("ти спиш");
+		}
+		// The Ship order ends as soon as the player is off a ship, even before its time runs out.
+		bool flag = !Senses.OnShip;
+		bool flag2 = false;
+		for (int i = 0; i < 2; i++)
+		{
+			bool flag3 = i == 1;
+			int num = Of(player, flag3);
+			if (num == 0)
+			{
+				continue;
+			}
+			if (text == null && Time.time < Until[i] && (num != 16 || !flag))
+			{
+				continue;
+			}
+			// The flag is cleared before the end handlers run, so Report and the messages see an
+			// idle raven.
+			Set(player, flag3, 0);
+			if (text != null)
+			{
+				if (AnimDirector.LogOn && (UnityEngine.Object)(object)Plugin.Instance != (UnityEngine.Object)null)
+				{
+					Plugin.Instance.Log("Raven anim: " + (flag3 ? "Munin" : "Hugin") + " order called off: " + text);
+				}
+				// A dead player gets no cancellation message, only the log entry.
+				if (!player.IsDead())
+				{
+					Ended(player, flag3, num, Lang.F("скасовано — {0}", text));
+				}
+			}
+			else if (num == 3)
+			{
+				Report(player, flag3);
+			}
+			else if (num == 15)
+			{
+				RavenFetch.Missed(flag3);
+				Ended(player, flag3, num, Lang.T("— не дістав, повертаюсь"));
+			}
+			else if (num == 14)
+			{
+				// A single "returning" line is used for both ravens. It is skipped for tag started
+				// by Play.
+				if (!flag2 && !_play)
+				{
+					Say(player, flag3, Lang.F("{0} — повертаємось на плечі", Names[num]));
+				}
+				flag2 = true;
+			}
+			else if (num == 1 || num == 2)
+			{
+				Ended(player, flag3, num, Lang.T("— повертаюсь на плече"));
+				Speak(player, flag3, "order_end", null, 0.6f);
+			}
+		}
+	}
+
+	/// <summary>
+	/// Reads the reach stored by the ordering client. When that value or the ZDO is missing,
+	/// Strike.Range is used.
+	/// </summary>
+	internal static float ScoutReach(Player p, bool munin)
+	{
+		ZDO zDO = NetFlag.Zdo(p, own: false);
+		if (zDO == null)
+		{
+			return Strike.Range;
+		}
+		return zDO.GetFloat(munin ? "RavenWatch_OrdDM" : "RavenWatch_OrdDH", Strike.Range);
+	}
+
+	internal static void Fetched(Player p, bool munin)
+	{
+		if (!((UnityEngine.Object)(object)p == (UnityEngine.Object)null) && object.ReferenceEquals(p, Player.m_localPlayer) && Of(p, munin) == 15)
+		{
+			Set(p, munin, 0);
+			Until[munin ? 1 : 0] = 0f;
+		}
+	}
+
+	/// <summary>
+	/// Ends the scout early, when the raven turns back, and reports right away. Tick then finds no
+	/// order and does not report a second time.
+	/// </summary>
+	internal static void ScoutTurned(Player p, bool munin)
+	{
+		if ((UnityEngine.Object)(object)p == (UnityEngine.Object)null || !object.ReferenceEquals(p, Player.m_localPlayer) || Of(p, munin) != 3)
+		{
+			return;
+		}
+		Set(p, munin, 0);
+		Until[munin ? 1 : 0] = 0f;
+		Report(p, munin);
+	}
+
+	private static void Report(Player p, bool munin)
+	{
+		// Pins from the previous scout are removed before new ones are placed.
+		ClearPins();
+		Vector3 position = ((Component)p).transform.position;
+		Vector3 vector = ScoutDir[munin ? 1 : 0];
+		// A zero direction means no scout heading was stored, so the player's current facing is
+		// used.
+		if (vector == Vector3.zero)
+		{
+			vector = Vector3.ProjectOnPlane(((Component)p).transform.forward, Vector3.up).normalized;
+		}
+		int num = 0;
+		string text = null;
+		bool flag = false;
+		float num2 = ScoutRange * Norov.ScoutMul(RavenSeat.On(p, munin));
+		foreach (Character allCharacter in Character.GetAllCharacters())
+		{
+			if (!((UnityEngine.Object)(object)allCharacter == (UnityEngine.Object)null) && !allCharacter.IsPlayer() && !allCharacter.IsDead() && !allCharacter.IsTamed() && BaseAI.IsEnemy((Character)p, allCharacter))
+			{
+				Vector3 vector2 = ((Component)allCharacter).transform.position - position;
+				// The target must be in range and fall within a cone of about 72° either side of
+				// the heading, since the dot product must be at least 0.3.
+				if (!(vector2.sqrMagnitude > num2 * num2) && !(Vector3.Dot(vector2.normalized, vector) < 0.3f))
+				{
+					string text2 = (((UnityEngine.Object)(object)Localization.instance != (UnityEngine.Object)null) ? Lang.Game(allCharacter.m_name) : allCharacter.m_name);
+					if (allCharacter.IsBoss())
+					{
+						text2 = "‼ " + text2;
+						flag = true;
+					}
+					// A boss always becomes the named enemy; otherwise the first one found is
+					// named.
+					if (text == null || allCharacter.IsBoss())
+					{
+						text = text2;
+					}
+					num++;
+					if ((UnityEngine.Object)(object)Minimap.instance != (UnityEngine.Object)null)
+					{
+						Minimap.PinData pinData = Minimap.instance.AddPin(((Component)allCharacter).transform.position, (Minimap.PinType)7, text2, false, false);
+						RavenSkills.Icon(pinData, RavenSkills.Trophy(allCharacter));
+						if (allCharacter.IsBoss())
+						{
+							pinData.m_animate = true;
+						}
+						Pins.Add(pinData);
+					}
+				}
+			}
+		}
+		string text3 = RavenSkills.PinDungeons(position, num2, vector, Pins);
+		// All pins, including dungeon entrances, are removed together after ScoutMarkSeconds.
+		_pinsUntil = Time.time + ScoutMarkSeconds;
+		Say(p, munin, Plugin.RavenName(munin) + ": " + ((num == 0) ? Lang.T("попереду чисто") : Lang.F("попереду {0}{1}", (num == 1) ? text : Lang.F("{0} і ще {1}", text, num - 1), flag ? Lang.T(". Обережно!") : "")) + ((text3 != null) ? Lang.F("{0}вхід під землю: {1}", (num == 0) ? Lang.T(", але ") : "; ", text3) : "") + ((num > 0 || text3 != null) ? Lang.F(" (на карті {0} с)", Mathf.RoundToInt(ScoutMarkSeconds)) : "."));
+	}
+
+	private static void ClearPins()
+	{
+		if ((UnityEngine.Object)(object)Minimap.instance != (UnityEngine.Object)null)
+		{
+			foreach (Minimap.PinData pin in Pins)
+			{
+				if (pin != null)
+				{
+					Minimap.instance.RemovePin(pin);
+				}
+			}
+		}
+		Pins.Clear();
+	}
+}
