@@ -95,6 +95,8 @@ namespace WeldaVex
         }
     }
 
+    // Older copy; 003_WeldaVex/src/Patch.2.cs holds the one that is built.
+#if WELDAVEX_OLD_COPY
     [HarmonyPatch(typeof(InventoryGui), "OnSelectedItem")]
     internal static class RavenSeatRemarkPatch
     {
@@ -110,6 +112,7 @@ namespace WeldaVex
             catch (Exception e) { if (Plugin.Instance != null) Plugin.Instance.Log("Raven worn mark: " + e.Message); }
         }
     }
+#endif
 
     [HarmonyPatch(typeof(Player), "EquipInventoryItems")]
     internal static class RavenSeatLoadPatch

@@ -233,6 +233,8 @@ namespace WeldaVex
     // Add a RavenWatch tab to the usage-sorted piece list, which is looked up
     // by name: its tag and label are appended to the list's own tables once
     // it is constructed.
+    // Older copy; 003_WeldaVex/src/BreedTraits.cs holds the one that is built.
+#if WELDAVEX_OLD_COPY
     [HarmonyPatch]
     internal static class BuildTabPatch
     {
@@ -286,4 +288,5 @@ namespace WeldaVex
             }
         }
     }
+#endif
 }

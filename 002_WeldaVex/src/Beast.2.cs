@@ -11,6 +11,8 @@ namespace WeldaVex
     /// with a small point light in front of them. They fade in on creation and
     /// fade out after Close().
     /// </summary>
+    // Older copy; 006_WeldaVex/src/BeastEyes.cs holds the one that is built.
+#if WELDAVEX_OLD_COPY
     internal class BeastEyes : MonoBehaviour
     {
         private const float FadeIn = 0.8f;
@@ -393,6 +395,7 @@ namespace WeldaVex
             }
         }
     }
+#endif
 
     /// <summary>No knockback on the local player while in beast form.</summary>
     [HarmonyPatch(typeof(Character), "ApplyPushback", new System.Type[] { typeof(Vector3), typeof(float) })]
@@ -407,6 +410,8 @@ namespace WeldaVex
     }
 
     /// <summary>Melee reach of the local player grows with their body scale.</summary>
+    // Older copy; 006_WeldaVex/src/BeastPatch.cs holds the one that is built.
+#if WELDAVEX_OLD_COPY
     [HarmonyPatch(typeof(Attack), "DoMeleeAttack")]
     internal static class BeastReachPatch
     {
@@ -440,6 +445,7 @@ namespace WeldaVex
             }
         }
     }
+#endif
 
     /// <summary>
     /// When the passive-tree mod scales run drain by speed bonus, the beast

@@ -10,6 +10,8 @@ namespace WeldaVex
     /// Хугін's every-day cares: what the player does the whole game long — building, farming,
     /// work, fights, travel, mead, trophies and sleep — earns him power, capped per in-game day.
     /// </summary>
+    // Older copy; 006_WeldaVex/src/HuginChores.cs holds the one that is built.
+#if WELDAVEX_OLD_COPY
     internal static class HuginChores
     {
         private const string SleptKey = "RavenWatch_sleptDay";
@@ -222,6 +224,7 @@ namespace WeldaVex
             _hurt = 0f;
         }
     }
+#endif
 
     /// <summary>Feeds every player stat increment to the chores and nicknames.</summary>
     [HarmonyPatch(typeof(PlayerProfile), "IncrementStat")]

@@ -327,6 +327,8 @@ namespace WeldaVex
     }
 
     // The bowl of the nest: opens the nest window, or the trial for a player without ravens.
+    // Older copy; 003_WeldaVex/src/NestView.cs holds the one that is built.
+#if WELDAVEX_OLD_COPY
     internal sealed class NestBowl : MonoBehaviour, Hoverable, Interactable
     {
         internal NestView View;
@@ -391,4 +393,5 @@ namespace WeldaVex
             return false;
         }
     }
+#endif
 }

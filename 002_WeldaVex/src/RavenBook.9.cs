@@ -6,6 +6,8 @@ namespace WeldaVex
 {
     internal static partial class RavenBook
     {
+        // Older copy; 006_WeldaVex/src/RavenBook.9.cs holds the one that is built.
+#if WELDAVEX_OLD_COPY
         private static void LetterAnimate(float t)
         {
             switch (_lState)
@@ -383,6 +385,7 @@ namespace WeldaVex
             NestOdin(right, p);
             NestFavour(right, p);
         }
+#endif
 
         private static void NestRavens(RectTransform col, Player p)
         {

@@ -571,6 +571,8 @@ namespace WeldaVex
         }
     }
 
+    // Older copy; 003_WeldaVex/src/RavenTraderPatch.cs holds the one that is built.
+#if WELDAVEX_OLD_COPY
     [HarmonyPatch(typeof(Trader), "GetAvailableItems")]
     internal static class RavenTraderPatch
     {
@@ -628,9 +630,12 @@ namespace WeldaVex
             list.Add(item);
         }
     }
+#endif
 
     // Adds to a raven's card: its rank, owner and nickname, whether it still
     // sleeps, then its perks and passives.
+    // Older copy; 003_WeldaVex/src/RavenTooltipPatch.cs holds the one that is built.
+#if WELDAVEX_OLD_COPY
     [HarmonyPatch(typeof(ItemDrop.ItemData), "GetTooltip", new Type[] { typeof(ItemDrop.ItemData), typeof(int), typeof(bool), typeof(float), typeof(int), typeof(bool) })]
     internal static class RavenTooltipPatch
     {
@@ -658,9 +663,12 @@ namespace WeldaVex
             return Lang.F("\n\n<color=#FF5A5A><b>Ворон спить</b></color> — розбуди його ритуалом{0}, тоді запрацюють дари, благо й тягар.", want);
         }
     }
+#endif
 
     // The reroll stone: using it redraws the blessing and the curse of the
     // raven sitting on the wearer's shoulder.
+    // Older copy; 003_WeldaVex/src/FateStone.cs holds the one that is built.
+#if WELDAVEX_OLD_COPY
     [HarmonyPatch(typeof(Player), "ConsumeItem")]
     internal static class RavenRerollPatch
     {
@@ -704,9 +712,12 @@ namespace WeldaVex
             return false;
         }
     }
+#endif
 
     // Redraws a container's cells on this client through the game's
     // Inventory.Changed, found by reflection.
+    // Older copy; 003_WeldaVex/src/FateStone.cs holds the one that is built.
+#if WELDAVEX_OLD_COPY
     internal static class InvRedraw
     {
         private static MethodInfo _m;
@@ -749,4 +760,5 @@ namespace WeldaVex
             }
         }
     }
+#endif
 }

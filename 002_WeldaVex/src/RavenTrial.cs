@@ -60,6 +60,16 @@ namespace WeldaVex
             return p != null && p.m_customData.ContainsKey(HadKey);
         }
 
+        internal const string HadHuginKey = "RavenWatch_hadHugin";
+        internal const string HadMuninKey = "RavenWatch_hadMunin";
+
+        /// <summary>Has the player ever had a raven of this kind, or does a backup copy of it exist?</summary>
+        internal static bool HadKind(Player p, bool munin)
+        {
+            // A backup copy counts as having had the raven even when the flag was never set.
+            return p != null && (p.m_customData.ContainsKey(munin ? HadMuninKey : HadHuginKey) || Backup.HasCopy(p, munin));
+        }
+
         internal static bool Running(Player p)
         {
             ErrandRun r = Errands.Of(p);
@@ -288,6 +298,8 @@ namespace WeldaVex
     }
 
     /// <summary>Raven nests cannot be built before Eikthyr is defeated.</summary>
+    // Older copy; 003_WeldaVex/src/Trial.cs holds the one that is built.
+#if WELDAVEX_OLD_COPY
     [HarmonyLib.HarmonyPatch(typeof(Player), "HaveRequirements",
         new System.Type[] { typeof(Piece), typeof(Player.RequirementMode) })]
     internal static class NestNeedsEikthyr
@@ -301,4 +313,5 @@ namespace WeldaVex
                 __result = false;
         }
     }
+#endif
 }

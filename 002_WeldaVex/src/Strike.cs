@@ -589,6 +589,12 @@ namespace WeldaVex
             return Clear(eye, c, p, Body.Center(c)) || Clear(eye, c, p, Body.Head(c));
         }
 
+        internal static Vector3 HeadOf(Character c)
+        {
+            try { return c.GetHeadPoint(); }
+            catch (Exception) { return c.GetCenterPoint() + Vector3.up * 0.5f; }
+        }
+
         private static bool Clear(Vector3 from, Character c, Character self, Vector3 to)
         {
             if (!Physics.Linecast(from, to, Sight, QueryTriggerInteraction.Ignore))

@@ -5,6 +5,8 @@ using UnityEngine;
 
 namespace WeldaVex;
 
+// Older copy; 003_WeldaVex/src/ErrandDef.cs holds the one that is built.
+#if WELDAVEX_OLD_COPY
 internal sealed class ErrandDef
 {
     internal bool Golden => Kind == "golden";
@@ -176,6 +178,7 @@ internal sealed class ErrandDef
     public int FarPrice;
 
 }
+#endif
 
 // ONE accepted errand and the schema-1 copy of it. Format 1 keys beyond a version stamp:
 // id who price step at c md n  (+ s.SLOT = N); unknown keys ride along.

@@ -8,6 +8,8 @@ namespace WeldaVex
     /// <summary>A champion hunt. Each slot holds one place and the roll of its boss; the step is
     /// done once every boss is dead. With "guard" the single boss waits by the mound's door and
     /// rises when the player comes out near it.</summary>
+    // Older copy; 003_WeldaVex/src/ChampionStep.cs holds the one that is built.
+#if WELDAVEX_OLD_COPY
     internal sealed class ChampionStep : ErrandStep
     {
         private string[] _slots = new string[0];
@@ -370,8 +372,11 @@ namespace WeldaVex
                 Champions.Name(champ), w.Length > 0 ? " (" + w + ")" : "");
         }
     }
+#endif
 
     /// <summary>Clear a marked place: done once no live spawners are left there.</summary>
+    // Older copy; 003_WeldaVex/src/ClearStep.cs holds the one that is built.
+#if WELDAVEX_OLD_COPY
     internal sealed class ClearStep : ErrandStep
     {
         private string _slot = "";
@@ -455,8 +460,11 @@ namespace WeldaVex
                 Mathf.RoundToInt(d.magnitude));
         }
     }
+#endif
 
     /// <summary>Read a rune stone near the point marked on the map.</summary>
+    // Older copy; 003_WeldaVex/src/ReadStep.cs holds the one that is built.
+#if WELDAVEX_OLD_COPY
     internal sealed class ReadStep : ErrandStep
     {
         private string _slot = "";
@@ -522,8 +530,11 @@ namespace WeldaVex
                 Mathf.RoundToInt(d.magnitude));
         }
     }
+#endif
 
     /// <summary>Gather a number of some item yourself.</summary>
+    // Older copy; 003_WeldaVex/src/LootStep.cs holds the one that is built.
+#if WELDAVEX_OLD_COPY
     internal sealed class LootStep : ErrandStep
     {
         private string _what = "";
@@ -562,8 +573,11 @@ namespace WeldaVex
             return Lang.F("Добудь сам: {0} — {1}/{2}", ErrandSteps.Item(_what), r.Count[i], _n);
         }
     }
+#endif
 
     /// <summary>Tear down a number of some piece with your own hands.</summary>
+    // Older copy; 003_WeldaVex/src/DestroyStep.cs holds the one that is built.
+#if WELDAVEX_OLD_COPY
     internal sealed class DestroyStep : ErrandStep
     {
         private string _what = "";
@@ -601,9 +615,12 @@ namespace WeldaVex
             return Lang.F("Зруйнуй: {0} — {1}/{2}", ErrandSteps.Piece(_what), r.Count[i], _n);
         }
     }
+#endif
 
     /// <summary>Sitting by the fire at night with the ravens on the shoulders: seconds of it
     /// counted in steps of ten, or with "dawn" a whole night of it until daybreak.</summary>
+    // Older copy; 003_WeldaVex/src/RestStep.cs holds the one that is built.
+#if WELDAVEX_OLD_COPY
     internal sealed class RestStep : ErrandStep
     {
         /// <summary>Seconds counted at a time.</summary>
@@ -768,8 +785,11 @@ namespace WeldaVex
 
         private static readonly int CampFire = "CampFire".GetStableHashCode();
     }
+#endif
 
     /// <summary>A riddle: the answer is laid in the nest's bowl and counted here.</summary>
+    // Older copy; 003_WeldaVex/src/RiddleStep.cs holds the one that is built.
+#if WELDAVEX_OLD_COPY
     internal sealed class RiddleStep : ErrandStep
     {
         private string _slot = "";
@@ -834,6 +854,7 @@ namespace WeldaVex
                 : Lang.F("Загадка: «{0}» Поклади відгадку в чашу гнізда ({1} шт.) і віддай Одіну.", Lang.T(riddle.Text), riddle.Count);
         }
     }
+#endif
 
     /// <summary>A step whose kind this build does not know; it never counts.</summary>
     internal sealed class UnknownStep : ErrandStep

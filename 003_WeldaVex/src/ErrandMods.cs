@@ -108,6 +108,37 @@ namespace WeldaVex {
 
     internal static bool Known(string id) { return All.ContainsKey(id); }
 
+    // The challenges one errand will carry this time. A trial
+    // (ErrandDef.Trial) carries only what its definition names.
+    internal static List<string> Roll(ErrandDef d) {
+      List<string> mods = new List<string>();
+      // Fixed challenges come first; duplicates and unknown ids are dropped.
+      foreach (string m in d.Mods) if (Known(m) && !mods.Contains(m)) mods.Add(m);
+      foreach (var may in d.MayMods)
+        if (Known(may.Key) && !mods.Contains(may.Key) && UnityEngine.Random.value * 100f < may.Value)
+          mods.Add(may.Key);
+      // A trial stops here, so it never gets the random extras or an offering.
+      if (d.Trial) return mods;
+
+      float roll = UnityEngine.Random.value * 100f;
+      // One roll picks the count: below 10 gives two, below 45 one, else none (with defaults 10
+      // and 35).
+      int how = roll < RandomTwo ? 2 : roll < RandomTwo + RandomOne ? 1 : 0;
+      // The extra challenges are picked at random from those not yet carried.
+      List<string> pool = new List<string>();
+      foreach (Mod md in All.Values) if (!md.GoldenOnly && !mods.Contains(md.Id)) pool.Add(md.Id);
+      // Stops once two ordinary challenges are carried, counting fixed ones too, so a run with
+      // two already gets no extras.
+      for (int i = 0; i < how && pool.Count > 0 && Plain(mods) < 2; i++) {
+        int j = UnityEngine.Random.Range(0, pool.Count);
+        mods.Add(pool[j]);
+        pool.RemoveAt(j);
+      }
+      // An offering is only ever rolled on a golden errand.
+      if (d.Golden && !mods.Contains("offering") && UnityEngine.Random.value * 100f < OfferingChance) mods.Add("offering");
+      return mods;
+    }
+
     // The errand's own modifiers, its possible ones by their chances, then up to two plain ones rolled on top,
     // the stake on a golden errand, and at most one sure spark.
     internal static List<string> Roll(ErrandDef d, Player p, float far) {

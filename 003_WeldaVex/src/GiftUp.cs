@@ -188,6 +188,13 @@ static partial class GiftUp
 		return lv <= 0 ? "" : lv == 2 ? "II" : lv == 1 ? "I" : "III";
 	}
 
+	internal static string LevelsText(string id)
+	{
+		string facet;
+		Facets.TryGetValue(id, out facet);
+		return Lang.F("I — сильніший: {0} +{1}%\nII — дешевший і швидше готовий: −{2}% сили й перезарядки\nIII — {3}", Lang.T(MainThing(id)), Mathf.RoundToInt((PowerByLevel[1] - 1f) * 100f),
+			Mathf.RoundToInt((1f - CostByLevel[2]) * 100f), facet != null ? Lang.T(facet) : Lang.T("своя грань"));
+	}
 	// Рівні по порядку: поточний — виділений, попередні — золоті, наступні — сірі
 	internal static string LevelsText(string id, int lv)
 	{

@@ -359,7 +359,7 @@ namespace WeldaVex
                 if (Time.time >= _diagAt && Plugin.Instance != null)
                 {
                     _diagAt = Time.time + 5f;
-                    AnimDirector.Act act = AnimDirector.Of(gameObject);
+                    var act = AnimDirector.Of(gameObject);
                     Plugin.Instance.Log("Grave raven " + Plugin.RavenName(Munin) + " circling: act " + act
                         + ", body " + (_motor.Body != null) + ", " + _life.FlyState());
                 }

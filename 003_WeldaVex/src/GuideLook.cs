@@ -1,4 +1,3 @@
-using galbeno;
 using System.Collections.Generic;
 using UnityEngine;
 

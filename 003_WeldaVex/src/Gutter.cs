@@ -5,7 +5,6 @@ using BepInEx;
 using HarmonyLib;
 using UnityEngine;
 using TMPro;
-using galbeno;
 
 namespace WeldaVex
 {

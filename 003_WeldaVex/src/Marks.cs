@@ -63,6 +63,9 @@ namespace WeldaVex
             Weak.Clear();
         }
 
+        // The older two-argument call (002's Strike): a mark without strike modifiers.
+        internal static void Put(Character c, bool munin) { Put(c, munin, null, false); }
+
         /// <summary>
         /// Sends the mark to every peer through the routed RPC, the sender included; nothing is
         /// applied locally here.
@@ -281,6 +284,12 @@ namespace WeldaVex
 
         private static SE_Stats _limp;
         private static float _nextSweep, _nextWeakSweep;
+
+        // The older call without strike modifiers (002's Strike).
+        internal static void StartBleed(Player p, Character c, float blow, Dictionary<Character, float> capLeft, Action<Character, float> count)
+        {
+            StartBleed(p, c, blow, capLeft, count, null);
+        }
 
         internal static void StartBleed(Player p, Character c, float blow, Dictionary<Character, float> capLeft,
             Action<Character, float> count, Strike.Mods mods)

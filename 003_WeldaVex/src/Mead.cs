@@ -221,7 +221,7 @@ namespace WeldaVex
                 {
                     NextHic[i] = Time.time + Random.Range(HiccupMin, HiccupMax);
                     if (life != null && life.SitNew
-                        && AnimDirector.Of(Shoulder.ModelOf(p, munin)) == AnimBeat.Idle)
+                        && AnimDirector.Of(Shoulder.ModelOf(p, munin)) == RavenAct.Sit)
                     { life.SitDirectorNow.React(life, "Здригається", 0f); PlayerReact.Hiccup(p, munin); }
                 }
                 if (Time.time >= NextSay[i])

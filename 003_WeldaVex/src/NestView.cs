@@ -14,6 +14,8 @@ namespace WeldaVex
     /// <c>RavenWatch_odinGlow</c> = the served player's id, set by the owner via RPC
     /// <c>RavenWatch_NestGlow</c>; it lights up while that player is near and one of their
     /// ravens sits here).</summary>
+    // Older copy; 002_WeldaVex/src/Ownership.cs holds the one that is built.
+#if WELDAVEX_OLD_COPY
     internal sealed class NestView : MonoBehaviour
     {
         /// <summary>
@@ -341,6 +343,7 @@ namespace WeldaVex
             return ps;
         }
     }
+#endif
 
     /// <summary>The nest's <c>box:bowl</c> zone (unlit, lowest band): the egg bowl. The hover
     /// shows the errand button or a look into the bowl; the use runs the errand, the trial,

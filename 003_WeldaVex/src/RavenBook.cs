@@ -60,16 +60,21 @@ internal static partial class RavenBook
 
     private const float PageBottom = 640f;
 
+    // Older copy; 003_WeldaVex/src/RavenBook.21.cs holds the one that is built.
+#if WELDAVEX_OLD_COPY
     /// <summary>
     /// This is internal, so other parts of the mod can set it.
     /// </summary>
     internal static float SizePct;
+#endif
 
     /// <summary>
     /// The current tab. It always holds one of the tab constants above, from 0 to 6.
     /// </summary>
     private static int _tab;
 
+    // Older copy; 003_WeldaVex/src/RavenBook.21.cs holds the one that is built.
+#if WELDAVEX_OLD_COPY
     /// <summary>
     /// These are localisation tokens, not display text. Index i is the title of tab i, so appending
     /// a tab means adding an entry here and in SideTicks and SideNames.
@@ -84,6 +89,7 @@ internal static partial class RavenBook
             "$raven_tab_saga",
             "$raven_tab_fit"
         ];
+#endif
 
     private const string GoldHex = "#E6C77C";
 
@@ -304,6 +310,8 @@ internal static partial class RavenBook
     private const float TwW = 1100f;
     private const float TwH = 840f;
 
+    // Older copy; 003_WeldaVex/src/RavenBook.21.cs holds the one that is built.
+#if WELDAVEX_OLD_COPY
     private static readonly Color Ink;
     private static readonly Color InkSoft;
     private static readonly Color Brown;
@@ -317,6 +325,7 @@ internal static partial class RavenBook
     private static readonly Color SealInk;
     private static readonly string[] ZoneInk;
     private static readonly string[] ZoneBrush;
+#endif
 
     private static GameObject _root;
 
@@ -372,18 +381,24 @@ internal static partial class RavenBook
 
     private static string _shown;
 
+    // Older copy; 003_WeldaVex/src/RavenBook.21.cs holds the one that is built.
+#if WELDAVEX_OLD_COPY
     /// <summary>
     /// These callbacks are registered while a page is built. They are kept in a list so they can
     /// all be run or cleared together.
     /// </summary>
     private static readonly List<System.Action> Live = new();
+#endif
 
     private static KeyCode[] _captureKeys;
 
+    // Older copy; 003_WeldaVex/src/RavenBook.21.cs holds the one that is built.
+#if WELDAVEX_OLD_COPY
     /// <summary>
     /// These draw records are keyed by an int.
     /// </summary>
     private static readonly Dictionary<int, Draws> _draws = new();
+#endif
 
     private static double _snapMs;
 
@@ -395,10 +410,15 @@ internal static partial class RavenBook
 
     private static int _idle;
 
+    // Older copy; 003_WeldaVex/src/RavenBook.21.cs holds the one that is built.
+#if WELDAVEX_OLD_COPY
     private static int _drawnFrame;
+#endif
 
     private static int _drawnTab;
 
+    // Older copy; 003_WeldaVex/src/RavenBook.21.cs holds the one that is built.
+#if WELDAVEX_OLD_COPY
     /// <summary>
     /// One tick runs per tab, in tab order. The empty lambdas keep the array the same length as
     /// TabNamesSrc, so indexing by _tab never goes out of range.
@@ -410,11 +430,14 @@ internal static partial class RavenBook
     /// These are plain labels in tab order, kept next to SideTicks.
     /// </summary>
     private static readonly string[] SideNames = ["Hugin", "Munin", "About", "Codex", "Memory", "Saga", "Fit"];
+#endif
 
     private static float[] _tabH;
 
     private static bool _barsAtOnce;
 
+    // Older copy; 003_WeldaVex/src/RavenBook.21.cs holds the one that is built.
+#if WELDAVEX_OLD_COPY
     /// <summary>
     /// This set holds strings, so each one is counted once however often it is added.
     /// </summary>
@@ -467,6 +490,7 @@ internal static partial class RavenBook
             "barely flinch from food", "grow used to food", "take food without a flinch",
             "open to food", "enjoy food"
         ];
+#endif
 
     private static GameObject _popup;
 
@@ -476,10 +500,15 @@ internal static partial class RavenBook
 
     private static float _leafCut;
 
+    // Older copy; 003_WeldaVex/src/RavenBook.21.cs holds the one that is built.
+#if WELDAVEX_OLD_COPY
     private static float _cardCap;
+#endif
 
     private static RectTransform _guideCorner;
 
+    // Older copy; 003_WeldaVex/src/RavenBook.21.cs holds the one that is built.
+#if WELDAVEX_OLD_COPY
     private static readonly Color DotReady = new(0.552f, 0.832f, 0.584f);
 
     private static readonly Color DotWait = new(0.89f, 0.78f, 0.44f);
@@ -493,6 +522,7 @@ internal static partial class RavenBook
     private static int _releaseFrame;
 
     private static int _boundFrame;
+#endif
 
     private static bool _clicked;
 
@@ -500,6 +530,8 @@ internal static partial class RavenBook
 
     private static bool _growMunin;
 
+    // Older copy; 003_WeldaVex/src/RavenBook.21.cs holds the one that is built.
+#if WELDAVEX_OLD_COPY
     /// <summary>
     /// These are trophy identifiers matched as exact strings, so their spelling and case matter.
     /// </summary>
@@ -512,6 +544,7 @@ internal static partial class RavenBook
         [
             "$raven_tab_ravens", "$raven_tab_gifts", "$raven_tab_grow", "$raven_tab_outfit", "$raven_tab_spelling"
         ];
+#endif
 
     private static bool _dressMunin;
 
@@ -519,6 +552,8 @@ internal static partial class RavenBook
 
     private static ItemDrop.ItemData _dressed;
 
+    // Older copy; 003_WeldaVex/src/RavenBook.21.cs holds the one that is built.
+#if WELDAVEX_OLD_COPY
     private static readonly int[] _nickKind;
     private static readonly int[] _nickPage;
     private static readonly string[] NickGem;
@@ -528,25 +563,40 @@ internal static partial class RavenBook
     private static readonly Color NickRing;
     private static readonly Color NickLight;
     private static readonly Color NickPaper;
+#endif
     private static System.Action _nickYes;
+    // Older copy; 003_WeldaVex/src/RavenBook.21.cs holds the one that is built.
+#if WELDAVEX_OLD_COPY
     private static int _step;
+#endif
     private static TMP_Text _fitLabel;
+    // Older copy; 003_WeldaVex/src/RavenBook.21.cs holds the one that is built.
+#if WELDAVEX_OLD_COPY
     /// <summary>
     /// Each input field is paired with the accessor that reads its value from an Outfits.Fit, so
     /// the fields can be refilled from a fit.
     /// </summary>
     private static readonly List<KeyValuePair<TMP_InputField, System.Func<Outfits.Fit, float>>> _fitFields = new();
+#endif
     private static RavenBookHover _hover;
     private static Vector2 _pointer;
     private static float _tipRenew;
+    // Older copy; 003_WeldaVex/src/RavenBook.21.cs holds the one that is built.
+#if WELDAVEX_OLD_COPY
     internal static int TipIconCols;
     internal static float TipIconCell;
+#endif
     private static RectTransform _tipIcons;
+    // Older copy; 003_WeldaVex/src/RavenBook.21.cs holds the one that is built.
+#if WELDAVEX_OLD_COPY
     private static readonly Color InkGrey;
     private static readonly string[] KnotArt;
     private static readonly Vector3[][] HeapAt;
+#endif
     private static GameObject _brRoot;
     private static float _brUntil;
+    // Older copy; 003_WeldaVex/src/RavenBook.21.cs holds the one that is built.
+#if WELDAVEX_OLD_COPY
     private static readonly Color BPaper;
     private static readonly Color BTitle;
     private static readonly Color BLabel;
@@ -565,6 +615,7 @@ internal static partial class RavenBook
     private static readonly Color BName;
     private static readonly Color[] BYou;
     private static readonly Color BRowLit;
+#endif
     private static Board _board;
     private static RectTransform _boardTabs;
     private static RectTransform _boardBody;
@@ -573,6 +624,8 @@ internal static partial class RavenBook
     private static CanvasGroup _boardFade;
     private static BoardEase _boardEase;
     private static TMP_Text _boardCount;
+    // Older copy; 003_WeldaVex/src/RavenBook.21.cs holds the one that is built.
+#if WELDAVEX_OLD_COPY
     private static readonly Color PInk;
     private static readonly Color PSoft;
     private static readonly Color PLabel;
@@ -587,28 +640,41 @@ internal static partial class RavenBook
     private static readonly string[] ZonePaperHex;
     private static readonly Color PHover;
     internal static float ChampionBarReach;
+#endif
     private static GameObject _cbRoot;
     private static RectTransform _cbFill;
     private static TMP_Text _cbName;
     private static TMP_Text _cbSub;
     private static TMP_Text _cbHp;
+    // Older copy; 003_WeldaVex/src/RavenBook.21.cs holds the one that is built.
+#if WELDAVEX_OLD_COPY
     private static int _cbHpWas;
     private static int _cbMaxWas;
+#endif
     private static Character _cbFor;
     private static float _cbLook;
     private static float _cbShown;
+    // Older copy; 003_WeldaVex/src/RavenBook.21.cs holds the one that is built.
+#if WELDAVEX_OLD_COPY
     private static readonly Color LostDot;
     private static readonly Color FootRule;
+#endif
     private static GameObject _inviteRoot;
     private static TMP_Text _inviteTime;
+    // Older copy; 003_WeldaVex/src/RavenBook.21.cs holds the one that is built.
+#if WELDAVEX_OLD_COPY
     internal static int KinShown;
     /// <summary>
     /// Letters wait here in arrival order, and the first one queued is shown first.
     /// </summary>
     private static readonly Queue<Got> Letters = new();
+#endif
     private static GameObject _lwRoot;
+    // Older copy; 003_WeldaVex/src/RavenBook.21.cs holds the one that is built.
+#if WELDAVEX_OLD_COPY
     internal static float LetterAutoOpen;
     private static readonly Color LetterBack;
+#endif
     private static LState _lState;
     private static float _lAt;
     private static float _lShown;
@@ -628,23 +694,38 @@ internal static partial class RavenBook
     private static GameObject _nwRoot;
     private static RectTransform _nwPanel;
     private static NestView _nwAt;
+    // Older copy; 003_WeldaVex/src/RavenBook.21.cs holds the one that is built.
+#if WELDAVEX_OLD_COPY
     private static string _nwStamp;
+#endif
     private static float _nwNext;
+    // Older copy; 003_WeldaVex/src/RavenBook.21.cs holds the one that is built.
+#if WELDAVEX_OLD_COPY
     private static int _nwFeed;
+#endif
     private static bool _nwRefuseAsk;
+    // Older copy; 003_WeldaVex/src/RavenBook.21.cs holds the one that is built.
+#if WELDAVEX_OLD_COPY
     private static readonly Color NwInk;
     private static readonly Color NwSoft;
     private static readonly Color NwMark;
     private static readonly Color NwDark;
     private static readonly Color[] NwGroup;
+#endif
     private static TMP_Text _nwWait;
+    // Older copy; 003_WeldaVex/src/RavenBook.21.cs holds the one that is built.
+#if WELDAVEX_OLD_COPY
     private static readonly List<System.Action> NwLive = new();
+#endif
     private static bool _nwB;
     private static float _nwF;
+    // Older copy; 003_WeldaVex/src/RavenBook.21.cs holds the one that is built.
+#if WELDAVEX_OLD_COPY
     private static readonly float[] ArcFrom;
     private static readonly bool[] ArcCw;
     private static readonly Offer[] _nwOffer;
     private static readonly WinTip NestTip;
+#endif
     private static string _nwDragging;
     private static RectTransform _nwGhost;
     private static GameObject _omenRoot;
@@ -654,13 +735,22 @@ internal static partial class RavenBook
     private static Image _mailRing;
     private static Image _mailIcon;
     private static bool _mailUp;
+    // Older copy; 003_WeldaVex/src/RavenBook.21.cs holds the one that is built.
+#if WELDAVEX_OLD_COPY
     private static int _mKind;
     private static int _mRaven;
+#endif
     private static long _mTo;
+    // Older copy; 003_WeldaVex/src/RavenBook.21.cs holds the one that is built.
+#if WELDAVEX_OLD_COPY
     private static string _mText;
+#endif
     private static RectTransform _mToRow;
     private static RectTransform _mDrop;
+    // Older copy; 003_WeldaVex/src/RavenBook.21.cs holds the one that is built.
+#if WELDAVEX_OLD_COPY
     private static int _mListVer;
+#endif
     private static bool _mListAsking;
     private static TMP_InputField _mField;
     private static TMP_Text _mCount;
@@ -674,13 +764,18 @@ internal static partial class RavenBook
     private static float _mErrUntil;
     private static float _mStandAt;
     private static string _mStandWas;
+    // Older copy; 003_WeldaVex/src/RavenBook.21.cs holds the one that is built.
+#if WELDAVEX_OLD_COPY
     private static readonly Color MedalFace;
     private static readonly Color MedalRim;
     private static readonly Color MedalBright;
     private static readonly Color MedalBad;
     private static readonly Color RailInk;
     private static readonly Color RailDot;
+#endif
     private static GameObject _pickRoot;
+    // Older copy; 003_WeldaVex/src/RavenBook.21.cs holds the one that is built.
+#if WELDAVEX_OLD_COPY
     private static int _lightFor;
     private static readonly Color SealHugin;
     private static readonly Color SealMunin;
@@ -690,7 +785,10 @@ internal static partial class RavenBook
     /// </summary>
     private static readonly List<string> _freshRunes = new();
     private static int _runesDrawnFor;
+#endif
     private static int _runeTight;
+    // Older copy; 003_WeldaVex/src/RavenBook.21.cs holds the one that is built.
+#if WELDAVEX_OLD_COPY
     private static readonly float[] TightRuneH;
     private static readonly float[] TightRuneGap;
     private static readonly int[] TightHeadPad;
@@ -704,7 +802,10 @@ internal static partial class RavenBook
     private static readonly Color[] StoneGlow;
     private static readonly Vector2[] StoneGem;
     private static readonly Dictionary<int, Material> _glowMats = new();
+#endif
     private static int _sagaPart;
+    // Older copy; 003_WeldaVex/src/RavenBook.21.cs holds the one that is built.
+#if WELDAVEX_OLD_COPY
     private static string _sagaChapter;
     private static readonly Dictionary<string, string> _sagaEntry = new();
     private static readonly Color SLabel;
@@ -731,6 +832,7 @@ internal static partial class RavenBook
     private static readonly Color STabRule;
     private static readonly Color STipFill;
     private static readonly Color[] SAttitudeWord;
+#endif
     private static GameObject _sheetRoot;
     private static Sheet _sheet;
     private static RectTransform _sheetScroll;
@@ -740,20 +842,28 @@ internal static partial class RavenBook
     private static RectTransform _sheetEdge;
     private static TMP_Text _sheetTipText;
     private static TMP_Text _sheetTipHead;
+    // Older copy; 003_WeldaVex/src/RavenBook.21.cs holds the one that is built.
+#if WELDAVEX_OLD_COPY
     /// <summary>
     /// This set holds strings, so a string added more than once is kept only once.
     /// </summary>
     private static readonly HashSet<string> _noWhy = new();
     internal static readonly Color TipFill;
     internal static readonly Color TipTitle;
+#endif
     private static GameObject _talkRoot;
     private static System.Action<int> _talkPick;
     private static System.Action _talkClose;
+    // Older copy; 003_WeldaVex/src/RavenBook.21.cs holds the one that is built.
+#if WELDAVEX_OLD_COPY
     private static readonly Color TCutHugin;
     private static readonly Color TCutMunin;
     private static readonly Color TAsideHugin;
     private static readonly Color TAsideMunin;
+#endif
     internal static bool TalkInstant;
+    // Older copy; 003_WeldaVex/src/RavenBook.21.cs holds the one that is built.
+#if WELDAVEX_OLD_COPY
     private static readonly List<KeyValuePair<string, bool>> TalkNotes = new();
     private static readonly Color TUp;
     private static readonly Color TDown;
@@ -768,16 +878,22 @@ internal static partial class RavenBook
     private static readonly Color TTime;
     private static readonly Color THave;
     private static readonly Color TMind;
+#endif
     private static string _talkWho;
     private static TalkFlow _talkFlow;
     private static RectTransform _talkSaid;
     private static RectTransform _talkLow;
     private static RectTransform _talkScroll;
+    // Older copy; 003_WeldaVex/src/RavenBook.21.cs holds the one that is built.
+#if WELDAVEX_OLD_COPY
     private static readonly Dictionary<int, Image> _talkFills = new();
     private static readonly HashSet<string> _topMissing = new();
+#endif
     private static TalkAlertLook _alert;
     private static RectTransform _talkPaper;
     private static float _alertUntil;
+    // Older copy; 003_WeldaVex/src/RavenBook.21.cs holds the one that is built.
+#if WELDAVEX_OLD_COPY
     private static readonly Color RInk;
     private static readonly Color RLine;
     private static readonly Color RNow;
@@ -786,12 +902,18 @@ internal static partial class RavenBook
     private static readonly Color RWord;
     private static readonly Color RWordCut;
     private static readonly Color RCard;
+#endif
     private static GameObject _twRoot;
     private static RectTransform _twPanel;
     private static TreeView _twAt;
+    // Older copy; 003_WeldaVex/src/RavenBook.21.cs holds the one that is built.
+#if WELDAVEX_OLD_COPY
     private static string _twStamp;
     private static string _twSaid;
+#endif
     private static float _twNext;
+    // Older copy; 003_WeldaVex/src/RavenBook.21.cs holds the one that is built.
+#if WELDAVEX_OLD_COPY
     private static readonly List<string> _twMix = new();
     private static readonly Color[] TreeLight;
     private static readonly Color[] TreeSheet;
@@ -808,9 +930,13 @@ internal static partial class RavenBook
     /// </summary>
     internal static readonly Dictionary<string, string> ShortWhat = new();
     internal static readonly Dictionary<string, string> ShortHow = new();
+#endif
     private static bool? _wordsFor;
     private static Vector2 _wordsAt;
+    // Older copy; 003_WeldaVex/src/RavenBook.21.cs holds the one that is built.
+#if WELDAVEX_OLD_COPY
     private static int _wordsEdit;
+#endif
     private static bool _wordsForget;
     private static TMP_InputField _teachField;
 }

@@ -640,6 +640,20 @@ namespace WeldaVex
             return munin ? muninItem : hugin;
         }
 
+        // The first raven of the kind in the bag is toggled; without one, a short word.
+        internal static void ToggleFromBag(Player p, bool munin)
+        {
+            if (p == null) return;
+            foreach (ItemDrop.ItemData it in p.GetInventory().GetAllItems())
+            {
+                bool m;
+                if (!RavenItem.IsRaven(it, out m) || m != munin || IsSeated(it)) continue;
+                Toggle(p, it);
+                return;
+            }
+            RavenMsg.Center(p, munin ? Lang.T("У сумці нема Муніна.") : Lang.T("У сумці нема Хугіна."), 1);
+        }
+
         /// <summary>Reconcile the shoulders with the bag.</summary>
         internal static void Tick(Player p)
         {

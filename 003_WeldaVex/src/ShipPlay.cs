@@ -167,7 +167,7 @@ namespace WeldaVex
                     foreach (bool theirs in new[] { false, true })
                     {
                         if (!CrossTalk.CanTalk(them, theirs)) continue;
-                        if (Bonds.StateOf(Bonds.PairScore(me, munin, them, theirs)) < Bond.Good) continue;
+                        if (Bonds.StateOf(Bonds.PairScore(me, munin, them, theirs)) < Bonds.State.Pals) continue;
 
                         ZPackage pkg = new ZPackage();
                         pkg.Write(them.GetPlayerID());

@@ -7,6 +7,8 @@ namespace WeldaVex;
 /// The trial path – a timed errand whose reward is a raven. Passed – the raven is given;
 /// failed – Odin leaves.
 /// </summary>
+// Older copy; 002_WeldaVex/src/RavenTrial.cs holds the one that is built.
+#if WELDAVEX_OLD_COPY
 internal static class Trial
 {
   internal static float DaysToDo = 3f;
@@ -165,6 +167,7 @@ internal static class Trial
     }
   }
 }
+#endif
 
 /// <summary>Raven nests can be built only after Eikthyr is defeated.</summary>
 [HarmonyPatch(typeof(Player), "HaveRequirements", new System.Type[] { typeof(Piece), typeof(Player.RequirementMode) })]

@@ -47,6 +47,27 @@ namespace WeldaVex
         }
         internal static List<WearDef> Mixes() { Build(); return _mixes; }
 
+        private static readonly Dictionary<string, WearDef> _woven = new Dictionary<string, WearDef>();
+        // A woven id ("x~…") is built from its bind once and remembered until the catalog is rebuilt.
+        internal static WearDef Woven(string id)
+        {
+            if (string.IsNullOrEmpty(id) || !id.StartsWith("x~", StringComparison.Ordinal)) return null;
+            Build();
+            WearDef d;
+            if (_woven.TryGetValue(id, out d)) return d;   // null too: an id that cannot be built is not re-read
+            MixDef m = FxMix.FromBind(id);
+            d = null;
+            if (m != null)
+            {
+                d = new WearDef { Id = id, Name = m.Name, Desc = m.Desc, Kind = m.Kind, Mix = m };
+                if (m.Kind == WearKind.Freya) { d.Look = FxMix.LookOf(m); if (d.Look == null) d = null; }   // its looks are gone
+            }
+            _woven[id] = d;
+            return d;
+        }
+        // A bind id resolves to its woven definition.
+        internal static WearDef FindBind(string id) { return Woven(id); }
+
         internal static bool Kind(string s, out WearKind k)
         {
             k = WearKind.Freya;
@@ -67,6 +88,7 @@ namespace WeldaVex
             for (int i = 0; i < Kinds; i++) _by[i] = new List<WearDef>();
             // Replaced, not cleared, so lists handed out earlier stay as they were.
             _mixes = new List<WearDef>();
+            _woven.Clear();
             try
             {
                 foreach (Look l in RavenLooks.AllLooks())

@@ -4,7 +4,7 @@ using System.Globalization;
 using System.Reflection;
 using System.Text;
 using HarmonyLib;
-using Pathfinding;
+using static Pathfinding;
 using UnityEngine;
 
 namespace WeldaVex

@@ -216,6 +216,8 @@ namespace WeldaVex
                 RuneBook.NotchesPerRune));
         }
 
+        // Older copy; 003_WeldaVex/src/RavenBook.16.cs holds the one that is built.
+#if WELDAVEX_OLD_COPY
         private static void RuneCell(Transform grid, Player p, RuneBook.Data d, RuneDef r)
         {
             bool open = d.Has(r.Id);
@@ -567,5 +569,6 @@ namespace WeldaVex
             }
             PlaceCard(c, at, false);
         }
+#endif
     }
 }

@@ -10,6 +10,8 @@ namespace WeldaVex
     // Іскри Одіна на руні, що висить на вороні, і сума того, що дають руни воронів.
     // Руна Фреї діє на самого ворона, руни Бальдра й Хеймдалля — на тебе, поки ворон у тебе на плечі.
     // У в'язі руна сама не діє, зате кожна її іскра підсилює в'язь.
+    // Older copy; 003_WeldaVex/src/StarPassive.cs holds the one that is built.
+#if WELDAVEX_OLD_COPY
     internal sealed class StarPassive
     {
         public string Id = "";
@@ -23,6 +25,7 @@ namespace WeldaVex
         public string Words = "";       // «удар ворона +{0}%»
         public string ExtraWords = "";
     }
+#endif
 
     internal static class RuneStars
     {
@@ -499,6 +502,8 @@ namespace WeldaVex
     }
 
     // Один SE на гравця: сумарна сила рун з іскрами.
+    // Older copy; 003_WeldaVex/src/StatusEffects.cs holds the one that is built.
+#if WELDAVEX_OLD_COPY
     internal sealed class SE_RavenRunes : SE_Stats
     {
         internal const string Id = "RavenWatch_Runes";
@@ -514,8 +519,11 @@ namespace WeldaVex
                 speed += baseSpeed * Crouch;
         }
     }
+#endif
 
     // Удари гравця: лікування від завданої шкоди і посилення удару зі скритності.
+    // Older copy; 003_WeldaVex/src/StatusEffects.cs holds the one that is built.
+#if WELDAVEX_OLD_COPY
     [HarmonyPatch(typeof(Character), nameof(Character.Damage))]
     internal static class RuneStarsHitPatch
     {
@@ -561,4 +569,5 @@ namespace WeldaVex
             catch (Exception e) { PatchGuard.Fail("RuneStarsHitPatch", e); }
         }
     }
+#endif
 }

@@ -9,6 +9,8 @@ namespace WeldaVex
     // Two marks the raven puts on a creature. Blind strips its senses for a few seconds (it can neither see
     // nor hear, and forgets its target); a real blow from a player ends it early. Wound slows the creature
     // and lets a share of the blow bleed out over the following seconds.
+    // Older copy; 003_WeldaVex/src/Marks.cs holds the one that is built.
+#if WELDAVEX_OLD_COPY
     internal static class Marks
     {
         internal static float BlindSeconds = 5f, BlindBossSeconds = 1.5f;
@@ -178,6 +180,7 @@ namespace WeldaVex
             return false;
         }
     }
+#endif
 
     // The visible mark on a creature: falling blood drops for a wound, a circling ring of runes above the head for a blind.
     internal class MarkLook : MonoBehaviour

@@ -13,6 +13,8 @@ namespace WeldaVex
     {
         // Смужка з пензлевим штрихом: тонка лінія-рівчак по низу і штрих над нею.
         // Value — 0–1; strokeNow — який штрих показати зараз; нема — brush.
+        // Older copy; 003_WeldaVex/src/RavenBook.5.cs holds the one that is built.
+#if WELDAVEX_OLD_COPY
         private static BookBar BrushBar(Transform parent, Func<float> value, string brush,
             float height, float stroke, Func<Sprite> strokeNow, string key = null)
         {
@@ -560,6 +562,7 @@ namespace WeldaVex
             Transform face = seal != null ? seal.Find("Face") : null;
             if (face != null) Tip(face.gameObject, text);
         }
+#endif
 
         // ----- порожня сторінка: ворона нема на плечі -----
 

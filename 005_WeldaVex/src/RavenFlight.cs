@@ -5,12 +5,17 @@ using UnityEngine;
 
 namespace WeldaVex
 {
+    // Older copy; 003_WeldaVex/src/RavenPanel.cs holds the one that is built.
+#if WELDAVEX_OLD_COPY
     internal sealed class FlightStyle { public float Cruise, Top, Accel, Turn, Bank, Glide, Beat; }
+#endif
 
     /// <summary>
     /// Every public instance field must be a float: Lerp casts each one through the reflected
     /// Fields list, so adding a field of any other type would throw.
     /// </summary>
+    // Older copy; 003_WeldaVex/src/RavenPanel.cs holds the one that is built.
+#if WELDAVEX_OLD_COPY
     internal sealed class FlightCharacter
     {
         public float TurnCap, SharpCap, TurnAccel, CurveMin, CurveMax, BankEase, PitchEase;
@@ -42,6 +47,7 @@ namespace WeldaVex
         internal static readonly FieldInfo[] Fields = typeof(FlightCharacter).GetFields(
             BindingFlags.Public | BindingFlags.Instance);
     }
+#endif
 
     internal static class RavenFlight
     {

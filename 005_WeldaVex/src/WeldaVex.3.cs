@@ -3,6 +3,8 @@ using UnityEngine;
 
 namespace WeldaVex
 {
+    // Older copy; 003_WeldaVex/src/WeakPassive.cs holds the one that is built.
+#if WELDAVEX_OLD_COPY
     internal static class WeakPassive
     {
         internal const string AngerName = "RavenWatch_Anger";
@@ -184,8 +186,11 @@ namespace WeldaVex
                 "Легкий крок: витривалість відновлюється на " + Mathf.RoundToInt(regular) + "% швидше, " + RavenAbilities.Span(status.m_ttl));
         }
     }
+#endif
 
     // Real damage lands in ApplyDamage; ANGER keys off a blow that actually dealt damage (LastHit).
+    // Older copy; 003_WeldaVex/src/Vitality.cs holds the one that is built.
+#if WELDAVEX_OLD_COPY
     [HarmonyPatch(typeof(Character), "ApplyDamage")]
     internal static class RavenRealHitPatch
     {
@@ -198,7 +203,10 @@ namespace WeldaVex
             if (WeakPassive.IsBlow(hit)) WeakPassive.LastHit = Time.time;
         }
     }
+#endif
 
+    // Older copy; 003_WeldaVex/src/Vitality.cs holds the one that is built.
+#if WELDAVEX_OLD_COPY
     [HarmonyPatch(typeof(Character), "SetHealth")]
     internal static class RavenHealthPatch
     {
@@ -230,6 +238,7 @@ namespace WeldaVex
             BloodFury.Check(__instance);
         }
     }
+#endif
 
     internal static class WingMods
     {

@@ -4,6 +4,8 @@ using UnityEngine;
 namespace WeldaVex;
 
 // The beast is not pushed back.
+// Older copy; 002_WeldaVex/src/Beast.2.cs holds the one that is built.
+#if WELDAVEX_OLD_COPY
 [HarmonyPatch(typeof(Character), "ApplyPushback", new[] { typeof(Vector3), typeof(float) })]
 internal static class BeastPushbackPatch
 {
@@ -14,6 +16,7 @@ internal static class BeastPushbackPatch
         return !Beast.On() || __instance != Player.m_localPlayer;
     }
 }
+#endif
 
 [HarmonyPatch(typeof(Character), "Jump")]
 internal static class BeastJumpPatch

@@ -159,6 +159,8 @@ namespace WeldaVex
         internal static void Reset() { _wasSleeping = false; _sleptFrom = -1; _sailed = 0f; _walked = 0f; _hits = 0; _hurt = 0f; }   // progress lives on the character; these are per-run trackers
     }
 
+    // Older copy; 002_WeldaVex/src/HuginChores.cs holds the one that is built.
+#if WELDAVEX_OLD_COPY
     [HarmonyPatch(typeof(PlayerProfile), "IncrementStat")]
     static class ChoreStatPatch
     {
@@ -168,4 +170,5 @@ namespace WeldaVex
         static void Postfix(PlayerStatType stat, float amount, bool cheated)
         { HuginChores.OnStat(stat, amount, cheated); Nicks.OnStat(stat, amount, cheated); }
     }
+#endif
 }

@@ -119,6 +119,8 @@ namespace WeldaVex
         }
     }
 
+    // Older copy; 003_WeldaVex/src/DropLookPatch.cs holds the one that is built.
+#if WELDAVEX_OLD_COPY
     [HarmonyPatch(typeof(ItemDrop), "Start")]
     internal static class DropLookPatch
     {
@@ -133,4 +135,5 @@ namespace WeldaVex
             }
         }
     }
+#endif
 }

@@ -426,6 +426,8 @@ namespace WeldaVex
             _nwTip.anchoredPosition = new Vector2(x, y);
         }
 
+        // Older copy; 003_WeldaVex/src/RavenBook.14.cs holds the one that is built.
+#if WELDAVEX_OLD_COPY
         /// <summary>The raven's pouch over the hall: the crow's corner for mail, where a player without the open book meets it (2005).</summary>
         static void BuildMailCorner()
         {
@@ -482,5 +484,6 @@ namespace WeldaVex
             _mKinds = null; _mWho = null; _mBody = null; _mBodyLe = null;
             _mPrice = null; _mCarrier = null;
         }
+#endif
     }
 }

@@ -11,6 +11,8 @@ namespace WeldaVex
 {
     internal static partial class RavenBook
     {
+        // Older copy; 003_WeldaVex/src/RavenBook.21.cs holds the one that is built.
+#if WELDAVEX_OLD_COPY
         static readonly string[] TabNamesSrc = Lang.Keys("Ворони", "Дари", "Розвиток", "Образ", "Шлях Одіна", "Підгонка");
 
         // Tree window: the runes laid on the roots, and the last weave's answer.
@@ -119,6 +121,7 @@ namespace WeldaVex
             public bool Munin;   // a letter from Munin himself, not a raven
         }
         sealed class Offer { public string Prefab; public int Count; }
+#endif
         internal sealed class NwHover : MonoBehaviour, IPointerEnterHandler, IPointerExitHandler
         {
             internal Func<string> Text;
@@ -130,6 +133,8 @@ namespace WeldaVex
             public void OnPointerExit(PointerEventData e) { if (_nwTipFn == Text) _nwTipFn = null; }
             void OnDisable() { if (_nwTipFn == Text) _nwTipFn = null; }   // a Rebuild must not strand the tip
         }
+        // Older copy; 003_WeldaVex/src/RavenBook.21.cs holds the one that is built.
+#if WELDAVEX_OLD_COPY
         internal sealed partial class NwDrag : MonoBehaviour, IBeginDragHandler, IDragHandler, IEndDragHandler
         {
             internal string Prefab;
@@ -154,7 +159,10 @@ namespace WeldaVex
             new Vector2(0.03f, 0.01f), new Vector2(0.02f, 0f), new Vector2(0f, 0.03f), new Vector2(0.07f, 0.03f),
         };
         static readonly Dictionary<int, Material> _glowMats = new Dictionary<int, Material>();
+#endif
 
+        // Older copy; 003_WeldaVex/src/RavenBook.Talk.cs holds the one that is built.
+#if WELDAVEX_OLD_COPY
         internal static void OpenTree(TreeView v)
         {
             if (IsOpen) Close();
@@ -237,6 +245,7 @@ namespace WeldaVex
                 + ":" + Mathf.CeilToInt(RavenTree.RestLeft(p, _twAt.transform.position) / 60f)
                 + ":" + SeatZone.Mine(p, _twAt.Perch).Count;
         }
+#endif
 
         static void TreeWindowDraw()
         {

@@ -16,6 +16,8 @@ namespace WeldaVex
         // ---------------------------------------------------------------- hover tips
 
         // Builds the tip for the glyph under the cursor: its words first, its icons below.
+        // Older copy; 003_WeldaVex/src/RavenBook.9.cs holds the one that is built.
+#if WELDAVEX_OLD_COPY
         static void ShowTip()
         {
             if (_tip == null || _hover == null || _hover.Text == null) { HideTip(); return; }
@@ -407,9 +409,12 @@ namespace WeldaVex
             b.onClick.AddListener(() => click());
             return host;
         }
+#endif
 
         // A small toggle pill sized to its own caption: gold with seal-ink text when on,
         // ink with paper text when off.
+        // Older copy; 003_WeldaVex/src/RavenBook.10.cs holds the one that is built.
+#if WELDAVEX_OLD_COPY
         static RectTransform SmallButton(Transform parent, string caption, bool on, Action click)
         {
             var host = Rect("Button", parent);
@@ -425,8 +430,11 @@ namespace WeldaVex
             b.onClick.AddListener(() => click());
             return host;
         }
+#endif
 
         // A transparent clickable wrapper: gives rows and icons the real Button they need.
+        // Older copy; 003_WeldaVex/src/RavenBook.10.cs holds the one that is built.
+#if WELDAVEX_OLD_COPY
         static void Clickable(GameObject g, Action click)
         {
             var gr = g.GetComponent<Graphic>();
@@ -559,6 +567,7 @@ namespace WeldaVex
             r.anchorMin = min; r.anchorMax = max;
             r.offsetMin = offMin; r.offsetMax = offMax;
         }
+#endif
 
         // ---------------------------------------------------------------- card pieces
 

@@ -308,6 +308,8 @@ namespace WeldaVex
             return at;
         }
 
+        // Older copy; 003_WeldaVex/src/RavenBook.12.cs holds the one that is built.
+#if WELDAVEX_OLD_COPY
         private static void BuildGuideCorner()
         {
             _guideCorner = CornerButton("Guide", 100f,
@@ -386,6 +388,7 @@ namespace WeldaVex
             // gives a 300 view, and a 900-high list stays at 440 and scrolls.
             PlaceCard(c, null);
         }
+#endif
 
         internal static bool LetterOpen
         {

@@ -16,6 +16,8 @@ namespace WeldaVex
     /// </summary>
     internal static partial class RavenBook
     {
+        // Older copy; 003_WeldaVex/src/RavenBook.cs holds the one that is built.
+#if WELDAVEX_OLD_COPY
         private const int RavensTab = 0, GiftsTab = 1, GrowTab = 2, OutfitTab = 3,
             RunesTab = 4, FitTab = 5;
         internal const string DiscordUrl = "https://discord.gg/example";
@@ -35,7 +37,11 @@ namespace WeldaVex
         private const float ColumnW = 500f;
         private const float RowPerks = 26f, RowNorov = 46f, RowGifts = 32f, RowFoot = 20f, RowNext = 96f;
         private const float PopupW = 440f;
+#endif
+        private const float RowNorov = 46f;
         private const float RingH = 420f;
+        // Older copy; 003_WeldaVex/src/RavenBook.cs holds the one that is built.
+#if WELDAVEX_OLD_COPY
         private const int NickRows = 2, NickCols = 3, NickPerPage = 6;
         private const string PGoodHex = "#2f5a2a";
         private const float GuideCardW = 560f, GuideViewMax = 440f;
@@ -64,19 +70,25 @@ namespace WeldaVex
         private static Image[] _tabDots;
         private static TMP_FontAsset _gameFont;
         private static int _tab;                   // 0..5, see the tab constants
+#endif
         private static string[] TabNames
         {
             get { return Lang.Arr(TabNamesSrc); }
         }
 
         // Behaviour
+        // Older copy; 003_WeldaVex/src/RavenBook.cs holds the one that is built.
+#if WELDAVEX_OLD_COPY
         private static string _capturing;          // non-null: next key becomes the PoD key
         private static float _nextRefresh;
         private static string _shown;              // last skin text drawn, redraw only on change
         private static KeyCode[] _captureKeys;
+#endif
 
         // The turning of the pages.
         private static RectTransform _leaf;      // the sheet on the seam
+        // Older copy; 003_WeldaVex/src/RavenBook.cs holds the one that is built.
+#if WELDAVEX_OLD_COPY
         private static float[] _tabH;            // each slab's height last frame
         private static bool _barsAtOnce;         // nothing has turned yet: show a page at once
         private static GameObject _popup;        // confirm / rename box on top, or null
@@ -116,9 +128,12 @@ namespace WeldaVex
         private static TMP_Text _nwWait;
         private static bool _nwB;
         private static float _nwF;
+#endif
         private static Func<string> _nwTipFn;          // what the shared hover tip names on the window
         private static RectTransform _nwTip;
         private static TMP_Text _nwTipText;
+        // Older copy; 003_WeldaVex/src/RavenBook.cs holds the one that is built.
+#if WELDAVEX_OLD_COPY
         private static string _nwDragging;
         private static RectTransform _nwGhost;
 
@@ -141,6 +156,7 @@ namespace WeldaVex
         private static RectTransform _twPanel;
         private static TreeView _twAt;          // the tree this window shows
         private static float _twNext;
+#endif
 
         private static bool Dressing(int tab)
         {

@@ -132,6 +132,8 @@ namespace WeldaVex
 
         // A place fits when the raven in the middle and every card keep to
         // their sides of the ring.
+        // Older copy; 003_WeldaVex/src/RavenBook.6.cs holds the one that is built.
+#if WELDAVEX_OLD_COPY
         private static bool RingFits(List<Vector2> p, float w, float h)
         {
             for (int i = 0; i < p.Count; i++)
@@ -222,6 +224,7 @@ namespace WeldaVex
             r.anchorMin = r.anchorMax = r.pivot = new Vector2(.5f, .5f);
             r.anchoredPosition = pos; r.sizeDelta = size;
         }
+#endif
 
         private static void ChipGroup(Transform parent, string title, List<RavenAbility> list, bool shut, int cols)
         {
@@ -301,6 +304,8 @@ namespace WeldaVex
 
         // One gift as a card on the ring: the rune above its name, its price
         // and cooldown below.
+        // Older copy; 003_WeldaVex/src/RavenBook.6.cs holds the one that is built.
+#if WELDAVEX_OLD_COPY
         private static void GiftCard(RectTransform ring, RavenAbility a, int level, Vector2 pos, float w, float h)
         {
             // Every size on the card scales with this ratio, so a 98 wide card draws at 0.7 of the
@@ -469,5 +474,6 @@ namespace WeldaVex
             }
             return s;
         }
+#endif
     }
 }

@@ -1,0 +1,92 @@
+// The host start: a stand-in for what Valheim and BepInEx do for a plug-in, on a console.
+// It loads the plug-in from its DLL, makes a single-player world, runs frames, and reads typed
+// lines as the game's F5 console, plus a few player actions (see README).
+using System;
+using System.IO;
+using System.Linq;
+using UnityEngine;
+using Out = System.Console;
+
+namespace Host
+{
+    public static class HostStart
+    {
+        public const float Dt = 1f / 30f;
+        static string _lastGui = "";
+
+        // Loads the plug-in as BepInEx does, then builds the world and the local player.
+        public static BepInEx.BaseUnityPlugin Boot(string player = "Ragnar")
+        {
+            var dir = Path.Combine(AppContext.BaseDirectory, "game");
+            Directory.CreateDirectory(dir);
+            Directory.SetCurrentDirectory(dir);
+            UnityEngine.UI.UiLog.OnText += (c, t) => Out.WriteLine("[screen] " + c.gameObject.name + ": " + t);
+            var plugin = BepInEx.Bootstrap.Chainloader.LoadPlugin(Path.Combine(AppContext.BaseDirectory, "WeldaVex.dll"));
+            Frames(1);
+            ValheimHost.StartWorld("Midgard");
+            ValheimHost.SpawnLocalPlayer(player);
+            Frames(2);
+            return plugin;
+        }
+
+        public static void Frames(int n)
+        {
+            for (int i = 0; i < n; i++)
+            {
+                HostLoop.Frame(Dt);
+                var gui = string.Join(" | ", HostLoop.GuiTexts);
+                if (gui != _lastGui && gui.Length > 0) Out.WriteLine("[window] " + gui);
+                _lastGui = gui;
+            }
+        }
+
+        // One typed line: a console command, or a player action that starts with '/'.
+        public static void Line(string line)
+        {
+            line = line.Trim();
+            if (line.Length == 0) return;
+            var parts = line.Split(' ', 2);
+            var arg = parts.Length > 1 ? parts[1].Trim() : "";
+            switch (parts[0])
+            {
+                case "/key":
+                    HostLoop.Press(Enum.Parse<KeyCode>(arg, true));
+                    Frames(3);
+                    return;
+                case "/wait":
+                    Frames(Mathf.CeilToInt(float.Parse(arg, System.Globalization.CultureInfo.InvariantCulture) / Dt));
+                    return;
+                case "/click":
+                    HostLoop.Click(arg);
+                    Frames(2);
+                    return;
+                case "/join":
+                    ValheimHost.JoinPlayer(arg);
+                    Frames(2);
+                    return;
+                case "/use":
+                    var p = Player.m_localPlayer;
+                    var item = p.GetInventory().GetAllItems().FirstOrDefault(i => i.m_dropPrefab != null && i.m_dropPrefab.name == arg);
+                    if (item == null) Out.WriteLine("[host] no " + arg + " in the bag");
+                    else p.UseItem(p.GetInventory(), item, true);
+                    Frames(3);
+                    return;
+            }
+            global::Console.instance.TryRunCommand(line);
+            Frames(3);
+        }
+
+        public static void Main()
+        {
+            Boot();
+            Out.WriteLine("[host] world ready; type console lines (raven help), or /key B, /wait 60, /use <prefab>, /join <name>, /click <text>");
+            string line;
+            while ((line = Out.ReadLine()) != null)
+            {
+                if (line.Trim() == "/quit") break;
+                try { Line(line); }
+                catch (Exception e) { Out.WriteLine("[host] " + e.GetType().Name + ": " + e.Message); }
+            }
+        }
+    }
+}

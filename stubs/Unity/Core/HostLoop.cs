@@ -1,0 +1,63 @@
+// Stand-in only (no Unity engine here): the frame loop that the host start drives; runs MonoBehaviour messages, coroutines, OnGUI, keys, delayed destroys.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+namespace UnityEngine
+{
+    public static class HostLoop
+    {
+        public static readonly List<string> GuiTexts = new List<string>();
+        static readonly HashSet<KeyCode> s_pressQ = new HashSet<KeyCode>(), s_holdQ = new HashSet<KeyCode>(), s_releaseQ = new HashSet<KeyCode>(), s_tapped = new HashSet<KeyCode>();
+        static readonly List<string> s_clicks = new List<string>();
+        static readonly List<(Object obj, float at)> s_destroys = new List<(Object, float)>();
+
+        public static void Press(KeyCode key) => s_pressQ.Add(key);
+        public static void Hold(KeyCode key) => s_holdQ.Add(key);
+        public static void Release(KeyCode key) => s_releaseQ.Add(key);
+        public static void Click(string text) => s_clicks.Add(text);
+        internal static bool TakeClick(string text) { int i = text == null ? -1 : s_clicks.IndexOf(text); if (i < 0) return false; s_clicks.RemoveAt(i); return true; }
+        internal static void QueueDestroy(Object obj, float delay) => s_destroys.Add((obj, Time.time + Math.Max(0f, delay)));
+
+        public static void Frame(float dt)
+        {
+            Time.unscaledDeltaTime = dt; Time.unscaledTime += dt; Time.realtimeSinceStartup += dt;
+            Time.deltaTime = dt * Time.timeScale; Time.time += Time.deltaTime; Time.frameCount++;
+            Keys();
+            var live = MonoBehaviour.x_live.ToArray();
+            foreach (var b in live) if (!b.x_started && Runs(b)) { b.x_started = true; b.HostCall("Start"); }
+            int steps = 0;
+            while (Time.fixedTime + Time.fixedDeltaTime <= Time.time && steps++ < 16)
+            {
+                Time.fixedTime += Time.fixedDeltaTime; Time.inFixedTimeStep = true;
+                foreach (var b in live) if (b.x_started && Runs(b)) b.HostCall("FixedUpdate");
+                Time.inFixedTimeStep = false;
+            }
+            if (Time.fixedTime + Time.fixedDeltaTime <= Time.time) Time.fixedTime = Time.time;
+            foreach (var b in live) if (b.x_started && Runs(b)) b.HostCall("Update");
+            foreach (var b in live) if (!b.x_destroyed) { b.HostInvokes(); if (b.gameObject != null && b.gameObject.activeInHierarchy) b.HostCoroutines(); }
+            foreach (var b in live) if (b.x_started && Runs(b)) b.HostCall("LateUpdate");
+            GuiTexts.Clear();
+            Event.current = new Event { type = EventType.Repaint };
+            foreach (var b in live) if (b.x_started && Runs(b) && b.HostHas("OnGUI")) { GUI.Reset(); b.HostCall("OnGUI"); }
+            Event.current = null;
+            EndOfFrame();
+        }
+        static bool Runs(MonoBehaviour b) => !b.x_destroyed && b.enabled && b.gameObject != null && b.gameObject.activeInHierarchy;
+        static void Keys()
+        {
+            Input.s_down.Clear(); Input.s_up.Clear();
+            foreach (var k in s_tapped) if (!s_holdQ.Contains(k)) { Input.s_up.Add(k); Input.s_held.Remove(k); }
+            s_tapped.Clear();
+            foreach (var k in s_releaseQ) if (Input.s_held.Remove(k)) Input.s_up.Add(k);
+            foreach (var k in s_pressQ) { Input.s_down.Add(k); Input.s_held.Add(k); s_tapped.Add(k); }
+            foreach (var k in s_holdQ) { if (Input.s_held.Add(k)) Input.s_down.Add(k); s_tapped.Remove(k); }
+            s_pressQ.Clear(); s_holdQ.Clear(); s_releaseQ.Clear();
+        }
+        static void EndOfFrame()
+        {
+            var due = s_destroys.Where(d => d.at <= Time.time).ToList();
+            s_destroys.RemoveAll(d => d.at <= Time.time);
+            foreach (var d in due) if (d.obj) d.obj.HostDestroy();
+        }
+    }
+}

@@ -1,0 +1,31 @@
+// Stand-in for Unity's IMGUI Event (no engine here): HostLoop sets a Repaint event while OnGUI runs.
+using System;
+namespace UnityEngine
+{
+    public enum EventType { MouseDown = 0, MouseUp = 1, MouseMove = 2, MouseDrag = 3, KeyDown = 4, KeyUp = 5, ScrollWheel = 6, Repaint = 7, Layout = 8, DragUpdated = 9, DragPerform = 10, DragExited = 15, Ignore = 11, Used = 12, ValidateCommand = 13, ExecuteCommand = 14, ContextClick = 16, MouseEnterWindow = 20, MouseLeaveWindow = 21 }
+    [Flags] public enum EventModifiers { None = 0, Shift = 1, Control = 2, Alt = 4, Command = 8, Numeric = 16, CapsLock = 32, FunctionKey = 64 }
+    public class Event
+    {
+        public static Event current { get; set; }
+        public EventType type { get; set; } = EventType.Layout;
+        public EventType rawType => type;
+        public KeyCode keyCode { get; set; }
+        public char character { get; set; }
+        public Vector2 mousePosition { get; set; }
+        public Vector2 delta { get; set; }
+        public int button { get; set; }
+        public int clickCount { get; set; }
+        public EventModifiers modifiers { get; set; }
+        public string commandName { get; set; } = "";
+        public bool shift => (modifiers & EventModifiers.Shift) != 0;
+        public bool control => (modifiers & EventModifiers.Control) != 0;
+        public bool alt => (modifiers & EventModifiers.Alt) != 0;
+        public bool command => (modifiers & EventModifiers.Command) != 0;
+        public bool isKey => type == EventType.KeyDown || type == EventType.KeyUp;
+        public bool isMouse => type == EventType.MouseDown || type == EventType.MouseUp || type == EventType.MouseMove || type == EventType.MouseDrag || type == EventType.ContextClick;
+        public bool isScrollWheel => type == EventType.ScrollWheel;
+        public EventType GetTypeForControl(int controlID) => type;
+        public void Use() { type = EventType.Used; }
+        public static Event KeyboardEvent(string key) => new Event { type = EventType.KeyDown, keyCode = Enum.TryParse<KeyCode>(key, true, out var k) ? k : KeyCode.None };
+    }
+}

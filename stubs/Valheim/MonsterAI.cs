@@ -1,0 +1,56 @@
+// Stand-in for Valheim's MonsterAI (no engine here): a target creature or static target picked among enemies in sight.
+using UnityEngine;
+
+public class MonsterAI : BaseAI
+{
+    public float m_attackRange;
+    public System.Collections.Generic.List<ItemDrop> m_consumeItems = new System.Collections.Generic.List<ItemDrop>();
+
+    protected Character m_targetCreature;
+    protected StaticTarget m_targetStatic;
+    protected float m_timeSinceAttacking;
+    protected GameObject m_follow;
+
+    protected override bool UpdateAI(float dt)
+    {
+        if (!base.UpdateAI(dt)) return false;
+        m_timeSinceAttacking += dt;
+        Humanoid humanoid = m_character as Humanoid;
+        UpdateTarget(humanoid, dt, out bool canHearTarget, out bool canSeeTarget);
+        if (m_targetCreature != null)
+        {
+            SetAlerted(true);
+            MoveTo(dt, m_targetCreature.transform.position, 1.5f, true);
+            if (humanoid != null && Vector3.Distance(transform.position, m_targetCreature.transform.position) < 2f && SelectBestAttack(humanoid, dt) != null) { humanoid.StartAttack(m_targetCreature, false); m_timeSinceAttacking = 0f; }
+        }
+        else if (m_follow != null) MoveTo(dt, m_follow.transform.position, 3f, false);
+        return true;
+    }
+    protected void UpdateTarget(Humanoid humanoid, float dt, out bool canHearTarget, out bool canSeeTarget)
+    {
+        canHearTarget = canSeeTarget = false;
+        if (m_targetCreature != null && (m_targetCreature.IsDead() || !IsEnemy(m_targetCreature))) m_targetCreature = null;
+        if (m_targetCreature == null) m_targetCreature = FindEnemy();
+        if (m_targetCreature != null)
+        {
+            canSeeTarget = CanSeeTarget(transform, m_character.GetEyePoint(), m_viewRange, m_viewAngle, m_alerted, m_passiveAggresive, m_targetCreature);
+            canHearTarget = CanHearTarget(transform, m_hearRange, m_targetCreature);
+        }
+    }
+    Character FindEnemy()
+    {
+        Character best = null; float bestD = m_viewRange;
+        foreach (Character c in Character.GetAllCharacters())
+        {
+            if (c.IsDead() || !IsEnemy(c)) continue;
+            float d = Vector3.Distance(transform.position, c.transform.position);
+            if (d < bestD && CanSeeTarget(transform, m_character.GetEyePoint(), m_viewRange, m_viewAngle, m_alerted, m_passiveAggresive, c)) { bestD = d; best = c; }
+        }
+        return best;
+    }
+    protected ItemDrop.ItemData SelectBestAttack(Humanoid humanoid, float dt) { return humanoid.GetCurrentWeapon(); }
+    public void SetTarget(Character attacker) { if (attacker != null && !attacker.IsDead()) m_targetCreature = attacker; }
+    public Character GetTargetCreature() { return m_targetCreature; }
+    public void SetFollowTarget(GameObject go) { m_follow = go; }
+    public GameObject GetFollowTarget() { return m_follow; }
+}

@@ -1,0 +1,50 @@
+// Stand-in for Valheim's Tameable (no engine here): taming time that runs down while fed, then the creature is tamed.
+using UnityEngine;
+
+public class Tameable : MonoBehaviour, Interactable, Hoverable
+{
+    public float m_fedDuration = 30f, m_tamingTime = 1800f;
+    public EffectList m_tamedEffect = new EffectList(), m_sootheEffect = new EffectList(), m_petEffect = new EffectList();
+    private Character m_character;
+    private MonsterAI m_monsterAI;
+    private float m_remainingTime = -1f, m_lastFed = -9999f;
+
+    private void Awake()
+    {
+        m_character = GetComponent<Character>();
+        m_monsterAI = GetComponent<MonsterAI>();
+        m_remainingTime = m_tamingTime;
+        InvokeRepeating("TamingUpdate", 3f, 3f);
+    }
+    private void TamingUpdate()
+    {
+        if (m_character == null || m_character.IsTamed() || IsHungry()) return;
+        DecreaseRemainingTime(3f);
+        if (GetRemainingTime() <= 0f) Tame();
+    }
+    private void DecreaseRemainingTime(float time) { m_remainingTime = Mathf.Max(0f, m_remainingTime - time); }
+    public bool IsTamed() { return m_character != null && m_character.IsTamed(); }
+    public bool HaveRider() { Sadle s = GetComponentInChildren<Sadle>(); return s != null && s.HaveValidUser(); }
+    public float GetRemainingTime() { return m_remainingTime; }
+    public float GetTameness() { return m_tamingTime <= 0f ? 100f : 100f * (1f - Mathf.Clamp01(m_remainingTime / m_tamingTime)); }
+    public bool IsHungry() { return Time.time - m_lastFed > m_fedDuration; }
+    public void OnConsumedItem(ItemDrop item) { m_lastFed = Time.time; m_sootheEffect.Create(transform.position, transform.rotation); }
+    private void Tame()
+    {
+        if (m_character == null || m_character.IsTamed()) return;
+        m_character.SetTamed(true);
+        m_tamedEffect.Create(transform.position, transform.rotation);
+        Player p = Player.GetClosestPlayer(transform.position, 30f);
+        if (p != null) { p.Message(MessageHud.MessageType.Center, m_character.m_name + " $hud_tamedone"); p.AddStat(PlayerStatType.CreatureTamed); }
+    }
+    public bool Interact(Humanoid user, bool hold, bool alt)
+    {
+        if (hold || m_character == null || !m_character.IsTamed()) return false;
+        m_petEffect.Create(transform.position, transform.rotation);
+        if (user is Player p) p.Message(MessageHud.MessageType.Center, m_character.GetHoverName() + " $hud_tamelove");
+        return true;
+    }
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) { return false; }
+    public string GetHoverText() { return m_character == null ? "" : m_character.GetHoverName() + (m_character.IsTamed() ? " ( $hud_tame )" : " ( $hud_tameness " + (int)GetTameness() + "% )"); }
+    public string GetHoverName() { return m_character == null ? "" : m_character.GetHoverName(); }
+}

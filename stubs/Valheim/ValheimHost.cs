@@ -1,0 +1,115 @@
+// Stand-in only (no Valheim here): the world start the host program calls, building what a single-player game has once a world is loaded.
+using System.Collections.Generic;
+using UnityEngine;
+public static class ValheimHost
+{
+    static GameObject s_prefabRoot;
+    static int s_joined;
+
+    // Creates the game's singletons (ZNet as the server, ZNetScene, ObjectDB, ZoneSystem, EnvMan, Game, ...), the vanilla prefabs, Haldor and the UI.
+    public static void StartWorld(string worldName)
+    {
+        ZNet.World = new World(worldName);
+        new WorldGenerator(ZNet.World);
+        s_prefabRoot = new GameObject("_Prefabs");
+        s_prefabRoot.SetActive(false);
+        var T = ItemDrop.ItemData.ItemType.Material;
+        var items = new List<GameObject>
+        {
+            Item("Feathers", "$item_feathers", T, 50, 0.1f, 0), Item("Thunderstone", "$item_thunderstone", T, 50, 0.5f, 0),
+            Item("LeatherScraps", "$item_leatherscraps", T, 50, 0.5f, 0), Item("Wood", "$item_wood", T, 50, 2f, 0),
+            Item("SilverNecklace", "$item_silvernecklace", ItemDrop.ItemData.ItemType.Misc, 50, 0.1f, 30), Item("Amber", "$item_amber", ItemDrop.ItemData.ItemType.Misc, 50, 0.1f, 5),
+            Item("AmberPearl", "$item_amberpearl", ItemDrop.ItemData.ItemType.Misc, 50, 0.1f, 10), Item("Coins", "$item_coins", ItemDrop.ItemData.ItemType.Misc, 999, 0f, 1),
+            Item("Hammer", "$item_hammer", ItemDrop.ItemData.ItemType.Tool, 1, 2f, 0), Item("RawMeat", "$item_boar_meat", T, 20, 0.5f, 0),
+            Food("Raspberry", "$item_raspberries", 7f), Food("Blueberries", "$item_blueberries", 8f), Food("Honey", "$item_honey", 8f),
+            Food("Mushroom", "$item_mushroomcommon", 15f), Food("Carrot", "$item_carrot", 10f), Food("FishRaw", "$item_fish_raw", 0f),
+            Item("TrophyEikthyr", "$item_trophy_eikthyr", ItemDrop.ItemData.ItemType.Trophy, 20, 2f, 0),
+        };
+        var others = new List<GameObject>
+        {
+            Creature("Greydwarf", "$enemy_greydwarf", Character.Faction.ForestMonsters, true), Creature("Greyling", "$enemy_greyling", Character.Faction.ForestMonsters, true),
+            Creature("Boar", "$enemy_boar", Character.Faction.AnimalsVeg, false), Creature("Neck", "$enemy_neck", Character.Faction.AnimalsVeg, false),
+            Creature("Hatchling", "$enemy_drake", Character.Faction.MountainMonsters, false),
+            Prefab("Player", typeof(ZNetView), typeof(ZSyncTransform), typeof(Player)), Prefab("odin", typeof(Odin)), Prefab("Raven", typeof(Raven)),
+        };
+        var main = new GameObject("_GameMain");
+        main.SetActive(false);
+        main.AddComponent<ZNet>();
+        main.AddComponent<ObjectDB>().m_items.AddRange(items);
+        var scene = main.AddComponent<ZNetScene>();
+        scene.m_prefabs.AddRange(items); scene.m_prefabs.AddRange(others);
+        main.AddComponent<ZoneSystem>().AddLocation("StartTemple", Vector3.zero);
+        foreach (var t in new[] { typeof(EnvMan), typeof(Game), typeof(RandEventSystem), typeof(Pathfinding), typeof(DungeonDB), typeof(ClutterSystem), typeof(CinematicsManager) }) main.AddComponent(t);
+        main.SetActive(true);
+        for (int x = -2; x <= 2; x++) for (int z = -2; z <= 2; z++) new GameObject("Terrain", typeof(Heightmap)).transform.position = new Vector3(x * 64f, 0f, z * 64f);
+        ValheimUi.Create();
+        var haldor = new GameObject("Haldor");
+        haldor.transform.position = Ground(new Vector3(60f, 0f, 40f));
+        var trader = haldor.AddComponent<Trader>();
+        foreach (var (name, price) in new[] { ("Hammer", 50), ("Thunderstone", 50), ("AmberPearl", 100) })
+            trader.m_items.Add(new Trader.TradeItem { m_prefab = scene.GetPrefab(name).GetComponent<ItemDrop>(), m_price = price });
+    }
+
+    // Creates the local player in front of the start temple; the game's profile takes its name.
+    public static Player SpawnLocalPlayer(string name)
+    {
+        var player = NewPlayer(name, Ground(new Vector3(2f, 0f, 2f)), ZDOMan.GetSessionID() * 1000L + 1L);
+        player.SetLocalPlayer();
+        Game.instance.m_playerProfile = new PlayerProfile(name, player.GetPlayerID());
+        player.OnSpawned(false);
+        return player;
+    }
+
+    // Adds a second player as if a client had joined: its peer on the server and its character, owned by that peer.
+    public static Player JoinPlayer(string name)
+    {
+        long uid = ZDOMan.GetSessionID() + 1000L + ++s_joined;
+        var player = NewPlayer(name, Ground(new Vector3(6f + 3f * s_joined, 0f, 2f)), uid * 1000L + 1L);
+        player.m_nview.GetZDO().SetOwner(uid);
+        var peer = new ZNetPeer(uid, name, "remote-" + s_joined) { m_characterID = player.GetZDOID(), m_refPos = player.transform.position };
+        ZNet.instance.AddPeer(peer);
+        return player;
+    }
+
+    static Player NewPlayer(string name, Vector3 at, long playerID)
+    {
+        var player = Object.Instantiate(ZNetScene.instance.GetPrefab("Player"), at, Quaternion.identity).GetComponent<Player>();
+        player.SetPlayerID(playerID, name);
+        var zdo = player.m_nview.GetZDO();
+        zdo.Set(ZDOVars.s_playerID, playerID); zdo.Set(ZDOVars.s_playerName, name);
+        return player;
+    }
+
+    static Vector3 Ground(Vector3 p) { p.y = ZoneSystem.instance.GetGroundHeight(p); return p; }
+
+    static GameObject Prefab(string name, params System.Type[] components)
+    {
+        var go = new GameObject(name, components);
+        go.transform.SetParent(s_prefabRoot.transform, false);
+        return go;
+    }
+
+    static GameObject Item(string name, string token, ItemDrop.ItemData.ItemType type, int stack, float weight, int value)
+    {
+        var go = Prefab(name, typeof(ZNetView), typeof(ItemDrop));
+        var s = go.GetComponent<ItemDrop>().m_itemData.m_shared;
+        s.m_name = token; s.m_itemType = type; s.m_maxStackSize = stack; s.m_weight = weight; s.m_value = value;
+        return go;
+    }
+
+    static GameObject Food(string name, string token, float health)
+    {
+        var go = Item(name, token, health > 0f ? ItemDrop.ItemData.ItemType.Consumable : ItemDrop.ItemData.ItemType.Material, 50, 0.1f, 0);
+        var s = go.GetComponent<ItemDrop>().m_itemData.m_shared;
+        s.m_food = health; s.m_foodStamina = health * 1.5f; s.m_foodBurnTime = health > 0f ? 900f : 0f;
+        return go;
+    }
+
+    static GameObject Creature(string name, string token, Character.Faction faction, bool humanoid)
+    {
+        var go = Prefab(name, typeof(ZNetView), typeof(ZSyncTransform), humanoid ? typeof(Humanoid) : typeof(Character), typeof(MonsterAI));
+        var c = go.GetComponent<Character>();
+        c.m_name = token; c.m_faction = faction;
+        return go;
+    }
+}
