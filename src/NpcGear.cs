@@ -37,6 +37,17 @@ namespace WeldaVex
             NpcLocker.Set(_a, KGear, pkg.GetBase64());
         }
 
+        /// <summary>The person is gone for good: what the box held falls where it stood.</summary>
+        internal void DropAll()
+        {
+            Inventory inv = Cells;
+            if (inv == null) return;
+            foreach (ItemDrop.ItemData it in new List<ItemDrop.ItemData>(inv.GetAllItems()))
+                ItemDrop.DropItem(it, it.m_stack, transform.position + Vector3.up * 0.5f + Random.insideUnitSphere * 0.3f, Quaternion.identity);
+            inv.RemoveAll();
+            Keep();
+        }
+
         internal void Read()
         {
             string raw = _a != null ? NpcLocker.Get(_a, KGear) : null;

@@ -283,7 +283,7 @@ namespace WeldaVex
         internal void Do(string order) => Do(order, Layer.Order, null);
 
         /// <summary>Carries out an order on a layer (see the class for the words).</summary>
-        internal void Do(string order, Layer l, string whose)
+        internal void Do(string order, Layer l, string whose = null)
         {
             string[] w = (order ?? "").Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
             if (w.Length == 0) return;

@@ -107,7 +107,7 @@ namespace WeldaVex
             LastPaid = PayWords(r);
             NpcLocker.Set(a, KBrought, r.Item + "*" + r.Count);
             Done(a, r.Item);
-            NpcMemory.Remember(a, "request", 0L);
+            NpcMemory.Remember(a, "request", p.GetPlayerID(), r.Item);
         }
 
         /// <summary>The request is met (or dropped) for that thing.</summary>

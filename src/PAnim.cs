@@ -11,6 +11,8 @@ namespace WeldaVex
         public float T;
         public Dictionary<string, Vector3> V = new Dictionary<string, Vector3>();
         public HashSet<string> Own;
+        // Whether this key sets the channel by its own row (a filled-in value does not count).
+        internal bool Has(string channel) { return Own != null ? Own.Contains(channel) : V.ContainsKey(channel); }
     }
 
     /// <summary>A sound at time T of a clip (and, as a mark, a named moment).</summary>

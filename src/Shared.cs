@@ -20,6 +20,7 @@ namespace WeldaVex
             public GameObject Body;
             public Minimap.PinData Pin;
             public float Until;
+            public bool Munin;
         }
 
         static readonly Dictionary<long, Copy> Copies = new Dictionary<long, Copy>();
@@ -73,7 +74,7 @@ namespace WeldaVex
             Drop(sender);
             Raven tpl = Shoulder.Template(munin);
             if (tpl == null || tpl.m_visual == null) return;
-            var c = new Copy { Until = Time.time + AliveSeconds };
+            var c = new Copy { Until = Time.time + AliveSeconds, Munin = munin };
             c.Body = Object.Instantiate(tpl.m_visual, at, turn);
             c.Body.name = "RavenWatch shared raven";
             c.Body.SetActive(true);
@@ -106,6 +107,14 @@ namespace WeldaVex
                 if (!MapPin && c.Pin != null && Minimap.instance != null) { Minimap.instance.RemovePin(c.Pin); c.Pin = null; }
                 if (Time.time > c.Until || c.Body == null) Drop(from);
             }
+        }
+
+        /// <summary>Whether the talker is a copy shown here of another player's raven, and which raven.</summary>
+        internal static bool IsCopy(GameObject talker, out bool munin)
+        {
+            foreach (Copy c in Copies.Values) if (c.Body != null && c.Body == talker) { munin = c.Munin; return true; }
+            munin = false;
+            return false;
         }
 
         internal static void Reset()

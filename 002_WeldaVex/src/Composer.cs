@@ -679,6 +679,16 @@ namespace WeldaVex
 
         // Extra placeholders merged into every tagged line.
         internal static readonly System.Collections.Generic.Dictionary<string, string> Extra = new System.Collections.Generic.Dictionary<string, string>();
+
+        // A creature named in its cases as extra placeholders: key, key_gen, key_ins, key_genpl.
+        internal static void ExtraCreature(string key, string token)
+        {
+            string dir = Plugin.Instance != null ? Plugin.Instance.PhraseDir : null;
+            AddCreature(Extra, dir != null ? ReadNames(Path.Combine(dir, NamesFile)) : new Dictionary<string, string[]>(), key, token);
+        }
+
+        // A way in kilometres, as the lines say it.
+        internal static string Distance(float meters) { return Lang.F("{0} км", Lang.Num(meters / 1000f, "0.0")); }
         // The line last said under each tag, so the same one is not picked twice in a row.
         private static readonly System.Collections.Generic.Dictionary<string, string> LastTagged = new System.Collections.Generic.Dictionary<string, string>();
         // A thought said again within AgainMinutes may be retold by its _again pattern, and on

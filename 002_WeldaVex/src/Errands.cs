@@ -16,6 +16,8 @@ namespace WeldaVex
         /// When set, every newly given run gets the nodeath modifier.
         /// </summary>
         internal static bool ForceNoDeath = false;
+        internal static string ForceMod;      // a modifier every new errand carries (test window), or null
+        internal static float AheadChance = 0.15f;   // how often an errand of the next stage is let in
         internal static readonly char[] Bad = { ';', '=', ',', '/', '|', ' ', '\n' };
         internal static int HistoryKeep = 6;  // how many recently ended errands are not offered again
 
@@ -147,7 +149,7 @@ namespace WeldaVex
                 if (d.Who == "hugin" && munin) continue;
                 if (d.Who == "munin" && !munin) continue;
                 if (recent.Contains(d.Id)) continue;
-                if (!Stage.HasAll(p, d.Needs)) continue;
+                if (!Stage.HasAll(p, d.Needs) && !(Ahead(p, d) && UnityEngine.Random.value < AheadChance)) continue;
                 // Upto is the highest stage at which the errand is still offered.
                 if (Stage.Of(p) > d.Upto) continue;
                 list.Add(d);
@@ -184,6 +186,27 @@ namespace WeldaVex
             // Float rounding can leave at just above zero after the last subtraction, so the last
             // entry is the fallback. An empty list gives null.
             return from.Count > 0 ? from[from.Count - 1] : null;
+        }
+
+        // An errand of the next stage: all it needs is had but the very next boss.
+        internal static bool Ahead(Player p, ErrandDef d)
+        {
+            int stage = Stage.Of(p);
+            if (stage >= Stage.BossKeys.Length) return false;
+            foreach (string key in d.Needs) if (!Stage.Has(p, key) && key != Stage.BossKeys[stage]) return false;
+            return !Stage.HasAll(p, d.Needs);
+        }
+
+        // The raven's item comes along in the newer calls; the pick and the giving go by its side.
+        internal static ErrandDef Pick(Player p, bool munin, bool golden, ItemDrop.ItemData raven) { return Pick(p, munin, golden, false); }
+        internal static string Give(Player p, ErrandDef d, bool munin, Action<string> failed, ItemDrop.ItemData raven) { return Give(p, d, munin, failed); }
+
+        // Things for the player: into the bag, or at the feet when the bag is full.
+        internal static void Give(Player p, GameObject prefab, int n)
+        {
+            if (p == null || prefab == null || n <= 0 || p.GetInventory().AddItem(prefab, n)) return;
+            ItemDrop drop = UnityEngine.Object.Instantiate(prefab, p.transform.position + p.transform.forward + Vector3.up, Quaternion.identity).GetComponent<ItemDrop>();
+            if (drop != null) drop.m_itemData.m_stack = n;
         }
 
         // The slot this one is asked near: the word after "near", if it stands past the slot's own arguments.
@@ -303,6 +326,7 @@ namespace WeldaVex
             }
             r.Mods.AddRange(ErrandMods.Roll(d));
             if (ForceNoDeath && !r.Mods.Contains("nodeath")) r.Mods.Add("nodeath");
+            if (ForceMod != null && !r.Mods.Contains(ForceMod)) { r.Mods.Add(ForceMod); ErrandMods.Tidy(r.Mods); }
             // An errand sent far from the world's centre pays at least its far price.
             if (d.FarAt > 0 && d.FarPrice > 0)
                 foreach (string s in r.Slot.Values)
@@ -346,7 +370,8 @@ namespace WeldaVex
             // Modifiers are checked before the step sees the event. An event that breaks a
             // modifier, such as dying under nodeath, fails the run even if the step would also
             // have counted it.
-            string why = ErrandMods.Breaks(r, type);
+            string why;
+            ErrandMods.Breaks(p, r, type, out why);
             if (why != null) { Fail(p, r, why); return; }
             try { if (r.Current.OnEvent(r, r.Step, type, arg, value)) Moved(p, r); } catch (Exception x) { Log("event " + type + ": " + x.Message); }
         }
@@ -385,6 +410,43 @@ namespace WeldaVex
             DestroyStep s = r != null && r.Def != null ? r.Current as DestroyStep : null;
             if (s != null && s.OnGone(r, r.Step, prefab)) Moved(p, r);
         }
+
+        // A trophy from a kill made since the errand was given is owed to its `fresh` hangings.
+        internal static void OnFreshTrophy(string prefab, double killedAt)
+        {
+            Player p = Player.m_localPlayer;
+            ErrandRun r = Of(p);
+            if (r == null || r.Def == null || string.IsNullOrEmpty(prefab) || killedAt < r.Given) return;
+            r.SetMark(DoStep.FreshMark, DoStep.AddFresh(r.Mark(DoStep.FreshMark), prefab, 1));
+            Save(p, r);
+        }
+
+        // The current step's own action at its place: its label ("" for none) and why it cannot
+        // be done yet (null when it can).
+        internal static string ActLabel(Player p, out string why)
+        {
+            why = null;
+            ErrandRun r = Of(p);
+            return r != null && r.Def != null && r.Current != null ? r.Current.ActLabel(r, r.Step, p, out why) : "";
+        }
+
+        internal static bool CanAct(Player p) { string why; return ActLabel(p, out why).Length > 0 && why == null; }
+
+        // Does the step's action; says why not when it can't be done yet. True when it was done.
+        internal static bool Act(Player p)
+        {
+            string why, label = ActLabel(p, out why);
+            if (label.Length == 0) return false;
+            if (why != null) { RavenMsg.Center(p, Lang.F("{0} — лише {1}", label, why), 1); return false; }
+            ErrandRun r = Of(p);
+            string said = r.Current.Act(r, r.Step, p);
+            if (said != null) RavenMsg.Center(p, said, 1);
+            Moved(p, r);
+            return true;
+        }
+
+        // An errand lost to something outside its modifiers (a nest broken in a siege).
+        internal static void Lose(Player p, ErrandRun r, string why) { if (p != null && r != null && Of(p) == r) Fail(p, r, why); }
 
         internal static bool RiddleOpen(Player p)
         {
@@ -641,7 +703,7 @@ namespace WeldaVex
 
         // ---------- output for the panel, already words ----------
 
-        internal static int I(string s, int def) { int v; return int.TryParse(s, NumberStyles.Integer, CultureInfo.InvariantCulture, out v) ? v : def; }
+        internal static int I(string s, int def = 0) { int v; return int.TryParse(s, NumberStyles.Integer, CultureInfo.InvariantCulture, out v) ? v : def; }
         internal static float F(string s, float def) { float v; return float.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out v) ? v : def; }
 
         internal static string Describe(Player p, ErrandRun r)

@@ -364,9 +364,9 @@ namespace WeldaVex
                 else if (picture == null)
                 {
                     string name = TextureName(tex, video);
-                    // NoTexture.Add returns false for a name already seen, so each missing texture
-                    // is logged once.
-                    if (name.Length > 0 && WsAssets.NoTexture.Add(name)) WsFiles.Log("asset " + src + ": texture " + name + " not found beside the file");
+                    // A name already in NoTexture is not added or logged again, so each missing
+                    // texture is logged once.
+                    if (name.Length > 0 && !WsAssets.NoTexture.Contains(name)) { WsAssets.NoTexture.Add(name); WsFiles.Log("asset " + src + ": texture " + name + " not found beside the file"); }
                 }
             }
             return m;

@@ -137,6 +137,12 @@ internal static class GearFx
 
     internal static float GuardCooldownMul(bool munin) => On(munin, Spiral) ? SpiralCooldownMul : 1f;
 
+    // Trust gain, hunger and strength gain also multiply by the raven's gear (Trust, Satiety,
+    // Perches); none of the gear above changes them, so each stays 1.
+    internal static float TrustMul(ItemDrop.ItemData raven) => 1f;
+    internal static float HungerMul(ItemDrop.ItemData raven) => 1f;
+    internal static float StrengthMul(ItemDrop.ItemData raven) => 1f;
+
     internal static string Text(string id) => id switch
     {
         Collar => Lang.F("Коли ти гинеш, ворон утрачає вдвічі менше довіри, а шанс, що він лишиться на плечі («Вірність»), на {0}% більший.", Mathf.RoundToInt(CollarLoyalPts)),

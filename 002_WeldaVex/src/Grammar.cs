@@ -1185,6 +1185,26 @@ namespace WeldaVex
             }
         }
 
+        /// <summary>
+        /// Hugin's phrase files go the way of Munin's (MuninVoice): without the rev 59 marker in his
+        /// patterns file, his four files are deleted and made again for his new voice.
+        /// </summary>
+        internal static void RemakeVoices(string dir)
+        {
+            try
+            {
+                string patterns = Path.Combine(dir, "hugin_patterns.txt");
+                if (!File.Exists(patterns) || File.ReadAllText(patterns, Encoding.UTF8).Contains("# patterns rev 59 ")) return;
+                foreach (string name in new string[] { "hugin_patterns.txt", "hugin_quips.txt", "hugin_titles.txt", "hugin_texts.txt" })
+                    if (File.Exists(Path.Combine(dir, name))) File.Delete(Path.Combine(dir, name));
+                if (Plugin.Instance != null) Plugin.Instance.Log("Hugin's phrase files made again for his new voice");
+            }
+            catch (Exception e)
+            {
+                if (Plugin.Instance != null) Plugin.Instance.Log("Phrase files: Hugin's voice update failed: " + e.Message);
+            }
+        }
+
         // Replaces old with now, leaving alone places that already hold the new wording
         // and collapsing repeats a former run may have left around old.
         private static string Swap(string text, string old, string now)

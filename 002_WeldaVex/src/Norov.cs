@@ -275,6 +275,18 @@ internal static class Norov
         var ch = CharOf(item);
         return ch == null ? 1f : Mul(ch.Scout, Shows(item));
     }
+    // How readily he visits the world, fishes, takes a stroke, steals from the bag and shares.
+    internal static float VisitW(ItemDrop.ItemData item) => W(item, c => c.Visit);
+    internal static float FishW(ItemDrop.ItemData item) => W(item, c => c.Fish);
+    internal static float PetW(ItemDrop.ItemData item) => W(item, c => c.Pet);
+    internal static float StealW(ItemDrop.ItemData item) => W(item, c => c.Steal);
+    internal static float ShareW(ItemDrop.ItemData item) => W(item, c => c.Share);
+    static float W(ItemDrop.ItemData item, Func<Character, float> f) { var ch = CharOf(item); return ch == null ? 1f : Mul(f(ch), Shows(item)); }
+
+    internal static string CharIdOf(ItemDrop.ItemData item) => Read(item, CharKey);
+
+    // The character, rolled first when the bird has none yet.
+    internal static Character EnsureChar(ItemDrop.ItemData item, bool munin) { Ensure(Player.m_localPlayer, item, munin); return CharOf(item); }
 
     // --- хист: сталі бонуси, довіра їх не змінює
     static float K(ItemDrop.ItemData item, Func<Knack, float> f)
@@ -353,39 +365,39 @@ internal static class Norov
             OutChance = 0.6f, OutLength = 0.8f, Follow = 2.0f, Circle = 0.6f, Scout = 0.5f, Nerves = 0.85f,
             Turn = 0.95f, Curve = 1.05f, Switch = 1.08f, Ease = 0.95f,
             SitPace = 0.9f, SitReact = 0.9f, SitAmp = 0.95f,
-            Knacks = new[] { "frugal", "thrifty" }, Quirks = new[] { "sleepy", "chilly" } },
+            Knacks = new[] { "frugal", "thrifty" }, Quirks = new[] { "sleepy", "chilly" }, Visit = 0.6f, Pet = 1.3f },
         new Character { Id = "wanderer", Name = Lang.K("Мандрівник"), WeightH = 1.3f, WeightM = 0.8f,
             Text = Lang.K("Любить небо: сам відлітає частіше й літає довше, охочіше кружляє й розвідує. Широкі дуги, довгі ковзання."),
             OutChance = 1.5f, OutLength = 1.3f, Follow = 0.6f, Circle = 1.3f, Scout = 1.6f,
             SitAmp = 1.05f, Curve = 1.08f, Switch = 1.05f,
-            Knacks = new[] { "far", "eye" }, Quirks = new[] { "magpie", "wet" } },
+            Knacks = new[] { "far", "eye" }, Quirks = new[] { "magpie", "wet" }, Visit = 1.6f, Fish = 1.2f },
         new Character { Id = "fidget", Name = Lang.K("Непосида"), WeightH = 0.7f, WeightM = 1.3f,
             Text = Lang.K("Не всидить: сам зривається частіше, але ненадовго. На плечі весь час вовтузиться, у повітрі смикається й міняє манеру."),
             OutChance = 1.3f, OutLength = 0.7f, Nerves = 1.3f,
             SitPace = 1.4f, SitReact = 1.2f, SitAmp = 1.1f,
             Turn = 1.08f, Curve = 0.94f, Switch = 0.92f, Ease = 1.08f,
-            Knacks = new[] { "quick", "light" }, Quirks = new[] { "loud", "willful" } },
+            Knacks = new[] { "quick", "light" }, Quirks = new[] { "loud", "willful" }, Steal = 1.3f, Pet = 0.8f },
         new Character { Id = "calm", Name = Lang.K("Спокійний"), WeightH = 1.3f, WeightM = 0.6f,
             Text = Lang.K("Нічим не збентежиш: сам відлітає трохи рідше, на плечі сидить тихо, у повітрі найрівніший."),
             OutChance = 0.8f, Nerves = 0.75f,
             SitPace = 0.7f, SitReact = 0.7f, SitAmp = 0.85f, Wobble = 0.5f,
             Turn = 0.94f, Curve = 1.04f, Switch = 1.08f, Ease = 0.92f,
-            Knacks = new[] { "keen", "thrifty" }, Quirks = new[] { "picky", "grumbler" } },
+            Knacks = new[] { "keen", "thrifty" }, Quirks = new[] { "picky", "grumbler" }, Fish = 1.3f, Steal = 0.8f },
         new Character { Id = "watchful", Name = Lang.K("Сторожкий"), WeightH = 1.0f, WeightM = 1.0f,
             Text = Lang.K("Усе мусить бачити: у дорозі сам частіше летить розвідати шлях, на плечі пильно озирається."),
             Scout = 2.0f, Follow = 0.8f, Nerves = 1.1f, Ease = 1.04f,
             SitPace = 1.1f, SitReact = 1.15f,
-            Knacks = new[] { "eye", "keen" }, Quirks = new[] { "timid", "chilly" } },
+            Knacks = new[] { "eye", "keen" }, Quirks = new[] { "timid", "chilly" }, Visit = 1.2f },
         new Character { Id = "bold", Name = Lang.K("Зухвалий"), WeightH = 0.6f, WeightM = 1.4f,
             Text = Lang.K("Задирака: сам відлітає трохи частіше й любить кружляти. У повітрі різкий, з крутими поворотами."),
             OutChance = 1.1f, Circle = 1.3f, Nerves = 1.15f,
             SitPace = 1.1f, SitReact = 1.2f, SitAmp = 1.2f,
             Turn = 1.08f, Curve = 0.92f, Switch = 0.95f, Ease = 1.06f,
-            Knacks = new[] { "heavy", "quick" }, Quirks = new[] { "showoff", "grumbler" } },
+            Knacks = new[] { "heavy", "quick" }, Quirks = new[] { "showoff", "grumbler" }, Steal = 1.2f, Share = 0.8f },
         new Character { Id = "devoted", Name = Lang.K("Відданий"), WeightH = 1.0f, WeightM = 1.0f,
             Text = Lang.K("Твоя тінь: сам відлітає трохи рідше і майже завжди летить слідом за тобою, а не кудись."),
             OutChance = 0.9f, Follow = 2.5f, Circle = 0.7f, Scout = 0.5f, Nerves = 0.9f,
-            Knacks = new[] { "light", "frugal" }, Quirks = new[] { "jealous", "thief" } }
+            Knacks = new[] { "light", "frugal" }, Quirks = new[] { "jealous", "thief" }, Share = 1.5f, Pet = 1.4f }
     };
 
     // === Хисти
@@ -451,12 +463,14 @@ internal static class Norov
         public float SitPace = 1f;
         public float SitReact = 1f;
         public float SitAmp = 1f;
+        public float Visit = 1f, Fish = 1f, Pet = 1f, Steal = 1f, Share = 1f;
         /// <summary>
         /// Ids of favoured knacks and quirks. Empty arrays mean no favourites, with all weights at
         /// 1.
         /// </summary>
         public string[] Knacks = new string[0];
         public string[] Quirks = new string[0];
+        public string[] Perks = new string[0];   // favoured perks, rolled twice as often
     }
 
     /// <summary>

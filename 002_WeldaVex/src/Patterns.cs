@@ -365,6 +365,17 @@ namespace WeldaVex
             return roots >= 3;
         }
 
+        // The line as swear roots are matched in it: lower case.
+        internal static string Plain(string line) { return (line ?? "").ToLowerInvariant(); }
+
+        // Whether the line's last sentence already swears, so a curse tacked on would pile up.
+        internal static bool LastSentenceSwears(string line)
+        {
+            string t = (line ?? "").TrimEnd(' ', '.', '!', '?', '…');
+            int cut = t.LastIndexOfAny(new[] { '.', '!', '?', '…' });
+            return SwearsIn(cut >= 0 ? t.Substring(cut + 1) : t);
+        }
+
         // Чи є в рядку хоч один корінь лайки.
         internal static bool SwearsIn(string line)
         {

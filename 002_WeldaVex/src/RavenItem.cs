@@ -42,6 +42,19 @@ namespace WeldaVex
 
         private static bool _filesRead;
 
+        /// <summary>A fresh raven item of its own (its data not shared with the prefab's); null without the prefab.</summary>
+        internal static ItemDrop.ItemData NewRaven(bool munin)
+        {
+            GameObject prefab = munin ? Munin : Hugin;
+            ItemDrop drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
+            if (drop == null) return null;
+            ItemDrop.ItemData it = drop.m_itemData.Clone();
+            it.m_dropPrefab = prefab;
+            it.m_stack = 1;
+            it.m_customData = new Dictionary<string, string>(it.m_customData);
+            return it;
+        }
+
         internal static string Name(bool munin)
         {
             return Lang.T(munin ? "Ворон Мунін" : "Ворон Хугін");
@@ -242,6 +255,12 @@ namespace WeldaVex
         internal static bool IsReroll(ItemDrop.ItemData item)
         {
             return item != null && item.m_dropPrefab != null && item.m_dropPrefab.name == RerollPrefab;
+        }
+
+        // Odin's feathers are the workshop's feather things ("…item_pero…"); one used acts on a carry errand.
+        internal static bool IsFeather(ItemDrop.ItemData item)
+        {
+            return item != null && item.m_dropPrefab != null && item.m_dropPrefab.name.StartsWith("RavenWatch_item_pero", System.StringComparison.Ordinal);
         }
 
         /// <summary>

@@ -240,11 +240,21 @@ namespace WeldaVex
             }
         }
 
+        private static Look _live;
+
+        /// The look open in the rune panel's editor, worn as it is being changed; null when none.
+        internal static Look Live { get { return _live; } set { _live = value; Version++; } }
+
+        internal static bool HasFile(string id) { return !string.IsNullOrEmpty(id) && System.IO.File.Exists(Path.Combine(Dir, id + ".txt")); }
+        internal static bool IsBuiltin(string id) { return BuiltinLooks().Exists(l => l.Id == id); }
+
         /// Every look -- files first, then the built-in ones -- each id only once.
         internal static List<Look> AllLooks()
         {
             List<Look> list = new List<Look>();
             HashSet<string> done = new HashSet<string>();
+            // The look being edited, when there is one, stands in for its saved self.
+            if (_live != null && done.Add(_live.Id)) list.Add(_live);
             // File looks come first, so a file whose id matches a built-in id hides the built-in
             // look.
             if (FromFiles)

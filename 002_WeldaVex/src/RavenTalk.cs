@@ -628,7 +628,7 @@ namespace WeldaVex
             // Expired reasons are removed before the voice check, so a stale boss does not claim
             // the Moment voice.
             Drop(now);
-            if (!Director.May(EventWaiting() ? Director.Voice.Moment : Director.Voice.Talk))
+            if (!Director.May(EventWaiting() ? Director.Voice.Event : Director.Voice.Talk))
             { _retryAt = now + 20f; return; }
             if (!CanTalk(p))
             {
@@ -927,7 +927,7 @@ namespace WeldaVex
                     // either one is held for the speaking time plus 2 seconds.
                     Director.Spoke(reason == "boss" || reason == "death" || reason == "near_death"
                         || reason == "biome" || reason == "heavy" || reason == "fall" || reason == "portal"
-                        || reason == "dungeon" ? Director.Voice.Moment : Director.Voice.Talk, said + 2f);
+                        || reason == "dungeon" ? Director.Voice.Event : Director.Voice.Talk, said + 2f);
                     return true;
                 }
             }
@@ -1072,7 +1072,13 @@ namespace WeldaVex
             ZRoutedRpc.instance.Register<ZPackage>(RpcTalk, OnTalk);
         }
 
-        private static void Send(Player p, List<TalkBubble.Line> lines)
+        // A line that asks something: it ends in a question mark, closing quotes and dots aside.
+        internal static bool Asks(string line)
+        {
+            return !string.IsNullOrEmpty(line) && line.TrimEnd(' ', '"', '»', '…', '.', ')').EndsWith("?");
+        }
+
+        internal static void Send(Player p, List<TalkBubble.Line> lines)
         {
             if (ZRoutedRpc.instance == null || ZNet.instance == null) return;
             ZPackage pkg = new ZPackage();

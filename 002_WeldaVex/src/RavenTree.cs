@@ -321,6 +321,8 @@ namespace WeldaVex
         // ============================ the marks on the Minimap
 
         internal static readonly string[] KindNames = Lang.Keys(new[] { "крижане", "зелене", "горіле" });
+        // What each kind of tree makes of the runes laid on it, in KindNames order.
+        internal static readonly string[] HowWeaves = Lang.Keys(new[] { "сплітає холодну в'язь", "сплітає живу в'язь", "сплітає вогняну в'язь" });
         internal static readonly Color PinColor = new Color(0.93f, 0.80f, 0.50f, 1.0f);
         private static readonly List<Minimap.PinData> _pins = new List<Minimap.PinData>();
         private static Minimap _pinMap;

@@ -122,6 +122,8 @@ namespace WeldaVex
         public bool Rune;
         public bool Bind;
         public string Desc = "";
+        public string Element = "";              // fire, frost, … as in the looks; "" for none
+        public bool NoLight;                     // a mix's copy that leaves its lights to the first one
         public Vector3 At;                       // offset from the bone
         public Color Tint = new Color(1f, 0.5f, 0.2f);
         public bool Tinted;
@@ -143,6 +145,7 @@ namespace WeldaVex
             if (Rune) b.Append("rune: yes").Append('\n');
             else if (Bind) b.Append("rune: bind").Append('\n');
             if (Desc.Length > 0) b.Append("desc: ").Append(Desc).Append('\n');
+            if (Element.Length > 0) b.Append("element: ").Append(Element).Append('\n');
             b.Append("at ").Append(F(At.x)).Append(' ').Append(F(At.y)).Append(' ').Append(F(At.z)).Append('\n');
             if (Tinted) b.Append("tint ").Append(ColorUtility.ToHtmlStringRGB(Tint)).Append('\n');
             b.Append("size ").Append(F(Size)).Append('\n');
@@ -171,6 +174,7 @@ namespace WeldaVex
                     else if (key == "kind") d.Kind = text2 == "trail" ? "trail" : "aura";
                     else if (key == "bone") d.Bone = text2;
                     else if (key == "desc") d.Desc = text2;
+                    else if (key == "element") d.Element = text2.ToLowerInvariant();
                     else if (key == "rune") { d.Bind = text2 == "bind"; d.Rune = !d.Bind && (text2 == "yes" || text2 == "on" || text2 == "1" || text2 == "true"); }
                     continue;
                 }

@@ -17,6 +17,7 @@ namespace WeldaVex
         /// </summary>
         internal static float HurtAt = -100f;
         internal static float HitFoeAt = -100f;
+        internal static float HitMonsterAt = -100f;   // a hit on a monster: not a passive animal, not a tame one
         internal static float HurtByFoeAt = -100f;
         internal static float Health01 = 1f;
 
@@ -45,6 +46,9 @@ namespace WeldaVex
                 return FoeNear || now - HitFoeAt < 6f || now - HurtByFoeAt < 6f;
             }
         }
+
+        /// <summary>This player is pressed: in a fight, a foe or a boss near (Senses watch the local player).</summary>
+        internal static bool Pressed(Player p) => p != null && p == Player.m_localPlayer && (Fight || Boss != null);
 
         internal static void Tick()
         {

@@ -9,9 +9,9 @@ namespace WeldaVex
     /// The ravens' strike: one flight to the enemy in the sights, with
     /// criticals, double and triple pecks, training levels and boss tiers.
     /// </summary>
-    internal static class Strike
+    internal static partial class Strike
     {
-        internal const int MaxLevel = 20;
+        internal const int MaxLevel = 30;
         private const string XpKey = "RavenWatch_strikes";
         private const string BossKey = "RavenWatch_bossesSeen";
         private const string FedAtKey = "RavenWatch_fedAt";
@@ -46,7 +46,7 @@ namespace WeldaVex
         internal static readonly string[] Bosses = { "Eikthyr", "gd_king", "Bonemass", "Dragon", "GoblinKing", "SeekerQueen", "Fader" };
         private static readonly string[] BossNamesSrc = Lang.Keys(new string[] { "Ейктюр", "Прадавній", "Кістянка", "Модер", "Яглут", "Королева", "Фейдер" });
         /// <summary>Flights needed for each next training level.</summary>
-        internal static readonly int[] Need = { 5, 8, 10, 13, 15, 18, 20, 23, 25, 28, 30, 33, 35, 38, 40, 43, 45, 48, 50 };
+        internal static readonly int[] Need = { 5, 8, 10, 13, 15, 18, 20, 23, 25, 28, 30, 33, 35, 38, 40, 43, 45, 48, 50, 53, 55, 58, 60, 63, 65, 68, 70, 73, 75 };
 
         /// <summary>Chances at level 1 and at the top level.</summary>
         private static readonly float[] HuginCrit = { 10f, 20f };
@@ -161,7 +161,7 @@ namespace WeldaVex
 
         internal static float RangeOf(ItemDrop.ItemData item)
         {
-            return Mathf.Round(Mathf.Lerp(Range, RangeTop, (Level(item) - 1) / 19f) * Norov.RangeMul(item) * GearFx.RangeMul(item));
+            return Mathf.Round(RangeAt(Level(item)) * Norov.RangeMul(item) * GearFx.RangeMul(item));
         }
 
         internal static float CostOf(bool munin, ItemDrop.ItemData item)
@@ -241,7 +241,7 @@ namespace WeldaVex
 
         internal static string RangeWhy(bool munin, ItemDrop.ItemData item)
         {
-            float trained = Mathf.Lerp(Range, RangeTop, (Level(item) - 1) / 19f);
+            float trained = RangeAt(Level(item));
             float knackPct = (Norov.RangeMul(item) - 1f) * 100f;
             float gearPct = (GearFx.RangeMul(item) - 1f) * 100f;
             Norov.Knack knack = Norov.KnackOf(item);
@@ -250,7 +250,7 @@ namespace WeldaVex
                 Level(item),
                 R(trained),
                 R(Range),
-                R(RangeTop),
+                R(RangeMaster),
                 MaxLevel,
                 knackPct > 0.5f ? Lang.F("+ хист «{0}»: +{1}%\n", new object[] { knack != null ? knack.Name(munin) : "", R(knackPct) }) : "",
                 gearPct > 0.5f ? Lang.F("+ «Кігті комара»: +{0}%\n", new object[] { R(gearPct) }) : "",
@@ -289,7 +289,7 @@ namespace WeldaVex
 
         internal static float TrainBonus(ItemDrop.ItemData item)
         {
-            return (Level(item) - 1) * TrainPct;
+            return (Mathf.Min(Level(item), 20) - 1) * TrainPct + Mathf.Max(0, Level(item) - 20) * TrainPctHigh;
         }
 
         internal static float TrustBonus(ItemDrop.ItemData item)
@@ -369,7 +369,8 @@ namespace WeldaVex
             return StrikeFlight.Out(p, munin) || (!munin && DecoyFlight.Out(p));
         }
 
-        internal static void Launch(Player p, bool munin, ItemDrop.ItemData item, float paid, List<Character> targets)
+        // debt: damage owed (Munin's blood debt) added to the first blow.
+        internal static void Launch(Player p, bool munin, ItemDrop.ItemData item, float paid, List<Character> targets, float debt = 0f)
         {
             List<Peck> plan = new List<Peck>();
             float crit = CritChance(munin, item);
@@ -409,7 +410,7 @@ namespace WeldaVex
             float range = RangeOf(item);
             float flown = Vector3.Distance(p.GetEyePoint(), miss);
             StrikeFlight.Fly(p, munin, plan, miss,
-                (k, at) => Hit(p, munin, plan[k], blow, frost, capLeft, at, tally),
+                (k, at) => Hit(p, munin, plan[k], k == 0 ? blow + debt : blow, frost, capLeft, at, tally),
                 () => Home(p, munin, item, paid, tally, range, flown));
             Send(p, munin, plan, miss);
         }

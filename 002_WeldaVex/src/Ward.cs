@@ -14,8 +14,12 @@ namespace WeldaVex
         internal static float Seconds = 120f;
         internal static int UnlockLevel = 4;
         // The strength of the skill sets how many blows the shield stops.
+        internal static int Blows = 2;
         internal static int TwoBlowsAt = 6;
-        internal static int ThreeBlowsAt = 7;
+        internal static int ThreeBlowsAt = 6;
+        internal static int FourBlowsAt = 7;
+        // A blow under this share of the health that would not stagger is stopped without a charge.
+        internal static float FreeShare = 0.1f;
         // A blow is taken from in front when it is within half this angle of
         // where the player looks.
         internal static float FrontDegrees = 180f;
@@ -64,10 +68,10 @@ namespace WeldaVex
 
         internal static int BlowsAt(int level)
         {
-            // Levels from 7 stop three blows, 6 two, anything below one.
-            if (level >= ThreeBlowsAt) return 3;
-            if (level >= TwoBlowsAt) return 2;
-            return 1;
+            // Blows at first, one more from ThreeBlowsAt, two more from FourBlowsAt.
+            if (level >= FourBlowsAt) return Blows + 2;
+            if (level >= ThreeBlowsAt) return Blows + 1;
+            return Blows;
         }
 
         static double Now => WorldTime.Now;
@@ -264,8 +268,8 @@ namespace WeldaVex
             // status effect riding on the blow. Leave it to the game.
             if (damage <= 0.1f && !stagger && hit.m_statusEffectHash == 0) return false;
 
-            // Charged only once there is something to stop.
-            _charges -= 1;
+            // Charged only once there is something to stop, and not for a small blow that would not stagger.
+            if (stagger || damage >= p.GetMaxHealth() * FreeShare) _charges -= 1;
             Publish(p);
 
             // Only creatures' shots are sent back, never another player's.

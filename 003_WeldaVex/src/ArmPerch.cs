@@ -254,7 +254,7 @@ namespace WeldaVex
             return catching ? (left ? "arm_catch_l" : "arm_catch_r") : (left ? "arm_hold_l" : "arm_hold_r");
         }
 
-        internal static void Down(Player p, string why)
+        internal static void Down(Player p, string why = null)
         {
             if (p == null || _on < 0) return;
             bool munin = _on == 1;

@@ -267,7 +267,7 @@ namespace WeldaVex
                 // arm_t_ lines and only have arm_new_ entries.
                 case Eyes:
                     // Trust is granted only when Core succeeds and the raven is yours.
-                    if (ArmPerch.Core(p, munin, trick == Pet ? ArmPerch.Mood.Content : ArmPerch.Mood.Calm, yours) && yours) Trust.OnArm(munin);
+                    if (ArmPerch.Core(p, munin, trick == Pet ? ArmPerch.ActPet : ArmPerch.ActEyes, yours) && yours) Trust.OnArm(munin);
                     return;
             }
             // The line key is built from Ids, so each Ids entry must match an [arm_t_...] tag in

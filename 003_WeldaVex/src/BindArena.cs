@@ -385,7 +385,7 @@ namespace WeldaVex
             BindPower pw = BindPower.Of(_b);
             RavenMsg.Center(p, Lang.T("В'язь сплелась! Вона вже діє на тобі."));
             RavenFx.Play("vfx_offering", p.transform.position + Vector3.up, Quaternion.identity);
-            RavenFx.Play("sfx_offering", p.transform.position);
+            RavenFx.Play("sfx_offering", p.transform.position, Quaternion.identity);
             if (v != null) v.Burst();
 
             RavenBook.ShowBindResult(p);
@@ -399,7 +399,7 @@ namespace WeldaVex
         // Sets or clears the position the ring is built from. "" is no ring.
         private static void Ring(Player p, bool on)
         {
-            ZDO z = NetFlag.Zdo(p, create: true);
+            ZDO z = NetFlag.Zdo(p, true);
             if (z == null) return;
             // One decimal in invariant culture keeps the value parseable on every client. ""
             // clears the ring.
@@ -421,7 +421,7 @@ namespace WeldaVex
             _seen.Clear();
             foreach (Player p in Player.GetAllPlayers())
             {
-                ZDO z = NetFlag.Zdo(p, create: false);
+                ZDO z = NetFlag.Zdo(p, false);
                 string v = z != null ? z.GetString(RingKey, "") : "";
                 if (v.Length == 0) continue;
 
@@ -469,7 +469,7 @@ namespace WeldaVex
 
         private static GameObject Build(Vector3 at)
         {
-            return RuneRing.Build("RavenWatch_ArenaRing", at, Radius, runed: false);
+            return RuneRing.Build("RavenWatch_ArenaRing", at, Radius);
         }
     }
 }

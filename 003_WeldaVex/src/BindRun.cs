@@ -282,10 +282,10 @@ namespace WeldaVex
         internal static void Trigger(Player p, string what)
         {
             // Only the local player fires. Events are ignored unless listed in the binding's When
-            // set, and only Pressed and Motion modes react to them.
+            // set, and only Auto and Motion modes react to them.
             if (_pow == null || p == null || p != Player.m_localPlayer) return;
             if (!_pow.When.Contains(what)) return;
-            if (_pow.Mode == BindMode.Pressed || _pow.Mode == BindMode.Motion) Fire(p);
+            if (_pow.Mode == BindMode.Auto || _pow.Mode == BindMode.Motion) Fire(p);
         }
 
         // ----- натиск ---------------------------------------------

@@ -350,7 +350,7 @@ namespace WeldaVex {
                 float dist = Vector3.Distance(p.transform.position, f.LastAt);
                 if (dist < CawRange && MuninOnShoulder(p) && Time.time >= _cawAt) {
                     _cawAt = Time.time + UnityEngine.Random.Range(14f, 24f);
-                    PerkFx.LookAtFor(sit: true, to: c.transform, 3f);
+                    PerkFx.LookAtFor(true, c.transform, 3f);
                     ScreamFx.CawAll(p, true, 0.85f, 0.75f);
                     if (UnityEngine.Random.value < 0.4f) Say(p, "revenge_near", f);
                 }
@@ -438,7 +438,7 @@ namespace WeldaVex {
             }
 
             ScreamFx.CawAll(p, true, 0.75f, 1f);
-            SitEvents.Raise(SitEv.Boss, sit: false);
+            SitEvents.Raise(SitEv.Boss, false);
             Tell(p, "revenge_paid", f,
                 skills > 0.05f ? Lang.T("Кровну помсту здійснено!\nМунін повернув навички, втрачені через смерть.")
                                : Lang.T("Кровну помсту здійснено!\nСмерть цього разу не забрала навичок — Мунін задоволений і так."));

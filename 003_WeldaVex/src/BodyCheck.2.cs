@@ -513,7 +513,7 @@ namespace WeldaVex
         /// Forward and sideways tilt of the hips-to-spine line in degrees. With rel set, the first
         /// frame's or skeleton's lean is taken off.
         /// </summary>
-        private void Lean(out float forward, out float right, bool rel)
+        private void Lean(out float forward, out float right, bool rel = false)
         {
             Vector3 up = L(2) - L(0);
             forward = Mathf.Atan2(up.z, Mathf.Max(0.01f, up.y)) * Mathf.Rad2Deg;

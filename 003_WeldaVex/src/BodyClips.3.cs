@@ -50,7 +50,7 @@ namespace WeldaVex
             if (Time.time < _listenAt || UnityEngine.Random.value > ListenChance) return;
 
             GameObject live = Shoulder.ModelOf(p, munin);
-            if (live == null || AnimDirector.Of(live) != AnimDirector.Mode.InPlace) return;
+            if (live == null || AnimDirector.Of(live) != RavenAct.Sit) return;
             BodyAnimator body = BodyAnimator.For(p);
             // Slots 2 and 3 are both checked so the listen pose never overrides a clip already
             // running on either.
@@ -68,7 +68,7 @@ namespace WeldaVex
         }
 
         // Play a clip on the local body animator.
-        internal static void Play(Humanoid body, int slot, string clip, float fade, float speed)
+        internal static void Play(Humanoid body, int slot, string clip, float fade, float speed = 1f)
         {
             BodyAnimator a = BodyAnimator.For(body);
             if (a == null || Find(clip) == null) return;

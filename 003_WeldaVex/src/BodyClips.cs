@@ -418,6 +418,15 @@ namespace WeldaVex
             return true;
         }
 
+        // The same for the older animator (002's PlayerAnimator).
+        internal bool Holds(PlayerAnimator a)
+        {
+            if (_conds == null || _parsedFrom != When) { _conds = PAnimCond.Parse(When); _parsedFrom = When; }
+            if (_conds == null) return false;
+            foreach (PAnimCond c in _conds) if (!c.Holds(a)) return false;
+            return true;
+        }
+
         // Whether the When could be read at all; a broken one disables the rule rather than misplaying.
         internal bool Readable()
         {
@@ -512,6 +521,26 @@ namespace WeldaVex
         internal bool IsTag { get { return _tag != null && !_not; } }
 
         internal bool Holds(BodyAnimator a)
+        {
+            bool r;
+            if (_tag != null) r = a.HasTag(_tag);
+            else
+            {
+                float v = a.ValueAt(_index);
+                r = _op switch
+                {
+                    ">=" => v >= _num,
+                    "<=" => v <= _num,
+                    "!=" => Mathf.Abs(v - _num) > 1e-4f,
+                    ">" => v > _num,
+                    "<" => v < _num,
+                    _ => Mathf.Abs(v - _num) <= 1e-4f
+                };
+            }
+            return _not ? !r : r;
+        }
+
+        internal bool Holds(PlayerAnimator a)
         {
             bool r;
             if (_tag != null) r = a.HasTag(_tag);

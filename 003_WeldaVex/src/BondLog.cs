@@ -34,7 +34,7 @@ namespace WeldaVex
         internal const int Counters = 13;
 
         internal const int Enemies = 0, Neither = 1, Friends = 2;
-        internal static int Group(Bonds.State s) { return s == Bonds.State.Enemies ? Enemies : s < Bonds.State.Friends ? Neither : Friends; }
+        internal static int Group(Bonds.State s) { return s == Bonds.State.Enemy ? Enemies : s < Bonds.State.Pals ? Neither : Friends; }
 
         /// <summary>The most records written to one item.</summary>
         private const int Most = 40;

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Text;
 using UnityEngine;
 
@@ -228,6 +229,18 @@ namespace WeldaVex
                 m[id] = new Rec { N = n, Day = day, H = f.Length > 3 ? f[3] : "", M = f.Length > 4 ? f[4] : "" };
             }
             return m;
+        }
+
+        /// <summary>The ravens this side has talked with, most recent first: name and how often.</summary>
+        internal static List<string> KinLines(Player p, bool munin)
+        {
+            List<string> lines = new List<string>();
+            foreach (Rec r in Kin(p).Values.OrderByDescending(r => r.Day))
+            {
+                string name = munin ? r.M : r.H;
+                if (name.Length > 0) lines.Add(Lang.F("{0} · розмов: {1}", name, r.N));
+            }
+            return lines;
         }
 
         static void Met(Player p, List<Player> players)
@@ -579,7 +592,7 @@ namespace WeldaVex
                     list.Add(new Who { P = o, Munin = munin, Level = Mathf.Max(1, Shoulder.LevelOn(o, munin)) });
         }
 
-        internal static string Say(Who s, Who to, string tag, string thread)
+        internal static string Say(Who s, Who to, string tag, string thread = null)
         {
             if (Plugin.Instance == null) return null;
             Patterns.ThreadWant = thread;
@@ -656,7 +669,7 @@ namespace WeldaVex
                 List<long> pals = new List<long>();
                 foreach (Who w in whos)
                 {
-                    if (w.P == me || !Nicks.Of(w.P, w.Munin, out _, out _, out Nicks.Kind kim) || kim < Nicks.Kind.Pal) continue;
+                    if (w.P == me || !Nicks.Of(w.P, w.Munin, out _, out _, out Nicks.Kind kim) || kim < Nicks.Kind.Deed) continue;
                     if (!pals.Contains(w.P.GetPlayerID())) pals.Add(w.P.GetPlayerID());
                 }
                 foreach (Who w in whos)

@@ -149,8 +149,8 @@ namespace WeldaVex
         internal static void Placed(Player p, Piece from, Piece made, bool cheated)
         {
             bool plant = from.GetComponent<Plant>() != null;
-            // Farm and Build entries carry no argument or value.
-            Add(plant ? Ev.Farm : Ev.Build, "", 0);
+            // Plant and Build entries carry no argument or value.
+            Add(plant ? Ev.Plant : Ev.Build, "", 0);
             if (plant && !cheated) { HuginChores.OnPlanted(); }
             StoryHeart.Placed(p, from);
             // made names the NEW piece - a stakebox, an altar upgraded in place -
@@ -161,7 +161,7 @@ namespace WeldaVex
             NpcTasks.Built(p, made);
         }
 
-        internal static void Add(Ev type, string arg, int value)
+        internal static void Add(Ev type, string arg = "", int value = 0)
         {
             // The listeners below run before the entry reaches the list and after it; Prune runs
             // last, so every listener sees the new entry in the list.

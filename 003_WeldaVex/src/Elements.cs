@@ -89,7 +89,7 @@ namespace WeldaVex
         private static Element Find(WearKind k, string id)
         {
             string s = "";
-            if (k == WearKind.Look)
+            if (k == WearKind.Freya)
             {
                 Look l = FxMix.FindLook(id);
                 if (l != null) { s = l.Element; }

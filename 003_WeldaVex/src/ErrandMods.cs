@@ -331,7 +331,7 @@ namespace WeldaVex {
       fails = null;
       if (r.Mods.Count == 0) return false;
       Mod m;
-      if (type == Ev.Key) {  // any death
+      if (type == Ev.Death) {  // any death
         string lost = Lang.T("ти загину{в|ла}");
         foreach (string id in r.Mods)
           if (All.TryGetValue(id, out m) && m.Death && !m.Soft) { fails = lost; return false; }

@@ -280,7 +280,7 @@ namespace WeldaVex
             return Mathf.Max(BendFloor, holdTurn * TurnNow(sp, sharp) * Char.Bend * Mathf.Deg2Rad);
         }
         // Outruns the owner, and speeds up further the farther it has to chase.
-        internal float HomeSpeed(float baseSpeed, Vector3 ownerVel, float chasing)
+        internal float HomeSpeed(float baseSpeed, Vector3 ownerVel, float chasing = 0f)
         {
             // At least 25% faster than the owner plus 3 u/s; an owner at 4 u/s gives 8 unless
             // baseSpeed is higher.
@@ -405,7 +405,7 @@ namespace WeldaVex
         }
 
         // A facing wanted for the next Face, also kept as the seat's facing.
-        internal void FaceHint(Vector3 forward, float weight)
+        internal void FaceHint(Vector3 forward, float weight = 1f)
         {
             Vector3 f = new Vector3(forward.x, 0f, forward.z);
             if (f.sqrMagnitude < 0.0001f) return;

@@ -302,8 +302,8 @@ namespace WeldaVex
         {
             ItemDrop.ItemData item;
             if (Perches.WhyNot(me, munin, out item) != null) return;
-            if (Orders.Of(me, munin) != Orders.Stay) return;
-            if (Outing.Of(me, munin) != Outing.Stay) return;
+            if (Orders.Of(me, munin) != Orders.None) return;
+            if (Outing.Of(me, munin) != Outing.None) return;
             face.y = 0f;
             Quaternion rot = Quaternion.LookRotation(
                 face.sqrMagnitude > 0.01f ? face.normalized : Vector3.forward,

@@ -121,8 +121,8 @@ internal sealed class HoldStep : ErrandStep
 
     internal override bool OnEvent(ErrandRun r, int i, Ev type, string arg, int value)
     {
-        // Only a lost run during a begun, unfinished vigil resets it; a finished vigil stays done.
-        if (type != Ev.Lost || !Begun(r, i) || r.Count[i] >= _n) return false;
+        // Only a death during a begun, unfinished vigil resets it; a finished vigil stays done.
+        if (type != Ev.Death || !Begun(r, i) || r.Count[i] >= _n) return false;
         r.SetMark(Key(i), "");
         r.Count[i] = 0;
         HoldWaves.End();

@@ -73,7 +73,7 @@ namespace WeldaVex
             RavenItem.Worn(p, out ring, out guard);
             if (ring == null || Trust.Away(ring) || Trust.Hostile(ring) || Trust.SettledLevel(ring) < RavenAbilities.StrongUnlock || Left(p) > 0f)
                 return health;
-            if (!Shoulder.Arrived(p)) return health;
+            if (!Shoulder.Arrived(p, false)) return health;
             // Spending Power, messaging and the effects may push health through this path again;
             // the flag makes any such nested call return the value unchanged.
             _busy = true;

@@ -137,7 +137,7 @@ namespace WeldaVex
         }
 
         /// <summary>Where its shape's origin stands: the frame's while it is framed, else from its spot key.</summary>
-        private bool Origin(out Vector3 at, out Quaternion rot)
+        internal bool Origin(out Vector3 at, out Quaternion rot)
         {
             if (ByFrame) return BlueprintFrame.Get(Id, out at, out rot);
             if (!Where(out at, out rot)) return false;
@@ -607,6 +607,55 @@ namespace WeldaVex
             if (_gaveUp || !Centre(out Vector3 centre)) return;
             _seeking = true;
             Plugin.Instance.StartCoroutine(Seek(centre));
+        }
+
+        /// <summary>Seeks its spot around the centre, a few tries a frame: in its biome, even and dry,
+        /// on zones the game has not made yet, clear of other places, the game's locations and
+        /// buildings, with room beside it for the places anchored to it. When nothing fits, it
+        /// seeks again tight (no set-aside ground) out to Far, and then gives up.</summary>
+        private IEnumerator Seek(Vector3 centre)
+        {
+            ZNet world = ZNet.instance;
+            System.Random rnd = new System.Random();
+            HashSet<string> crossed = Crossed();
+            List<Loc> kin = Locs.All.FindAll(o => !ReferenceEquals(o, this) && o.Near == Id);
+            try
+            {
+                for (int pass = 0; pass < 2; pass++)
+                {
+                    if (pass == 1) { SetTight(kin, true); Log("no spot with room around it: sought again tight, out to " + F(Far) + " m"); }
+                    float max = pass == 0 ? Max : Mathf.Max(Max, Far);
+                    for (int i = 0; i < Tries; i++)
+                    {
+                        if (i % PerFrame == 0)
+                        {
+                            yield return null;
+                            if (ZNet.instance != world || ZoneSystem.instance == null || WorldGenerator.instance == null) yield break;
+                        }
+                        float a = (float)rnd.NextDouble() * Mathf.PI * 2f;
+                        float r = Min + (float)rnd.NextDouble() * (max - Min);
+                        Vector3 c = new Vector3(centre.x + Mathf.Cos(a) * r, 0f, centre.z + Mathf.Sin(a) * r);
+                        float yaw = (float)rnd.NextDouble() * 360f;
+                        Quaternion q = Quaternion.Euler(0f, yaw, 0f);
+                        if (crossed.Contains(SpotId(c)) || !Land(c, q) || !Even(c, q) || !Fresh(c) || NearStory(c) ||
+                            NearPlace(c, q) || NearBuilding(c, q, false) || !KinFit(c, q, rnd)) continue;
+                        ZoneSystem.instance.SetGlobalKey(KeySpot + " " + F(c.x) + " " + F(c.z) + " " + F(yaw));
+                        if (_seekTight) ZoneSystem.instance.SetGlobalKey(KeyTight);
+                        foreach (var kv in _kinSpots)
+                        {
+                            ZoneSystem.instance.SetGlobalKey(kv.Key.KeySpot + " " + F(kv.Value.x) + " " + F(kv.Value.z) + " " + F(_kinYaw[kv.Key]));
+                            if (kv.Key._seekTight) ZoneSystem.instance.SetGlobalKey(kv.Key.KeyTight);
+                        }
+                        Log("its spot " + SpotId(c) + " found in " + (i + 1) + " tries" + (_seekTight ? " (tight)" : "") +
+                            (_kinSpots.Count > 0 ? ", with " + _kinSpots.Count + " beside it" : ""));
+                        yield break;
+                    }
+                }
+                SetTight(kin, false);
+                _gaveUp = true;
+                Log("no spot found in " + (2 * Tries) + " tries: it waits for a new world or a move");
+            }
+            finally { _seeking = false; }
         }
 
         /// <summary>Where the seeking starts from: its anchor place's spot, or the start temple when it has none.</summary>

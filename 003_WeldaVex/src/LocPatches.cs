@@ -422,9 +422,9 @@ using UnityEngine;
              // Things belonging to the author's or the base blueprint are not part of the dungeon
              // and are left out.
              if(v.GetZDO().GetString("RavenWatch_bpOf")==Story.Author
-                ||v.GetZDO().GetString("RavenWatch_bpOf")==Bp.Base
+                ||v.GetZDO().GetString("RavenWatch_bpOf")==Story.Base
                 ||(v.GetZDO().GetString("RavenWatch_bpHand")??"")
-                        .StartsWith(Bp.Base+"~"))
+                        .StartsWith(Story.Base+"~"))
                  continue;
              int into=-1;
              // The first room whose box, plus the margin, holds the thing wins. Later overlapping

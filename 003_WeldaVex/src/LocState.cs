@@ -796,7 +796,7 @@ namespace WeldaVex
             List<string> rest = new List<string>(a); rest.RemoveAt(2);
             return Cmd(pick, rest.ToArray());
         }
-        internal static string Cmd(Loc l, string[] a) {
+        internal static string Cmd(Loc l, params string[] a) {
             if (!l.Built) return l.Title + ": у цьому світі ще нема.";
             string what = a.Length > 2 ? a[2].ToLowerInvariant() : "", how = a.Length > 3 ? a[3].ToLowerInvariant() : "";
             if (what == "cancel") {

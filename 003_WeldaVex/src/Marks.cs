@@ -181,7 +181,7 @@ namespace WeldaVex
             // follows.
             if (t == null || Firm.Contains(t) || !Blinded.Remove(t))
                 return;
-            MarkLook.Hide(t);
+            MarkLook.Hide(t, false);
 
             if (Plugin.Instance != null)
             {

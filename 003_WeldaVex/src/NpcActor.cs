@@ -880,7 +880,7 @@ namespace WeldaVex
             SayLine(text, to, false);
         }
 
-        internal string SayLine(string text, Player to, bool weighty = false)
+        internal string SayLine(string text, Player to = null, bool weighty = false)
         {
             if (_nv == null || !_nv.IsValid() || string.IsNullOrEmpty(text)) return null;
             text = NpcBody.Spoken(this, text);

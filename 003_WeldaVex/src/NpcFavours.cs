@@ -91,7 +91,7 @@ internal static class NpcFavours
         },
         ["show"] = new Favour
         {
-            Id = "show", Can = (npc, _) => NpcPlaces.Favourite(npc, out _), Fit = (npc, _) => NpcPersona.Of(npc).Curiosity > 0.6f ? 1.2f : 1f,
+            Id = "show", Can = (npc, _) => NpcPlaces.Favourite(npc, out Vector3 _), Fit = (npc, _) => NpcPersona.Of(npc).Curiosity > 0.6f ? 1.2f : 1f,
             Yes = Shown,
             There = (npc, _, _) =>
             {

@@ -57,7 +57,7 @@ namespace WeldaVex
         // it too, even when they were not the one hit.
         internal static float HitNear = 15f;
 
-        internal static void Feel(NpcActor a, string kind, float seconds, Vector3 at, bool look)
+        internal static void Feel(NpcActor a, string kind, float seconds, Vector3 at, bool look = false)
         {
             // Only the owner writes the feeling, and an unknown kind is dropped before anything is
             // stored or logged.

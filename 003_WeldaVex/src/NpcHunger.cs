@@ -19,7 +19,7 @@ namespace WeldaVex
             ? Mathf.Max(PerDay, (float)EnvMan.instance.m_dayLengthSec) : 1800f;
         private const float PerDay = 60f, Hungry = 35f, Starving = 15f, LeaveDays = 9f, KeepEvery = 120f, AsleepSlower = 0.5f;
 
-        private static readonly int KStarved = "RavenWatch_npcStarved".GetStableHashCode();
+        internal static readonly int KStarved = "RavenWatch_npcStarved".GetStableHashCode();
         private NpcActor _a;
         private bool _read;
         private float _full = 100f, _starved;

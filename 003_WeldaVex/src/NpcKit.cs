@@ -344,7 +344,7 @@ namespace WeldaVex
             return zdo.GetPosition();
         }
 
-        internal static T Nearest<T>(Vector3 at, float range, Func<T, bool> ok) where T : Component
+        internal static T Nearest<T>(Vector3 at, float range, Func<T, bool> ok = null) where T : Component
         {
             T best = null;
             // The search starts at range, so something exactly at range, or whose transform lies
@@ -387,7 +387,7 @@ namespace WeldaVex
             return warm;
         }
 
-        internal static Vector3 ByFire(Vector3 around, float range, Vector3 me, Vector3 fallback, Func<Vector3, bool> inside)
+        internal static Vector3 ByFire(Vector3 around, float range, Vector3 me, Vector3 fallback, Func<Vector3, bool> inside = null)
         {
             List<Fireplace> fires = new List<Fireplace>();
             NpcBase home = NpcBase.Covering(around);

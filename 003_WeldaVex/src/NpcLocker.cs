@@ -590,7 +590,7 @@ namespace WeldaVex
       return locker.GetFloat(key, def);
     }
 
-    internal static int Int(ZDO z, int key, int def)
+    internal static int Int(ZDO z, int key, int def = 0)
     {
       if (z == null)
       {
@@ -611,7 +611,7 @@ namespace WeldaVex
       return locker.GetInt(key, def);
     }
 
-    internal static long Long(ZDO z, int key, long def)
+    internal static long Long(ZDO z, int key, long def = 0L)
     {
       if (z == null)
       {

@@ -106,13 +106,13 @@ namespace WeldaVex {
         return k!=null && k.FadeDays>0;
       }
 
-    internal static void Tell(NpcActor a, string kind, long player, string what) {
+    internal static void Tell(NpcActor a, string kind, long player, string what = "") {
       // The kind must be letters, digits or '_' only. It is sent as a space-separated word and
       // stored as a comma-separated field.
       if (a==null || !GoodKind(kind)) return;
       a.Act("remember "+kind+" "+player.ToString(CultureInfo.InvariantCulture)+(string.IsNullOrEmpty(what)?"":(" "+Clean(what))));
     }
-    internal static void Remember(NpcActor a, string kind, long player, string what) {
+    internal static void Remember(NpcActor a, string kind, long player = 0L, string what = "") {
       // Only the owner writes. Tell instead routes through a.Act, so the command reaches whoever
       // owns the actor and ends up in Act and then Remember.
       if (a==null || !a.Owned || !GoodKind(kind)) return;

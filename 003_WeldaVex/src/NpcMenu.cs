@@ -186,7 +186,7 @@ internal sealed class NpcMenu : MonoBehaviour
 
 	// Done where the dwarf is owned: here if that is this machine, otherwise
 	// sent to the owner, who answers with what is to be said.
-	internal static string OnOwner(NpcActor a, string deed, Vector3 at, string arg)
+	internal static string OnOwner(NpcActor a, string deed, Vector3 at, string arg = null)
 	{
 		Player me = Player.m_localPlayer;
 		Deed d;

@@ -227,14 +227,14 @@ internal static partial class NpcPhrases {
     /// <summary>The caller's written fallback — used when no composed line
     /// comes out.</summary>
     internal static void SayOr(NpcActor a, string theme, string written,
-        Dictionary<string, string> extra = null, NpcActor.Voice how = NpcActor.Voice.Event) {
+        Dictionary<string, string> extra = null, NpcActor.Voice voice = NpcActor.Voice.Event) {
         if (a == null || !NpcVoice.Free(a)) return;
         // Unasked remarks wait until the floor around the speaker is free.
-        if (how == NpcActor.Voice.Unasked && !NpcActor.FloorFree(a.transform.position, a)) return;
+        if (voice == NpcActor.Voice.Unasked && !NpcActor.FloorFree(a.transform.position, a)) return;
         string words = Compose(a, theme, Player.GetClosestPlayer(a.transform.position, 20f), extra);
         // An own-words speaker with nothing of its own stays silent.
         if (string.IsNullOrEmpty(words) && NpcVoice.OwnWordsOnly(a)) return;
-        a.Say(!string.IsNullOrEmpty(words) ? words : written, null, how);
+        a.Say(!string.IsNullOrEmpty(words) ? words : written, null, voice);
     }
 
     // Inline: «it's {@listen_proposal}!» — a line with holes for phrases:

@@ -572,7 +572,7 @@ namespace WeldaVex
                 // NpcLocker is asked even when z is null; the state column then prints "—".
                 long until = NpcLocker.Long(z, KHeldUntil, 0L);
                 b.Append("\n  ").Append(r._a.Id).Append(": ").Append(z != null ? z.GetString(KState, "—") : "—")
-                 .Append(until > NpcRescue.Now ? " (сюжет тримає ще " + Mathf.RoundToInt(until - NpcRescue.Now) + " с)" : "")
+                 .Append(until > NpcRescue.Now ? " (сюжет тримає ще " + Mathf.RoundToInt((float)(until - NpcRescue.Now)) + " с)" : "")
                  .Append(r._bird != null ? ", " + r._bird.Describe() : ", не видно тут");
             }
             return b.ToString();

@@ -1394,6 +1394,18 @@ namespace WeldaVex
             return list;
         }
 
+        /// <summary>Things of a kind the base does not keep in its snapshot: looked up in its
+        /// bounds each time they are asked for.</summary>
+        private static List<Component> Looked<T>(NpcBase b) where T : Component
+        {
+            long t = NpcPerf.Now();
+            var found = new List<Component>();
+            foreach (T c in UnityEngine.Object.FindObjectsByType<T>(FindObjectsSortMode.None))
+                if (c != null && b.Holds(c.transform.position)) found.Add(c);
+            NpcPerf.Add(PerfLook, t);
+            return found;
+        }
+
         /// <summary>One piece of work: where, what to bring, what to do there and what
         /// to gather afterwards.</summary>
         internal sealed class Errand

@@ -78,7 +78,7 @@ namespace WeldaVex
             if (!Enabled || p == null || p != Player.m_localPlayer || p.IsDead()) return false;
             ItemDrop.ItemData ring = Trust.Worn(false);
             return ring != null && Trust.Active(ring) && !Trust.Away(ring) && !Trust.Stranger(ring, p)
-                && Trust.SettledLevel(ring) >= UnlockLevel && Shoulder.Arrived(p);
+                && Trust.SettledLevel(ring) >= UnlockLevel && Shoulder.Arrived(p, false);
         }
 
         internal static void Tick(Player p)

@@ -466,7 +466,7 @@ internal static class Orders
 		if (order == 3)
 		{
 			num2 = Strike.RangeOf(RavenSeat.On(p, munin));
-			ZDO zDO = NetFlag.Zdo(p, own: true);
+			ZDO zDO = NetFlag.Zdo(p, true);
 			if (zDO != null)
 			{
 				zDO.Set(munin ? "RavenWatch_OrdDM" : "RavenWatch_OrdDH", num2);
@@ -928,7 +928,7 @@ internal static class Orders
 	/// </summary>
 	internal static float ScoutReach(Player p, bool munin)
 	{
-		ZDO zDO = NetFlag.Zdo(p, own: false);
+		ZDO zDO = NetFlag.Zdo(p, false);
 		if (zDO == null)
 		{
 			return Strike.Range;

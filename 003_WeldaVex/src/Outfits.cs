@@ -571,7 +571,7 @@ namespace WeldaVex
 
             foreach (RavenGear.Item g in gear)
             {
-                Entry e = new Entry { Prefab = g.Key, NameSrc = g.NameSrc,
+                Entry e = new Entry { Prefab = g.Key, NameSrc = g.Name,
                                       Slot = SlotOfGear(g.Slot), Gear = g };
                 _catalog.Add(e);
                 ByPrefab[e.Prefab] = e;
@@ -731,6 +731,15 @@ namespace WeldaVex
             foreach (ItemDrop.ItemData it in p.GetInventory().GetAllItems())
                 if (it.m_dropPrefab != null && it.m_dropPrefab.name == prefab) count += it.m_stack;
             return count;
+        }
+
+        // A thing is yours while it lies in your bag or hangs on one of your worn ravens.
+        internal static bool Owned(Player p, Entry e)
+        {
+            if (CountInBag(p, e) > 0) return true;
+            foreach (bool m in new[] { false, true })
+                if (Trust.Worn(m) != null && Worn(Trust.Worn(m), e.Slot) == e.Prefab) return true;
+            return false;
         }
 
         // Why a Workshop piece can not go on the raven now, or null.

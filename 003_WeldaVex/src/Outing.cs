@@ -198,7 +198,7 @@ namespace WeldaVex
             if (!munin && Shoulder.HuginAway) return false;
             var pin = m.GetComponent<ShoulderPin>();
             var life = m.GetComponent<ShoulderLife>();
-            if (pin == null || !pin.enabled || AnimDirector.Of(m) != AnimDirector.FromNone
+            if (pin == null || !pin.enabled || AnimDirector.Of(m) != RavenAct.Sit
                     || life == null) return false;
             return life.Level > 0 && !life.Sleepy && !Satiety.StuffedWorn(munin)
                 && !Quirks.KeepsHome(p, munin);
@@ -283,7 +283,7 @@ namespace WeldaVex
 
         private static void Say(bool munin, string tag, bool news)
         {
-            var as_ = news ? Director.Voice.Report : Director.Voice.Command;
+            var as_ = news ? Director.Voice.Event : Director.Voice.Shoulder;
             // When the director forbids this voice the line is skipped and no speaking time is
             // booked.
             if (!Director.May(as_)) return;

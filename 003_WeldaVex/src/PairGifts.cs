@@ -19,7 +19,7 @@ namespace WeldaVex
         {
             if (p == null || !object.ReferenceEquals(p, Player.m_localPlayer)) return;
             if (!RavenSkills.Animations || OdinWings.Flying() || p.InAttack()) return;
-            BodyClips.Play(p, BodyClips.Layer.Actions, clip, 0.2f, UnityEngine.Random.Range(0.95f, 1.05f));
+            BodyClips.Play(p, PAnimate.Body, clip, 0.2f, UnityEngine.Random.Range(0.95f, 1.05f));
         }
 
         internal static void Tick()

@@ -430,8 +430,8 @@ namespace WeldaVex
             float fade = _headFade != null ? _headFade.alpha : 1f;
             // Munin is placed before Hugin; both follow the same anchor, differing only by the
             // side flag.
-            _munin.Follow(head, false, _onChest, fade);
-            _hugin.Follow(head, true, _onChest, fade);
+            _munin.Follow(head, false, fade);
+            _hugin.Follow(head, true, fade);
             _munin.Refresh(p);
             _hugin.Refresh(p);
         }

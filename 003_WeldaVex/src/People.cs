@@ -605,7 +605,7 @@ namespace WeldaVex
             if (r == null) return;
             ItemDrop.ItemData mine = RavenSeat.On(me, r.Munin);
             bool on = mine != null && Perches.OnSpot(mine);
-            if (!r.Done && r.To != null && on && r.Spot != null && r.Spot.Valid && r.Spot.Settled()) { r.Done = true; r.Until = Time.time + 2.5f; Hand(me, r.Munin, r.To); return; }
+            if (!r.Done && r.To != null && on && r.Spot != null && r.Spot.Valid && r.Spot.Settled(0)) { r.Done = true; r.Until = Time.time + 2.5f; Hand(me, r.Munin, r.To); return; }
             if (r.Done ? Time.time < r.Until : (Time.time - r.From < 15f && r.To != null && !r.To.IsDead())) return;
             _peck = null;
             if (mine != null && on) Perches.CallQuiet(me, mine, r.Munin);

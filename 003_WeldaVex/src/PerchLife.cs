@@ -902,7 +902,7 @@ namespace WeldaVex {
                 } else { yawS = 0f; pitchS = 0f; }
             } else { yawS = 0f; pitchS = 0f; }
             if (!_asleep) {
-                Vector2 se = _sac.Step(Saccade.FromAngles(yawS, pitchS), dt, Munin, Nerves, 1f);
+                Quaternion se = _sac.Step(Saccade.FromAngles(yawS, pitchS), dt, Munin, Nerves, 1f);
                 Saccade.ToAngles(se, out _yaw, out _pitch);
                 _yawMid = _yaw; _pitchMid = _pitch;
             } else {

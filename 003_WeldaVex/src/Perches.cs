@@ -788,7 +788,7 @@ namespace WeldaVex
             return IconPhotos.Auto(look);
         }
 
-        internal static GameObject Sitter(Transform parent, bool munin, float size, int layer, float[] pose, float[] stand)
+        internal static GameObject Sitter(Transform parent, bool munin, float size, int layer = -1, float[] pose = null, float[] stand = null)
         {
             Raven tpl = Shoulder.Template(munin);
             if (tpl == null || tpl.m_visual == null)
@@ -801,7 +801,7 @@ namespace WeldaVex
         }
 
         // Turns a raven body into a still sitter on a seat, of the template's size in the world.
-        internal static GameObject Seat(GameObject r, Transform parent, bool munin, float size, int layer, float[] pose, float[] stand)
+        internal static GameObject Seat(GameObject r, Transform parent, bool munin, float size, int layer = -1, float[] pose = null, float[] stand = null)
         {
             Raven tpl = Shoulder.Template(munin);
             if (r == null || tpl == null || tpl.m_visual == null)

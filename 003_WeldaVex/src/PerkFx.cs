@@ -139,7 +139,7 @@ namespace WeldaVex
 
         // --- the shared machinery ---
 
-        internal static bool Say(bool munin, string tag, float chance, float pauseMinutes,
+        internal static bool Say(bool munin, string tag, float chance, float pauseMinutes = 0f,
                                  params string[] values)
         {
             return SayAbout(munin, tag, chance, pauseMinutes, null, null, values);

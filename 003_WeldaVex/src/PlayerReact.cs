@@ -55,11 +55,11 @@ namespace WeldaVex
             if (Time.time < _wordAt || Fireside.Telling) return false;
             if (Random.value >= WordChance) return false;
             GameObject m = Shoulder.ModelOf(p, munin);
-            // A word is only offered when the raven's model is in Model mode and no reaction
+            // A word is only offered when the raven's model sits on the shoulder and no reaction
             // already holds the body.
-            if (m == null || AnimDirector.Of(m) != AnimDirector.Mode.Model) return false;
+            if (m == null || AnimDirector.Of(m) != RavenAct.Sit) return false;
             BodyAnimator a = BodyAnimator.For(p);
-            if (a == null || a.Playing(BodyAnimator.Role.React)) return false;
+            if (a == null || a.Playing(PAnimate.Body)) return false;
             string clip = Random.value < 0.5f ? "react_palm_" : "react_wave_";
             if (!Gestures.Play(p, munin, clip, Gestures.Pri.Answer, true, false)) return false;
             // The cooldown starts only when a gesture really played, so a failed roll or a refusal
@@ -96,15 +96,15 @@ namespace WeldaVex
             foreach (bool munin in new[] { false, true })
             {
                 if (!Shoulder.Arrived(p, munin)) continue;
-                if (Orders.Of(p, munin) != Orders.Hold) continue;
+                if (Orders.Of(p, munin) != Orders.None) continue;
                 if (p.IsAttached() || p.IsRiding() || p.InWater() || Outing.Indoors())
                     continue;
                 // While Beast is on, the raven flagged munin stays out of the circle.
                 if (Beast.On() && munin) continue;
-                Orders.FlyWith(p, munin, BossCircle + 5f, Orders.Circling);
+                Orders.FlyWith(p, munin, BossCircle + 5f, Orders.Circle);
                 // FlyWith may refuse the order; only a raven actually circling caws and counts
                 // toward the later landing.
-                if (Orders.Of(p, munin) != Orders.Circling) continue;
+                if (Orders.Of(p, munin) != Orders.Circle) continue;
                 ScreamFx.CawAll(p, munin, munin ? 0.85f : 1.3f, 0.7f);
                 any = true;
             }
@@ -119,9 +119,9 @@ namespace WeldaVex
                     // A circle is ended only if it is still the one started here and has at most 6
                     // s left; the order was given BossCircle + 5 s, so a newer, longer Circling
                     // order is left to run.
-                    if (Orders.Of(p, munin) == Orders.Circling
+                    if (Orders.Of(p, munin) == Orders.Circle
                         && Orders.TimeLeft(munin) <= 6f)
-                        Orders.FlyWithEnd(p, munin, Orders.Circling);
+                        Orders.FlyWithEnd(p, munin, Orders.Circle);
                 }
             }
         }

@@ -62,7 +62,7 @@ internal static class WorldNotice
   {
     // Once an instance reaches Say it is already in Seen, so an early return here or at the
     // Director gate means it is never announced.
-    bool mine = Shoulder.ModelOf(p) != null, theirs = Shoulder.ModelOf(p, true) != null;
+    bool mine = Shoulder.ModelOf(p, false) != null, theirs = Shoulder.ModelOf(p, true) != null;
     if (!mine && !theirs) return;
     // With both birds present, the side is a coin toss only when either is set; otherwise left
     // stays false. With one bird, left is true exactly when only the ModelOf(p, true) bird exists.

@@ -70,7 +70,7 @@ internal static class WorldReact
 
   private static void Say(Player p, string tag)
   {
-    bool mine = Shoulder.ModelOf(p) != null, theirs = Shoulder.ModelOf(p, true) != null;
+    bool mine = Shoulder.ModelOf(p, false) != null, theirs = Shoulder.ModelOf(p, true) != null;
     if ((!mine && !theirs) || !Director.May(Director.Voice.Shoulder)) return;
     bool left = mine && theirs ? UnityEngine.Random.value < 0.5f : theirs;
     string s = Satiety.Say(p, left, tag);

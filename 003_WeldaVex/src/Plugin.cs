@@ -227,6 +227,7 @@ public class Plugin : BaseUnityPlugin
             catch (Exception e) { Logger.LogError($"Phrase files ({Lang.PhraseLanguage}): {e.Message}"); }
         };
         RavenVoice.Init(this);
+        Commands.AddToTerminal();
         Harmony harmony = new(Guid);
         // Each class is patched separately, so one failed patch (a game update) does not disable
         // the others.

@@ -135,16 +135,16 @@ namespace WeldaVex
             if (parent.GetComponent<HorizontalLayoutGroup>() != null) le.flexibleWidth = 1f;
             else le.flexibleHeight = 1f;
         }
-        static void Fixed(GameObject g, float w, float h)
+        static void Fixed(GameObject g, float w = -1f, float height = -1f)
         {
             LayoutElement le = g.GetComponent<LayoutElement>();
             if (le == null) le = g.AddComponent<LayoutElement>();
             // A negative size leaves that axis unconstrained.
             if (w >= 0) { le.minWidth = le.preferredWidth = w; le.flexibleWidth = 0f; }
-            if (h >= 0) { le.minHeight = le.preferredHeight = h; le.flexibleHeight = 0f; }
+            if (height >= 0) { le.minHeight = le.preferredHeight = height; le.flexibleHeight = 0f; }
         }
 
-        static void Stretch(RectTransform r, Vector2 min, Vector2 max, Vector2 offMin, Vector2 offMax)
+        static void Stretch(RectTransform r, Vector2 min, Vector2 max, Vector2 offMin = default, Vector2 offMax = default)
         {
             r.anchorMin = min; r.anchorMax = max;
             r.offsetMin = offMin; r.offsetMax = offMax;

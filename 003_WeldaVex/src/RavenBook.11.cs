@@ -79,7 +79,7 @@ namespace WeldaVex
             img.type = Image.Type.Sliced;
             img.color = C("#ecdfbc");
             img.raycastTarget = false;
-            var sh = pl.gameObject.AddComponent<Shadow>();
+            var sh = pl.gameObject.AddComponent<UnityEngine.UI.Shadow>();
             sh.effectColor = new Color(0f, 0f, 0f, 0.45f);
             sh.effectDistance = new Vector2(0f, -4f);
             HBox(pl, BoardDown, TextAnchor.MiddleLeft, 18, 18, 8, 9);
@@ -113,7 +113,7 @@ namespace WeldaVex
             im.type = Image.Type.Tiled;
             im.color = BPaper;
             im.raycastTarget = false;
-            var sh = p.gameObject.AddComponent<Shadow>();
+            var sh = p.gameObject.AddComponent<UnityEngine.UI.Shadow>();
             sh.effectColor = new Color(0f, 0f, 0f, 0.5f);
             sh.effectDistance = new Vector2(0f, -6f);
             VBox(p, 7f, TextAnchor.UpperLeft, 18, 18, 20, 14);

@@ -194,7 +194,7 @@ namespace WeldaVex
       shield.anchoredPosition = new Vector2(-6f, -14f);
       var shieldImg = shield.gameObject.AddComponent<Image>();
       shieldImg.sprite = BookArt.SheetShield; shieldImg.raycastTarget = false;
-      Shadow dshadow = shield.gameObject.AddComponent<Shadow>();
+      UnityEngine.UI.Shadow dshadow = shield.gameObject.AddComponent<UnityEngine.UI.Shadow>();
       dshadow.effectColor = new Color(0f, 0f, 0f, 0.45f);
       dshadow.effectDistance = new Vector2(0f, -4f);
       TMP_Text rune = T(shield, "\u16cb", 15f, C("#2a1a0c"), F.Rune, TextAlignmentOptions.Center);

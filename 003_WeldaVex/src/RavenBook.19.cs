@@ -154,7 +154,7 @@ internal static partial class RavenBook
         Hover(end.gameObject, new Graphic[] { shown, arrow }, SSaid, back);
     }
 
-    private static void SheetHook(GameObject g, string tipHead, string tip, Action click, Graphic[] targets, Color normal, Image fill, Image lit = null, Color litColor = default)
+    private static void SheetHook(GameObject g, string tipHead, string tip, Action click, Graphic[] targets, Color normal, Image fill = null, Image lit = null, Color litColor = default)
     {
         // A row with neither a tip nor a click gets no hover or pointer handling at all.
         if (string.IsNullOrEmpty(tip) && click == null)
@@ -210,7 +210,7 @@ internal static partial class RavenBook
         // The tip box and its parts are not raycast targets, so a tip under the pointer never
         // takes the hover from the row below it.
         r.raycastTarget = false;
-        var s = _sheetTip.gameObject.AddComponent<Shadow>();
+        var s = _sheetTip.gameObject.AddComponent<UnityEngine.UI.Shadow>();
         s.effectColor = new Color(0f, 0f, 0f, 0.45f);
         s.effectDistance = new Vector2(2f, -4f);
         Outline(_sheetTip, BookArt.FrameFine(3f, 1f, false), TStoryEdge);
@@ -312,9 +312,9 @@ internal static partial class RavenBook
         Image a = r.GetComponent<Image>();
         // A Shadow is added only if there is none yet, so calling this again on the same plate
         // does not stack them.
-        if (a != null && a.GetComponent<Shadow>() == null)
+        if (a != null && a.GetComponent<UnityEngine.UI.Shadow>() == null)
         {
-            Shadow s = a.gameObject.AddComponent<Shadow>();
+            UnityEngine.UI.Shadow s = a.gameObject.AddComponent<UnityEngine.UI.Shadow>();
             s.effectColor = new Color(0f, 0f, 0f, 0.45f);
             s.effectDistance = new Vector2(2f, -4f);
         }

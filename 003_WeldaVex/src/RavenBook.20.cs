@@ -166,7 +166,7 @@ namespace WeldaVex
             pit.GetComponent<Image>().color = C("#141922"); pit.GetComponent<Image>().raycastTarget = false;
             Img(pit, "Rim", BookArt.Ring(0.05f), ink);
             var pic = BookArt.Portrait(l.Munin);
-            if (pic) { var face = Img(pit, "Face", pic); face.preserveAspect = true;
+            if (pic) { var face = Img(pit, "Face", pic, Color.white); face.preserveAspect = true;
                 // The face is inset 7 on each side, so it sits inside the ring at the disc's edge.
                 Stretch(face.rectTransform, Vector2.zero, Vector2.one, new Vector2(7,7), new Vector2(-7,-7)); }
             return word;
@@ -261,7 +261,7 @@ namespace WeldaVex
             var box = alert.gameObject.AddComponent<Image>();
             box.sprite = BookArt.RoundFine(5f); box.type = Image.Type.Sliced;
             box.color = TBlock; box.raycastTarget = false;
-            var lift = alert.gameObject.AddComponent<Shadow>();
+            var lift = alert.gameObject.AddComponent<UnityEngine.UI.Shadow>();
             lift.effectColor = new Color(0f, 0f, 0f, 0.45f); lift.effectDistance = new Vector2(0f, -5f); // lifted off the scene
             VBox(alert, 8f, TextAnchor.UpperCenter, 24, 24, 16, 20);
             alert.gameObject.AddComponent<ContentSizeFitter>().verticalFit = ContentSizeFitter.FitMode.PreferredSize;

@@ -654,7 +654,7 @@ namespace WeldaVex
             /// </summary>
             internal static SheetRow Line(string t, bool up, string far)
             {
-                return new SheetRow { Kind = up ? SheetKind.Up : SheetKind.Down, Text = t, Far = far };
+                return new SheetRow { Kind = up ? SheetKind.Plus : SheetKind.Minus, Text = t, Far = far };
             }
             internal static SheetRow Mind(string t)
             {

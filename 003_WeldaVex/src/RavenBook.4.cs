@@ -54,7 +54,7 @@ namespace WeldaVex
                 nr.anchoredPosition = new Vector2(x + AlertCorner, ink - ndescent);
                 x += AlertCorner + nr.sizeDelta.x;
                 Nicks.Nick n = nick;
-                Tip(nt.gameObject, () => NickTip(n));
+                Tip(nt.gameObject, () => NickTip(n, true, false, m, Trust.Worn(m)));
             }
             Fixed(line.gameObject, x, frame.sizeDelta.y);
         }
@@ -321,7 +321,7 @@ namespace WeldaVex
                     RectTransform mk = Rect("Notch", row);
                     Fixed(mk.gameObject, 3f, 14f);
                     Image img = mk.gameObject.AddComponent<Image>();
-                    img.sprite = BookArt.RoundFine();
+                    img.sprite = BookArt.RoundFine(1.5f);
                     img.type = Image.Type.Sliced;
                     img.color = d < dots ? leaf : A(Brown, 0.2f);
                     img.raycastTarget = false;

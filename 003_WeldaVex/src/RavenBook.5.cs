@@ -372,8 +372,8 @@ internal static partial class RavenBook
             RectTransform[] anchor = { null };
             if (hunger && enabled) click = () => FeedPicker(anchor[0], m); // the picker floats at the seal
             // A real button, dimmed when it can't act.
-            anchor[0] = SealButton(next, btn, seal, rowHeight: RowNext, px: 15f,
-                onClick: click, action: enabled && click != null, litness: enabled ? 1f : 0.6f);
+            anchor[0] = SealButton(next, btn, seal, size: RowNext, font: 15f,
+                click: click, enabled: enabled && click != null, alpha: enabled ? 1f : 0.6f);
             if (why == null && click != null)
                 why = ready ? Lang.T("Провести обряд зараз: ворон з'їсть трофеї й полетить до Одіна.")
                     : Lang.T("Відкрити вкладку «Розвиток».");

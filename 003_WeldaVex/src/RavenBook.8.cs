@@ -21,7 +21,7 @@ namespace WeldaVex
                 chosen ? 2f : 1f);
             // Deed-rank and higher names, and the chosen name, are bold; lower kinds are italic.
             var nick = T(cell, n.Name, 16f, chosen ? NickLight : c,
-                (int) n.K >= (int) Nicks.Kind.Deed || chosen ? F.Bold : F.Italic,
+                (int) n.K >= (int) Nicks.Kind.Deed || chosen ? F.Head : F.Italic,
                 TextAlignmentOptions.Center);
             Stretch(nick.rectTransform, Vector2.zero, Vector2.one,
                 new Vector2(6f, 2f), new Vector2(-6f, -2f));

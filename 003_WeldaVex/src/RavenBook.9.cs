@@ -359,7 +359,7 @@ namespace WeldaVex
             edge.gameObject.AddComponent<LayoutElement>().ignoreLayout = true;
         }
 
-        static void Torn(RectTransform r, Color fill, Color line, float width)
+        static void Torn(RectTransform r, Color fill, Color line, float width = 1f)
         {
             var img = r.gameObject.GetComponent<Image>();
             if (img == null) img = r.gameObject.AddComponent<Image>();
@@ -452,7 +452,7 @@ namespace WeldaVex
             return seal;
         }
 
-        static RectTransform OutlineButton(Transform parent, string caption, Action click, bool enabled)
+        static RectTransform OutlineButton(Transform parent, string caption, Action click, bool enabled = true)
         {
             var r = Rect("Button", parent);
             HBox(r, 0f, TextAnchor.MiddleCenter, 16, 16, 5, 6);

@@ -25,7 +25,7 @@ internal static partial class RavenBook
         paperImg.type = Image.Type.Tiled;
         paperImg.color = TScrap;
         paperImg.raycastTarget = false;
-        Shadow drop = scrap.gameObject.AddComponent<Shadow>();
+        UnityEngine.UI.Shadow drop = scrap.gameObject.AddComponent<UnityEngine.UI.Shadow>();
         drop.effectColor = new Color(BoardEaseFor, SheetFade, 0.04f, 0.35f);
         drop.effectDistance = new Vector2(3f, -5f);
         VBox(scrap, 4f, TextAnchor.UpperLeft, 20, 20, 18, 14);
@@ -579,7 +579,7 @@ internal static partial class RavenBook
         Outline edge = box.gameObject.AddComponent<Outline>();
         edge.effectColor = new Color(0.43137255f, 0.27450982f, 0.11764706f, 0.35f);
         edge.effectDistance = new Vector2(1f, -1f);
-        Shadow drop = box.gameObject.AddComponent<Shadow>();
+        UnityEngine.UI.Shadow drop = box.gameObject.AddComponent<UnityEngine.UI.Shadow>();
         drop.effectColor = new Color(0.27450982f, 0.15686275f, 0.05882353f, 0.22f);
         drop.effectDistance = new Vector2(0f, -2f);
         VBox(box, 2f, TextAnchor.UpperLeft, 13, 13, 8, 9);

@@ -13,8 +13,16 @@ namespace WeldaVex
 {
     internal static partial class RavenBook
     {
+        private sealed class vo
+        {
+            public RectTransform at;
+            public string gift;
+        }
+
         private sealed partial class vr
         {
+            public RavenBook.vo hdq;
+            public bool w;
             public void AskGold()
             {
                 RavenBook.GoldAsk(hdq.at, w, null, false);

@@ -655,6 +655,15 @@ namespace WeldaVex
         }
 
         /// <summary>Reconcile the shoulders with the bag.</summary>
+        /// <summary>Puts the worn mark back on this player's seated ravens, after the
+        /// inventory screen changed its selection.</summary>
+        internal static void Remark(Player p)
+        {
+            if (p == null) return;
+            foreach (KeyValuePair<ItemDrop.ItemData, Player> kv in Seated)
+                if (kv.Value == p && (Shelf.Contains(kv.Key) || p.GetInventory().ContainsItem(kv.Key))) kv.Key.m_equipped = true;
+        }
+
         internal static void Tick(Player p)
         {
             if (p == null)
@@ -865,7 +874,7 @@ namespace WeldaVex
 
         /// <summary>--- A raven taken from a grave goes straight onto its
         /// shoulder, past the bag ---</summary>
-        internal static bool FromGrave(Player p, Inventory grave, ItemDrop.ItemData item)
+        internal static bool FromGrave(Player p, Inventory grave, ItemDrop.ItemData item, bool wanted = false)
         {
             bool munin;
             if (p == null || p != Player.m_localPlayer || p.IsDead() || grave == null ||
@@ -882,8 +891,9 @@ namespace WeldaVex
             bool mine = item.m_customData != null && item.m_customData.TryGetValue(ReseatKey, out me) &&
                 me == p.GetPlayerID().ToString();
             // Someone else's raven, or an unmarked one, goes this way only when the bag has no
-            // free slot; otherwise the game's usual move into the bag is left to do it.
-            if (!mine && p.GetInventory().HaveEmptySlot())
+            // free slot (or when dragged there on purpose); otherwise the game's usual move into
+            // the bag is left to do it.
+            if (!mine && !wanted && p.GetInventory().HaveEmptySlot())
             {
                 return false;
             }

@@ -1475,7 +1475,7 @@ namespace WeldaVex
             }
 
             string note;
-            List<Character> targets = Strike.Targets(p, munin, Strike.RangeOf(item), out note, item);
+            List<Character> targets = Strike.Targets(p, munin, Strike.RangeOf(item), out note);
             string timid = Quirks.TimidRefuses(p, munin, targets);
             if (timid != null)
             {

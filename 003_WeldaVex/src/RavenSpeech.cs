@@ -305,6 +305,32 @@ namespace WeldaVex
             return _arrow;
         }
 
+        private static bool _talmeVikFontsLooked;
+        private static FieldInfo _talmeVikRegular;
+        private static FieldInfo _talmeVikBold;
+
+        // TalmeVik UI's own font when that mod is there (bold falls back to regular); looked up
+        // once by reflection, null without it.
+        private static TMP_FontAsset TalmeVikFont(bool bold)
+        {
+            if (!_talmeVikFontsLooked)
+            {
+                _talmeVikFontsLooked = true;
+                Type fonts = AccessTools.TypeByName("VeltatiaLUI.Theme.Fonts");
+                if (fonts != null) { _talmeVikRegular = AccessTools.Field(fonts, "Regular"); _talmeVikBold = AccessTools.Field(fonts, "Bold"); }
+            }
+            FieldInfo f = bold ? (_talmeVikBold ?? _talmeVikRegular) : _talmeVikRegular;
+            if (f == null || f.FieldType != typeof(TMP_FontAsset)) return null;
+            try { return f.GetValue(null) as TMP_FontAsset; }
+            catch { return null; }
+        }
+
+        internal static TMP_FontAsset Font(bool bold)
+        {
+            TMP_FontAsset s = TalmeVikFont(bold);
+            return s != null ? s : Font();
+        }
+
         // Внутрішній шрифт гри.
         internal static TMP_FontAsset Font()
         {

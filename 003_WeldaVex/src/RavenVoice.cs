@@ -367,7 +367,7 @@ namespace WeldaVex
             return BigMunin < VoiceCount ? BigMunin : -1;
         }
 
-        internal static int VoiceOf(Player owner, bool munin, GameObject talker)
+        internal static int VoiceOf(Player owner, bool munin, GameObject talker = null)
         {
             int code = CodeOf(owner, munin, talker);
             Norov.Character named = owner != null ? Norov.OnPlayer(owner, munin) : null;

@@ -81,7 +81,7 @@ namespace WeldaVex
     /// <summary>Flags on a character's ZDO: written only by its owner, read by everyone</summary>
     internal static class NetFlag
     {
-        internal static ZDO Zdo(Character c, bool mine)
+        internal static ZDO Zdo(Character c, bool mine = false)
         {
             ZNetView nview = c != null ? c.GetComponent<ZNetView>() : null;
             // With mine set, only the owner gets the ZDO, so other clients' writes are skipped.

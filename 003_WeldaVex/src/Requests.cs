@@ -1058,7 +1058,7 @@ namespace WeldaVex
             if (type == Ev.Ride) { string rd; if (!p.m_customData.TryGetValue(RodeKey, out rd) || rd != World) p.m_customData[RodeKey] = World; return; }
             // Only arguments with '_' are taken as foe tokens, such as "enemy_boar".
             if (string.IsNullOrEmpty(arg) || arg.IndexOf('_') < 0) return;
-            if (type == Ev.Damage && value == 1 || type == Ev.NearDeath)
+            if (type == Ev.Death && value == 1 || type == Ev.NearDeath)
                 p.m_customData[FoeKey] = arg + "|" + Day + "|" + World;
         }
 

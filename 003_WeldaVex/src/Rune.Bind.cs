@@ -146,9 +146,9 @@ namespace WeldaVex
                 else p.How.Add(act);
                 if (part.El != Element.None) count[(int)part.El]++;
             }
-            // Both effects and triggers give Wheel, and effects alone give Button. Anything else
+            // Both effects and triggers give Auto, and effects alone give Button. Anything else
             // is Motion, which for a valid bind means triggers only.
-            p.Mode = p.What.Count > 0 && p.When.Count > 0 ? BindMode.Wheel : p.What.Count > 0 ? BindMode.Button : BindMode.Motion;
+            p.Mode = p.What.Count > 0 && p.When.Count > 0 ? BindMode.Auto : p.What.Count > 0 ? BindMode.Button : BindMode.Motion;
             // In Button mode the first Baldr part becomes the active ability. Its entry is What[0]
             // because What is filled in part order, so removing index 0 drops exactly that part.
             if (p.Mode == BindMode.Button)
@@ -250,7 +250,7 @@ namespace WeldaVex
             foreach (var w in What) whats.Add(WhatWords(w, 1f));
             var whens = new List<string>();
             foreach (var w in When) { string n; whens.Add(WhenWords.TryGetValue(w, out n) ? Lang.T(n) : w); }
-            if (Mode == BindMode.Wheel) s.Append(Lang.F("<b>Коли</b> {0} — {1}.", string.Join(Lang.T(" або "), whens.ToArray()), string.Join("; ", whats.ToArray())));
+            if (Mode == BindMode.Auto) s.Append(Lang.F("<b>Коли</b> {0} — {1}.", string.Join(Lang.T(" або "), whens.ToArray()), string.Join("; ", whats.ToArray())));
             else if (Mode == BindMode.Button)
             {
                 s.Append(Lang.F("<b>Кнопка в колі дарів (Q) — {0}:</b> {1}.", ActiveTitle(), ActiveWords(Active, 1f)));

@@ -19,6 +19,7 @@ namespace WeldaVex
             public readonly List<string> New = new List<string>();           // ще не бачені
             public string Bind = "";                                         // створений в'яз
             public readonly List<string> BindRunes = new List<string>();     // руни в'язу
+            public readonly List<string> Binds = new List<string>();         // знайдені в'язі
             public readonly Dictionary<string, int> Stars = new Dictionary<string, int>(); // зірки руни
             public readonly Dictionary<string, string> On = new Dictionary<string, string>(); // руна → ворон
             public readonly List<KeyValuePair<string, string>> Other = new List<KeyValuePair<string, string>>();
@@ -56,10 +57,12 @@ namespace WeldaVex
                     string k = part.Substring(0, eq), v = part.Substring(eq + 1);
                     switch (k)
                     {
-                        // "v" and "b" are read and discarded; Code always writes the current
-                        // Format.
+                        // "v" is read and discarded; Code always writes the current Format.
                         case "v": break;
-                        case "b": break;
+                        case "b":
+                            foreach (string id in v.Split(','))
+                                if (id.Length > 0 && !d.Binds.Contains(id)) d.Binds.Add(id);
+                            break;
                         case "n": d.Notches = Int(v); break;
                         case "g": d.Gold = Int(v); break;
                         case "gt": d.GoldEver = Int(v); break;
@@ -128,6 +131,7 @@ namespace WeldaVex
                 // The bind runes are written only together with a non-empty bind, which matches
                 // InBind ignoring BindRunes when Bind is empty.
                 if (Bind.Length > 0) sb.Append(";x=").Append(Bind).Append(";xr=").Append(string.Join(",", BindRunes.ToArray()));
+                if (Binds.Count > 0) sb.Append(";b=").Append(string.Join(",", Binds.ToArray()));
                 if (Gold > 0) sb.Append(";g=").Append(Gold);
                 if (GoldEver > 0) sb.Append(";gt=").Append(GoldEver);
                 bool first = true;
@@ -215,6 +219,19 @@ namespace WeldaVex
 
         // <summary>Журнал гравця: розібраний кеш, доки запис у customData
         //          той самий; змінюється через Save.</summary>
+        internal static bool KnowsBind(Player p, string id)
+        {
+            return Of(p).Binds.Contains(id);
+        }
+
+        internal static void AddBind(Player p, string id)
+        {
+            Data d = Of(p);
+            if (d.Binds.Contains(id)) return;
+            d.Binds.Add(id);
+            Save(p, d);
+        }
+
         internal static Data Of(Player p)
         {
             string raw;

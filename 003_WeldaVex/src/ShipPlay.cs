@@ -109,8 +109,8 @@ namespace WeldaVex
                 && Trust.Active(item)
                 && !Trust.Stranger(item, p)
                 && !Trust.Away(item)
-                && Satiety.Zone(Satiety.Value(item)) > (int)Mood.Nag
-                && Orders.Of(p, munin) == Orders.OnShip
+                && Satiety.Zone(Satiety.Value(item)) > Satiety.Hungry
+                && Orders.Of(p, munin) == Orders.Ship
                 && Outing.ReadyRaven(p, munin);
         }
 
@@ -357,7 +357,7 @@ namespace WeldaVex
         private static void Say(Player p, bool munin, string[] from)
         {
             // A bird speaks only while it is on the shoulder or in a ship play.
-            if (p == null || (!Shoulder.Present(p, munin) && Orders.Of(p, munin) != Orders.ShipPlay)) return;
+            if (p == null || (!Shoulder.Present(p, munin) && Orders.Of(p, munin) != Orders.Ship)) return;
             if (RavenSkills.Hushed(p)) return;
             RavenSkills.SayFromShoulder(p, munin, Lang.T(from[Random.Range(0, from.Length)]));
         }
@@ -420,7 +420,7 @@ namespace WeldaVex
     /// </summary>
     internal sealed class ShipPlan : FlightPlan
     {
-        internal override string Name { get { return Orders.Plans[Orders.ShipPlay]; } }
+        internal override string Name { get { return Orders.Plans[Orders.Ship]; } }
 
         /// <summary>How fast the figures move along, in metres a second.</summary>
         internal static float Pace = 6.5f;

@@ -480,7 +480,7 @@ namespace WeldaVex
             if (g == null || !g.activeInHierarchy) return false;
             ShoulderPin pin = g.GetComponent<ShoulderPin>();
             if (pin == null || !pin.enabled || pin.InAir || pin.Landing) return false;
-            if (AnimDirector.Of(g) != RavenAct.Stand) return false;
+            if (AnimDirector.Of(g) != RavenAct.Sit) return false;
             return Time.time - pin.CalmSince >= seconds;
         }
 
@@ -511,7 +511,7 @@ namespace WeldaVex
 
             RavenAct act = AnimDirector.Of(g);
             if (act == RavenAct.Arrive) return Lang.T("летить до тебе");
-            if (act != RavenAct.Stand && act != RavenAct.Land && act != RavenAct.Hover)
+            if (act != RavenAct.Sit && act != RavenAct.Land && act != RavenAct.Hover)
                 return Lang.T("у польоті");
 
             return null;
@@ -528,7 +528,7 @@ namespace WeldaVex
             if (pin == null || !pin.enabled) return false;
 
             RavenAct act = AnimDirector.Of(g);
-            return act == RavenAct.Stand || act == RavenAct.Land || act == RavenAct.Hover;
+            return act == RavenAct.Sit || act == RavenAct.Land || act == RavenAct.Hover;
         }
 
         // Why a bird cannot be dressed right now, or null when he is on the shoulder: say so,

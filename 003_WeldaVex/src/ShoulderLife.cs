@@ -2514,7 +2514,7 @@ namespace WeldaVex
         float ISitBird.BirdClipLength(int clip) { return ClipLength(clip); }
         void ISitBird.BirdPlay(SitRun r, float age) { SitPlay(r, age); }
         bool ISitBird.BirdMayDo() { return AnimDirector.MayIdle(this, AnimDirector.Idle.Doing); }
-        void ISitBird.BirdDid(float seconds, bool reaction) { AnimDirector.DidIdle(this, reaction ? AnimDirector.Idle.Reaction : AnimDirector.Idle.Doing, seconds); }
+        void ISitBird.BirdDid(float seconds, bool reaction) { AnimDirector.DidIdle(this, reaction ? AnimDirector.Idle.React : AnimDirector.Idle.Doing, seconds); }
         // The local player's situation, as the sitting moods read it.
         void ISitBird.BirdMood(out bool alert, out bool drowsy)
         {

@@ -358,9 +358,9 @@ namespace WeldaVex
         /// </summary>
         internal override bool OnEvent(ErrandRun r, int i, Ev type, string arg, int value)
         {
-            // Only a Critted event breaks the siege, and only while one runs. The count is reset
+            // Only a death breaks the siege, and only while one runs. The count is reset
             // and the run saved.
-            if (type != Ev.Critted || !_on) { return false; }
+            if (type != Ev.Death || !_on) { return false; }
             Stop(Player.m_localPlayer, true);
             r.Count[i] = 0;
             Errands.Keep(Player.m_localPlayer, r);

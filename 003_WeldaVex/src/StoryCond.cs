@@ -421,6 +421,7 @@ namespace WeldaVex
 
         // Спершу вбудовані файли, потім з теки (source або стара тека,
         // якщо її дозволено); файл з теки заміняє вбудований з тією ж назвою.
+        internal static Dictionary<string, string> All(string kind) { return All(kind, null, false); }
         internal static Dictionary<string, string> All(string kind, string legacy, bool legacyOn)
         {
             Dictionary<string, string> all = new Dictionary<string, string>();
@@ -578,9 +579,9 @@ namespace WeldaVex
             if (Time.time >= _next)
             {
                 _next = Time.time + 0.25f;
-                ZDO z = _z = NetFlag.Zdo(_p, false);
-                _turns = z != null && z.GetBool(KTurns, false);
-                string kind = z != null ? z.GetString(KGait, "") : "";
+                ZDO zdo = _z = NetFlag.Zdo(_p, false);
+                _turns = zdo != null && zdo.GetBool(KTurns, false);
+                string kind = zdo != null ? zdo.GetString(KGait, "") : "";
                 if (kind.Length > 0) BodyGait.Look();
                 // The style is rebuilt when the word changes or BodyGait.Ver moves, so reloaded
                 // gait data takes effect without a change of word.
@@ -593,8 +594,8 @@ namespace WeldaVex
                 // Promote the animator as soon as either feature wants it.
                 bool want = _turns || _style != null;
                 // When nothing wants it, the animator is only looked up, never created.
-                BodyAnimator anim = want ? BodyAnimator.For(_p) : BodyAnimator.Of(_p);
-                if (anim != null) anim.EveryFrame(2, want);
+                BodyAnimator an = want ? BodyAnimator.For(_p) : BodyAnimator.Of(_p);
+                if (an != null) an.EveryFrame(2, want);
             }
             if (_style == null)
             {

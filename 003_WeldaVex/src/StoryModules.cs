@@ -16,7 +16,7 @@ internal static class StoryModules {
 	}
 
 	internal static void ServerTick() {
-		Server.Run();
+		Server.Run(null);
 	}
 
 	internal static void Conds() {

@@ -67,7 +67,7 @@ internal static class StoryOwn {
 			Check = st => st.W[1] == "hugin" || st.W[1] == "munin" ? st.W[2] == "sit" || st.W[2] == "back"
 				? st.W[2] == "sit" && st.W.Length < 4 ? "raven hugin|munin sit <місце> | back" : null : "raven hugin|munin sit <місце> | back" : "raven hugin|munin sit <місце> | back",
 			Begin = (p, st) => Perch(p, st.W[1] == "munin",
-				st.W[2] == "sit" ? st.W[3] : null, st.W.Length > 5 && st.W[4] == "side" ? Errands.F(st.W[5]) : 0f) });
+				st.W[2] == "sit" ? st.W[3] : null, st.W.Length > 5 && st.W[4] == "side" ? Errands.F(st.W[5], 0f) : 0f) });
 	}
 
 	/// takes the player's own raven off the shoulder and sits him at a place of
@@ -92,7 +92,7 @@ internal static class StoryOwn {
 			ItemDrop.ItemData none;
 			string problem = Perches.WhyNot(p, munin, out none);
 			if (problem == null) problem = SitHere.Place(p, munin, pos,
-				Quaternion.LookRotation(aim.sqrMagnitude > 0.01f ? aim.normalized : Vector3.forward), null);
+				Quaternion.LookRotation(aim.sqrMagnitude > 0.01f ? aim.normalized : Vector3.forward), null, false);
 			if (problem != null) { StoryScenes.Note("raven sit: " + problem); return; }
 		} finally { Perches.ForScene = false; }
 		// The flag is set only after a successful seat, so SceneEnd calls back only ravens that

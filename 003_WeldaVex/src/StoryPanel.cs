@@ -65,9 +65,7 @@ namespace WeldaVex
         private List<TestRow> _testClips;
         private float _waitsAt;
 
-        private static Comparison<TestRow> eol = (x,y) => {
-			if(x.Kind!=y.Kind)return x.Kind==TestKind.Audio?-1:1;
-			return string.CompareOrdinal(x.Name,y.Name); };
+        private static Comparison<TestRow> eol = (x,y) => string.CompareOrdinal(x.Word,y.Word);
 
         private Vector2 _trackList, _trackStages, _trackLog;
 

@@ -538,7 +538,7 @@ namespace WeldaVex
 
         private static Character FoeNear(Player p)
         {
-            Character f = Senses.NearestFoe;
+            Character f = Senses.Foe;
             if (f == null || f.IsDead() || Vector3.Distance(f.transform.position, p.transform.position) >= FoeStop) return null;
             return f;
         }

@@ -324,7 +324,7 @@ namespace WeldaVex
       {
         // The nearest foe is named first, then the boss. If neither is known, the message says it
         // can't be seen who.
-        Character foe=Senses.NearestFoe!=null?Senses.NearestFoe:Senses.Boss;
+        Character foe=Senses.Foe!=null?Senses.Foe:Senses.Boss;
         return "бій або ворог поруч"+(foe!=null?": "+foe.name.Replace("(Clone)", "")
                                        +" "+Localization.instance.Localize(foe.m_name)
                                        +" за "+Mathf.RoundToInt(Vector3.Distance(foe.transform.position, p.transform.position))+" м":" (хто — не видно)");

@@ -34,7 +34,7 @@ namespace WeldaVex
                 RavenAct nowAct = AnimDirector.Of(now);
                 // Filming starts when a bird appears where there was none, leaves Idle, is
                 // replaced by another model, or a perch flight exists.
-                if ((now != null && model == null) || (now != null && nowAct != RavenAct.Idle && act == RavenAct.Idle)
+                if ((now != null && model == null) || (now != null && nowAct != RavenAct.Sit && act == RavenAct.Sit)
                     || (now != null && now != model) || PerchBird(munin) != null)
                     break;
                 model = now;

@@ -394,7 +394,7 @@ namespace WeldaVex
             // Text width is the bubble width minus the 56-unit avatar column and the right
             // padding: 450 - 56 - 18 = 376.
             float textW = Width - 56f - PadR;
-            float speechFont = RavenSpeech.Font();
+            TMP_FontAsset speechFont = RavenSpeech.Font();
             RectTransform trt = Child(r.Content, "text");
             TextMeshProUGUI ct = SpeechCard.NewText(trt.gameObject, speechFont);
             // The font size reuses the right padding value of 18.

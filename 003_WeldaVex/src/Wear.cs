@@ -46,6 +46,8 @@ namespace WeldaVex
             return null;
         }
         internal static List<WearDef> Mixes() { Build(); return _mixes; }
+        // The binds a raven tree can weave: the saved mixes.
+        internal static List<WearDef> Binds() { return Mixes(); }
 
         private static readonly Dictionary<string, WearDef> _woven = new Dictionary<string, WearDef>();
         // A woven id ("x~…") is built from its bind once and remembered until the catalog is rebuilt.

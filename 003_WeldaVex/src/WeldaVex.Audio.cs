@@ -180,7 +180,7 @@ namespace WeldaVex
             }
             if (_way != Way.Air) { Down(m, pin, facing, carry, dt); if (mine) Write(pin); return; }
             if (life != null) life.Hovering = true;
-            long sec = Net;
+            long sec = (long)Net;
             if (sec != _spotSec)
             {
                 bool first = _spotSec < 0;

@@ -91,6 +91,9 @@ namespace WeldaVex
         internal const string Active = "active";
         internal const string Done = "done";
         internal const string Failed = "failed";
+        // Blueprint names whose pieces belong to no story place: the author's working copy and the base.
+        internal const string Author = "author";
+        internal const string Base = "base";
 
         static string _raw;
         static StoryState _state;

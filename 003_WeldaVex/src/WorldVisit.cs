@@ -335,8 +335,8 @@ namespace WeldaVex
         {
             GameObject o = Shoulder.ModelOf(p, munin);
             ItemDrop.ItemData _;
-            return o != null && Outing.Of(p, munin) == Mode.None &&
-                   AnimDirector.Of(o) == AnimDirector.State.Perch && Perches.WhyNot(p, munin, out _) == null;
+            return o != null && Outing.Of(p, munin) == Outing.None &&
+                   AnimDirector.Of(o) == RavenAct.Sit && Perches.WhyNot(p, munin, out _) == null;
         }
 
         private static bool ToMast(Player p)

@@ -53,7 +53,7 @@ internal static class StoryBus
         // event is being handed out does not disturb the loop.
         _handTo = Listeners.ToArray();
     }
-    internal static void Raise(string name, string arg, int value)
+    internal static void Raise(string name, string arg = "", int value = 0)
         { Raise(name, arg, value, Vector3.zero, false); }
     internal static void Raise(string name, string arg, int value, Vector3 at)
         { Raise(name, arg, value, at, true); }

@@ -238,28 +238,28 @@ namespace WeldaVex
                         job = Burst(Arg(words, 1, "burst"), Num(words, 2, 2f), Num(words, 3, 8f));
                         break;
                     case "scene":
-                        job = SceneCheck(Arg(words, 1, "scene"), Arg(words, 2, ""), Num(words, 3, 2f), (int)Num(words, 4, 0f));
+                        job = Scene(Arg(words, 1, "scene"), Arg(words, 2, ""), Num(words, 3, 2f), (int)Num(words, 4, 0f));
                         break;
                     case "pose":
-                        job = Pose(Arg(words, 1, "pose"), Arg(words, 2, ""), Arg(words, 3, "h"), (int)Num(words, 4, 6f), Arg(words, 5, "side,front,top"), false, 0f);
+                        job = SitSheet(Arg(words, 1, "pose"), Arg(words, 2, ""), Arg(words, 3, "h"), (int)Num(words, 4, 6f), Arg(words, 5, "side,front,top"), false, 0f);
                         break;
                     case "play":
-                        job = Pose(Arg(words, 1, "play"), Arg(words, 2, ""), Arg(words, 3, "h"), 0, Arg(words, 5, "side,front"), true, Num(words, 4, 8f));
+                        job = SitSheet(Arg(words, 1, "play"), Arg(words, 2, ""), Arg(words, 3, "h"), 0, Arg(words, 5, "side,front"), true, Num(words, 4, 8f));
                         break;
                     case "look":
-                        job = Look(Arg(words, 1, "look"), Arg(words, 2, "h"), Arg(words, 3, "side,front,top"));
+                        job = Shot(Arg(words, 1, "look"), Arg(words, 2, "h"), Arg(words, 3, "side,front,top"));
                         break;
                     case "wait":
-                        job = Wait(Arg(words, 1, "wait"), Arg(words, 2, "any"), Arg(words, 3, "h"), Num(words, 4, 2.5f), Num(words, 5, 8f), Arg(words, 6, "side,front"), Num(words, 7, 240f));
+                        job = EventSheet(Arg(words, 1, "wait"), Arg(words, 2, "any"), Arg(words, 3, "h"), Num(words, 4, 2.5f), Num(words, 5, 8f), Arg(words, 6, "side,front"), Num(words, 7, 240f));
                         break;
                     case "fly":
-                        job = Fly(Arg(words, 1, "fly"), Arg(words, 2, "h"), Num(words, 3, 8f), Num(words, 4, 6f), Arg(words, 5, "side,front"), Num(words, 6, 240f), slow);
+                        job = FlightSheet(Arg(words, 1, "fly"), Arg(words, 2, "h"), Num(words, 3, 8f), Num(words, 4, 6f), Arg(words, 5, "side,front"), Num(words, 6, 240f), slow);
                         // Fly gets the scale itself. Resetting it to 1 keeps the loop below from
                         // also changing Time.timeScale or restoring it.
                         slow = 1f;
                         break;
                     case "film":
-                        job = Film(Arg(words, 1, "film"), Arg(words, 2, "h"), Num(words, 3, 4f), Num(words, 4, 6f), Arg(words, 5, "side,front"));
+                        job = LiveSheet(Arg(words, 1, "film"), Arg(words, 2, "h"), Num(words, 3, 4f), Num(words, 4, 6f), Arg(words, 5, "side,front"));
                         break;
                     case "ylook":
                         job = HeroLook(Arg(words, 1, "ylook"), Arg(words, 2, "front,side,back,three"));
@@ -333,13 +333,13 @@ namespace WeldaVex
                         Log(line, "templates read again: " + SitTemplates.All.Count);
                         break;
                     case "nlook":
-                        job = NpcLook(Arg(words, 1, "nlook"), Arg(words, 2, "near"), Arg(words, 3, "front,side,back"));
+                        job = NpcSheet(Arg(words, 1, "nlook"), Arg(words, 2, "near"), Arg(words, 3, "front,side,back"));
                         break;
                     case "nprobe":
-                        job = NpcProbe(Arg(words, 1, "nprobe"), Arg(words, 2, "near"), Num(words, 3, 2f));
+                        job = BodyTrace(Arg(words, 1, "nprobe"), Arg(words, 2, "near"), Num(words, 3, 2f));
                         break;
                     case "nskin":
-                        job = NpcSkin(Arg(words, 1, "nskin"), Arg(words, 2, "near"));
+                        job = SkinReport(Arg(words, 1, "nskin"), Arg(words, 2, "near"));
                         break;
                     case "nattach":
                         Log(line, NpcAttach(Arg(words, 1, "")));
@@ -348,7 +348,7 @@ namespace WeldaVex
                         Log(line, Hover());
                         break;
                     case "nfilm":
-                        job = NpcFilm(Arg(words, 1, "nfilm"), Arg(words, 2, "near"), Num(words, 3, 4f), Num(words, 4, 2f), Arg(words, 5, "front,side"));
+                        job = PoseSheets(Arg(words, 1, "nfilm"), Arg(words, 2, "near"), Num(words, 3, 4f), Num(words, 4, 2f), Arg(words, 5, "front,side"));
                         break;
                     default:
                         Log(line, "unknown command");

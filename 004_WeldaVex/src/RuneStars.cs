@@ -210,15 +210,25 @@ namespace WeldaVex
             var pool = new List<string>();
             foreach (string rune in d.Order)
             {
-                if (d.StarsOf(rune) >= Max) continue;
-                // Bound runes with a wear qualify too, even without a passive of their own,
-                // because their sparks strengthen the bind.
-                if (OfRune(d, rune) != null || (d.InBind(rune) && d.WearFor(rune).Length > 0))
+                if (Grows(d, rune))
                     pool.Add(rune);
             }
             if (pool.Count == 0) return null;
+            return SparkOn(p, pool[UnityEngine.Random.Range(0, pool.Count)], null);
+        }
 
-            string pick = pool[UnityEngine.Random.Range(0, pool.Count)];
+        // A rune below Max grows by a spark when it has a passive of its own, or is bound with a
+        // wear (its sparks strengthen the bind).
+        static bool Grows(RuneBook.Data d, string rune) => d.StarsOf(rune) < Max && (OfRune(d, rune) != null || (d.InBind(rune) && d.WearFor(rune).Length > 0));
+        internal static bool CanSpark(Player p) { if (p == null) return false; RuneBook.Data d = RuneBook.Of(p); return d.Order.Exists(r => Grows(d, r)); }
+        internal static bool CanSparkOn(Player p, string rune) { return p != null && Grows(RuneBook.Of(p), rune); }
+
+        // One spark on that rune, from Odin (from null) or from what 'from' names. The rune, or
+        // null when it can take no more.
+        internal static string SparkOn(Player p, string pick, string from)
+        {
+            RuneBook.Data d = p != null ? RuneBook.Of(p) : null;
+            if (d == null || !Grows(d, pick)) return null;
             int stars = d.StarsOf(pick) + 1;
             // Stars only ever rise by one here and never past Max, since full runes are excluded
             // from the pool.
@@ -230,7 +240,7 @@ namespace WeldaVex
             if (Plugin.Instance != null)
                 Plugin.Instance.Log("Runes: a spark of Odin on " + pick + " → " + stars + " star(s)");
 
-            string msg = Lang.F("Іскра Одіна впала на руну {0} — тепер у неї {1}{2}",
+            string msg = Lang.F(from == null ? "Іскра Одіна впала на руну {0} — тепер у неї {1}{2}" : from + ": руна {0} — тепер у неї {1}{2}",
                 def != null ? Lang.T(def.Name) : pick, SparkWord(stars), s != null ? ": " + Words(s, stars) : "");
             RavenMsg.Center(p, msg, 1);
             p.Message(MessageHud.MessageType.TopLeft, msg);

@@ -158,7 +158,7 @@ namespace WeldaVex
             if (he.GetHealthPercentage() < 0.35f && Roll(0.50f)) return "hurt";
             // Relies on the order of Nicks.Kind: only kinds at or above Nickname count.
             if (Nicks.Of(he, b.Munin, out _, out _, out Nicks.Kind nickKind) &&
-                nickKind >= Nicks.Kind.Nickname && Roll(0.45f)) return "nick";
+                nickKind >= Nicks.Kind.Simple && Roll(0.45f)) return "nick";
             // True when the addressed raven's partner is not on the shoulders.
             if (Shoulder.ModelOf(he, !b.Munin) == null && Roll(0.35f)) return "alone";
             // The roll comes first, so Held is looked up only when it passes. A pickaxe does not

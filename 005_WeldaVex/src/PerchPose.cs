@@ -28,6 +28,10 @@ namespace WeldaVex
         internal float LeanAdd;
         internal float StepL, StepR;
         internal float Roll;
+        // Leg bends added on top (hip, knee, foot, toes; left 0..3, right 4..7), and how free the
+        // legs are of the perch (0 planted … 1 paddling): free feet are not held in place.
+        internal readonly float[] LegAdd = new float[8];
+        internal float LegsFree;
         // This frame's blended pose, laid out like Pose.
         private readonly float[] _mix = new float[11];
         private readonly List<Leg> _legs = new List<Leg>();
@@ -94,6 +98,7 @@ namespace WeldaVex
                 _mix[i] += PerchTurn.StepFold[i] * StepL;
                 _mix[4 + i] += PerchTurn.StepFold[i] * StepR;
             }
+            for (int i = 0; i < 8; i++) _mix[i] += LegAdd[i];
             float[] m = _mix;
 
             // The turn is about the parent's up axis and sits outside the base rotation.
@@ -127,7 +132,7 @@ namespace WeldaVex
             }
             // Moves the body so the weighted feet land back where they were before bending, then
             // raises it by Lift.
-            transform.position += fixedFeet - Feet(wl, wr) + Vector3.up * Lift;
+            transform.position += (fixedFeet - Feet(wl, wr)) * (1f - Mathf.Clamp01(LegsFree)) + Vector3.up * Lift;
             // The roll pivots about the planted feet, lifted along with the body.
             if (Roll > 0.01f && _chest != null) LeanOver(fixedFeet + Vector3.up * Lift, (par != null ? par.rotation : Quaternion.identity) * (turn * Vector3.forward));
             if (Life != null) Life.Apply(bodyLocalUp);

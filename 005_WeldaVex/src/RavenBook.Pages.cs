@@ -605,7 +605,7 @@ namespace WeldaVex
             // Загублені ворони, яких можна повернути.
             Player p = Player.m_localPlayer;
             foreach (Backup.Lost lost in Backup.Ravens(p))
-                if (lost.Munin == m && !lost.WithYou) ReturnRow(col, p, lost);
+                if (lost.Munin == m && !lost.WithYou) LostLine(col, lost, null);
         }
     }
 }

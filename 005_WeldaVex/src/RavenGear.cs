@@ -114,11 +114,11 @@ namespace WeldaVex
         internal static string TableOf(WsModel m)
         {
             string say = m != null ? m.Station : null;
-            for (int i = 0; i < Perches.Tables.Length; i++)
+            for (int i = 0; i < Perches.Tables.Count; i++)
                 if (Perches.Tables[i].Built != null && Perches.Tables[i].Prefab == say) return Perches.Tables[i].Prefab;
             // Fallback when the named table is not built: the first built table in Perches.Tables
             // order.
-            for (int i = 0; i < Perches.Tables.Length; i++)
+            for (int i = 0; i < Perches.Tables.Count; i++)
                 if (Perches.Tables[i].Built != null) return Perches.Tables[i].Prefab;
             return null;
         }
@@ -155,6 +155,31 @@ namespace WeldaVex
             foreach (Transform t in raven.GetComponentsInChildren<Transform>(true))
                 if (string.Equals(t.name, name, StringComparison.OrdinalIgnoreCase)) return t;
             return null;
+        }
+
+        // A bone's measured frame on the plain raven: its rest rotation and size there, which an
+        // effect hung on that bone is reckoned from. False when the bone was not measured.
+        internal static bool FrameOf(bool munin, string name, out Quaternion rot, out float scale)
+        {
+            Ref r;
+            bool known = RefOf(munin, name, out r);
+            rot = known ? r.Rot : Quaternion.identity;
+            scale = known ? r.Scale : 1f;
+            return known;
+        }
+
+        // A holder on a bone that cancels the bone's rest pose, so what hangs in it is placed as
+        // on the raven's root; null when the bone is missing or unmeasured.
+        internal static Transform Holder(GameObject raven, bool munin, string boneName, string name)
+        {
+            Transform b = Bone(raven, boneName);
+            Ref r;
+            if (b == null || !RefOf(munin, boneName, out r)) return null;
+            GameObject holder = new GameObject(name);
+            holder.transform.SetParent(b, false);
+            holder.transform.localRotation = Quaternion.Inverse(r.Rot);
+            holder.transform.localScale = Vector3.one / r.Scale;
+            return holder.transform;
         }
 
         // ------------------------------------------------------ the wardrobe

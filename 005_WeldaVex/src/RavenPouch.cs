@@ -12,6 +12,9 @@ namespace WeldaVex
     internal static class RavenPouch
     {
         internal const int Max = 5;
+        // One pouch kind holds Max for any raven; the book and the ring ask it by raven or by pouch.
+        internal static int Cap(ItemDrop.ItemData raven) { return Max; }
+        internal static int CapOf(string key) { return Max; }
         internal const string Key = "RavenWatch_pouch";
         internal static float SayChance = 0.5f;
         internal static float CheckSeconds = 3f;

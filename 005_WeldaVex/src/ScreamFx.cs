@@ -15,6 +15,7 @@ namespace WeldaVex
         /// The RPC name must match on every client, or the scream reaches no one else.
         /// </summary>
         internal const string RpcFx = "RavenWatch_ScreamFx";
+        internal const string RpcCaw = "RavenWatch_CawAll";
 
         private const float ShakeRange = 20f;
 
@@ -38,6 +39,28 @@ namespace WeldaVex
         internal static void Register()
         {
             RavenFx.Register(RpcFx, Spawn);
+            ZRoutedRpc.instance.Register<ZPackage>(RpcCaw, OnCaw);
+        }
+
+        // A caw of p's raven that every player near hears too, in that raven's voice.
+        internal static void CawAll(Player p, bool munin, float pitch, float volume = 1f)
+        {
+            if (p == null) return;
+            Caw(p, munin, pitch, volume);
+            if (ZRoutedRpc.instance == null) return;
+            ZPackage pkg = new ZPackage();
+            pkg.Write(p.GetZDOID()); pkg.Write(munin); pkg.Write(pitch); pkg.Write(volume);
+            ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, RpcCaw, pkg);
+        }
+
+        private static void OnCaw(long sender, ZPackage pkg)
+        {
+            ZDOID id = pkg.ReadZDOID(); bool munin = pkg.ReadBool(); float pitch = pkg.ReadSingle(), volume = pkg.ReadSingle();
+            // Our own caw already played here; others play at the player they came from, when he is near.
+            if (sender == ZDOMan.GetSessionID() || Player.m_localPlayer == null) return;
+            foreach (Player o in Player.GetAllPlayers())
+                if (o != null && o.GetZDOID() == id && Vector3.Distance(o.transform.position, Player.m_localPlayer.transform.position) <= RavenFx.HearRange)
+                    Caw(o, munin, pitch, volume);
         }
 
         internal static void Play(Player p)
@@ -98,7 +121,7 @@ namespace WeldaVex
         }
 
         // voiceOnly keeps the sound and hides the effect's particles.
-        internal static void CawAt(Transform on, Vector3 chest, float pitch, float volume, bool voiceOnly)
+        internal static void CawAt(Transform on, Vector3 chest, float pitch, float volume = 1f, bool voiceOnly = false)
         {
             CawAt(on, chest, pitch, volume, voiceOnly, -1);
         }

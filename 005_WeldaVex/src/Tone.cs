@@ -11,12 +11,16 @@ namespace WeldaVex
         /// </summary>
         internal static int Tier = 1;
 
+        /// <summary>True while the bird speaking is the player's own worn one; lines about others clear it.</summary>
+        internal static bool Own;
+
         /// <summary>Picks the tier for the bird now speaking: a hostile bird speaks at tier 1,
         /// any other by its trust level.</summary>
         internal static void Use(bool munin)
         {
             // A hostile bird always speaks at tier 1, whatever its trust level.
             Tier = Trust.Hostile(Trust.Worn(munin)) ? 1 : TierOf(Trust.LevelWorn(munin));
+            Own = true;
             // Also sets the manner of speech for the worn voice.
             Manner.Use(Voice.Code(Trust.Worn(munin)), munin, !Trust.Hostile(Trust.Worn(munin)));
         }

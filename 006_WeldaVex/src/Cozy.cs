@@ -40,7 +40,7 @@ namespace WeldaVex
 
         internal static bool Cosy { get { return _cozy; } }
 
-        private static bool Sitting(Player p)
+        internal static bool Sitting(Player p)
         {
             if (p.IsAttached() && !p.IsRiding())
                 return true;                             // ліжко, лавка

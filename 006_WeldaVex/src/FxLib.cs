@@ -465,6 +465,9 @@ namespace WeldaVex
         private static Material _dotMat;
         private static Material _ribbonMat;
 
+        /// <summary>The shared glow: a soft dot for particles, or a ribbon for trails and lines.</summary>
+        internal static Material Glow(bool dot) { return dot ? GlowMat(ref _dotMat, true) : GlowMat(ref _ribbonMat, false); }
+
         private static Material GlowMat(ref Material m, bool dot)
         {
             if (m != null) { return m; }

@@ -409,7 +409,7 @@ namespace WeldaVex
             for (int i = 2; i < p.Length; i++)
             {
                 string t = null;
-                if (kind == WearKind.Munin)
+                if (kind == WearKind.Freya)
                 {
                     Look L = FindLook(p[i]);
                     if (L != null) t = L.Name;
@@ -428,13 +428,13 @@ namespace WeldaVex
             }
             m.Name = titles.Count == 2 ? Lang.F("{0} і {1}", titles[0], titles[1])
                 : Lang.F("{0}, {1} і {2}", titles[0], titles[1], titles[2]);
-            m.Desc = Lang.T((kind == WearKind.Munin ? BindLook : BindFx)[m.Mode]);
+            m.Desc = Lang.T((kind == WearKind.Freya ? BindLook : BindFx)[m.Mode]);
             return m;
         }
 
         internal static string ModeName(MixDef m)
         {
-            string[] names = m.Kind == WearKind.Munin ? LookModes : FxModes;
+            string[] names = m.Kind == WearKind.Freya ? LookModes : FxModes;
             return names[Mathf.Clamp(m.Mode, 0, names.Length - 1)];
         }
     }

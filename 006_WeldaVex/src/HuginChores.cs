@@ -12,12 +12,13 @@ namespace WeldaVex
     {
         const string SleptKey = "RavenWatch_sleptDay", CraftKey = "RavenWatch_craft", FarmKey = "RavenWatch_farm",
                      WorkKey = "RavenWatch_work", FightKey = "RavenWatch_fight", MeadKey = "RavenWatch_mead",
-                     TrophyKey = "RavenWatch_trophy", WalkKey = "RavenWatch_walk";
+                     TrophyKey = "RavenWatch_trophy", WalkKey = "RavenWatch_walk", HelpKey = "RavenWatch_help",
+                     SagaKey = "RavenWatch_saga", MeatKey = "RavenWatch_meat", HomeKey = "RavenWatch_home", HarshKey = "RavenWatch_harsh";
 
         internal static float SleepShare = 0.15f, SleepTrust = 10f, CraftPerDay = 50f, FarmPerDay = 50f, WorkPerDay = 40f, FightPerDay = 50f,
             SailMeters = 200f, WalkPerDay = 30f, WalkMeters = 500f,  // "just walk" — 500 m a point, 30 a day
             MeadPerDay = 10f,
-            TrophyPerDay = 10f;
+            TrophyPerDay = 10f, HelpPerDay = 30f, SagaPerDay = 10f, MeatPerDay = 10f, HomePerDay = 20f, HarshPerDay = 20f;
 
         internal static int HitsPerPoint = 6;
         internal static float HurtPerPoint = 30f;   // damage taken per point
@@ -89,10 +90,24 @@ namespace WeldaVex
 
         internal static void OnPlanted() { Chore(FarmKey, FarmPerDay); }
 
+        // Foes a raven's gift has touched (blinded, marked, shadowed): their deaths are shared deeds,
+        // a fight chore each, two for a boss.
+        static readonly HashSet<ZDOID> Helped = new HashSet<ZDOID>();
+        internal static void NoteHelp(ZDOID id) { if (!id.IsNone()) Helped.Add(id); }
+        internal static void OnKilled(ZDOID id, bool boss) { if (!Helped.Remove(id)) return; Chore(HelpKey, HelpPerDay, true); if (boss) Chore(HelpKey, HelpPerDay, true); }
+
+        // A judged fight: four stars earn a chore, five two.
+        internal static void OnFightJudged(int stars) { for (int i = 3; i < stars; i++) Chore(SagaKey, SagaPerDay, true); }
+        internal static void OnMeat() { Chore(MeatKey, MeatPerDay, true); }
+        internal static void OnDefended() { Chore(HomeKey, HomePerDay, true); }
+        internal static void OnHarshKill() { Chore(HarshKey, HarshPerDay, true); }
+
         // Why this grant happened, in the player's own words.
         static string Why(string key)
         {
-            return key == CraftKey ? Lang.T("ремесло") : key == FarmKey ? Lang.T("господарство") : key == WorkKey ? Lang.T("робота") : key == FightKey ? Lang.T("бій") : key == MeadKey ? Lang.T("медовуха") : key == TrophyKey ? Lang.T("трофей") : key == WalkKey ? Lang.T("подорож") : null;
+            return key == CraftKey ? Lang.T("ремесло") : key == FarmKey ? Lang.T("господарство") : key == WorkKey ? Lang.T("робота") : key == FightKey ? Lang.T("бій") : key == MeadKey ? Lang.T("медовуха") : key == TrophyKey ? Lang.T("трофей") : key == WalkKey ? Lang.T("подорож")
+                : key == HelpKey ? Lang.T("бій разом із вороном") : key == SagaKey ? Lang.T("бій як у сагах") : key == MeatKey ? Lang.T("м'ясна страва")
+                : key == HomeKey ? Lang.T("захист дому") : key == HarshKey ? Lang.T("бій у лиху годину") : null;
         }
 
         // Remembered as "day:count" in the player's own custom data — the character survives restarts.
@@ -156,7 +171,7 @@ namespace WeldaVex
         /// <summary>
         /// Fractional progress toward the next point is discarded here, not saved.
         /// </summary>
-        internal static void Reset() { _wasSleeping = false; _sleptFrom = -1; _sailed = 0f; _walked = 0f; _hits = 0; _hurt = 0f; }   // progress lives on the character; these are per-run trackers
+        internal static void Reset() { _wasSleeping = false; _sleptFrom = -1; _sailed = 0f; _walked = 0f; _hits = 0; _hurt = 0f; Helped.Clear(); }   // progress lives on the character; these are per-run trackers
     }
 
     // Older copy; 002_WeldaVex/src/HuginChores.cs holds the one that is built.

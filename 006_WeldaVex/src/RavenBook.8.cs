@@ -8,7 +8,7 @@ namespace WeldaVex
     internal static partial class RavenBook
     {
         private static Card OpenCard(string name, string title, float width,
-                                     bool foot, bool big = false)
+                                     bool foot = true, bool big = false)
         {
             RectTransform layer = Rect(name, _over);
             Stretch(layer, Vector2.zero, Vector2.one,
@@ -218,7 +218,7 @@ namespace WeldaVex
         }
 
         private static void Hover(GameObject g, Graphic[] targets,
-                                  Color normal, Image fill,
+                                  Color normal, Image fill = null,
                                   GameObject from = null)
         {
             InkHover h = g.AddComponent<InkHover>();

@@ -394,6 +394,7 @@ namespace WeldaVex
             // paused, so the window freezes with it.
             _nwNext = Time.time + 0.3f;     // rebuilds are cheap and the stamp only changes on things that move
             if (_nwWait != null) _nwWait.text = WaitDots();
+            foreach (var live in NwLive.ToArray()) live();   // the ticking lines of the window
             // The window is not rebuilt while a drag is in progress. Rebuilding would destroy the
             // card being dragged along with the panel.
             if (_nwDragging == null && NestStamp(p) != _nwStamp) NestWindowDraw();
@@ -424,6 +425,7 @@ namespace WeldaVex
             if (_nwRoot == null || p == null || _nwAt == null) return;
             _nwStamp = NestStamp(p);
             _nwTipFn = null;
+            NwLive.Clear();
             // The old panel is hidden before Destroy. Destroy only takes effect at the end of the
             // frame, and the old panel would otherwise draw under the new one for that frame.
             if (_nwPanel != null) { _nwPanel.gameObject.SetActive(false); Object.Destroy(_nwPanel.gameObject); }

@@ -105,7 +105,7 @@ namespace WeldaVex
             _owner = owner;
         }
 
-        internal static RavenMotor Of(GameObject model, bool munin, Player owner)
+        internal static RavenMotor Of(GameObject model, bool munin, Player owner = null)
         {
             if (model == null) return null;
             var life = model.GetComponent<ShoulderLife>();
@@ -129,7 +129,7 @@ namespace WeldaVex
         internal FlightStyle StyleNow { get { return Style(); } }
         internal Vector3 Aim { get { return _aimShown; } }
 
-        internal bool Launch(Vector3 vel, string plan, float accelMul)
+        internal bool Launch(Vector3 vel, string plan, float accelMul = 1f)
         {
             bool from = !Airborne;
             if (from)
@@ -284,8 +284,8 @@ namespace WeldaVex
         // THE MOTOR — one body, driven from one place
         // ==================================================================
 
-        internal float Steer(Vector3 aim, float speed, bool arrive, float sharp, float dt, Vector3 carry,
-                             float avoid, bool pursueTarget = false)
+        internal float Steer(Vector3 aim, float speed, bool arrive, float sharp, float dt, Vector3 carry = default(Vector3),
+                             float avoid = 1f, bool pursueTarget = false)
         {
             _lastFrame = Time.frameCount;
             _clock += dt;
@@ -487,7 +487,7 @@ namespace WeldaVex
             return !Probe(a, d / len, len, FigureRadius, _t, _owner != null ? _owner.transform : null, out h);
         }
 
-        internal void Finish(float dt, float flareWant)
+        internal void Finish(float dt, float flareWant = 0f)
         {
             if (Body == null || _holdUntil >= 0f) return;
             Flare = Mathf.MoveTowards(Flare, flareWant, dt * 3f);
@@ -504,7 +504,7 @@ namespace WeldaVex
 
         // Flies the way back to the seat on the owner's shoulder.
         internal bool Home(Vector3 seat, Player owner, float speed, float dt, bool wave, float seed,
-                           bool hasPre, Vector3 pre)
+                           bool hasPre = false, Vector3 pre = default(Vector3))
         {
             SetPlan(Plan == "приліт" ? "приліт" : "додому");
             if (Body == null) return true;

@@ -6,7 +6,7 @@ using BepInEx;
 using BepInEx.Configuration;
 using HarmonyLib;
 using UnityEngine;
-using RavenFetch;
+using static WeldaVex.RavenFetch;
 
 namespace WeldaVex
 {
@@ -206,7 +206,7 @@ namespace WeldaVex
             if (OnlyFlying)
             {
                 var act = AnimDirector.Of(Raven);
-                bool fly = act != RavenAct.Idle && act != RavenAct.Hover;
+                bool fly = act != RavenAct.Sit && act != RavenAct.Hover;
                 if (fly != _emitting)
                 {
                     _emitting = fly;

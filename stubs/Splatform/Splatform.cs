@@ -5,11 +5,10 @@ namespace Splatform
     {
         public readonly string m_platform, m_userID;
         public PlatformUserID(string platform, string userID) { m_platform = platform; m_userID = userID; }
-        public bool IsValid => !string.IsNullOrEmpty(m_userID);
         public bool Equals(PlatformUserID other) => m_platform == other.m_platform && m_userID == other.m_userID;
         public override bool Equals(object obj) => obj is PlatformUserID o && Equals(o);
         public override int GetHashCode() => (m_platform + "_" + m_userID).GetHashCode();
-        public override string ToString() => IsValid ? m_platform + "_" + m_userID : "";
+        public override string ToString() => string.IsNullOrEmpty(m_userID) ? "" : m_platform + "_" + m_userID;
     }
 
     public class PlatformUser

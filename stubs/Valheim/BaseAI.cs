@@ -8,7 +8,8 @@ public class BaseAI : MonoBehaviour
     public float m_viewRange = 50f, m_viewAngle = 90f, m_hearRange = 9999f;
     public Pathfinding.AgentType m_pathAgentType = Pathfinding.AgentType.Humanoid;
     public EffectList m_alertedEffects = new EffectList();
-    public bool m_passiveAggresive, m_avoidFire, m_afraidOfFire;
+    public bool m_passiveAggresive, m_avoidFire, m_afraidOfFire, m_avoidWater = true;
+    public float m_idleSoundChance = 0.5f, m_randomMoveInterval = 5f, m_jumpInterval;
 
     protected Character m_character;
     protected bool m_alerted, m_huntPlayer;

@@ -17,7 +17,7 @@ public class Beehive : MonoBehaviour
     }
 }
 public class MapTable : MonoBehaviour { }
-public class Incinerator : MonoBehaviour { }
+public class Incinerator : MonoBehaviour { public GameObject m_lightingAOEs; }
 public class StaticPhysics : MonoBehaviour { }
 public class RandomSpawn : MonoBehaviour { public float m_chanceToSpawn = 50f; }
 public class PickableItem : MonoBehaviour { public ItemDrop m_itemPrefab; public int m_stack = 1; }

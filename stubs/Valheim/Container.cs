@@ -10,6 +10,7 @@ public class Container : MonoBehaviour, Hoverable, Interactable
     public PrivacySetting m_privacy = PrivacySetting.Public;
     public bool m_checkGuardStone;
     public bool m_autoDestroyEmpty;
+    public ZNetView m_rootObjectOverride;
     public DropTable m_defaultItems = new DropTable();
     public EffectList m_openEffects = new EffectList();
     public EffectList m_closeEffects = new EffectList();
@@ -18,7 +19,7 @@ public class Container : MonoBehaviour, Hoverable, Interactable
     bool m_inUse;
     void Awake()
     {
-        m_nview = GetComponentInParent<ZNetView>();
+        m_nview = m_rootObjectOverride != null ? m_rootObjectOverride : GetComponentInParent<ZNetView>();
         m_inventory = new Inventory(m_name, m_bkg, m_width, m_height);
         m_inventory.m_onChanged += OnContainerChanged;
         Load();

@@ -149,6 +149,13 @@ public class Inventory
         fromInventory.RemoveItem(item);
         return AddItem(item);
     }
+    public bool MoveItemToThis(Inventory fromInventory, ItemDrop.ItemData item, int amount, int x, int y)
+    {
+        amount = Mathf.Min(amount, item.m_stack);
+        if (amount <= 0 || !AddItem(item, amount, x, y)) return false;
+        fromInventory.RemoveItem(item, amount);
+        return true;
+    }
     public void MoveAll(Inventory fromInventory) { foreach (ItemDrop.ItemData i in fromInventory.GetAllItems().ToArray()) MoveItemToThis(fromInventory, i); }
     public void Changed() { m_onChanged?.Invoke(); }
 

@@ -24,7 +24,7 @@ public class Piece : MonoBehaviour, Hoverable
     long m_creator;
     void Awake() { s_allPieces.Add(this); m_nview = GetComponent<ZNetView>(); if (m_nview != null && m_nview.GetZDO() != null) m_creator = m_nview.GetZDO().GetLong(ZDOVars.s_creator); }
     void OnDestroy() { s_allPieces.Remove(this); }
-    public void SetCreator(long uid, string platformUserID = "") { m_creator = uid; if (m_nview != null && m_nview.GetZDO() != null) m_nview.GetZDO().Set(ZDOVars.s_creator, uid); }
+    public void SetCreator(long uid, Splatform.PlatformUserID platformUserID = default) { m_creator = uid; if (m_nview != null && m_nview.GetZDO() != null) m_nview.GetZDO().Set(ZDOVars.s_creator, uid); }
     public long GetCreator() => m_creator;
     public bool IsPlacedByPlayer() => m_creator != 0L;
     public string GetHoverText() => GetHoverName();

@@ -26,7 +26,6 @@ public class ZInput
 
     public static bool GetButton(string name) { return Key(name, out var k) && Input.GetKey(k); }
     public static bool GetButtonDown(string name) { return Key(name, out var k) && Input.GetKeyDown(k); }
-    public static bool GetButtonUp(string name) { return Key(name, out var k) && Input.GetKeyUp(k); }
     public static bool GetKey(KeyCode key, bool logWarning = true) { return Input.GetKey(key); }
     public static bool GetKeyDown(KeyCode key, bool logWarning = true) { return Input.GetKeyDown(key); }
 }

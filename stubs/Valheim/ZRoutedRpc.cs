@@ -21,6 +21,7 @@ public class ZRoutedRpc
     readonly List<ZNetPeer> m_peers = new List<ZNetPeer>();
     public ZRoutedRpc() { instance = this; }
     public void AddPeer(ZNetPeer peer) { m_peers.Add(peer); }
+    public long GetServerPeerID() { ZNetPeer s = ZNet.instance != null ? ZNet.instance.GetServerPeer() : null; return s != null ? s.m_uid : ZNet.GetUID(); }
     public void Register(string name, Action<long> f) { m_functions[name.GetStableHashCode()] = new Handler(f); }
     public void Register<T>(string name, Action<long, T> f) { m_functions[name.GetStableHashCode()] = new Handler(f); }
     public void Register<T, U>(string name, Action<long, T, U> f) { m_functions[name.GetStableHashCode()] = new Handler(f); }

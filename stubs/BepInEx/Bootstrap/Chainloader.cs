@@ -13,7 +13,8 @@ namespace BepInEx.Bootstrap
         // Stand-in only: loads the assembly, finds its [BepInPlugin] BaseUnityPlugin, and adds it to a new GameObject (Awake runs there).
         public static BaseUnityPlugin LoadPlugin(string dllPath)
         {
-            var asm = Assembly.LoadFrom(dllPath);
+            string name = AssemblyName.GetAssemblyName(dllPath).Name;
+            var asm = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == name) ?? Assembly.LoadFrom(dllPath);
             Type[] types;
             try { types = asm.GetTypes(); } catch (ReflectionTypeLoadException e) { types = e.Types.Where(t => t != null).ToArray(); }
             var type = types.FirstOrDefault(t => !t.IsAbstract && typeof(BaseUnityPlugin).IsAssignableFrom(t) && t.IsDefined(typeof(BepInPlugin), false));

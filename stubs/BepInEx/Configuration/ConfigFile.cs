@@ -15,7 +15,6 @@ namespace BepInEx.Configuration
         public string ConfigFilePath { get; }
         public bool SaveOnConfigSet { get; set; } = true;
         public event EventHandler<SettingChangedEventArgs> SettingChanged;
-        public event EventHandler ConfigReloaded;
 
         public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata = null)
         {
@@ -26,10 +25,7 @@ namespace BepInEx.Configuration
         }
 
         public ICollection<ConfigDefinition> Keys => Entries.Keys;
-        public int Count => Entries.Count;
         public ConfigEntryBase this[ConfigDefinition key] => Entries[key];
-        public ConfigEntryBase this[string section, string key] => Entries[new ConfigDefinition(section, key)];
-        public bool ContainsKey(ConfigDefinition key) => Entries.ContainsKey(key);
         public IEnumerator<KeyValuePair<ConfigDefinition, ConfigEntryBase>> GetEnumerator() => Entries.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 
@@ -60,7 +56,6 @@ namespace BepInEx.Configuration
                 var value = line.Substring(eq + 1).Trim();
                 if (Entries.TryGetValue(def, out var e)) e.SetSerializedValue(value); else OrphanedEntries[def] = value;
             }
-            ConfigReloaded?.Invoke(this, EventArgs.Empty);
         }
 
         public void Save()

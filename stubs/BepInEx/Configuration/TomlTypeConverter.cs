@@ -22,6 +22,5 @@ namespace BepInEx.Configuration
             if (valueType.IsEnum) return Enum.Parse(valueType, value, true);
             return Convert.ChangeType(value, valueType, CultureInfo.InvariantCulture);
         }
-        public static T ConvertToValue<T>(string value) => (T)ConvertToValue(value, typeof(T));
     }
 }

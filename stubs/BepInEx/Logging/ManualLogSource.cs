@@ -8,11 +8,8 @@ namespace BepInEx.Logging
         public ManualLogSource(string sourceName) { SourceName = sourceName; }
         void Write(string level, object data) { System.Console.WriteLine("[" + level + "] " + SourceName + ": " + data); }
         public void LogInfo(object data) { Write("info", data); }
-        public void LogMessage(object data) { Write("info", data); }
-        public void LogDebug(object data) { Write("debug", data); }
         public void LogWarning(object data) { Write("warn", data); }
         public void LogError(object data) { Write("error", data); }
-        public void LogFatal(object data) { Write("error", data); }
     }
 
     public static class Logger

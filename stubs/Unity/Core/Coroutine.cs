@@ -7,13 +7,12 @@ namespace UnityEngine
     public class YieldInstruction { }
     public sealed class Coroutine : YieldInstruction
     {
-        internal readonly MonoBehaviour m_owner;
         internal readonly IEnumerator m_root;
         readonly Stack<IEnumerator> m_stack = new Stack<IEnumerator>();
         object m_wait;
         float m_until;
         internal bool m_done;
-        internal Coroutine(MonoBehaviour owner, IEnumerator root) { m_owner = owner; m_root = root; m_stack.Push(root); }
+        internal Coroutine(IEnumerator root) { m_root = root; m_stack.Push(root); }
         internal void Step()
         {
             while (m_stack.Count > 0 && !m_done)
@@ -66,9 +65,5 @@ namespace UnityEngine
     public class AsyncOperation : YieldInstruction
     {
         public bool isDone { get; internal set; } = true;
-        public float progress => isDone ? 1f : 0f;
-        public bool allowSceneActivation { get; set; } = true;
-        public int priority { get; set; }
-        public event Action<AsyncOperation> completed { add { value?.Invoke(this); } remove { } }
     }
 }

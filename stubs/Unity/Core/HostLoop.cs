@@ -28,9 +28,8 @@ namespace UnityEngine
             int steps = 0;
             while (Time.fixedTime + Time.fixedDeltaTime <= Time.time && steps++ < 16)
             {
-                Time.fixedTime += Time.fixedDeltaTime; Time.inFixedTimeStep = true;
+                Time.fixedTime += Time.fixedDeltaTime;
                 foreach (var b in live) if (b.x_started && Runs(b)) b.HostCall("FixedUpdate");
-                Time.inFixedTimeStep = false;
             }
             if (Time.fixedTime + Time.fixedDeltaTime <= Time.time) Time.fixedTime = Time.time;
             foreach (var b in live) if (b.x_started && Runs(b)) b.HostCall("Update");

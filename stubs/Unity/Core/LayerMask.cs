@@ -8,7 +8,6 @@ namespace UnityEngine
         int m_Mask;
         static readonly string[] s_names = new string[32];
         static LayerMask() { var n = new[] { "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI" }; for (int i = 0; i < n.Length; i++) s_names[i] = n[i]; }
-        public int value { get => m_Mask; set => m_Mask = value; }
         public static implicit operator int(LayerMask m) => m.m_Mask;
         public static implicit operator LayerMask(int i) => new LayerMask { m_Mask = i };
         public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? s_names[layer] ?? "" : "";

@@ -19,7 +19,7 @@ namespace UnityEngine
         {
             if (s_methods.TryGetValue((type, name), out var m)) return m;
             for (var t = type; t != null && t != typeof(MonoBehaviour) && m == null; t = t.BaseType)
-                m = t.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly).FirstOrDefault(x => x.Name == name && x.GetParameters().Length <= 1 && !x.IsGenericMethod);
+                m = t.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly).OrderBy(x => x.GetParameters().Length).FirstOrDefault(x => x.Name == name && x.GetParameters().Length <= 1 && !x.IsGenericMethod);
             return s_methods[(type, name)] = m;
         }
         static readonly Dictionary<Type, int> s_order = new Dictionary<Type, int>();
@@ -56,7 +56,7 @@ namespace UnityEngine
         public Coroutine StartCoroutine(IEnumerator routine)
         {
             if (routine == null) throw new NullReferenceException("routine is null");
-            var co = new Coroutine(this, routine);
+            var co = new Coroutine(routine);
             x_coroutines.Add(co);
             co.Step();
             return co;
@@ -65,15 +65,10 @@ namespace UnityEngine
         public Coroutine StartCoroutine(string methodName, object value) { var co = (IEnumerator)HostCall(methodName, value); return co == null ? null : StartCoroutine(co); }
         public void StopCoroutine(Coroutine routine) { if (routine != null) { routine.m_done = true; x_coroutines.Remove(routine); } }
         public void StopCoroutine(IEnumerator routine) { foreach (var c in x_coroutines.Where(c => c.m_root == routine).ToList()) StopCoroutine(c); }
-        public void StopCoroutine(string methodName) { foreach (var c in x_coroutines.Where(c => c.m_root.GetType().Name.Contains("<" + methodName + ">")).ToList()) StopCoroutine(c); }
         public void StopAllCoroutines() { foreach (var c in x_coroutines) c.m_done = true; x_coroutines.Clear(); }
 
         public void Invoke(string methodName, float time) => x_invokes.Add((methodName, Time.time + time, -1f));
         public void InvokeRepeating(string methodName, float time, float repeatRate) => x_invokes.Add((methodName, Time.time + time, repeatRate));
-        public void CancelInvoke() => x_invokes.Clear();
-        public void CancelInvoke(string methodName) => x_invokes.RemoveAll(i => i.name == methodName);
-        public bool IsInvoking() => x_invokes.Count > 0;
-        public bool IsInvoking(string methodName) => x_invokes.Any(i => i.name == methodName);
         internal void HostInvokes()
         {
             for (int i = 0; i < x_invokes.Count; i++)
@@ -86,7 +81,5 @@ namespace UnityEngine
             }
         }
         internal void HostCoroutines() { foreach (var c in x_coroutines.ToArray()) { if (x_destroyed) return; if (!c.m_done) c.Tick(); } x_coroutines.RemoveAll(c => c.m_done); }
-
-        public static void print(object message) => Debug.Log(message);
     }
 }

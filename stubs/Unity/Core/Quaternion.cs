@@ -4,17 +4,15 @@ using System.Globalization;
 namespace UnityEngine
 {
     [Serializable]
-    public struct Quaternion : IEquatable<Quaternion>
+    public struct Quaternion
     {
         public const float kEpsilon = 1e-6f;
         public float x, y, z, w;
         public Quaternion(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
-        public float this[int i] { get => i switch { 0 => x, 1 => y, 2 => z, 3 => w, _ => throw new IndexOutOfRangeException() }; set { switch (i) { case 0: x = value; break; case 1: y = value; break; case 2: z = value; break; default: w = value; break; } } }
         public static Quaternion identity => new Quaternion(0, 0, 0, 1);
         public void Set(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
         public static float Dot(Quaternion a, Quaternion b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
         public Quaternion normalized => Normalize(this);
-        public void Normalize() => this = Normalize(this);
         public static Quaternion Normalize(Quaternion q) { float m = (float)Math.Sqrt(Dot(q, q)); return m < 1e-12f ? identity : new Quaternion(q.x / m, q.y / m, q.z / m, q.w / m); }
         public static Quaternion Inverse(Quaternion q) { float d = Dot(q, q); return d < 1e-12f ? identity : new Quaternion(-q.x / d, -q.y / d, -q.z / d, q.w / d); }
         public static Quaternion operator *(Quaternion a, Quaternion b) => new Quaternion(
@@ -46,7 +44,6 @@ namespace UnityEngine
         }
         public static Quaternion Euler(float x, float y, float z) => AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
         public static Quaternion Euler(Vector3 euler) => Euler(euler.x, euler.y, euler.z);
-        public void SetEulerAngles(Vector3 e) => this = Euler(e);
         public Vector3 eulerAngles
         {
             get
@@ -80,8 +77,6 @@ namespace UnityEngine
             else { float s = (float)Math.Sqrt(1f + m22 - m00 - m11) * 2f; q = new Quaternion((m02 + m20) / s, (m12 + m21) / s, 0.25f * s, (m10 - m01) / s); }
             return q.normalized;
         }
-        public void SetLookRotation(Vector3 view) => this = LookRotation(view);
-        public void SetLookRotation(Vector3 view, Vector3 up) => this = LookRotation(view, up);
         public static Quaternion FromToRotation(Vector3 from, Vector3 to)
         {
             var a = from.normalized; var b = to.normalized;
@@ -91,7 +86,6 @@ namespace UnityEngine
             var c = Vector3.Cross(a, b);
             return Normalize(new Quaternion(c.x, c.y, c.z, 1f + d));
         }
-        public void SetFromToRotation(Vector3 from, Vector3 to) => this = FromToRotation(from, to);
         public static Quaternion Lerp(Quaternion a, Quaternion b, float t) => LerpUnclamped(a, b, Mathf.Clamp01(t));
         public static Quaternion LerpUnclamped(Quaternion a, Quaternion b, float t)
         {
@@ -114,8 +108,7 @@ namespace UnityEngine
             float ang = Angle(from, to);
             return ang == 0f ? to : SlerpUnclamped(from, to, Math.Min(1f, maxDegreesDelta / ang));
         }
-        public bool Equals(Quaternion o) => x == o.x && y == o.y && z == o.z && w == o.w;
-        public override bool Equals(object o) => o is Quaternion q && Equals(q);
+        public override bool Equals(object o) => o is Quaternion q && x == q.x && y == q.y && z == q.z && w == q.w;
         public override int GetHashCode() => HashCode.Combine(x, y, z, w);
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:F5}, {1:F5}, {2:F5}, {3:F5})", x, y, z, w);
         public string ToString(string format) => "(" + x.ToString(format, CultureInfo.InvariantCulture) + ", " + y.ToString(format, CultureInfo.InvariantCulture) + ", " + z.ToString(format, CultureInfo.InvariantCulture) + ", " + w.ToString(format, CultureInfo.InvariantCulture) + ")";

@@ -8,24 +8,11 @@ namespace UnityEngine
     {
         public static Event current { get; set; }
         public EventType type { get; set; } = EventType.Layout;
-        public EventType rawType => type;
-        public KeyCode keyCode { get; set; }
-        public char character { get; set; }
         public Vector2 mousePosition { get; set; }
         public Vector2 delta { get; set; }
         public int button { get; set; }
-        public int clickCount { get; set; }
         public EventModifiers modifiers { get; set; }
-        public string commandName { get; set; } = "";
         public bool shift => (modifiers & EventModifiers.Shift) != 0;
-        public bool control => (modifiers & EventModifiers.Control) != 0;
-        public bool alt => (modifiers & EventModifiers.Alt) != 0;
-        public bool command => (modifiers & EventModifiers.Command) != 0;
-        public bool isKey => type == EventType.KeyDown || type == EventType.KeyUp;
-        public bool isMouse => type == EventType.MouseDown || type == EventType.MouseUp || type == EventType.MouseMove || type == EventType.MouseDrag || type == EventType.ContextClick;
-        public bool isScrollWheel => type == EventType.ScrollWheel;
-        public EventType GetTypeForControl(int controlID) => type;
         public void Use() { type = EventType.Used; }
-        public static Event KeyboardEvent(string key) => new Event { type = EventType.KeyDown, keyCode = Enum.TryParse<KeyCode>(key, true, out var k) ? k : KeyCode.None };
     }
 }

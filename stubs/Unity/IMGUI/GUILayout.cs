@@ -11,17 +11,9 @@ namespace UnityEngine
     {
         public static GUILayoutOption Width(float width) => new GUILayoutOption("Width", width);
         public static GUILayoutOption Height(float height) => new GUILayoutOption("Height", height);
-        public static GUILayoutOption MinWidth(float minWidth) => new GUILayoutOption("MinWidth", minWidth);
-        public static GUILayoutOption MaxWidth(float maxWidth) => new GUILayoutOption("MaxWidth", maxWidth);
-        public static GUILayoutOption MinHeight(float minHeight) => new GUILayoutOption("MinHeight", minHeight);
-        public static GUILayoutOption MaxHeight(float maxHeight) => new GUILayoutOption("MaxHeight", maxHeight);
         public static GUILayoutOption ExpandWidth(bool expand) => new GUILayoutOption("ExpandWidth", expand);
         public static GUILayoutOption ExpandHeight(bool expand) => new GUILayoutOption("ExpandHeight", expand);
-
-        public static Rect Window(int id, Rect screenRect, GUI.WindowFunction func, string text, params GUILayoutOption[] options) => GUI.RunWindow(id, screenRect, func, text);
         public static Rect Window(int id, Rect screenRect, GUI.WindowFunction func, string text, GUIStyle style, params GUILayoutOption[] options) => GUI.RunWindow(id, screenRect, func, text);
-        public static Rect Window(int id, Rect screenRect, GUI.WindowFunction func, GUIContent content, params GUILayoutOption[] options) => GUI.RunWindow(id, screenRect, func, content?.text);
-        public static Rect Window(int id, Rect screenRect, GUI.WindowFunction func, GUIContent content, GUIStyle style, params GUILayoutOption[] options) => GUI.RunWindow(id, screenRect, func, content?.text);
 
         public static void Label(string text, params GUILayoutOption[] options) => GUI.Text(text);
         public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.Text(text);
@@ -31,7 +23,6 @@ namespace UnityEngine
         public static void Label(Texture image, GUIStyle style, params GUILayoutOption[] options) { }
         public static void Box(string text, params GUILayoutOption[] options) => GUI.Text(text);
         public static void Box(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.Text(text);
-        public static void Box(GUIContent content, params GUILayoutOption[] options) => GUI.Text(content?.text);
         public static void Box(Texture image, params GUILayoutOption[] options) { }
         public static bool Button(string text, params GUILayoutOption[] options) => GUI.Clicked(text);
         public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.Clicked(text);
@@ -40,55 +31,29 @@ namespace UnityEngine
         public static bool Button(Texture image, params GUILayoutOption[] options) => false;
         public static bool Button(Texture image, GUIStyle style, params GUILayoutOption[] options) => false;
         public static bool RepeatButton(string text, params GUILayoutOption[] options) => GUI.Clicked(text);
-        public static bool RepeatButton(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.Clicked(text);
         public static bool Toggle(bool value, string text, params GUILayoutOption[] options) => GUI.Toggled(value, text);
         public static bool Toggle(bool value, string text, GUIStyle style, params GUILayoutOption[] options) => GUI.Toggled(value, text);
-        public static bool Toggle(bool value, GUIContent content, params GUILayoutOption[] options) => GUI.Toggled(value, content?.text);
-        public static bool Toggle(bool value, GUIContent content, GUIStyle style, params GUILayoutOption[] options) => GUI.Toggled(value, content?.text);
         public static string TextField(string text, params GUILayoutOption[] options) { GUI.Text(text); return text; }
         public static string TextField(string text, int maxLength, params GUILayoutOption[] options) { GUI.Text(text); return text; }
-        public static string TextField(string text, GUIStyle style, params GUILayoutOption[] options) { GUI.Text(text); return text; }
-        public static string TextField(string text, int maxLength, GUIStyle style, params GUILayoutOption[] options) { GUI.Text(text); return text; }
         public static string TextArea(string text, params GUILayoutOption[] options) { GUI.Text(text); return text; }
         public static string TextArea(string text, int maxLength, params GUILayoutOption[] options) { GUI.Text(text); return text; }
         public static string TextArea(string text, GUIStyle style, params GUILayoutOption[] options) { GUI.Text(text); return text; }
-        public static string PasswordField(string password, char maskChar, params GUILayoutOption[] options) => password;
         public static float HorizontalSlider(float value, float leftValue, float rightValue, params GUILayoutOption[] options) => value;
-        public static float HorizontalSlider(float value, float leftValue, float rightValue, GUIStyle slider, GUIStyle thumb, params GUILayoutOption[] options) => value;
-        public static float VerticalSlider(float value, float topValue, float bottomValue, params GUILayoutOption[] options) => value;
         public static int Toolbar(int selected, string[] texts, params GUILayoutOption[] options) => GUI.Picked(selected, texts);
-        public static int Toolbar(int selected, string[] texts, GUIStyle style, params GUILayoutOption[] options) => GUI.Picked(selected, texts);
-        public static int Toolbar(int selected, GUIContent[] contents, params GUILayoutOption[] options) => GUI.Picked(selected, contents);
         public static int SelectionGrid(int selected, string[] texts, int xCount, params GUILayoutOption[] options) => GUI.Picked(selected, texts);
-        public static int SelectionGrid(int selected, string[] texts, int xCount, GUIStyle style, params GUILayoutOption[] options) => GUI.Picked(selected, texts);
-        public static int SelectionGrid(int selected, GUIContent[] contents, int xCount, params GUILayoutOption[] options) => GUI.Picked(selected, contents);
 
         public static void Space(float pixels) { }
         public static void FlexibleSpace() { }
         public static void BeginHorizontal(params GUILayoutOption[] options) { }
-        public static void BeginHorizontal(GUIStyle style, params GUILayoutOption[] options) { }
-        public static void BeginHorizontal(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.Text(text);
         public static void EndHorizontal() { }
         public static void BeginVertical(params GUILayoutOption[] options) { }
-        public static void BeginVertical(GUIStyle style, params GUILayoutOption[] options) { }
-        public static void BeginVertical(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.Text(text);
         public static void EndVertical() { }
-        public static void BeginArea(Rect screenRect) { }
-        public static void BeginArea(Rect screenRect, GUIStyle style) { }
-        public static void BeginArea(Rect screenRect, string text) => GUI.Text(text);
-        public static void BeginArea(Rect screenRect, string text, GUIStyle style) => GUI.Text(text);
-        public static void EndArea() { }
         public static Vector2 BeginScrollView(Vector2 scrollPosition, params GUILayoutOption[] options) => scrollPosition;
-        public static Vector2 BeginScrollView(Vector2 scrollPosition, GUIStyle style, params GUILayoutOption[] options) => scrollPosition;
-        public static Vector2 BeginScrollView(Vector2 scrollPosition, bool alwaysShowHorizontal, bool alwaysShowVertical, params GUILayoutOption[] options) => scrollPosition;
-        public static Vector2 BeginScrollView(Vector2 scrollPosition, GUIStyle horizontalScrollbar, GUIStyle verticalScrollbar, params GUILayoutOption[] options) => scrollPosition;
-        public static Vector2 BeginScrollView(Vector2 scrollPosition, bool alwaysShowHorizontal, bool alwaysShowVertical, GUIStyle horizontalScrollbar, GUIStyle verticalScrollbar, GUIStyle background, params GUILayoutOption[] options) => scrollPosition;
         public static void EndScrollView() { }
     }
     public static class GUILayoutUtility
     {
         public static Rect GetLastRect() => new Rect();
         public static Rect GetRect(float width, float height, params GUILayoutOption[] options) => new Rect(0, 0, width, height);
-        public static Rect GetRect(GUIContent content, GUIStyle style, params GUILayoutOption[] options) => new Rect(Vector2.zero, style.CalcSize(content));
     }
 }

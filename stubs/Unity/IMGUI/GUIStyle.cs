@@ -21,17 +21,8 @@ namespace UnityEngine
     public class GUIContent
     {
         public string text { get; set; } = "";
-        public Texture image { get; set; }
-        public string tooltip { get; set; } = "";
-        public static GUIContent none => new GUIContent("");
         public GUIContent() { }
         public GUIContent(string text) { this.text = text ?? ""; }
-        public GUIContent(string text, string tooltip) : this(text) { this.tooltip = tooltip ?? ""; }
-        public GUIContent(Texture image) { this.image = image; }
-        public GUIContent(Texture image, string tooltip) { this.image = image; this.tooltip = tooltip ?? ""; }
-        public GUIContent(string text, Texture image) : this(text) { this.image = image; }
-        public GUIContent(string text, Texture image, string tooltip) : this(text, tooltip) { this.image = image; }
-        public GUIContent(GUIContent src) { text = src.text; image = src.image; tooltip = src.tooltip; }
     }
 
     [Serializable]
@@ -64,7 +55,6 @@ namespace UnityEngine
         public bool stretchWidth { get; set; } = true;
         public bool stretchHeight { get; set; }
         public float lineHeight => (fontSize > 0 ? fontSize : 13) * 1.2f;
-        public static GUIStyle none => new GUIStyle();
         public GUIStyle() { }
         public GUIStyle(GUIStyle other)
         {
@@ -81,33 +71,22 @@ namespace UnityEngine
         public static implicit operator GUIStyle(string str) => GUI.skin.GetStyle(str);
         public Vector2 CalcSize(GUIContent content) { float w = (content?.text?.Length ?? 0) * lineHeight * 0.5f; return new Vector2(w + padding.horizontal, lineHeight + padding.vertical); }
         public float CalcHeight(GUIContent content, float width) { var s = CalcSize(content); float inner = Math.Max(1f, width - padding.horizontal); int lines = wordWrap ? Math.Max(1, (int)Math.Ceiling((s.x - padding.horizontal) / inner)) : 1; return lines * lineHeight + padding.vertical; }
-        public void CalcMinMaxWidth(GUIContent content, out float minWidth, out float maxWidth) { minWidth = maxWidth = CalcSize(content).x; }
         public override string ToString() => name;
     }
 
     [Serializable]
     public class GUISkin : ScriptableObject
     {
-        public Font font { get; set; }
         public GUIStyle box { get; set; } = new GUIStyle { name = "box" };
         public GUIStyle label { get; set; } = new GUIStyle { name = "label", wordWrap = true };
         public GUIStyle button { get; set; } = new GUIStyle { name = "button", alignment = TextAnchor.MiddleCenter };
-        public GUIStyle toggle { get; set; } = new GUIStyle { name = "toggle" };
         public GUIStyle window { get; set; } = new GUIStyle { name = "window", alignment = TextAnchor.UpperCenter };
-        public GUIStyle textField { get; set; } = new GUIStyle { name = "textfield" };
         public GUIStyle textArea { get; set; } = new GUIStyle { name = "textarea", wordWrap = true };
-        public GUIStyle horizontalSlider { get; set; } = new GUIStyle { name = "horizontalslider" };
-        public GUIStyle horizontalSliderThumb { get; set; } = new GUIStyle { name = "horizontalsliderthumb" };
-        public GUIStyle verticalSlider { get; set; } = new GUIStyle { name = "verticalslider" };
-        public GUIStyle verticalSliderThumb { get; set; } = new GUIStyle { name = "verticalsliderthumb" };
-        public GUIStyle horizontalScrollbar { get; set; } = new GUIStyle { name = "horizontalscrollbar" };
-        public GUIStyle verticalScrollbar { get; set; } = new GUIStyle { name = "verticalscrollbar" };
-        public GUIStyle scrollView { get; set; } = new GUIStyle { name = "scrollview" };
         public GUIStyle[] customStyles { get; set; } = new GUIStyle[0];
         public GUIStyle GetStyle(string styleName) => FindStyle(styleName) ?? new GUIStyle { name = styleName };
         public GUIStyle FindStyle(string styleName)
         {
-            foreach (var s in new[] { box, label, button, toggle, window, textField, textArea, horizontalSlider, horizontalSliderThumb, verticalSlider, verticalSliderThumb, horizontalScrollbar, verticalScrollbar, scrollView })
+            foreach (var s in new[] { box, label, button, window, textArea })
                 if (string.Equals(s.name, styleName, StringComparison.OrdinalIgnoreCase)) return s;
             foreach (var s in customStyles) if (s != null && string.Equals(s.name, styleName, StringComparison.OrdinalIgnoreCase)) return s;
             return null;

@@ -54,6 +54,7 @@ namespace UnityEngine
         public float time { get => clip == null ? 0f : loop && clip.length > 0 ? Elapsed % clip.length : Math.Min(Elapsed, clip.length); set { m_start = Time.time - value / Math.Max(1e-6f, Math.Abs(pitch)); if (m_paused >= 0f) m_paused = value; } }
         public bool isPlaying => m_playing && m_paused < 0f && clip != null && (loop || Elapsed < clip.length);
         public void Play() { m_playing = true; m_paused = -1f; m_start = Time.time; }
+        public void PlayDelayed(float delay) { Play(); m_start = Time.time + delay; }
         public void Stop() { m_playing = false; m_paused = -1f; }
         public void Pause() { if (m_paused < 0f) m_paused = Time.time - m_start; }
         public void SetCustomCurve(AudioSourceCurveType type, AnimationCurve curve) { }

@@ -35,6 +35,11 @@ namespace UnityEngine
             float hy = Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad) * p.z, hx = hy * aspect;
             return new Vector3(hx == 0 ? 0.5f : 0.5f + 0.5f * p.x / hx, hy == 0 ? 0.5f : 0.5f + 0.5f * p.y / hy, p.z);
         }
+        public Ray ViewportPointToRay(Vector3 pos)
+        {
+            float hy = Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad), hx = hy * aspect;
+            return new Ray(transform.position, transform.rotation * new Vector3((pos.x - 0.5f) * 2f * hx, (pos.y - 0.5f) * 2f * hy, 1f));
+        }
         public Vector3 WorldToScreenPoint(Vector3 position) { var v = WorldToViewportPoint(position); return new Vector3(v.x * pixelWidth, v.y * pixelHeight, v.z); }
     }
 }

@@ -107,6 +107,12 @@ namespace UnityEngine
         public static float GetGlobalFloat(string name) => s_global.Get(name, 0f);
         public static void SetGlobalVector(string name, Vector4 value) => s_global.Put(name, value);
         public static Vector4 GetGlobalVector(string name) => s_global.Get(name, Vector4.zero);
+        public static void SetGlobalColor(int nameID, Color value) => SetGlobalColor(IdName(nameID), value);
+        public static Color GetGlobalColor(int nameID) => GetGlobalColor(IdName(nameID));
+        public static void SetGlobalFloat(int nameID, float value) => SetGlobalFloat(IdName(nameID), value);
+        public static float GetGlobalFloat(int nameID) => GetGlobalFloat(IdName(nameID));
+        public static void SetGlobalVector(int nameID, Vector4 value) => SetGlobalVector(IdName(nameID), value);
+        public static Vector4 GetGlobalVector(int nameID) => GetGlobalVector(IdName(nameID));
     }
 }
 

@@ -5,7 +5,7 @@ using System.Linq;
 using UnityEngine.Rendering;
 namespace UnityEngine
 {
-    public struct BoneWeight { public int boneIndex0 { get; set; } public float weight0 { get; set; } }
+    public struct BoneWeight { public int boneIndex0 { get; set; } public int boneIndex1 { get; set; } public int boneIndex2 { get; set; } public int boneIndex3 { get; set; } public float weight0 { get; set; } public float weight1 { get; set; } public float weight2 { get; set; } public float weight3 { get; set; } }
 
     public sealed class Mesh : Object
     {
@@ -37,6 +37,7 @@ namespace UnityEngine
         public void SetUVs(int channel, List<Vector2> uvs) { if (channel == 0) m_uv = uvs.ToArray(); }
         public void SetTriangles(List<int> triangles, int submesh) { subMeshCount = Math.Max(subMeshCount, submesh + 1); var s = (int[][])m_sub.Clone(); s[submesh] = triangles.ToArray(); m_sub = s; }
         public int[] GetTriangles(int submesh) => Copy(m_sub[submesh]);
+        public void GetTriangles(List<int> triangles, int submesh) { triangles.Clear(); triangles.AddRange(m_sub[submesh]); }
         public void Clear() { m_v = new Vector3[0]; m_n = new Vector3[0]; m_uv = new Vector2[0]; m_c = new Color[0]; m_sub = new[] { new int[0] }; m_bw = new BoneWeight[0]; bounds = default; }
         public void RecalculateBounds()
         {

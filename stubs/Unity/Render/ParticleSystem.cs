@@ -52,7 +52,7 @@ namespace UnityEngine
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior) { foreach (var p in Family(withChildren)) { p.m_playing = false; if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) p.m_parts = new List<Particle>(); } }
         public void Clear() => Clear(true);
         public void Clear(bool withChildren) { foreach (var p in Family(withChildren)) p.m_parts = new List<Particle>(); }
-        public void Simulate(float t) { }
+        public void Simulate(float t, bool withChildren = true, bool restart = true, bool fixedTimeStep = true) { }
         public void Emit(int count) { for (int i = 0; i < count; i++) Add(new Particle { position = transform.position, startSize = main.startSize.constant, startLifetime = main.startLifetime.constant, remainingLifetime = main.startLifetime.constant, startColor = main.startColor.color }); }
         public void Emit(EmitParams emitParams, int count) { for (int i = 0; i < count; i++) Add(new Particle { position = emitParams.position, velocity = emitParams.velocity, startSize = emitParams.startSize, startLifetime = emitParams.startLifetime, remainingLifetime = emitParams.startLifetime, startColor = emitParams.startColor }); }
         void Add(Particle p) { if (m_parts.Count < main.maxParticles) m_parts = new List<Particle>(m_parts) { p }; }
@@ -88,6 +88,8 @@ namespace UnityEngine
             public float time { get; set; }
             public MinMaxCurve count { get; set; }
             public float probability { get; set; }
+            public short minCount { get => (short)(count.mode == ParticleSystemCurveMode.Constant ? count.constantMax : count.constantMin); set => count = new MinMaxCurve(value, maxCount); }
+            public short maxCount { get => (short)count.constantMax; set => count = new MinMaxCurve(minCount, value); }
         }
 
         public struct MinMaxCurve
@@ -102,6 +104,7 @@ namespace UnityEngine
             public float curveMultiplier { get; set; }
             public AnimationCurve curve { get => curveMax; set => curveMax = value; }
             public AnimationCurve curveMax { get; set; }
+            internal float Mul { get => mode == ParticleSystemCurveMode.Curve ? curveMultiplier : constantMax; set { if (mode == ParticleSystemCurveMode.Curve) curveMultiplier = value; else constantMax = value; } }
             public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
         }
 
@@ -132,6 +135,7 @@ namespace UnityEngine
             public bool prewarm { get => G(false); set => S(value); }
             public bool playOnAwake { get => G(true); set => S(value); }
             public MinMaxCurve startLifetime { get => G<MinMaxCurve>(5f); set => S(value); }
+            public float startLifetimeMultiplier { get => startLifetime.Mul; set { var c = startLifetime; c.Mul = value; startLifetime = c; } }
             public MinMaxCurve startSpeed { get => G<MinMaxCurve>(5f); set => S(value); }
             public MinMaxCurve startSize { get => G<MinMaxCurve>(1f); set => S(value); }
             public MinMaxCurve startRotation { get => G<MinMaxCurve>(0f); set => S(value); }
@@ -151,6 +155,8 @@ namespace UnityEngine
             public bool enabled { get => G(true); set => S(value); }
             public MinMaxCurve rateOverTime { get => G<MinMaxCurve>(10f); set => S(value); }
             public MinMaxCurve rateOverDistance { get => G<MinMaxCurve>(0f); set => S(value); }
+            public float rateOverTimeMultiplier { get => rateOverTime.Mul; set { var c = rateOverTime; c.Mul = value; rateOverTime = c; } }
+            public float rateOverDistanceMultiplier { get => rateOverDistance.Mul; set { var c = rateOverDistance; c.Mul = value; rateOverDistance = c; } }
             public int burstCount => G(new Burst[0], "bursts").Length;
             public void SetBursts(Burst[] bursts) => S(bursts.Clone(), "bursts");
             public void SetBursts(Burst[] bursts, int size) => S(bursts[..size], "bursts");

@@ -51,6 +51,7 @@ namespace UnityEngine
         int Wrap(int v, int n) => wrapMode == TextureWrapMode.Repeat ? ((v % n) + n) % n : Math.Clamp(v, 0, n - 1);
         public Color GetPixel(int x, int y) => m_px.Length == 0 ? Color.clear : (Color)m_px[Wrap(y, m_h) * m_w + Wrap(x, m_w)];
         public Color[] GetPixels() => m_px.Select(c => (Color)c).ToArray();
+        public Color[] GetPixels(int x, int y, int blockWidth, int blockHeight) { var o = new Color[blockWidth * blockHeight]; for (int j = 0; j < blockHeight; j++) for (int i = 0; i < blockWidth; i++) o[j * blockWidth + i] = At(x + i, y + j); return o; }
         public Color32[] GetPixels32() => (Color32[])m_px.Clone();
         public void SetPixel(int x, int y, Color color) { if (x >= 0 && y >= 0 && x < m_w && y < m_h) m_px[y * m_w + x] = color; }
         public void SetPixels(Color[] colors) { for (int i = 0; i < m_px.Length && i < colors.Length; i++) m_px[i] = colors[i]; }
@@ -142,6 +143,12 @@ namespace UnityEngine
         public static void Blit(Texture source, RenderTexture dest) => Blit(source, dest, Vector2.one, Vector2.zero);
         public static void Blit(Texture source, RenderTexture dest, Vector2 scale, Vector2 offset) { var d = dest ?? RenderTexture.active; if (source != null && d != null) source.CopyScaled(d, scale, offset); }
         public static void Blit(Texture source, RenderTexture dest, Material mat) => Blit(source, dest);
+    }
+
+    // Nothing is drawn here, so a screenshot is a blank (black) picture of the screen's size.
+    public static class ScreenCapture
+    {
+        public static Texture2D CaptureScreenshotAsTexture() { var t = new Texture2D(Screen.width, Screen.height, TextureFormat.RGBA32, false); t.SetPixels32(Enumerable.Repeat(new Color32(0, 0, 0, 255), t.width * t.height).ToArray()); return t; }
     }
 
     public static class QualitySettings
