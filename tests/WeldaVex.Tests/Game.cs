@@ -26,11 +26,11 @@ namespace WeldaVex.Tests
 
         public static string Run(Action a)
         {
-            var old = Console.Out;
+            var old = System.Console.Out;
             var w = new StringWriter();
-            Console.SetOut(w);
+            System.Console.SetOut(w);
             try { a(); }
-            finally { Console.SetOut(old); }
+            finally { System.Console.SetOut(old); }
             return w.ToString();
         }
     }
