@@ -48,6 +48,8 @@ namespace WeldaVex
                 _inst._photo.enabled = false;
                 _inst._looks = go.AddComponent<LooksPanel>();
                 _inst._looks.enabled = false;
+                _inst._runes = go.AddComponent<RunePanel>();
+                _inst._runes.enabled = false;
             }
             // The old state is read before the tab changes, so that leaving and entering happen
             // only on a real switch.
@@ -102,6 +104,10 @@ namespace WeldaVex
             {
                 _player.Opened();
             }
+            else if (tab == RunesTab)
+            {
+                _runes.Opened();
+            }
         }
 
         private void Leave(int tab)
@@ -150,6 +156,10 @@ namespace WeldaVex
             {
                 _player.Closed();
             }
+            else if (tab == RunesTab)
+            {
+                _runes.Closed();
+            }
         }
 
         // For the stage: what is open now.
@@ -175,6 +185,7 @@ namespace WeldaVex
             _inst._workshop.Closed(true);
             _inst._photo.Closed();
             _inst._looks.Closed();
+            _inst._runes.Closed();
             _inst._templates.Closed();
             _inst._sit.Closed();
             _inst._player.Closed();
@@ -211,6 +222,7 @@ namespace WeldaVex
         private Workshop _workshop;
         private PhotoPanel _photo;
         private LooksPanel _looks;
+        private RunePanel _runes;
         private int _tab;
         private readonly SitPanel _sit = new SitPanel();
         private readonly PlayerAnimPanel _player = new PlayerAnimPanel();
@@ -219,7 +231,7 @@ namespace WeldaVex
         /// The Tabs entries are indexed by the constants below, so an entry's position has to match
         /// its constant. Order only sets the order of the buttons.
         /// </summary>
-        private static readonly string[] Tabs = { "Посадка", "Звуки", "Пасивки", "Політ", "Змах крил", "Майстерня", "Шаблони", "Розворот", "Зліт", "Фото", "Сидіння", "Фарби", "Персонаж", "Доручення" };
+        private static readonly string[] Tabs = { "Посадка", "Звуки", "Пасивки", "Політ", "Змах крил", "Майстерня", "Шаблони", "Розворот", "Зліт", "Фото", "Сидіння", "Фарби", "Персонаж", "Доручення", "Руни" };
         internal const int AnimTab = 0;
         internal const int SoundsTab = 1;
         internal const int PassivesTab = 2;
@@ -234,7 +246,8 @@ namespace WeldaVex
         internal const int LooksTab = 11;
         internal const int PlayerTab = 12;
         internal const int ErrandsTab = 13;
-        private static readonly int[] Order = { ErrandsTab, AnimTab, FlightTab, TemplatesTab, SitTab, WingsTab, TakeoffTab, WorkshopTab, PhotoTab, LooksTab, PlayerTab, TurnTab, SoundsTab, PassivesTab };
+        internal const int RunesTab = 14;
+        private static readonly int[] Order = { ErrandsTab, AnimTab, FlightTab, TemplatesTab, SitTab, WingsTab, TakeoffTab, WorkshopTab, PhotoTab, LooksTab, PlayerTab, TurnTab, SoundsTab, PassivesTab, RunesTab };
         private GUIStyle _win;
         private GUIStyle _tabOn;
         private Texture2D _bg;
@@ -311,7 +324,7 @@ namespace WeldaVex
             // Each tab has its own size, and the size is set again every frame before it is
             // clamped to the screen.
             var size = _tab == FlightTab ? new Vector2(1100f, 820f) :
-                _tab == WorkshopTab || _tab == PhotoTab || _tab == LooksTab ? new Vector2(1280f, 820f) :
+                _tab == WorkshopTab || _tab == PhotoTab || _tab == LooksTab || _tab == RunesTab ? new Vector2(1280f, 820f) :
                 _tab == TakeoffTab ? new Vector2(1280f, 900f) :
                 _tab == WingsTab ? new Vector2(920f, 720f) :
                 _tab == TemplatesTab || _tab == TurnTab || _tab == SitTab || _tab == PlayerTab || _tab == ErrandsTab ? new Vector2(1100f, 820f) : new Vector2(560f, 780f);
@@ -381,6 +394,9 @@ namespace WeldaVex
                     break;
                 case ErrandsTab:
                     _errands.Body(viewH - 112f);
+                    break;
+                case RunesTab:
+                    _runes.Body(viewH - 112f);
                     break;
                 default:
                     Passives();

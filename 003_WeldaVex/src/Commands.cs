@@ -18,7 +18,7 @@ namespace WeldaVex
     {
         private static Terminal.ConsoleOptionsFetcher aop;
         private static readonly string[] Words = { "help", "quick", "visit", "diary", "book", "wipe", "train", "mastery", "give", "power", "reroll", "perk", "perks", "wing", "studio", "ready", "info",
-      "shoulder", "tilt", "icons", "trust", "guide", "wings", "stroke", "pose", "audio", "eyes", "gift", "perf", "netsize", "talk", "cross", "emote", "world",
+      "shoulder", "tilt", "icons", "cells", "trust", "guide", "wings", "stroke", "pose", "audio", "eyes", "gift", "perf", "netsize", "talk", "cross", "emote", "world",
       "pass", "voice", "voices", "gossip", "dummy", "nick", "director", "starve", "sat", "legs", "fit", "perch", "sit", "situi", "land", "anim", "flight",
       "templates", "wingui", "panim", "forget", "workshop", "photo", "roost", "test", "sounds", "norov", "looks", "wear", "runes", "bind", "errand", "nest",
       "trial", "tree", "back", "home", "favour", "victim", "breed", "bond", "joint", "loot", "play", "share", "gather", "people", "request", "blueprint", "jolt" };
@@ -227,6 +227,7 @@ namespace WeldaVex
                     case "back": return ErrandMap.Back(p);
                     case "home": return ErrandMap.Home(p);
                     case "pose": return PoseCmd(p, w);
+                    case "cells": return CellsCmd(w);
                     case "legs": return LegsCmd(w);
                     case "sit": return SitCmd(p, w);
                     case "fit": return FitCmd(p, w);
@@ -714,6 +715,24 @@ namespace WeldaVex
                 ? "як у грі (вимкнено)"
                 : "стегно " + ShoulderLife.LegHip + "°, коліно " + ShoulderLife.LegKnee + "°, гомілка " + ShoulderLife.LegAnkle + "°, пальці " + ShoulderLife.LegToes + "°")
                 + ". Подивитися: потанцюй (ворони зависнуть над плечем) або купол.";
+        }
+
+        // Клітинки плечей у TalmeVik UI: щоб підібрати, як сядуть ворони,
+        // не лазячи в Unity Editor.
+        private static string CellsCmd(string[] a)
+        {
+            var c = CultureInfo.InvariantCulture;
+            float v;
+            if (a.Length > 1 && float.TryParse(a[1], NumberStyles.Float, c, out v))
+                TalmeVikShoulders.Size = UnityEngine.Mathf.Clamp(v, 16f, 40f);
+            if (a.Length > 2 && float.TryParse(a[2], NumberStyles.Float, c, out v))
+                TalmeVikShoulders.OutX = UnityEngine.Mathf.Clamp(v, -30f, 30f);
+            if (a.Length > 3 && float.TryParse(a[3], NumberStyles.Float, c, out v))
+                TalmeVikShoulders.DownY = UnityEngine.Mathf.Clamp(v, -30f, 30f);
+            return "Плечі TalmeVik UI: розмір " + TalmeVikShoulders.Size.ToString("0.#", c)
+                 + ", назовні " + TalmeVikShoulders.OutX.ToString("0.#", c)
+                 + ", вниз " + TalmeVikShoulders.DownY.ToString("0.#", c)
+                 + " (raven cells <розмір> <назовні> <вниз>; не зберігається — впиши числа в налаштування)";
         }
 
         /// <summary>"raven pose fury|scream|heal [out up elbow inOut inUp inElbow shake]" — gifts poses.</summary>

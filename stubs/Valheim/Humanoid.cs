@@ -106,8 +106,9 @@ public class Humanoid : Character
     {
         if (inventory == null) inventory = m_inventory;
         if (item == null || !inventory.ContainsItem(item)) return;
-        if (item.IsEquipable()) { if (IsItemEquiped(item)) UnequipItem(item); else EquipItem(item); }
-        else if (item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Consumable) ConsumeItem(inventory, item);
+        if (item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Consumable) ConsumeItem(inventory, item);
+        else if (this is Player player) player.ToggleEquipped(item);
+        else if (item.IsEquipable()) { if (IsItemEquiped(item)) UnequipItem(item); else EquipItem(item); }
     }
     public virtual bool ConsumeItem(Inventory inventory, ItemDrop.ItemData item, bool checkWorldLevel = false)
     {

@@ -43,7 +43,7 @@ public class Terminal : MonoBehaviour
     {
         m_chatBuffer.Add(text);
         if (m_chatBuffer.Count > 200) m_chatBuffer.RemoveAt(0);
-        System.Console.WriteLine(Tag + text);
+        System.Console.WriteLine(Tag + Localization.instance.Localize(text));
     }
 
     public void TryRunCommand(string text, bool silentFail = false, bool skipAllowedCheck = false)

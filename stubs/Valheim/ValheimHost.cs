@@ -43,6 +43,11 @@ public static class ValheimHost
         main.SetActive(true);
         for (int x = -2; x <= 2; x++) for (int z = -2; z <= 2; z++) new GameObject("Terrain", typeof(Heightmap)).transform.position = new Vector3(x * 64f, 0f, z * 64f);
         ValheimUi.Create();
+        foreach (var munin in new[] { false, true })
+        {
+            var raven = new GameObject(munin ? "Munin" : "Hugin", typeof(Raven)).GetComponent<Raven>();
+            raven.m_isMunin = munin; raven.m_name = munin ? "$npc_munin" : "$npc_hugin";
+        }
         var haldor = new GameObject("Haldor");
         haldor.transform.position = Ground(new Vector3(60f, 0f, 40f));
         var trader = haldor.AddComponent<Trader>();

@@ -15,5 +15,13 @@ namespace WeldaVex.Tests
             Assert.Contains("[console] RavenWatch, команди адміна", o);
             Assert.Contains("raven give hugin|munin|stone", o);
         }
+
+        [Fact]
+        public void Cells_SetsTheShoulderCellsOfTheOtherUi()
+        {
+            var o = _g.Type("raven cells 20 99 5");
+            Assert.Contains("розмір 20, назовні 30, вниз 5", o);
+            Assert.Equal(20f, WeldaVex.TalmeVikShoulders.Size);
+        }
     }
 }

@@ -149,8 +149,22 @@ namespace UnityEngine
                         { var na = (Array)arr.Clone(); for (int i = 0; i < na.Length; i++) { var e = na.GetValue(i); if (e != null && map.TryGetValue(e, out var ce)) na.SetValue(ce, i); } f.SetValue(copy, na); }
                         else if (v is System.Collections.IList list && !(v is Array) && v.GetType().IsGenericType && typeof(Object).IsAssignableFrom(v.GetType().GetGenericArguments()[0]))
                         { var nl = (System.Collections.IList)Activator.CreateInstance(v.GetType()); foreach (var e in list) nl.Add(e != null && map.TryGetValue(e, out var ce) ? ce : e); f.SetValue(copy, nl); }
+                        else if (v != null && !(v is Object)) f.SetValue(copy, HostCopy(v, map));
                     }
             }
         }
+        // A [Serializable] class held in a field is copied with its owner, as the engine serialises it by value.
+        static object HostCopy(object v, Dictionary<object, object> map)
+        {
+            var t = v.GetType();
+            if (t.IsValueType || !t.IsSerializable || typeof(Delegate).IsAssignableFrom(t) || (t.Namespace ?? "").StartsWith("System")) return v;
+            if (map.TryGetValue(v, out var done)) return done;
+            var c = x_memberwise.Invoke(v, null); map[v] = c;
+            for (; t != null && t != typeof(object); t = t.BaseType)
+                foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                { var x = f.GetValue(c); if (x is Object o) { if (map.TryGetValue(o, out var m)) f.SetValue(c, m); } else if (x != null) f.SetValue(c, HostCopy(x, map)); }
+            return c;
+        }
+        static readonly MethodInfo x_memberwise = typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic);
     }
 }

@@ -39,6 +39,7 @@ namespace UnityEngine
             Event.current = new Event { type = EventType.Repaint };
             foreach (var b in live) if (b.x_started && Runs(b) && b.HostHas("OnGUI")) { GUI.Reset(); b.HostCall("OnGUI"); }
             Event.current = null;
+            UiClicks();
             EndOfFrame();
         }
         static bool Runs(MonoBehaviour b) => !b.x_destroyed && b.enabled && b.gameObject != null && b.gameObject.activeInHierarchy;
@@ -51,6 +52,18 @@ namespace UnityEngine
             foreach (var k in s_pressQ) { Input.s_down.Add(k); Input.s_held.Add(k); s_tapped.Add(k); }
             foreach (var k in s_holdQ) { if (Input.s_held.Add(k)) Input.s_down.Add(k); s_tapped.Remove(k); }
             s_pressQ.Clear(); s_holdQ.Clear(); s_releaseQ.Clear();
+        }
+        // A click that no IMGUI button took goes to the shown uGUI element whose label reads that text.
+        static void UiClicks()
+        {
+            foreach (var text in s_clicks.ToArray())
+            {
+                var label = GameObject.x_all.Where(go => !go.x_destroyed && go.activeInHierarchy).SelectMany(go => go.GetComponents<UI.Graphic>())
+                    .LastOrDefault(g => UI.UiLog.Plain((g as UI.Text)?.text ?? (g as TMPro.TMP_Text)?.text) == text && g.GetComponentInParent<EventSystems.IPointerClickHandler>() != null);
+                if (label == null) continue;
+                s_clicks.Remove(text);
+                label.GetComponentInParent<EventSystems.IPointerClickHandler>().OnPointerClick(new EventSystems.PointerEventData(null) { button = EventSystems.PointerEventData.InputButton.Left });
+            }
         }
         static void EndOfFrame()
         {
