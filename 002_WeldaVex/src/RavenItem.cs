@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using BepInEx;
 using HarmonyLib;
@@ -192,6 +193,7 @@ namespace WeldaVex
             // a missing stone falls back to the feathers
             if (Reroll == null) Reroll = BuildReroll(find("Thunderstone") ?? feathers);
             if (Letter == null) Letter = BuildLetter(find("LeatherScraps") ?? feathers);
+            NpcKeepsake.Build(find, Clone);
         }
 
         // Into the client's registry AND, with it, the server's — so on a
@@ -201,7 +203,7 @@ namespace WeldaVex
             if (!Enabled || scene == null || scene.m_prefabs == null) return;
             // The lookup by name skips null entries in the scene's prefab list.
             BuildAll(delegate(string n) { return scene.m_prefabs.Find(delegate(GameObject g) { return g != null && g.name == n; }); });
-            foreach (GameObject n in new GameObject[] { Hugin, Munin, Reroll, Letter })
+            foreach (GameObject n in new GameObject[] { Hugin, Munin, Reroll, Letter }.Concat(NpcKeepsake.All()))
                 if (n != null && !scene.m_prefabs.Contains(n)) scene.m_prefabs.Add(n);
         }
 
@@ -216,7 +218,7 @@ namespace WeldaVex
             BuildAll(delegate(string n) { return db.GetItemPrefab(n); });
 
             bool added = false;
-            foreach (GameObject n in new GameObject[] { Hugin, Munin, Reroll, Letter })
+            foreach (GameObject n in new GameObject[] { Hugin, Munin, Reroll, Letter }.Concat(NpcKeepsake.All()))
                 if (n != null && !db.m_items.Contains(n))
                 {
                     db.m_items.Add(n);

@@ -233,6 +233,7 @@ public class Plugin : BaseUnityPlugin
         // the others.
         foreach (var patch in AccessTools.GetTypesFromAssembly(typeof(Plugin).Assembly))
         {
+            if (!patch.HasHarmonyAttribute()) continue; // only [HarmonyPatch] classes, as BepInEx's Harmony takes them
             try { harmony.CreateClassProcessor(patch).Patch(); }
             catch (Exception e)
             {
@@ -1790,6 +1791,25 @@ public class Plugin : BaseUnityPlugin
         if (!_visitsEnabled.Value || p.IsDead() || Mute.SelfMuted)
             return;
         float windowSeconds = Mathf.Max(1f, _reactiveLookBack.Value) * 60f;
+        // A planned visit: the first tick draws its game time; once the game time passes it (and
+        // the min gap after any raven), Hugin or Munin flies in and the next one is drawn.
+        double gameNow = ZNet.instance.GetTimeSeconds();
+        if (!p.m_customData.TryGetValue(NextVisitKey, out string nextVisit)
+            || !double.TryParse(nextVisit, NumberStyles.Float, CultureInfo.InvariantCulture, out double visitAt))
+            ScheduleNext(p, gameNow, EnvMan.instance.m_dayLengthSec);
+        else if (gameNow >= visitAt && _pendingKey == null && !Group.Waiting
+            && Time.time - _lastVisit >= _minGapMinutes.Value * 60f)
+        {
+            bool muninVisit = UnityEngine.Random.Range(0, 100) < _muninChance.Value;
+            if (!CanSpeak(p, muninVisit))
+                muninVisit = !muninVisit;
+            Logger.LogInfo((muninVisit ? "Munin" : "Hugin") + " comes on the planned visit.");
+            Visit(muninVisit, "", "");
+            _pendingScheduled = true;
+            _lastVisit = Time.time;
+            ScheduleNext(p, gameNow, EnvMan.instance.m_dayLengthSec);
+            return;
+        }
         bool decided;
         // Group.Decided reports once, after the server has answered a Group.Ask. decided=false
         // means other players close by have already used up the group limit.

@@ -10,6 +10,7 @@ public class GameCamera : MonoBehaviour
     public int m_blockCameraMask;
     public Camera m_skyCamera;
     Camera m_camera;
+    Transform m_listner;
     bool m_freeFly;
     float m_cameraShakeStrength;
 
@@ -17,6 +18,8 @@ public class GameCamera : MonoBehaviour
     {
         instance = this;
         m_camera = GetComponent<Camera>();
+        m_listner = new GameObject("Listner").transform;
+        m_listner.SetParent(transform, false);
         if (m_camera != null) m_camera.fieldOfView = m_fov;
     }
 
@@ -56,8 +59,7 @@ public class GameCamera : MonoBehaviour
 
     void UpdateListner()
     {
-        AudioListener listener = GetComponent<AudioListener>();
-        if (listener != null) listener.transform.position = transform.position;
+        if (m_listner != null) m_listner.position = transform.position;
     }
 
     public void AddShake(Vector3 point, float range, float strength, bool continous = false)

@@ -28,7 +28,7 @@ public class Heightmap : MonoBehaviour
     public float GetLava(Vector3 worldPos) => 0f;
     public TerrainComp GetAndCreateTerrainCompiler()
     {
-        if (m_terrainCompiler == null) { var go = new GameObject("_TerrainCompiler"); go.transform.position = transform.position; m_terrainCompiler = go.AddComponent<TerrainComp>(); }
+        if (m_terrainCompiler == null) { var go = new GameObject("_TerrainCompiler"); go.transform.position = transform.position; go.AddComponent<ZNetView>(); m_terrainCompiler = go.AddComponent<TerrainComp>(); }
         return m_terrainCompiler;
     }
     public void Poke(float delay, bool paintOnly) { }

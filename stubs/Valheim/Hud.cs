@@ -1,4 +1,4 @@
-// Stand-in for Valheim's Hud (no engine here): hover name, status effect rows (name and time texts), visibility.
+// Stand-in for Valheim's Hud (no engine here): hover name, status effect rows (name and time texts), visibility, the radial menu on G.
 using System.Collections.Generic;
 using TMPro;
 using UnityEngine;
@@ -13,6 +13,7 @@ public class Hud : MonoBehaviour
     readonly List<RectTransform> m_statusEffects = new List<RectTransform>();
     public RadialBase m_radial;
     public bool m_pieceSelectionOpen;
+    ValheimRadialConfig m_radialConfig;
 
     void Awake()
     {
@@ -38,6 +39,11 @@ public class Hud : MonoBehaviour
     {
         Player p = Player.m_localPlayer;
         if (p != null) UpdateStatusEffects(p.GetSEMan().GetStatusEffects());
+        if (p != null && ZInput.GetKeyDown(KeyCode.G))
+        {
+            if (m_radial.Active) m_radial.Close();
+            else m_radial.Open(m_radialConfig ??= ScriptableObject.CreateInstance<ValheimRadialConfig>());
+        }
     }
 
     public bool IsVisible() { return m_rootObject.activeSelf; }

@@ -18,8 +18,9 @@ public class MusicMan : MonoBehaviour
     public List<NamedMusic> m_music = new List<NamedMusic>();
     public string m_triggeredMusic = "";
     NamedMusic m_currentMusic;
+    AudioSource m_musicSource;
 
-    void Awake() { instance = this; }
+    void Awake() { instance = this; m_musicSource = gameObject.AddComponent<AudioSource>(); }
     void OnDestroy() { if (instance == this) instance = null; }
     void Update() { UpdateCurrentMusic(Time.deltaTime); }
 

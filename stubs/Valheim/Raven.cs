@@ -58,7 +58,7 @@ public class Raven : MonoBehaviour, Hoverable, Interactable
             if (best != null) Spawn(best, false);
             return;
         }
-        if (m_flying && m_timeSinceTeleport > 1f) m_flying = false;
+        if (m_flying) { if (m_timeSinceTeleport > 1f) m_flying = false; return; }
         float dist = Vector3.Distance(p.transform.position, transform.position);
         if (!m_hasTalked)
         {
@@ -115,7 +115,7 @@ public class Raven : MonoBehaviour, Hoverable, Interactable
         Player p = Player.m_localPlayer;
         if (p != null && !string.IsNullOrEmpty(m_currentText.m_label)) p.AddKnownText(m_currentText.m_label, m_currentText.m_text);
     }
-    private void Say(string topic, string text) { System.Console.WriteLine("[raven] " + topic + ": " + text); }
+    private void Say(string topic, string text) { if (Chat.instance != null) Chat.instance.SetNpcText(gameObject, Vector3.up * m_textOffset, 20f, m_dialogVisibleTime, topic, text, true); }
 
     public string GetHoverName() { return m_name; }
     public string GetHoverText() { return IsSpawned() ? m_name + "\n[E] $raven_interact" : ""; }

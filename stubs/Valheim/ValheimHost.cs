@@ -24,7 +24,10 @@ public static class ValheimHost
             Food("Raspberry", "$item_raspberries", 7f), Food("Blueberries", "$item_blueberries", 8f), Food("Honey", "$item_honey", 8f),
             Food("Mushroom", "$item_mushroomcommon", 15f), Food("Carrot", "$item_carrot", 10f), Food("FishRaw", "$item_fish_raw", 0f),
             Item("TrophyEikthyr", "$item_trophy_eikthyr", ItemDrop.ItemData.ItemType.Trophy, 20, 2f, 0),
+            Item("HelmetStrawHat", "$item_helmet_strawhat", ItemDrop.ItemData.ItemType.Helmet, 1, 1f, 0),
         };
+        new GameObject("attach").transform.SetParent(items[^1].transform, false);
+        items.Find(g => g.name == "Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces = Prefab("_HammerPieceTable", typeof(PieceTable)).GetComponent<PieceTable>();
         var others = new List<GameObject>
         {
             Creature("Greydwarf", "$enemy_greydwarf", Character.Faction.ForestMonsters, true), Creature("Greyling", "$enemy_greyling", Character.Faction.ForestMonsters, true),
@@ -69,7 +72,9 @@ public static class ValheimHost
     public static Player JoinPlayer(string name)
     {
         long uid = ZDOMan.GetSessionID() + 1000L + ++s_joined;
+        var home = ZDOMan.s_sessionID; ZDOMan.s_sessionID = uid;   // the client makes its own character
         var player = NewPlayer(name, Ground(new Vector3(6f + 3f * s_joined, 0f, 2f)), uid * 1000L + 1L);
+        ZDOMan.s_sessionID = home;
         player.m_nview.GetZDO().SetOwner(uid);
         var peer = new ZNetPeer(uid, name, "remote-" + s_joined) { m_characterID = player.GetZDOID(), m_refPos = player.transform.position };
         ZNet.instance.AddPeer(peer);
@@ -89,8 +94,9 @@ public static class ValheimHost
 
     static GameObject Prefab(string name, params System.Type[] components)
     {
-        var go = new GameObject(name, components);
+        var go = new GameObject(name);
         go.transform.SetParent(s_prefabRoot.transform, false);
+        foreach (var c in components) go.AddComponent(c);
         return go;
     }
 

@@ -4,7 +4,7 @@ using UnityEngine;
 public class ZDOMan
 {
     public static ZDOMan instance;
-    static long s_sessionID = 54321987L;
+    internal static long s_sessionID = 54321987L;
     uint m_nextUid = 1;
     readonly Dictionary<ZDOID, ZDO> m_objectsByID = new Dictionary<ZDOID, ZDO>();
     const int Width = 64;

@@ -14,7 +14,7 @@ public class ZNet : MonoBehaviour
     public List<string> m_adminList = new List<string>();
     public Dictionary<string, string> m_serverSyncedPlayerData = new Dictionary<string, string>();
     void Awake() { instance = this; if (ZDOMan.instance == null) new ZDOMan(); if (ZRoutedRpc.instance == null) new ZRoutedRpc(); }
-    void Update() { m_netTime += Time.deltaTime; }
+    void Update() { m_netTime += Time.deltaTime; while (m_sent.Count > 0) { var (uid, call) = m_sent.Dequeue(); HostRun(uid, call); } }
     public bool IsServer() => m_isServer;
     public bool IsDedicated() => false;
     public static long GetUID() => ZDOMan.GetSessionID();
@@ -26,7 +26,21 @@ public class ZNet : MonoBehaviour
     public List<ZNetPeer> GetPeers() => m_peers;
     public ZNetPeer GetPeer(long uid) => m_peers.Find(p => p.m_uid == uid);
     public ZNetPeer GetPeerByPlayerName(string name) => m_peers.Find(p => p.m_playerName == name);
-    public ZNetPeer GetServerPeer() => m_isServer ? null : m_peers.Find(p => p.m_server);
+    public ZNetPeer GetServerPeer() => m_isServer ? null : m_peers.Find(p => p.m_server) ?? new ZNetPeer(s_home.session, s_home.player != null ? s_home.player.GetPlayerName() : "", "server") { m_server = true };
+    static (Player player, long session) s_home;
+    readonly Queue<(long uid, System.Action call)> m_sent = new Queue<(long, System.Action)>();
+    // Stand-in only: a joined peer's client is played on this machine; a call sent to it runs on the next frame
+    // with its session and character, the server a peer.
+    internal void HostSend(long uid, System.Action call) { m_sent.Enqueue((uid, call)); }
+    void HostRun(long uid, System.Action call)
+    {
+        if (uid == ZDOMan.s_sessionID) { call(); return; }
+        var peer = GetPeer(uid);
+        if (peer == null) return;
+        s_home = (Player.m_localPlayer, ZDOMan.s_sessionID);
+        Player.m_localPlayer = ZNetScene.instance?.FindInstance(peer.m_characterID)?.GetComponent<Player>(); m_isServer = false; ZDOMan.s_sessionID = uid;
+        try { call(); } finally { (Player.m_localPlayer, ZDOMan.s_sessionID) = s_home; m_isServer = true; }
+    }
     public int GetNrOfPlayers() => GetPlayerList().Count;
     public List<PlayerInfo> GetPlayerList()
     {

@@ -33,7 +33,11 @@ public class ZRoutedRpc
     {
         var pkg = Pack(parameters);
         long me = ZNet.GetUID();
-        if (targetPeerID != Everybody && targetPeerID != me) return;   // a remote peer: no code of theirs runs here
+        if (targetPeerID != Everybody && targetPeerID != me)
+        {   // a joined peer's client is played on this machine (ZNet.HostRun); object RPCs to it are not
+            if (targetZDO.IsNone() && m_functions.TryGetValue(methodName.GetStableHashCode(), out var r)) ZNet.instance?.HostSend(targetPeerID, () => r.Call(me, pkg));
+            return;
+        }
         if (targetZDO.IsNone()) { if (m_functions.TryGetValue(methodName.GetStableHashCode(), out var h)) h.Call(me, pkg); }
         else ZNetScene.instance?.FindInstance(targetZDO)?.GetComponent<ZNetView>()?.HandleRoutedRPC(me, methodName, pkg);
     }

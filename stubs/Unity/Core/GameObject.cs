@@ -101,7 +101,7 @@ namespace UnityEngine
                 { var t = i < 0 ? go.x_transform : go.x_transform.Find(path.Substring(i + 1)); if (t != null && t.gameObject.activeInHierarchy) return t.gameObject; }
             return null;
         }
-        public static GameObject CreatePrimitive(PrimitiveType type) { var go = new GameObject(type.ToString()); go.AddComponent(type == PrimitiveType.Sphere ? typeof(SphereCollider) : type == PrimitiveType.Capsule ? typeof(CapsuleCollider) : typeof(BoxCollider)); return go; }
+        public static GameObject CreatePrimitive(PrimitiveType type) { var go = new GameObject(type.ToString(), typeof(MeshFilter), typeof(MeshRenderer)); go.AddComponent(type == PrimitiveType.Sphere ? typeof(SphereCollider) : type == PrimitiveType.Capsule ? typeof(CapsuleCollider) : typeof(BoxCollider)); return go; }
 
         internal override void HostDestroy()
         {
@@ -157,7 +157,7 @@ namespace UnityEngine
         static object HostCopy(object v, Dictionary<object, object> map)
         {
             var t = v.GetType();
-            if (t.IsValueType || !t.IsSerializable || typeof(Delegate).IsAssignableFrom(t) || (t.Namespace ?? "").StartsWith("System")) return v;
+            if (t.IsValueType || (t.Attributes & TypeAttributes.Serializable) == 0 || typeof(Delegate).IsAssignableFrom(t) || (t.Namespace ?? "").StartsWith("System")) return v;
             if (map.TryGetValue(v, out var done)) return done;
             var c = x_memberwise.Invoke(v, null); map[v] = c;
             for (; t != null && t != typeof(object); t = t.BaseType)

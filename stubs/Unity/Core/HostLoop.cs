@@ -15,7 +15,7 @@ namespace UnityEngine
         public static void Hold(KeyCode key) => s_holdQ.Add(key);
         public static void Release(KeyCode key) => s_releaseQ.Add(key);
         public static void Click(string text) => s_clicks.Add(text);
-        internal static bool TakeClick(string text) { int i = text == null ? -1 : s_clicks.IndexOf(text); if (i < 0) return false; s_clicks.RemoveAt(i); return true; }
+        internal static bool TakeClick(string text) { int i = text == null ? -1 : s_clicks.IndexOf(text.Trim()); if (i < 0) return false; s_clicks.RemoveAt(i); return true; }
         internal static void QueueDestroy(Object obj, float delay) => s_destroys.Add((obj, Time.time + Math.Max(0f, delay)));
 
         public static void Frame(float dt)

@@ -38,7 +38,7 @@ namespace UnityEngine
         internal void HostActivate()
         {
             if (x_destroyed) return;
-            if (!x_awoken) { x_awoken = true; int o = HostOrder(GetType()), i = x_live.Count; while (i > 0 && HostOrder(x_live[i - 1].GetType()) > o) i--; x_live.Insert(i, this); HostCall("Awake"); }
+            if (!x_awoken && gameObject.activeInHierarchy) { x_awoken = true; int o = HostOrder(GetType()), i = x_live.Count; while (i > 0 && HostOrder(x_live[i - 1].GetType()) > o) i--; x_live.Insert(i, this); HostCall("Awake"); }
             if (enabled && !x_onEnableCalled && !x_destroyed && gameObject.activeInHierarchy) { x_onEnableCalled = true; HostCall("OnEnable"); }
         }
         internal void HostDeactivate()

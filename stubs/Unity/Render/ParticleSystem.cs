@@ -17,7 +17,7 @@ namespace UnityEngine
     public enum ParticleSystemTrailTextureMode { Stretch, Tile, DistributePerSegment, RepeatPerSegment }
     public enum ParticleSystemNoiseQuality { Low, Medium, High }
 
-    public class ParticleSystem : Component
+    [RequireComponent(typeof(ParticleSystemRenderer))] public class ParticleSystem : Component
     {
         // Module values by "module.property"; every write replaces the table, so a cloned system never shares changes.
         Dictionary<string, object> m_v = new Dictionary<string, object>();

@@ -1,4 +1,4 @@
-// Stand-in for Valheim's radial menu (Valheim.UI, no engine here): configs fill a ring of elements, laid out in layers round the centre; picking one runs its action.
+// Stand-in for Valheim's radial menu (Valheim.UI, no engine here): configs fill a ring of elements, laid out in layers round the centre, each showing its name and status line; picking (a click) runs its action.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -21,7 +21,7 @@ namespace Valheim.UI
         public void Set(List<T> items) { m_array = items.ToArray(); Count = m_array.Length; }
     }
 
-    public class RadialMenuElement : MonoBehaviour
+    public class RadialMenuElement : MonoBehaviour, UnityEngine.EventSystems.IPointerClickHandler
     {
         public string Name { get; private set; } = "";
         public string SubTitle { get; private set; } = "";
@@ -31,6 +31,16 @@ namespace Valheim.UI
         public Func<bool> Interact;
         public Func<bool> CloseOnInteract;
         protected void SetTexts(string name, string subTitle, string description) { Name = name ?? ""; SubTitle = subTitle ?? ""; Description = description ?? ""; }
+        public void OnPointerClick(UnityEngine.EventSystems.PointerEventData eventData) { GetComponentInParent<RadialBase>()?.Pick(this); }
+        internal void ShowTexts()
+        {
+            foreach (var (child, text) in new[] { ("Name", Name), ("Sub", SubTitle) })
+            {
+                Transform t = transform.Find(child);
+                if (t == null) { t = new GameObject(child, typeof(RectTransform)).transform; t.SetParent(transform, false); t.gameObject.AddComponent<TMPro.TextMeshProUGUI>(); }
+                t.GetComponent<TMPro.TMP_Text>().text = text;
+            }
+        }
         protected void MakeIcon(Sprite sprite)
         {
             if (Icon == null) { var go = new GameObject("Icon", typeof(RectTransform)); go.transform.SetParent(transform, false); Icon = go.AddComponent<Image>(); }
@@ -129,6 +139,7 @@ namespace Valheim.UI
             m_elements.Set(elements);
             foreach (RadialMenuElement e in elements) { e.transform.SetParent(transform, false); e.gameObject.SetActive(true); }
             SetRadialLayout();
+            foreach (RadialMenuElement e in m_elements.GetArray) if (e != null) e.ShowTexts();
         }
 
         void SetRadialLayout()
@@ -145,6 +156,7 @@ namespace Valheim.UI
             }
         }
 
+        public void Pick(RadialMenuElement e) { Pick(Array.IndexOf(m_elements.GetArray, e)); }
         public void Pick(int index)
         {
             if (index < 0 || index >= m_elements.Count || m_elements.GetArray[index] == null) return;

@@ -1,0 +1,142 @@
+using System.Linq;
+using WeldaVex;
+using Xunit;
+
+namespace WeldaVex.Tests
+{
+    // The admin's "raven ..." console verbs (J2, J4-J9) and the "send a raven" window (J16).
+    [Collection("game")]
+    public sealed class AdminTests
+    {
+        readonly Game _g;
+        public AdminTests(Game g) { _g = g; }
+
+        // Hugin on the local player's shoulder, bought from the console if he has none on.
+        ItemDrop.ItemData Hugin()
+        {
+            RavenItem.Worn(Player.m_localPlayer, out var h, out _);
+            if (h == null) { _g.Type("raven give hugin", "/use RavenWatch_Hugin", "/wait 3"); RavenItem.Worn(Player.m_localPlayer, out h, out _); }
+            Assert.NotNull(h);
+            return h;
+        }
+
+        Player Joined(string name)
+        {
+            if (ZNet.instance.GetPeerByPlayerName(name) == null) _g.Type("/join " + name);
+            return Player.GetAllPlayers().First(p => p.GetPlayerName() == name);
+        }
+
+        static bool Has(Player p, string prefab) => p.GetInventory().GetAllItems().Any(i => i.m_dropPrefab != null && i.m_dropPrefab.name == prefab);
+
+        [Fact]
+        public void RemoteRun_RunsOnThatPlayerAndAnswersInConsoleAndChat()
+        {
+            var bjorn = Joined("Bjorn");
+            var o = _g.Type("raven give hugin @Bjorn", "/wait 1");
+            Assert.Contains("[console] [Bjorn] Видано: Ворон Хугін ×1", o);
+            Assert.Contains("[chat] [Bjorn] Видано: Ворон Хугін ×1", o);
+            Assert.True(Has(bjorn, "RavenWatch_Hugin"));
+        }
+
+        [Fact]
+        public void RemoteRun_ToAnAbsentPlayer_IsRefused()
+        {
+            Assert.Contains("[console] raven: гравця Nobody немає на сервері", _g.Type("raven info @Nobody", "/wait 1"));
+        }
+
+        [Fact]
+        public void Give_PutsTheNamedRavenInTheBag()
+        {
+            var bag = Player.m_localPlayer.GetInventory();
+            int before = bag.CountItems("$rw_item_munin");
+            Assert.Contains("[console] Видано: Ворон Мунін ×2", _g.Type("raven give munin 2"));
+            Assert.Equal(before + 2, bag.CountItems("$rw_item_munin"));
+            Assert.Contains("[console] Видано: Ворон Хугін ×1", _g.Type("raven give hugin"));
+        }
+
+        [Fact]
+        public void Inspect_ShowsPerksCooldownsAndResets()
+        {
+            Hugin();
+            var o = _g.Type("raven info", "raven perks", "raven ready", "raven director", "raven sit");
+            Assert.Contains("[console] Хугін: благо ", o);
+            Assert.Contains("Перезарядки: Думка Хугіна готова", o);
+            Assert.Contains("Хугін, блага: skill, stealth", o);
+            Assert.Contains("[console] Перезарядки дарів і образи воронів", o);
+            Assert.Contains("[console] Режисер: за 10 хв сказано", o);
+            Assert.Contains("[console] Система сидіння:", o);
+        }
+
+        [Fact]
+        public void Progression_SetsStrengthTrustAndTraining()
+        {
+            var h = Hugin();
+            var o = _g.Type("raven power h 40", "raven trust h 3 5", "raven train h 12");
+            Assert.Contains("[console] Сила — Хугін: 40", o);
+            Assert.Contains("[console] Хугін: довіра рівня 3, очки 5/", o);
+            Assert.Contains("[console] Хугін: вишкіл 12/30", o);
+            Assert.Equal(3, Trust.Level(h));
+            Assert.Equal(12, Strike.Level(h));
+        }
+
+        [Fact]
+        public void Gift_BelowTrustThree_IsRefused()
+        {
+            Hugin();
+            var o = _g.Type("raven trust h 2", "raven gift h");
+            Assert.Contains("[console] Дарунки від Одіна бувають на рівнях 3–6, а в Хугін 2-й.", o);
+        }
+
+        [Fact]
+        public void Character_SetsPerksAndWingTempo()
+        {
+            var h = Hugin();
+            var o = _g.Type("raven perk h carry noise", "raven wing h 1.05");
+            Assert.Contains("до вантажопідйомності, тягар +", o);
+            Assert.Contains("[console] Хугін: темп 1.05", o);
+            Assert.StartsWith("carry=", h.m_customData["RavenWatch_bonus"]);
+        }
+
+        [Fact]
+        public void Hunger_SetsSatietyAndStarvingRavenPecks()
+        {
+            var h = Hugin();
+            _g.Type("raven trust h 1");
+            Assert.Contains("[console] Хугін: ситість 40 (просить їсти), улюблена: ", _g.Type("raven sat 40 h"));
+            Assert.Contains("[console] Хугін голодує (ситість 0)", _g.Type("raven starve h"));
+            Assert.Equal(0f, Satiety.Value(h));
+            Assert.Contains("[screen] text: <b><color=#6EC1FF>Хугін</color></b>", _g.Type("/wait 16"));
+            _g.Type("raven sat 60 h");
+        }
+
+        [Fact]
+        public void Memory_ForgetGuideAndWipe()
+        {
+            var sigrid = Joined("Sigrid");
+            var o = _g.Type("raven forget meadows", "raven guide", "raven give hugin @Sigrid", "/wait 1", "raven wipe yes @Sigrid", "/wait 1");
+            Assert.Contains("Meadows: спогадів воронів", o);
+            Assert.Contains("[console] Провідник розповість усе знову", o);
+            Assert.Contains("[console] [Sigrid] Хугін: забрано воронів 1", o);
+            Assert.False(Has(sigrid, "RavenWatch_Hugin"));
+        }
+
+        [Fact]
+        public void Wipe_WithoutYes_OnlyExplains()
+        {
+            Hugin();
+            Assert.Contains("[console] raven wipe yes — стерти", _g.Type("raven wipe"));
+            RavenItem.Worn(Player.m_localPlayer, out var h, out _);
+            Assert.NotNull(h);
+        }
+
+        [Fact]
+        public void SendWindow_SendsARavenToTheChosenPlayer()
+        {
+            Joined("Bjorn");
+            var o = _g.Type("/key Insert", "/click Bjorn", "/click Надіслати: Bjorn", "/wait 3", "/key Insert");
+            Assert.Contains("Надіслати ворона | Кому:", o);
+            Assert.Contains("Надсилаю…", o);
+            Assert.Contains("RavenWatch: Raven visit from server: Hugin", o);
+        }
+    }
+}

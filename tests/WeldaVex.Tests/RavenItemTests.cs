@@ -1,0 +1,169 @@
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+namespace WeldaVex.Tests
+{
+    // The raven items (shop, seat, fate stone, post, Odin's call) and the raven's own life
+    // (gifts, passives, trust, strength, hunger, character), run through the host.
+    [Collection("game")]
+    public sealed class RavenItemTests
+    {
+        readonly Game _g;
+        public RavenItemTests(Game g) { _g = g; Clear(); }
+
+        static Player P => Player.m_localPlayer;
+
+        // Both shoulders empty, no raven goods in the bag, no offence or cooldown left over.
+        void Clear()
+        {
+            Game.Run(() =>
+            {
+                foreach (var m in new[] { false, true }) { var on = RavenSeat.On(P, m); if (on != null) RavenSeat.TakeOff(P, on, false); }
+                foreach (var it in P.GetInventory().GetAllItems().ToList())
+                    if (it.m_dropPrefab != null && it.m_dropPrefab.name.StartsWith("RavenWatch_")) P.GetInventory().RemoveItem(it);
+            });
+            _g.Type("raven ready");
+        }
+
+        // Gives a raven and seats it by using it in the bag, as a right click does.
+        string Seat(string who, int trust = 0)
+        {
+            var o = _g.Type("raven give " + who, "/use RavenWatch_" + char.ToUpper(who[0]) + who.Substring(1), "/wait 2");
+            return trust > 0 ? o + _g.Type("raven trust " + who + " " + trust) : o;
+        }
+
+        static void Add(string prefab, int n) => Game.Run(() => P.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(prefab), n));
+        static int Count(string prefab) => P.GetInventory().GetAllItems().Where(i => i.m_dropPrefab != null && i.m_dropPrefab.name == prefab).Sum(i => i.m_stack);
+
+        [Fact] // J33
+        public void Haldor_SellsTheRavensAndTheirGoods()
+        {
+            var haldor = Object.FindObjectsOfType<Trader>().First(t => t.name == "Haldor");
+            var list = haldor.GetAvailableItems();
+            int Price(string n) => list.Single(i => i.m_prefab.name == n).m_price;
+            Assert.Equal(1500, Price("RavenWatch_Hugin"));
+            Assert.Equal(1500, Price("RavenWatch_Munin"));
+            Assert.Equal(1000, Price("RavenWatch_FateStone"));
+            Assert.Equal(50, Price("RavenWatch_Letter"));
+
+            Add("Coins", 60);
+            var o = Game.Run(() => { StoreGui.instance.Show(haldor); StoreGui.instance.SelectItem(StoreGui.instance.m_itemList.FindIndex(i => i.m_prefab.name == "RavenWatch_Letter")); StoreGui.instance.BuySelectedItem(); StoreGui.instance.Hide(); });
+            Assert.Contains("Пергамент", o);
+            Assert.Equal(1, Count("RavenWatch_Letter"));
+        }
+
+        [Fact] // J33
+        public void UsingARaven_SeatsItOnItsShoulder_AndTakingItOffOffendsIt()
+        {
+            Seat("hugin");
+            Assert.Equal(0, Count("RavenWatch_Hugin"));
+            Assert.Contains("[console] Хугін: благо", _g.Type("raven info"));
+
+            var hugin = RavenSeat.On(P, false);
+            float before = Trust.Points(hugin) + 1000f * Trust.Level(hugin);
+            Game.Run(() => RavenSeat.Toggle(P, hugin));
+            _g.Type("/wait 3");
+            Assert.Equal(1, Count("RavenWatch_Hugin"));
+            Assert.Contains("На тобі немає воронів.", _g.Type("raven info"));
+            // Offended: it will not sit again at once.
+            var o = _g.Type("/use RavenWatch_Hugin", "/wait 2");
+            Assert.Contains("[centre]", o);
+            Assert.Null(RavenSeat.On(P, false));
+        }
+
+        [Fact] // J34
+        public void FateStone_RerollsTheWornRavensFate()
+        {
+            Seat("hugin");
+            var hugin = RavenSeat.On(P, false);
+            string bonus = hugin.m_customData["RavenWatch_bonus"] + hugin.m_customData["RavenWatch_minus"];
+            _g.Type("raven give stone");
+            var o = _g.Type("/use RavenWatch_FateStone", "/click Хугін", "/wait 10");
+            Assert.Contains("КАМІНЬ ДОЛІ", o);
+            Assert.Equal(0, Count("RavenWatch_FateStone"));
+            Assert.NotEqual(bonus, hugin.m_customData["RavenWatch_bonus"] + hugin.m_customData["RavenWatch_minus"]);
+        }
+
+        [Fact] // J34, refusal
+        public void FateStone_WithNoRavenOnTheShoulder_AsksForOne()
+        {
+            _g.Type("raven give stone");
+            var o = _g.Type("/use RavenWatch_FateStone");
+            Assert.Contains("[centre] Посади на плече ворона", o);
+            Assert.Equal(1, Count("RavenWatch_FateStone"));
+        }
+
+        [Fact] // J35, refusal
+        public void Post_WithNobodyElse_SaysThereIsNoOneToWriteTo()
+        {
+            if (ZNet.instance.GetPeers().Count > 0) return; // another test joined a player
+            Assert.Equal("На сервері, крім тебе, нікого — нема кому писати.", Post.NobodyWhy());
+        }
+
+        [Fact] // J37
+        public void OdinsCallStone_SendsTheWornRavenToOdin()
+        {
+            Seat("hugin", 3);
+            Add(OdinCall.StonePrefab, 1);
+            var o = _g.Type("/use " + OdinCall.StonePrefab, "/click Хугін", "/wait 2");
+            System.IO.File.WriteAllText("/tmp/ritems_odin.txt", o);
+            Assert.Contains("ПОКЛИК ОДІНА", o);
+            Assert.Equal(0, Count(OdinCall.StonePrefab));
+            Assert.True(OdinCall.FlownAt(RavenSeat.On(P, false), 3));
+        }
+
+        [Fact] // J41
+        public void Gifts_TheQRingOpens_AndAThoughtIsSaid()
+        {
+            Seat("hugin", 3);
+            string dbg = "";
+            Game.Run(() => dbg += "bonded=" + Trust.Bonded(P) + " open=" + OrdersMenu.IsOpen + " cons=" + Console.IsVisible() + " inv=" + InventoryGui.IsVisible() + " book=" + RavenBook.IsOpen + " place=" + P.InPlaceMode() + " hover=" + P.GetHoverObject() + "\n");
+            var q = _g.Type("/key Q");
+            Game.Run(() => dbg += "bonded=" + Trust.Bonded(P) + " open=" + OrdersMenu.IsOpen + " cons=" + Console.IsVisible() + " inv=" + InventoryGui.IsVisible() + " book=" + RavenBook.IsOpen + "\n");
+            q += _g.Type("/wait 1");
+            Game.Run(() => dbg += "bonded=" + Trust.Bonded(P) + " open=" + OrdersMenu.IsOpen + "\n");
+            System.IO.File.WriteAllText("/tmp/ritems_dbg.txt", dbg);
+            System.IO.File.WriteAllText("/tmp/ritems_q.txt", q);
+            Assert.Contains("Дари", q);
+            _g.Type("/key Escape");
+            var o = Game.Run(() => RavenSkills.Use(RavenAbilities.Find("thought")));
+            o += _g.Type("/wait 5");
+            Assert.Contains("[raven]", o);
+        }
+
+        [Fact] // J43 + J44
+        public void TrustAndPower_CommandsSetTheWornRaven()
+        {
+            Seat("hugin");
+            Assert.Contains("Хугін: довіра рівня 3", _g.Type("raven trust hugin 3"));
+            Assert.Contains("Сила — Хугін: 50", _g.Type("raven power hugin 50"));
+            var hugin = RavenSeat.On(P, false);
+            Assert.Equal(3, Trust.Level(hugin));
+            Assert.Equal(50, (int)Power.Get(hugin));
+        }
+
+        [Fact] // J45
+        public void Feeding_FillsAHungryRaven()
+        {
+            Seat("hugin", 2);
+            Assert.Contains("Хугін: ситість 20", _g.Type("raven sat 20 h"));
+            var hugin = RavenSeat.On(P, false);
+            var food = Trust.EdibleFoods(false, hugin).First(f => ObjectDB.instance.GetItemPrefab(f.Prefab) != null);
+            Add(food.Prefab, 1);
+            string said = null;
+            Game.Run(() => said = Trust.Feed(P, false, food));
+            Assert.True(Satiety.Value(hugin) > 20f, said);
+        }
+
+        [Fact] // J46
+        public void Character_NickNorovAndVoice_AreRolledForTheRaven()
+        {
+            Seat("munin");
+            var o = _g.Type("raven nick m", "raven voice m", "raven norov m");
+            Assert.Contains("[console] ● ", o);
+            Assert.Contains("Мунін:", o);
+            Assert.Contains("манера:", o);
+        }
+    }
+}

@@ -1,0 +1,164 @@
+using System;
+using System.IO;
+using BepInEx;
+using Xunit;
+
+namespace WeldaVex.Tests
+{
+    // Story, NPCs, locations, map marks and the developer windows, typed as an admin would.
+    [Collection("game")]
+    public sealed class StoryTests
+    {
+        readonly Game _g;
+        public StoryTests(Game g) { _g = g; }
+
+        static string Mod => Path.Combine(Paths.ConfigPath, "RavenWatch");
+
+        // Author mode is the folder config/RavenWatch/blueprints, made or removed by hand.
+        static void Author(bool on)
+        {
+            string d = Path.Combine(Mod, "blueprints");
+            if (on) Directory.CreateDirectory(d);
+            else if (Directory.Exists(d)) Directory.Delete(d, true);
+        }
+
+        // The author's own story folder (named in config/RavenWatch/story/source.txt) with one file of a
+        // kind (npc, quests); runs the lines with it read, then goes back to the built-in files.
+        string WithStory(string kind, string text, params string[] lines)
+        {
+            string src = Path.Combine(Path.GetTempPath(), "rs_story_" + Environment.ProcessId);
+            Directory.CreateDirectory(Path.Combine(src, kind));
+            File.WriteAllText(Path.Combine(src, kind, "rs.txt"), text);
+            string file = Path.Combine(Mod, "story", "source.txt");
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            File.WriteAllText(file, src);
+            try { return _g.Type("raven story scene reload", "raven npc reload") + _g.Type(lines); }
+            finally { File.Delete(file); _g.Type("raven story scene reload"); }
+        }
+
+        [Fact]
+        public void Story_FlagsNumbersAndQuests_AreSetOnTheCharacter()
+        {
+            var o = _g.Type("raven story flag rs_seen", "raven story var rs_count 3", "raven story var rs_count +2", "raven story quest rs_road active");
+            Assert.Contains("прапорці: ", o);
+            Assert.Contains("rs_seen", o);
+            Assert.Contains("rs_count=5", o);
+            Assert.Contains("rs_road active", o);
+            Assert.Contains("Стан: active | done | failed | -", _g.Type("raven story quest rs_road maybe"));
+        }
+
+        [Fact]
+        public void Quest_FromTheStoryFiles_StartsJumpsAndIsForgotten()
+        {
+            var o = WithStory("quests", "[quest rs_road]\nname: Дорога\n[stage go]\ngoal: Дійди до каменю\nwait: flag rs_never\n[stage end]\ngoal: Кінець\n",
+                "raven story start rs_road", "/wait 1", "raven story jump rs_road end", "/wait 1", "raven story forget rs_road");
+            Assert.Contains("rs_road: active · go — Дійди до каменю", o);
+            Assert.Contains("rs_road: done", o);
+            Assert.Contains("rs_road: не почато", o);
+        }
+
+        [Fact]
+        public void AuthorTools_SleepWithoutTheBlueprintsFolder()
+        {
+            Author(false);
+            var o = _g.Type("raven story", "raven hall", "raven blueprint list");
+            Assert.Contains("Вікно сюжету спить: немає теки", o);
+            Assert.Contains("Вікно локацій спить", o);
+            Assert.Contains("Креслення сплять", o);
+        }
+
+        [Fact]
+        public void StoryWindow_OpensFromTheConsole_AndF9ClosesIt()
+        {
+            Author(true);
+            var o = _g.Type("raven story ui", "/wait 1");
+            if (o.Contains("Вікно сюжету закрито")) o = _g.Type("raven story ui", "/wait 1");
+            Assert.Contains("Вікно сюжету відкрито", o);
+            Assert.Contains("[window] Ворони: сюжет", o);
+            _g.Type("/key F9", "/wait 1");
+            Assert.Contains("Вікно сюжету відкрито", _g.Type("raven story ui")); // F9 had closed it
+            _g.Type("raven story ui");
+        }
+
+        [Fact]
+        public void LocationsWindow_F10_ShowsTheAuthorsLocations()
+        {
+            Author(true);
+            File.WriteAllText(Path.Combine(Mod, "blueprints", "locations.list.txt"), "loc rs_hall\n");
+            _g.Type("raven story scene reload");
+            var o = _g.Type("/key F10", "/wait 1");
+            if (!o.Contains("[window] Локації сюжету")) o = _g.Type("/key F10", "/wait 1");
+            Assert.Contains("[window] Локації сюжету: rs_hall", o);
+            Assert.DoesNotContain("Exception", o);
+            Assert.Contains("Вікно «Локації сюжету» закрито", _g.Type("raven hall"));
+        }
+
+        [Fact]
+        public void Blueprint_LevelsTheGround_AndPutsItBack()
+        {
+            Author(true);
+            Assert.Contains("У колі 20 м немає жодного будівельного елемента", _g.Type("raven blueprint save rs_none"));
+            Assert.Contains("земля вирівняна", _g.Type("raven blueprint ground 3"));
+            Assert.Contains("Земля — як була.", _g.Type("raven blueprint ground undo"));
+        }
+
+        [Fact]
+        public void Npc_SpawnsFromTheAuthorsFile_AndIsPinnedOnTheMap()
+        {
+            var o = WithStory("npc", "[npc rs_folk]\nname: Рагна\nbody: human\n", "raven npc spawn rs_folk", "/wait 2", "raven npc list");
+            Assert.Contains("З'явився: rs_folk", o);
+            Assert.Contains("[screen] name: Рагна", o);
+            Assert.Contains("rs_folk — Рагна · human", o);
+            Assert.Matches(@"Живі поруч \([1-9]", o);
+            _g.Type("raven npc removeall");
+        }
+
+        [Fact]
+        public void Rescue_PutsAPersonInNeedNearby_WithAMapMark()
+        {
+            var o = WithStory("npc", "[npc rs_settler]\nname: Поселенець\ngenerated: yes\n", "raven npc rescue surrounded", "/wait 2");
+            Assert.Contains("Людина в біді (оточили вороги) — 12 м звідси.", o);
+            Assert.Contains("[screen] name: Людина в біді: оточили вороги", o);
+        }
+
+        [Fact]
+        public void TestWindow_OpensOnTheAskedTab_AndCloses()
+        {
+            var o = _g.Type("raven sounds", "/wait 1");
+            if (o.Contains("Тестове вікно закрито")) o = _g.Type("raven sounds", "/wait 1");
+            Assert.Contains("Тестове вікно: Звуки", o);
+            Assert.Contains("[window] Ворони: тест", o);
+            Assert.Contains("Тестове вікно закрито.", _g.Type("raven sounds"));
+        }
+
+        [Fact]
+        public void Workshop_TabShowsTheWorkshop()
+        {
+            var o = _g.Type("raven workshop", "/wait 1");
+            if (o.Contains("Тестове вікно закрито")) o = _g.Type("raven workshop", "/wait 1");
+            Assert.Contains("Тестове вікно: Майстерня", o);
+            Assert.Contains("Майстерня воронів", o);
+            Assert.DoesNotContain("Exception", o);
+            _g.Type("raven workshop");
+        }
+
+        [Fact]
+        public void Perf_ReportsTheFrameCostAfterTenSeconds()
+        {
+            var o = _g.Type("raven perf", "/wait 11");
+            Assert.Contains("Міряю 10 с", o);
+            Assert.Matches(@"\[console\] RavenWatch: у середньому [0-9.]+ мс на кадр", o);
+        }
+
+        [Fact]
+        public void DevReports_StudioNetsizeJoltAudio()
+        {
+            Directory.CreateDirectory(Path.Combine(Mod, "studio"));
+            var o = _g.Type("raven studio", "raven netsize", "raven jolt report", "raven audio");
+            Assert.Contains("Студія працює", o);
+            Assert.Matches(@"\d+ Б, [0-9.,]+ КБ/с у русі", o);
+            Assert.Contains("Не міряю: raven jolt on.", o);
+            Assert.Contains("Нічого не звучить.", o);
+        }
+    }
+}
