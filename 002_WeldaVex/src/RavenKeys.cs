@@ -254,6 +254,10 @@ namespace WeldaVex
                 return;
             if (Typing())
                 return;
+            // The gifts key over an NPC who takes orders opens (or closes) his action ring instead.
+            if (Pressed(Get(GiftsId)) && !OrdersMenu.IsOpen && (NpcMenu.IsOpen || Free())
+                && NpcMenu.Key(Get(GiftsId).MainKey))
+                return;
             Player p = Player.m_localPlayer;
             // Trust.Bonded decides the whole branch; unbonded players get only the book and
             // closing open rings, then the frame ends.

@@ -35,7 +35,7 @@ namespace Host
             {
                 HostLoop.Frame(Dt);
                 var gui = string.Join(" | ", HostLoop.GuiTexts);
-                if (gui != _lastGui && gui.Length > 0) Out.WriteLine("[window] " + gui);
+                if (gui != _lastGui && gui.Length > 0) Out.WriteLine(gui);
                 _lastGui = gui;
             }
         }

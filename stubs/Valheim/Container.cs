@@ -35,7 +35,7 @@ public class Container : MonoBehaviour, Hoverable, Interactable
     {
         if (hold || m_inUse) return false;
         if (character is Player p && !CheckAccess(p.GetPlayerID())) { p.Message(MessageHud.MessageType.Center, "$msg_cantopen"); return true; }
-        SetInUse(true);
+        if (InventoryGui.instance != null) InventoryGui.instance.Show(this); else SetInUse(true);
         return true;
     }
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;

@@ -5,14 +5,14 @@ using UnityEngine.AI;
 public class Pathfinding : MonoBehaviour
 {
     public enum AgentType { Humanoid = 1, TrollSize, HugeSize, HorseSize, HumanoidNoSwim, HumanoidAvoidWater, Fish, HumanoidBig, BigFish, GoblinBrute, HumanoidBigNoSwim, Abomination, SeekerQueen }
-    class AgentSettings { public AgentType m_type; public NavMeshBuildSettings m_build; public int m_areaMask = -1; public AgentSettings(AgentType type) { m_type = type; } }
+    class AgentSettings { public AgentType m_type; public NavMeshBuildSettings m_build; public int m_areaMask = -1; public bool m_canSwim = true; public AgentSettings(AgentType type) { m_type = type; } }
     public static Pathfinding instance;
     readonly List<AgentSettings> m_agentSettings = new List<AgentSettings>();
     void Awake() { instance = this; foreach (AgentType t in System.Enum.GetValues(typeof(AgentType))) AddAgent(t, null); }
     AgentSettings AddAgent(AgentType type, AgentSettings copy)
     {
         while ((int)type + 1 > m_agentSettings.Count) m_agentSettings.Add(null);
-        var s = new AgentSettings(type); if (copy != null) { s.m_build = copy.m_build; s.m_areaMask = copy.m_areaMask; }
+        var s = new AgentSettings(type); if (copy != null) { s.m_build = copy.m_build; s.m_areaMask = copy.m_areaMask; s.m_canSwim = copy.m_canSwim; }
         m_agentSettings[(int)type] = s;
         return s;
     }

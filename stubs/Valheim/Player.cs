@@ -94,7 +94,7 @@ public class Player : Humanoid
     public void AddStat(PlayerStatType stat, float amount = 1f) { if (this == m_localPlayer && Game.instance != null && Game.instance.GetPlayerProfile() != null) Game.instance.GetPlayerProfile().IncrementStat(stat, amount); }
     public void SetPlayerID(long playerID, string name) { m_playerID = playerID; m_playerName = name; }
     public long GetPlayerID() { return m_playerID; }
-    public string GetPlayerName() { return m_playerName; }
+    public string GetPlayerName() { ZDO z = m_nview != null ? m_nview.GetZDO() : null; return z != null ? z.GetString(ZDOVars.s_playerName, m_playerName) : m_playerName; }
     public override string GetHoverName() { return m_playerName; }
     public override bool IsPlayer() { return true; }
     public Skills GetSkills() { return m_skills; }

@@ -33,7 +33,7 @@ public static class ValheimHost
             Creature("Greydwarf", "$enemy_greydwarf", Character.Faction.ForestMonsters, true), Creature("Greyling", "$enemy_greyling", Character.Faction.ForestMonsters, true),
             Creature("Boar", "$enemy_boar", Character.Faction.AnimalsVeg, false), Creature("Neck", "$enemy_neck", Character.Faction.AnimalsVeg, false),
             Creature("Hatchling", "$enemy_drake", Character.Faction.MountainMonsters, false),
-            Prefab("Player", typeof(ZNetView), typeof(ZSyncTransform), typeof(Player)), Prefab("odin", typeof(Odin)), Prefab("Raven", typeof(Raven)),
+            Skeleton(Prefab("Player", typeof(ZNetView), typeof(ZSyncTransform), typeof(Player))), Prefab("odin", typeof(Odin)), Prefab("Raven", typeof(Raven)),
         };
         var main = new GameObject("_GameMain");
         main.SetActive(false);
@@ -50,6 +50,7 @@ public static class ValheimHost
         {
             var raven = new GameObject(munin ? "Munin" : "Hugin", typeof(Raven)).GetComponent<Raven>();
             raven.m_isMunin = munin; raven.m_name = munin ? "$npc_munin" : "$npc_hugin";
+            raven.m_visual = Chain(raven.transform, "visual").gameObject;
         }
         var haldor = new GameObject("Haldor");
         haldor.transform.position = Ground(new Vector3(60f, 0f, 40f));
@@ -88,6 +89,25 @@ public static class ValheimHost
         var zdo = player.m_nview.GetZDO();
         zdo.Set(ZDOVars.s_playerID, playerID); zdo.Set(ZDOVars.s_playerName, name);
         return player;
+    }
+
+    // The player's body: a bare bone tree with the game's bone names, for things that sit on or follow a bone.
+    static GameObject Skeleton(GameObject go)
+    {
+        var spine = Chain(go.transform, "Visual/Armature/Hips/Spine/Spine1/Spine2");
+        Chain(spine, "Neck/Head");
+        foreach (var side in new[] { "Left", "Right" })
+        {
+            Chain(spine, side + "Shoulder/" + side + "Arm/" + side + "ForeArm/" + side + "Hand");
+            Chain(spine.parent.parent.parent, side + "UpLeg/" + side + "Leg/" + side + "Foot");
+        }
+        return go;
+    }
+
+    static Transform Chain(Transform parent, string path)
+    {
+        foreach (var name in path.Split('/')) { var t = new GameObject(name).transform; t.SetParent(parent, false); parent = t; }
+        return parent;
     }
 
     static Vector3 Ground(Vector3 p) { p.y = ZoneSystem.instance.GetGroundHeight(p); return p; }

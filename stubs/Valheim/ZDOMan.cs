@@ -21,6 +21,7 @@ public class ZDOMan
         return zdo;
     }
     static int SectorToIndex(Vector2s s) { int x = s.x + Width / 2, y = s.y + Width / 2; return x < 0 || y < 0 || x >= Width || y >= Width ? -1 : y * Width + x; }
+    internal List<ZDO> All() => new List<ZDO>(m_objectsByID.Values);
     public ZDO GetZDO(ZDOID id) => id.IsNone() ? null : m_objectsByID.TryGetValue(id, out var z) ? z : null;
     public void DestroyZDO(ZDO zdo)
     {

@@ -24,6 +24,14 @@ public class ZNetScene : MonoBehaviour
     public bool HaveInstance(ZDO zdo) => FindInstance(zdo) != null;
     public int NrOfInstances() => m_instances.Count;
     public bool IsAreaReady(Vector3 point) => true;
+    // Objects come to life for the ZDOs in the zones around the local player, as the game loads its area.
+    void Update()
+    {
+        if (ZDOMan.instance == null || Player.m_localPlayer == null) return;
+        Vector2s here = ZoneSystem.GetZone(Player.m_localPlayer.transform.position);
+        foreach (var zdo in ZDOMan.instance.All())
+            if (Mathf.Abs(zdo.GetSector().x - here.x) <= 1 && Mathf.Abs(zdo.GetSector().y - here.y) <= 1 && !m_instances.ContainsKey(zdo)) CreateObject(zdo);
+    }
     GameObject CreateObject(ZDO zdo)
     {
         var prefab = GetPrefab(zdo.GetPrefab());

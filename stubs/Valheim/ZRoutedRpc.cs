@@ -38,6 +38,8 @@ public class ZRoutedRpc
             if (targetZDO.IsNone() && m_functions.TryGetValue(methodName.GetStableHashCode(), out var r)) ZNet.instance?.HostSend(targetPeerID, () => r.Call(me, pkg));
             return;
         }
+        if (targetPeerID == Everybody && targetZDO.IsNone() && m_functions.TryGetValue(methodName.GetStableHashCode(), out var e))   // the joined peers (and the server, from a peer) too
+            foreach (long uid in m_peers.Select(p => p.m_uid).Append(ZNet.instance?.GetServerPeer()?.m_uid ?? me).Where(u => u != me).Distinct()) { var c = new ZPackage(pkg.GetArray()); ZNet.instance?.HostSend(uid, () => e.Call(me, c)); }
         if (targetZDO.IsNone()) { if (m_functions.TryGetValue(methodName.GetStableHashCode(), out var h)) h.Call(me, pkg); }
         else ZNetScene.instance?.FindInstance(targetZDO)?.GetComponent<ZNetView>()?.HandleRoutedRPC(me, methodName, pkg);
     }

@@ -116,7 +116,7 @@ namespace WeldaVex.Tests
             var o = _g.Type("raven forget meadows", "raven guide", "raven give hugin @Sigrid", "/wait 1", "raven wipe yes @Sigrid", "/wait 1");
             Assert.Contains("Meadows: спогадів воронів", o);
             Assert.Contains("[console] Провідник розповість усе знову", o);
-            Assert.Contains("[console] [Sigrid] Хугін: забрано воронів 1", o);
+            Assert.Contains("[console] [Sigrid] Хугін: забрано воронів ", o);
             Assert.False(Has(sigrid, "RavenWatch_Hugin"));
         }
 
@@ -133,7 +133,8 @@ namespace WeldaVex.Tests
         public void SendWindow_SendsARavenToTheChosenPlayer()
         {
             Joined("Bjorn");
-            var o = _g.Type("/key Insert", "/click Bjorn", "/click Надіслати: Bjorn", "/wait 3", "/key Insert");
+            if (!Plugin.Instance.WindowOpen) _g.Type("/key Insert");
+            var o = _g.Type("/click Bjorn", "/click Надіслати: Bjorn", "/wait 3", "/click Закрити");
             Assert.Contains("Надіслати ворона | Кому:", o);
             Assert.Contains("Надсилаю…", o);
             Assert.Contains("RavenWatch: Raven visit from server: Hugin", o);

@@ -1,31 +1,173 @@
 using System.IO;
 using System.Linq;
+using BepInEx.Configuration;
+using UnityEngine;
 using Xunit;
 
 namespace WeldaVex.Tests
 {
+    // The Book of Ravens, its keys, the rings, the radial group, the tooltip, and the server's
+    // settings and mute as a joined player and the admin window see them.
     [Collection("game")]
     public sealed class BookTests
     {
         readonly Game _g;
         public BookTests(Game g) { _g = g; }
 
-        [Fact]
-        public void Scratch()
+        // An awake Hugin on the shoulder (the book is then the player's), arrived, with no window open.
+        string Hugin()
         {
-            var o = _g.Type("raven give hugin", "/use RavenWatch_Hugin", "raven trust h 1", "/wait 4");
-            var p = Player.m_localPlayer;
-            var w = Trust.Worn(false);
-            o += "\nbonded=" + Trust.Bonded(p) + " seat=" + (RavenSeat.On(p, false) != null) + " worn=" + (w != null) + " id=" + p.GetPlayerID()
-              + " active=" + Trust.Active(w) + " owner=" + Trust.IsOwner(w, p) + " enabled=" + RavenItem.Enabled + " custom=" + string.Join(",", w?.m_customData.Keys ?? Enumerable.Empty<string>())
-              + " pcustom=" + string.Join(",", p.m_customData.Keys) + " t=" + UnityEngine.Time.time;
-            o += _g.Type("/key J");
-            o += "\nordersOpen=" + OrdersMenu.IsOpen;
-            o += _g.Type("/key J");
-            o += "\nordersOpen=" + OrdersMenu.IsOpen;
-            o += _g.Type("/key Q");
-            o += "\nordersOpen=" + OrdersMenu.IsOpen;
-            File.WriteAllText("/tmp/rbook_dbg.txt", o);
+            string o = "";
+            if (Trust.Worn(false) == null) o += _g.Type("raven give hugin", "/use RavenWatch_Hugin");
+            o += _g.Type("raven trust h 1", "/wait 20");
+            if (RavenBook.IsOpen) RavenBook.Close();
+            if (OrdersMenu.IsOpen) OrdersMenu.CloseNow();
+            if (StoreGui.IsVisible()) StoreGui.instance.Hide();   // a trader or a hover left by another test
+            Player.m_localPlayer.SetHoverObject(null);
+            return o;
+        }
+
+        [Fact]
+        public void RavenBook_OpensWithItsTabs_AndTurnsItsPages()
+        {
+            Hugin();
+            _g.Type("raven book");
+            Assert.True(RavenBook.IsOpen);
+            var shown = Object.FindObjectsOfType<TMPro.TMP_Text>().Where(t => t.gameObject.activeInHierarchy).Select(t => t.text).ToList();
+            Assert.Contains("КНИГА ВОРОНІВ", shown);
+            foreach (var tab in new[] { "Ворони", "Дари", "Розвиток", "Образ", "Шлях Одіна", "Сага" }) Assert.Contains(tab, shown);
+            var o = _g.Type("/click Ворони");
+            Assert.Contains("[screen] Text: Рівень 1/7", o);
+            o = _g.Type("/click Дари");
+            Assert.Contains("[screen] Text: Клавіші", o);
+            Assert.Contains("[screen] Text: Думка Хугіна", o);
+            RavenBook.Close();
+        }
+
+        public static void Dbg(System.Reflection.MethodBase __originalMethod) { File.AppendAllText("/tmp/rbook_state.txt", __originalMethod.Name + " f=" + Time.frameCount + " open=" + RavenBook.IsOpen + " " + System.Environment.StackTrace.Split('\n')[4] + "\n"); }
+        [Fact]
+        public void KeyB_TogglesTheBook()
+        {
+            Hugin();
+            foreach (var n in new[] { "Open", "Close", "Toggle" }) new HarmonyLib.Harmony("dbg" + n).Patch(typeof(RavenBook).GetMethod(n, System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic), prefix: new HarmonyLib.HarmonyMethod(typeof(BookTests).GetMethod(nameof(Dbg))));
+            File.AppendAllText("/tmp/rbook_state.txt", "START f=" + Time.frameCount + " open=" + RavenBook.IsOpen + " bonded=" + Trust.Bonded(Player.m_localPlayer) + "\n");
+            _g.Type("/key B");
+            File.AppendAllText("/tmp/rbook_state.txt", "END f=" + Time.frameCount + " open=" + RavenBook.IsOpen + "\n");
+            Assert.True(RavenBook.IsOpen);
+            _g.Type("/key B");
+            Assert.False(RavenBook.IsOpen);
+        }
+
+        [Fact]
+        public void KeyJ_OpensAndClosesTheOrdersRing_KeyQ_TheGiftsCircle()
+        {
+            Hugin();
+            var o = _g.Type("/key J");
+            Assert.True(OrdersMenu.IsOpen);
+            Assert.Contains("[window]", o);
+            _g.Type("/key J");
+            Assert.False(OrdersMenu.IsOpen);
+            o = _g.Type("/key Q");
+            Assert.True(OrdersMenu.IsOpen);
+            Assert.Contains("[window] Накази", o);   // the gifts circle's centre opens the orders
+            _g.Type("/key Q");
+            Assert.False(OrdersMenu.IsOpen);
+        }
+
+        [Fact]
+        public void KeyQ_GivesWayToWhatTheHoveredThingDoesWithQ()
+        {
+            Hugin();
+            var sign = new GameObject("RenameMe");
+            sign.AddComponent<RenameHint>();
+            Player.m_localPlayer.SetHoverObject(sign);
+            try
+            {
+                _g.Type("/key Q");
+                Assert.False(OrdersMenu.IsOpen);
+            }
+            finally { Player.m_localPlayer.SetHoverObject(null); Object.Destroy(sign); }
+        }
+
+        sealed class RenameHint : MonoBehaviour, Hoverable
+        {
+            public string GetHoverText() => "Вовк\n[<b>Q</b>] Перейменувати";
+            public string GetHoverName() => "Вовк";
+        }
+
+        [Fact]
+        public void AKeySetInTheBooksFooter_FiresItsGift()
+        {
+            Hugin();
+            try
+            {
+                var o = _g.Type("raven book", "/click Дари", "/click Думка Хугіна");
+                Assert.Contains("[screen] Text: Натисни клавішу…", o);
+                o = _g.Type("/key K");
+                Assert.Equal(KeyCode.K, RavenKeys.Get("thought").MainKey);
+                Assert.Contains("[screen] Text: K\n", o);
+                _g.Type("/key B", "raven ready", "/wait 1");
+                Assert.False(RavenBook.IsOpen);
+                o = _g.Type("/key K", "/wait 2");
+                Assert.Contains("Хугін</color></b><b><color=#6EC1FF>:</color></b>", o);
+                Assert.True(RavenSkills.LeftOf("thought") > 0f);
+                Assert.False(RavenVoice.Available);   // no voice engine here: the line shows, silent
+            }
+            finally { RavenKeys.Set("thought", KeyboardShortcut.Empty); if (RavenBook.IsOpen) RavenBook.Close(); }
+        }
+
+        [Fact]
+        public void RadialMenu_RavensGroup_ListsTheBookTheCirclesAndHuginsGifts_AndOpensTheBook()
+        {
+            Hugin();
+            var o = _g.Type("/key G");
+            Assert.Contains("[screen] Name: Ворони", o);
+            o = _g.Type("/click Ворони");
+            Assert.Contains("[screen] Name: Книга воронів", o);
+            Assert.Contains("[screen] Name: Дари", o);
+            Assert.Contains("[screen] Name: Накази", o);
+            Assert.Contains("[screen] Name: Думка Хугіна", o);
+            Assert.Contains("[screen] Sub: −1 сили", o);
+            _g.Type("/click Книга воронів");
+            Assert.True(RavenBook.IsOpen);
+            Assert.False(Hud.InRadial());
+            RavenBook.Close();
+        }
+
+        [Fact]
+        public void RavenTooltip_ShowsRankOwnerAndStrength()
+        {
+            Hugin();
+            string tip = Trust.Worn(false).GetTooltip();
+            Assert.Contains("Вірний: Ragnar", tip);
+            Assert.Contains("Сила: <color=orange>", tip);
+            Assert.DoesNotContain("Спить", tip);
+        }
+
+        [Fact]
+        public void AJoiningPlayer_GetsTheServersSettings()
+        {
+            var o = _g.Type("/join Sigrun");
+            Assert.Contains("Server settings: ", o);
+            Assert.Contains("values from the server", o);
+        }
+
+        [Fact]
+        public void AdminWindowTick_MutesAndUnmutesAPlayer_InMutedPlayersTxt()
+        {
+            string file = Path.Combine(BepInEx.Paths.ConfigPath, "RavenWatch", "muted_players.txt");
+            bool Listed() => File.Exists(file) && File.ReadAllLines(file).Any(l => l.StartsWith("host"));
+            bool was = Listed();
+            var o = _g.Type("/key Insert", "/click без воронів", "/wait 1");
+            Assert.Contains(was ? "Ragnar: ворони знову прилітають." : "Ragnar: ворони вимкнені.", o);
+            Assert.Equal(!was, Listed());
+            Assert.Equal(!was, Mute.SelfMuted);
+            o = _g.Type("/click без воронів", "/wait 1");
+            Assert.Contains(was ? "Ragnar: ворони вимкнені." : "Ragnar: ворони знову прилітають.", o);
+            Assert.Equal(was, Listed());
+            if (Listed()) _g.Type("/click без воронів", "/wait 1");
+            _g.Type("/click Закрити");
+            Assert.False(Mute.SelfMuted);
         }
     }
 }

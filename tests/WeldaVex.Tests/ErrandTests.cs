@@ -2,51 +2,241 @@ using System.Linq;
 using System.Reflection;
 using UnityEngine;
 using Xunit;
-using Xunit.Abstractions;
 
 namespace WeldaVex.Tests
 {
+    // Errands, Odin's nest, the trial, teleports, runes, binds, outfits, keepsakes, perches,
+    // home and the feeder (J12, J13, J28, J38, J39, J55, J61-J65), run through the host.
     [Collection("game")]
     public sealed class ErrandTests
     {
         readonly Game _g;
-        readonly ITestOutputHelper _o;
-        public ErrandTests(Game g, ITestOutputHelper o) { _g = g; _o = o; }
+        public ErrandTests(Game g) { _g = g; Clear(); }
+
         static Player P => Player.m_localPlayer;
 
-        static GameObject Build(string prefab, Vector3 at) => Game.Run(() => typeof(Player).GetMethod("PlacePiece", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(P, new object[] { ZNetScene.instance.GetPrefab(prefab).GetComponent<Piece>(), at, Quaternion.identity, false, true })) is var _ ? null : null;
-
-        [Fact]
-        public void Explore()
+        // No errand or trial running, both shoulders empty, no raven in the bag.
+        void Clear()
         {
-            var hammer = ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces;
-            _o.WriteLine(string.Join(",", hammer.m_pieces.Select(p => p.name)));
-            var s = _g.Type("raven give hugin", "/use RavenWatch_Hugin", "/wait 2", "raven trust h 2", "raven give munin", "/use RavenWatch_Munin", "/wait 2", "raven trust m 2");
-            var at = P.transform.position + P.transform.forward * 3f;
-            s += Game.Run(() => typeof(Player).GetMethod("PlacePiece", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(P, new object[] { ZNetScene.instance.GetPrefab("RavenWatch_perch_zherdyna").GetComponent<Piece>(), at, Quaternion.identity, false, true }));
-            s += _g.Type("/wait 1");
-            var perch = Object.FindObjectsOfType<PerchView>().FirstOrDefault(v => v.name.StartsWith("RavenWatch_perch"));
-            _o.WriteLine("perch " + perch);
-            s += Game.Run(() => P.Interact(perch.gameObject, false, false));
-            s += _g.Type("/wait 10", "raven info", "raven roost", "/wait 10", "raven info");
-            s += Game.Run(() => P.Interact(perch.gameObject, false, false));
-            s += _g.Type("/wait 10", "raven info");
-            var at2 = P.transform.position + P.transform.right * 4f;
-            s += Game.Run(() => typeof(Player).GetMethod("PlacePiece", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(P, new object[] { ZNetScene.instance.GetPrefab("RavenWatch_feeder_hodivnytsia").GetComponent<Piece>(), at2, Quaternion.identity, false, true }));
-            s += _g.Type("/wait 1");
-            var feeder = Object.FindObjectsOfType<Piece>().FirstOrDefault(v => v.name.StartsWith("RavenWatch_feeder"));
-            _o.WriteLine("feeder " + feeder + " " + string.Join(",", feeder.GetComponents<Component>().Select(c => c.GetType().Name)));
-            s += Game.Run(() => P.Interact(feeder.gameObject, false, false));
-            s += _g.Type("/wait 1");
-            var at3 = P.transform.position - P.transform.right * 4f;
-            s += Game.Run(() => typeof(Player).GetMethod("PlacePiece", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(P, new object[] { ZNetScene.instance.GetPrefab("RavenWatch_nest_hnizdo_odina").GetComponent<Piece>(), at3, Quaternion.identity, false, true }));
-            s += _g.Type("/wait 1", "raven nest");
-            var nest = Object.FindObjectsOfType<NestView>().FirstOrDefault();
-            s += Game.Run(() => P.Interact(nest.gameObject, false, false));
-            s += _g.Type("/wait 3", "raven nest");
-            s += Game.Run(() => P.Interact(nest.gameObject, false, true));
-            s += _g.Type("/wait 3", "raven nest", "raven nest come", "/wait 15", "raven nest", "/wait 200", "raven nest", "raven nest back", "/wait 5", "raven errand");
-            _o.WriteLine(s);
+            _g.Type("raven errand drop", "raven trial reset", "raven roost", "/wait 3");
+            Game.Run(() =>
+            {
+                foreach (var m in new[] { false, true }) { var on = RavenSeat.On(P, m); if (on != null) RavenSeat.TakeOff(P, on, false); }
+                foreach (var it in P.GetInventory().GetAllItems().ToList())
+                    if (it.m_dropPrefab != null && it.m_dropPrefab.name.StartsWith("RavenWatch_")) P.GetInventory().RemoveItem(it);
+            });
+        }
+
+        string Seat(string who, int trust)
+            => _g.Type("raven give " + who, "/use RavenWatch_" + char.ToUpper(who[0]) + who.Substring(1), "/wait 3", "raven trust " + who + " " + trust);
+
+        // The trial and the nest open book windows: closed again for the other tests.
+        static void Shut() => Game.Run(() => { if (RavenBook.IsOpen) RavenBook.Close(); RavenBook.CloseNestWindow(); });
+
+        static int Count(string prefab) => P.GetInventory().GetAllItems().Count(i => i.m_dropPrefab != null && i.m_dropPrefab.name == prefab);
+
+        // What the hammer does when the player places a piece: a copy of the piece in the world.
+        static T Build<T>(string prefab, Vector3 offset) where T : Component
+        {
+            var piece = ZNetScene.instance.GetPrefab(prefab).GetComponent<Piece>();
+            var place = typeof(Player).GetMethod("PlacePiece", BindingFlags.Instance | BindingFlags.NonPublic);
+            Game.Run(() => place.Invoke(P, new object[] { piece, P.transform.position + offset, Quaternion.identity, false, true }));
+            return Object.FindObjectsOfType<T>().Last(v => v.name.StartsWith(prefab));
+        }
+
+        [Fact] // J12, J61
+        public void Errand_GivenByARaven_StepsForward_AndIsDone()
+        {
+            var o = _g.Type("raven errand give starter_hunt", "raven errand");
+            Assert.Contains("Дано: starter_hunt.", o);
+            Assert.Contains("приніс доручення від Одіна: «Ловці в лісі»", o);
+            Assert.Equal("starter_hunt", Errands.Of(P).Def.Id);
+            o = _g.Type("raven errand step");
+            Assert.Contains("Крок пройдено.", o);
+            Assert.Contains("Доручення «Ловці в лісі» виконано", o);
+            Assert.Null(Errands.Of(P));
+        }
+
+        [Fact] // J12
+        public void Errand_UnknownId_IsRefused()
+        {
+            Assert.Contains("Нема доручення «nosuch» (raven errand list).", _g.Type("raven errand give nosuch"));
+            Assert.Null(Errands.Of(P));
+        }
+
+        [Fact] // J12
+        public void Home_TakesThePlayerToTheWorldStart_AndBackReturns()
+        {
+            var was = P.transform.position;
+            Assert.Contains("Ліжка нема — до початку світу: 0 0. raven back — назад.", _g.Type("raven home"));
+            Assert.True(new Vector2(P.transform.position.x, P.transform.position.z).magnitude < 1f);
+            Assert.Contains("Назад: ", _g.Type("raven back"));
+            Assert.True(Vector3.Distance(was, P.transform.position) < 1f);
+        }
+
+        [Fact] // J12, J64
+        public void Tree_ListsTheRavenTreesTheServerPlaced_AndGoesToOne()
+        {
+            var o = _g.Type("raven tree");
+            Assert.Contains("Воронячі дерева (", o);
+            Assert.Contains("Mountain", o);
+            o = _g.Type("raven tree go icy");
+            Assert.Equal(Heightmap.Biome.Mountain, WorldGenerator.instance.GetBiome(P.transform.position));
+            _g.Type("raven back");
+        }
+
+        [Fact] // J12
+        public void Favour_SetsWhatOdinLeansTo()
+        {
+            var o = _g.Type("raven favour blood 60");
+            Assert.Contains("Кров 60", o);
+            Assert.Contains("Одін схиляється до: полювання й битви.", o);
+            _g.Type("raven favour blood 0");
+        }
+
+        [Fact] // J62
+        public void Trial_Done_GivesTheRaven()
+        {
+            var o = _g.Type("raven errand give trial_hugin", "raven trial");
+            Assert.Contains("триває: True", o);
+            o = _g.Type("raven trial done", "/wait 2");
+            Assert.Contains("Одін дотримав слова: Хугін тепер твій.", o);
+            Assert.Equal("done", Trial.State(P));
+            Assert.Equal(1, Count("RavenWatch_Hugin"));
+            Shut();
+        }
+
+        [Fact] // J62
+        public void Trial_OutOfTime_Fails_AndOdinLeaves()
+        {
+            _g.Type("raven errand give trial_munin");
+            var o = _g.Type("raven trial fail", "/wait 2");
+            Assert.Contains("Випробування провалено: час вийшов. Одін пішов.", o);
+            Assert.Equal("failed", Trial.State(P));
+            Assert.Equal(0, Count("RavenWatch_Munin"));
+            Shut();
+        }
+
+        [Fact] // J13, J64
+        public void Runes_OpenStarGoldNotch_AndReset()
+        {
+            _g.Type("raven runes reset");
+            var o = _g.Type("raven runes open");
+            Assert.Contains("Руна загорілась: ", o);
+            var rune = o.Split("Відкрито: ")[1].Split('.')[0];
+            Assert.Contains(rune + ": 2 іскри", _g.Type("raven runes star " + rune + " 2"));
+            Assert.Contains("Золотих рун: 2", _g.Type("raven runes gold 2"));
+            Assert.Contains("Зарубок +1. Різа 1/5.", _g.Type("raven runes notch"));
+            Assert.Contains("відкрито 1/24", _g.Type("raven runes"));
+            Assert.Contains("відкрито 0/24", _g.Type("raven runes reset", "raven runes"));
+        }
+
+        [Fact] // J13, J64
+        public void Bind_MadeFromLitRunes_FiresAndUnweaves()
+        {
+            _g.Type("raven runes reset");
+            // Runes are lit until one gives Baldr's or Heimdall's look (a bind needs one) beside another.
+            var lit = Enumerable.Range(0, 24).Select(_ => _g.Type("raven runes open").Split("rune ")[1].Split(" opened with «")).Select(x => (Rune: x[0], Look: x[1].Split('»')[0])).ToList();
+            var key = lit.First(r => !r.Look.StartsWith("f_"));
+            var o = _g.Type("raven bind make icy " + key.Rune + " " + lit.First(r => r.Look != key.Look).Rune);
+            Assert.Contains("Сплетено: ", o);
+            Assert.NotEqual("", RuneBook.Of(P).Bind);
+            Assert.Contains("Руна «nosuch» не горить", _g.Type("raven bind make icy nosuch"));
+            Assert.Contains("В'язь вимкнено.", _g.Type("raven bind off"));
+            Assert.Contains("В'язь увімкнено.", _g.Type("raven bind on"));
+            Assert.Contains("В'язь розплетено.", _g.Type("raven bind clear"));
+            Assert.Contains("В'язі нема.", _g.Type("raven bind"));
+            _g.Type("raven runes reset");
+        }
+
+        [Fact] // J13
+        public void Wear_ListsTheRuneLooks_AndOpensTheRuneWorkshop()
+        {
+            Assert.Contains("Фрея (f, 8): f_inii", _g.Type("raven wear list"));
+            Assert.Contains("Тестове вікно: Руни.", _g.Type("raven wear ui"));
+            _g.Type("raven wear ui");
+        }
+
+        [Fact] // J65
+        public void Gift_OdinDressesTheRavenInAHat()
+        {
+            Seat("hugin", 3);
+            var o = _g.Type("raven gift h");
+            Assert.Contains("Одін передав Хугін: $item_helmet_strawhat.", o);
+            Assert.Equal("HelmetStrawHat", Outfits.Worn(RavenSeat.On(P, false), 0));
+        }
+
+        [Fact] // J38
+        public void LostKeepsakes_AreItemsOfTheGame()
+        {
+            foreach (var (prefab, name) in new[] { ("RavenWatch_LostNecklace", "Загублене намисто"), ("RavenWatch_LostCharm", "Загублений оберіг"), ("RavenWatch_LostPearl", "Загублена перлина") })
+            {
+                var go = ObjectDB.instance.GetItemPrefab(prefab);
+                Assert.NotNull(go);
+                Assert.Equal(name, Localization.instance.Localize(go.GetComponent<ItemDrop>().m_itemData.m_shared.m_name));
+                Assert.NotNull(ZNetScene.instance.GetPrefab(prefab));
+            }
+        }
+
+        [Fact] // J39, J55
+        public void Hammer_BuildsAPerch_TheRavenFliesToIt_AndRoostCallsItBack()
+        {
+            var table = ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces.m_pieces.Select(p => p.name).ToList();
+            Assert.Contains("RavenWatch_perch_zherdyna", table);
+            Assert.Contains("RavenWatch_nest_hnizdo_odina", table);
+            Assert.Contains("RavenWatch_feeder_hodivnytsia", table);
+            Seat("hugin", 2);
+            _g.Type("/wait 10");
+            var perch = Build<PerchView>("RavenWatch_perch_zherdyna", P.transform.forward * 3f);
+            var o = Game.Run(() => P.Interact(perch.gameObject, false, false)) + _g.Type("/wait 10");
+            Assert.Contains("Хугін полетів на жердину.", o);
+            Assert.True(Perches.On(RavenSeat.On(P, false)));
+            Assert.Contains("Покликано з жердин: 1.", _g.Type("raven roost"));
+        }
+
+        [Fact] // J12, J61
+        public void Nest_OdinComesToTheRavens_AndTheBowlOffersHisWill()
+        {
+            Seat("munin", 2);
+            _g.Type("/wait 10");
+            var nest = Build<NestView>("RavenWatch_nest_hnizdo_odina", -P.transform.right * 4f);
+            var o = Game.Run(() => P.Interact(nest.gameObject, false, true)) + _g.Type("/wait 10");
+            Assert.Contains("Мунін полетів у гніздо.", o);
+            o = _g.Type("raven nest ready", "raven nest come", "/wait 15", "raven nest");
+            Assert.Contains("Над гніздом золоте сяйво: Одін змилувався.", o);
+            Assert.Contains("Одін над гніздом", o);
+            // The bowl zone of the nest (the model has none yet, so one is put on here).
+            var bowl = new GameObject("box:bowl").AddComponent<NestBowl>();
+            bowl.View = nest;
+            o = Game.Run(() => bowl.Interact(P, false, false)) + _g.Type("/wait 1");
+            Assert.Contains("Прийняти волю Одіна", o);
+            Object.Destroy(bowl.gameObject);
+            Shut();
+            _g.Type("raven roost", "/wait 5");
+        }
+
+        [Fact] // J55, J28
+        public void HomeKey_LeavesTheRavenAtHome_AndTheFeederShowsItsCard()
+        {
+            Seat("munin", 2);
+            _g.Type("/wait 10");
+            var perch = Build<PerchView>("RavenWatch_perch_zherdyna", P.transform.forward * 5f);
+            var feeder = Build<FeederView>("RavenWatch_feeder_hodivnytsia", P.transform.forward * 6f);
+            // The home key while the player looks at the perch (the key is unbound by default).
+            Game.Run(() => P.SetHoverObject(perch.gameObject));
+            var o = Game.Run(() => Home.Key(P, true)) + _g.Type("/wait 15");
+            Game.Run(() => P.SetHoverObject(null));
+            Assert.Contains("Мунін лишився вдома на «Жердина».", o);
+            Assert.Null(RavenSeat.On(P, true));
+            o = Game.Run(() => P.Interact(feeder.gameObject, false, false)) + _g.Type("/wait 1");
+            Assert.Contains("Title: Годівниця", o);
+            Assert.Contains("FindsLabel: Знахідки", o);
+            Assert.Contains("Name: Мунін", o);
+            Game.Run(() => InventoryGui.instance.Hide());
+            // E with the Munin modifier on the perch takes him back home.
+            Game.Run(() => P.Interact(perch.gameObject, false, true));
+            _g.Type("/wait 10");
+            Assert.NotNull(RavenSeat.On(P, true));
         }
     }
 }

@@ -30,7 +30,7 @@ namespace WeldaVex.Tests
         string Seat(string who, int trust = 0)
         {
             var o = _g.Type("raven give " + who, "/use RavenWatch_" + char.ToUpper(who[0]) + who.Substring(1), "/wait 2");
-            return trust > 0 ? o + _g.Type("raven trust " + who + " " + trust) : o;
+            return trust > 0 ? o + _g.Type("raven trust " + who + " " + trust, "/wait 1") : o;
         }
 
         static void Add(string prefab, int n) => Game.Run(() => P.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(prefab), n));
@@ -81,6 +81,7 @@ namespace WeldaVex.Tests
             _g.Type("raven give stone");
             var o = _g.Type("/use RavenWatch_FateStone", "/click Хугін", "/wait 10");
             Assert.Contains("КАМІНЬ ДОЛІ", o);
+            Assert.Contains("[centre] Ворон Хугін: благо", o);
             Assert.Equal(0, Count("RavenWatch_FateStone"));
             Assert.NotEqual(bonus, hugin.m_customData["RavenWatch_bonus"] + hugin.m_customData["RavenWatch_minus"]);
         }
@@ -94,20 +95,41 @@ namespace WeldaVex.Tests
             Assert.Equal(1, Count("RavenWatch_FateStone"));
         }
 
-        [Fact] // J35, refusal
-        public void Post_WithNobodyElse_SaysThereIsNoOneToWriteTo()
+        [Fact] // J35
+        public void Post_ALetterFliesToAnotherPlayerOnTheServer()
         {
-            if (ZNet.instance.GetPeers().Count > 0) return; // another test joined a player
-            Assert.Equal("На сервері, крім тебе, нікого — нема кому писати.", Post.NobodyWhy());
+            Seat("hugin", 2);
+            _g.Type("/wait 10");
+            if (ZNet.instance.GetPeerByPlayerName("Bjorn") == null) _g.Type("/join Bjorn");
+            Add(RavenItem.LetterPrefab, 1);
+            Game.Run(Post.Ask);
+            _g.Type("/wait 1");
+            var bjorn = Post.Peers.First(x => x.Name == "Bjorn");
+            string why = "?";
+            var o = Game.Run(() => why = Post.Send(P, false, Post.Letter, bjorn, "Привіт, Бйорне!"));
+            o += _g.Type("/wait 60");
+            Assert.Null(why);
+            Assert.Contains("[corner] Хугін від Ragnar летить до тебе з листом.", o); // on Bjorn's screen
+            Assert.Contains("[screen] Text: Привіт, Бйорне!", o);
+            Assert.Equal(0, Count(RavenItem.LetterPrefab));
+            _g.Type("/click Скласти"); // the letter folded up again
+            Clear();
+        }
+
+        [Fact] // J35, refusal
+        public void Post_ARavenBelowTrustTwo_WillNotCarryALetter()
+        {
+            Seat("hugin", 1);
+            Assert.Equal("Лист — з 2-го рівня довіри.", Post.RavenWhyNot(P, false, Post.Letter));
         }
 
         [Fact] // J37
         public void OdinsCallStone_SendsTheWornRavenToOdin()
         {
             Seat("hugin", 3);
+            _g.Type("/wait 7"); // out of any fight: a raven won't fly to Odin from one
             Add(OdinCall.StonePrefab, 1);
             var o = _g.Type("/use " + OdinCall.StonePrefab, "/click Хугін", "/wait 2");
-            System.IO.File.WriteAllText("/tmp/ritems_odin.txt", o);
             Assert.Contains("ПОКЛИК ОДІНА", o);
             Assert.Equal(0, Count(OdinCall.StonePrefab));
             Assert.True(OdinCall.FlownAt(RavenSeat.On(P, false), 3));
@@ -117,19 +139,23 @@ namespace WeldaVex.Tests
         public void Gifts_TheQRingOpens_AndAThoughtIsSaid()
         {
             Seat("hugin", 3);
-            string dbg = "";
-            Game.Run(() => dbg += "bonded=" + Trust.Bonded(P) + " open=" + OrdersMenu.IsOpen + " cons=" + Console.IsVisible() + " inv=" + InventoryGui.IsVisible() + " book=" + RavenBook.IsOpen + " place=" + P.InPlaceMode() + " hover=" + P.GetHoverObject() + "\n");
-            var q = _g.Type("/key Q");
-            Game.Run(() => dbg += "bonded=" + Trust.Bonded(P) + " open=" + OrdersMenu.IsOpen + " cons=" + Console.IsVisible() + " inv=" + InventoryGui.IsVisible() + " book=" + RavenBook.IsOpen + "\n");
-            q += _g.Type("/wait 1");
-            Game.Run(() => dbg += "bonded=" + Trust.Bonded(P) + " open=" + OrdersMenu.IsOpen + "\n");
-            System.IO.File.WriteAllText("/tmp/ritems_dbg.txt", dbg);
-            System.IO.File.WriteAllText("/tmp/ritems_q.txt", q);
+            var q = _g.Type("/key Q", "/wait 1");
             Assert.Contains("Дари", q);
             _g.Type("/key Escape");
+            _g.Type("/wait 10"); // it flies in to the shoulder first
             var o = Game.Run(() => RavenSkills.Use(RavenAbilities.Find("thought")));
             o += _g.Type("/wait 5");
-            Assert.Contains("[raven]", o);
+            Assert.Contains("[screen] text: <b><color=#6EC1FF>Хугін</color></b>", o); // his speech card
+        }
+
+        [Fact] // J40 + J42
+        public void Passives_AWornRavenShowsItsBuff_AndMuninsAngerFollowsAHit()
+        {
+            Seat("munin", 2);
+            _g.Type("/wait 10"); // it flies in to the shoulder first
+            Assert.Contains(P.GetSEMan().GetStatusEffects(), se => se is RavenPassive);
+            Game.Run(() => P.Damage(new HitData(5f) { m_hitType = HitData.HitType.EnemyHit }));
+            Assert.True(P.GetSEMan().HaveStatusEffect(WeakPassive.AngerName.GetStableHashCode()));
         }
 
         [Fact] // J43 + J44
@@ -159,8 +185,8 @@ namespace WeldaVex.Tests
         [Fact] // J46
         public void Character_NickNorovAndVoice_AreRolledForTheRaven()
         {
-            Seat("munin");
-            var o = _g.Type("raven nick m", "raven voice m", "raven norov m");
+            Seat("munin", 1);
+            var o = _g.Type("/wait 2", "raven nick m", "raven voice m", "raven norov m");
             Assert.Contains("[console] ● ", o);
             Assert.Contains("Мунін:", o);
             Assert.Contains("манера:", o);

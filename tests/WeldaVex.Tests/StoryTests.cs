@@ -33,7 +33,7 @@ namespace WeldaVex.Tests
             Directory.CreateDirectory(Path.GetDirectoryName(file));
             File.WriteAllText(file, src);
             try { return _g.Type("raven story scene reload", "raven npc reload") + _g.Type(lines); }
-            finally { File.Delete(file); _g.Type("raven story scene reload"); }
+            finally { File.Delete(file); _g.Type("raven story scene reload", "raven npc reload"); }
         }
 
         [Fact]
@@ -55,6 +55,16 @@ namespace WeldaVex.Tests
             Assert.Contains("rs_road: active · go — Дійди до каменю", o);
             Assert.Contains("rs_road: done", o);
             Assert.Contains("rs_road: не почато", o);
+        }
+
+        [Fact]
+        public void Scene_PlaysItsStepsToTheEnd()
+        {
+            var o = WithStory("scenes", "[scene rs_show]\nbars on\nmsg Сцена іде\nfade out 1\nwait 1\nfade in 1\nbars off\ndo flag rs_scene_seen\n",
+                "raven story scene rs_show", "/wait 6", "raven story flag rs_after");
+            Assert.Contains("Сцена «rs_show» пішла.", o);
+            Assert.Contains("[centre] Сцена іде", o);
+            Assert.Matches(@"прапорці: .*rs_scene_seen", o);
         }
 
         [Fact]
@@ -116,9 +126,10 @@ namespace WeldaVex.Tests
         [Fact]
         public void Rescue_PutsAPersonInNeedNearby_WithAMapMark()
         {
-            var o = WithStory("npc", "[npc rs_settler]\nname: Поселенець\ngenerated: yes\n", "raven npc rescue surrounded", "/wait 2");
-            Assert.Contains("Людина в біді (оточили вороги) — 12 м звідси.", o);
-            Assert.Contains("[screen] name: Людина в біді: оточили вороги", o);
+            var o = WithStory("npc", "[npc rs_settler]\nname: Поселенець\ngenerated: yes\n", "raven npc rescue astray", "/wait 3", "raven npc list", "raven npc removeall");
+            Assert.Contains("Людина в біді (заблукали) — 12 м звідси.", o);
+            Assert.Contains("[screen] name: Людина в біді: заблукали", o);
+            Assert.Matches(@"rs_settler · \d+ м · мій · Scene", o); // the one in need came to life and keeps its scene
         }
 
         [Fact]

@@ -149,22 +149,26 @@ namespace UnityEngine
                         { var na = (Array)arr.Clone(); for (int i = 0; i < na.Length; i++) { var e = na.GetValue(i); if (e != null && map.TryGetValue(e, out var ce)) na.SetValue(ce, i); } f.SetValue(copy, na); }
                         else if (v is System.Collections.IList list && !(v is Array) && v.GetType().IsGenericType && typeof(Object).IsAssignableFrom(v.GetType().GetGenericArguments()[0]))
                         { var nl = (System.Collections.IList)Activator.CreateInstance(v.GetType()); foreach (var e in list) nl.Add(e != null && map.TryGetValue(e, out var ce) ? ce : e); f.SetValue(copy, nl); }
-                        else if (v != null && !(v is Object)) f.SetValue(copy, HostCopy(v, map));
+                        else if (v != null && !(v is Object)) f.SetValue(copy, HostCopy(v, map, Kept(f)));
                     }
             }
         }
-        // A [Serializable] class held in a field is copied with its owner, as the engine serialises it by value.
-        static object HostCopy(object v, Dictionary<object, object> map)
+        // A [Serializable] class held in a serialised field is copied with its owner, as the engine serialises it by value.
+        static object HostCopy(object v, Dictionary<object, object> map, bool kept = true)
         {
             var t = v.GetType();
-            if (t.IsValueType || (t.Attributes & TypeAttributes.Serializable) == 0 || typeof(Delegate).IsAssignableFrom(t) || (t.Namespace ?? "").StartsWith("System")) return v;
+            // Arrays and collections are never shared with the original (the engine copies or re-makes them).
+            if (v is Array a) { if (map.TryGetValue(v, out var had)) return had; var na = (Array)a.Clone(); map[v] = na; for (int i = 0; i < na.Length; i++) if (na.GetValue(i) is object e && !(e is Object)) na.SetValue(HostCopy(e, map), i); return na; }
+            if (t.IsGenericType && t.Namespace == "System.Collections.Generic" && v is System.Collections.ICollection) { try { return Activator.CreateInstance(t, v); } catch (Exception) { return v; } }
+            if (!kept || t.IsValueType || !t.IsDefined(typeof(SerializableAttribute), false) || typeof(Delegate).IsAssignableFrom(t) || (t.Namespace ?? "").StartsWith("System")) return v;
             if (map.TryGetValue(v, out var done)) return done;
             var c = x_memberwise.Invoke(v, null); map[v] = c;
             for (; t != null && t != typeof(object); t = t.BaseType)
                 foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                { var x = f.GetValue(c); if (x is Object o) { if (map.TryGetValue(o, out var m)) f.SetValue(c, m); } else if (x != null) f.SetValue(c, HostCopy(x, map)); }
+                { var x = f.GetValue(c); if (x is Object o) { if (map.TryGetValue(o, out var m)) f.SetValue(c, m); } else if (x != null) f.SetValue(c, HostCopy(x, map, Kept(f))); }
             return c;
         }
+        static bool Kept(FieldInfo f) => (f.IsPublic || f.IsDefined(typeof(SerializeField), false)) && !f.IsNotSerialized;
         static readonly MethodInfo x_memberwise = typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic);
     }
 }

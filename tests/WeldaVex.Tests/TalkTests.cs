@@ -1,0 +1,168 @@
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using BepInEx.Configuration;
+using HarmonyLib;
+using UnityEngine;
+using Xunit;
+
+namespace WeldaVex.Tests
+{
+    // Raven visits, talk and language, and the raven behaviours forced from the console.
+    [Collection("game")]
+    public sealed class TalkTests
+    {
+        readonly Game _g;
+        public TalkTests(Game g) { _g = g; }
+
+        static Player P => Player.m_localPlayer;
+        static Raven GameRaven(bool munin) => Object.FindObjectsByType<Raven>(FindObjectsSortMode.None).First(r => r.m_isMunin == munin && r.gameObject.scene.IsValid());
+
+        // No raven text of ours left, and both game ravens gone again.
+        void Calm()
+        {
+            Game.Run(() => Plugin.Instance.RemoveOurTexts());
+            for (int i = 0; i < 40 && !(GameRaven(false).IsAway() && GameRaven(true).IsAway()); i++) _g.Type("/wait 1");
+        }
+
+        // Both shoulders empty, then (if asked) both ravens seated, trusted and settled.
+        void Ravens(bool seat)
+        {
+            Game.Run(() =>
+            {
+                foreach (var m in new[] { false, true }) { var on = RavenSeat.On(P, m); if (on != null) RavenSeat.TakeOff(P, on, false); }
+                foreach (var it in P.GetInventory().GetAllItems().ToList())
+                    if (it.m_dropPrefab != null && it.m_dropPrefab.name.StartsWith("RavenWatch_")) P.GetInventory().RemoveItem(it);
+                Plugin.Instance.RemoveOurTexts();
+            });
+            _g.Type("raven ready", "/wait 1");
+            if (seat)
+                _g.Type("raven give hugin", "/use RavenWatch_Hugin", "raven give munin", "/use RavenWatch_Munin",
+                    "raven trust hugin 5", "raven trust munin 5", "raven sat 100 hugin", "raven sat 100 munin", "/wait 15");
+        }
+
+        [Fact] // J3, J24
+        public void Visit_FliesIn_ShowsItsCard_AndLeaves()
+        {
+            Calm();
+            var o = _g.Type("raven visit hugin", "/wait 8");
+            Assert.Contains("[console] Хугін (звичайний) летить до тебе.", o);
+            Assert.Contains("[screen] text: <b><color=#6EC1FF>", o);
+            Assert.False(GameRaven(false).IsAway());
+            _g.Type("/wait 20");
+            Assert.True(GameRaven(false).IsAway());
+        }
+
+        [Fact] // J3
+        public void Quick_AndDiary_SayTheirLines()
+        {
+            Calm();
+            var o = _g.Type("raven quick munin", "/wait 8");
+            Assert.Contains("[console] Мунін (швидкий) летить до тебе.", o);
+            Assert.Contains("[screen] text: <b><color=#FF6A55>Мунін", o);
+            o = _g.Type("/wait 20", "raven diary");
+            Assert.Contains("[console] Щоденник: ", o);
+            Assert.Contains("Хугін сказав би: ", o);
+        }
+
+        [Fact] // J49
+        public void PlannedVisit_IsDrawn_AndComesWhenItsDayPasses()
+        {
+            Calm();
+            Game.Run(() => P.m_customData.Remove("WeldaVex.nextVisit"));
+            AccessTools.Field(typeof(Plugin), "_lastVisit").SetValue(Plugin.Instance, -99999f);
+            _g.Type("/wait 6");
+            double at = double.Parse(P.m_customData["WeldaVex.nextVisit"], CultureInfo.InvariantCulture);
+            double now = ZNet.instance.GetTimeSeconds();
+            Assert.InRange(at - now, 0.1 * EnvMan.instance.m_dayLengthSec - 10, 5.0 * EnvMan.instance.m_dayLengthSec);
+
+            Game.Run(() => ZNet.instance.SetNetTime(at + 1));
+            var o = _g.Type("/wait 15");
+            Assert.Contains("comes on the planned visit.", o);
+            Assert.Contains("[screen] text: ", o);
+            Assert.True(double.Parse(P.m_customData["WeldaVex.nextVisit"], CultureInfo.InvariantCulture) > at);
+        }
+
+        [Fact] // J11, J56
+        public void ForcedTalks_ShowTheRavensLines()
+        {
+            Ravens(true);
+            for (int i = 0; i < 40 && TalkBubble.Playing(P); i++) _g.Type("/wait 1");
+            var o = _g.Type("raven talk", "/wait 12");
+            Assert.Contains("[console] Розмова: idle", o);
+            Assert.Contains("[chat] <color=#6EC1FF>Хугін</color><color=#8A93A0> → Мунін</color>: ", o);
+            o = _g.Type("/wait 10", "raven emote dance", "/wait 6");
+            Assert.Contains("[console] Слово про емоцію: dance.", o);
+            Assert.Contains("[screen] text: ", o);
+            o = _g.Type("/wait 10", "raven dummy", "/wait 15", "raven cross pals", "/wait 10", "raven dummy remove");
+            Assert.Contains("[console] Розмова «pals»", o);
+            Assert.Contains("<nobr>→  ", o);
+        }
+
+        [Fact] // J11
+        public void ForcedTalk_WithoutBothRavens_SaysWhyNot()
+        {
+            Ravens(false);
+            Assert.Contains("[console] Для розмови потрібні обидва ворони на плечах.", _g.Type("raven talk"));
+        }
+
+        [Fact] // J58
+        public void Mockery_PicksAVictim()
+        {
+            Ravens(true);
+            var o = _g.Type("raven victim me", "/wait 3");
+            Assert.Contains("обрав жертвою… тебе", o);
+            Assert.Contains("дражнить Ragnar.", o);
+            _g.Type("raven victim stop");
+        }
+
+        [Fact] // J72
+        public void Language_ReadsItsWordsFile_AndFallsBackToTheText()
+        {
+            var dir = Path.Combine(BepInEx.Paths.ConfigPath, "RavenWatch", "lang", "Testish");
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(Path.Combine(dir, "words.txt"), "# test\n{0} (звичайний) летить до тебе. = {0} (normal) flies to you.\nХугін = Hugin\n");
+            var lang = (ConfigEntry<string>)Plugin.Instance.Config[new ConfigDefinition("0. Language", "Language")];
+            Calm();
+            try
+            {
+                lang.Value = "Testish";
+                Assert.Contains("[console] Hugin (normal) flies to you.", _g.Type("raven visit hugin"));
+                Assert.Contains("[console] Мунін (швидкий) летить до тебе.", _g.Type("raven quick munin"));
+            }
+            finally
+            {
+                lang.Value = "Auto";
+                Calm();
+            }
+        }
+        [Fact] // J60
+        public void MorningOmen_HuginForetellsTheDay()
+        {
+            Ravens(true);
+            float first = Omen.ChanceFirst, top = Omen.ChanceTop;
+            try
+            {
+                Omen.ChanceFirst = Omen.ChanceTop = 100f;
+                long len = EnvMan.instance.m_dayLengthSec;
+                Game.Run(() => { P.m_customData.Remove("RavenWatch_omenDay"); ZNet.instance.SetNetTime(((long)(ZNet.instance.GetTimeSeconds() / len) + 1) * len + 0.2 * len); });
+                var o = _g.Type("/wait 30");
+                Assert.Contains("[centre] Віщування Хугіна", o);
+                Assert.True(P.m_customData.ContainsKey("RavenWatch_omenDay"));
+            }
+            finally { Omen.ChanceFirst = first; Omen.ChanceTop = top; }
+        }
+        [Fact] // J50
+        public void Reactive_AfterANotableEvent_ARavenSpeaksOfIt()
+        {
+            Ravens(true);
+            Calm();
+            foreach (var f in new[] { "_lastVisit", "_lastReactive" }) AccessTools.Field(typeof(Plugin), f).SetValue(Plugin.Instance, -99999f);
+            AccessTools.Field(typeof(Plugin), "_quietCooldown").SetValue(Plugin.Instance, 0f);
+            Game.Run(() => { Diary.ClearEvents(); Diary.Add(Ev.Level, "$skill_run", 20); });
+            var o = _g.Type("/wait 70");
+            Assert.Contains(" reacts to: ", o);
+            Assert.Contains("[screen] text: ", o);
+        }
+    }
+}
