@@ -64,6 +64,16 @@ namespace Host
                     ValheimHost.JoinPlayer(arg);
                     Frames(2);
                     return;
+                case "/build":
+                    // What the hammer does: the piece is placed 2 m ahead of the player.
+                    var piece = ZNetScene.instance.GetPrefab(arg)?.GetComponent<Piece>();
+                    var me = Player.m_localPlayer;
+                    if (piece == null) { Out.WriteLine("[host] no piece " + arg); return; }
+                    typeof(Player).GetMethod("PlacePiece", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+                        .Invoke(me, new object[] { piece, me.transform.position + me.transform.forward * 2f, me.transform.rotation, false, false });
+                    Out.WriteLine("[host] built " + arg);
+                    Frames(3);
+                    return;
                 case "/use":
                     var p = Player.m_localPlayer;
                     var item = p.GetInventory().GetAllItems().FirstOrDefault(i => i.m_dropPrefab != null && i.m_dropPrefab.name == arg);
@@ -79,7 +89,7 @@ namespace Host
         public static void Main()
         {
             Boot();
-            Out.WriteLine("[host] world ready; type console lines (raven help), or /key B, /wait 60, /use <prefab>, /join <name>, /click <text>");
+            Out.WriteLine("[host] world ready; type console lines (raven help), or /key B, /wait 60, /use <prefab>, /build <piece>, /join <name>, /click <text>");
             string line;
             while ((line = Out.ReadLine()) != null)
             {

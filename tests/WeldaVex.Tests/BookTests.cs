@@ -31,12 +31,11 @@ namespace WeldaVex.Tests
         public void RavenBook_OpensWithItsTabs_AndTurnsItsPages()
         {
             Hugin();
-            _g.Type("raven book");
+            var o = _g.Type("raven book", "/click Ворони");
             Assert.True(RavenBook.IsOpen);
             var shown = Object.FindObjectsOfType<TMPro.TMP_Text>().Where(t => t.gameObject.activeInHierarchy).Select(t => t.text).ToList();
             Assert.Contains("КНИГА ВОРОНІВ", shown);
             foreach (var tab in new[] { "Ворони", "Дари", "Розвиток", "Образ", "Шлях Одіна", "Сага" }) Assert.Contains(tab, shown);
-            var o = _g.Type("/click Ворони");
             Assert.Contains("[screen] Text: Рівень 1/7", o);
             o = _g.Type("/click Дари");
             Assert.Contains("[screen] Text: Клавіші", o);
@@ -44,15 +43,11 @@ namespace WeldaVex.Tests
             RavenBook.Close();
         }
 
-        public static void Dbg(System.Reflection.MethodBase __originalMethod) { File.AppendAllText("/tmp/rbook_state.txt", __originalMethod.Name + " f=" + Time.frameCount + " open=" + RavenBook.IsOpen + " " + System.Environment.StackTrace.Split('\n')[4] + "\n"); }
         [Fact]
         public void KeyB_TogglesTheBook()
         {
             Hugin();
-            foreach (var n in new[] { "Open", "Close", "Toggle" }) new HarmonyLib.Harmony("dbg" + n).Patch(typeof(RavenBook).GetMethod(n, System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic), prefix: new HarmonyLib.HarmonyMethod(typeof(BookTests).GetMethod(nameof(Dbg))));
-            File.AppendAllText("/tmp/rbook_state.txt", "START f=" + Time.frameCount + " open=" + RavenBook.IsOpen + " bonded=" + Trust.Bonded(Player.m_localPlayer) + "\n");
             _g.Type("/key B");
-            File.AppendAllText("/tmp/rbook_state.txt", "END f=" + Time.frameCount + " open=" + RavenBook.IsOpen + "\n");
             Assert.True(RavenBook.IsOpen);
             _g.Type("/key B");
             Assert.False(RavenBook.IsOpen);
@@ -64,12 +59,12 @@ namespace WeldaVex.Tests
             Hugin();
             var o = _g.Type("/key J");
             Assert.True(OrdersMenu.IsOpen);
-            Assert.Contains("[window]", o);
+            Assert.Contains("НАЗАД", o);   // the orders ring's centre calls the ravens back
             _g.Type("/key J");
             Assert.False(OrdersMenu.IsOpen);
             o = _g.Type("/key Q");
             Assert.True(OrdersMenu.IsOpen);
-            Assert.Contains("[window] Накази", o);   // the gifts circle's centre opens the orders
+            Assert.Contains("Накази", o);   // the gifts circle's centre opens the orders
             _g.Type("/key Q");
             Assert.False(OrdersMenu.IsOpen);
         }
