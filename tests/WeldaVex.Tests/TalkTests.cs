@@ -94,7 +94,10 @@ namespace WeldaVex.Tests
             o = _g.Type("/wait 10", "raven emote dance", "/wait 6");
             Assert.Contains("[console] Слово про емоцію: dance.", o);
             Assert.Contains("[screen] text: ", o);
-            o = _g.Type("/wait 10", "raven dummy", "/wait 15", "raven cross pals", "/wait 10", "raven dummy remove");
+            o = _g.Type("/wait 10", "raven dummy", "/wait 15");
+            // Its ravens may still be busy with a line of their own: ask again a little later.
+            for (int i = 0; i < 4 && !o.Contains("[console] Розмова «pals»"); i++) o += _g.Type("raven cross pals", "/wait 10");
+            _g.Type("raven dummy remove");
             Assert.Contains("[console] Розмова «pals»", o);
             Assert.Contains("<nobr>→  ", o);
         }
