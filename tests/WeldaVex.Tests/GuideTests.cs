@@ -1,0 +1,33 @@
+using Xunit;
+
+namespace WeldaVex.Tests
+{
+    // The Guide raven (J52) and the gain notes in the top-left corner (J25), run through the host.
+    [Collection("game")]
+    public sealed class GuideTests
+    {
+        readonly Game _g;
+        public GuideTests(Game g) { _g = g; }
+
+        static string Data(string key) => Player.m_localPlayer.m_customData.TryGetValue(key, out var v) ? v : "";
+
+        [Fact] // J52
+        public void RavenGuide_GuideComesAfterTheQuietTime_AndIsToldOnce()
+        {
+            var o = _g.Type("raven give hugin", "/use RavenWatch_Hugin", "/wait 2", "raven guide", "/wait 1800", "/wait 30");
+            Assert.Contains("Провідник розповість усе знову", o);
+            Assert.Contains("[screen] text: <b><color=#FFB84D>Провідник</color>", o);
+            Assert.NotEqual("", Data("RavenWatch_guideDone"));
+            Assert.DoesNotContain("Провідник</color>", _g.Type("/wait 60"));
+        }
+
+        [Fact] // J25
+        public void Deed_ShowsOneGainLineInTheCorner()
+        {
+            _g.Type("raven give munin", "/use RavenWatch_Munin", "/wait 2", "raven trust munin 1", "raven power munin 0", "/wait 1");
+            Game.Run(() => { HuginChores.OnTrophy(); HuginChores.OnTrophy(); });
+            var o = _g.Type("/wait 5");
+            Assert.Contains("[corner] Мунін +2 сили", o);
+        }
+    }
+}
