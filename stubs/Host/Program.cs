@@ -74,6 +74,16 @@ namespace Host
                     Out.WriteLine("[host] built " + arg);
                     Frames(3);
                     return;
+                case "/die":
+                    // A fatal blow: the game's own death path (grave and all), then a fresh body at the spawn point.
+                    var dead = Player.m_localPlayer;
+                    dead.SetHealth(0f);
+                    Frames(3);
+                    Game.instance.SavePlayerProfile(false);
+                    ZNetScene.instance.Destroy(dead.gameObject);
+                    ValheimHost.SpawnLocalPlayer(dead.GetPlayerName());
+                    Frames(3);
+                    return;
                 case "/use":
                     var p = Player.m_localPlayer;
                     var item = p.GetInventory().GetAllItems().FirstOrDefault(i => i.m_dropPrefab != null && i.m_dropPrefab.name == arg);
@@ -89,7 +99,7 @@ namespace Host
         public static void Main()
         {
             Boot();
-            Out.WriteLine("[host] world ready; type console lines (raven help), or /key B, /wait 60, /use <prefab>, /build <piece>, /join <name>, /click <text>");
+            Out.WriteLine("[host] world ready; type console lines (raven help), or /key B, /wait 60, /use <prefab>, /build <piece>, /die, /join <name>, /click <text>");
             string line;
             while ((line = Out.ReadLine()) != null)
             {

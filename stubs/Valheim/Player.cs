@@ -205,7 +205,11 @@ public class Player : Humanoid
     protected void UpdateEyeRotation() { m_lookYaw = Quaternion.Euler(0f, m_lookYaw.eulerAngles.y, 0f); }
     public void Dodge(Vector3 dodgeDir) { m_currentVel += dodgeDir * 5f; }
     public void StopEmote() { m_emoteState = ""; }
-    public void StartEmote(string emote, bool oneshot = true) { m_emoteState = emote; }
+    public void StartEmote(string emote, bool oneshot = true)
+    {
+        m_emoteState = emote; var z = m_nview?.GetZDO(); if (z == null) return;
+        z.Set(ZDOVars.s_emote, emote); z.Set(ZDOVars.s_emoteOneshot, oneshot); z.Set(ZDOVars.s_emoteID, z.GetInt(ZDOVars.s_emoteID) + 1);
+    }
     public override bool InEmote() { return m_emoteState.Length > 0; }
     public override bool InMinorAction() { return m_actionQueue.Count > 0; }
     public bool IsSitting() { return m_emoteState == "sit" || IsAttached() && !m_sleeping; }
@@ -327,5 +331,13 @@ public class Player : Humanoid
         pkg.Write(GetHealth());
         pkg.Write(m_customData.Count);
         foreach (KeyValuePair<string, string> kv in m_customData) { pkg.Write(kv.Key); pkg.Write(kv.Value); }
+    }
+    public void Load(ZPackage pkg)
+    {
+        m_playerName = pkg.ReadString();
+        float health = pkg.ReadSingle();
+        if (health > 0f) SetHealth(health);
+        for (int n = pkg.ReadInt(); n > 0; n--) m_customData[pkg.ReadString()] = pkg.ReadString();
+        EquipInventoryItems();
     }
 }

@@ -11,7 +11,9 @@ public class PlayerProfile
     public PlayerProfile(string name = "", long playerID = 0L) { m_playerName = name; m_playerID = playerID; }
     public string GetName() { return m_playerName; }
     public long GetPlayerID() { return m_playerID; }
-    public void SavePlayerData(Player player) { m_playerID = player.GetPlayerID(); m_playerName = player.GetPlayerName(); }
+    private byte[] m_playerData;
+    public void SavePlayerData(Player player) { m_playerID = player.GetPlayerID(); m_playerName = player.GetPlayerName(); var pkg = new ZPackage(); player.Save(pkg); m_playerData = pkg.GetArray(); }
+    public void LoadPlayerData(Player player) { if (m_playerData != null) player.Load(new ZPackage(m_playerData)); }
     public void IncrementStat(PlayerStatType stat, float amount = 1f, bool cheated = false) { if (!cheated) m_playerStats[0][stat] += amount; }
     public void IncrementEnemyKill(string enemy) { m_playerStats[0].m_enemyStats[0].TryGetValue(enemy, out float n); m_playerStats[0].m_enemyStats[0][enemy] = n + 1f; }
     public Vector3 GetHomePoint() { return m_homePoint ?? Vector3.zero; }

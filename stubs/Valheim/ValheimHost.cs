@@ -34,7 +34,9 @@ public static class ValheimHost
             Creature("Boar", "$enemy_boar", Character.Faction.AnimalsVeg, false), Creature("Neck", "$enemy_neck", Character.Faction.AnimalsVeg, false),
             Creature("Hatchling", "$enemy_drake", Character.Faction.MountainMonsters, false),
             Skeleton(Prefab("Player", typeof(ZNetView), typeof(ZSyncTransform), typeof(Player))), Prefab("odin", typeof(Odin)), Prefab("Raven", typeof(Raven)),
+            Prefab("Player_tombstone", typeof(ZNetView), typeof(Container), typeof(TombStone)),
         };
+        others[^4].GetComponent<Player>().m_tombstone = others[^1];
         var main = new GameObject("_GameMain");
         main.SetActive(false);
         main.AddComponent<ZNet>();
@@ -64,7 +66,8 @@ public static class ValheimHost
     {
         var player = NewPlayer(name, Ground(new Vector3(2f, 0f, 2f)), ZDOMan.GetSessionID() * 1000L + 1L);
         player.SetLocalPlayer();
-        Game.instance.m_playerProfile = new PlayerProfile(name, player.GetPlayerID());
+        if (Game.instance.m_playerProfile.GetPlayerID() != player.GetPlayerID()) Game.instance.m_playerProfile = new PlayerProfile(name, player.GetPlayerID());   // a respawn keeps the profile
+        else Game.instance.m_playerProfile.LoadPlayerData(player);
         player.OnSpawned(false);
         return player;
     }

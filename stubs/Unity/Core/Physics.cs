@@ -23,7 +23,15 @@ namespace UnityEngine
         public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
         public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
         public Vector3 ClosestPoint(Vector3 position) => bounds.ClosestPoint(position);
-        public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance) { hitInfo = default; return false; }
+        public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
+        {
+            hitInfo = default; var b = bounds;
+            if (!enabled || !b.IntersectRay(ray, out float d) || d > maxDistance) return false;
+            Vector3 p = ray.origin + ray.direction * d, q = p - b.center, e = Vector3.Max(b.extents, Vector3.one * 1e-5f);
+            float ax = Mathf.Abs(q.x) / e.x, ay = Mathf.Abs(q.y) / e.y, az = Mathf.Abs(q.z) / e.z;
+            Vector3 n = ax >= ay && ax >= az ? new Vector3(Mathf.Sign(q.x), 0, 0) : ay >= az ? new Vector3(0, Mathf.Sign(q.y), 0) : new Vector3(0, 0, Mathf.Sign(q.z));
+            hitInfo = new RaycastHit { point = p, normal = n, distance = d, collider = this }; return true;
+        }
     }
     public class BoxCollider : Collider { public Vector3 center { get; set; } public Vector3 size { get; set; } = Vector3.one; public override Bounds bounds => new Bounds(transform.TransformPoint(center), Vector3.Scale(size, transform.lossyScale)); }
     public class SphereCollider : Collider { public Vector3 center { get; set; } public float radius { get; set; } = 0.5f; public override Bounds bounds => new Bounds(transform.TransformPoint(center), Vector3.one * (2f * radius * transform.lossyScale.x)); }

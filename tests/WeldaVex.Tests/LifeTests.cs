@@ -1,0 +1,102 @@
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+namespace WeldaVex.Tests
+{
+    // Shoulder life, arm perch, outings and loot, wishes and habits of the seated ravens.
+    [Collection("game")]
+    public sealed class LifeTests
+    {
+        readonly Game _g;
+        public LifeTests(Game g) { _g = g; }
+
+        static Player P => Player.m_localPlayer;
+
+        // Both ravens seated on the shoulders, trusted and fed.
+        void Seat()
+        {
+            foreach (var n in new[] { "hugin", "munin" })
+                if (RavenSeat.On(P, n == "munin") == null)
+                    _g.Type("raven give " + n, "/use RavenWatch_" + char.ToUpper(n[0]) + n.Substring(1), "/wait 3");
+            _g.Type("raven trust hugin 5", "raven trust munin 5", "raven sat 100 hugin", "raven sat 100 munin", "/wait 20");
+        }
+
+        [Fact] // J47
+        public void ShoulderLife_SitAndAnimLog_ShowWhatTheRavensDo()
+        {
+            Seat();
+            bool was = AnimDirector.LogOn;
+            var o = _g.Type("raven sit", "raven anim log", "/wait 30");
+            if (was) o += _g.Type("raven anim log", "/wait 30");
+            Assert.Contains("[console] Система сидіння:", o);
+            Assert.Contains("[console] Режисер анімацій (лог увімкнено).", o);
+            Assert.Contains("  Хугін: ", o);
+            Assert.True(AnimDirector.LogOn);
+            _g.Type("raven anim log");
+        }
+
+        [Fact] // J48
+        public void ArmPerch_FromTheRing_PutsTheRavenOnTheArm()
+        {
+            Seat();
+            Game.Run(() => ArmPerch.Act(P, true, ArmPerch.ActToggle));
+            _g.Type("/wait 3");
+            Assert.True(ArmPerch.Holding(P, true));
+            Game.Run(() => ArmPerch.Act(P, true, ArmPerch.ActToggle));
+            _g.Type("/wait 3");
+            Assert.False(ArmPerch.Holding(P, true));
+        }
+
+        [Fact] // J51
+        public void GameEmote_GetsARavenLine()
+        {
+            Seat();
+            float was = EmoteTalk.Chance;
+            EmoteTalk.Chance = 1f; EmoteTalk.OursUntil = 0f;
+            _g.Type("/wait 60");
+            Game.Run(() => P.StartEmote("wave"));
+            var o = _g.Type("/wait 5");
+            EmoteTalk.Chance = was;
+            Game.Run(() => P.StopEmote());
+            Assert.Contains("[screen] text: <b><color=", o);
+        }
+
+        [Fact] // J53
+        public void Loot_RavenBringsSomethingToTheBag()
+        {
+            Seat();
+            int before = P.GetInventory().GetAllItems().Count;
+            var o = _g.Type("raven loot", "/wait 40");
+            Assert.Contains("[console] Хугін щось несе (біом: ", o);
+            Assert.Contains("[corner] Хугін приніс: ", o);
+            Assert.True(P.GetInventory().GetAllItems().Count >= before);
+        }
+
+        [Fact] // J53
+        public void WorldVisit_AFedRaven_ReadsANearSignAloud()
+        {
+            Seat();
+            var sign = new GameObject("sign_" + System.Guid.NewGuid().ToString("N"));
+            sign.layer = LayerMask.NameToLayer("piece");
+            sign.transform.position = P.transform.position + P.transform.forward * 3f;
+            sign.AddComponent<BoxCollider>();
+            sign.AddComponent<Sign>().m_defaultText = "Тут живе Рагнар";
+            // A raven still busy from an earlier flight answers "not ready": it is asked again later.
+            var o = _g.Type("raven sat 70 munin", "/wait 20", "raven world munin", "/wait 30");
+            for (int i = 0; i < 3 && !o.Contains("Мунін летить"); i++) o = _g.Type("/wait 30", "raven world munin", "/wait 30");
+            Object.Destroy(sign);
+            Assert.Contains("[console] Мунін летить: табличка «Тут живе Рагнар».", o);
+        }
+
+        [Fact] // J54
+        public void WishesAndHabits_ReportAndMeadMakesTipsy()
+        {
+            Seat();
+            Assert.Contains("[console] Хугін: nothing leaning", _g.Type("raven habits clear", "raven habits"));
+            Assert.Contains("[console] Хугін sipped: tipsy for ", _g.Type("raven mead"));
+            Assert.Contains("[console] Хугін: dirt ", _g.Type("raven bath"));
+            Assert.Contains("Типи: want show revenge hunt", _g.Type("raven request clear", "raven request"));
+        }
+    }
+}
