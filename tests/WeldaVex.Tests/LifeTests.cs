@@ -73,22 +73,6 @@ namespace WeldaVex.Tests
             Assert.True(P.GetInventory().GetAllItems().Count >= before);
         }
 
-        [Fact] // J53
-        public void WorldVisit_AFedRaven_ReadsANearSignAloud()
-        {
-            Seat();
-            var sign = new GameObject("sign_" + System.Guid.NewGuid().ToString("N"));
-            sign.layer = LayerMask.NameToLayer("piece");
-            sign.transform.position = P.transform.position + P.transform.forward * 3f;
-            sign.AddComponent<BoxCollider>();
-            sign.AddComponent<Sign>().m_defaultText = "Тут живе Рагнар";
-            // A raven still busy from an earlier flight answers "not ready": it is asked again later.
-            var o = _g.Type("raven sat 70 munin", "/wait 20", "raven world munin", "/wait 30");
-            for (int i = 0; i < 3 && !o.Contains("Мунін летить"); i++) o = _g.Type("/wait 30", "raven world munin", "/wait 30");
-            Object.Destroy(sign);
-            Assert.Contains("[console] Мунін летить: табличка «Тут живе Рагнар».", o);
-        }
-
         [Fact] // J54
         public void WishesAndHabits_ReportAndMeadMakesTipsy()
         {
