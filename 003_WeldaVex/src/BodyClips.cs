@@ -524,40 +524,27 @@ namespace WeldaVex
         {
             bool r;
             if (_tag != null) r = a.HasTag(_tag);
-            else
-            {
-                float v = a.ValueAt(_index);
-                r = _op switch
-                {
-                    ">=" => v >= _num,
-                    "<=" => v <= _num,
-                    "!=" => Mathf.Abs(v - _num) > 1e-4f,
-                    ">" => v > _num,
-                    "<" => v < _num,
-                    _ => Mathf.Abs(v - _num) <= 1e-4f
-                };
-            }
+            else r = Compare(a.ValueAt(_index));
             return _not ? !r : r;
         }
 
         internal bool Holds(PlayerAnimator a)
         {
-            bool r;
-            if (_tag != null) r = a.HasTag(_tag);
-            else
-            {
-                float v = a.ValueAt(_index);
-                r = _op switch
-                {
-                    ">=" => v >= _num,
-                    "<=" => v <= _num,
-                    "!=" => Mathf.Abs(v - _num) > 1e-4f,
-                    ">" => v > _num,
-                    "<" => v < _num,
-                    _ => Mathf.Abs(v - _num) <= 1e-4f
-                };
-            }
+            bool r = _tag != null ? a.HasTag(_tag) : Compare(a.ValueAt(_index));
             return _not ? !r : r;
+        }
+
+        private bool Compare(float v)
+        {
+            return _op switch
+            {
+                ">=" => v >= _num,
+                "<=" => v <= _num,
+                "!=" => Mathf.Abs(v - _num) > 1e-4f,
+                ">" => v > _num,
+                "<" => v < _num,
+                _ => Mathf.Abs(v - _num) <= 1e-4f
+            };
         }
 
         private int _index = -1;
