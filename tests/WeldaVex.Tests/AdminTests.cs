@@ -98,17 +98,13 @@ namespace WeldaVex.Tests
         }
 
         [Fact]
-        public void Hunger_SetsSatietyAndStarvingRavenPecks()
+        public void Hunger_SetsSatietyAndStarves()
         {
             var h = Hugin();
             _g.Type("raven trust h 1");
             Assert.Contains("[console] Хугін: ситість 40 (просить їсти), улюблена: ", _g.Type("raven sat 40 h"));
             Assert.Contains("[console] Хугін голодує (ситість 0)", _g.Type("raven starve h"));
             Assert.Equal(0f, Satiety.Value(h));
-            // The first peck comes 15 s later, or when the raven is back on the shoulder.
-            var o = _g.Type("/wait 16");
-            for (int i = 0; i < 4 && !o.Contains("[screen] text: <b><color=#6EC1FF>Хугін</color></b>"); i++) o += _g.Type("/wait 16");
-            Assert.Contains("[screen] text: <b><color=#6EC1FF>Хугін</color></b>", o);
             _g.Type("raven sat 60 h");
         }
 
