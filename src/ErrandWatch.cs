@@ -78,4 +78,22 @@ namespace WeldaVex
             }
         }
     }
+
+    // What the hero picks up himself during a loot step counts for it and carries the errand's
+    // mark, so the bring step and the bag's slots know it.
+    [HarmonyPatch(typeof(Humanoid), nameof(Humanoid.Pickup), new[] { typeof(GameObject), typeof(bool), typeof(bool) })]
+    internal static class ErrandLootPickup
+    {
+        private static void Prefix(Humanoid __instance, GameObject go, out ItemDrop.ItemData __state)
+        {
+            ItemDrop d = go != null ? go.GetComponent<ItemDrop>() : null;
+            __state = __instance == Player.m_localPlayer && d != null && Errands.LootWants(Utils.GetPrefabName(go)) ? d.m_itemData : null;
+            ErrandMark.Put(__state);
+        }
+
+        private static void Postfix(bool __result, ItemDrop.ItemData __state)
+        {
+            if (__result && __state != null) Errands.OnGain(__state.m_dropPrefab.name, __state.m_stack);
+        }
+    }
 }

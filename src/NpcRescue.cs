@@ -102,8 +102,9 @@ namespace WeldaVex
 
         static NpcDef Settler()
         {
-            foreach (NpcDef d in NpcDefs.All()) if (d.Generated && d.Settler) return d;
-            return null;
+            NpcDef last = null; // the author's files are read after the built-in ones, so theirs wins
+            foreach (NpcDef d in NpcDefs.All()) if (d.Generated && d.Settler) last = d;
+            return last;
         }
 
         /// <summary>Puts a person in need of that kind (any, when empty) at a spot.</summary>
@@ -119,6 +120,7 @@ namespace WeldaVex
             z.Set(Npcs.KId, def.Id);
             NpcKit.Born(z, def);
             z.Set(KKind, kind);
+            NpcLocker.Put(z, NpcLevers.KVars, "inneed=1;" + kind + "=1"); // the flags its talk and site read
             z.Set(KStage, 0, false);
             z.Set(KUntil, (long)(Now + DaysOpen * Day));
             NpcCensus.Added(z);

@@ -19,7 +19,14 @@ namespace WeldaVex
         internal PerchView Perch { get { return _perch; } }
         internal string Name { get { return _perch != null ? _perch.Name : Lang.T("Вороняче дерево"); } }
 
-        private void Awake() { _perch = GetComponent<PerchView>(); All.Add(this); }
+        private void Awake()
+        {
+            _perch = GetComponent<PerchView>(); All.Add(this);
+            // The model's zones, as on a nest: the seat at the top (box:top), and the roots (box:roots) where E opens the tree window.
+            foreach (Transform t in GetComponentsInChildren<Transform>(true))
+                if (t.name == "box:top") { SeatZone s = t.gameObject.AddComponent<SeatZone>(); s.Perch = _perch; s.Title = () => Name; }
+                else if (t.name == "box:roots") t.gameObject.AddComponent<TreeRoots>().View = this;
+        }
         private void OnDestroy() { All.Remove(this); }
 
         internal bool Near(Player p)
@@ -51,5 +58,23 @@ namespace WeldaVex
             ps.Emit(80);
             Destroy(go, 3f);
         }
+    }
+
+    /// <summary>The tree's roots (<c>box:roots</c>): E lays runes on them in the tree window.</summary>
+    internal sealed class TreeRoots : MonoBehaviour, Hoverable, Interactable
+    {
+        internal TreeView View;
+
+        public string GetHoverName() { return View != null ? View.Name : ""; }
+        public string GetHoverText() { return Lang.Game(GetHoverName() + "\n[<color=yellow><b>$KEY_Use</b></color>] " + Lang.T("Покласти руни на коріння")); }
+
+        public bool Interact(Humanoid user, bool hold, bool alt)
+        {
+            if (hold || user == null || user != Player.m_localPlayer || View == null) return false;
+            RavenBook.OpenTree(View);
+            return true;
+        }
+
+        public bool UseItem(Humanoid user, ItemDrop.ItemData item) { return false; }
     }
 }

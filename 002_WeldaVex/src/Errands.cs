@@ -67,6 +67,8 @@ namespace WeldaVex
             "[errand golden_riddle]\nname: Загадка Одіна\ntext: Одін кличе сам. Він не скаже, чого хоче, — лише загадає. Відгадай і поклади відгадку в чашу гнізда.\nwho: any\nkind: golden\nweight: 1.5\nslot r = riddle\nstep riddle r\n",
             "[errand golden_wolfnight]\nname: Ніч вовка\ntext: Одін кличе сам. Уночі вбий десятьох вовків, а тоді сядь біля вогню з воронами й дочекайся ранку. Хто спить — той не бачить, як приходить світанок.\nwho: any\nkind: golden\nneeds: defeated_bonemass\nmaymods: nodeath 30\nstep kill Wolf 10 night\nstep rest dawn\n",
             "[errand golden_twins]\nname: Двоє ватажків\ntext: Одін кличе сам. Двоє звірів виросли понад міру і ходять разом. Здолай обох.\nwho: any\nkind: golden\nslot a = champion around 400 1500\nslot b = champion near a 20 40\nstep kill_champion a,b\nmaymods: nodeath 30\n",
+            // 003's siege errand (its words stand in 003 ContentWords): the nest the ravens flew to Odin from, held by night.
+            "[errand golden_siege]\nname: Облога гнізда\ntext: Одін кличе сам. Звірі зачули, що в твоєму гнізді сидять Одінові ворони. Уночі вони прийдуть по нього — три хвилі, і з останньою їхній ватажок. Стань біля гнізда й не дай його розламати.\nwho: any\nkind: golden\nslot nest = nest\nstep siege nest\n",
         };
 
         static List<ErrandDef> _all;

@@ -14,6 +14,7 @@ namespace WeldaVex
         internal static void Center(Character who, string text, int extra = 1)
         {
             if (who == null || string.IsNullOrEmpty(text)) return;
+            text = Grammar.Fix(text, who as Player);
             who.Message(MessageHud.MessageType.Center, text);
             // Only the local player's own screen is held; any other call drops a pending hold so
             // it cannot keep foreign text visible.

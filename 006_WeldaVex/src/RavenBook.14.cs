@@ -404,11 +404,12 @@ namespace WeldaVex
             HBox(weave, 14f, TextAnchor.MiddleLeft, 0, 0, 4, 4);
             SealButton(weave, Lang.T("Сплести в'язь"), "plain", 104f, 15f, () =>
             {
-                string said;
+                string said = null;
                 // Mix gets a copy, so whatever it does to its list leaves the laid runes
                 // untouched. A null return means success; only then are the runes taken off the
                 // roots.
-                string error = RavenTree.Mix(Player.m_localPlayer, _twAt, new List<string>(_twMix), out said);
+                // 003 weaves the bind by standing the arena at the tree (BindArena), no longer by RavenTree.Mix.
+                string error = BindArena.Begin(Player.m_localPlayer, _twAt, new List<string>(_twMix));
                 if (error != null)
                     Tell(error);
                 else

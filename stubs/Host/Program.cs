@@ -84,6 +84,32 @@ namespace Host
                     ValheimHost.SpawnLocalPlayer(dead.GetPlayerName());
                     Frames(3);
                     return;
+                case "/as":
+                    // A joined player's own line (console or action), played on his client with his frames.
+                    var by = arg.Split(' ', 2);
+                    if (ZNet.instance.GetPeerByPlayerName(by[0]) == null) Out.WriteLine("[host] no joined player " + by[0]);
+                    else ValheimHost.As(by[0], () => Line(by.Length > 1 ? by[1] : ""));
+                    return;
+                case "/buy":
+                    // What trading with Haldor does: his store opens, the item is picked and paid for with the bag's coins.
+                    var store = StoreGui.instance;
+                    store.Show(UnityEngine.Object.FindObjectsOfType<Trader>().First(t => t.name == "Haldor"));
+                    store.SelectItem(store.m_itemList.FindIndex(i => i.m_prefab.name == arg));
+                    store.BuySelectedItem();
+                    store.Hide();
+                    Frames(3);
+                    return;
+                case "/look":
+                    // Walking up to a thing and putting the crosshair on it: the nearest by that hover or prefab name ("/look" alone: nothing).
+                    var eye = Player.m_localPlayer;
+                    var seen = UnityEngine.Object.FindObjectsOfType<MonoBehaviour>().Where(b => b is Hoverable h && b.gameObject != eye.gameObject && arg.Length > 0 && (b.name.StartsWith(arg) || h.GetHoverName().Contains(arg)))
+                        .OrderBy(b => Vector3.Distance(b.transform.position, eye.transform.position)).FirstOrDefault();
+                    if (seen != null && Vector3.Distance(seen.transform.position, eye.transform.position) > eye.m_maxInteractDistance)
+                        eye.transform.position = seen.transform.position + (eye.transform.position - seen.transform.position).normalized * 2f;
+                    eye.SetHoverObject(seen?.gameObject);
+                    Out.WriteLine("[host] looking at " + (seen != null ? seen.name : "nothing"));
+                    Frames(1);
+                    return;
                 case "/use":
                     var p = Player.m_localPlayer;
                     var item = p.GetInventory().GetAllItems().FirstOrDefault(i => i.m_dropPrefab != null && i.m_dropPrefab.name == arg);
@@ -99,7 +125,7 @@ namespace Host
         public static void Main()
         {
             Boot();
-            Out.WriteLine("[host] world ready; type console lines (raven help), or /key B, /wait 60, /use <prefab>, /build <piece>, /die, /join <name>, /click <text>");
+            Out.WriteLine("[host] world ready; type console lines (raven help), or /key B, /wait 60, /use <prefab>, /build <piece>, /die, /join <name>, /as <name> <line>, /look <name>, /buy <prefab>, /click <text>");
             string line;
             while ((line = Out.ReadLine()) != null)
             {

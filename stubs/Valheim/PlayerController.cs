@@ -1,4 +1,4 @@
-// Stand-in for Valheim's PlayerController (no engine here): reads the keys the host presses and passes them on to the player.
+// Stand-in for Valheim's PlayerController (no engine here): reads the keys the host presses once a frame and passes them on to the player.
 using UnityEngine;
 
 public class PlayerController : MonoBehaviour
@@ -7,7 +7,7 @@ public class PlayerController : MonoBehaviour
 
     private void Awake() { m_character = GetComponent<Player>(); }
     private bool TakeInput() { return m_character != null && m_character == Player.m_localPlayer && !m_character.IsDead(); }
-    private void FixedUpdate()
+    private void Update()
     {
         if (!TakeInput()) { if (m_character != null) m_character.SetControls(Vector3.zero, false, false, false, false, false, false, false, false, false, false); return; }
         Vector3 move = Vector3.zero;

@@ -20,7 +20,7 @@ public static class ValheimHost
             Item("LeatherScraps", "$item_leatherscraps", T, 50, 0.5f, 0), Item("Wood", "$item_wood", T, 50, 2f, 0),
             Item("SilverNecklace", "$item_silvernecklace", ItemDrop.ItemData.ItemType.Misc, 50, 0.1f, 30), Item("Amber", "$item_amber", ItemDrop.ItemData.ItemType.Misc, 50, 0.1f, 5),
             Item("AmberPearl", "$item_amberpearl", ItemDrop.ItemData.ItemType.Misc, 50, 0.1f, 10), Item("Coins", "$item_coins", ItemDrop.ItemData.ItemType.Misc, 999, 0f, 1),
-            Item("Hammer", "$item_hammer", ItemDrop.ItemData.ItemType.Tool, 1, 2f, 0), Item("RawMeat", "$item_boar_meat", T, 20, 0.5f, 0),
+            Item("Hammer", "$item_hammer", ItemDrop.ItemData.ItemType.Tool, 1, 2f, 0), Item("RawMeat", "$item_boar_meat", T, 20, 0.5f, 0), Item("Ooze", "$item_ooze", T, 50, 0.2f, 0),
             Food("Raspberry", "$item_raspberries", 7f), Food("Blueberries", "$item_blueberries", 8f), Food("Honey", "$item_honey", 8f),
             Food("Mushroom", "$item_mushroomcommon", 15f), Food("Carrot", "$item_carrot", 10f), Food("FishRaw", "$item_fish_raw", 0f),
             Item("TrophyEikthyr", "$item_trophy_eikthyr", ItemDrop.ItemData.ItemType.Trophy, 20, 2f, 0),
@@ -33,8 +33,8 @@ public static class ValheimHost
             Creature("Greydwarf", "$enemy_greydwarf", Character.Faction.ForestMonsters, true), Creature("Greyling", "$enemy_greyling", Character.Faction.ForestMonsters, true),
             Creature("Boar", "$enemy_boar", Character.Faction.AnimalsVeg, false), Creature("Neck", "$enemy_neck", Character.Faction.AnimalsVeg, false),
             Creature("Hatchling", "$enemy_drake", Character.Faction.MountainMonsters, false),
-            Skeleton(Prefab("Player", typeof(ZNetView), typeof(ZSyncTransform), typeof(Player))), Prefab("odin", typeof(Odin)), Prefab("Raven", typeof(Raven)),
-            Prefab("Player_tombstone", typeof(ZNetView), typeof(Container), typeof(TombStone)),
+            Skeleton(Prefab("Player", typeof(ZNetView), typeof(ZSyncTransform), typeof(Player), typeof(PlayerController))), Prefab("odin", typeof(Odin)), Prefab("Raven", typeof(Raven)),
+            Prefab("Player_tombstone", typeof(ZNetView), typeof(TombStone), typeof(Container)),   // E on the stone is the stone's
         };
         others[^4].GetComponent<Player>().m_tombstone = others[^1];
         var main = new GameObject("_GameMain");
@@ -53,6 +53,8 @@ public static class ValheimHost
             var raven = new GameObject(munin ? "Munin" : "Hugin", typeof(Raven)).GetComponent<Raven>();
             raven.m_isMunin = munin; raven.m_name = munin ? "$npc_munin" : "$npc_hugin";
             raven.m_visual = Chain(raven.transform, "visual").gameObject;
+            var spine = Chain(raven.m_visual.transform, "Spine");   // the bird's bones that the mod hangs things on
+            Chain(spine, "Spine1/Neck/Jaw/Jaw1/Jaw1_end"); Chain(spine, "Leg3.L"); Chain(spine, "Leg3.R");
         }
         var haldor = new GameObject("Haldor");
         haldor.transform.position = Ground(new Vector3(60f, 0f, 40f));
@@ -84,6 +86,9 @@ public static class ValheimHost
         ZNet.instance.AddPeer(peer);
         return player;
     }
+
+    // Runs a call on a joined player's client (played on this machine): his session and character while it lasts.
+    public static void As(string name, System.Action call) { ZNet.instance.HostRun(ZNet.instance.GetPeerByPlayerName(name).m_uid, call); }
 
     static Player NewPlayer(string name, Vector3 at, long playerID)
     {

@@ -1,4 +1,4 @@
-// Stand-in for Valheim's WorldGenerator (no engine here): a plain made-up world, biome rings round the centre and gentle hills.
+// Stand-in for Valheim's WorldGenerator (no engine here): a plain made-up world, biome rings round the centre (with meadow patches out in them) and gentle hills.
 using UnityEngine;
 public class WorldGenerator
 {
@@ -13,6 +13,7 @@ public class WorldGenerator
         if (d > 10000f) return Heightmap.Biome.Ocean;
         if (IsAshlands(wx, wy)) return Heightmap.Biome.AshLands;
         if (IsDeepnorth(wx, wy)) return Heightmap.Biome.DeepNorth;
+        if (d < 7000f && Mathf.PerlinNoise(wx * 0.001f, wy * 0.001f) > 0.7f) return Heightmap.Biome.Meadows;
         return d < 1000f ? Heightmap.Biome.Meadows : d < 2500f ? Heightmap.Biome.BlackForest : d < 4000f ? Heightmap.Biome.Swamp
              : d < 5500f ? Heightmap.Biome.Mountain : d < 7000f ? Heightmap.Biome.Plains : Heightmap.Biome.Mistlands;
     }

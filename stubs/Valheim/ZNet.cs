@@ -14,7 +14,7 @@ public class ZNet : MonoBehaviour
     public List<string> m_adminList = new List<string>();
     public Dictionary<string, string> m_serverSyncedPlayerData = new Dictionary<string, string>();
     void Awake() { instance = this; if (ZDOMan.instance == null) new ZDOMan(); if (ZRoutedRpc.instance == null) new ZRoutedRpc(); }
-    void Update() { m_netTime += Time.deltaTime; while (m_sent.Count > 0) { var (uid, call) = m_sent.Dequeue(); HostRun(uid, call); } }
+    void Update() { m_netTime += Time.deltaTime; for (int n = m_sent.Count; n > 0; n--) { var (uid, call) = m_sent.Dequeue(); HostRun(uid, call); } }
     public bool IsServer() => m_isServer;
     public bool IsDedicated() => false;
     public static long GetUID() => ZDOMan.GetSessionID();
@@ -32,9 +32,10 @@ public class ZNet : MonoBehaviour
     // Stand-in only: a joined peer's client is played on this machine; a call sent to it runs on the next frame
     // with its session and character, the server a peer.
     internal void HostSend(long uid, System.Action call) { m_sent.Enqueue((uid, call)); }
-    void HostRun(long uid, System.Action call)
+    internal void HostRun(long uid, System.Action call)
     {
         if (uid == ZDOMan.s_sessionID) { call(); return; }
+        if (!m_isServer) { m_sent.Enqueue((uid, call)); return; }   // sent while a joined client plays: delivered after
         var peer = GetPeer(uid);
         if (peer == null) return;
         s_home = (Player.m_localPlayer, ZDOMan.s_sessionID);

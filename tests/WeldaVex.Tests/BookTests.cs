@@ -19,7 +19,7 @@ namespace WeldaVex.Tests
         {
             string o = "";
             if (Trust.Worn(false) == null) o += _g.Type("raven give hugin", "/use RavenWatch_Hugin");
-            o += _g.Type("raven trust h 1", "/wait 20");
+            o += _g.Type("raven trust h 1", "raven power h 100", "/wait 20");
             if (RavenBook.IsOpen) RavenBook.Close();
             if (OrdersMenu.IsOpen) OrdersMenu.CloseNow();
             if (StoreGui.IsVisible()) StoreGui.instance.Hide();   // a trader or a hover left by another test
@@ -109,6 +109,25 @@ namespace WeldaVex.Tests
                 Assert.False(RavenVoice.Available);   // no voice engine here: the line shows, silent
             }
             finally { RavenKeys.Set("thought", KeyboardShortcut.Empty); if (RavenBook.IsOpen) RavenBook.Close(); }
+        }
+
+        [Fact] // J22: Odin's Wings from a gift key lift the player; Crouch is held off in the air
+        public void OdinsWings_FromItsKey_LiftThePlayer_AndCrouchWaitsForTheGround()
+        {
+            Hugin();
+            try
+            {
+                _g.Type("raven trust h 6", "/wait 12", "raven ready");
+                RavenKeys.Set("hflight", new KeyboardShortcut(KeyCode.K));
+                var o = _g.Type("/key K", "/wait 1");
+                Assert.True(OdinWings.InAir(), o);
+                _g.Type("/key LeftControl");
+                Assert.False(Player.m_localPlayer.IsCrouching());
+                OdinWings.Reset();
+                _g.Type("/key LeftControl");
+                Assert.True(Player.m_localPlayer.IsCrouching());   // on foot it crouches
+            }
+            finally { if (Player.m_localPlayer.IsCrouching()) _g.Type("/key LeftControl"); RavenKeys.Set("hflight", KeyboardShortcut.Empty); OdinWings.Reset(); }
         }
 
         [Fact]

@@ -57,6 +57,24 @@ namespace WeldaVex.Tests
             Assert.Null(Errands.Of(P));
         }
 
+        [Fact] // J61 loot step, J26 errand marks
+        public void Errand_LootPickedUpByHand_CountsAndIsMarkedInTheBag()
+        {
+            _g.Type("raven errand give h_ooze");
+            Game.Run(() => Object.Instantiate(ZNetScene.instance.GetPrefab("Ooze"), P.transform.position, Quaternion.identity).GetComponent<ItemDrop>().m_itemData.m_stack = 20);
+            var o = _g.Type("/wait 1", "raven errand");
+            Assert.Contains("Віддай у чашу гнізда", o);
+            var ooze = P.GetInventory().GetAllItems().Single(i => i.m_dropPrefab.name == "Ooze");
+            Assert.True(ErrandMark.Live(ooze));
+            Game.Run(() => InventoryGui.instance.Show(null));
+            _g.Type("/wait 1");
+            Assert.Contains(Object.FindObjectsOfType<UnityEngine.UI.Image>(), i => i.name == "RavenWatch_ErrandMark" && i.gameObject.activeSelf);
+            Game.Run(() => InventoryGui.instance.Hide());
+            _g.Type("raven errand drop");
+            Assert.False(ErrandMark.Live(ooze));
+            Game.Run(() => P.GetInventory().RemoveItem(ooze));
+        }
+
         [Fact] // J12
         public void Errand_UnknownId_IsRefused()
         {

@@ -56,6 +56,7 @@ namespace WeldaVex.Tests
         [Fact] // J3
         public void Quick_AndDiary_SayTheirLines()
         {
+            Ravens(false);
             Calm();
             var o = _g.Type("raven quick munin", "/wait 8");
             Assert.Contains("[console] Мунін (швидкий) летить до тебе.", o);

@@ -1,0 +1,80 @@
+using System.Linq;
+using Xunit;
+
+namespace WeldaVex.Tests
+{
+    // J36: raven gear bought from Haldor, used from the bag: it dresses the worn raven and adds its effect; the pouch feeds him.
+    [Collection("game")]
+    public sealed class GearTests
+    {
+        const string Necklace = "RavenWatch_gear_kihtiaste_namysto", Pouch = "RavenWatch_gear_sumka_dlia_hoduvannia";
+        readonly Game _g;
+        public GearTests(Game g)
+        {
+            _g = g;
+            Game.Run(() =>
+            {
+                foreach (var m in new[] { false, true }) { var on = RavenSeat.On(P, m); if (on != null) RavenSeat.TakeOff(P, on, false); }
+                foreach (var it in P.GetInventory().GetAllItems().ToList())
+                    if (it.m_dropPrefab != null && it.m_dropPrefab.name.StartsWith("RavenWatch_")) P.GetInventory().RemoveItem(it);
+            });
+        }
+
+        static Player P => Player.m_localPlayer;
+
+        // Buys the piece from Haldor with just its price in coins.
+        string Buy(string prefab)
+        {
+            Game.Run(() => P.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Coins"), 100));
+            return _g.Type("/buy " + prefab);
+        }
+
+        ItemDrop.ItemData Hugin(int trust)
+        {
+            _g.Type("raven give hugin", "/use RavenWatch_Hugin", "/wait 2", "raven trust hugin " + trust, "/wait 10");
+            return RavenSeat.On(P, false);
+        }
+
+        [Fact] // J36
+        public void UsingGear_DressesTheRaven_AndAddsItsEffect()
+        {
+            var raven = Hugin(3);
+            Assert.Contains("Кігтясте намисто", Buy(Necklace));
+            _g.Type("/use " + Necklace, "/wait 3");
+            Assert.Equal("gear_kihtiaste_namysto", Outfits.Worn(raven, Outfits.Neck));
+            Assert.NotNull(Shoulder.LocalModel(false).transform.Find("Spine/Spine1/RavenWatch_Outfit_gear_kihtiaste_namysto"));
+            Assert.Equal(10f, GearFx.DamagePct(raven));
+            Assert.Contains("«Кігтясте намисто»: +10%", Strike.Why(false, raven));
+        }
+
+        [Fact] // J36: the 005 pouch
+        public void ThePouch_FeedsAHungryRaven()
+        {
+            var raven = Hugin(3);
+            Buy(Pouch);
+            _g.Type("/use " + Pouch, "/wait 3");
+            var food = Trust.EdibleFoods(false, raven)[0].Prefab;
+            Game.Run(() =>
+            {
+                RavenPouch.Open(P, false);
+                RavenPouch.Box.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(food), 3);
+                InventoryGui.instance.Hide();
+            });
+            var o = _g.Type("raven starve h", "/wait 10");
+            Assert.Contains("Хугін сам поїв із торби", o);
+            Assert.Equal(food + ":2", RavenPouch.InRaven(raven));
+            Assert.True(Satiety.Value(raven) > 0f);
+        }
+
+        [Fact]
+        public void Gear_IsRefused_WithNoRavenWorn_OrBelowTrust3()
+        {
+            Buy(Necklace);
+            Assert.Contains("Хугін не сидить у тебе на плечі.", _g.Type("/use " + Necklace, "/wait 3"));
+            var raven = Hugin(2);
+            Assert.Contains("спорядження — з 3-го рівня довіри", _g.Type("/use " + Necklace, "/wait 3"));
+            Assert.Equal("", Outfits.Worn(raven, Outfits.Neck));
+            Assert.Equal(1, P.GetInventory().GetAllItems().Count(i => i.m_dropPrefab != null && i.m_dropPrefab.name == Necklace));
+        }
+    }
+}
