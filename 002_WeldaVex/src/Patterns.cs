@@ -120,6 +120,9 @@ namespace WeldaVex
                     lines.AddRange(WardPatterns.Munin);
                     lines.Add("");
                     lines.AddRange(ErrandPatterns.Munin);
+                    // The later lists, which nothing else registers.
+                    foreach (var more in new[] { ArmPatterns.Munin, ArmTrickPatterns.Munin, BathPlayPatterns.Munin, BondMomentPatterns.Munin, BondPatterns.Munin, CatchLookPatterns.Munin, DirtPatterns.Munin, FillPatterns.Munin, HomePatterns.Munin, JointPatterns.Munin, JudgePatterns.Munin, MeadPatterns.Munin, MomentPatterns.Munin, MorePatterns.Munin, NestPatterns.Munin, NpcAsidePatterns.Munin, OmenPatterns.Munin, PairPatterns.Munin, PeoplePatterns.Munin, PetPatterns.Munin, RequestPatterns.Munin, TamePatterns.Munin, VictimPatterns.Munin })
+                    { lines.Add(""); lines.AddRange(more); }
                     _allM = lines.ToArray();
                 }
 
@@ -163,6 +166,8 @@ namespace WeldaVex
                 lines.AddRange(WardPatterns.Hugin);
                 lines.Add("");
                 lines.AddRange(ErrandPatterns.Hugin);
+                foreach (var more in new[] { ArmPatterns.Hugin, ArmTrickPatterns.Hugin, BathPlayPatterns.Hugin, BondMomentPatterns.Hugin, BondPatterns.Hugin, CatchLookPatterns.Hugin, DirtPatterns.Hugin, FillPatterns.Hugin, HomePatterns.Hugin, JointPatterns.Hugin, JudgePatterns.Hugin, MeadPatterns.Hugin, MomentPatterns.Hugin, MorePatterns.Hugin, NestPatterns.Hugin, NpcAsidePatterns.Hugin, OmenPatterns.Hugin, PairPatterns.Hugin, PeoplePatterns.Hugin, PetPatterns.Hugin, RequestPatterns.Hugin, VictimPatterns.Hugin })
+                { lines.Add(""); lines.AddRange(more); }
                 _allH = lines.ToArray();
             }
 

@@ -226,7 +226,7 @@ internal static class NpcPatience
         v = Of(a, p, parts, out toYou, out now);
         var sb = new StringBuilder();
         sb.Append("<b>").Append(Lang.F("Зараз: {0} — {1}", Mathf.RoundToInt(now), NowWord(now))).Append("</b>\n");
-        sb.Append("<i>").Append(Lang.T("Як почувається сам|сама.")).Append("</i>\n");
+        sb.Append("<i>").Append(a.Form(Lang.T("Як почувається сам|сама."))).Append("</i>\n");
         foreach (var part in parts)
             if (!part.Yours) sb.Append(part.Value > 0 ? "  + " : "  − ")
                                 .Append(part.Label).Append("  ").Append(Mathf.RoundToInt(Mathf.Abs(part.Value))).Append('\n');

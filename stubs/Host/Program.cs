@@ -76,9 +76,12 @@ namespace Host
                     return;
                 case "/die":
                     // A fatal blow: the game's own death path (grave and all), then a fresh body at the spawn point.
+                    // "/die <creature prefab>": the blow is that creature's, spawned beside, through the game's Damage.
                     var dead = Player.m_localPlayer;
-                    dead.SetHealth(0f);
+                    if (arg.Length == 0) dead.SetHealth(0f);
+                    else { var blow = new HitData(dead.GetMaxHealth() * 10f); blow.SetAttacker(UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(arg), dead.transform.position + dead.transform.forward * 3f, Quaternion.identity).GetComponent<Character>()); dead.Damage(blow); }
                     Frames(3);
+                    if (!dead.IsDead()) return;   // a blow survived (the mod's last chance)
                     Game.instance.SavePlayerProfile(false);
                     ZNetScene.instance.Destroy(dead.gameObject);
                     ValheimHost.SpawnLocalPlayer(dead.GetPlayerName());
@@ -110,6 +113,13 @@ namespace Host
                     Out.WriteLine("[host] looking at " + (seen != null ? seen.name : "nothing"));
                     Frames(1);
                     return;
+                case "/mouse":
+                    // The mouse: "/mouse <x> <y>" moves it to that screen point (pixels, from the bottom left), "/mouse click" clicks the left button.
+                    var xy = arg.Split(' ');
+                    if (arg == "click") HostLoop.Press(KeyCode.Mouse0);
+                    else Input.mousePosition = new Vector3(float.Parse(xy[0], System.Globalization.CultureInfo.InvariantCulture), float.Parse(xy[1], System.Globalization.CultureInfo.InvariantCulture));
+                    Frames(3);
+                    return;
                 case "/use":
                     var p = Player.m_localPlayer;
                     var item = p.GetInventory().GetAllItems().FirstOrDefault(i => i.m_dropPrefab != null && i.m_dropPrefab.name == arg);
@@ -125,7 +135,7 @@ namespace Host
         public static void Main()
         {
             Boot();
-            Out.WriteLine("[host] world ready; type console lines (raven help), or /key B, /wait 60, /use <prefab>, /build <piece>, /die, /join <name>, /as <name> <line>, /look <name>, /buy <prefab>, /click <text>");
+            Out.WriteLine("[host] world ready; type console lines (raven help), or /key B, /wait 60, /use <prefab>, /build <piece>, /die [creature], /join <name>, /as <name> <line>, /look <name>, /buy <prefab>, /click <text>, /mouse <x> <y>, /mouse click");
             string line;
             while ((line = Out.ReadLine()) != null)
             {

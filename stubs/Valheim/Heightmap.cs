@@ -33,3 +33,22 @@ public class Heightmap : MonoBehaviour
     }
     public void Poke(float delay, bool paintOnly) { }
 }
+// The tile's ground as a collider (the game's terrain mesh): a ray from above the tile hits where it first dips under the ground height.
+public class HeightmapCollider : MeshCollider
+{
+    public override bool Raycast(Ray ray, out RaycastHit hit, float max)
+    {
+        hit = default;
+        if (Heightmap.FindHeightmap(ray.origin) != GetComponent<Heightmap>()) return false;
+        var zs = ZoneSystem.instance; Vector3 p = ray.origin; float t = 0f, g = zs.GetGroundHeight(p);
+        if (p.y <= g) return false;   // from under the ground: the surface is one-sided
+        while ((t += Mathf.Max(0.02f, (p.y - g) * 0.5f)) <= Mathf.Min(max, 1000f))
+        {
+            p = ray.origin + ray.direction * t; g = zs.GetGroundHeight(p);
+            if (p.y > g) continue;
+            hit = new RaycastHit { point = new Vector3(p.x, g, p.z), normal = new Vector3(g - zs.GetGroundHeight(p + Vector3.right), 1f, g - zs.GetGroundHeight(p + Vector3.forward)).normalized, distance = t, collider = this };
+            return true;
+        }
+        return false;
+    }
+}

@@ -32,11 +32,12 @@ public static class ValheimHost
         {
             Creature("Greydwarf", "$enemy_greydwarf", Character.Faction.ForestMonsters, true), Creature("Greyling", "$enemy_greyling", Character.Faction.ForestMonsters, true),
             Creature("Boar", "$enemy_boar", Character.Faction.AnimalsVeg, false), Creature("Neck", "$enemy_neck", Character.Faction.AnimalsVeg, false),
-            Creature("Hatchling", "$enemy_drake", Character.Faction.MountainMonsters, false),
+            Creature("Hatchling", "$enemy_drake", Character.Faction.MountainMonsters, false), Prefab("fire_pit", typeof(ZNetView), typeof(Piece), typeof(Fireplace), typeof(EffectArea)),
             Skeleton(Prefab("Player", typeof(ZNetView), typeof(ZSyncTransform), typeof(Player), typeof(PlayerController))), Prefab("odin", typeof(Odin)), Prefab("Raven", typeof(Raven)),
             Prefab("Player_tombstone", typeof(ZNetView), typeof(TombStone), typeof(Container)),   // E on the stone is the stone's
         };
         others[^4].GetComponent<Player>().m_tombstone = others[^1];
+        var fire = others.Find(g => g.name == "fire_pit").GetComponent<EffectArea>(); fire.m_type = EffectArea.Type.Heat | EffectArea.Type.Burning; fire.m_radius = 3f;   // its warmth and its flame
         var main = new GameObject("_GameMain");
         main.SetActive(false);
         main.AddComponent<ZNet>();
@@ -46,7 +47,7 @@ public static class ValheimHost
         main.AddComponent<ZoneSystem>().AddLocation("StartTemple", Vector3.zero);
         foreach (var t in new[] { typeof(EnvMan), typeof(Game), typeof(RandEventSystem), typeof(Pathfinding), typeof(DungeonDB), typeof(ClutterSystem), typeof(CinematicsManager) }) main.AddComponent(t);
         main.SetActive(true);
-        for (int x = -2; x <= 2; x++) for (int z = -2; z <= 2; z++) new GameObject("Terrain", typeof(Heightmap)).transform.position = new Vector3(x * 64f, 0f, z * 64f);
+        for (int x = -2; x <= 2; x++) for (int z = -2; z <= 2; z++) { var t = new GameObject("Terrain", typeof(Heightmap), typeof(HeightmapCollider)); t.layer = LayerMask.NameToLayer("terrain"); t.transform.position = new Vector3(x * 64f, 0f, z * 64f); }
         ValheimUi.Create();
         foreach (var munin in new[] { false, true })
         {

@@ -39,6 +39,7 @@ namespace WeldaVex.Tests
         public void UsingGear_DressesTheRaven_AndAddsItsEffect()
         {
             var raven = Hugin(3);
+            Game.Run(() => P.SetHealth(P.GetMaxHealth()));   // below 30% health the necklace adds more
             Assert.Contains("Кігтясте намисто", Buy(Necklace));
             _g.Type("/use " + Necklace, "/wait 3");
             Assert.Equal("gear_kihtiaste_namysto", Outfits.Worn(raven, Outfits.Neck));

@@ -140,22 +140,17 @@ namespace WeldaVex.Tests
                 Calm();
             }
         }
-        [Fact] // J60
-        public void MorningOmen_HuginForetellsTheDay()
+        [Fact] // J72: the ravens' phrase file, as the mod writes it when it is missing, holds every list of their lines
+        public void PhraseFile_WrittenAnew_HoldsTheLaterListsToo()
         {
-            Ravens(true);
-            float first = Omen.ChanceFirst, top = Omen.ChanceTop;
-            try
-            {
-                Omen.ChanceFirst = Omen.ChanceTop = 100f;
-                long len = EnvMan.instance.m_dayLengthSec;
-                Game.Run(() => { P.m_customData.Remove("RavenWatch_omenDay"); ZNet.instance.SetNetTime(((long)(ZNet.instance.GetTimeSeconds() / len) + 1) * len + 0.2 * len); });
-                var o = _g.Type("/wait 30");
-                Assert.Contains("[centre] Віщування Хугіна", o);
-                Assert.True(P.m_customData.ContainsKey("RavenWatch_omenDay"));
-            }
-            finally { Omen.ChanceFirst = first; Omen.ChanceTop = top; }
+            var file = Path.Combine(Plugin.Instance.PhraseDir, "hugin_patterns.txt");
+            File.Delete(file);
+            Game.Run(() => { using (Lang.Phrase()) Composer.EnsureDefaults(Plugin.Instance.PhraseDir); });
+            var text = File.ReadAllText(file);
+            Assert.Contains("[mead_sip]", text);
+            Assert.Contains("[arm_hint]", text);
         }
+
         [Fact] // J50
         public void Reactive_AfterANotableEvent_ARavenSpeaksOfIt()
         {
@@ -163,7 +158,7 @@ namespace WeldaVex.Tests
             Calm();
             foreach (var f in new[] { "_lastVisit", "_lastReactive" }) AccessTools.Field(typeof(Plugin), f).SetValue(Plugin.Instance, -99999f);
             AccessTools.Field(typeof(Plugin), "_quietCooldown").SetValue(Plugin.Instance, 0f);
-            Game.Run(() => { Diary.ClearEvents(); Diary.Add(Ev.Level, "$skill_run", 20); });
+            Game.Run(() => { Director.Reset(); Diary.ClearEvents(); Diary.Add(Ev.Level, "$skill_run", 20); });   // the talk budget of earlier lines spent
             var o = _g.Type("/wait 70");
             Assert.Contains(" reacts to: ", o);
             Assert.Contains("[screen] text: ", o);

@@ -35,9 +35,14 @@ namespace UnityEngine
             foreach (var b in live) if (b.x_started && Runs(b)) b.HostCall("Update");
             foreach (var b in live) if (!b.x_destroyed) { b.HostInvokes(); if (b.gameObject != null && b.gameObject.activeInHierarchy) b.HostCoroutines(); }
             foreach (var b in live) if (b.x_started && Runs(b)) b.HostCall("LateUpdate");
-            GuiTexts.Clear();
-            Event.current = new Event { type = EventType.Repaint };
-            foreach (var b in live) if (b.x_started && Runs(b) && b.HostHas("OnGUI")) { GUI.Reset(); b.HostCall("OnGUI"); }
+            // A left press and release this frame reach OnGUI as their own events before the repaint, all at the mouse (GUI y runs down).
+            foreach (var type in new[] { EventType.MouseDown, EventType.MouseUp, EventType.Repaint })
+            {
+                if (type != EventType.Repaint && !(type == EventType.MouseDown ? Input.s_down : Input.s_up).Contains(KeyCode.Mouse0)) continue;
+                GuiTexts.Clear();
+                Event.current = new Event { type = type, mousePosition = new Vector2(Input.mousePosition.x, Screen.height - Input.mousePosition.y) };
+                foreach (var b in live) if (b.x_started && Runs(b) && b.HostHas("OnGUI")) { GUI.Reset(); b.HostCall("OnGUI"); }
+            }
             Event.current = null;
             UiClicks();
             EndOfFrame();

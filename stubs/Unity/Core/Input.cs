@@ -1,4 +1,4 @@
-// Stand-in for Unity's Input and KeyCode (no engine here): keys are pressed/held/released by HostLoop; mouse and axes stay at rest.
+// Stand-in for Unity's Input and KeyCode (no engine here): keys and mouse buttons are pressed/held/released by HostLoop; the mouse stays where the host puts it; axes stay at rest.
 using System.Collections.Generic;
 namespace UnityEngine
 {

@@ -13,7 +13,9 @@ namespace UnityEngine.UI
             if (value == field) return;
             field = value;
             if (!string.IsNullOrEmpty(value) && c.gameObject.activeInHierarchy) Shown(c, value);
+            else if (string.IsNullOrEmpty(value)) Unseen.Remove(c); else Unseen.Add(c);
         }
+        internal static readonly System.Collections.Generic.HashSet<Component> Unseen = new System.Collections.Generic.HashSet<Component>();
         internal static string Plain(string s) { return Regex.Replace(s ?? "", "<[^>]*>", ""); }
         internal static float Width(string s, float size) { float w = 0f; foreach (var line in Plain(s).Split('\n')) w = Math.Max(w, line.Length * 0.5f * size); return w; }
         internal static float Height(string s, float size) { return string.IsNullOrEmpty(s) ? 0f : Plain(s).Split('\n').Length * size * 1.2f; }
@@ -21,6 +23,8 @@ namespace UnityEngine.UI
 
     [RequireComponent(typeof(RectTransform))] public abstract class Graphic : UIBehaviour
     {
+        // A text set while hidden shows when its object does.
+        void OnEnable() { if (UiLog.Unseen.Remove(this)) UiLog.Shown(this, (this as Text)?.text ?? (this as TMPro.TMP_Text)?.text); }
         public virtual Color color { get; set; } = Color.white;
         public virtual bool raycastTarget { get; set; } = true;
         public virtual Material material { get; set; }
