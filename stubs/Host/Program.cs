@@ -120,6 +120,17 @@ namespace Host
                     else Input.mousePosition = new Vector3(float.Parse(xy[0], System.Globalization.CultureInfo.InvariantCulture), float.Parse(xy[1], System.Globalization.CultureInfo.InvariantCulture));
                     Frames(3);
                     return;
+                case "/spawn":
+                    // What the game's spawn cheat does: the thing put 1.5 m ahead of the player ("/spawn Coins 100": a stack that is picked up).
+                    var sp = arg.Split(' ');
+                    var proto = ZNetScene.instance.GetPrefab(sp[0]);
+                    if (proto == null) { Out.WriteLine("[host] no prefab " + sp[0]); return; }
+                    var by2 = Player.m_localPlayer.transform;
+                    var thing = UnityEngine.Object.Instantiate(proto, by2.position + by2.forward * 1.5f, Quaternion.identity);
+                    if (sp.Length > 1 && thing.GetComponent<ItemDrop>() is ItemDrop d) d.m_itemData.m_stack = int.Parse(sp[1]);
+                    Out.WriteLine("[host] spawned " + sp[0]);
+                    Frames(3);
+                    return;
                 case "/use":
                     var p = Player.m_localPlayer;
                     var item = p.GetInventory().GetAllItems().FirstOrDefault(i => i.m_dropPrefab != null && i.m_dropPrefab.name == arg);
@@ -135,7 +146,7 @@ namespace Host
         public static void Main()
         {
             Boot();
-            Out.WriteLine("[host] world ready; type console lines (raven help), or /key B, /wait 60, /use <prefab>, /build <piece>, /die [creature], /join <name>, /as <name> <line>, /look <name>, /buy <prefab>, /click <text>, /mouse <x> <y>, /mouse click");
+            Out.WriteLine("[host] world ready; type console lines (raven help), or /key B, /wait 60, /use <prefab>, /build <piece>, /die [creature], /join <name>, /as <name> <line>, /look <name>, /buy <prefab>, /spawn <prefab> [n], /click <text>, /mouse <x> <y>, /mouse click");
             string line;
             while ((line = Out.ReadLine()) != null)
             {
