@@ -96,4 +96,11 @@ namespace WeldaVex
             if (__result && __state != null) Errands.OnGain(__state.m_dropPrefab.name, __state.m_stack);
         }
     }
+
+    // A rune-stone read by the hero counts for a read step (Errands.OnRead had no caller).
+    [HarmonyPatch(typeof(RuneStone), nameof(RuneStone.Interact))]
+    internal static class ErrandRead
+    {
+        private static void Postfix(RuneStone __instance, Humanoid character, bool __result) { if (__result && character == Player.m_localPlayer) Errands.OnRead(__instance.transform.position); }
+    }
 }

@@ -2205,6 +2205,7 @@ namespace WeldaVex
             if (Moves[0] != null || Moves[1] != null)
                 MoveOn(p);
             SitHere.Tick();
+            WorldVisit.Schedule(p);
             WorldVisit.Tick(p);
             Home.Tick(p);
             if (Time.time < _nextCharge)

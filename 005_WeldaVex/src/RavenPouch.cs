@@ -410,8 +410,8 @@ namespace WeldaVex
         {
             // Only the open pouch is limited; every other inventory and the initial load pass
             // through.
-            if (!RavenPouch.Is(__instance) || RavenPouch.Loading) return true;
-            int room = RavenPouch.Room(item);
+            if (!Boxes.Is(__instance) || RavenPouch.Loading || PostParcel.Loading) return true;
+            int room = Boxes.Room(__instance, item);
             if (room <= 0) { __result = false; return false; }
             // Shrinks the amount to the room left, e.g. 8 offered into a pouch holding 3 adds 2.
             amount = Mathf.Min(amount, room);
@@ -501,8 +501,8 @@ namespace WeldaVex
     {
         internal static bool Check(Inventory inv, ItemDrop.ItemData item, ref bool result)
         {
-            if (!RavenPouch.Is(inv) || RavenPouch.Loading || item == null) return true;
-            int room = RavenPouch.Room(item);
+            if (!Boxes.Is(inv) || RavenPouch.Loading || PostParcel.Loading || item == null) return true;
+            int room = Boxes.Room(inv, item);
             if (room <= 0) { result = false; return false; }
             // A stack that fits goes in by the normal add.
             if (item.m_stack <= room) return true;
@@ -525,11 +525,11 @@ namespace WeldaVex
         {
             Inventory inv = __instance != null ? __instance.GetInventory() : null;
             if (item == null || inv == null || fromInventory == null) return true;
-            if (RavenPouch.Is(inv))
+            if (Boxes.Is(inv))
             {
                 // Moving within the pouch's own slot is left to the game.
                 if (fromInventory == inv) return true;
-                if (!RavenPouch.Accepts(item)) { __result = false; return false; }
+                if (!Boxes.Accepts(inv, item)) { __result = false; return false; }
                 ItemDrop.ItemData there = inv.GetItemAt(pos.x, pos.y);
                 // Dropping the slot's item back onto itself counts as done and changes nothing.
                 if (there == item) { __result = true; return false; }

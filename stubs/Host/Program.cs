@@ -131,6 +131,21 @@ namespace Host
                     Out.WriteLine("[host] spawned " + sp[0]);
                     Frames(3);
                     return;
+                case "/move":
+                    // A ctrl-click on a bag item while a chest is open: the screen's own OnSelectedItem moves it into the chest.
+                    var bagged = Player.m_localPlayer.GetInventory().GetAllItems().FirstOrDefault(i => i.m_dropPrefab != null && i.m_dropPrefab.name == arg);
+                    if (bagged == null) Out.WriteLine("[host] no " + arg + " in the bag");
+                    else typeof(InventoryGui).GetMethod("OnSelectedItem", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+                        .Invoke(InventoryGui.instance, new object[] { InventoryGui.instance.m_playerGrid, bagged, bagged.m_gridPos, InventoryGrid.Modifier.Move });
+                    Frames(3);
+                    return;
+                case "/type":
+                    // Typing on the keyboard: the words go in at the end of the shown input field that has the focus.
+                    var field = UnityEngine.Object.FindObjectsOfType<TMPro.TMP_InputField>().LastOrDefault(f => f.isFocused);
+                    if (field == null) Out.WriteLine("[host] no input field has the focus");
+                    else field.text += arg;
+                    Frames(2);
+                    return;
                 case "/use":
                     var p = Player.m_localPlayer;
                     var item = p.GetInventory().GetAllItems().FirstOrDefault(i => i.m_dropPrefab != null && i.m_dropPrefab.name == arg);

@@ -68,6 +68,7 @@ public class InventoryGui : MonoBehaviour
     {
         Player player = Player.m_localPlayer;
         if (!m_visible || player == null) return;
+        if (ZInput.GetButtonDown("Inventory") || ZInput.GetKeyDown(KeyCode.Escape)) { Hide(); return; }
         m_playerName.text = player.GetPlayerName();
         m_recipeName.text = m_craftRecipe != null && m_craftRecipe.m_item != null ? Localization.instance.Localize(m_craftRecipe.m_item.m_itemData.m_shared.m_name) : "";
         m_playerGrid.UpdateInventory(player.GetInventory(), player, m_dragItem);

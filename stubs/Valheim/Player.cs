@@ -186,6 +186,7 @@ public class Player : Humanoid
         m_inShelter = EffectArea.IsPointInsideArea(transform.position, EffectArea.Type.PlayerBase) != null;
         bool warm = EffectArea.IsPointInsideArea(transform.position, EffectArea.Type.Heat, 1f) != null;
         if (m_inShelter && warm && !m_seman.HaveStatusEffect(SEMan.s_statusEffectRested)) m_seman.AddStatusEffect(SEMan.s_statusEffectRested, true);
+        if (warm != m_seman.HaveStatusEffect("CampFire")) { if (!warm) m_seman.RemoveStatusEffect("CampFire".GetStableHashCode()); else { var fire = ScriptableObject.CreateInstance<StatusEffect>(); fire.name = "CampFire"; m_seman.AddStatusEffect(fire); } }   // the fire's warmth
     }
     public bool InShelter() { return m_inShelter; }
     public void SetSleeping(bool sleep) { m_sleeping = sleep; }

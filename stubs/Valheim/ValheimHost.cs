@@ -22,7 +22,7 @@ public static class ValheimHost
             Item("AmberPearl", "$item_amberpearl", ItemDrop.ItemData.ItemType.Misc, 50, 0.1f, 10), Item("Coins", "$item_coins", ItemDrop.ItemData.ItemType.Misc, 999, 0f, 1),
             Item("Hammer", "$item_hammer", ItemDrop.ItemData.ItemType.Tool, 1, 2f, 0), Item("RawMeat", "$item_boar_meat", T, 20, 0.5f, 0), Item("Ooze", "$item_ooze", T, 50, 0.2f, 0),
             Food("Raspberry", "$item_raspberries", 7f), Food("Blueberries", "$item_blueberries", 8f), Food("Honey", "$item_honey", 8f),
-            Food("Mushroom", "$item_mushroomcommon", 15f), Food("Carrot", "$item_carrot", 10f), Food("FishRaw", "$item_fish_raw", 0f),
+            Food("Mushroom", "$item_mushroomcommon", 15f), Food("Carrot", "$item_carrot", 10f), Food("FishRaw", "$item_fish_raw", 0f), Item("Fish1", "$animal_fish1", ItemDrop.ItemData.ItemType.Fish, 1, 1f, 0),
             Item("TrophyEikthyr", "$item_trophy_eikthyr", ItemDrop.ItemData.ItemType.Trophy, 20, 2f, 0),
             Item("HelmetStrawHat", "$item_helmet_strawhat", ItemDrop.ItemData.ItemType.Helmet, 1, 1f, 0),
         };
@@ -32,7 +32,8 @@ public static class ValheimHost
         {
             Creature("Greydwarf", "$enemy_greydwarf", Character.Faction.ForestMonsters, true), Creature("Greyling", "$enemy_greyling", Character.Faction.ForestMonsters, true),
             Creature("Boar", "$enemy_boar", Character.Faction.AnimalsVeg, false), Creature("Neck", "$enemy_neck", Character.Faction.AnimalsVeg, false),
-            Creature("Hatchling", "$enemy_drake", Character.Faction.MountainMonsters, false), Prefab("fire_pit", typeof(ZNetView), typeof(Piece), typeof(Fireplace), typeof(EffectArea)),
+            Creature("Hatchling", "$enemy_drake", Character.Faction.MountainMonsters, false), Prefab("fire_pit", typeof(ZNetView), typeof(Piece), typeof(Fireplace), typeof(EffectArea)), Prefab("sign", typeof(ZNetView), typeof(Piece), typeof(Sign), typeof(BoxCollider)), Prefab("Crow", typeof(ZNetView), typeof(RandomFlyingBird)),
+            Prefab("Runestone", typeof(RuneStone)), Prefab("Spawner_GreydwarfNest", typeof(ZNetView), typeof(Piece)),
             Skeleton(Prefab("Player", typeof(ZNetView), typeof(ZSyncTransform), typeof(Player), typeof(PlayerController))), Prefab("odin", typeof(Odin)), Prefab("Raven", typeof(Raven)),
             Prefab("Player_tombstone", typeof(ZNetView), typeof(TombStone), typeof(Container)),   // E on the stone is the stone's
         };
@@ -44,7 +45,8 @@ public static class ValheimHost
         main.AddComponent<ObjectDB>().m_items.AddRange(items);
         var scene = main.AddComponent<ZNetScene>();
         scene.m_prefabs.AddRange(items); scene.m_prefabs.AddRange(others);
-        main.AddComponent<ZoneSystem>().AddLocation("StartTemple", Vector3.zero);
+        var zones = main.AddComponent<ZoneSystem>(); zones.AddLocation("StartTemple", Vector3.zero);
+        zones.AddLocation("Runestone", new Vector3(400f, 0f, 0f)); zones.AddLocation("Crypt", new Vector3(0f, 0f, 600f));   // a stone to read and a crypt to clear
         foreach (var t in new[] { typeof(EnvMan), typeof(Game), typeof(RandEventSystem), typeof(Pathfinding), typeof(DungeonDB), typeof(ClutterSystem), typeof(CinematicsManager) }) main.AddComponent(t);
         main.SetActive(true);
         for (int x = -2; x <= 2; x++) for (int z = -2; z <= 2; z++) { var t = new GameObject("Terrain", typeof(Heightmap), typeof(HeightmapCollider)); t.layer = LayerMask.NameToLayer("terrain"); t.transform.position = new Vector3(x * 64f, 0f, z * 64f); }

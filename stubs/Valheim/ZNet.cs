@@ -48,6 +48,7 @@ public class ZNet : MonoBehaviour
         var list = new List<PlayerInfo>();
         var me = Player.m_localPlayer;
         if (me != null) list.Add(new PlayerInfo { m_name = me.GetPlayerName(), m_host = "local", m_characterID = me.GetZDOID(), m_publicPosition = true, m_position = me.transform.position });
+        if (!m_isServer && s_home.player != null) list.Add(new PlayerInfo { m_name = s_home.player.GetPlayerName(), m_host = "server", m_characterID = s_home.player.GetZDOID(), m_publicPosition = true, m_position = s_home.player.transform.position });   // a joined client lists the host too
         foreach (var p in m_peers) { var go = ZNetScene.instance?.FindInstance(p.m_characterID); list.Add(new PlayerInfo { m_name = p.m_playerName, m_host = p.m_socket.GetHostName(), m_characterID = p.m_characterID, m_publicPosition = true, m_position = go != null ? go.transform.position : p.m_refPos }); }
         return list;
     }

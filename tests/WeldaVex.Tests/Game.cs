@@ -17,6 +17,7 @@ namespace WeldaVex.Tests
             {
                 if (_booted) return;
                 Run(() => HostStart.Boot());
+                WorldVisit.Mul = 0f;   // "Ravens touch the world" at 0: no raven flies off by itself unless a test sends it
                 _booted = true;
             }
         }

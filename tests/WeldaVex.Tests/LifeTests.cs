@@ -73,6 +73,52 @@ namespace WeldaVex.Tests
             Assert.True(P.GetInventory().GetAllItems().Count >= before);
         }
 
+        [Fact] // J53
+        public void WorldVisit_AFedRaven_ReadsANearSignAloud()
+        {
+            float mul = WorldVisit.Mul;
+            WorldVisit.Mul = 0f;   // no visit of its own choosing meanwhile
+            Game.Run(() => { EnvMan.instance.m_debugTimeOfDay = true; EnvMan.instance.m_debugTime = 0.5f; });   // by day: a raven sleeps at night
+            Seat();
+            var was = P.transform.position;
+            P.transform.position = new Vector3(60f, ZoneSystem.instance.GetGroundHeight(new Vector3(60f, 0f, -60f)), -60f);   // away from what other tests put down
+            _g.Type("/build sign");
+            var sign = Object.FindObjectsByType<Sign>(FindObjectsSortMode.None).OrderBy(s => (s.transform.position - P.transform.position).sqrMagnitude).First();
+            string text = "Тут живе Рагнар " + System.Guid.NewGuid().ToString("N").Substring(0, 4);
+            sign.SetText(text);
+            _g.Type("raven sat 70 munin", "/wait 20");
+            Outing.LastAt = -1000f; Director.Reset();   // no order just given, no line just spoken
+            var o = _g.Type("raven world munin", "/wait 30");
+            _g.Type("/wait 30");   // the stay ends, Munin is back on the shoulder
+            P.transform.position = was;
+            Game.Run(() => EnvMan.instance.m_debugTimeOfDay = false);
+            WorldVisit.Mul = mul;
+            Object.Destroy(sign.gameObject);
+            Assert.Contains("[console] Мунін летить: табличка «" + text + "».", o);
+            Assert.Matches(@"\[screen\] text: .*Мунін.*«" + text + "»", o);
+        }
+
+        [Fact] // J53
+        public void Outing_FishingByDeepWater_BringsAFishToTheBag()
+        {
+            Game.Run(() => { EnvMan.instance.m_debugTimeOfDay = true; EnvMan.instance.m_debugTime = 0.5f; });
+            Seat();
+            var was = P.transform.position;
+            P.transform.position = new Vector3(-157f, ZoneSystem.instance.GetGroundHeight(new Vector3(-157f, 0f, 0f)), 0f);   // a shore: deep water within 6 m
+            foreach (var f in P.GetInventory().GetAllItems().Where(i => i.m_dropPrefab?.name == "Fish1").ToList()) P.GetInventory().RemoveItem(f);   // one in the bag: none brought
+            _g.Type("raven sat 80 hugin", "raven sat 80 munin", "/wait 20");
+            WorldVisit.Mul = 1f;   // fishing is a visit of the ravens' own: on for this test
+            var o = _g.Type("raven bath fish", "/wait 40");
+            WorldVisit.Mul = 0f;
+            P.transform.position = was;
+            Game.Run(() => EnvMan.instance.m_debugTimeOfDay = false);
+            var fish = P.GetInventory().GetAllItems().FirstOrDefault(i => i.m_dropPrefab != null && i.m_dropPrefab.name == "Fish1");
+            if (fish != null) P.GetInventory().RemoveItem(fish);
+            Assert.Contains("[console] off fishing", o);
+            Assert.Matches(@"\[corner\] (Хугін|Мунін) приніс: \$animal_fish1\.", o);
+            Assert.NotNull(fish);
+        }
+
         [Fact] // J54
         public void WishesAndHabits_ReportAndMeadMakesTipsy()
         {

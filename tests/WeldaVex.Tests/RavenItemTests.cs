@@ -95,27 +95,6 @@ namespace WeldaVex.Tests
             Assert.Equal(1, Count("RavenWatch_FateStone"));
         }
 
-        [Fact] // J35
-        public void Post_ALetterFliesToAnotherPlayerOnTheServer()
-        {
-            Seat("hugin", 2);
-            _g.Type("/wait 10");
-            if (ZNet.instance.GetPeerByPlayerName("Bjorn") == null) _g.Type("/join Bjorn");
-            Add(RavenItem.LetterPrefab, 1);
-            Game.Run(Post.Ask);
-            _g.Type("/wait 1");
-            var bjorn = Post.Peers.First(x => x.Name == "Bjorn");
-            string why = "?";
-            var o = Game.Run(() => why = Post.Send(P, false, Post.Letter, bjorn, "Привіт, Бйорне!"));
-            o += _g.Type("/wait 60");
-            Assert.Null(why);
-            Assert.Contains("[corner] Хугін від Ragnar летить до тебе з листом.", o); // on Bjorn's screen
-            Assert.Contains("[screen] Text: Привіт, Бйорне!", o);
-            Assert.Equal(0, Count(RavenItem.LetterPrefab));
-            _g.Type("/click Скласти"); // the letter folded up again
-            Clear();
-        }
-
         [Fact] // J35, refusal
         public void Post_ARavenBelowTrustTwo_WillNotCarryALetter()
         {

@@ -65,9 +65,12 @@ namespace UnityEngine
             {
                 var label = GameObject.x_all.Where(go => !go.x_destroyed && go.activeInHierarchy).SelectMany(go => go.GetComponents<UI.Graphic>())
                     .LastOrDefault(g => UI.UiLog.Plain((g as UI.Text)?.text ?? (g as TMPro.TMP_Text)?.text) == text && g.GetComponentInParent<EventSystems.IPointerClickHandler>() != null);
-                if (label == null) continue;
+                // No label reads it: a shown element of that name (an icon-only button) is clicked, as a player clicks the icon.
+                var hit = label != null ? label.GetComponentInParent<EventSystems.IPointerClickHandler>() : GameObject.x_all.Where(go => !go.x_destroyed && go.activeInHierarchy && go.name == text)
+                    .Select(go => go.GetComponentInChildren<EventSystems.IPointerClickHandler>()).LastOrDefault(h => h != null);
+                if (hit == null) continue;
                 s_clicks.Remove(text);
-                label.GetComponentInParent<EventSystems.IPointerClickHandler>().OnPointerClick(new EventSystems.PointerEventData(null) { button = EventSystems.PointerEventData.InputButton.Left });
+                hit.OnPointerClick(new EventSystems.PointerEventData(null) { button = EventSystems.PointerEventData.InputButton.Left });
             }
         }
         static void EndOfFrame()
