@@ -161,7 +161,7 @@ namespace Host
         public static void Main()
         {
             Boot();
-            Out.WriteLine("[host] world ready; type console lines (raven help), or /key B, /wait 60, /use <prefab>, /build <piece>, /die [creature], /join <name>, /as <name> <line>, /look <name>, /buy <prefab>, /spawn <prefab> [n], /click <text>, /mouse <x> <y>, /mouse click");
+            Out.WriteLine("[host] world ready; type console lines (raven help), or /key B, /wait 60, /use <prefab>, /build <piece>, /die [creature], /join <name>, /as <name> <line>, /look <name>, /buy <prefab>, /spawn <prefab> [n], /move <prefab>, /type <text>, /click <text>, /mouse <x> <y>, /mouse click");
             string line;
             while ((line = Out.ReadLine()) != null)
             {
