@@ -3,6 +3,7 @@
 // lines as the game's F5 console, plus a few player actions (see README).
 using System;
 using System.IO;
+using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using Out = System.Console;
@@ -29,15 +30,74 @@ namespace Host
             return plugin;
         }
 
+        // A joined player's own machine (a process of his own, see ValheimHost.JoinPlayer): his game folder and plug-in,
+        // the world as a client of the server, his character beside the host's player. It reads the host's commands on
+        // its standard input and answers on its standard output; what it prints goes there too, as O lines.
+        static void Client(string[] a)
+        {
+            var pipe = Out.Out;
+            void Put(string l) { pipe.WriteLine(l); pipe.Flush(); }
+            Out.SetOut(new Piped(t => Put("O " + Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(t)))));
+            string name = a[1], dir = a[4];
+            var inv = System.Globalization.CultureInfo.InvariantCulture;
+            // Waits for the host's next command and runs it; false when the host is gone or the asked frames are done.
+            bool Next()
+            {
+                var l = Out.In.ReadLine();
+                if (l == null) Environment.Exit(0);
+                var p = l.Split(' ');
+                switch (p[0])
+                {
+                    case "E": return false;
+                    case "F": Frame(); break;
+                    case "L": Line(System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(p[1]))); break;
+                    case "M": ZNet.x_Receive(long.Parse(p[1]), Convert.FromBase64String(p[2])); break;
+                    case "B":
+                        Directory.CreateDirectory(dir);
+                        BepInEx.Paths.x_root = dir;
+                        ZNet.x_Client(long.Parse(a[2]), long.Parse(a[3]));
+                        UnityEngine.UI.UiLog.OnText += (c, t) => Out.WriteLine("[screen] " + c.gameObject.name + ": " + t);
+                        BepInEx.Bootstrap.Chainloader.LoadPlugin(Path.Combine(AppContext.BaseDirectory, "WeldaVex.dll"));
+                        Frame();
+                        ValheimHost.StartWorld("Midgard");
+                        var me = ValheimHost.SpawnLocalPlayer(name);
+                        me.transform.position = new Vector3(float.Parse(a[5], inv), float.Parse(a[6], inv), float.Parse(a[7], inv));
+                        Frame();
+                        ZNet.x_wire = (to, m) => Put("W " + to + " " + Convert.ToBase64String(m));
+                        ZNet.x_Hello(name, me.GetZDOID());
+                        break;
+                }
+                Out.Out.Flush();
+                Put(".");
+                return true;
+            }
+            s_frames = n => { Out.Out.Flush(); Put("S " + n); while (Next()) { } };
+            while (true) Next();
+        }
+        sealed class Piped : TextWriter
+        {
+            readonly Action<string> m_put; readonly System.Text.StringBuilder m_buf = new System.Text.StringBuilder();
+            public Piped(Action<string> put) { m_put = put; }
+            public override System.Text.Encoding Encoding => System.Text.Encoding.UTF8;
+            public override void Write(char c) { m_buf.Append(c); if (c == '\n') Flush(); }
+            public override void Flush() { if (m_buf.Length > 0) { m_put(m_buf.ToString()); m_buf.Clear(); } }
+        }
+        static Action<int> s_frames;   // a client's frames step every world, through the host's loop
+
         public static void Frames(int n)
         {
-            for (int i = 0; i < n; i++)
-            {
-                HostLoop.Frame(Dt);
-                var gui = string.Join(" | ", HostLoop.GuiTexts);
-                if (gui != _lastGui && gui.Length > 0) Out.WriteLine(gui);
-                _lastGui = gui;
-            }
+            if (s_frames != null) { s_frames(n); return; }
+            for (int i = 0; i < n; i++) { ValheimHost.Tagged(null, Frame); ValheimHost.StepClients(); }
+        }
+
+        // One frame of this machine's world: its messages, objects, screens; then its changed objects go out.
+        static void Frame()
+        {
+            HostLoop.Frame(Dt);
+            var gui = string.Join(" | ", HostLoop.GuiTexts);
+            if (gui != _lastGui && gui.Length > 0) Out.WriteLine(gui);
+            _lastGui = gui;
+            ZNet.x_Flush();
         }
 
         // One typed line: a console command, or a player action that starts with '/'.
@@ -61,7 +121,13 @@ namespace Host
                     Frames(2);
                     return;
                 case "/join":
-                    ValheimHost.JoinPlayer(arg);
+                    // A player joins on his own client (his own machine), beside ours.
+                    if (ZNet.instance.IsServer()) ValheimHost.JoinPlayer(arg, Frames);
+                    Frames(2);
+                    return;
+                case "/leave":
+                    // A joined player quits the game.
+                    if (!ValheimHost.Leave(arg)) Out.WriteLine("[host] no joined player " + arg);
                     Frames(2);
                     return;
                 case "/build":
@@ -90,8 +156,7 @@ namespace Host
                 case "/as":
                     // A joined player's own line (console or action), played on his client with his frames.
                     var by = arg.Split(' ', 2);
-                    if (ZNet.instance.GetPeerByPlayerName(by[0]) == null) Out.WriteLine("[host] no joined player " + by[0]);
-                    else ValheimHost.As(by[0], () => Line(by.Length > 1 ? by[1] : ""));
+                    if (!ValheimHost.As(by[0], by.Length > 1 ? by[1] : "")) Out.WriteLine("[host] no joined player " + by[0]);
                     return;
                 case "/buy":
                     // What trading with Haldor does: his store opens, the item is picked and paid for with the bag's coins.
@@ -111,6 +176,7 @@ namespace Host
                         eye.transform.position = seen.transform.position + (eye.transform.position - seen.transform.position).normalized * 2f;
                     eye.SetHoverObject(seen?.gameObject);
                     Out.WriteLine("[host] looking at " + (seen != null ? seen.name : "nothing"));
+                    if (seen != null) foreach (var shown in seen.GetComponents<MonoBehaviour>().OfType<Hoverable>()) Out.WriteLine("[hover] " + shown.GetHoverText());   // the texts at the crosshair
                     Frames(1);
                     return;
                 case "/mouse":
@@ -158,10 +224,11 @@ namespace Host
             Frames(3);
         }
 
-        public static void Main()
+        public static void Main(string[] args)
         {
+            if (args.Length > 0 && args[0] == "--client") { Client(args); return; }
             Boot();
-            Out.WriteLine("[host] world ready; type console lines (raven help), or /key B, /wait 60, /use <prefab>, /build <piece>, /die [creature], /join <name>, /as <name> <line>, /look <name>, /buy <prefab>, /spawn <prefab> [n], /move <prefab>, /type <text>, /click <text>, /mouse <x> <y>, /mouse click");
+            Out.WriteLine("[host] world ready; type console lines (raven help), or /key B, /wait 60, /use <prefab>, /build <piece>, /die [creature], /join <name>, /as <name> <line>, /leave <name>, /look <name>, /buy <prefab>, /spawn <prefab> [n], /move <prefab>, /type <text>, /click <text>, /mouse <x> <y>, /mouse click");
             string line;
             while ((line = Out.ReadLine()) != null)
             {

@@ -1,4 +1,4 @@
-// Stand-in for Valheim's Container (no engine here): a chest with an inventory saved into its ZDO, privacy and in-use state.
+// Stand-in for Valheim's Container (no engine here): a chest with an inventory saved into its ZDO (and taken again when another machine changed it), privacy and in-use state.
 using UnityEngine;
 public class Container : MonoBehaviour, Hoverable, Interactable
 {
@@ -17,6 +17,8 @@ public class Container : MonoBehaviour, Hoverable, Interactable
     Inventory m_inventory;
     ZNetView m_nview;
     bool m_inUse;
+    uint m_rev;   // the ZDO's revision this chest last saved or took
+    bool m_loading;
     void Awake()
     {
         m_nview = m_rootObjectOverride != null ? m_rootObjectOverride : GetComponentInParent<ZNetView>();
@@ -24,7 +26,8 @@ public class Container : MonoBehaviour, Hoverable, Interactable
         m_inventory.m_onChanged += OnContainerChanged;
         Load();
     }
-    void OnContainerChanged() { Save(); }
+    void OnContainerChanged() { if (!m_loading) Save(); }
+    void Update() { var z = m_nview != null ? m_nview.GetZDO() : null; if (z != null && z.DataRevision != m_rev) Load(); }
     public Inventory GetInventory() => m_inventory;
     public bool IsInUse() => m_inUse;
     public void SetInUse(bool inUse) { m_inUse = inUse; (inUse ? m_openEffects : m_closeEffects).Create(transform.position, transform.rotation); }
@@ -39,6 +42,14 @@ public class Container : MonoBehaviour, Hoverable, Interactable
         return true;
     }
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
-    void Save() { if (m_nview == null || m_nview.GetZDO() == null) return; var pkg = new ZPackage(); m_inventory.Save(pkg); m_nview.GetZDO().Set(ZDOVars.s_items, pkg.GetBase64()); }
-    void Load() { if (m_nview == null || m_nview.GetZDO() == null) return; string s = m_nview.GetZDO().GetString(ZDOVars.s_items); if (s.Length > 0) m_inventory.Load(new ZPackage(s)); }
+    void Save() { if (m_nview == null || m_nview.GetZDO() == null) return; var pkg = new ZPackage(); m_inventory.Save(pkg); m_loaded = pkg.GetBase64(); m_nview.GetZDO().Set(ZDOVars.s_items, m_loaded); m_rev = m_nview.GetZDO().DataRevision; }
+    void Load()
+    {
+        if (m_nview == null || m_nview.GetZDO() == null) return;
+        m_rev = m_nview.GetZDO().DataRevision;
+        string s = m_nview.GetZDO().GetString(ZDOVars.s_items);
+        if (s.Length > 0 && s != m_loaded) { m_loading = true; try { m_inventory.Load(new ZPackage(s)); } finally { m_loading = false; } }
+        m_loaded = s;
+    }
+    string m_loaded = "";
 }

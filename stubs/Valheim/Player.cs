@@ -63,6 +63,8 @@ public class Player : Humanoid
         s_players.Add(this);
         m_skills = GetComponent<Skills>() ?? gameObject.AddComponent<Skills>();
         m_controller = GetComponent<PlayerController>();
+        ZDO z = m_nview != null ? m_nview.GetZDO() : null;
+        if (z != null) m_playerID = z.GetLong(ZDOVars.s_playerID, m_playerID);   // another machine's player, made from his ZDO
     }
     protected override void OnDestroy()
     {
@@ -72,6 +74,7 @@ public class Player : Humanoid
     }
     protected virtual void Update()
     {
+        if (m_nview != null && m_nview.GetZDO() != null && !m_nview.IsOwner()) return;   // another machine's player: his own client runs him
         float dt = Time.deltaTime;
         UpdateFood(dt, false);
         UpdateEnvStatusEffects(dt);

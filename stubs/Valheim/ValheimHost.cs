@@ -77,21 +77,98 @@ public static class ValheimHost
         return player;
     }
 
-    // Adds a second player as if a client had joined: its peer on the server and its character, owned by that peer.
-    public static Player JoinPlayer(string name)
+    // A joined player's own machine: a process of his own (the host program started as his client, with its own
+    // stand-ins, Harmony, plug-in, config and game folder), joined to this one by its standard input and output.
+    // To it: F (a frame), L <line>, M <from> <message>, E (the frames it asked for are done). From it: O <text> (what it
+    // prints), W <to> <message> (sent on the wire), S <n> (step every world n frames), "." (done). Texts and messages in base64.
+    sealed class Client
     {
-        long uid = ZDOMan.GetSessionID() + 1000L + ++s_joined;
-        var home = ZDOMan.s_sessionID; ZDOMan.s_sessionID = uid;   // the client makes its own character
-        var player = NewPlayer(name, Ground(new Vector3(6f + 3f * s_joined, 0f, 2f)), uid * 1000L + 1L);
-        ZDOMan.s_sessionID = home;
-        player.m_nview.GetZDO().SetOwner(uid);
-        var peer = new ZNetPeer(uid, name, "remote-" + s_joined) { m_characterID = player.GetZDOID(), m_refPos = player.transform.position };
-        ZNet.instance.AddPeer(peer);
-        return player;
+        public string Name; public long Uid; public System.Diagnostics.Process Proc; public System.Action<int> Frames;
+        public void Do(string cmd)
+        {
+            if (Proc.HasExited) return;
+            Proc.StandardInput.WriteLine(cmd); Proc.StandardInput.Flush();
+            string l;
+            while ((l = Proc.StandardOutput.ReadLine()) != null && l != ".")
+            {
+                var parts = l.Split(' ');
+                switch (parts[0])
+                {
+                    case "O": System.Console.Write(System.Text.Encoding.UTF8.GetString(System.Convert.FromBase64String(parts[1]))); break;
+                    case "W": Wire(Uid, long.Parse(parts[1]), System.Convert.FromBase64String(parts[2])); break;
+                    case "S": Tagged(null, () => Frames(int.Parse(parts[1]))); Proc.StandardInput.WriteLine("E"); Proc.StandardInput.Flush(); break;
+                }
+            }
+        }
+    }
+    static readonly List<Client> s_clients = new List<Client>();
+
+    // A player joins: his client starts beside the host's player (plug-in, world, character) and says hello to the server.
+    // `frames` steps every world (the host's, then each client's); his client's own frames go through it.
+    public static void JoinPlayer(string name, System.Action<int> frames)
+    {
+        long server = ZDOMan.GetSessionID(), uid = server + 1000L + ++s_joined;
+        ZNet.x_wire = (to, m) => Wire(server, to, m);
+        var me = Player.m_localPlayer;
+        var at = me != null ? me.transform.position + me.transform.right * 3f : Ground(new Vector3(6f + 3f * s_joined, 0f, 2f));
+        var inv = System.Globalization.CultureInfo.InvariantCulture;
+        var start = new System.Diagnostics.ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false,
+            StandardOutputEncoding = System.Text.Encoding.UTF8, WorkingDirectory = System.AppContext.BaseDirectory };
+        foreach (var a in new[] { System.IO.Path.Combine(System.AppContext.BaseDirectory, "Host.dll"), "--client", name, uid.ToString(), server.ToString(),
+            System.IO.Path.Combine(BepInEx.Paths.GameRootPath, "clients", name), at.x.ToString(inv), at.y.ToString(inv), at.z.ToString(inv) }) start.ArgumentList.Add(a);
+        var c = new Client { Name = name, Uid = uid, Frames = frames, Proc = System.Diagnostics.Process.Start(start) };
+        s_clients.Add(c);
+        Tagged(name, () => c.Do("B"));   // its boot: what it prints, its hello
     }
 
-    // Runs a call on a joined player's client (played on this machine): his session and character while it lasts.
-    public static void As(string name, System.Action call) { ZNet.instance.HostRun(ZNet.instance.GetPeerByPlayerName(name).m_uid, call); }
+    // A joined player quits: his client ends, the server drops his peer and his character.
+    public static bool Leave(string name)
+    {
+        var c = s_clients.Find(x => x.Name == name);
+        if (c == null) return false;
+        s_clients.Remove(c);
+        try { c.Proc.StandardInput.Close(); if (!c.Proc.WaitForExit(5000)) c.Proc.Kill(); } catch (System.InvalidOperationException) { }
+        ZNet.x_Receive(c.Uid, new byte[] { 6 });
+        return true;
+    }
+
+    // Runs a typed line on a joined player's client; false if no such player.
+    public static bool As(string name, string line)
+    {
+        var c = s_clients.Find(x => x.Name == name);
+        if (c == null) return false;
+        Tagged(c.Name, () => c.Do("L " + System.Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(line))));
+        return true;
+    }
+
+    // One frame of each joined client, after the host's.
+    public static void StepClients() { foreach (var c in s_clients.ToArray()) Tagged(c.Name, () => c.Do("F")); }
+
+    // The wire: a message from one machine to another (0: to all the others), handled on the receiver's next frame.
+    static void Wire(long from, long to, byte[] msg)
+    {
+        long server = ZDOMan.GetSessionID();
+        if (from != server && (to == 0L || to == server)) ZNet.x_Receive(from, msg);
+        foreach (var c in s_clients.ToArray()) if (c.Uid != from && (to == 0L || to == c.Uid)) c.Do("M " + from + " " + System.Convert.ToBase64String(msg));
+    }
+
+    // What a client prints is tagged with his name ("[Bjorn] [console] ..."); the host's own lines are not.
+    static System.IO.TextWriter s_bare;
+    static int s_depth;
+    public static void Tagged(string tag, System.Action a)
+    {
+        if (s_depth++ == 0) s_bare = System.Console.Out;
+        var old = System.Console.Out;
+        System.Console.SetOut(tag == null ? s_bare : new TagWriter(s_bare, "[" + tag + "] "));
+        try { a(); } finally { System.Console.SetOut(old); s_depth--; }
+    }
+    sealed class TagWriter : System.IO.TextWriter
+    {
+        readonly System.IO.TextWriter m_to; readonly string m_tag; bool m_start = true;
+        public TagWriter(System.IO.TextWriter to, string tag) { m_to = to; m_tag = tag; }
+        public override System.Text.Encoding Encoding => m_to.Encoding;
+        public override void Write(char c) { if (m_start && c != '\r') { m_to.Write(m_tag); m_start = false; } m_to.Write(c); if (c == '\n') m_start = true; }
+    }
 
     static Player NewPlayer(string name, Vector3 at, long playerID)
     {

@@ -50,6 +50,14 @@ public class ZDO
         pkg.Write(m_quats.Count); foreach (var kv in m_quats) { pkg.Write(kv.Key); pkg.Write(kv.Value); }
         pkg.Write(m_bytes.Count); foreach (var kv in m_bytes) { pkg.Write(kv.Key); pkg.Write(kv.Value); }
     }
+    // Stand-in only: takes what another machine sent (Serialize's layout), as the game's ZDO sync does.
+    internal void Deserialize(ZPackage pkg)
+    {
+        m_uid = pkg.ReadZDOID(); m_prefab = pkg.ReadInt(); m_owner = pkg.ReadLong(); m_position = pkg.ReadVector3(); m_rotation = pkg.ReadQuaternion(); Persistent = pkg.ReadBool();
+        Read(pkg, m_ints, p => p.ReadInt()); Read(pkg, m_floats, p => p.ReadSingle()); Read(pkg, m_longs, p => p.ReadLong()); Read(pkg, m_strings, p => p.ReadString());
+        Read(pkg, m_vecs, p => p.ReadVector3()); Read(pkg, m_quats, p => p.ReadQuaternion()); Read(pkg, m_bytes, p => p.ReadByteArray());
+    }
+    static void Read<T>(ZPackage pkg, Dictionary<int, T> d, System.Func<ZPackage, T> read) { d.Clear(); for (int n = pkg.ReadInt(); n > 0; n--) { int k = pkg.ReadInt(); d[k] = read(pkg); } }
     public void Set(int hash, int value, bool okForNotOwner = false) { m_ints[hash] = value; Changed(); }
     public void Set(int hash, float value) { m_floats[hash] = value; Changed(); }
     public void Set(int hash, long value) { m_longs[hash] = value; Changed(); }

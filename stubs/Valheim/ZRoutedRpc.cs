@@ -1,4 +1,4 @@
-// Stand-in for Valheim's ZRoutedRpc (no engine here): named RPCs, their arguments sent through a real ZPackage and delivered on this machine.
+// Stand-in for Valheim's ZRoutedRpc (no engine here): named RPCs, their arguments sent through a real ZPackage, to this machine or over ZNet's wire.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -33,15 +33,15 @@ public class ZRoutedRpc
     {
         var pkg = Pack(parameters);
         long me = ZNet.GetUID();
-        if (targetPeerID != Everybody && targetPeerID != me)
-        {   // a joined peer's client is played on this machine (ZNet.HostRun); object RPCs to it are not
-            if (targetZDO.IsNone() && m_functions.TryGetValue(methodName.GetStableHashCode(), out var r)) ZNet.instance?.HostSend(targetPeerID, () => r.Call(me, pkg));
-            return;
-        }
-        if (targetPeerID == Everybody && targetZDO.IsNone() && m_functions.TryGetValue(methodName.GetStableHashCode(), out var e))   // the joined peers (and the server, from a peer) too
-            foreach (long uid in m_peers.Select(p => p.m_uid).Append(ZNet.instance?.GetServerPeer()?.m_uid ?? me).Where(u => u != me).Distinct()) { var c = new ZPackage(pkg.GetArray()); ZNet.instance?.HostSend(uid, () => e.Call(me, c)); }
-        if (targetZDO.IsNone()) { if (m_functions.TryGetValue(methodName.GetStableHashCode(), out var h)) h.Call(me, pkg); }
-        else ZNetScene.instance?.FindInstance(targetZDO)?.GetComponent<ZNetView>()?.HandleRoutedRPC(me, methodName, pkg);
+        // To another machine (or everyone): over the wire, handled there on its next frame; to this one: now.
+        if (targetPeerID != me) ZNet.Send(targetPeerID, p => { p.Write((byte)1); p.Write(targetZDO); p.Write(methodName); p.Write(pkg.GetArray()); });
+        if (targetPeerID == Everybody || targetPeerID == me) Deliver(me, targetZDO, methodName, pkg.GetArray());
+    }
+    internal void Deliver(long sender, ZDOID targetZDO, string methodName, byte[] data)
+    {
+        var pkg = new ZPackage(data);
+        if (targetZDO.IsNone()) { if (m_functions.TryGetValue(methodName.GetStableHashCode(), out var h)) h.Call(sender, pkg); }
+        else ZNetScene.instance?.FindInstance(targetZDO)?.GetComponent<ZNetView>()?.HandleRoutedRPC(sender, methodName, pkg);
     }
     internal static ZPackage Pack(object[] parameters)
     {

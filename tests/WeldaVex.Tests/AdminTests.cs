@@ -20,22 +20,22 @@ namespace WeldaVex.Tests
             return h;
         }
 
-        Player Joined(string name)
-        {
-            if (ZNet.instance.GetPeerByPlayerName(name) == null) _g.Type("/join " + name);
-            return Player.GetAllPlayers().First(p => p.GetPlayerName() == name);
-        }
-
-        static bool Has(Player p, string prefab) => p.GetInventory().GetAllItems().Any(i => i.m_dropPrefab != null && i.m_dropPrefab.name == prefab);
+        // A player joined on his own client; what his bag holds is read there (/use says when it lacks the thing).
+        void Joined(string name) { if (ZNet.instance.GetPeerByPlayerName(name) == null) _g.Type("/join " + name); }
+        bool Has(string name, string prefab) => !_g.Type("/as " + name + " /use " + prefab).Contains("[host] no " + prefab + " in the bag");
 
         [Fact]
         public void RemoteRun_RunsOnThatPlayerAndAnswersInConsoleAndChat()
         {
-            var bjorn = Joined("Bjorn");
-            var o = _g.Type("raven give hugin @Bjorn", "/wait 1");
-            Assert.Contains("[console] [Bjorn] Видано: Ворон Хугін ×1", o);
-            Assert.Contains("[chat] [Bjorn] Видано: Ворон Хугін ×1", o);
-            Assert.True(Has(bjorn, "RavenWatch_Hugin"));
+            Joined("Bjorn");
+            try
+            {
+                var o = _g.Type("raven give hugin @Bjorn", "/wait 1");
+                Assert.Contains("[console] [Bjorn] Видано: Ворон Хугін ×1", o);
+                Assert.Contains("[chat] [Bjorn] Видано: Ворон Хугін ×1", o);
+                Assert.True(Has("Bjorn", "RavenWatch_Hugin"));
+            }
+            finally { _g.Type("/leave Bjorn"); }
         }
 
         [Fact]
@@ -111,12 +111,16 @@ namespace WeldaVex.Tests
         [Fact]
         public void Memory_ForgetGuideAndWipe()
         {
-            var sigrid = Joined("Sigrid");
-            var o = _g.Type("raven forget meadows", "raven guide", "raven give hugin @Sigrid", "/wait 1", "raven wipe yes @Sigrid", "/wait 1");
-            Assert.Contains("Meadows: спогадів воронів", o);
-            Assert.Contains("[console] Провідник розповість усе знову", o);
-            Assert.Contains("[console] [Sigrid] Хугін: забрано воронів ", o);
-            Assert.False(Has(sigrid, "RavenWatch_Hugin"));
+            Joined("Sigrid");
+            try
+            {
+                var o = _g.Type("raven forget meadows", "raven guide", "raven give hugin @Sigrid", "/wait 1", "raven wipe yes @Sigrid", "/wait 1");
+                Assert.Contains("Meadows: спогадів воронів", o);
+                Assert.Contains("[console] Провідник розповість усе знову", o);
+                Assert.Contains("[console] [Sigrid] Хугін: забрано воронів ", o);
+                Assert.False(Has("Sigrid", "RavenWatch_Hugin"));
+            }
+            finally { _g.Type("/leave Sigrid"); }
         }
 
         [Fact]
@@ -132,11 +136,15 @@ namespace WeldaVex.Tests
         public void SendWindow_SendsARavenToTheChosenPlayer()
         {
             Joined("Bjorn");
-            if (!Plugin.Instance.WindowOpen) _g.Type("/key Insert");
-            var o = _g.Type("/click Bjorn", "/click Надіслати: Bjorn", "/wait 3", "/click Закрити");
-            Assert.Contains("Надіслати ворона | Кому:", o);
-            Assert.Contains("Надсилаю…", o);
-            Assert.Contains("RavenWatch: Raven visit from server: Hugin", o);
+            try
+            {
+                if (!Plugin.Instance.WindowOpen) _g.Type("/key Insert");
+                var o = _g.Type("/click Bjorn", "/click Надіслати: Bjorn", "/wait 3", "/click Закрити");
+                Assert.Contains("Надіслати ворона | Кому:", o);
+                Assert.Contains("Надсилаю…", o);
+                Assert.Contains("[Bjorn] [info] RavenWatch: Raven visit from server: Hugin", o);
+            }
+            finally { _g.Type("/leave Bjorn"); }
         }
     }
 }

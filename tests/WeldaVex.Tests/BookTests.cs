@@ -162,8 +162,21 @@ namespace WeldaVex.Tests
         public void AJoiningPlayer_GetsTheServersSettings()
         {
             var o = _g.Type("/join Sigrun");
+            _g.Type("/leave Sigrun");
             Assert.Contains("Server settings: ", o);
             Assert.Contains("values from the server", o);
+        }
+
+        [Fact] // J69: a value of `5. Raven items` set otherwise in the joined player's own file follows the server on his client
+        public void AJoiningPlayersOwnConfig_FollowsTheServersSyncedValues()
+        {
+            string dir = Path.Combine(BepInEx.Paths.GameRootPath, "clients", "Torvald", "BepInEx", "config");
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(Path.Combine(dir, "valsarel.ravenwatch.cfg"), "[5. Raven items]\nHugin price = 777\n");
+            var o = _g.Type("/join Torvald");
+            _g.Type("/leave Torvald");
+            Assert.Contains("[Torvald] [info] RavenWatch: Server settings: ", o);
+            Assert.Contains(" values from the server, 1 differ from your file", o);
         }
 
         [Fact]

@@ -28,22 +28,18 @@ namespace WeldaVex.Tests
             _g.Type("/wait 15");
         }
 
-        // A player joins beside us, his client seats his Munin (fed to `sat`) and publishes its hunger (his `raven share`);
-        // then ours are seated (one process keeps one player's seats, so ours come after his).
+        // A player joins beside us (the server's admin list names him), his client seats his Munin (fed to `sat`) and
+        // publishes its hunger (his `raven share`); then ours are seated.
         void Meet(string name, int sat, bool both)
         {
+            Game.Run(() => ZNet.instance.m_adminList.Add("remote-" + name));
             _g.Type("/join " + name);
-            Game.Run(() => Other(name).transform.position = P.transform.position + P.transform.right * 3f);
             string a = "/as " + name + " ";
             _g.Type(a + "raven give munin", a + "/use RavenWatch_Munin", a + "raven trust munin 5", a + "raven sat " + sat + " munin", a + "/wait 6", a + "raven share");
             if (both) Ours("hugin", "munin"); else Ours("hugin");
         }
 
-        void Leave(string name) => Game.Run(() =>
-        {
-            ZNetScene.instance.Destroy(Other(name).gameObject);
-            ZNet.instance.GetPeers().RemoveAll(p => p.m_playerName == name);
-        });
+        void Leave(string name) { _g.Type("/leave " + name); Game.Run(() => ZNet.instance.m_adminList.Remove("remote-" + name)); }
 
         [Fact] // J11, J56
         public void Gather_AtANightFire_TheRavensOfTwoPlayersFlyToTheRow()
@@ -75,10 +71,12 @@ namespace WeldaVex.Tests
             Meet("Hakon", 10, false);
             try
             {
-                _g.Type("raven bond Hakon m friend");
+                _g.Type("raven bond Hakon m friend", "/as Hakon raven bond Ragnar h friend", "/wait 10");   // each side's view, each on his own machine
                 // A raven busy with an idle act does not give: wait till Hugin sits calm.
                 for (int i = 0; i < 30 && !Shoulder.Settled(P, false, 3f); i++) _g.Type("/wait 1");
                 var o = _g.Type("raven share", "/wait 15");
+                // His side's view of ours reaches us as a note now and then: ask again a little later.
+                for (int i = 0; i < 4 && !o.Contains("[console] Share: off to a friend."); i++) o += _g.Type("/wait 10", "raven share", "/wait 15");
                 Assert.Contains("[console] Share: off to a friend.", o);
                 Assert.Contains("Хугін відніс поїсти Муніну гравця Hakon", o);
             }

@@ -27,24 +27,20 @@ namespace WeldaVex.Tests
             _g.Type("raven ready", "raven give hugin", "/use RavenWatch_Hugin", "raven trust hugin 5", "raven sat 100 hugin", "/wait 15");
         }
 
-        // A player joins, his own client seats his Munin (published on his character), then ours is seated
-        // (one machine keeps one player's seats, so ours come after his).
+        // A player joins beside us (the server's admin list names him), his own client seats his Munin (published
+        // on his character), then ours is seated.
         void Meet(string name, bool hisRaven)
         {
+            Game.Run(() => ZNet.instance.m_adminList.Add("remote-" + name));
             _g.Type("/join " + name);
-            Game.Run(() => Other(name).transform.position = P.transform.position + P.transform.right * 3f);
             if (hisRaven)
                 _g.Type("/as " + name + " raven give munin", "/as " + name + " /use RavenWatch_Munin", "/as " + name + " raven trust munin 5",
                     "/as " + name + " raven sat 100 munin", "/as " + name + " /wait 6");
             Hugin();
         }
 
-        // The joined player leaves: his character and his peer are gone.
-        void Leave(string name) => Game.Run(() =>
-        {
-            ZNetScene.instance.Destroy(Other(name).gameObject);
-            ZNet.instance.GetPeers().RemoveAll(p => p.m_playerName == name);
-        });
+        // The joined player quits: his character and his peer are gone.
+        void Leave(string name) { _g.Type("/leave " + name); Game.Run(() => ZNet.instance.m_adminList.Remove("remote-" + name)); }
 
         [Fact] // J56, J11
         public void JoinedPlayersRaven_IsSeen_AndBondsWithOurs()
@@ -54,7 +50,9 @@ namespace WeldaVex.Tests
             {
                 Assert.Contains("[console] Хугін → Bjorn Мунін: ", _g.Type("raven bond"));
                 Assert.Contains("[console] Твої ворони до Мунін: 60.", _g.Type("raven bond Bjorn m friend"));
+                _g.Type("/as Bjorn raven bond Ragnar h friend", "/wait 10");   // his Munin's own view of ours, on his client
                 Assert.Equal(Bonds.State.Pals, Bonds.StateOf(Bonds.PairScore(P, false, Other("Bjorn"), true)));
+                Assert.Contains("[Bjorn] [console] Мунін: благо ", _g.Type("/as Bjorn /wait 2", "/as Bjorn raven info"));   // his own client keeps his raven
             }
             finally { Leave("Bjorn"); }
         }
@@ -68,10 +66,66 @@ namespace WeldaVex.Tests
                 for (int i = 0; i < 30 && !JointPlay.CanPlayWith(Other("Astrid")); i++) _g.Type("/wait 1");
                 var o = _g.Type("raven joint invite Astrid", "/wait 1");
                 Assert.Contains("[console] Хугін кличе Astrid в догонялки. Чекаємо відповіді…", o);
-                Assert.Contains("[centre] ", o.Substring(o.IndexOf("Чекаємо")));
+                Assert.Contains("[Astrid] [screen] Text: Ragnar кличе: Хугін хоче погратися з твоїм вороном.", o);
+                Assert.Contains("[centre] Astrid: ні, без догонялок.", _g.Type("/as Astrid /click Ні", "/wait 1"));
                 Assert.False(JointPlay.Waiting);
             }
             finally { Leave("Astrid"); }
+        }
+
+        [Fact] // J57: our Hugin and a joined player's Munin play it out, each on his own machine; the winner may earn coins (ours forced)
+        public void Chase_WithAJoinedPlayersRaven_RunsToItsEnd()
+        {
+            Meet("Solveig", true);
+            float coin = JointPlay.CoinChance;
+            try
+            {
+                JointPlay.CoinChance = 1f;
+                for (int i = 0; i < 30 && !JointPlay.CanPlayWith(Other("Solveig")); i++) _g.Type("/wait 1");
+                _g.Type("raven joint invite Solveig", "/wait 1");
+                var o = _g.Type("/as Solveig /click Мунін", "/wait 2");
+                Assert.Contains("[corner] Хугін: Догонялки", o);
+                for (int i = 0; i < 40 && !o.Contains("[Solveig] [centre] Догонялки: твій"); i++) o += _g.Type("/wait 10");
+                var end = System.Text.RegularExpressions.Regex.Match(o, @"\[centre\] Догонялки: твій Хугін — (\d+), Мунін гравця Solveig — (\d+)");
+                Assert.True(end.Success, o);
+                Assert.Contains("[Solveig] [centre] Догонялки: твій Мунін — ", o);
+                int ours = int.Parse(end.Groups[1].Value), his = int.Parse(end.Groups[2].Value);
+                if (ours > his) Assert.Contains("[corner] За перемогу в догонялках: ", o);
+                Assert.True(JointPlay.RecordWith(P, false, Other("Solveig"), out _, out int wins, out int losses) || ours == his);
+                Assert.Equal(ours > his ? 1 : 0, wins); Assert.Equal(ours < his ? 1 : 0, losses);
+            }
+            finally { JointPlay.CoinChance = coin; Leave("Solveig"); }
+        }
+
+        [Fact] // J70, J2, J16: a joined player not on the server's admin list is told so by the server, and refused
+        public void AJoinedNonAdmin_IsRefusedTheCommandAndThePanel()
+        {
+            _g.Type("/join Ingrid");
+            try
+            {
+                Assert.Contains("[Ingrid] [console] raven: лише для адміна сервера", _g.Type("/as Ingrid raven give munin"));
+                Assert.Contains("[Ingrid] [centre] Панель воронів — лише для адміна сервера", _g.Type("/as Ingrid /key Insert"));
+            }
+            finally { Leave("Ingrid"); }
+        }
+
+        [Fact] // J71, J39: our Hugin, dressed by Odin's gift and perched, as a joined player's own client sees the perch
+        public void OurPerchedRaven_IsSeenOnAJoinedPlayersClient()
+        {
+            Hugin();
+            try
+            {
+                Assert.Contains("[console] Одін передав Хугін: ", _g.Type("raven gift h"));
+                Assert.Contains("Хугін полетів на жердину.", _g.Type("/build RavenWatch_perch_zherdyna", "/look RavenWatch_perch_zherdyna", "/key E", "/wait 10"));
+                _g.Type("/join Ulla", "/as Ulla /wait 3");
+                Assert.Contains("[Ulla] <color=#9A9A9A>Хугін гравця Ragnar</color>", _g.Type("/as Ulla /look RavenWatch_perch_zherdyna"));
+            }
+            finally
+            {
+                Leave("Ulla");
+                _g.Type("raven roost", "/wait 5");
+                Game.Run(() => { foreach (var v in Object.FindObjectsByType<PerchView>(FindObjectsSortMode.None)) ZNetScene.instance.Destroy(v.gameObject); });
+            }
         }
 
         [Fact] // J57
@@ -133,14 +187,12 @@ namespace WeldaVex.Tests
         public void Death_AStrangerAtTheGrave_IsPecked()
         {
             Die(0f);
-            _g.Type("/join Eirik");
-            Game.Run(() => Other("Eirik").transform.position = P.transform.position + Vector3.forward * 2f);
+            _g.Type("/join Eirik", "/wait 1");
             try
             {
-                float hp = Other("Eirik").GetHealth();
+                // Our grave, with the raven in it, as his client sees it: his E there earns him the peck.
                 var o = _g.Type("/as Eirik /look Player_tombstone", "/as Eirik /key E");
-                Assert.Contains("[centre] Хугін: «", o);
-                Assert.True(Other("Eirik").GetHealth() < hp);
+                Assert.Contains("[Eirik] [centre] Хугін: «", o);
             }
             finally { Game.Run(() => InventoryGui.instance.Hide()); Leave("Eirik"); NoGraves(); }
         }

@@ -28,18 +28,13 @@ namespace WeldaVex.Tests
             });
             _g.Type(get);
             _g.Type("raven ready", "raven give hugin", "/use RavenWatch_Hugin", "/wait 2", "raven trust hugin " + trust, "/wait 10", "/join " + name);
-            Game.Run(() => Other(name).transform.position = P.transform.position + P.transform.right * 3f);
             return _g.Type("raven book", "/click Mail", "/wait 3", "/click " + kind, "/click змінити", "/click " + name);
         }
 
         // His client's frames, with ours between them (his answers reach us, ours reach him).
         string His(string name, int seconds) => string.Concat(Enumerable.Range(0, seconds / 2).Select(_ => _g.Type("/as " + name + " /wait 2", "/wait 0.05")));
 
-        void Leave(string name) => Game.Run(() =>
-        {
-            ZNetScene.instance.Destroy(Other(name).gameObject);
-            ZNet.instance.GetPeers().RemoveAll(p => p.m_playerName == name);
-        });
+        void Leave(string name) => _g.Type("/leave " + name);
 
         [Fact] // J35
         public void ALetter_WrittenInTheBooksPost_ReachesTheJoinedPlayer()
@@ -65,8 +60,8 @@ namespace WeldaVex.Tests
                 var o = Open("Leif", 3, "Посилка", "/spawn Amber 1") + _g.Type("/click Покласти річ", "/move Amber", "/key Tab", "/wait 2", "/click Відправити");
                 Assert.Contains("[centre] Хугін полетів із посилкою до Leif.", o);
                 Assert.Null(Post.ParcelOf(P));
-                Assert.Contains("[centre] Посилка від Ragnar: ", His("Leif", 40));
-                Assert.Equal(1, Other("Leif").GetInventory().GetAllItems().Count(i => i.m_dropPrefab?.name == "Amber"));
+                Assert.Contains("[Leif] [centre] Посилка від Ragnar: ", His("Leif", 40));
+                Assert.DoesNotContain("[host] no Amber in the bag", _g.Type("/as Leif /use Amber"));   // in his own bag, on his client
             }
             finally { Leave("Leif"); }
         }

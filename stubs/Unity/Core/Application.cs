@@ -1,4 +1,4 @@
-// Stand-in for Unity's Application, SystemInfo, Screen and Cursor (no engine here): fixed console values; data folders under the current directory.
+// Stand-in for Unity's Application, SystemInfo, Screen and Cursor (no engine here): fixed console values; data folders under the game folder.
 using System;
 using System.IO;
 namespace UnityEngine
@@ -7,7 +7,7 @@ namespace UnityEngine
 
     public static class Application
     {
-        static string Dir(string n) { var p = Path.Combine(Directory.GetCurrentDirectory(), n); Directory.CreateDirectory(p); return p; }
+        static string Dir(string n) { var p = Path.Combine(BepInEx.Paths.GameRootPath, n); Directory.CreateDirectory(p); return p; }
         public static string persistentDataPath => Dir("persistent");
         public static string dataPath => Dir("data");
         public static void OpenURL(string url) => System.Console.WriteLine("[log] OpenURL " + url);
