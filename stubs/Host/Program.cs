@@ -197,6 +197,19 @@ namespace Host
                     Out.WriteLine("[host] spawned " + sp[0]);
                     Frames(3);
                     return;
+                case "/hit":
+                    // A blow of the player's at the nearest creature of that prefab ("/hit Greydwarf 40": 40 damage), through the game's Damage.
+                    var hw = arg.Split(' ');
+                    var striker = Player.m_localPlayer;
+                    var foe = Character.GetAllCharacters().Where(c => c != striker && !(c is Player) && c.name.StartsWith(hw[0]))
+                        .OrderBy(c => Vector3.Distance(c.transform.position, striker.transform.position)).FirstOrDefault();
+                    if (foe == null) { Out.WriteLine("[host] no " + hw[0] + " here"); return; }
+                    var struck = new HitData(hw.Length > 1 ? float.Parse(hw[1], System.Globalization.CultureInfo.InvariantCulture) : 10f) { m_point = foe.transform.position, m_dir = (foe.transform.position - striker.transform.position).normalized };
+                    struck.SetAttacker(striker);
+                    foe.Damage(struck);
+                    Out.WriteLine("[host] hit " + foe.name);
+                    Frames(3);
+                    return;
                 case "/move":
                     // A ctrl-click on a bag item while a chest is open: the screen's own OnSelectedItem moves it into the chest.
                     var bagged = Player.m_localPlayer.GetInventory().GetAllItems().FirstOrDefault(i => i.m_dropPrefab != null && i.m_dropPrefab.name == arg);
@@ -228,7 +241,7 @@ namespace Host
         {
             if (args.Length > 0 && args[0] == "--client") { Client(args); return; }
             Boot();
-            Out.WriteLine("[host] world ready; type console lines (raven help), or /key B, /wait 60, /use <prefab>, /build <piece>, /die [creature], /join <name>, /as <name> <line>, /leave <name>, /look <name>, /buy <prefab>, /spawn <prefab> [n], /move <prefab>, /type <text>, /click <text>, /mouse <x> <y>, /mouse click");
+            Out.WriteLine("[host] world ready; type console lines (raven help), or /key B, /wait 60, /use <prefab>, /build <piece>, /die [creature], /join <name>, /as <name> <line>, /leave <name>, /look <name>, /buy <prefab>, /spawn <prefab> [n], /hit <prefab> [damage], /move <prefab>, /type <text>, /click <text>, /mouse <x> <y>, /mouse click");
             string line;
             while ((line = Out.ReadLine()) != null)
             {

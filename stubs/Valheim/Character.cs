@@ -50,6 +50,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         if (m_eye == null) m_eye = transform;
         if (m_head == null) m_head = transform;
         SetupMaxHealth();
+        if (m_nview != null && m_nview.GetZDO() != null) m_nview.Register<ZPackage>("RPC_Damage", (sender, pkg) => { var hit = new HitData(); hit.Deserialize(pkg); RPC_Damage(sender, hit); });
     }
     protected virtual void OnDestroy() { s_characters.Remove(this); }
     protected virtual void SetupMaxHealth() { SetMaxHealth(m_health * m_level); }
@@ -81,7 +82,12 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     public bool IsDead() { return m_dead; }
 
     public DestructibleType GetDestructibleType() { return DestructibleType.Character; }
-    public void Damage(HitData hit) { RPC_Damage(0L, hit); }
+    public void Damage(HitData hit)
+    {
+        // Another machine's character: the hit goes to its owner, who applies it.
+        if (hit != null && m_nview != null && m_nview.IsValid() && !m_nview.IsOwner()) { var pkg = new ZPackage(); hit.Serialize(pkg); m_nview.InvokeRPC("RPC_Damage", pkg); return; }
+        RPC_Damage(0L, hit);
+    }
     private void RPC_Damage(long sender, HitData hit)
     {
         if (m_dead || hit == null) return;

@@ -60,6 +60,22 @@ public class HitData
     public HitData() { }
     public HitData(float damage) { m_damage.m_damage = damage; }
     public HitData Clone() { return (HitData)MemberwiseClone(); }
+    // Stand-in only: the hit as it is sent to the target's owner (its damage, place, attacker and kind).
+    public void Serialize(ZPackage pkg)
+    {
+        var d = m_damage;
+        foreach (var f in new[] { d.m_damage, d.m_blunt, d.m_slash, d.m_pierce, d.m_chop, d.m_pickaxe, d.m_fire, d.m_frost, d.m_lightning, d.m_poison, d.m_spirit, m_pushForce, m_backstabBonus, m_staggerMultiplier, m_skillRaiseAmount }) pkg.Write(f);
+        pkg.Write(m_point); pkg.Write(m_dir); pkg.Write(m_attacker); pkg.Write((int)m_hitType); pkg.Write((int)m_skill); pkg.Write(m_statusEffectHash); pkg.Write(m_toolTier);
+        pkg.Write(m_dodgeable); pkg.Write(m_blockable); pkg.Write(m_ranged); pkg.Write(m_ignorePVP);
+    }
+    public void Deserialize(ZPackage pkg)
+    {
+        m_damage = new DamageTypes { m_damage = pkg.ReadSingle(), m_blunt = pkg.ReadSingle(), m_slash = pkg.ReadSingle(), m_pierce = pkg.ReadSingle(), m_chop = pkg.ReadSingle(), m_pickaxe = pkg.ReadSingle(),
+            m_fire = pkg.ReadSingle(), m_frost = pkg.ReadSingle(), m_lightning = pkg.ReadSingle(), m_poison = pkg.ReadSingle(), m_spirit = pkg.ReadSingle() };
+        m_pushForce = pkg.ReadSingle(); m_backstabBonus = pkg.ReadSingle(); m_staggerMultiplier = pkg.ReadSingle(); m_skillRaiseAmount = pkg.ReadSingle();
+        m_point = pkg.ReadVector3(); m_dir = pkg.ReadVector3(); m_attacker = pkg.ReadZDOID(); m_hitType = (HitType)pkg.ReadInt(); m_skill = (Skills.SkillType)pkg.ReadInt(); m_statusEffectHash = pkg.ReadInt(); m_toolTier = pkg.ReadShort();
+        m_dodgeable = pkg.ReadBool(); m_blockable = pkg.ReadBool(); m_ranged = pkg.ReadBool(); m_ignorePVP = pkg.ReadBool();
+    }
     public float GetTotalDamage() { return m_damage.GetTotalDamage(); }
     public float GetTotalPhysicalDamage() { return m_damage.GetTotalPhysicalDamage(); }
     public float GetTotalElementalDamage() { return m_damage.GetTotalElementalDamage(); }

@@ -128,6 +128,21 @@ namespace WeldaVex.Tests
             }
         }
 
+        [Fact] // J71, J44: a joined player's blow goes to the creature's owner (us); we finish it, and his Munin gets a helper's share
+        public void KillCredit_ReachesAJoinedHelper()
+        {
+            Meet("Helga", true);
+            try
+            {
+                _g.Type("/spawn Greydwarf", "/wait 1");
+                var o = _g.Type("/as Helga /hit Greydwarf 5", "/wait 1", "/hit Greydwarf 100000", "/wait 2", "/as Helga /wait 2");
+                Assert.Contains("[Helga] [host] hit Greydwarf", o);
+                Assert.Contains("[Helga] [corner] Мунін +", o);
+                Assert.Contains("· enemy_greydwarf", o.Substring(o.IndexOf("[Helga] [corner] Мунін +")));
+            }
+            finally { Leave("Helga"); }
+        }
+
         [Fact] // J57
         public void ChaseAccept_WithoutAnInvite_SaysItIsGone()
         {
