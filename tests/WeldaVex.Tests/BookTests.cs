@@ -167,16 +167,22 @@ namespace WeldaVex.Tests
             Assert.Contains("values from the server", o);
         }
 
-        [Fact] // J69: a value of `5. Raven items` set otherwise in the joined player's own file follows the server on his client
+        [Fact] // J69: a value of `5. Raven items` set otherwise in the joined player's own file follows the server on his client (Haldor's price)
         public void AJoiningPlayersOwnConfig_FollowsTheServersSyncedValues()
         {
             string dir = Path.Combine(BepInEx.Paths.GameRootPath, "clients", "Torvald", "BepInEx", "config");
             Directory.CreateDirectory(dir);
             File.WriteAllText(Path.Combine(dir, "valsarel.ravenwatch.cfg"), "[5. Raven items]\nHugin price = 777\n");
             var o = _g.Type("/join Torvald");
-            _g.Type("/leave Torvald");
-            Assert.Contains("[Torvald] [info] RavenWatch: Server settings: ", o);
-            Assert.Contains(" values from the server, 1 differ from your file", o);
+            try
+            {
+                Assert.Contains("[Torvald] [info] RavenWatch: Server settings: ", o);
+                Assert.Contains(" values from the server, 1 differ from your file", o);
+                // His own file asks 777 coins; Haldor asks him the server's 1500.
+                Assert.DoesNotContain("$msg_bought", _g.Type("/as Torvald /spawn Coins 900", "/as Torvald /wait 1", "/as Torvald /buy RavenWatch_Hugin"));
+                Assert.Contains("[Torvald] [centre] $msg_bought Ворон Хугін", _g.Type("/as Torvald /spawn Coins 700", "/as Torvald /wait 1", "/as Torvald /buy RavenWatch_Hugin"));
+            }
+            finally { _g.Type("/leave Torvald"); }
         }
 
         [Fact]
