@@ -24,6 +24,7 @@ namespace WeldaVex
         internal const string PerchBothId = "perchBoth";
         internal const string HereHId = "hereH";
         internal const string HereMId = "hereM";
+        internal const string HomeId = "home";
 
         private const float ClashSeconds = 10f;
 
@@ -124,6 +125,10 @@ namespace WeldaVex
                 "Key that sends both ravens to the nearest perches, or calls back those sitting there. Easiest to"
                 + " set in game: right click the piece in the gifts circle (Q) or the orders circle (J). Never takes a key away"
                 + " from the game or other mods: a key used elsewhere too does both.");
+            Entries[HomeId] = cfg.Bind("6. Keys", "Raven home", new KeyboardShortcut(KeyCode.R),
+                "Key that leaves Hugin at home on the perch you look at (on a guard perch: on guard); with Shift"
+                + " held, Munin. Takes the game's R (hide weapons) only while you look at a perch. Never takes a key"
+                + " away from the game or other mods elsewhere: a key used elsewhere too does both.");
             // Trick names index TrickEnglish by trick number, so Orders.Tricks must hold numbers 4
             // to 13 or the lookup fails.
             foreach (bool mm in new[] { false, true })
@@ -355,6 +360,10 @@ namespace WeldaVex
                     Perches.OrderHere(p, true);
                     return;
                 }
+                // The home key leaves Hugin at the perch looked at, Munin with Shift held; away
+                // from a perch it does nothing here.
+                if (Pressed(Get(HomeId)) && Home.Key(p, Held(KeyCode.LeftShift) || Held(KeyCode.RightShift)))
+                    return;
             }
             // Of all actions whose key is down, those with the most modifiers
             // fire, so Ctrl+B does not also fire a plain B.

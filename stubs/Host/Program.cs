@@ -50,8 +50,13 @@ namespace Host
             switch (parts[0])
             {
                 case "/key":
-                    HostLoop.Press(Enum.Parse<KeyCode>(arg, true));
-                    Frames(3);
+                    // "/key LeftShift+R": the keys before the last are held down while the last is pressed.
+                    var keys = arg.Split('+').Select(k => Enum.Parse<KeyCode>(k.Trim(), true)).ToArray();
+                    foreach (var held in keys.Take(keys.Length - 1)) HostLoop.Hold(held);
+                    HostLoop.Press(keys[keys.Length - 1]);
+                    Frames(1);
+                    foreach (var held in keys.Take(keys.Length - 1)) HostLoop.Release(held);
+                    Frames(2);
                     return;
                 case "/wait":
                     Frames(Mathf.CeilToInt(float.Parse(arg, System.Globalization.CultureInfo.InvariantCulture) / Dt));
@@ -139,6 +144,19 @@ namespace Host
                         .Invoke(InventoryGui.instance, new object[] { InventoryGui.instance.m_playerGrid, bagged, bagged.m_gridPos, InventoryGrid.Modifier.Move });
                     Frames(3);
                     return;
+                case "/craft":
+                    // Crafting at the station in use (E on it opens its screen): its recipe for that item is picked and made from the bag.
+                    var bench = Player.m_localPlayer.GetCurrentCraftingStation();
+                    var benchName = bench != null ? Localization.instance.Localize(bench.m_name) : "";
+                    var recipe = !InventoryGui.IsVisible() || bench == null ? null : ObjectDB.instance.m_recipes.FirstOrDefault(r => r != null && r.m_enabled && r.m_item != null
+                        && r.m_item.name == arg && r.m_craftingStation != null && r.m_craftingStation.m_name == bench.m_name);
+                    if (recipe == null) { Out.WriteLine("[host] no recipe for " + arg + " at " + (InventoryGui.IsVisible() && bench != null ? benchName : "no station in use")); return; }
+                    var had = Player.m_localPlayer.GetInventory().CountItems(recipe.m_item.m_itemData.m_shared.m_name);
+                    typeof(InventoryGui).GetField("m_craftRecipe", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(InventoryGui.instance, recipe);
+                    typeof(InventoryGui).GetMethod("DoCrafting", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(InventoryGui.instance, new object[] { Player.m_localPlayer });
+                    Out.WriteLine(Player.m_localPlayer.GetInventory().CountItems(recipe.m_item.m_itemData.m_shared.m_name) > had ? "[host] crafted " + arg + " at " + benchName : "[host] not enough materials for " + arg);
+                    Frames(3);
+                    return;
                 case "/type":
                     // Typing on the keyboard: the words go in at the end of the shown input field that has the focus.
                     var field = UnityEngine.Object.FindObjectsOfType<TMPro.TMP_InputField>().LastOrDefault(f => f.isFocused);
@@ -161,7 +179,7 @@ namespace Host
         public static void Main()
         {
             Boot();
-            Out.WriteLine("[host] world ready; type console lines (raven help), or /key B, /wait 60, /use <prefab>, /build <piece>, /die [creature], /join <name>, /as <name> <line>, /look <name>, /buy <prefab>, /spawn <prefab> [n], /move <prefab>, /type <text>, /click <text>, /mouse <x> <y>, /mouse click");
+            Out.WriteLine("[host] world ready; type console lines (raven help), or /key B (/key LeftShift+R), /wait 60, /use <prefab>, /build <piece>, /die [creature], /join <name>, /as <name> <line>, /look <name>, /buy <prefab>, /craft <prefab>, /spawn <prefab> [n], /move <prefab>, /type <text>, /click <text>, /mouse <x> <y>, /mouse click");
             string line;
             while ((line = Out.ReadLine()) != null)
             {

@@ -28,7 +28,14 @@ public class CraftingStation : MonoBehaviour, Hoverable, Interactable
     public bool IsInUse() => m_useTimer < 1f;
     public string GetHoverText() { return m_name; }
     public string GetHoverName() => m_name;
-    public bool Interact(Humanoid user, bool repeat, bool alt) { if (repeat) return false; PokeInUse(); return true; }
+    // Using a station makes it the player's station and opens the crafting screen (the bag) at it.
+    public bool Interact(Humanoid user, bool repeat, bool alt)
+    {
+        if (repeat) return false;
+        if (user is Player p && p == Player.m_localPlayer && InventoryGui.instance != null) { p.SetCraftingStation(this); InventoryGui.instance.Show(null); }
+        PokeInUse();
+        return true;
+    }
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 }
 public class StationExtension : MonoBehaviour { public CraftingStation m_craftingStation; }

@@ -240,15 +240,14 @@ namespace WeldaVex.Tests
             _g.Type("/wait 10");
             var perch = Build<PerchView>("RavenWatch_perch_zherdyna", P.transform.forward * 5f);
             var feeder = Build<FeederView>("RavenWatch_feeder_hodivnytsia", P.transform.forward * 6f);
-            // The home key while the player looks at the perch (the key is unbound by default).
+            // Shift and the home key (R) while the player looks at the perch.
             Game.Run(() => P.SetHoverObject(perch.gameObject));
-            var o = Game.Run(() => Home.Key(P, true)) + _g.Type("/wait 15");
+            var o = _g.Type("/key LeftShift+R", "/wait 15");
             Game.Run(() => P.SetHoverObject(null));
             Assert.Contains("Мунін лишився вдома на «Жердина».", o);
             Assert.Null(RavenSeat.On(P, true));
             o = Game.Run(() => P.Interact(feeder.gameObject, false, false)) + _g.Type("/wait 1");
-            Assert.Contains("Title: Годівниця", o);
-            Assert.Contains("FindsLabel: Знахідки", o);
+            Assert.True(FeederUi.Showing(feeder));
             Assert.Contains("Name: Мунін", o);
             Game.Run(() => InventoryGui.instance.Hide());
             // E with the Munin modifier on the perch takes him back home.

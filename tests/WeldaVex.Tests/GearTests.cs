@@ -3,7 +3,7 @@ using Xunit;
 
 namespace WeldaVex.Tests
 {
-    // J36: raven gear bought from Haldor, used from the bag: it dresses the worn raven and adds its effect; the pouch feeds him.
+    // J36: raven gear made at the raven table, used from the bag: it dresses the worn raven and adds its effect; the pouch feeds him.
     [Collection("game")]
     public sealed class GearTests
     {
@@ -22,11 +22,12 @@ namespace WeldaVex.Tests
 
         static Player P => Player.m_localPlayer;
 
-        // Buys the piece from Haldor with just its price in coins.
-        string Buy(string prefab)
+        // Makes the piece at a raven table built for it (its wood and the recipe's).
+        string Craft(string prefab)
         {
-            Game.Run(() => P.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Coins"), 100));
-            return _g.Type("/buy " + prefab);
+            var o = _g.Type("/spawn Wood 20", "/build RavenWatch_table_voroniachyi_stil", "/look RavenWatch_table", "/key E", "/craft " + prefab, "/key Escape");
+            Game.Run(() => ZNetScene.instance.Destroy(UnityEngine.Object.FindObjectsOfType<Piece>().Last(v => v.name.StartsWith("RavenWatch_table_")).gameObject));
+            return o;
         }
 
         ItemDrop.ItemData Hugin(int trust)
@@ -40,7 +41,7 @@ namespace WeldaVex.Tests
         {
             var raven = Hugin(3);
             Game.Run(() => P.SetHealth(P.GetMaxHealth()));   // below 30% health the necklace adds more
-            Assert.Contains("Кігтясте намисто", Buy(Necklace));
+            Assert.Contains("Кігтясте намисто", Craft(Necklace));
             _g.Type("/use " + Necklace, "/wait 3");
             Assert.Equal("gear_kihtiaste_namysto", Outfits.Worn(raven, Outfits.Neck));
             Assert.NotNull(Shoulder.LocalModel(false).transform.Find("Spine/Spine1/RavenWatch_Outfit_gear_kihtiaste_namysto"));
@@ -52,7 +53,7 @@ namespace WeldaVex.Tests
         public void ThePouch_FeedsAHungryRaven()
         {
             var raven = Hugin(3);
-            Buy(Pouch);
+            Craft(Pouch);
             _g.Type("/use " + Pouch, "/wait 3");
             var food = Trust.EdibleFoods(false, raven)[0].Prefab;
             Game.Run(() =>
@@ -70,7 +71,7 @@ namespace WeldaVex.Tests
         [Fact]
         public void Gear_IsRefused_WithNoRavenWorn_OrBelowTrust3()
         {
-            Buy(Necklace);
+            Craft(Necklace);
             Assert.Contains("Хугін не сидить у тебе на плечі.", _g.Type("/use " + Necklace, "/wait 3"));
             var raven = Hugin(2);
             Assert.Contains("спорядження — з 3-го рівня довіри", _g.Type("/use " + Necklace, "/wait 3"));

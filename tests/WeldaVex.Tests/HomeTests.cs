@@ -1,0 +1,99 @@
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+namespace WeldaVex.Tests
+{
+    // The home key (J20, J55), the raven at home (J45, J28), the guard perch and the raven table (J39), run through the host.
+    [Collection("game")]
+    public sealed class HomeTests
+    {
+        readonly Game _g;
+        public HomeTests(Game g)
+        {
+            _g = g;
+            Game.Run(() =>
+            {
+                foreach (var m in new[] { false, true }) { var on = RavenSeat.On(P, m); if (on != null) RavenSeat.TakeOff(P, on, false); }
+                foreach (var it in P.GetInventory().GetAllItems().ToList())
+                    if (it.m_dropPrefab != null && (it.m_dropPrefab.name.StartsWith("RavenWatch_") || it.m_dropPrefab.name == "Wood")) P.GetInventory().RemoveItem(it);
+            });
+        }
+
+        static Player P => Player.m_localPlayer;
+
+        // The raven on the shoulder at that trust and satiety.
+        void Seat(string who, int trust, int sat)
+            => _g.Type("raven give " + who, "/use RavenWatch_" + char.ToUpper(who[0]) + who.Substring(1), "/wait 3", "raven trust " + who + " " + trust, "raven sat " + sat + " " + who, "/wait 10");
+
+        // What the hammer places 2 m ahead (the newest of that piece).
+        GameObject Build(string prefab)
+        {
+            _g.Type("/spawn Wood 10", "/build " + prefab);
+            return Object.FindObjectsOfType<Piece>().Last(v => v.name.StartsWith(prefab)).gameObject;
+        }
+
+        static void Remove(params GameObject[] pieces) => Game.Run(() => { foreach (var go in pieces) ZNetScene.instance.Destroy(go); });
+
+        [Fact] // J20, J55, J45, J28
+        public void HomeKey_LeavesHuginAtHome_WhereHeGainsStrength_EatsAtTheFeeder_AndBringsAFind()
+        {
+            Seat("hugin", 2, 40);   // hungry enough to eat at the feeder
+            _g.Type("raven power hugin 60");
+            var share = Home.StoreShare;
+            Home.StoreShare = 0f;   // no guard store: all he gains goes into strength
+            try
+            {
+                var perch = Build("RavenWatch_perch_zherdyna");
+                var o = _g.Type("/look Жердина", "/key R", "/wait 15");
+                Assert.Contains("Хугін лишився вдома на «Жердина».", o);
+                Assert.Null(RavenSeat.On(P, false));
+                var feeder = Build("RavenWatch_feeder_hodivnytsia");
+                _g.Type("/spawn Raspberry 20", "/look RavenWatch_feeder", "/key E", "/move Raspberry", "/key Escape");
+                o = _g.Type("/wait 1250", "/look RavenWatch_feeder", "/key E");
+                Assert.Contains("Name: Хугін <size=80%><color=#7A5630>· вдома</color></size>", o);
+                Assert.Contains("Ribbon: Остання знахідка: ", o);
+                o = _g.Type("/key Escape", "/look Жердина", "/key E", "/wait 10");
+                Assert.Contains("набрався сили: +", o);
+                Assert.Contains("їв із годівниці: ", o);
+                Assert.Contains("знахідки в годівниці: ", o);
+                Assert.True(Power.Get(RavenSeat.On(P, false)) > 60f);
+                Remove(perch, feeder);
+            }
+            finally { Home.StoreShare = share; }
+        }
+
+        [Fact] // J39, J55
+        public void GuardPerch_ShiftAndTheHomeKey_LeaveMuninOnGuard_AndHeStrikesAFoe()
+        {
+            Seat("munin", 2, 100);
+            var perch = Build("RavenWatch_perch_vartova_zherdyna");
+            var o = _g.Type("/look Вартова", "/key LeftShift+R", "/wait 15");
+            Assert.Contains("Мунін на варті на «Вартова жердина».", o);
+            _g.Type("/wait 900");   // he settles in (10 min) and fills his guard store for a blow
+            _g.Type("/spawn Greydwarf");
+            var foe = Object.FindObjectsOfType<Character>().Last(c => c.name.StartsWith("Greydwarf"));
+            // He strikes only a foe on the attack: this one has noticed the player (the stand-in AI sees only ahead of it).
+            Game.Run(() => foe.GetComponent<BaseAI>().Alert());
+            _g.Type("/wait 20");
+            Assert.True(foe == null || foe.GetHealth() < foe.GetMaxHealth());
+            o = _g.Type("/look Вартова", "/key LeftShift+E", "/wait 10");
+            Assert.Contains("ударів: ", o);
+            Assert.NotNull(RavenSeat.On(P, true));
+            Remove(perch);
+        }
+
+        [Fact] // J39
+        public void RavenTable_StandsOnTheHammer_AndMakesRavenGear()
+        {
+            var pieces = ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces.m_pieces.Select(p => p.name).ToList();
+            Assert.Contains("RavenWatch_table_voroniachyi_stil", pieces);
+            Assert.Contains("RavenWatch_perch_vartova_zherdyna", pieces);
+            var table = Build("RavenWatch_table_voroniachyi_stil");
+            var o = _g.Type("/spawn Wood 10", "/look RavenWatch_table", "/key E", "/craft RavenWatch_gear_kihtiaste_namysto", "/key Escape");
+            Assert.Contains("[host] crafted RavenWatch_gear_kihtiaste_namysto at Воронячий стіл", o);
+            Assert.Equal(1, P.GetInventory().GetAllItems().Count(i => i.m_dropPrefab != null && i.m_dropPrefab.name == "RavenWatch_gear_kihtiaste_namysto"));
+            Remove(table);
+        }
+    }
+}
