@@ -63,6 +63,22 @@ namespace WeldaVex.Tests
             finally { Home.StoreShare = share; }
         }
 
+        [Fact] // J20, J55
+        public void HomeKey_AwayFromAPerch_DoesNothing_AndAFullPerchTakesNoOther()
+        {
+            Seat("hugin", 2, 60);
+            Seat("munin", 2, 60);
+            var perch = Build("RavenWatch_perch_zherdyna");
+            _g.Type("/look", "/key R", "/wait 5");
+            Assert.NotNull(RavenSeat.On(P, false));
+            Assert.Contains("Хугін лишився вдома на «Жердина».", _g.Type("/look Жердина", "/key R", "/wait 15"));
+            Assert.Contains("На жердині нема вільного місця.", _g.Type("/look Жердина", "/key LeftShift+R", "/wait 3"));
+            Assert.NotNull(RavenSeat.On(P, true));
+            _g.Type("/look Жердина", "/key E", "/wait 10");
+            Assert.NotNull(RavenSeat.On(P, false));
+            Remove(perch);
+        }
+
         [Fact] // J39, J55
         public void GuardPerch_ShiftAndTheHomeKey_LeaveMuninOnGuard_AndHeStrikesAFoe()
         {
@@ -81,6 +97,7 @@ namespace WeldaVex.Tests
             Assert.Contains("ударів: ", o);
             Assert.NotNull(RavenSeat.On(P, true));
             Remove(perch);
+            if (foe != null) Remove(foe.gameObject);   // an angry foe about keeps ravens off perches near it
         }
 
         [Fact] // J39
