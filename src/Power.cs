@@ -228,7 +228,7 @@ namespace WeldaVex
         {
             if (DeathGainMinutes > 0f && Time.time - _deathAt < DeathGainMinutes * 60f) return;
             _deathAt = Time.time;
-            Earn(true, DeathGain, Lang.T("смерть"));
+            Add(true, DeathGain, Lang.T("смерть"));
         }
 
         internal static void OnNearDeath() => Earn(true, NearDeathGain, Lang.T("на волосині"));

@@ -719,7 +719,7 @@ namespace WeldaVex
             foreach (string m in ErrandMods.Lines(r)) sb.Append('\n').Append(m);
             for (int i = 0; i < r.Steps.Length; i++)
                 sb.Append('\n').Append(i < r.Step ? "✓ " : (i == r.Step ? "• " : "  ")).Append(r.Steps[i].Describe(r, i, p));
-            return sb.ToString();
+            return Grammar.Fix(sb.ToString(), p);
         }
 
         // console: raven errand list | give <id> [hugin|munin] | hand | step | done | drop | reload | ui

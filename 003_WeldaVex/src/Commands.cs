@@ -74,9 +74,9 @@ namespace WeldaVex
             p.Write(line);
             // The request goes to the server, not to the target, so the server can check adminlist
             // before anything runs on another player.
-            ZRoutedRpc.instance.InvokeRoutedRPC(Plugin.ServerPeerId(), RpcAsk, p);
             // Opens the window in which OnOut accepts the reply.
             _answerUntil = Time.time + AnswerFor;
+            ZRoutedRpc.instance.InvokeRoutedRPC(Plugin.ServerPeerId(), RpcAsk, p);
             t.AddString("raven: надіслано гравцю " + target + "…");
         }
 

@@ -42,6 +42,7 @@ namespace WeldaVex
             // so a killing blow is never logged as a near-death or a flight.
             Diary.OnOwnDeath();
             Power.OnDeath();
+            Trust.OnDeath();
             HitData lastHit = HitInfo.LastHit(__instance);
             Character attacker = lastHit != null ? lastHit.GetAttacker() : null;
             // Self-inflicted hits and player kills count as not by a creature and are logged by

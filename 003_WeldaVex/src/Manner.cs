@@ -92,8 +92,8 @@ namespace WeldaVex
             Lang.Keys(null, "Ото.", "Тьху.", "Я сказав.", "Кар!", "І все, нахуй.", "Бля.", "Вкурив?", "Шо, нє?", "Ото так, курва.");
 
         // У яких настроях годиться та чи інша примовка.
-        private static readonly int[] HuginEndFits = { 0, Sound, Sound, Sound, F, T | W, T | W, Sound };
-        private static readonly int[] MuninEndFits = { 0, F | W | N, Sound, Sound, W | N, F | W | N, Sound, Sound, T | W };
+        private static readonly int[] HuginEndFits = { 0, Sound, Sound, Sound, F, T | W, T | W, Sound, Sound };
+        private static readonly int[] MuninEndFits = { 0, F | W | N, Sound, Sound, W | N, F | W | N, Sound, Sound, T | W, F | W | N };
 
         /// <summary>
         /// Keyed by the manner seed, so every Use with the same code shares one cooldown on closing

@@ -2480,8 +2480,8 @@ public class Plugin : BaseUnityPlugin
             // optional read.
             pkg.Write(_sendQuick ? "" : (_adminText ?? ""));
             pkg.Write(_sendQuick);
-            ZRoutedRpc.instance.InvokeRoutedRPC(ServerPeerId(), RpcRequest, pkg);
             _status = Lang.T("Надсилаю…");
+            ZRoutedRpc.instance.InvokeRoutedRPC(ServerPeerId(), RpcRequest, pkg);
         }
         GUI.enabled = true;
         if (!string.IsNullOrEmpty(_status))

@@ -41,6 +41,8 @@ namespace WeldaVex.Tests
         [Fact]
         public void RemoteRun_ToAnAbsentPlayer_IsRefused()
         {
+            // No answer window left open by an earlier remote command: the host's own reply must come inside this one's.
+            HarmonyLib.AccessTools.Field(typeof(Commands), "_answerUntil").SetValue(null, -1f);
             Assert.Contains("[console] raven: гравця Nobody немає на сервері", _g.Type("raven info @Nobody", "/wait 1"));
         }
 
@@ -135,7 +137,8 @@ namespace WeldaVex.Tests
             if (!Plugin.Instance.WindowOpen) _g.Type("/key Insert");
             var o = _g.Type("/click Bjorn", "/click Надіслати: Bjorn", "/wait 3", "/click Закрити");
             Assert.Contains("Надіслати ворона | Кому:", o);
-            Assert.Contains("Надсилаю…", o);
+            // On a host the server answers at once, and its answer stays in the window.
+            Assert.Contains("Надіслати: Bjorn | Хугін вирушив. | Закрити", o);
             Assert.Contains("RavenWatch: Raven visit from server: Hugin", o);
         }
     }

@@ -76,6 +76,19 @@ namespace WeldaVex.Tests
         }
 
         [Fact] // J12
+        public void Errand_StepLines_AreInThePlayersForm()
+        {
+            _g.Type("raven errand give h_ooze");
+            try
+            {
+                Assert.Contains("• Добудь сам: ", _g.Type("raven errand"));
+                Game.Run(() => P.SetPlayerModel(1));
+                Assert.Contains("• Добудь сама: ", _g.Type("raven errand"));
+            }
+            finally { Game.Run(() => P.SetPlayerModel(0)); _g.Type("raven errand drop"); }
+        }
+
+        [Fact] // J12
         public void Errand_UnknownId_IsRefused()
         {
             Assert.Contains("Нема доручення «nosuch» (raven errand list).", _g.Type("raven errand give nosuch"));

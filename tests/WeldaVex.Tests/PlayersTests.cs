@@ -117,6 +117,30 @@ namespace WeldaVex.Tests
             finally { LastChance.Enabled = last; Loyal.Chance = c; Loyal.ChanceTop = top; }
         }
 
+        [Fact] // J43
+        public void Death_CostsTheWornRavensTrust_AndGivesMuninStrength()
+        {
+            Hugin();
+            NoGraves();
+            _g.Type("raven give munin", "/use RavenWatch_Munin", "raven sat 100 munin", "/wait 3",
+                "raven trust hugin 3 50", "raven trust munin 3 50", "raven power munin 10");
+            var hugin = RavenSeat.On(P, false);
+            var munin = RavenSeat.On(P, true);
+            bool last = LastChance.Enabled; float c = Loyal.Chance, top = Loyal.ChanceTop, gap = Power.DeathGainMinutes;
+            string o;
+            try
+            {
+                LastChance.Enabled = false; Loyal.Chance = Loyal.ChanceTop = 1f; Power.DeathGainMinutes = 0f;
+                o = _g.Type("/die", "/wait 5");
+            }
+            finally { LastChance.Enabled = last; Loyal.Chance = c; Loyal.ChanceTop = top; Power.DeathGainMinutes = gap; }
+            Assert.Matches(@"\[corner\] Мунін \+[\d,]+ сили · смерть", o);
+            Assert.DoesNotContain("довіри · смерть", o);
+            Assert.True(Trust.Points(hugin) < 50f, "Хугін: " + Trust.Points(hugin));
+            Assert.True(Trust.Points(munin) < 50f, "Мунін: " + Trust.Points(munin));
+            Assert.True(Power.Get(munin) > 10f);
+        }
+
         [Fact] // J59
         public void Death_RavenWaitsOnTheGrave_AndOpeningItTakesHimBack()
         {

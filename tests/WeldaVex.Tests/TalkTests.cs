@@ -103,6 +103,34 @@ namespace WeldaVex.Tests
             Assert.Contains("<nobr>→  ", o);
         }
 
+        [Fact] // J11, J51, J56
+        public void PassTalk_MannerClosingOnItsLastPhrase_SaysIt()
+        {
+            // The guide raven stays out of it, so a long run leaves no guide visit due behind.
+            bool guide = Guide.Enabled;
+            Guide.Enabled = false;
+            string o = "";
+            try
+            {
+                Ravens(true);
+                // Voice 40 gives both ravens a manner that closes on the last phrase of its list: Hugin's «Ага.»,
+                // Munin's «Ото так, курва.»; one code, one cooldown on closing phrases, so the first one said ends the loop.
+                _g.Type("raven voice h 40", "raven voice m 40");
+                ((System.Collections.IDictionary)AccessTools.Field(typeof(Manner), "EndNext").GetValue(null)).Clear();
+                var closed = new System.Text.RegularExpressions.Regex(@"\[chat\] [^\n]*(Хугін</color><color=#8A93A0> → Мунін</color>: [^\n]* Ага\.|Мунін</color><color=#8A93A0> → Хугін</color>: [^\n]* Ото так, курва\.)\r?\n");
+                // A closing phrase comes on about one line in six: pass words until one does.
+                for (int i = 0; i < 60 && !closed.IsMatch(o) && !o.Contains("помилка"); i++) o += _g.Type("raven pass", "/wait 1");
+                Assert.DoesNotContain("raven: помилка", o);
+                Assert.Matches(closed, o);
+            }
+            finally
+            {
+                _g.Type("raven voice h reset", "raven voice m reset");
+                for (int i = 0; i < 20 && TalkBubble.Playing(P); i++) _g.Type("/wait 1");
+                Guide.Enabled = guide;
+            }
+        }
+
         [Fact] // J11
         public void ForcedTalk_WithoutBothRavens_SaysWhyNot()
         {
