@@ -14,7 +14,8 @@ namespace WeldaVex
     /// <c>RavenWatch_odinGlow</c> = the served player's id, set by the owner via RPC
     /// <c>RavenWatch_NestGlow</c>; it lights up while that player is near and one of their
     /// ravens sits here).</summary>
-    // Older copy; 002_WeldaVex/src/Ownership.cs holds the one that is built.
+    // Left out of the build: 002_WeldaVex/src/Ownership.cs holds the built one, the fullest, with the
+    // SendTrialGlow that the built Trial (002) needs.
 #if WELDAVEX_OLD_COPY
     internal sealed class NestView : MonoBehaviour
     {

@@ -7,7 +7,8 @@ namespace WeldaVex;
 /// The trial path – a timed errand whose reward is a raven. Passed – the raven is given;
 /// failed – Odin leaves.
 /// </summary>
-// Older copy; 002_WeldaVex/src/RavenTrial.cs holds the one that is built.
+// Left out of the build: 002_WeldaVex/src/RavenTrial.cs holds the built one, the fullest (nest calling,
+// Odin's arrival, the Tick that Errands uses); this copy's HadKind/HadHuginKey/HadMuninKey are joined into it.
 #if WELDAVEX_OLD_COPY
 internal static class Trial
 {

@@ -404,18 +404,14 @@ namespace WeldaVex
             HBox(weave, 14f, TextAnchor.MiddleLeft, 0, 0, 4, 4);
             SealButton(weave, Lang.T("Сплести в'язь"), "plain", 104f, 15f, () =>
             {
-                string said = null;
-                // Mix gets a copy, so whatever it does to its list leaves the laid runes
-                // untouched. A null return means success; only then are the runes taken off the
-                // roots.
+                // A null return means success; only then are the runes taken off the roots.
                 // 003 weaves the bind by standing the arena at the tree (BindArena), no longer by RavenTree.Mix.
                 string error = BindArena.Begin(Player.m_localPlayer, _twAt, new List<string>(_twMix));
                 if (error != null)
                     Tell(error);
                 else
                 {
-                    // A null answer is stored as empty, so the length checks below stay valid.
-                    _twSaid = said ?? "";
+                    _twSaid = "";
                     _twMix.Clear();
                 }
                 TreeWindowDraw();
