@@ -8,8 +8,9 @@ namespace WeldaVex
     /// The Heart of a settlement (a piece built with the hammer): up to ten people live by it. It
     /// has a name, a treasury chest the wages are paid from, a dining table, and a lamp the story
     /// lights. Who lives where far away only the server knows: Ask gets the list of all Hearts.
+    /// E opens its board, Shift+E asks its name.
     /// </summary>
-    internal sealed class NpcHeart : MonoBehaviour, TextReceiver
+    internal sealed class NpcHeart : MonoBehaviour, TextReceiver, Hoverable, Interactable
     {
         internal sealed class Entry { public ZDOID Id = ZDOID.None; public Vector3 Pos; public string Name = ""; public List<NpcHeart.Folk> Folk = new List<NpcHeart.Folk>(); }
         internal sealed class Folk { public string Name = "", Job = ""; public ZDOID Id = ZDOID.None; }
@@ -108,6 +109,20 @@ namespace WeldaVex
         }
 
         internal void ClearDining() { if (Zdo != null) { if (!_nv.IsOwner()) _nv.ClaimOwnership(); Zdo.Set(KDining, ZDOID.None); } }
+
+        public string GetHoverName() => Title;
+        public string GetHoverText() => Lang.Game(Title + "\n[<color=yellow><b>$KEY_Use</b></color>] " + Lang.T("Дошка оселі")
+            + "\n[<color=yellow><b>$KEY_AltPlace + $KEY_Use</b></color>] " + Lang.T("Назва оселі"));
+
+        public bool Interact(Humanoid user, bool hold, bool alt)
+        {
+            if (hold || user == null || user != Player.m_localPlayer) return false;
+            if (alt) AskName();
+            else NpcBoard.Show(this);
+            return true;
+        }
+
+        public bool UseItem(Humanoid user, ItemDrop.ItemData item) { return false; }
 
         internal void AskName() { TextInput.instance?.RequestText(this, Lang.T("Назва оселі"), 32); }
         public string GetText() => Name;

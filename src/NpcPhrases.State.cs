@@ -171,9 +171,21 @@ namespace WeldaVex
 ";
     }
 
-    /// Further phrase sets for the settlers, parsed after the built-in ones (none ship yet).
+    /// Further phrase sets for the settlers, parsed after the built-in ones: the embedded
+    /// RavenWatch.phrases.*.txt files.
     internal static class NpcMorePatterns
     {
-        internal static readonly List<string> All = new List<string>();
+        internal static readonly List<string> All = Embedded();
+
+        static List<string> Embedded()
+        {
+            var all = new List<string>();
+            System.Reflection.Assembly asm = typeof(NpcMorePatterns).Assembly;
+            foreach (string res in asm.GetManifestResourceNames())
+                if (res.StartsWith("RavenWatch.phrases.", StringComparison.Ordinal) && res.EndsWith(".txt", StringComparison.Ordinal))
+                    using (var r = new System.IO.StreamReader(asm.GetManifestResourceStream(res), System.Text.Encoding.UTF8))
+                        all.Add(r.ReadToEnd());
+            return all;
+        }
     }
 }

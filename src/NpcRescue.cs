@@ -5,8 +5,8 @@ namespace WeldaVex
 {
     /// <summary>
     /// People in trouble out in the world. Now and then the server puts one some way off a player:
-    /// surrounded, a captive, wounded, hunted by a giant, chased, lost a keepsake, astray, freezing
-    /// or bait for an ambush (NpcRescueSite plays it out once a player comes near). The Heart
+    /// surrounded, a captive, wounded, hunted by a giant, chased, lost a keepsake, astray, freezing,
+    /// hungry or bait for an ambush (NpcRescueSite plays it out once a player comes near). The Heart
     /// nearest to it hears a rumour. The need lasts some days; its state lives on the person.
     /// </summary>
     internal static class NpcRescue
@@ -22,7 +22,7 @@ namespace WeldaVex
         internal static readonly int KInfo = "RavenWatch_rescueInfo".GetStableHashCode();
         internal static float EveryMinutes = 20f, Chance = 0.35f, DaysOpen = 3f, FromMeters = 250f, ToMeters = 600f;
         internal static int MostOpen = 2;
-        static readonly string[] Kinds = { "surrounded", "captive", "wounded", "giant", "chased", "lost", "astray", "freezing", "ambush" };
+        static readonly string[] Kinds = { "surrounded", "captive", "wounded", "giant", "chased", "lost", "astray", "freezing", "ambush", "hungry" };
         static float _next;
 
         internal sealed class Open { public ZDOID Npc; public Vector3 At; public long Until; public string Kind = ""; }
@@ -54,6 +54,7 @@ namespace WeldaVex
                 case "astray": return Lang.T("заблукали");
                 case "freezing": return Lang.T("замерзає");
                 case "ambush": return Lang.T("кличуть на поміч");
+                case "hungry": return Lang.T("голодує");
                 default: return Lang.T("потрібна поміч");
             }
         }

@@ -645,7 +645,7 @@ namespace WeldaVex
         internal static string RuneWords(string name)
         {
             const string from = "абвгґдеєжзиіїйклмнопрстуфхцчшщюяabcdefghijklmnopqrstuvwxyz";
-            const string to = "";
+            const string to = "ᚨᛒᚹᚷᚷᛞᛖᛖᛃᛉᛁᛁᛁᛃᚲᛚᛗᚾᛟᛈᚱᛊᛏᚢᚠᚺᛊᚲᛊᛊᚢᚨᚨᛒᚲᛞᛖᚠᚷᚺᛁᛃᚲᛚᛗᚾᛟᛈᚲᚱᛊᛏᚢᚹᚹᛉᛃᛉ";
             var o = new StringBuilder();
             string s = (name ?? "").ToLowerInvariant();
             for (int i = 0; i < s.Length; i++)

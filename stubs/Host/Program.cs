@@ -50,7 +50,8 @@ namespace Host
             switch (parts[0])
             {
                 case "/key":
-                    HostLoop.Press(Enum.Parse<KeyCode>(arg, true));
+                    // "/key LeftShift+E": keys pressed together, as a held Shift with E.
+                    foreach (var k in arg.Split('+')) HostLoop.Press(Enum.Parse<KeyCode>(k, true));
                     Frames(3);
                     return;
                 case "/wait":

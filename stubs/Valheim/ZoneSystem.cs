@@ -1,4 +1,4 @@
-// Stand-in for Valheim's ZoneSystem (no engine here): 64 m zones, the world's global keys, ground heights from WorldGenerator, placed locations.
+// Stand-in for Valheim's ZoneSystem (no engine here): 64 m zones (the ground of those around the player, or poked, loaded as he moves), the world's global keys, ground heights from WorldGenerator, placed locations.
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
@@ -17,12 +17,26 @@ public class ZoneSystem : MonoBehaviour
     readonly Dictionary<string, string> m_globalKeysValues = new Dictionary<string, string>();
     HashSet<Vector2s> m_generatedZones = new HashSet<Vector2s>();
     void Awake() { instance = this; }
+    Vector2s m_playerZone = new Vector2s(short.MinValue, short.MinValue);
+    // The zones within two of the player's get their ground (a heightmap) as he comes near, as the game loads them.
+    void Update()
+    {
+        if (Player.m_localPlayer == null || GetZone(Player.m_localPlayer.transform.position).Equals(m_playerZone)) return;
+        m_playerZone = GetZone(Player.m_localPlayer.transform.position);
+        for (int x = -2; x <= 2; x++) for (int z = -2; z <= 2; z++) LoadGround(new Vector2s(m_playerZone.x + x, m_playerZone.y + z));
+    }
+    void LoadGround(Vector2s zone)
+    {
+        var at = GetZonePos(zone);
+        if (Heightmap.FindHeightmap(at) != null) return;
+        var t = new GameObject("Terrain", typeof(Heightmap), typeof(HeightmapCollider)); t.layer = LayerMask.NameToLayer("terrain"); t.transform.position = at;
+    }
     public static Vector2s GetZone(Vector3 point) => new Vector2s(Mathf.FloorToInt((point.x + 32f) / 64f), Mathf.FloorToInt((point.z + 32f) / 64f));
     public static Vector3 GetZonePos(Vector2s id) => new Vector3(id.x * 64f, 0f, id.y * 64f);
     public static bool IsLavaPreHeightmap(Vector3 p, float lavaValue) => WorldGenerator.instance != null && WorldGenerator.instance.GetBiome(p) == Heightmap.Biome.AshLands && lavaValue < 0f;
     public bool IsZoneLoaded(Vector3 point) => true;
     public bool IsZoneLoaded(Vector2s zone) => true;
-    bool PokeLocalZone(Vector2s zoneID) { return m_generatedZones.Add(zoneID); }
+    bool PokeLocalZone(Vector2s zoneID) { LoadGround(zoneID); return m_generatedZones.Add(zoneID); }
     public float GetGroundHeight(Vector3 p) => WorldGenerator.instance != null ? WorldGenerator.instance.GetHeight(p.x, p.z) : m_waterLevel;
     public bool GetGroundHeight(Vector3 p, out float height) { height = GetGroundHeight(p); return true; }
     public float GetSolidHeight(Vector3 p) => GetGroundHeight(p);

@@ -14,7 +14,7 @@ namespace WeldaVex.Tests
 
         static string Mod => Path.Combine(Paths.ConfigPath, "RavenWatch");
 
-        // Author mode is the folder config/RavenWatch/blueprints, made or removed by hand.
+        // Author mode is the folder config/RavenWatch/blueprints, made or removed by hand (each test that makes it removes it after).
         static void Author(bool on)
         {
             string d = Path.Combine(Mod, "blueprints");
@@ -81,35 +81,47 @@ namespace WeldaVex.Tests
         public void StoryWindow_OpensFromTheConsole_AndF9ClosesIt()
         {
             Author(true);
-            var o = _g.Type("raven story ui", "/wait 1");
-            if (o.Contains("Вікно сюжету закрито")) o = _g.Type("raven story ui", "/wait 1");
-            Assert.Contains("Вікно сюжету відкрито", o);
-            Assert.Contains("[window] Ворони: сюжет", o);
-            _g.Type("/key F9", "/wait 1");
-            Assert.Contains("Вікно сюжету відкрито", _g.Type("raven story ui")); // F9 had closed it
-            _g.Type("raven story ui");
+            try
+            {
+                var o = _g.Type("raven story ui", "/wait 1");
+                if (o.Contains("Вікно сюжету закрито")) o = _g.Type("raven story ui", "/wait 1");
+                Assert.Contains("Вікно сюжету відкрито", o);
+                Assert.Contains("[window] Ворони: сюжет", o);
+                _g.Type("/key F9", "/wait 1");
+                Assert.Contains("Вікно сюжету відкрито", _g.Type("raven story ui")); // F9 had closed it
+                _g.Type("raven story ui");
+            }
+            finally { Author(false); }
         }
 
         [Fact]
         public void LocationsWindow_F10_ShowsTheAuthorsLocations()
         {
             Author(true);
-            File.WriteAllText(Path.Combine(Mod, "blueprints", "locations.list.txt"), "loc rs_hall\n");
-            _g.Type("raven story scene reload");
-            var o = _g.Type("/key F10", "/wait 1");
-            if (!o.Contains("[window] Локації сюжету")) o = _g.Type("/key F10", "/wait 1");
-            Assert.Contains("[window] Локації сюжету: rs_hall", o);
-            Assert.DoesNotContain("Exception", o);
-            Assert.Contains("Вікно «Локації сюжету» закрито", _g.Type("raven hall"));
+            try
+            {
+                File.WriteAllText(Path.Combine(Mod, "blueprints", "locations.list.txt"), "loc rs_hall\n");
+                _g.Type("raven story scene reload");
+                var o = _g.Type("/key F10", "/wait 1");
+                if (!o.Contains("[window] Локації сюжету")) o = _g.Type("/key F10", "/wait 1");
+                Assert.Contains("[window] Локації сюжету: rs_hall", o);
+                Assert.DoesNotContain("Exception", o);
+                Assert.Contains("Вікно «Локації сюжету» закрито", _g.Type("raven hall"));
+            }
+            finally { Author(false); _g.Type("raven story scene reload"); }   // the shipped places again
         }
 
         [Fact]
         public void Blueprint_LevelsTheGround_AndPutsItBack()
         {
             Author(true);
-            Assert.Contains("У колі 20 м немає жодного будівельного елемента", _g.Type("raven blueprint save rs_none"));
-            Assert.Contains("земля вирівняна", _g.Type("raven blueprint ground 3"));
-            Assert.Contains("Земля — як була.", _g.Type("raven blueprint ground undo"));
+            try
+            {
+                Assert.Contains("У колі 20 м немає жодного будівельного елемента", _g.Type("raven blueprint save rs_none"));
+                Assert.Contains("земля вирівняна", _g.Type("raven blueprint ground 3"));
+                Assert.Contains("Земля — як була.", _g.Type("raven blueprint ground undo"));
+            }
+            finally { Author(false); }
         }
 
         [Fact]
