@@ -22,7 +22,7 @@ public static class ValheimHost
             Item("AmberPearl", "$item_amberpearl", ItemDrop.ItemData.ItemType.Misc, 50, 0.1f, 10), Item("Coins", "$item_coins", ItemDrop.ItemData.ItemType.Misc, 999, 0f, 1),
             Item("Hammer", "$item_hammer", ItemDrop.ItemData.ItemType.Tool, 1, 2f, 0), Item("RawMeat", "$item_boar_meat", T, 20, 0.5f, 0), Item("Ooze", "$item_ooze", T, 50, 0.2f, 0),
             Food("Raspberry", "$item_raspberries", 7f), Food("Blueberries", "$item_blueberries", 8f), Food("Honey", "$item_honey", 8f),
-            Food("Mushroom", "$item_mushroomcommon", 15f), Food("Carrot", "$item_carrot", 10f), Food("FishRaw", "$item_fish_raw", 0f), Item("Fish1", "$animal_fish1", ItemDrop.ItemData.ItemType.Fish, 1, 1f, 0),
+            Food("Mushroom", "$item_mushroomcommon", 15f), Food("Carrot", "$item_carrot", 10f), Food("FishRaw", "$item_fish_raw", 0f), Food("CookedMeat", "$item_boar_meat_cooked", 30f), Item("Fish1", "$animal_fish1", ItemDrop.ItemData.ItemType.Fish, 1, 1f, 0),
             Item("TrophyEikthyr", "$item_trophy_eikthyr", ItemDrop.ItemData.ItemType.Trophy, 20, 2f, 0),
             Item("HelmetStrawHat", "$item_helmet_strawhat", ItemDrop.ItemData.ItemType.Helmet, 1, 1f, 0),
         };
@@ -36,8 +36,10 @@ public static class ValheimHost
             Prefab("Runestone", typeof(RuneStone)), Prefab("Spawner_GreydwarfNest", typeof(ZNetView), typeof(Piece)),
             Skeleton(Prefab("Player", typeof(ZNetView), typeof(ZSyncTransform), typeof(Player), typeof(PlayerController))), Prefab("odin", typeof(Odin)), Prefab("Raven", typeof(Raven)),
             Prefab("Player_tombstone", typeof(ZNetView), typeof(TombStone), typeof(Container)),   // E on the stone is the stone's
+            Prefab("piece_cookingstation", typeof(ZNetView), typeof(Piece), typeof(CookingStation)),   // the spit: raw meat cooks into a dish
         };
-        others[^4].GetComponent<Player>().m_tombstone = others[^1];
+        others[^1].GetComponent<CookingStation>().m_conversion.Add(new CookingStation.ItemConversion { m_from = items.Find(g => g.name == "RawMeat").GetComponent<ItemDrop>(), m_to = items.Find(g => g.name == "CookedMeat").GetComponent<ItemDrop>() });
+        others[^5].GetComponent<Player>().m_tombstone = others[^2];
         var fire = others.Find(g => g.name == "fire_pit").GetComponent<EffectArea>(); fire.m_type = EffectArea.Type.Heat | EffectArea.Type.Burning; fire.m_radius = 3f;   // its warmth and its flame
         var main = new GameObject("_GameMain");
         main.SetActive(false);
@@ -46,7 +48,7 @@ public static class ValheimHost
         var scene = main.AddComponent<ZNetScene>();
         scene.m_prefabs.AddRange(items); scene.m_prefabs.AddRange(others);
         var zones = main.AddComponent<ZoneSystem>(); zones.AddLocation("StartTemple", Vector3.zero);
-        zones.AddLocation("Runestone", new Vector3(400f, 0f, 0f)); zones.AddLocation("Crypt", new Vector3(0f, 0f, 600f));   // a stone to read and a crypt to clear
+        zones.AddLocation("Runestone", new Vector3(-400f, 0f, 0f)); zones.AddLocation("Crypt", new Vector3(0f, 0f, 600f));   // a stone to read (on dry land) and a crypt to clear
         foreach (var t in new[] { typeof(EnvMan), typeof(Game), typeof(RandEventSystem), typeof(Pathfinding), typeof(DungeonDB), typeof(ClutterSystem), typeof(CinematicsManager) }) main.AddComponent(t);
         main.SetActive(true);
         for (int x = -2; x <= 2; x++) for (int z = -2; z <= 2; z++) { var t = new GameObject("Terrain", typeof(Heightmap), typeof(HeightmapCollider)); t.layer = LayerMask.NameToLayer("terrain"); t.transform.position = new Vector3(x * 64f, 0f, z * 64f); }

@@ -55,16 +55,22 @@ namespace WeldaVex.Tests
         }
 
         [Fact] // J67
-        public void Rescue_Hungry_IsOneInNeedOfFood()
+        public void Rescue_Hungry_IsFedADish_AndSaved()
         {
+            var bag = P.GetInventory();
+            Game.Run(() => { foreach (var it in bag.GetAllItems().Where(i => i.m_dropPrefab != null && i.m_dropPrefab.name == "CookedMeat").ToList()) bag.RemoveItem(it); });
             try
             {
                 var o = _g.Type("raven npc removeall", "raven npc rescue hungry", "/wait 2");
                 Assert.Contains("Людина в біді (голодує)", o);
                 Assert.Contains("in need («hungry»), 0 foes", o);
                 o = _g.Type("/look RavenWatch_npc", "/key E", "/wait 1");
-                Assert.Contains("Text: Зачекай, я принесу тобі поїсти.", o);   // his talk's hungry branch (no dish in the bag)
+                Assert.Contains("Text: Зачекай, я принесу тобі поїсти.", o);   // no dish in the bag
                 Assert.DoesNotContain("Живи на моїй базі", o);
+                o = _g.Type("/key Escape", "/spawn CookedMeat", "/wait 1", "/look RavenWatch_npc", "/key E", "/wait 1");
+                o = _g.Type("/click Ось, поїж.", "/wait 2");
+                Assert.Contains("poselenets: saved", o);
+                Assert.DoesNotContain(bag.GetAllItems(), i => i.m_dropPrefab != null && i.m_dropPrefab.name == "CookedMeat");
             }
             finally { _g.Type("/key Escape", "/look", "raven npc removeall"); }
         }
@@ -106,7 +112,11 @@ namespace WeldaVex.Tests
                 Assert.Contains("Нічна варта (Мунін)", o);
                 Assert.Contains("Вартуй уночі в рунному колі — 3 хв", o);
                 Assert.Contains(Errands.Of(P).Def.Steps, s => s[0] == "hold");
-                Assert.Contains(Errands.All().Single(d => d.Id == "h_guide").Steps, s => s[0] == "follow");
+                o = _g.Type("raven errand drop", "raven errand give h_guide", "/wait 2", "raven errand");
+                Assert.Contains("Хугін знає дорогу (Хугін)", o);              // its route laid out to the runestone
+                Assert.Contains("Дійди до рунного кілка на місці старту й скажи ворону «Веди мене»", o);
+                Assert.Contains("Дійди до позначеного на мапі каменя й прочитай його", o);
+                Assert.Contains(Errands.Of(P).Def.Steps, s => s[0] == "follow");
             }
             finally { _g.Type("raven errand drop"); }
         }
@@ -124,9 +134,12 @@ namespace WeldaVex.Tests
         [Fact] // J14, J31
         public void AuthorMode_TheFolder_OpensTheWindows_AndBlueprintsAreSavedPlacedAndUndone()
         {
+            var was = P.transform.position;
             Directory.CreateDirectory(Blueprint.Root);
             try
             {
+                Game.Run(() => P.transform.position = was + new Vector3(0f, 0f, 150f));   // ground where nothing is built yet
+                _g.Type("/wait 1");
                 var o = _g.Type("raven story ui", "/wait 1");
                 Assert.Contains("Вікно сюжету відкрито.", o);
                 Assert.Contains("[window] Ворони: сюжет", o);
@@ -143,7 +156,12 @@ namespace WeldaVex.Tests
             }
             finally
             {
-                Game.Run(() => { foreach (var pc in Object.FindObjectsOfType<Piece>().Where(pc => pc.name.StartsWith("RavenWatch_perch_zherdyna")).ToList()) ZNetScene.instance.Destroy(pc.gameObject); });
+                Game.Run(() =>
+                {
+                    foreach (var pc in Object.FindObjectsOfType<Piece>().Where(pc => pc.name.StartsWith("RavenWatch_perch_zherdyna") && Utils.DistanceXZ(pc.transform.position, P.transform.position) < 10f).ToList())
+                        ZNetScene.instance.Destroy(pc.gameObject);
+                    P.transform.position = was;
+                });
                 Directory.Delete(Blueprint.Root, true);
                 _g.Type("/wait 1");
             }
