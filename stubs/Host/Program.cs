@@ -109,6 +109,7 @@ namespace Host
                         .OrderBy(b => Vector3.Distance(b.transform.position, eye.transform.position)).FirstOrDefault();
                     if (seen != null && Vector3.Distance(seen.transform.position, eye.transform.position) > eye.m_maxInteractDistance)
                         eye.transform.position = seen.transform.position + (eye.transform.position - seen.transform.position).normalized * 2f;
+                    if (seen != null) { var face = seen.transform.position - eye.transform.position; face.y = 0f; if (face.sqrMagnitude > 0.01f) eye.transform.rotation = Quaternion.LookRotation(face); }   // facing it
                     eye.SetHoverObject(seen?.gameObject);
                     Out.WriteLine("[host] looking at " + (seen != null ? seen.name : "nothing"));
                     Frames(1);
@@ -139,6 +140,23 @@ namespace Host
                         .Invoke(InventoryGui.instance, new object[] { InventoryGui.instance.m_playerGrid, bagged, bagged.m_gridPos, InventoryGrid.Modifier.Move });
                     Frames(3);
                     return;
+                case "/hover":
+                    // The pointer resting on a bag item while the bag is open (Tab): its cell's tooltip shows.
+                    var hovered = Player.m_localPlayer.GetInventory().GetAllItems().FirstOrDefault(i => i.m_dropPrefab != null && i.m_dropPrefab.name == arg);
+                    var cell = hovered == null || !InventoryGui.IsVisible() ? null : InventoryGui.instance.m_playerGrid.GetComponentsInChildren<InventoryElement>().FirstOrDefault(e => e.Position.x == hovered.m_gridPos.x && e.Position.y == hovered.m_gridPos.y);
+                    if (cell == null) Out.WriteLine(hovered == null ? "[host] no " + arg + " in the bag" : "[host] the bag is not open");
+                    else cell.m_tooltip.OnPointerEnter(new UnityEngine.EventSystems.PointerEventData(null));
+                    Frames(1);
+                    return;
+                case "/attack":
+                    // The attack button (left mouse): a blow of the weapon in hand (or the fists) at what is ahead, and the swing played out.
+                    // With the crosshair on a thing (/look), the player first steps up to it, into the weapon's reach.
+                    var hitter = Player.m_localPlayer; var aim = hitter.GetHoverObject();
+                    if (aim != null && Vector3.Distance(aim.transform.position, hitter.transform.position) > 1.5f)
+                        hitter.transform.position = aim.transform.position + (hitter.transform.position - aim.transform.position).normalized * 1.5f;
+                    HostLoop.Press(KeyCode.Mouse0);
+                    Frames(20);
+                    return;
                 case "/type":
                     // Typing on the keyboard: the words go in at the end of the shown input field that has the focus.
                     var field = UnityEngine.Object.FindObjectsOfType<TMPro.TMP_InputField>().LastOrDefault(f => f.isFocused);
@@ -161,7 +179,7 @@ namespace Host
         public static void Main()
         {
             Boot();
-            Out.WriteLine("[host] world ready; type console lines (raven help), or /key B, /wait 60, /use <prefab>, /build <piece>, /die [creature], /join <name>, /as <name> <line>, /look <name>, /buy <prefab>, /spawn <prefab> [n], /move <prefab>, /type <text>, /click <text>, /mouse <x> <y>, /mouse click");
+            Out.WriteLine("[host] world ready; type console lines (raven help), or /key B, /wait 60, /use <prefab>, /build <piece>, /die [creature], /join <name>, /as <name> <line>, /look <name>, /buy <prefab>, /spawn <prefab> [n], /move <prefab>, /hover <prefab>, /attack, /type <text>, /click <text>, /mouse <x> <y>, /mouse click");
             string line;
             while ((line = Out.ReadLine()) != null)
             {

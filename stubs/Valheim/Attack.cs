@@ -27,17 +27,24 @@ public class Attack
         if (m_attackType == AttackType.Horizontal || m_attackType == AttackType.Vertical) DoMeleeAttack();
     }
     private float GetLevelDamageFactor() { return 1f + Mathf.Max(0, m_character.GetLevel() - 1) * 0.5f; }
+    // The swing lasts this long; the next one can start after it.
+    public float m_attackDuration = 0.6f;
+    private float m_time;
+    public bool Update(float dt) { m_time += dt; return m_time >= m_attackDuration; }
+    // The blow lands on every creature and breakable thing in reach ahead of the swinger (within 90° of where it faces).
     private void DoMeleeAttack()
     {
-        Vector3 from = m_character.transform.position;
-        foreach (Character c in Character.GetAllCharacters().ToArray())
+        Vector3 from = m_character.transform.position, ahead = m_character.transform.forward;
+        foreach (MonoBehaviour b in UnityEngine.Object.FindObjectsOfType<MonoBehaviour>())
         {
-            if (c == m_character || c.IsDead() || Vector3.Distance(c.transform.position, from) > m_attackRange + 0.5f) continue;
-            HitData hit = new HitData { m_damage = m_weapon.GetDamage(), m_point = c.GetCenterPoint(), m_dir = (c.transform.position - from).normalized, m_skill = m_weapon.m_shared.m_skillType, m_blockable = true, m_dodgeable = true };
+            if (!(b is IDestructible d) || b.gameObject == m_character.gameObject || (b is Character c && c.IsDead())) continue;
+            Vector3 to = b.transform.position - from;
+            if (to.magnitude > m_attackRange + 0.5f || Vector3.Dot(to, ahead) < 0f) continue;
+            HitData hit = new HitData { m_damage = m_weapon.GetDamage(), m_point = b is Character ch ? ch.GetCenterPoint() : b.transform.position, m_dir = to.normalized, m_skill = m_weapon.m_shared.m_skillType, m_toolTier = (short)m_weapon.m_shared.m_toolTier, m_blockable = true, m_dodgeable = true };
             hit.m_damage.Modify(m_damageMultiplier * GetLevelDamageFactor());
             hit.SetAttacker(m_character);
             m_hitEffect.Create(hit.m_point, Quaternion.identity);
-            c.Damage(hit);
+            d.Damage(hit);
         }
     }
 }

@@ -136,6 +136,12 @@ public class Humanoid : Character
     public bool IsWeaponLoaded() { return true; }
     public bool IsDrawingBow() { return false; }
     public override bool InAttack() { return m_currentAttack != null; }
+    // A swing that has run its time ends, and the next can start.
+    protected override void FixedUpdate()
+    {
+        base.FixedUpdate();
+        if (m_currentAttack != null && m_currentAttack.Update(Time.fixedDeltaTime)) m_currentAttack = null;
+    }
 
     public bool StartAttack(Character target, bool secondaryAttack)
     {

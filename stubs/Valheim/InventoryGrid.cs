@@ -59,7 +59,7 @@ public class InventoryGrid : MonoBehaviour
             ItemDrop.ItemData item = m_inventory.GetItemAt(el.Position.x, el.Position.y);
             el.m_used = item != null;
             el.m_icon.sprite = item != null ? item.GetIcon() : null;
-            el.m_tooltip.Set(item != null ? item.m_shared.m_name : "", "");
+            el.m_tooltip.Set(item != null ? item.m_shared.m_name : "", item != null ? item.GetTooltip() : "");
             el.m_amount.text = item != null && item.m_shared.m_maxStackSize > 1 ? item.m_stack + "/" + item.m_shared.m_maxStackSize : "";
         }
     }

@@ -67,7 +67,8 @@ public class InventoryGui : MonoBehaviour
     void Update()
     {
         Player player = Player.m_localPlayer;
-        if (!m_visible || player == null) return;
+        if (player == null) return;
+        if (!m_visible) { if (ZInput.GetButtonDown("Inventory")) Show(null); return; }   // the bag key opens the bag
         if (ZInput.GetButtonDown("Inventory") || ZInput.GetKeyDown(KeyCode.Escape)) { Hide(); return; }
         m_playerName.text = player.GetPlayerName();
         m_recipeName.text = m_craftRecipe != null && m_craftRecipe.m_item != null ? Localization.instance.Localize(m_craftRecipe.m_item.m_itemData.m_shared.m_name) : "";

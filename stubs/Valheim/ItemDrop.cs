@@ -88,7 +88,8 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         s_instances.Add(this);
         m_nview = GetComponent<ZNetView>();
         Load();
-        if (m_itemData.m_dropPrefab == null && ObjectDB.instance != null) m_itemData.m_dropPrefab = ObjectDB.instance.GetItemPrefab(gameObject.name.Replace("(Clone)", "").Trim());
+        // A copy whose prefab link points at itself (the copied link of a prefab that names itself) takes the prefab from ObjectDB.
+        if ((m_itemData.m_dropPrefab == null || m_itemData.m_dropPrefab == gameObject) && ObjectDB.instance != null) m_itemData.m_dropPrefab = ObjectDB.instance.GetItemPrefab(gameObject.name.Replace("(Clone)", "").Trim()) ?? m_itemData.m_dropPrefab;
     }
     protected void Start() { if (m_itemData.m_stack < 1) m_itemData.m_stack = 1; }
     protected void OnDestroy() { s_instances.Remove(this); }

@@ -33,11 +33,14 @@ public static class ValheimHost
             Creature("Greydwarf", "$enemy_greydwarf", Character.Faction.ForestMonsters, true), Creature("Greyling", "$enemy_greyling", Character.Faction.ForestMonsters, true),
             Creature("Boar", "$enemy_boar", Character.Faction.AnimalsVeg, false), Creature("Neck", "$enemy_neck", Character.Faction.AnimalsVeg, false),
             Creature("Hatchling", "$enemy_drake", Character.Faction.MountainMonsters, false), Prefab("fire_pit", typeof(ZNetView), typeof(Piece), typeof(Fireplace), typeof(EffectArea)), Prefab("sign", typeof(ZNetView), typeof(Piece), typeof(Sign), typeof(BoxCollider)), Prefab("Crow", typeof(ZNetView), typeof(RandomFlyingBird)),
-            Prefab("Runestone", typeof(RuneStone)), Prefab("Spawner_GreydwarfNest", typeof(ZNetView), typeof(Piece)),
+            Prefab("Runestone", typeof(RuneStone)), Prefab("Spawner_GreydwarfNest", typeof(ZNetView), typeof(Piece), typeof(Destructible)),
             Skeleton(Prefab("Player", typeof(ZNetView), typeof(ZSyncTransform), typeof(Player), typeof(PlayerController))), Prefab("odin", typeof(Odin)), Prefab("Raven", typeof(Raven)),
             Prefab("Player_tombstone", typeof(ZNetView), typeof(TombStone), typeof(Container)),   // E on the stone is the stone's
         };
         others[^4].GetComponent<Player>().m_tombstone = others[^1];
+        var fists = Item("PlayerUnarmed", "$item_unarmed", ItemDrop.ItemData.ItemType.Hands, 1, 0f, 0).GetComponent<ItemDrop>();   // bare hands: the blow of a player with no weapon
+        fists.m_itemData.m_shared.m_skillType = Skills.SkillType.Unarmed; fists.m_itemData.m_shared.m_damages.m_blunt = 10f;
+        others[^4].GetComponent<Player>().m_unarmedWeapon = fists;
         var fire = others.Find(g => g.name == "fire_pit").GetComponent<EffectArea>(); fire.m_type = EffectArea.Type.Heat | EffectArea.Type.Burning; fire.m_radius = 3f;   // its warmth and its flame
         var main = new GameObject("_GameMain");
         main.SetActive(false);
