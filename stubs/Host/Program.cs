@@ -157,6 +157,13 @@ namespace Host
                     HostLoop.Press(KeyCode.Mouse0);
                     Frames(20);
                     return;
+                case "/sit":
+                    // Sitting down on the ground, as the game's sit emote (the G ring, or /sit in the chat); "/sit" again stands up.
+                    var sitter = Player.m_localPlayer;
+                    if (sitter.IsSitting()) { sitter.StopEmote(); sitter.AttachStop(); } else sitter.StartEmote("sit", false);
+                    Out.WriteLine("[host] " + (sitter.IsSitting() ? "sitting" : "standing"));
+                    Frames(3);
+                    return;
                 case "/type":
                     // Typing on the keyboard: the words go in at the end of the shown input field that has the focus.
                     var field = UnityEngine.Object.FindObjectsOfType<TMPro.TMP_InputField>().LastOrDefault(f => f.isFocused);
@@ -179,7 +186,7 @@ namespace Host
         public static void Main()
         {
             Boot();
-            Out.WriteLine("[host] world ready; type console lines (raven help), or /key B, /wait 60, /use <prefab>, /build <piece>, /die [creature], /join <name>, /as <name> <line>, /look <name>, /buy <prefab>, /spawn <prefab> [n], /move <prefab>, /hover <prefab>, /attack, /type <text>, /click <text>, /mouse <x> <y>, /mouse click");
+            Out.WriteLine("[host] world ready; type console lines (raven help), or /key B, /wait 60, /use <prefab>, /build <piece>, /die [creature], /join <name>, /as <name> <line>, /look <name>, /buy <prefab>, /spawn <prefab> [n], /move <prefab>, /hover <prefab>, /attack, /sit, /type <text>, /click <text>, /mouse <x> <y>, /mouse click");
             string line;
             while ((line = Out.ReadLine()) != null)
             {

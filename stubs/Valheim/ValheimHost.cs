@@ -33,7 +33,7 @@ public static class ValheimHost
             Creature("Greydwarf", "$enemy_greydwarf", Character.Faction.ForestMonsters, true), Creature("Greyling", "$enemy_greyling", Character.Faction.ForestMonsters, true),
             Creature("Boar", "$enemy_boar", Character.Faction.AnimalsVeg, false), Creature("Neck", "$enemy_neck", Character.Faction.AnimalsVeg, false),
             Creature("Hatchling", "$enemy_drake", Character.Faction.MountainMonsters, false), Prefab("fire_pit", typeof(ZNetView), typeof(Piece), typeof(Fireplace), typeof(EffectArea)), Prefab("sign", typeof(ZNetView), typeof(Piece), typeof(Sign), typeof(BoxCollider)), Prefab("Crow", typeof(ZNetView), typeof(RandomFlyingBird)),
-            Prefab("Runestone", typeof(RuneStone)), Prefab("Spawner_GreydwarfNest", typeof(ZNetView), typeof(Piece), typeof(Destructible)),
+            Prefab("Runestone", typeof(RuneStone)), Prefab("Spawner_GreydwarfNest", typeof(ZNetView), typeof(Piece), typeof(Destructible)), Prefab("piece_chair", typeof(ZNetView), typeof(Piece), typeof(Chair)),
             Skeleton(Prefab("Player", typeof(ZNetView), typeof(ZSyncTransform), typeof(Player), typeof(PlayerController))), Prefab("odin", typeof(Odin)), Prefab("Raven", typeof(Raven)),
             Prefab("Player_tombstone", typeof(ZNetView), typeof(TombStone), typeof(Container)),   // E on the stone is the stone's
         };

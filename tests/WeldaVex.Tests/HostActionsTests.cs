@@ -60,5 +60,56 @@ namespace WeldaVex.Tests
             Assert.Contains("Зруйнуй: гніздо грейдворфів — 1/3", o);
             Assert.Null(Object.FindObjectsOfType<Piece>().FirstOrDefault(v => v.name.StartsWith("Spawner_GreydwarfNest")));
         }
+
+        void Seat(bool munin, int trust)
+        {
+            var name = munin ? "munin" : "hugin";
+            if (RavenSeat.On(P, munin) == null) _g.Type("raven give " + name, "/use RavenWatch_" + (munin ? "Munin" : "Hugin"), "/wait 3");
+            _g.Type("raven trust " + name + " " + trust, "/wait 5");
+        }
+
+        [Fact] // J61: the rest step, sitting on the ground by a fire at night
+        public void Sitting_ByAFireAtNight_CountsForARestStep()
+        {
+            Home();
+            Seat(false, 3);
+            _g.Type("raven errand drop", "raven errand give h_fire");
+            for (int k = 0; k < 30 && !EnvMan.IsNight(); k++) _g.Type("/wait 10");
+            _g.Type("/build fire_pit", "/wait 1");
+            var o = _g.Type("/sit", "/wait 140", "/sit");
+            _g.Type("raven errand drop");
+            Assert.Contains("[host] sitting", o);
+            Assert.Contains("Доручення «Вогонь і ворони» виконано", o);
+            Assert.False(P.IsSitting());
+        }
+
+        [Fact] // E on a chair sits on it; /sit stands up
+        public void EOnAChair_SitsOnIt()
+        {
+            Home();
+            _g.Type("/build piece_chair", "/look piece_chair", "/key E");
+            Assert.True(P.IsSitting() && P.IsAttached());
+            Assert.Contains("[host] standing", _g.Type("/sit"));
+            Assert.False(P.IsAttached());
+            Game.Run(() => ZNetScene.instance.Destroy(Object.FindObjectsOfType<Chair>().Last().gameObject));
+        }
+
+        [Fact] // J51: an emote picked in the G ring starts, and the raven on the shoulder has a word about it
+        public void AnEmotePickedInTheRing_GetsARavenLine()
+        {
+            Home();
+            Seat(false, 3);
+            float chance = EmoteTalk.Chance, pause = EmoteTalk.KindPauseMinutes;
+            EmoteTalk.Chance = 1f; EmoteTalk.KindPauseMinutes = 0f;
+            try
+            {
+                _g.Type("/wait 50");   // 45 s after any other emote word
+                var o = _g.Type("/key G", "/click $emote_wave", "/wait 10");
+                Assert.Equal("wave", P.m_nview.GetZDO().GetString(ZDOVars.s_emote, ""));
+                Assert.Contains("<color=#6EC1FF>Хугін</color></b><b><color=#6EC1FF>:</color></b>", o.Substring(o.IndexOf("$emote_wave")));
+                Assert.False(Hud.InRadial());
+            }
+            finally { EmoteTalk.Chance = chance; EmoteTalk.KindPauseMinutes = pause; }
+        }
     }
 }

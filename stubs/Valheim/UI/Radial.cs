@@ -63,7 +63,8 @@ namespace Valheim.UI
             m_emote = data.Emote;
             SetTexts(Localization.instance.Localize(data.LocaString ?? ""), "", "");
             MakeIcon(data.Sprite);
-            Interact = () => true;
+            // The picked emote starts on the local player: sitting, dancing and resting last until stopped, the others play once.
+            Interact = () => { Player.m_localPlayer?.StartEmote(m_emote.ToString().ToLowerInvariant(), !(m_emote == Emotes.Sit || m_emote == Emotes.Dance || m_emote == Emotes.Relax || m_emote == Emotes.Rest)); return true; };
             CloseOnInteract = () => true;
         }
     }
