@@ -53,6 +53,20 @@ namespace Host
                     HostLoop.Press(Enum.Parse<KeyCode>(arg, true));
                     Frames(3);
                     return;
+                case "/where":
+                    // Where the player is: the spot, and how high above the ground (in the air or on it).
+                    var at = Player.m_localPlayer.transform.position;
+                    Out.WriteLine(FormattableString.Invariant($"[host] at {at.x:0.#} {at.y:0.#} {at.z:0.#}, {at.y - ZoneSystem.instance.GetGroundHeight(at):0.#} m above the ground, ") + (Player.m_localPlayer.IsOnGround() ? "on the ground" : "in the air"));
+                    return;
+                case "/hold":
+                    // A key held down (until /release), e.g. Shift while pressing E, or Space to climb on Odin's Wings.
+                    HostLoop.Hold(Enum.Parse<KeyCode>(arg, true));
+                    Frames(1);
+                    return;
+                case "/release":
+                    HostLoop.Release(Enum.Parse<KeyCode>(arg, true));
+                    Frames(1);
+                    return;
                 case "/wait":
                     Frames(Mathf.CeilToInt(float.Parse(arg, System.Globalization.CultureInfo.InvariantCulture) / Dt));
                     return;
@@ -186,7 +200,7 @@ namespace Host
         public static void Main()
         {
             Boot();
-            Out.WriteLine("[host] world ready; type console lines (raven help), or /key B, /wait 60, /use <prefab>, /build <piece>, /die [creature], /join <name>, /as <name> <line>, /look <name>, /buy <prefab>, /spawn <prefab> [n], /move <prefab>, /hover <prefab>, /attack, /sit, /type <text>, /click <text>, /mouse <x> <y>, /mouse click");
+            Out.WriteLine("[host] world ready; type console lines (raven help), or /key B, /wait 60, /use <prefab>, /build <piece>, /die [creature], /join <name>, /as <name> <line>, /look <name>, /buy <prefab>, /spawn <prefab> [n], /move <prefab>, /hover <prefab>, /attack, /sit, /hold <key>, /release <key>, /where, /type <text>, /click <text>, /mouse <x> <y>, /mouse click");
             string line;
             while ((line = Out.ReadLine()) != null)
             {

@@ -179,6 +179,8 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     public virtual void UpdateMotion(float dt)
     {
         if (m_onGround) m_lastGroundTouch = 0f; else m_lastGroundTouch += dt;
+        // A body (the player's) is moved by the physics step, gravity on: on the ground it takes this frame's push, in the air it keeps its speed and gets the push on top.
+        if (m_body != null) { m_body.useGravity = true; m_body.linearVelocity = m_onGround ? m_currentVel : m_body.linearVelocity + m_currentVel; m_currentVel = Vector3.zero; return; }
         transform.position += m_currentVel * dt;
         m_currentVel = Vector3.zero;
         m_onGround = true;
@@ -190,5 +192,19 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         m_seman.Update(dt);
         UpdateSwimming(dt);
         UpdateMotion(dt);
+        if (m_body != null) BodyStep(dt);
+    }
+    // What the physics does with the body: gravity while airborne, moved by its velocity, lifted off when it rises, stopped where it comes down on the ground.
+    void BodyStep(float dt)
+    {
+        if (m_body.isKinematic) return;
+        Vector3 v = m_body.linearVelocity;
+        if (!m_onGround && m_body.useGravity) v += Physics.gravity * dt;
+        Vector3 pos = transform.position + v * dt;
+        float ground = ZoneSystem.instance != null ? ZoneSystem.instance.GetGroundHeight(pos) : pos.y;
+        if (pos.y <= ground && (!m_onGround || v.y < 0f)) { pos.y = ground; if (!m_onGround) v = Vector3.zero; m_onGround = true; }
+        else if (pos.y > ground + 0.1f && v.y != 0f) m_onGround = false;
+        transform.position = pos;
+        m_body.linearVelocity = v;
     }
 }

@@ -78,7 +78,7 @@ public class Player : Humanoid
         UpdateActionQueue(dt);
         if (m_stamina < GetMaxStamina()) m_stamina = Mathf.Min(GetMaxStamina(), m_stamina + m_staminaRegen * dt);
         AutoPickup(dt);
-        if (this == m_localPlayer && ZInput.GetButtonDown("Use") && m_hovering != null) Interact(m_hovering, false, false);
+        if (this == m_localPlayer && ZInput.GetButtonDown("Use") && m_hovering != null) Interact(m_hovering, false, ZInput.GetButton("AltPlace"));   // E with Shift held: the alternative use
     }
 
     public static List<Player> GetAllPlayers() { return s_players; }

@@ -16,7 +16,7 @@ public class ZInput
     readonly Dictionary<string, ButtonDef> m_buttons = new Dictionary<string, ButtonDef>
     {
         { "Use", new ButtonDef(KeyCode.E) }, { "Hide", new ButtonDef(KeyCode.R) }, { "Jump", new ButtonDef(KeyCode.Space) },
-        { "Crouch", new ButtonDef(KeyCode.LeftControl) }, { "Run", new ButtonDef(KeyCode.LeftShift) }, { "Inventory", new ButtonDef(KeyCode.Tab) },
+        { "Crouch", new ButtonDef(KeyCode.LeftControl) }, { "Run", new ButtonDef(KeyCode.LeftShift) }, { "AltPlace", new ButtonDef(KeyCode.LeftShift) }, { "Inventory", new ButtonDef(KeyCode.Tab) },
         { "Map", new ButtonDef(KeyCode.M) }, { "Attack", new ButtonDef(KeyCode.Mouse0) }, { "Block", new ButtonDef(KeyCode.Mouse1) },
         { "Forward", new ButtonDef(KeyCode.W) }, { "Backward", new ButtonDef(KeyCode.S) }, { "Left", new ButtonDef(KeyCode.A) }, { "Right", new ButtonDef(KeyCode.D) },
     };

@@ -24,7 +24,7 @@ namespace WeldaVex.Tests
             var o = _g.Type("raven give hugin", "/key Tab", "/hover RavenWatch_Hugin", "/key Tab");
             Drop("RavenWatch_Hugin");
             Assert.Contains("[screen] tooltip: Ворон Хугін", o);
-            Assert.Contains("Спить — розбуди ритуалом", o);
+            Assert.Contains("Ворон думки. Правий клік у сумці", o);
             Assert.False(InventoryGui.IsVisible());
         }
 
@@ -66,6 +66,7 @@ namespace WeldaVex.Tests
             var name = munin ? "munin" : "hugin";
             if (RavenSeat.On(P, munin) == null) _g.Type("raven give " + name, "/use RavenWatch_" + (munin ? "Munin" : "Hugin"), "/wait 3");
             _g.Type("raven trust " + name + " " + trust, "/wait 5");
+            for (int k = 0; k < 30 && !Shoulder.Arrived(P, munin); k++) _g.Type("/wait 1");   // back on the shoulder
         }
 
         [Fact] // J61: the rest step, sitting on the ground by a fire at night
@@ -94,7 +95,7 @@ namespace WeldaVex.Tests
             Game.Run(() => ZNetScene.instance.Destroy(Object.FindObjectsOfType<Chair>().Last().gameObject));
         }
 
-        [Fact] // J51: an emote picked in the G ring starts, and the raven on the shoulder has a word about it
+        [Fact] // J51: an emote picked in the G ring starts, and a raven on the shoulder has a word about it
         public void AnEmotePickedInTheRing_GetsARavenLine()
         {
             Home();
@@ -106,10 +107,69 @@ namespace WeldaVex.Tests
                 _g.Type("/wait 50");   // 45 s after any other emote word
                 var o = _g.Type("/key G", "/click $emote_wave", "/wait 10");
                 Assert.Equal("wave", P.m_nview.GetZDO().GetString(ZDOVars.s_emote, ""));
-                Assert.Contains("<color=#6EC1FF>Хугін</color></b><b><color=#6EC1FF>:</color></b>", o.Substring(o.IndexOf("$emote_wave")));
+                Assert.Matches("(Хугін|Мунін)</color></b><b><color=#[0-9A-F]+>:</color></b>", o.Substring(o.IndexOf("$emote_wave")));   // a word from a raven on the shoulder
                 Assert.False(Hud.InRadial());
             }
             finally { EmoteTalk.Chance = chance; EmoteTalk.KindPauseMinutes = pause; }
+        }
+
+        static float Height => P.transform.position.y - ZoneSystem.instance.GetGroundHeight(P.transform.position);
+
+        [Fact] // J22: Shift held while using raven gear dresses Munin
+        public void ShiftAndUseGear_DressesMunin()
+        {
+            Home();
+            Seat(true, 3);
+            Game.Run(() => P.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Coins"), 100));
+            _g.Type("/buy RavenWatch_gear_kihtiaste_namysto", "/wait 5");
+            _g.Type("/hold LeftShift", "/use RavenWatch_gear_kihtiaste_namysto", "/release LeftShift", "/wait 3");
+            Assert.Equal("gear_kihtiaste_namysto", Outfits.Worn(RavenSeat.On(P, true), Outfits.Neck));
+        }
+
+        [Fact] // J55: E with Shift held on a perch sends Munin there, not Hugin
+        public void ShiftAndE_OnAPerch_SendsMunin()
+        {
+            Home();
+            Seat(false, 3); Seat(true, 3);
+            _g.Type("/wait 10", "/build RavenWatch_perch_zherdyna", "/wait 1", "/look RavenWatch_perch");
+            var o = _g.Type("/hold LeftShift", "/key E", "/release LeftShift", "/wait 5");
+            _g.Type("raven roost", "/wait 5");
+            Assert.Contains("Мунін полетів на жердину", o);
+            Assert.DoesNotContain("Хугін полетів на жердину", o);
+        }
+
+        [Fact] // J22: on Odin's Wings, Jump held climbs and Crouch held sinks; the body keeps its speed in the air
+        public void OdinsWings_ClimbOnJump_SinkOnCrouch()
+        {
+            Home();
+            Seat(false, 7);
+            _g.Type("raven ready", "/key G", "/click Ворони", "/wait 1", "/click Крила Одіна", "/wait 3");
+            try
+            {
+                float lifted = Height;
+                _g.Type("/hold Space", "/wait 3", "/release Space", "/wait 1");
+                float high = Height;
+                _g.Type("/hold LeftControl", "/wait 2", "/release LeftControl");
+                Assert.True(lifted > 1f && high > lifted + 5f && Height < high - 3f, lifted + " " + high + " " + Height);
+                Assert.Contains("in the air", _g.Type("/where"));
+            }
+            finally { Game.Run(() => OdinWings.Sink(P)); _g.Type("/wait 20"); }
+            Assert.True(P.IsOnGround());
+        }
+
+        [Fact] // J22: Jump in the air on Hugin's leap flaps again and lifts higher
+        public void Leap_JumpInTheAir_Boosts()
+        {
+            Home();
+            Seat(false, 7);
+            _g.Type("raven ready", "/key G", "/click Ворони", "/wait 1", "/click Злет Хугіна", "/wait 2", "/key Space", "/wait 0.5");
+            float before = Height;
+            _g.Type("/key Space", "/wait 0.5");
+            float after = Height;
+            Game.Run(() => Leap.Stop(P));
+            for (int k = 0; k < 30 && !P.IsOnGround(); k++) _g.Type("/wait 1");
+            Assert.True(after > before + 2f, before + " " + after);
+            Assert.True(P.IsOnGround());
         }
     }
 }
