@@ -185,6 +185,27 @@ namespace Host
                     else field.text += arg;
                     Frames(2);
                     return;
+                case "/useon":
+                    // Using a bag item by its hotbar key with the crosshair on a thing (/look): a trophy hung on a stand, and the like.
+                    var user = Player.m_localPlayer;
+                    var given = user.GetInventory().GetAllItems().FirstOrDefault(i => i.m_dropPrefab != null && i.m_dropPrefab.name == arg);
+                    if (given == null) Out.WriteLine("[host] no " + arg + " in the bag");
+                    else user.UseItem(null, given, false);
+                    Frames(3);
+                    return;
+                case "/craft":
+                    // The craft button of the crafting screen that E on a station opened: the item made by its recipe at that station.
+                    var crafter = Player.m_localPlayer;
+                    var bench = crafter.GetCurrentCraftingStation();
+                    var recipe = ObjectDB.instance.m_recipes.FirstOrDefault(r => r != null && r.m_item != null && r.m_item.name == arg && (r.m_craftingStation == null || bench != null && r.m_craftingStation.m_name == bench.m_name));
+                    if (!InventoryGui.IsVisible() || recipe == null) { Out.WriteLine(InventoryGui.IsVisible() ? "[host] no recipe for " + arg + " here" : "[host] no crafting screen open (E on a station)"); return; }
+                    var gui = InventoryGui.instance;
+                    int had = crafter.GetInventory().CountItems(recipe.m_item.m_itemData.m_shared.m_name);
+                    typeof(InventoryGui).GetField("m_craftRecipe", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(gui, recipe);
+                    typeof(InventoryGui).GetMethod("DoCrafting", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(gui, new object[] { crafter });
+                    Out.WriteLine(crafter.GetInventory().CountItems(recipe.m_item.m_itemData.m_shared.m_name) > had ? "[host] crafted " + arg : "[host] not crafted " + arg + ": it takes " + string.Join(", ", recipe.m_resources.Where(r => r.m_resItem != null).Select(r => r.m_resItem.name + " " + r.GetAmount(1))));
+                    Frames(3);
+                    return;
                 case "/use":
                     var p = Player.m_localPlayer;
                     var item = p.GetInventory().GetAllItems().FirstOrDefault(i => i.m_dropPrefab != null && i.m_dropPrefab.name == arg);
@@ -200,7 +221,7 @@ namespace Host
         public static void Main()
         {
             Boot();
-            Out.WriteLine("[host] world ready; type console lines (raven help), or /key B, /wait 60, /use <prefab>, /build <piece>, /die [creature], /join <name>, /as <name> <line>, /look <name>, /buy <prefab>, /spawn <prefab> [n], /move <prefab>, /hover <prefab>, /attack, /sit, /hold <key>, /release <key>, /where, /type <text>, /click <text>, /mouse <x> <y>, /mouse click");
+            Out.WriteLine("[host] world ready; type console lines (raven help), or /key B, /wait 60, /use <prefab>, /build <piece>, /die [creature], /join <name>, /as <name> <line>, /look <name>, /buy <prefab>, /spawn <prefab> [n], /move <prefab>, /hover <prefab>, /attack, /sit, /hold <key>, /release <key>, /where, /useon <prefab>, /craft <prefab>, /type <text>, /click <text>, /mouse <x> <y>, /mouse click");
             string line;
             while ((line = Out.ReadLine()) != null)
             {

@@ -31,7 +31,7 @@ public class Attack
     public float m_attackDuration = 0.6f;
     private float m_time;
     public bool Update(float dt) { m_time += dt; return m_time >= m_attackDuration; }
-    // The blow lands on every creature and breakable thing in reach ahead of the swinger (within 90° of where it faces).
+    // The blow lands on every creature and breakable thing in reach ahead of the swinger (within 45° of where it faces).
     private void DoMeleeAttack()
     {
         Vector3 from = m_character.transform.position, ahead = m_character.transform.forward;
@@ -39,7 +39,7 @@ public class Attack
         {
             if (!(b is IDestructible d) || b.gameObject == m_character.gameObject || (b is Character c && c.IsDead())) continue;
             Vector3 to = b.transform.position - from;
-            if (to.magnitude > m_attackRange + 0.5f || Vector3.Dot(to, ahead) < 0f) continue;
+            if (to.magnitude > m_attackRange + 0.5f || Vector3.Angle(new Vector3(to.x, 0f, to.z), ahead) > 45f) continue;
             HitData hit = new HitData { m_damage = m_weapon.GetDamage(), m_point = b is Character ch ? ch.GetCenterPoint() : b.transform.position, m_dir = to.normalized, m_skill = m_weapon.m_shared.m_skillType, m_toolTier = (short)m_weapon.m_shared.m_toolTier, m_blockable = true, m_dodgeable = true };
             hit.m_damage.Modify(m_damageMultiplier * GetLevelDamageFactor());
             hit.SetAttacker(m_character);

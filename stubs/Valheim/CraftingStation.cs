@@ -28,7 +28,14 @@ public class CraftingStation : MonoBehaviour, Hoverable, Interactable
     public bool IsInUse() => m_useTimer < 1f;
     public string GetHoverText() { return m_name; }
     public string GetHoverName() => m_name;
-    public bool Interact(Humanoid user, bool repeat, bool alt) { if (repeat) return false; PokeInUse(); return true; }
+    // E on the station: the player works at it, and the bag opens with its crafting.
+    public bool Interact(Humanoid user, bool repeat, bool alt)
+    {
+        if (repeat) return false;
+        PokeInUse();
+        if (user is Player p && p == Player.m_localPlayer) { p.SetCraftingStation(this); InventoryGui.instance?.Show(null); }
+        return true;
+    }
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 }
 public class StationExtension : MonoBehaviour { public CraftingStation m_craftingStation; }

@@ -106,6 +106,8 @@ public class Humanoid : Character
     {
         if (inventory == null) inventory = m_inventory;
         if (item == null || !inventory.ContainsItem(item)) return;
+        // Used by its hotbar key (not from the bag screen) while the crosshair is on a thing that takes items: the item goes to that thing.
+        if (!fromInventoryGui && this is Player pl && pl.GetHoverObject() != null && pl.GetHoverObject().GetComponentInParent<Interactable>() is Interactable target && target.UseItem(this, item)) return;
         if (item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Consumable) ConsumeItem(inventory, item);
         else if (this is Player player) player.ToggleEquipped(item);
         else if (item.IsEquipable()) { if (IsItemEquiped(item)) UnequipItem(item); else EquipItem(item); }

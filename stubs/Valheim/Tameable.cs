@@ -29,7 +29,7 @@ public class Tameable : MonoBehaviour, Interactable, Hoverable
     public float GetTameness() { return m_tamingTime <= 0f ? 100f : 100f * (1f - Mathf.Clamp01(m_remainingTime / m_tamingTime)); }
     public bool IsHungry() { return Time.time - m_lastFed > m_fedDuration; }
     public void OnConsumedItem(ItemDrop item) { m_lastFed = Time.time; m_sootheEffect.Create(transform.position, transform.rotation); }
-    private void Tame()
+    public void Tame()
     {
         if (m_character == null || m_character.IsTamed()) return;
         m_character.SetTamed(true);

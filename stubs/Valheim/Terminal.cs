@@ -36,6 +36,25 @@ public class Terminal : MonoBehaviour
     }
 
     public static readonly Dictionary<string, ConsoleCommand> commands = new Dictionary<string, ConsoleCommand>(StringComparer.OrdinalIgnoreCase);
+
+    // The game's own console cheats that the jobs need: taming the creatures around, and setting a world key.
+    protected static void InitTerminal()
+    {
+        new ConsoleCommand("tame", "tame all nearby tameable creatures", args =>
+        {
+            Player p = Player.m_localPlayer;
+            if (p == null) return;
+            int n = 0;
+            foreach (Tameable t in FindObjectsOfType<Tameable>()) if (!t.IsTamed() && Vector3.Distance(t.transform.position, p.transform.position) < 20f) { t.Tame(); n++; }
+            args.Context.AddString("Tamed " + n);
+        }, isCheat: true);
+        new ConsoleCommand("setkey", "[name] set a global key", args =>
+        {
+            if (args.Length < 2 || ZoneSystem.instance == null) return;
+            ZoneSystem.instance.SetGlobalKey(args.FullLine.Substring(args.FullLine.IndexOf(' ') + 1).Trim());
+            args.Context.AddString("Setting global key " + args[1]);
+        }, isCheat: true);
+    }
     protected readonly List<string> m_chatBuffer = new List<string>();
     protected virtual string Tag => "[console] ";
 

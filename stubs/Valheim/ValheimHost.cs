@@ -23,7 +23,8 @@ public static class ValheimHost
             Item("Hammer", "$item_hammer", ItemDrop.ItemData.ItemType.Tool, 1, 2f, 0), Item("RawMeat", "$item_boar_meat", T, 20, 0.5f, 0), Item("Ooze", "$item_ooze", T, 50, 0.2f, 0),
             Food("Raspberry", "$item_raspberries", 7f), Food("Blueberries", "$item_blueberries", 8f), Food("Honey", "$item_honey", 8f),
             Food("Mushroom", "$item_mushroomcommon", 15f), Food("Carrot", "$item_carrot", 10f), Food("FishRaw", "$item_fish_raw", 0f), Item("Fish1", "$animal_fish1", ItemDrop.ItemData.ItemType.Fish, 1, 1f, 0),
-            Item("TrophyEikthyr", "$item_trophy_eikthyr", ItemDrop.ItemData.ItemType.Trophy, 20, 2f, 0),
+            Item("TrophyEikthyr", "$item_trophy_eikthyr", ItemDrop.ItemData.ItemType.Trophy, 20, 2f, 0), Item("TrophyDeer", "$item_trophy_deer", ItemDrop.ItemData.ItemType.Trophy, 20, 2f, 0),
+            Item("TrophyGreydwarf", "$item_trophy_greydwarf", ItemDrop.ItemData.ItemType.Trophy, 20, 2f, 0),
             Item("HelmetStrawHat", "$item_helmet_strawhat", ItemDrop.ItemData.ItemType.Helmet, 1, 1f, 0),
         };
         new GameObject("attach").transform.SetParent(items[^1].transform, false);
@@ -32,12 +33,18 @@ public static class ValheimHost
         {
             Creature("Greydwarf", "$enemy_greydwarf", Character.Faction.ForestMonsters, true), Creature("Greyling", "$enemy_greyling", Character.Faction.ForestMonsters, true),
             Creature("Boar", "$enemy_boar", Character.Faction.AnimalsVeg, false), Creature("Neck", "$enemy_neck", Character.Faction.AnimalsVeg, false),
-            Creature("Hatchling", "$enemy_drake", Character.Faction.MountainMonsters, false), Prefab("fire_pit", typeof(ZNetView), typeof(Piece), typeof(Fireplace), typeof(EffectArea)), Prefab("sign", typeof(ZNetView), typeof(Piece), typeof(Sign), typeof(BoxCollider)), Prefab("Crow", typeof(ZNetView), typeof(RandomFlyingBird)),
+            Creature("Hatchling", "$enemy_drake", Character.Faction.MountainMonsters, false), Creature("Deer", "$enemy_deer", Character.Faction.AnimalsVeg, false), Prefab("fire_pit", typeof(ZNetView), typeof(Piece), typeof(Fireplace), typeof(EffectArea)), Prefab("sign", typeof(ZNetView), typeof(Piece), typeof(Sign), typeof(BoxCollider)), Prefab("Crow", typeof(ZNetView), typeof(RandomFlyingBird)),
             Prefab("Runestone", typeof(RuneStone)), Prefab("Spawner_GreydwarfNest", typeof(ZNetView), typeof(Piece), typeof(Destructible)), Prefab("piece_chair", typeof(ZNetView), typeof(Piece), typeof(Chair)),
+            Prefab("piece_workbench", typeof(ZNetView), typeof(Piece), typeof(CraftingStation)), Prefab("RaspberryBush", typeof(ZNetView), typeof(Pickable)),
             Skeleton(Prefab("Player", typeof(ZNetView), typeof(ZSyncTransform), typeof(Rigidbody), typeof(Player), typeof(PlayerController))), Prefab("odin", typeof(Odin)), Prefab("Raven", typeof(Raven)),
             Prefab("Player_tombstone", typeof(ZNetView), typeof(TombStone), typeof(Container)),   // E on the stone is the stone's
         };
         others[^4].GetComponent<Player>().m_tombstone = others[^1];
+        others.Find(g => g.name == "Boar").AddComponent<Tameable>();   // a boar can be tamed
+        foreach (var (creature, trophy) in new[] { ("Deer", "TrophyDeer"), ("Greydwarf", "TrophyGreydwarf") })   // the trophy a slain one leaves
+            others.Find(g => g.name == creature).AddComponent<CharacterDrop>().m_drops.Add(new CharacterDrop.Drop { m_prefab = items.Find(g => g.name == trophy), m_levelMultiplier = false });
+        others.Find(g => g.name == "piece_workbench").GetComponent<CraftingStation>().m_name = "$piece_workbench";
+        others.Find(g => g.name == "RaspberryBush").GetComponent<Pickable>().m_itemPrefab = items.Find(g => g.name == "Raspberry");
         var fists = Item("PlayerUnarmed", "$item_unarmed", ItemDrop.ItemData.ItemType.Hands, 1, 0f, 0).GetComponent<ItemDrop>();   // bare hands: the blow of a player with no weapon
         fists.m_itemData.m_shared.m_skillType = Skills.SkillType.Unarmed; fists.m_itemData.m_shared.m_damages.m_blunt = 10f;
         others[^4].GetComponent<Player>().m_unarmedWeapon = fists;
@@ -62,6 +69,14 @@ public static class ValheimHost
             var spine = Chain(raven.m_visual.transform, "Spine");   // the bird's bones that the mod hangs things on
             Chain(spine, "Spine1/Neck/Jaw/Jaw1/Jaw1_end"); Chain(spine, "Leg3.L"); Chain(spine, "Leg3.R");
         }
+        // The start temple's sacrificial stone of the first boss: its item stand takes Eikthyr's trophy.
+        var stone = new GameObject("BossStone_Eikthyr", typeof(BossStone));
+        stone.transform.position = Ground(new Vector3(0f, 0f, -40f));
+        var stand = new GameObject("itemstand", typeof(ZNetView), typeof(ItemStand)).GetComponent<ItemStand>();
+        stand.transform.SetParent(stone.transform, false);
+        stand.m_name = "$piece_offerbowl"; stand.m_canBeRemoved = false;
+        stand.m_supportedItems.Add(scene.GetPrefab("TrophyEikthyr").GetComponent<ItemDrop>());
+        stone.GetComponent<BossStone>().m_itemStand = stand;
         var haldor = new GameObject("Haldor");
         haldor.transform.position = Ground(new Vector3(60f, 0f, 40f));
         var trader = haldor.AddComponent<Trader>();

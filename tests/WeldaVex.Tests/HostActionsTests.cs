@@ -6,10 +6,13 @@ namespace WeldaVex.Tests
 {
     // Jobs reached through the host's player actions: the attack, sitting, held keys, the bag's tooltip, cheats and the world's pieces.
     [Collection("game")]
-    public sealed class HostActionsTests
+    public sealed class HostActionsTests : System.IDisposable
     {
         readonly Game _g;
         public HostActionsTests(Game g) { _g = g; }
+
+        // The ravens a test seated come off the shoulders again.
+        public void Dispose() => Game.Run(() => { foreach (var m in new[] { false, true }) { var on = RavenSeat.On(P, m); if (on != null) RavenSeat.TakeOff(P, on, false); } });
 
         static Player P => Player.m_localPlayer;
 
@@ -65,7 +68,7 @@ namespace WeldaVex.Tests
         {
             var name = munin ? "munin" : "hugin";
             if (RavenSeat.On(P, munin) == null) _g.Type("raven give " + name, "/use RavenWatch_" + (munin ? "Munin" : "Hugin"), "/wait 3");
-            _g.Type("raven trust " + name + " " + trust, "/wait 5");
+            _g.Type("raven trust " + name + " " + trust, "raven power " + name + " 1000", "raven sat 70 " + name[0], "raven norov " + name + " - - grumbler", "/wait 5");   // awake, strong, fed, and of a quirk that never keeps him home
             for (int k = 0; k < 30 && !Shoulder.Arrived(P, munin); k++) _g.Type("/wait 1");   // back on the shoulder
         }
 
@@ -170,6 +173,113 @@ namespace WeldaVex.Tests
             for (int k = 0; k < 30 && !P.IsOnGround(); k++) _g.Type("/wait 1");
             Assert.True(after > before + 2f, before + " " + after);
             Assert.True(P.IsOnGround());
+        }
+
+        static void Go(float x, float z) => Game.Run(() => { P.transform.position = new Vector3(x, ZoneSystem.instance.GetGroundHeight(new Vector3(x, 0f, z)), z); P.transform.rotation = Quaternion.identity; });
+
+        // No raven worn, in the bag or perched: a player who never had one.
+        void NoRavens()
+        {
+            _g.Type("raven roost", "/wait 5", "raven errand drop");
+            Game.Run(() =>
+            {
+                foreach (var m in new[] { false, true }) { var on = RavenSeat.On(P, m); if (on != null) RavenSeat.TakeOff(P, on, false); }
+                foreach (var it in P.GetInventory().GetAllItems().ToList()) if (RavenItem.IsRaven(it, out bool _)) P.GetInventory().RemoveItem(it);
+            });
+            _g.Type("raven trial reset");
+        }
+
+        static void Remove(string prefabStart) => Game.Run(() => { foreach (var b in Object.FindObjectsOfType<ZNetView>().Where(v => v.name.StartsWith(prefabStart)).ToList()) ZNetScene.instance.Destroy(b.gameObject); });
+
+        [Fact] // J11, J54: the game's tame cheat tames a boar, and the raven plays with the tame beast
+        public void TheTameCheat_GivesABeastToPlayWith()
+        {
+            Home();
+            Seat(false, 3);
+            var o = _g.Type("/spawn Boar", "tame", "raven beastplay", "/wait 5");
+            Remove("Boar");
+            Assert.Contains("[console] Tamed 1", o);
+            Assert.Contains("Хугін грається з: $enemy_boar", o);
+        }
+
+        [Fact] // J62: after the setkey cheat the trial starts on its own at a nest; the trophy it names is won from the beast and laid in the bowl
+        public void AfterEikthyr_TheTrialStartsAtANest_AndEndsWithTheTrophyInTheBowl()
+        {
+            Home();
+            NoRavens();
+            try
+            {
+                Assert.Contains("Setting global key defeated_eikthyr", _g.Type("setkey defeated_eikthyr"));
+                foreach (var beast in new[] { "Deer", "Greydwarf" }) _g.Type("/spawn " + beast, "/wait 1", "/look " + beast, "/attack", "/attack", "/wait 2");
+                Assert.Equal(1, P.GetInventory().CountItems("$item_trophy_deer"));
+                Assert.Equal(1, P.GetInventory().CountItems("$item_trophy_greydwarf"));
+                _g.Type("/build RavenWatch_nest_hnizdo_odina", "/wait 1", "/look Чаша");
+                Assert.Contains("Ти кличеш Одіна", _g.Type("/key E"));
+                Assert.Contains("Одін прийшов", _g.Type("/wait 16"));
+                var o = _g.Type("/key E", "/wait 2", "raven errand");
+                Assert.Contains("[console] Випробування", o);
+                for (int k = 0; k < 3 && !(Errands.Of(P).Current is BringStep); k++) _g.Type("raven errand step", "/wait 1");
+                o = _g.Type("/look Чаша", "/key E", "/wait 3");
+                Assert.Contains("Одін прийняв.", o);
+                Assert.Contains("Одін дотримав слова", o);
+            }
+            finally
+            {
+                Game.Run(() => ZoneSystem.instance.RemoveGlobalKey("defeated_eikthyr"));
+                Remove("RavenWatch_nest_hnizdo_odina");
+                NoRavens();
+                Game.Run(() => { P.GetInventory().RemoveItem("$item_trophy_deer", 9); P.GetInventory().RemoveItem("$item_trophy_greydwarf", 9); });
+            }
+        }
+
+        [Fact] // J37: at a workbench, E opens its crafting and the call stone is crafted from its recipe
+        public void AtAWorkbench_TheCallStoneIsCrafted()
+        {
+            Home();
+            _g.Type("/build piece_workbench", "/wait 1", "/look piece_workbench", "/key E");
+            Assert.Contains("it takes Wood 10", _g.Type("/craft RavenWatch_item_poklyk_odina"));
+            Game.Run(() => P.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Wood"), 10));
+            var o = _g.Type("/craft RavenWatch_item_poklyk_odina");
+            Game.Run(() => InventoryGui.instance.Hide());
+            Drop("RavenWatch_item_poklyk_odina");
+            Remove("piece_workbench");
+            Assert.Contains("[host] crafted RavenWatch_item_poklyk_odina", o);
+        }
+
+        [Fact] // J43: Eikthyr's trophy hung on the start temple's stone, the book's wake button raises a sleeping raven
+        public void TheTrophyOnTheBossStone_LetsTheBookWakeTheRaven()
+        {
+            Home();
+            NoRavens();
+            _g.Type("raven give hugin", "/use RavenWatch_Hugin", "/wait 5");
+            for (int k = 0; k < 30 && !Shoulder.Arrived(P, false); k++) _g.Type("/wait 1");
+            Game.Run(() => P.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("TrophyEikthyr"), 3));
+            var stand = Object.FindObjectOfType<BossStone>().m_itemStand;
+            bool had = stand.HaveAttachment();
+            _g.Type("/look " + (had ? "BossStone" : "itemstand"), "/useon TrophyEikthyr", "/wait 4");
+            Assert.True(stand.HaveAttachment());
+            var o = _g.Type("raven book", "/click Розбудити", "/wait 3");
+            Game.Run(() => RavenBook.Close());
+            Assert.Contains("Хугін розплющив очі й упізнав тебе!", o);
+            Game.Run(() => P.GetInventory().RemoveItem("$item_trophy_eikthyr", 9));
+            NoRavens();
+        }
+
+        [Fact] // J53: a sign written on with E, and a raven's world visit reads it aloud
+        public void ASignWrittenOn_IsReadAloudByTheRaven()
+        {
+            Seat(false, 3);
+            Go(120f, -120f);
+            _g.Type("/build sign", "/wait 1", "/look sign", "/key E", "/type Тут живе Рагнар", "/key Return");
+            Assert.Equal("Тут живе Рагнар", Object.FindObjectsOfType<Sign>().Last().GetText());
+            Game.Run(() => P.SetHealth(P.GetMaxHealth()));
+            var o = _g.Type("raven world");
+            for (int k = 0; k < 6 && o.Contains("Зараз не можна"); k++) o = _g.Type("/wait 10", "raven world");   // not in a fight, nor right after an order
+            o += _g.Type("/wait 40");
+            Remove("sign");
+            Home();
+            Assert.Contains("табличка «Тут живе Рагнар»", o);
+            Assert.Contains("«Тут живе Рагнар».", o);
         }
     }
 }
