@@ -35,7 +35,7 @@ public static class ValheimHost
             Creature("Boar", "$enemy_boar", Character.Faction.AnimalsVeg, false), Creature("Neck", "$enemy_neck", Character.Faction.AnimalsVeg, false),
             Creature("Hatchling", "$enemy_drake", Character.Faction.MountainMonsters, false), Creature("Deer", "$enemy_deer", Character.Faction.AnimalsVeg, false), Prefab("fire_pit", typeof(ZNetView), typeof(Piece), typeof(Fireplace), typeof(EffectArea)), Prefab("sign", typeof(ZNetView), typeof(Piece), typeof(Sign), typeof(BoxCollider)), Prefab("Crow", typeof(ZNetView), typeof(RandomFlyingBird)),
             Prefab("Runestone", typeof(RuneStone)), Prefab("Spawner_GreydwarfNest", typeof(ZNetView), typeof(Piece), typeof(Destructible)), Prefab("piece_chair", typeof(ZNetView), typeof(Piece), typeof(Chair)),
-            Prefab("piece_workbench", typeof(ZNetView), typeof(Piece), typeof(CraftingStation)), Prefab("RaspberryBush", typeof(ZNetView), typeof(Pickable)),
+            Prefab("piece_workbench", typeof(ZNetView), typeof(Piece), typeof(CraftingStation)), Prefab("RaspberryBush", typeof(ZNetView), typeof(Pickable)), Prefab("Karve", typeof(ZNetView), typeof(Piece), typeof(Ship)),
             Skeleton(Prefab("Player", typeof(ZNetView), typeof(ZSyncTransform), typeof(Rigidbody), typeof(Player), typeof(PlayerController))), Prefab("odin", typeof(Odin)), Prefab("Raven", typeof(Raven)),
             Prefab("Player_tombstone", typeof(ZNetView), typeof(TombStone), typeof(Container)),   // E on the stone is the stone's
         };
@@ -44,6 +44,7 @@ public static class ValheimHost
         foreach (var (creature, trophy) in new[] { ("Deer", "TrophyDeer"), ("Greydwarf", "TrophyGreydwarf") })   // the trophy a slain one leaves
             others.Find(g => g.name == creature).AddComponent<CharacterDrop>().m_drops.Add(new CharacterDrop.Drop { m_prefab = items.Find(g => g.name == trophy), m_levelMultiplier = false });
         others.Find(g => g.name == "piece_workbench").GetComponent<CraftingStation>().m_name = "$piece_workbench";
+        var rudder = new GameObject("rudder", typeof(ShipControlls)); rudder.transform.SetParent(others.Find(g => g.name == "Karve").transform, false); rudder.transform.localPosition = new Vector3(0f, 1f, -3f);   // a boat's helm at the stern
         others.Find(g => g.name == "RaspberryBush").GetComponent<Pickable>().m_itemPrefab = items.Find(g => g.name == "Raspberry");
         var fists = Item("PlayerUnarmed", "$item_unarmed", ItemDrop.ItemData.ItemType.Hands, 1, 0f, 0).GetComponent<ItemDrop>();   // bare hands: the blow of a player with no weapon
         fists.m_itemData.m_shared.m_skillType = Skills.SkillType.Unarmed; fists.m_itemData.m_shared.m_damages.m_blunt = 10f;

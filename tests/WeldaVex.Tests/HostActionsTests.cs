@@ -281,5 +281,21 @@ namespace WeldaVex.Tests
             Assert.Contains("табличка «Тут живе Рагнар»", o);
             Assert.Contains("«Тут живе Рагнар».", o);
         }
+
+        [Fact] // J56's ship: E at the rudder takes the helm, the forward key sets sail, and the player sails with the boat
+        public void AtTheRudder_TheForwardKeySetsSail()
+        {
+            Home();
+            _g.Type("/build Karve", "/wait 1", "/look rudder", "/key E", "/key W", "/key W");
+            float z = P.transform.position.z;
+            _g.Type("/wait 3");
+            try
+            {
+                Assert.True(P.transform.position.z > z + 8f, z + " " + P.transform.position.z);
+                Assert.True(Senses.OnShip && Senses.Sailing);
+            }
+            finally { _g.Type("/key S", "/key S", "/key E", "/wait 1"); Remove("Karve"); Home(); }
+            Assert.False(P.IsAttached());
+        }
     }
 }
