@@ -11,8 +11,8 @@ namespace WeldaVex.Tests
         readonly Game _g;
         public HostActionsTests(Game g) { _g = g; }
 
-        // The ravens a test seated come off the shoulders again.
-        public void Dispose() => Game.Run(() => { foreach (var m in new[] { false, true }) { var on = RavenSeat.On(P, m); if (on != null) RavenSeat.TakeOff(P, on, false); } });
+        // The ravens a test seated are called back from any order (the wings send Hugin along) and come off the shoulders again.
+        public void Dispose() => Game.Run(() => { foreach (var m in new[] { false, true }) { Orders.ReturnQuiet(P, m); var on = RavenSeat.On(P, m); if (on != null) RavenSeat.TakeOff(P, on, false); } });
 
         static Player P => Player.m_localPlayer;
 
