@@ -69,6 +69,11 @@ namespace WeldaVex
             "[errand golden_twins]\nname: Двоє ватажків\ntext: Одін кличе сам. Двоє звірів виросли понад міру і ходять разом. Здолай обох.\nwho: any\nkind: golden\nslot a = champion around 400 1500\nslot b = champion near a 20 40\nstep kill_champion a,b\nmaymods: nodeath 30\n",
             // 003's siege errand (its words stand in 003 ContentWords): the nest the ravens flew to Odin from, held by night.
             "[errand golden_siege]\nname: Облога гнізда\ntext: Одін кличе сам. Звірі зачули, що в твоєму гнізді сидять Одінові ворони. Уночі вони прийдуть по нього — три хвилі, і з останньою їхній ватажок. Стань біля гнізда й не дай його розламати.\nwho: any\nkind: golden\nslot nest = nest\nstep siege nest\n",
+            // 003's errands with a follow and a vigil (hold) step (their words stand in 003 ContentWords): a raven leads the way, or the player keeps the ring by night.
+            "[errand h_guide]\nname: Хугін знає дорогу\ntext: Хугін знайшов рунний камінь, якого ти ще не бачи{в|ла}, і поведе тебе до нього сам. Іди за ним і прочитай, що там написано.\ntext2: Хугін каже, що ти ходиш як заблуканий віл, тож цього разу дорогу покаже він. Іди за ним до рунного каменя.\nwho: hugin\nprice: 2\nslot place = location Runestone 300 2500\nslot way = route place\nstep follow way\nstep read place 30\n",
+            "[errand m_guide]\nname: Мунін веде на звіра\ntext: Мунін вистежив звіра, що виріс понад міру. Він поведе тебе до нього — не відставай.\ntext2: Мунін каже, що знайшов тобі здобич до пари. Іди за ним і не відставай — він не чекатиме вічно.\nwho: munin\nprice: 2 3\nslot boss = champion around 300 900\nslot way = route boss\nstep follow way\nstep kill_champion boss\n",
+            "[errand m_vigil]\nname: Нічна варта\ntext: Мунін хоче побачити, як ти тримаєш коло вночі. Стань біля рунного кілка й вартуй, а він подивиться, хто прийде.\ntext2: Мунін каже, що з тобою й ніч не така довга. Стань у рунне коло й вартуй — він уже кличе гостей.\nwho: munin\nprice: 1 2\nslot place = around 100 300\nstep hold place 180\n",
+            "[errand h_vigil]\nname: Варта біля каменя\ntext: Хугін каже, що вночі біля рунного каменя ходять ті, кому не слід. Постій там на варті.\ntext2: Хугін каже, що камінь уночі шепоче, а на шепіт сходяться звірі. Постій на варті біля нього й відбийся.\nwho: hugin\nprice: 1 2\nslot place = location Runestone 200 2500\nstep hold place 180\n",
         };
 
         static List<ErrandDef> _all;
@@ -719,7 +724,7 @@ namespace WeldaVex
             foreach (string m in ErrandMods.Lines(r)) sb.Append('\n').Append(m);
             for (int i = 0; i < r.Steps.Length; i++)
                 sb.Append('\n').Append(i < r.Step ? "✓ " : (i == r.Step ? "• " : "  ")).Append(r.Steps[i].Describe(r, i, p));
-            return sb.ToString();
+            return Grammar.Fix(sb.ToString(), p);
         }
 
         // console: raven errand list | give <id> [hugin|munin] | hand | step | done | drop | reload | ui

@@ -110,8 +110,27 @@ namespace Host
             switch (parts[0])
             {
                 case "/key":
-                    HostLoop.Press(Enum.Parse<KeyCode>(arg, true));
-                    Frames(3);
+                    // "/key LeftShift+R": the keys before the last are held down while the last is pressed.
+                    var keys = arg.Split('+').Select(k => Enum.Parse<KeyCode>(k.Trim(), true)).ToArray();
+                    foreach (var held in keys.Take(keys.Length - 1)) HostLoop.Hold(held);
+                    HostLoop.Press(keys[keys.Length - 1]);
+                    Frames(1);
+                    foreach (var held in keys.Take(keys.Length - 1)) HostLoop.Release(held);
+                    Frames(2);
+                    return;
+                case "/where":
+                    // Where the player is: the spot, and how high above the ground (in the air or on it).
+                    var at = Player.m_localPlayer.transform.position;
+                    Out.WriteLine(FormattableString.Invariant($"[host] at {at.x:0.#} {at.y:0.#} {at.z:0.#}, {at.y - ZoneSystem.instance.GetGroundHeight(at):0.#} m above the ground, ") + (Player.m_localPlayer.IsOnGround() ? "on the ground" : "in the air"));
+                    return;
+                case "/hold":
+                    // A key held down (until /release), e.g. Shift while pressing E, or Space to climb on Odin's Wings.
+                    HostLoop.Hold(Enum.Parse<KeyCode>(arg, true));
+                    Frames(1);
+                    return;
+                case "/release":
+                    HostLoop.Release(Enum.Parse<KeyCode>(arg, true));
+                    Frames(1);
                     return;
                 case "/wait":
                     Frames(Mathf.CeilToInt(float.Parse(arg, System.Globalization.CultureInfo.InvariantCulture) / Dt));
@@ -174,6 +193,7 @@ namespace Host
                         .OrderBy(b => Vector3.Distance(b.transform.position, eye.transform.position)).FirstOrDefault();
                     if (seen != null && Vector3.Distance(seen.transform.position, eye.transform.position) > eye.m_maxInteractDistance)
                         eye.transform.position = seen.transform.position + (eye.transform.position - seen.transform.position).normalized * 2f;
+                    if (seen != null) { var face = seen.transform.position - eye.transform.position; face.y = 0f; if (face.sqrMagnitude > 0.01f) eye.transform.rotation = Quaternion.LookRotation(face); }   // facing it
                     eye.SetHoverObject(seen?.gameObject);
                     Out.WriteLine("[host] looking at " + (seen != null ? seen.name : "nothing"));
                     if (seen != null) foreach (var shown in seen.GetComponents<MonoBehaviour>().OfType<Hoverable>()) Out.WriteLine("[hover] " + shown.GetHoverText());   // the texts at the crosshair
@@ -218,12 +238,57 @@ namespace Host
                         .Invoke(InventoryGui.instance, new object[] { InventoryGui.instance.m_playerGrid, bagged, bagged.m_gridPos, InventoryGrid.Modifier.Move });
                     Frames(3);
                     return;
+                case "/hover":
+                    // The pointer resting on a bag item while the bag is open (Tab): its cell's tooltip shows.
+                    var hovered = Player.m_localPlayer.GetInventory().GetAllItems().FirstOrDefault(i => i.m_dropPrefab != null && i.m_dropPrefab.name == arg);
+                    var cell = hovered == null || !InventoryGui.IsVisible() ? null : InventoryGui.instance.m_playerGrid.GetComponentsInChildren<InventoryElement>().FirstOrDefault(e => e.Position.x == hovered.m_gridPos.x && e.Position.y == hovered.m_gridPos.y);
+                    if (cell == null) Out.WriteLine(hovered == null ? "[host] no " + arg + " in the bag" : "[host] the bag is not open");
+                    else cell.m_tooltip.OnPointerEnter(new UnityEngine.EventSystems.PointerEventData(null));
+                    Frames(1);
+                    return;
+                case "/attack":
+                    // The attack button (left mouse): a blow of the weapon in hand (or the fists) at what is ahead, and the swing played out.
+                    // With the crosshair on a thing (/look), the player first steps up to it, into the weapon's reach.
+                    var hitter = Player.m_localPlayer; var aim = hitter.GetHoverObject();
+                    if (aim != null && Vector3.Distance(aim.transform.position, hitter.transform.position) > 1.5f)
+                        hitter.transform.position = aim.transform.position + (hitter.transform.position - aim.transform.position).normalized * 1.5f;
+                    HostLoop.Press(KeyCode.Mouse0);
+                    Frames(20);
+                    return;
+                case "/sit":
+                    // Sitting down on the ground, as the game's sit emote (the G ring, or /sit in the chat); "/sit" again stands up.
+                    var sitter = Player.m_localPlayer;
+                    if (sitter.IsSitting()) { sitter.StopEmote(); sitter.AttachStop(); } else sitter.StartEmote("sit", false);
+                    Out.WriteLine("[host] " + (sitter.IsSitting() ? "sitting" : "standing"));
+                    Frames(3);
+                    return;
                 case "/type":
                     // Typing on the keyboard: the words go in at the end of the shown input field that has the focus.
                     var field = UnityEngine.Object.FindObjectsOfType<TMPro.TMP_InputField>().LastOrDefault(f => f.isFocused);
                     if (field == null) Out.WriteLine("[host] no input field has the focus");
                     else field.text += arg;
                     Frames(2);
+                    return;
+                case "/useon":
+                    // Using a bag item by its hotbar key with the crosshair on a thing (/look): a trophy hung on a stand, and the like.
+                    var user = Player.m_localPlayer;
+                    var given = user.GetInventory().GetAllItems().FirstOrDefault(i => i.m_dropPrefab != null && i.m_dropPrefab.name == arg);
+                    if (given == null) Out.WriteLine("[host] no " + arg + " in the bag");
+                    else user.UseItem(null, given, false);
+                    Frames(3);
+                    return;
+                case "/craft":
+                    // The craft button of the crafting screen that E on a station opened: the item made by its recipe at that station.
+                    var crafter = Player.m_localPlayer;
+                    var bench = crafter.GetCurrentCraftingStation();
+                    var recipe = ObjectDB.instance.m_recipes.FirstOrDefault(r => r != null && r.m_item != null && r.m_item.name == arg && (r.m_craftingStation == null || bench != null && r.m_craftingStation.m_name == bench.m_name));
+                    if (!InventoryGui.IsVisible() || recipe == null) { Out.WriteLine(InventoryGui.IsVisible() ? "[host] no recipe for " + arg + " here" : "[host] no crafting screen open (E on a station)"); return; }
+                    var gui = InventoryGui.instance;
+                    int had = crafter.GetInventory().CountItems(recipe.m_item.m_itemData.m_shared.m_name);
+                    typeof(InventoryGui).GetField("m_craftRecipe", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(gui, recipe);
+                    typeof(InventoryGui).GetMethod("DoCrafting", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(gui, new object[] { crafter });
+                    Out.WriteLine(crafter.GetInventory().CountItems(recipe.m_item.m_itemData.m_shared.m_name) > had ? "[host] crafted " + arg + (bench != null ? " at " + Localization.instance.Localize(bench.m_name) : "") : "[host] not crafted " + arg + ": it takes " + string.Join(", ", recipe.m_resources.Where(r => r.m_resItem != null).Select(r => r.m_resItem.name + " " + r.GetAmount(1))));
+                    Frames(3);
                     return;
                 case "/use":
                     var p = Player.m_localPlayer;
@@ -241,7 +306,7 @@ namespace Host
         {
             if (args.Length > 0 && args[0] == "--client") { Client(args); return; }
             Boot();
-            Out.WriteLine("[host] world ready; type console lines (raven help), or /key B, /wait 60, /use <prefab>, /build <piece>, /die [creature], /join <name>, /as <name> <line>, /leave <name>, /look <name>, /buy <prefab>, /spawn <prefab> [n], /hit <prefab> [damage], /move <prefab>, /type <text>, /click <text>, /mouse <x> <y>, /mouse click");
+            Out.WriteLine("[host] world ready; type console lines (raven help), or /key B (/key LeftShift+R), /wait 60, /use <prefab>, /build <piece>, /die [creature], /join <name>, /as <name> <line>, /leave <name>, /look <name>, /buy <prefab>, /spawn <prefab> [n], /hit <prefab> [damage], /move <prefab>, /hover <prefab>, /attack, /sit, /hold <key>, /release <key>, /where, /useon <prefab>, /craft <prefab>, /type <text>, /click <text>, /mouse <x> <y>, /mouse click");
             string line;
             while ((line = Out.ReadLine()) != null)
             {
