@@ -11,8 +11,8 @@ namespace WeldaVex.Tests
         readonly Game _g;
         public HostActionsTests(Game g) { _g = g; }
 
-        // The ravens a test seated are called back from any order (the wings send Hugin along) and come off the shoulders again.
-        public void Dispose() => Game.Run(() => { foreach (var m in new[] { false, true }) { Orders.ReturnQuiet(P, m); var on = RavenSeat.On(P, m); if (on != null) RavenSeat.TakeOff(P, on, false); } });
+        // The ravens a test seated are called back from any order (the wings send Hugin along) and come off the shoulders again; the book and the nest window close.
+        public void Dispose() => Game.Run(() => { if (RavenBook.IsOpen) RavenBook.Close(); RavenBook.CloseNestWindow(); foreach (var m in new[] { false, true }) { Orders.ReturnQuiet(P, m); var on = RavenSeat.On(P, m); if (on != null) RavenSeat.TakeOff(P, on, false); } });
 
         static Player P => Player.m_localPlayer;
 
@@ -123,8 +123,8 @@ namespace WeldaVex.Tests
         {
             Home();
             Seat(true, 3);
-            Game.Run(() => P.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Coins"), 100));
-            _g.Type("/buy RavenWatch_gear_kihtiaste_namysto", "/wait 5");
+            _g.Type("/spawn Wood 20", "/build RavenWatch_table_voroniachyi_stil", "/look RavenWatch_table", "/key E", "/craft RavenWatch_gear_kihtiaste_namysto", "/key Escape");   // made at a raven table
+            Game.Run(() => ZNetScene.instance.Destroy(Object.FindObjectsOfType<Piece>().Last(v => v.name.StartsWith("RavenWatch_table_")).gameObject));
             _g.Type("/hold LeftShift", "/use RavenWatch_gear_kihtiaste_namysto", "/release LeftShift", "/wait 3");
             Assert.Equal("gear_kihtiaste_namysto", Outfits.Worn(RavenSeat.On(P, true), Outfits.Neck));
         }
@@ -137,6 +137,7 @@ namespace WeldaVex.Tests
             _g.Type("/wait 10", "/build RavenWatch_perch_zherdyna", "/wait 1", "/look RavenWatch_perch");
             var o = _g.Type("/hold LeftShift", "/key E", "/release LeftShift", "/wait 5");
             _g.Type("raven roost", "/wait 5");
+            Game.Run(() => ZNetScene.instance.Destroy(Object.FindObjectsOfType<Piece>().Last(v => v.name.StartsWith("RavenWatch_perch_")).gameObject));
             Assert.Contains("Мунін полетів на жердину", o);
             Assert.DoesNotContain("Хугін полетів на жердину", o);
         }
