@@ -6,10 +6,21 @@ namespace WeldaVex.Tests
 {
     // The admin's "raven ..." console verbs (J2, J4-J9) and the "send a raven" window (J16).
     [Collection("game")]
-    public sealed class AdminTests
+    public sealed class AdminTests : System.IDisposable
     {
         readonly Game _g;
+        readonly System.Collections.Generic.List<string> _joined = new();
         public AdminTests(Game g) { _g = g; }
+
+        // The players a test let join leave after it: no one is left on the server for the tests that come later.
+        public void Dispose() => Game.Run(() =>
+        {
+            foreach (var name in _joined)
+            {
+                ZNetScene.instance.Destroy(Player.GetAllPlayers().First(p => p.GetPlayerName() == name).gameObject);
+                ZNet.instance.GetPeers().RemoveAll(p => p.m_playerName == name);
+            }
+        });
 
         // Hugin on the local player's shoulder, bought from the console if he has none on.
         ItemDrop.ItemData Hugin()
@@ -22,7 +33,7 @@ namespace WeldaVex.Tests
 
         Player Joined(string name)
         {
-            if (ZNet.instance.GetPeerByPlayerName(name) == null) _g.Type("/join " + name);
+            if (ZNet.instance.GetPeerByPlayerName(name) == null) { _g.Type("/join " + name); _joined.Add(name); }
             return Player.GetAllPlayers().First(p => p.GetPlayerName() == name);
         }
 

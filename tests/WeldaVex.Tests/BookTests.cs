@@ -14,10 +14,12 @@ namespace WeldaVex.Tests
         readonly Game _g;
         public BookTests(Game g) { _g = g; }
 
-        // An awake Hugin on the shoulder (the book is then the player's), arrived, with no window open.
+        // An awake Hugin alone on the shoulder (the book is then the player's), arrived, with no window open.
         string Hugin()
         {
             string o = "";
+            var munin = RavenSeat.On(Player.m_localPlayer, true);
+            if (munin != null) Game.Run(() => RavenSeat.TakeOff(Player.m_localPlayer, munin, false));   // a Munin left by an earlier test changes the book's and the rings' pages
             if (Trust.Worn(false) == null) o += _g.Type("raven give hugin", "/use RavenWatch_Hugin");
             o += _g.Type("raven trust h 1", "raven power h 100", "/wait 20");
             if (RavenBook.IsOpen) RavenBook.Close();
@@ -161,9 +163,20 @@ namespace WeldaVex.Tests
         [Fact]
         public void AJoiningPlayer_GetsTheServersSettings()
         {
-            var o = _g.Type("/join Sigrun");
-            Assert.Contains("Server settings: ", o);
-            Assert.Contains("values from the server", o);
+            try
+            {
+                var o = _g.Type("/join Sigrun");
+                Assert.Contains("Server settings: ", o);
+                Assert.Contains("values from the server", o);
+            }
+            finally
+            {
+                Game.Run(() =>   // he leaves again
+                {
+                    ZNetScene.instance.Destroy(Player.GetAllPlayers().First(p => p.GetPlayerName() == "Sigrun").gameObject);
+                    ZNet.instance.GetPeers().RemoveAll(p => p.m_playerName == "Sigrun");
+                });
+            }
         }
 
         [Fact]

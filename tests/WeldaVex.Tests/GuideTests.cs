@@ -14,11 +14,17 @@ namespace WeldaVex.Tests
         [Fact] // J52
         public void RavenGuide_GuideComesAfterTheQuietTime_AndIsToldOnce()
         {
-            var o = _g.Type("raven give hugin", "/use RavenWatch_Hugin", "/wait 2", "raven guide", "/wait 1800", "/wait 30");
-            Assert.Contains("Провідник розповість усе знову", o);
-            Assert.Contains("[screen] text: <b><color=#FFB84D>Провідник</color>", o);
-            Assert.NotEqual("", Data("RavenWatch_guideDone"));
-            Assert.DoesNotContain("Провідник</color>", _g.Type("/wait 60"));
+            float quiet = Guide.QuietSeconds;
+            Guide.QuietSeconds = 120f;   // the quiet time, shortened from its half hour
+            try
+            {
+                var o = _g.Type("raven give hugin", "/use RavenWatch_Hugin", "/wait 2", "raven guide", "/wait 120", "/wait 30");
+                Assert.Contains("Провідник розповість усе знову", o);
+                Assert.Contains("[screen] text: <b><color=#FFB84D>Провідник</color>", o);
+                Assert.NotEqual("", Data("RavenWatch_guideDone"));
+                Assert.DoesNotContain("Провідник</color>", _g.Type("/wait 60"));
+            }
+            finally { Guide.QuietSeconds = quiet; }
         }
 
         [Fact] // J25

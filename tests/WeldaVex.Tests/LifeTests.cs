@@ -52,13 +52,16 @@ namespace WeldaVex.Tests
         public void GameEmote_GetsARavenLine()
         {
             Seat();
-            float was = EmoteTalk.Chance;
-            EmoteTalk.Chance = 1f; EmoteTalk.OursUntil = 0f;
-            _g.Type("/wait 60");
-            Game.Run(() => P.StartEmote("wave"));
-            var o = _g.Type("/wait 5");
-            EmoteTalk.Chance = was;
-            Game.Run(() => P.StopEmote());
+            float was = EmoteTalk.Chance, pause = EmoteTalk.KindPauseMinutes;
+            EmoteTalk.Chance = 1f; EmoteTalk.OursUntil = 0f; EmoteTalk.KindPauseMinutes = 0f;   // no pause left by an earlier wave
+            string o;
+            try
+            {
+                _g.Type("/wait 60");
+                Game.Run(() => P.StartEmote("wave"));
+                o = _g.Type("/wait 5");
+            }
+            finally { EmoteTalk.Chance = was; EmoteTalk.KindPauseMinutes = pause; Game.Run(() => P.StopEmote()); }
             Assert.Contains("[screen] text: <b><color=", o);
         }
 
@@ -77,23 +80,33 @@ namespace WeldaVex.Tests
         public void WorldVisit_AFedRaven_ReadsANearSignAloud()
         {
             float mul = WorldVisit.Mul;
-            WorldVisit.Mul = 0f;   // no visit of its own choosing meanwhile
-            Game.Run(() => { EnvMan.instance.m_debugTimeOfDay = true; EnvMan.instance.m_debugTime = 0.5f; });   // by day: a raven sleeps at night
-            Seat();
+            bool rough = Gutter.On;
             var was = P.transform.position;
-            P.transform.position = new Vector3(60f, ZoneSystem.instance.GetGroundHeight(new Vector3(60f, 0f, -60f)), -60f);   // away from what other tests put down
-            _g.Type("/build sign");
-            var sign = Object.FindObjectsByType<Sign>(FindObjectsSortMode.None).OrderBy(s => (s.transform.position - P.transform.position).sqrMagnitude).First();
+            Sign sign = null;
+            string o;
             string text = "Тут живе Рагнар " + System.Guid.NewGuid().ToString("N").Substring(0, 4);
-            sign.SetText(text);
-            _g.Type("raven sat 70 munin", "/wait 20");
-            Outing.LastAt = -1000f; Director.Reset();   // no order just given, no line just spoken
-            var o = _g.Type("raven world munin", "/wait 30");
-            _g.Type("/wait 30");   // the stay ends, Munin is back on the shoulder
-            P.transform.position = was;
-            Game.Run(() => EnvMan.instance.m_debugTimeOfDay = false);
-            WorldVisit.Mul = mul;
-            Object.Destroy(sign.gameObject);
+            try
+            {
+                WorldVisit.Mul = 0f;   // no visit of its own choosing meanwhile
+                Gutter.On = false;     // Munin's rough voice off: its chance word could fall inside the sign's words
+                Game.Run(() => { EnvMan.instance.m_debugTimeOfDay = true; EnvMan.instance.m_debugTime = 0.5f; });   // by day: a raven sleeps at night
+                Seat();
+                P.transform.position = new Vector3(60f, ZoneSystem.instance.GetGroundHeight(new Vector3(60f, 0f, -60f)), -60f);   // away from what other tests put down
+                _g.Type("/build sign");
+                sign = Object.FindObjectsByType<Sign>(FindObjectsSortMode.None).OrderBy(s => (s.transform.position - P.transform.position).sqrMagnitude).First();
+                sign.SetText(text);
+                _g.Type("raven sat 70 munin", "/wait 20");
+                Outing.LastAt = -1000f; Director.Reset();   // no order just given, no line just spoken
+                o = _g.Type("raven world munin", "/wait 30");
+                _g.Type("/wait 30");   // the stay ends, Munin is back on the shoulder
+            }
+            finally
+            {
+                P.transform.position = was;
+                Game.Run(() => EnvMan.instance.m_debugTimeOfDay = false);
+                WorldVisit.Mul = mul; Gutter.On = rough;
+                if (sign != null) Object.Destroy(sign.gameObject);
+            }
             Assert.Contains("[console] Мунін летить: табличка «" + text + "».", o);
             Assert.Matches(@"\[screen\] text: .*Мунін.*«" + text + "»", o);
         }

@@ -52,6 +52,7 @@ namespace WeldaVex.Tests
             Meet("Bjorn", true);
             try
             {
+                _g.Type("raven breed h none");   // a plain Hugin: an albino's bond moves half as fast again, past the 60 asked
                 Assert.Contains("[console] Хугін → Bjorn Мунін: ", _g.Type("raven bond"));
                 Assert.Contains("[console] Твої ворони до Мунін: 60.", _g.Type("raven bond Bjorn m friend"));
                 Assert.Equal(Bonds.State.Pals, Bonds.StateOf(Bonds.PairScore(P, false, Other("Bjorn"), true)));

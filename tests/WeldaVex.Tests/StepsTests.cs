@@ -82,15 +82,30 @@ namespace WeldaVex.Tests
         [Fact]
         public void Rest_SittingByAFireAtNightWithTheRaven_Counts()
         {
-            _g.Type("raven give hugin", "/use RavenWatch_Hugin", "/wait 3", "raven trust hugin 3");
+            // Only Hugin worn (every raven worn must be on the shoulder), flown in; and night, whatever the clock says.
+            Game.Run(() =>
+            {
+                foreach (var m in new[] { false, true }) { var on = RavenSeat.On(P, m); if (on != null) RavenSeat.TakeOff(P, on, false); }
+                foreach (var it in P.GetInventory().GetAllItems().ToList())
+                    if (it.m_dropPrefab != null && it.m_dropPrefab.name.StartsWith("RavenWatch_")) P.GetInventory().RemoveItem(it);
+            });
+            _g.Type("raven ready", "raven give hugin", "/use RavenWatch_Hugin", "/wait 3", "raven trust hugin 3");
             Give("h_fire", null);
-            for (int k = 0; k < 30 && !EnvMan.IsNight(); k++) _g.Type("/wait 10");
-            _g.Type("/build fire_pit", "/wait 2");
-            Game.Run(() => P.StartEmote("sit", false));
-            var o = _g.Type("/wait 140");
-            Game.Run(() => P.StopEmote());
-            Assert.Contains("Посидь уночі біля вогню з воронами на плечах — 10/120 с", o);
-            Assert.Contains("Доручення «Вогонь і ворони» виконано", o);
+            for (int k = 0; k < 30 && !Shoulder.Arrived(P, false); k++) _g.Type("/wait 1");
+            try
+            {
+                Game.Run(() => { EnvMan.instance.m_debugTimeOfDay = true; EnvMan.instance.m_debugTime = 0.9f; });
+                _g.Type("/build fire_pit", "/wait 2");
+                Game.Run(() => P.StartEmote("sit", false));
+                var o = _g.Type("/wait 140");
+                Game.Run(() => P.StopEmote());
+                Assert.Contains("Посидь уночі біля вогню з воронами на плечах — 10/120 с", o);
+                Assert.Contains("Доручення «Вогонь і ворони» виконано", o);
+            }
+            finally
+            {
+                Game.Run(() => { EnvMan.instance.m_debugTimeOfDay = false; foreach (var f in Object.FindObjectsByType<Fireplace>(FindObjectsSortMode.None)) ZNetScene.instance.Destroy(f.gameObject); });
+            }
             Done("h_fire");
         }
 

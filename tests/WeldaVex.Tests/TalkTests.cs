@@ -156,10 +156,17 @@ namespace WeldaVex.Tests
         {
             Ravens(true);
             Calm();
+            // No planned visit due meanwhile and no Guide topic (with the gap after the last raven cleared below, either would come first).
+            string planned = P.m_customData.TryGetValue("WeldaVex.nextVisit", out var at) ? at : null;
+            P.m_customData["WeldaVex.nextVisit"] = (ZNet.instance.GetTimeSeconds() + 10.0 * EnvMan.instance.m_dayLengthSec).ToString("R", CultureInfo.InvariantCulture);
+            bool guide = Guide.Enabled;
+            Guide.Enabled = false;
             foreach (var f in new[] { "_lastVisit", "_lastReactive" }) AccessTools.Field(typeof(Plugin), f).SetValue(Plugin.Instance, -99999f);
             AccessTools.Field(typeof(Plugin), "_quietCooldown").SetValue(Plugin.Instance, 0f);
             Game.Run(() => { Director.Reset(); Diary.ClearEvents(); Diary.Add(Ev.Level, "$skill_run", 20); });   // the talk budget of earlier lines spent
-            var o = _g.Type("/wait 70");
+            string o;
+            try { o = _g.Type("/wait 70"); }
+            finally { if (planned != null) P.m_customData["WeldaVex.nextVisit"] = planned; Guide.Enabled = guide; }
             Assert.Contains(" reacts to: ", o);
             Assert.Contains("[screen] text: ", o);
         }
