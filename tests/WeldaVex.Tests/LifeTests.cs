@@ -96,6 +96,7 @@ namespace WeldaVex.Tests
                 sign = Object.FindObjectsByType<Sign>(FindObjectsSortMode.None).OrderBy(s => (s.transform.position - P.transform.position).sqrMagnitude).First();
                 sign.SetText(text);
                 _g.Type("raven sat 70 munin", "/wait 20");
+                Game.Run(() => RavenSeat.TakeOff(P, RavenSeat.On(P, false), false));   // Hugin in the bag: his own word (the arm's opening) would hold Munin's back
                 Outing.LastAt = -1000f; Director.Reset();   // no order just given, no line just spoken
                 o = _g.Type("raven world munin", "/wait 30");
                 _g.Type("/wait 30");   // the stay ends, Munin is back on the shoulder
