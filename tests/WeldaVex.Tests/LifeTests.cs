@@ -58,6 +58,7 @@ namespace WeldaVex.Tests
             try
             {
                 _g.Type("/wait 60");
+                for (int i = 0; i < 30 && (RavenSpeech.Has(P.gameObject) || Cozy.Quieted); i++) _g.Type("/wait 1");   // no raven's word showing: it would hold the emote's back
                 Game.Run(() => P.StartEmote("wave"));
                 o = _g.Type("/wait 5");
             }
