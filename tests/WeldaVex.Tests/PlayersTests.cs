@@ -48,9 +48,10 @@ namespace WeldaVex.Tests
             Meet("Bjorn", true);
             try
             {
+                _g.Type("raven breed h none");   // a plain Hugin: an albino's bond moves half as fast again, past the 60 asked
                 Assert.Contains("[console] Хугін → Bjorn Мунін: ", _g.Type("raven bond"));
                 Assert.Contains("[console] Твої ворони до Мунін: 60.", _g.Type("raven bond Bjorn m friend"));
-                _g.Type("/as Bjorn raven bond Ragnar h friend", "/wait 10");   // his Munin's own view of ours, on his client
+                _g.Type("/as Bjorn raven breed m none", "/as Bjorn raven bond Ragnar h friend", "/wait 10");   // his plain Munin's own view of ours, on his client
                 Assert.Equal(Bonds.State.Pals, Bonds.StateOf(Bonds.PairScore(P, false, Other("Bjorn"), true)));
                 Assert.Contains("[Bjorn] [console] Мунін: благо ", _g.Type("/as Bjorn /wait 2", "/as Bjorn raven info"));   // his own client keeps his raven
             }
