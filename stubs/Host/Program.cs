@@ -142,7 +142,8 @@ namespace Host
                 case "/type":
                     // Typing on the keyboard: the words go in at the end of the shown input field that has the focus.
                     var field = UnityEngine.Object.FindObjectsOfType<TMPro.TMP_InputField>().LastOrDefault(f => f.isFocused);
-                    if (field == null) Out.WriteLine("[host] no input field has the focus");
+                    if (HostLoop.TypeIntoGui(arg)) { }   // an IMGUI window's text field has it
+                    else if (field == null) Out.WriteLine("[host] no input field has the focus");
                     else field.text += arg;
                     Frames(2);
                     return;

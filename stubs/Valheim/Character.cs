@@ -1,4 +1,4 @@
-// Stand-in for Valheim's Character (no engine here): health, level, faction, damage and death are real; motion values are only held.
+// Stand-in for Valheim's Character (no engine here): health, level, faction, damage and death are real; a body with no AI walks its move direction at its speed (no physics, no AI walking).
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -178,6 +178,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
 
     public virtual void UpdateMotion(float dt)
     {
+        if (m_baseAI == null) transform.position += m_moveDir * (m_run ? m_runSpeed : m_walk ? m_walkSpeed : m_speed) * dt;   // walks his move direction (a length below 1 walks slower); an AI's walking is not stood in
         if (m_onGround) m_lastGroundTouch = 0f; else m_lastGroundTouch += dt;
         transform.position += m_currentVel * dt;
         m_currentVel = Vector3.zero;

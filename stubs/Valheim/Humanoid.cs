@@ -24,6 +24,7 @@ public class Humanoid : Character
     protected override void Awake()
     {
         base.Awake();
+        m_inventory = new Inventory("Inventory", null, 8, 4);   // each body its own bag, never the prefab's
         m_visEquipment = GetComponent<VisEquipment>();
     }
 

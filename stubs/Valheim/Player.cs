@@ -75,6 +75,7 @@ public class Player : Humanoid
         float dt = Time.deltaTime;
         UpdateFood(dt, false);
         UpdateEnvStatusEffects(dt);
+        if (this == m_localPlayer) AddKnownBiome(GetCurrentBiome());   // the land he stands in becomes known
         UpdateActionQueue(dt);
         if (m_stamina < GetMaxStamina()) m_stamina = Mathf.Min(GetMaxStamina(), m_stamina + m_staminaRegen * dt);
         AutoPickup(dt);
@@ -175,6 +176,7 @@ public class Player : Humanoid
     protected void UpdateAttackBowDraw(ItemDrop.ItemData weapon, float dt) { m_attackDrawTime += dt; }
     protected void AutoPickup(float dt)
     {
+        if (this != m_localPlayer) return;   // each client's own player picks up
         foreach (ItemDrop drop in ItemDrop.s_instances.ToArray())
         {
             if (drop == null || !drop.m_autoPickup || Vector3.Distance(drop.transform.position, transform.position) > m_autoPickupRange) continue;

@@ -1,5 +1,6 @@
 // Stand-in only (no Valheim here): the world start the host program calls, building what a single-player game has once a world is loaded.
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 public static class ValheimHost
 {
@@ -12,7 +13,7 @@ public static class ValheimHost
         ZNet.World = new World(worldName);
         new WorldGenerator(ZNet.World);
         s_prefabRoot = new GameObject("_Prefabs");
-        s_prefabRoot.SetActive(false);
+        s_prefabRoot.SetActive(false); s_prefabRoot.x_assetHolder = true;
         var T = ItemDrop.ItemData.ItemType.Material;
         var items = new List<GameObject>
         {
@@ -58,6 +59,7 @@ public static class ValheimHost
             raven.m_visual = Chain(raven.transform, "visual").gameObject;
             var spine = Chain(raven.m_visual.transform, "Spine");   // the bird's bones that the mod hangs things on
             Chain(spine, "Spine1/Neck/Jaw/Jaw1/Jaw1_end"); Chain(spine, "Leg3.L"); Chain(spine, "Leg3.R");
+            SkinnedBody(raven.m_visual.transform);
         }
         var haldor = new GameObject("Haldor");
         haldor.transform.position = Ground(new Vector3(60f, 0f, 40f));
@@ -128,7 +130,41 @@ public static class ValheimHost
         var go = new GameObject(name);
         go.transform.SetParent(s_prefabRoot.transform, false);
         foreach (var c in components) go.AddComponent(c);
+        if (go.GetComponent<Piece>() != null || go.GetComponent<ItemDrop>() != null) Look(go);
         return go;
+    }
+
+    // A piece's or an item's look: a box mesh with a material of its own (the art is a blank placeholder).
+    static void Look(GameObject go)
+    {
+        go.AddComponent<MeshFilter>().sharedMesh = Mesh.Primitive(PrimitiveType.Cube);
+        go.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard")) { name = go.name + "_mat", mainTexture = new Texture2D(64, 64) };
+    }
+
+    // The bird's body, skinned to its bones: a small box at each bone, bound wholly to it, painting its own strip of a blank picture.
+    static void SkinnedBody(Transform visual)
+    {
+        var bones = visual.GetComponentsInChildren<Transform>(true).Where(t => t != visual).ToArray();
+        var r = new GameObject("body").AddComponent<SkinnedMeshRenderer>();
+        r.transform.SetParent(visual, false);
+        var box = Mesh.Primitive(PrimitiveType.Cube);
+        var v = new List<Vector3>(); var uv = new List<Vector2>(); var w = new List<BoneWeight>(); var t = new List<int>();
+        for (int i = 0; i < bones.Length; i++)
+        {
+            int at = v.Count;
+            foreach (var p in box.vertices)
+            {
+                v.Add(r.transform.InverseTransformPoint(bones[i].position) + p * 0.04f);
+                uv.Add(new Vector2((i + 0.5f + (p.x + p.z) * 0.45f) / bones.Length, 0.5f + (p.y + p.z) * 0.45f));
+                w.Add(new BoneWeight { boneIndex0 = i, weight0 = 1f });
+            }
+            t.AddRange(box.triangles.Select(k => k + at));
+        }
+        var mesh = new Mesh { name = "raven_body" };
+        mesh.vertices = v.ToArray(); mesh.uv = uv.ToArray(); mesh.boneWeights = w.ToArray(); mesh.triangles = t.ToArray(); mesh.RecalculateNormals();
+        mesh.bindposes = bones.Select(b => b.worldToLocalMatrix * r.transform.localToWorldMatrix).ToArray();
+        r.sharedMesh = mesh; r.bones = bones; r.rootBone = bones[0];
+        r.sharedMaterial = new Material(Shader.Find("Custom/Creature")) { name = "raven_body", mainTexture = new Texture2D(64, 64) };
     }
 
     static GameObject Item(string name, string token, ItemDrop.ItemData.ItemType type, int stack, float weight, int value)
@@ -152,6 +188,9 @@ public static class ValheimHost
         var go = Prefab(name, typeof(ZNetView), typeof(ZSyncTransform), humanoid ? typeof(Humanoid) : typeof(Character), typeof(MonsterAI));
         var c = go.GetComponent<Character>();
         c.m_name = token; c.m_faction = faction;
+        go.AddComponent<CapsuleCollider>().center = Vector3.up;   // its body, on the characters' layer
+        go.layer = LayerMask.NameToLayer("character");
+        if (name == "Boar") go.AddComponent<Tameable>();   // the meadows' tameable beast
         return go;
     }
 }

@@ -114,6 +114,7 @@ namespace WeldaVex.Tests
             var sigrid = Joined("Sigrid");
             var o = _g.Type("raven forget meadows", "raven guide", "raven give hugin @Sigrid", "/wait 1", "raven wipe yes @Sigrid", "/wait 1");
             Assert.Contains("Meadows: спогадів воронів", o);
+            Assert.Contains("гра забула біом: так", o);   // he stands in the meadows, so the game knew them
             Assert.Contains("[console] Провідник розповість усе знову", o);
             Assert.Contains("[console] [Sigrid] Хугін: забрано воронів ", o);
             Assert.False(Has(sigrid, "RavenWatch_Hugin"));
@@ -137,6 +138,25 @@ namespace WeldaVex.Tests
             Assert.Contains("Надіслати ворона | Кому:", o);
             Assert.Contains("Надсилаю…", o);
             Assert.Contains("RavenWatch: Raven visit from server: Hugin", o);
+        }
+
+        [Fact] // J16: the title and the text typed into the window's fields are what Munin says
+        public void SendWindow_TheTypedTitleAndText_AreWhatMuninSays()
+        {
+            if (!Plugin.Instance.WindowOpen) _g.Type("/key Insert");
+            try
+            {
+                _g.Type("/click Очистити", "/click Звичайний (чекає на E)", "/click Мунін", "/click Ragnar",
+                    "/click Над головою (порожньо — випадкова фраза Муніна):", "/type Слухай, Рагнаре",
+                    "/click Після розмови (порожньо — випадкова фраза Муніна):", "/type Іди додому.");
+                var o = _g.Type("/click Надіслати: Ragnar", "/click Закрити", "/wait 30", "/key E", "/wait 10");
+                Assert.Contains("Слухай, Рагнаре</color></b><b><color=#FF6A55>:</color></b> Іди додому.", o);
+            }
+            finally
+            {
+                if (!Plugin.Instance.WindowOpen) _g.Type("/key Insert");
+                _g.Type("/click Хугін", "/click Очистити", "/click Закрити");   // the window as it was: Hugin, empty fields
+            }
         }
     }
 }

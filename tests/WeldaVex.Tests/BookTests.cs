@@ -111,6 +111,48 @@ namespace WeldaVex.Tests
             finally { RavenKeys.Set("thought", KeyboardShortcut.Empty); if (RavenBook.IsOpen) RavenBook.Close(); }
         }
 
+        // An awake Munin on the shoulder at trust 6 with his strength full, his cooldowns let off, facing straight ahead.
+        void Munin()
+        {
+            if (Trust.Worn(true) == null) _g.Type("raven give munin", "/use RavenWatch_Munin");
+            _g.Type("raven trust m 6", "raven power m 300", "/wait 20", "raven ready", "/wait 10");
+            if (RavenBook.IsOpen) RavenBook.Close();
+            Game.Run(() => { Player.m_localPlayer.transform.rotation = Quaternion.identity; Player.m_localPlayer.SetLookDir(Vector3.forward); });
+        }
+
+        [Fact] // J41: Munin's taming from its key finds the boar in the crosshair and flies to its head
+        public void MuninsTaming_FromItsKey_FindsTheBoarAhead()
+        {
+            Munin();
+            RavenKeys.Set("mtame", new KeyboardShortcut(KeyCode.K));
+            try
+            {
+                var o = _g.Type("/spawn Boar", "/key K", "/wait 1");
+                Assert.Contains("[centre] Мунін летить приборкувати: ", o);
+                Assert.True(Tame.Mine());
+            }
+            finally
+            {
+                RavenKeys.Set("mtame", KeyboardShortcut.Empty);
+                Game.Run(() => { foreach (var b in Object.FindObjectsOfType<Character>().Where(c => c.name.StartsWith("Boar")).ToList()) ZNetScene.instance.Destroy(b.gameObject); });
+                _g.Type("/wait 8", "raven ready");
+            }
+        }
+
+        [Fact] // J41: Munin's beast form from its key grows the player, with no fault at its burning eyes
+        public void MuninsBeast_FromItsKey_Grows()
+        {
+            Munin();
+            RavenKeys.Set("mberserk", new KeyboardShortcut(KeyCode.K));
+            try
+            {
+                var o = _g.Type("/key K", "/wait 3");
+                Assert.True(Beast.On(), o);
+                Assert.DoesNotContain("Exception", o);
+            }
+            finally { RavenKeys.Set("mberserk", KeyboardShortcut.Empty); Game.Run(() => Beast.End(Player.m_localPlayer, true)); _g.Type("/wait 3", "raven ready"); }
+        }
+
         [Fact] // J22: Odin's Wings from a gift key lift the player; Crouch is held off in the air
         public void OdinsWings_FromItsKey_LiftThePlayer_AndCrouchWaitsForTheGround()
         {

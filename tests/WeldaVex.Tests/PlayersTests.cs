@@ -35,7 +35,7 @@ namespace WeldaVex.Tests
             Game.Run(() => Other(name).transform.position = P.transform.position + P.transform.right * 3f);
             if (hisRaven)
                 _g.Type("/as " + name + " raven give munin", "/as " + name + " /use RavenWatch_Munin", "/as " + name + " raven trust munin 5",
-                    "/as " + name + " raven sat 100 munin", "/as " + name + " /wait 6");
+                    "/as " + name + " raven sat 100 munin", "/as " + name + " /wait 15");   // his Munin's fly-in done
             Hugin();
         }
 

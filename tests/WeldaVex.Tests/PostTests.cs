@@ -13,6 +13,7 @@ namespace WeldaVex.Tests
 
         static Player P => Player.m_localPlayer;
         static Player Other(string name) => Player.GetAllPlayers().First(o => o.GetPlayerName() == name);
+        static int Amber(Player p) => p.GetInventory().GetAllItems().Where(i => i.m_dropPrefab?.name == "Amber").Sum(i => i.m_stack);
 
         // Our shoulders and raven goods emptied, what we get got, Hugin seated at that trust, the player joined beside us, and the book's post popup addressed to him.
         string Open(string name, int trust, string kind, params string[] get)
@@ -65,8 +66,10 @@ namespace WeldaVex.Tests
                 var o = Open("Leif", 3, "Посилка", "/spawn Amber 1") + _g.Type("/click Покласти річ", "/move Amber", "/key Tab", "/wait 2", "/click Відправити");
                 Assert.Contains("[centre] Хугін полетів із посилкою до Leif.", o);
                 Assert.Null(Post.ParcelOf(P));
+                int mine = Amber(P);
                 Assert.Contains("[centre] Посилка від Ragnar: ", His("Leif", 40));
-                Assert.Equal(1, Other("Leif").GetInventory().GetAllItems().Count(i => i.m_dropPrefab?.name == "Amber"));
+                Assert.Equal(1, Amber(Other("Leif")));
+                Assert.Equal(mine, Amber(P));   // his parcel, picked up by him alone
             }
             finally { Leave("Leif"); }
         }

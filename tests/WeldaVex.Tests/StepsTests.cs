@@ -15,11 +15,15 @@ namespace WeldaVex.Tests
 
         static void Go(float x, float z) => Game.Run(() => P.transform.position = new Vector3(x, ZoneSystem.instance.GetGroundHeight(new Vector3(x, 0f, z)), z));
 
-        // Gives the errand from the start of the world, then walks to the place in its slot.
+        // Gives the errand from the start of the world with no modifier rolled on top, then walks to the place in its slot.
         string Give(string id, string slot)
         {
             Go(2f, 2f);
-            var o = _g.Type("raven errand drop", "raven errand give " + id);
+            float one = ErrandMods.RandomOne, two = ErrandMods.RandomTwo, sure = ErrandMods.SureChance;
+            ErrandMods.RandomOne = ErrandMods.RandomTwo = ErrandMods.SureChance = 0f;
+            string o;
+            try { o = _g.Type("raven errand drop", "raven errand give " + id); }
+            finally { ErrandMods.RandomOne = one; ErrandMods.RandomTwo = two; ErrandMods.SureChance = sure; }
             if (slot != null) { ErrandSteps.Point(Errands.Of(P).Slot[slot], out Vector3 at); Go(at.x, at.z); }
             return o;
         }
@@ -84,7 +88,7 @@ namespace WeldaVex.Tests
         {
             _g.Type("raven give hugin", "/use RavenWatch_Hugin", "/wait 3", "raven trust hugin 3");
             Give("h_fire", null);
-            for (int k = 0; k < 30 && !EnvMan.IsNight(); k++) _g.Type("/wait 10");
+            for (int k = 0; k < 60 && !EnvMan.IsNight(); k++) _g.Type("/wait 10");   // up to a whole day, till night
             _g.Type("/build fire_pit", "/wait 2");
             Game.Run(() => P.StartEmote("sit", false));
             var o = _g.Type("/wait 140");

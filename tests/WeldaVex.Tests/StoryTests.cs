@@ -67,6 +67,14 @@ namespace WeldaVex.Tests
             Assert.Matches(@"прапорці: .*rs_scene_seen", o);
         }
 
+        [Fact] // J68: a scene's step walks the player to its place
+        public void Scene_WalksThePlayerToItsPlace()
+        {
+            var o = WithStory("scenes", "[scene rs_walk]\nplayer go sky 1\n", "raven story scene rs_walk", "/wait 20");
+            Assert.Matches(@"walked \d+\.\d m in [0-9.]+ s; stands 0\.\d\d m from the spot", o);
+            Assert.DoesNotContain("HELD", o);
+        }
+
         [Fact]
         public void AuthorTools_SleepWithoutTheBlueprintsFolder()
         {
@@ -139,6 +147,7 @@ namespace WeldaVex.Tests
             if (o.Contains("Тестове вікно закрито")) o = _g.Type("raven sounds", "/wait 1");
             Assert.Contains("Тестове вікно: Звуки", o);
             Assert.Contains("[window] Ворони: тест", o);
+            Assert.Contains("Оновити список", o);   // the Sounds tab's own panel
             Assert.Contains("Тестове вікно закрито.", _g.Type("raven sounds"));
         }
 
@@ -151,6 +160,33 @@ namespace WeldaVex.Tests
             Assert.Contains("Майстерня воронів", o);
             Assert.DoesNotContain("Exception", o);
             _g.Type("raven workshop");
+        }
+
+        [Fact] // J32: a model of a game part, named in its field, is saved as models/<name>.txt
+        public void Workshop_AModelOfAGamePart_IsNamedAndSaved()
+        {
+            string file = Path.Combine(Mod, "models", "rs_model.txt");
+            var o = _g.Type("raven workshop", "/wait 1");
+            if (o.Contains("Тестове вікно закрито")) o = _g.Type("raven workshop", "/wait 1");
+            try
+            {
+                Assert.Matches(@"[1-9]\d* з [1-9]\d*\. Клік — додати", o);
+                Assert.Contains("Спершу дай моделі назву.", _g.Type("/click Нова", "/click Зберегти", "/wait 1"));
+                o = _g.Type("/click Amber", "/click Назва", "/type rs_model", "/click Зберегти *", "/wait 1");
+                Assert.Contains("Збережено: rs_model.txt", o);
+                Assert.Contains("part Amber ", File.ReadAllText(file));
+            }
+            finally { File.Delete(file); _g.Type("/click Нова", "raven workshop"); }
+        }
+
+        [Fact] // J15: the raven's body is read for its zones and bones, and its icon is made from the model
+        public void Looks_DiagAndBones_ReadTheRavensBody()
+        {
+            var o = _g.Type("raven looks diag", "raven looks bones", "raven icons");
+            Assert.Matches(@"Хугін: \d+×\d+, тіло [0-9.,]+%", o);
+            Assert.Contains("Neck=body", o);
+            Assert.Contains("Jaw=beak", o);
+            Assert.Contains("Hugin: ok", o);
         }
 
         [Fact]

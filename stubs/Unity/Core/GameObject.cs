@@ -34,6 +34,9 @@ namespace UnityEngine
         public Scene scene => SceneManager.GetActiveScene();
         public bool activeSelf => x_activeSelf;
         public bool activeInHierarchy => !x_destroyed && x_activeSelf && (x_transform.parent == null || x_transform.parent.gameObject.activeInHierarchy);
+        // The host keeps prefabs under an inactive holder, standing in for assets out of the scene: a query over a prefab's parts sees its own active state only.
+        internal bool x_assetHolder;
+        bool QueryActive => !x_destroyed && x_activeSelf && (x_transform.parent == null || x_transform.parent.gameObject.x_assetHolder || x_transform.parent.gameObject.QueryActive);
 
         public void SetActive(bool value)
         {
@@ -83,7 +86,7 @@ namespace UnityEngine
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) { results.Clear(); results.AddRange(GetComponentsInChildren<T>(includeInactive)); }
         public Component[] GetComponentsInChildren(Type type) => GetComponentsInChildren(type, false);
         public Component[] GetComponentsInChildren(Type type, bool includeInactive) =>
-            x_transform.HostTree().Where(t => includeInactive || t.gameObject.activeInHierarchy).SelectMany(t => t.gameObject.GetComponents(type)).ToArray();
+            x_transform.HostTree().Where(t => includeInactive || t.gameObject.QueryActive).SelectMany(t => t.gameObject.GetComponents(type)).ToArray();
         public T GetComponentInParent<T>() => GetComponentsInParent<T>(false).FirstOrDefault();
         public T[] GetComponentsInParent<T>(bool includeInactive) => GetComponentsInParent(typeof(T), includeInactive).Cast<T>().ToArray();
         public Component[] GetComponentsInParent(Type type, bool includeInactive = false)
@@ -101,7 +104,7 @@ namespace UnityEngine
                 { var t = i < 0 ? go.x_transform : go.x_transform.Find(path.Substring(i + 1)); if (t != null && t.gameObject.activeInHierarchy) return t.gameObject; }
             return null;
         }
-        public static GameObject CreatePrimitive(PrimitiveType type) { var go = new GameObject(type.ToString(), typeof(MeshFilter), typeof(MeshRenderer)); go.AddComponent(type == PrimitiveType.Sphere ? typeof(SphereCollider) : type == PrimitiveType.Capsule ? typeof(CapsuleCollider) : typeof(BoxCollider)); return go; }
+        public static GameObject CreatePrimitive(PrimitiveType type) { var go = new GameObject(type.ToString(), typeof(MeshFilter), typeof(MeshRenderer)); go.GetComponent<MeshFilter>().sharedMesh = Mesh.Primitive(type); go.GetComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard")) { name = "Default-Material" }; go.AddComponent(type == PrimitiveType.Sphere ? typeof(SphereCollider) : type == PrimitiveType.Capsule ? typeof(CapsuleCollider) : typeof(BoxCollider)); return go; }
 
         internal override void HostDestroy()
         {

@@ -9,12 +9,16 @@ namespace UnityEngine
         public static readonly List<string> GuiTexts = new List<string>();
         static readonly HashSet<KeyCode> s_pressQ = new HashSet<KeyCode>(), s_holdQ = new HashSet<KeyCode>(), s_releaseQ = new HashSet<KeyCode>(), s_tapped = new HashSet<KeyCode>();
         static readonly List<string> s_clicks = new List<string>();
+        static string s_typed;
         static readonly List<(Object obj, float at)> s_destroys = new List<(Object, float)>();
 
         public static void Press(KeyCode key) => s_pressQ.Add(key);
         public static void Hold(KeyCode key) => s_holdQ.Add(key);
         public static void Release(KeyCode key) => s_releaseQ.Add(key);
         public static void Click(string text) => s_clicks.Add(text);
+        // Typing on the keyboard: into the IMGUI text field that has the focus (false: none has it).
+        public static bool TypeIntoGui(string text) { if (!GUI.FieldFocused) return false; s_typed += text; return true; }
+        internal static string TakeTyped() { var t = s_typed; s_typed = null; return t; }
         internal static bool TakeClick(string text) { int i = text == null ? -1 : s_clicks.IndexOf(text.Trim()); if (i < 0) return false; s_clicks.RemoveAt(i); return true; }
         internal static void QueueDestroy(Object obj, float delay) => s_destroys.Add((obj, Time.time + Math.Max(0f, delay)));
 
@@ -35,13 +39,17 @@ namespace UnityEngine
             foreach (var b in live) if (b.x_started && Runs(b)) b.HostCall("Update");
             foreach (var b in live) if (!b.x_destroyed) { b.HostInvokes(); if (b.gameObject != null && b.gameObject.activeInHierarchy) b.HostCoroutines(); }
             foreach (var b in live) if (b.x_started && Runs(b)) b.HostCall("LateUpdate");
-            // A left press and release this frame reach OnGUI as their own events before the repaint, all at the mouse (GUI y runs down).
+            // A left press and release this frame reach OnGUI as their own events before the repaint, all at the mouse (GUI y runs down);
+            // each event comes after its own layout pass.
             foreach (var type in new[] { EventType.MouseDown, EventType.MouseUp, EventType.Repaint })
             {
                 if (type != EventType.Repaint && !(type == EventType.MouseDown ? Input.s_down : Input.s_up).Contains(KeyCode.Mouse0)) continue;
-                GuiTexts.Clear();
-                Event.current = new Event { type = type, mousePosition = new Vector2(Input.mousePosition.x, Screen.height - Input.mousePosition.y) };
-                foreach (var b in live) if (b.x_started && Runs(b) && b.HostHas("OnGUI")) { GUI.Reset(); b.HostCall("OnGUI"); }
+                foreach (var pass in new[] { EventType.Layout, type })
+                {
+                    GuiTexts.Clear();
+                    Event.current = new Event { type = pass, mousePosition = new Vector2(Input.mousePosition.x, Screen.height - Input.mousePosition.y) };
+                    foreach (var b in live) if (b.x_started && Runs(b) && b.HostHas("OnGUI")) { GUI.Reset(); b.HostCall("OnGUI"); }
+                }
             }
             Event.current = null;
             UiClicks();

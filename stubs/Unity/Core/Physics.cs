@@ -1,4 +1,4 @@
-// Stand-in for Unity's physics types (no physics engine here): colliders and bodies hold values; raycasts test the colliders (boxes by bounds), other casts hit nothing; overlaps are plain distance checks.
+// Stand-in for Unity's physics types (no physics engine here): colliders and bodies hold values; raycasts and sphere casts test the colliders (boxes by bounds), other casts hit nothing; overlaps are plain distance checks.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -76,7 +76,19 @@ namespace UnityEngine
         public static bool Linecast(Vector3 start, Vector3 end, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => false;
         public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) { hitInfo = default; return false; }
         public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) { hitInfo = default; return false; }
-        public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => 0;
+        // A sphere swept along the ray hits each collider whose bounds, grown by the radius, the ray crosses.
+        public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
+        {
+            int n = 0; var ray = new Ray(origin, direction);
+            foreach (var c in Object.FindObjectsOfType<Collider>())
+            {
+                if (n >= results.Length) break;
+                var b = c.bounds; b.Expand(2f * radius);
+                if (!c.enabled || (layerMask & (1 << c.gameObject.layer)) == 0 || (c.isTrigger && q != QueryTriggerInteraction.Collide) || !b.IntersectRay(ray, out float d) || d > maxDistance) continue;
+                results[n++] = new RaycastHit { point = c.ClosestPoint(ray.origin + ray.direction * d), normal = -ray.direction, distance = d, collider = c };
+            }
+            return n;
+        }
         public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => OverlapSphere(position, radius, layerMask, q).Length > 0;
         public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => false;
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>

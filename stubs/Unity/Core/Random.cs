@@ -1,12 +1,12 @@
-// Stand-in for Unity's Random (no engine here): a seeded System.Random.
+// Stand-in for Unity's Random (no engine here): a seeded System.Random, seeded anew at each start.
 using System;
 namespace UnityEngine
 {
     public static class Random
     {
         [Serializable] public struct State { internal int seed; internal int draws; }
-        static State s_state = new State { seed = 12345 };
-        static System.Random s_rng = new System.Random(12345);
+        static State s_state = new State { seed = Environment.TickCount };
+        static System.Random s_rng = new System.Random(s_state.seed);
         public static void InitState(int seed) { s_state = new State { seed = seed }; s_rng = new System.Random(seed); }
         public static State state
         {

@@ -1,4 +1,4 @@
-// Stand-in for Unity's IMGUI GUILayout (no engine here): the same as GUI without rectangles; layout options are kept but unused.
+// Stand-in for Unity's IMGUI GUILayout (no engine here): the same as GUI without rectangles; layout options are kept but unused; text fields as GUI's.
 namespace UnityEngine
 {
     public sealed class GUILayoutOption
@@ -33,11 +33,11 @@ namespace UnityEngine
         public static bool RepeatButton(string text, params GUILayoutOption[] options) => GUI.Clicked(text);
         public static bool Toggle(bool value, string text, params GUILayoutOption[] options) => GUI.Toggled(value, text);
         public static bool Toggle(bool value, string text, GUIStyle style, params GUILayoutOption[] options) => GUI.Toggled(value, text);
-        public static string TextField(string text, params GUILayoutOption[] options) { GUI.Text(text); return text; }
-        public static string TextField(string text, int maxLength, params GUILayoutOption[] options) { GUI.Text(text); return text; }
-        public static string TextArea(string text, params GUILayoutOption[] options) { GUI.Text(text); return text; }
-        public static string TextArea(string text, int maxLength, params GUILayoutOption[] options) { GUI.Text(text); return text; }
-        public static string TextArea(string text, GUIStyle style, params GUILayoutOption[] options) { GUI.Text(text); return text; }
+        public static string TextField(string text, params GUILayoutOption[] options) => GUI.Field(text, -1);
+        public static string TextField(string text, int maxLength, params GUILayoutOption[] options) => GUI.Field(text, maxLength);
+        public static string TextArea(string text, params GUILayoutOption[] options) => GUI.Field(text, -1);
+        public static string TextArea(string text, int maxLength, params GUILayoutOption[] options) => GUI.Field(text, maxLength);
+        public static string TextArea(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.Field(text, -1);
         public static float HorizontalSlider(float value, float leftValue, float rightValue, params GUILayoutOption[] options) => value;
         public static int Toolbar(int selected, string[] texts, params GUILayoutOption[] options) => GUI.Picked(selected, texts);
         public static int SelectionGrid(int selected, string[] texts, int xCount, params GUILayoutOption[] options) => GUI.Picked(selected, texts);

@@ -57,6 +57,47 @@ namespace UnityEngine
                 }
             m_n = n.Select(v => v.normalized).ToArray();
         }
+        // The engine's own shapes, one shared mesh each: a 1 m cube and sphere, a 2 m cylinder and capsule 1 m wide, a 1 m quad, a 10 m plane.
+        static readonly Dictionary<PrimitiveType, Mesh> s_primitives = new Dictionary<PrimitiveType, Mesh>();
+        internal static Mesh Primitive(PrimitiveType type)
+        {
+            if (s_primitives.TryGetValue(type, out var made)) return made;
+            var v = new List<Vector3>(); var t = new List<int>();
+            if (type == PrimitiveType.Cube || type == PrimitiveType.Quad || type == PrimitiveType.Plane)
+            {
+                // Flat faces: four corners and two triangles each.
+                var faces = type == PrimitiveType.Cube ? new[] { Vector3.right, Vector3.left, Vector3.up, Vector3.down, Vector3.forward, Vector3.back } : type == PrimitiveType.Quad ? new[] { Vector3.back } : new[] { Vector3.up };
+                float size = type == PrimitiveType.Plane ? 10f : 1f, off = type == PrimitiveType.Cube ? 0.5f : 0f;
+                foreach (var n in faces)
+                {
+                    Vector3 a = Mathf.Abs(n.y) > 0.5f ? Vector3.right : Vector3.up, b = Vector3.Cross(n, a);
+                    int i = v.Count;
+                    foreach (var (x, y) in new[] { (-1, -1), (1, -1), (1, 1), (-1, 1) }) v.Add(n * off + (a * x + b * y) * (size * 0.5f));
+                    t.AddRange(new[] { i, i + 1, i + 2, i, i + 2, i + 3 });
+                }
+            }
+            else
+            {
+                // Round shapes: rings of 12 points up a profile of (height, radius) pairs, turned about the y axis.
+                var prof = new List<(float y, float r)>();
+                if (type == PrimitiveType.Cylinder) prof.AddRange(new[] { (-1f, 0f), (-1f, 0.5f), (1f, 0.5f), (1f, 0f) });
+                else for (int k = 0; k <= 8; k++)
+                {
+                    float a = Mathf.PI * k / 8f, y = -0.5f * Mathf.Cos(a), r = 0.5f * Mathf.Sin(a);
+                    if (type == PrimitiveType.Capsule) { if (k == 4) prof.Add((-0.5f, 0.5f)); y += k < 4 ? -0.5f : 0.5f; }
+                    prof.Add((y, r));
+                }
+                foreach (var (y, r) in prof) for (int j = 0; j < 12; j++) { float a = 2f * Mathf.PI * j / 12f; v.Add(new Vector3(r * Mathf.Cos(a), y, r * Mathf.Sin(a))); }
+                for (int k = 0; k + 1 < prof.Count; k++) for (int j = 0; j < 12; j++)
+                {
+                    int p0 = k * 12 + j, p1 = k * 12 + (j + 1) % 12;
+                    t.AddRange(new[] { p0, p0 + 12, p1, p1, p0 + 12, p1 + 12 });
+                }
+            }
+            var m = new Mesh { name = type.ToString() };
+            m.vertices = v.ToArray(); m.m_uv = new Vector2[v.Count]; m.triangles = t.ToArray(); m.RecalculateNormals();
+            return s_primitives[type] = m;
+        }
         internal void CopyFrom(Mesh o) { m_v = o.m_v; m_n = o.m_n; m_uv = o.m_uv; m_c = o.m_c; m_sub = o.m_sub; m_bind = o.m_bind; m_bw = o.m_bw; bounds = o.bounds; }
     }
 }
