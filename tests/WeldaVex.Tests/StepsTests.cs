@@ -88,11 +88,12 @@ namespace WeldaVex.Tests
         {
             _g.Type("raven give hugin", "/use RavenWatch_Hugin", "/wait 3", "raven trust hugin 3");
             Give("h_fire", null);
-            for (int k = 0; k < 60 && !EnvMan.IsNight(); k++) _g.Type("/wait 10");   // up to a whole day, till night
+            Game.Run(() => { EnvMan.instance.m_debugTimeOfDay = true; EnvMan.instance.m_debugTime = 0.9f; });   // night, all the while
             _g.Type("/build fire_pit", "/wait 2");
             Game.Run(() => P.StartEmote("sit", false));
-            var o = _g.Type("/wait 140");
-            Game.Run(() => P.StopEmote());
+            string o;
+            try { o = _g.Type("/wait 140"); }
+            finally { Game.Run(() => { P.StopEmote(); EnvMan.instance.m_debugTimeOfDay = false; }); }
             Assert.Contains("Посидь уночі біля вогню з воронами на плечах — 10/120 с", o);
             Assert.Contains("Доручення «Вогонь і ворони» виконано", o);
             Done("h_fire");
