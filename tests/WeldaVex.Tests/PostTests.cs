@@ -13,7 +13,6 @@ namespace WeldaVex.Tests
 
         static Player P => Player.m_localPlayer;
         static Player Other(string name) => Player.GetAllPlayers().First(o => o.GetPlayerName() == name);
-        static int Amber(Player p) => p.GetInventory().GetAllItems().Where(i => i.m_dropPrefab?.name == "Amber").Sum(i => i.m_stack);
 
         // Our shoulders and raven goods emptied, what we get got, Hugin seated at that trust, the player joined beside us, and the book's post popup addressed to him.
         string Open(string name, int trust, string kind, params string[] get)

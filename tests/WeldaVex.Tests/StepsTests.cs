@@ -108,7 +108,7 @@ namespace WeldaVex.Tests
             }
             finally
             {
-                Game.Run(() => { EnvMan.instance.m_debugTimeOfDay = false; foreach (var f in Object.FindObjectsByType<Fireplace>(FindObjectsSortMode.None)) ZNetScene.instance.Destroy(f.gameObject); });
+                Game.Run(() => { EnvMan.instance.m_debugTimeOfDay = false; foreach (var f in Object.FindObjectsByType<Fireplace>(FindObjectsSortMode.None)) if (Utils.DistanceXZ(f.transform.position, P.transform.position) < 10f) ZNetScene.instance.Destroy(f.gameObject); });   // the fire it built, not a story place's
             }
             Done("h_fire");
         }
