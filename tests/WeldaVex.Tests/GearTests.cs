@@ -32,7 +32,8 @@ namespace WeldaVex.Tests
 
         ItemDrop.ItemData Hugin(int trust)
         {
-            _g.Type("raven give hugin", "/use RavenWatch_Hugin", "/wait 2", "raven trust hugin " + trust, "/wait 10");
+            _g.Type("raven give hugin", "/use RavenWatch_Hugin", "/wait 2", "raven trust hugin " + trust, "raven sat 70 h", "raven norov hugin - - grumbler", "/wait 10");   // fed, of a quirk that never keeps him away
+            for (int k = 0; k < 30 && !Shoulder.Arrived(P, false); k++) _g.Type("/wait 1");   // on the shoulder
             return RavenSeat.On(P, false);
         }
 
