@@ -55,6 +55,7 @@ public class BaseAI : MonoBehaviour
         m_alerted = alert;
     }
     public void Alert() { SetAlerted(true); }
+    public virtual void OnDamaged(Character attacker) { SetAlerted(true); }
     public void SetHuntPlayer(bool hunt) { m_huntPlayer = hunt; }
     public virtual bool IsEnemy(Character other) { return IsEnemy(m_character, other); }
     public bool IsEventCreature() { return false; }

@@ -94,6 +94,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         m_lastHit = hit;
         hit.ApplyResistance(GetDamageModifiers(), out HitData.DamageModifier mod);
         ApplyDamage(hit, true, true, mod);
+        if (!m_dead && m_baseAI != null && hit.GetAttacker() != null) m_baseAI.OnDamaged(hit.GetAttacker());   // a creature hit by someone turns on him
     }
     public virtual HitData.DamageModifiers GetDamageModifiers() { return m_damageModifiers; }
     public virtual float GetBodyArmor() { return 0f; }

@@ -89,9 +89,8 @@ namespace WeldaVex.Tests
             _g.Type("/wait 900");   // he settles in (10 min) and fills his guard store for a blow
             _g.Type("/spawn Greydwarf");
             var foe = Object.FindObjectsOfType<Character>().Last(c => c.name.StartsWith("Greydwarf"));
-            // He strikes only a foe on the attack: this one has noticed the player (the stand-in AI sees only ahead of it).
-            Game.Run(() => foe.GetComponent<BaseAI>().Alert());
-            _g.Type("/wait 20");
+            // He strikes only a foe on the attack: a light blow of the player's (fists would slay it) turns it on him.
+            _g.Type("/hit Greydwarf 1", "/wait 20");
             Assert.True(foe == null || foe.GetHealth() < foe.GetMaxHealth());
             o = _g.Type("/look Вартова", "/key LeftShift+E", "/wait 10");
             Assert.Contains("ударів: ", o);
