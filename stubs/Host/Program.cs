@@ -197,6 +197,7 @@ namespace Host
                     eye.SetHoverObject(seen?.gameObject);
                     Out.WriteLine("[host] looking at " + (seen != null ? seen.name : "nothing"));
                     if (seen != null) foreach (var shown in seen.GetComponents<MonoBehaviour>().OfType<Hoverable>()) Out.WriteLine("[hover] " + shown.GetHoverText());   // the texts at the crosshair
+                    if (seen != null) foreach (var part in seen.GetComponentsInChildren<Transform>(true).Where(t => t.name.StartsWith("RavenWatch_Outfit_"))) Out.WriteLine("[host] it wears " + part.name.Substring(18));   // what its models are dressed in, as the eye sees it
                     Frames(1);
                     return;
                 case "/mouse":

@@ -110,16 +110,21 @@ namespace WeldaVex.Tests
             finally { Leave("Ingrid"); }
         }
 
-        [Fact] // J71, J39: our Hugin, dressed by Odin's gift and perched, as a joined player's own client sees the perch
-        public void OurPerchedRaven_IsSeenOnAJoinedPlayersClient()
+        [Fact] // J71, J39: our Hugin, in the necklace and Odin's gift, perched: a joined player's own client sees him and what he wears
+        public void OurPerchedRaven_AndWhatItWears_AreSeenOnAJoinedPlayersClient()
         {
             Hugin();
             try
             {
+                Assert.Contains("[host] crafted RavenWatch_gear_kihtiaste_namysto", _g.Type("/spawn Wood 20", "/build RavenWatch_table_voroniachyi_stil", "/look RavenWatch_table", "/key E", "/craft RavenWatch_gear_kihtiaste_namysto", "/key Escape"));
+                Game.Run(() => ZNetScene.instance.Destroy(Object.FindObjectsOfType<Piece>().Last(v => v.name.StartsWith("RavenWatch_table_")).gameObject));
+                _g.Type("/use RavenWatch_gear_kihtiaste_namysto", "/wait 3");   // our Hugin wears the necklace
                 Assert.Contains("[console] Одін передав Хугін: ", _g.Type("raven gift h"));
                 Assert.Contains("Хугін полетів на жердину.", _g.Type("/build RavenWatch_perch_zherdyna", "/look RavenWatch_perch_zherdyna", "/key E", "/wait 10"));
                 _g.Type("/join Ulla", "/as Ulla /wait 3");
-                Assert.Contains("[Ulla] <color=#9A9A9A>Хугін гравця Ragnar</color>", _g.Type("/as Ulla /look RavenWatch_perch_zherdyna"));
+                var o = _g.Type("/as Ulla /look RavenWatch_perch_zherdyna");
+                Assert.Contains("[Ulla] <color=#9A9A9A>Хугін гравця Ragnar</color>", o);
+                Assert.Contains("[Ulla] [host] it wears gear_kihtiaste_namysto", o);
             }
             finally
             {
