@@ -72,6 +72,8 @@ namespace WeldaVex.Tests
             try
             {
                 _g.Type("raven bond Hakon m friend", "/as Hakon raven bond Ragnar h friend", "/wait 10");   // each side's view, each on his own machine
+                // No share in a fight: a creature a blow of an earlier test turned on us is sent off.
+                Game.Run(() => { foreach (var c in Character.GetAllCharacters().Where(c => c.GetBaseAI() != null && c.GetBaseAI().IsAlerted()).ToList()) ZNetScene.instance.Destroy(c.gameObject); });
                 // A raven busy with an idle act does not give: wait till Hugin sits calm.
                 for (int i = 0; i < 30 && !Shoulder.Settled(P, false, 3f); i++) _g.Type("/wait 1");
                 var o = _g.Type("raven share", "/wait 15");

@@ -14,7 +14,7 @@ namespace WeldaVex.Tests
         static Player P => Player.m_localPlayer;
         static Player Other(string name) => Player.GetAllPlayers().First(o => o.GetPlayerName() == name);
 
-        // Our shoulders and bag emptied of ravens, then Hugin seated, trusted and fed.
+        // Our shoulders and bag emptied of ravens, then Hugin seated, trusted, fed and of a biddable quirk.
         void Hugin()
         {
             Game.Run(() =>
@@ -24,7 +24,7 @@ namespace WeldaVex.Tests
                     if (it.m_dropPrefab != null && it.m_dropPrefab.name.StartsWith("RavenWatch_")) P.GetInventory().RemoveItem(it);
                 Plugin.Instance.RemoveOurTexts();
             });
-            _g.Type("raven ready", "raven give hugin", "/use RavenWatch_Hugin", "raven trust hugin 5", "raven sat 100 hugin", "/wait 15");
+            _g.Type("raven ready", "raven give hugin", "/use RavenWatch_Hugin", "raven trust hugin 5", "raven sat 100 hugin", "raven norov hugin - - grumbler", "/wait 15");
         }
 
         // A player joins beside us (the server's admin list names him), his own client seats his Munin (published
