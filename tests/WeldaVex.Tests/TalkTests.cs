@@ -193,7 +193,7 @@ namespace WeldaVex.Tests
             AccessTools.Field(typeof(Plugin), "_quietCooldown").SetValue(Plugin.Instance, 0f);
             Game.Run(() => { Director.Reset(); Diary.ClearEvents(); Diary.Add(Ev.Level, "$skill_run", 20); });   // the talk budget of earlier lines spent
             string o;
-            try { o = _g.Type("/wait 70"); }
+            try { o = ""; for (int k = 0; k < 14; k++) { Game.Run(() => Director.Reset()); o += _g.Type("/wait 5"); } }   // the ravens' own chatter meanwhile doesn't spend the budget the reaction needs
             finally { if (planned != null) P.m_customData["WeldaVex.nextVisit"] = planned; Guide.Enabled = guide; }
             Assert.Contains(" reacts to: ", o);
             Assert.Contains("[screen] text: ", o);
