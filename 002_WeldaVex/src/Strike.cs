@@ -947,6 +947,7 @@ namespace WeldaVex
             hit.m_skillRaiseAmount = -1f - damage;
             hit.SetAttacker(p);
             target.Damage(hit);
+            Pack.OwnHit(p, munin, target, damage, from);
             bool first = tally == null || !tally.Dealt.ContainsKey(target);
             if (tally != null)
             {

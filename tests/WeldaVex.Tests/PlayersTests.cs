@@ -129,6 +129,36 @@ namespace WeldaVex.Tests
             }
         }
 
+        [Fact] // J56: a joined player's Munin strikes a foe, then our Hugin strikes it too (each from his Q ring): the pack's double strike
+        public void PackDoubleStrike_OurRavenFollowsAJoinedPlayersRaven()
+        {
+            Meet("Bjorn", true);
+            float gap = Pack.PackSeconds;
+            Character foe = null;
+            try
+            {
+                Pack.PackSeconds = 30f;   // the two clients take turns on the host's input
+                _g.Type("raven breed h none", "raven bond Bjorn m friend", "raven power h 100",
+                    "/as Bjorn raven breed m none", "/as Bjorn raven bond Ragnar h friend", "/as Bjorn raven power m 100", "/wait 10");
+                _g.Type("/spawn Greydwarf", "/wait 1");
+                foe = Object.FindObjectsOfType<Character>().Last(c => c.name.StartsWith("Greydwarf"));
+                Game.Run(() => { foe.SetMaxHealth(1000f); foe.SetHealth(1000f); });   // both blows land on it alive
+                var o = _g.Type("/as Bjorn /key Q", "/as Bjorn /wait 1", "/as Bjorn /mouse 781 640", "/as Bjorn /wait 0.3", "/as Bjorn /mouse 790 658", "/as Bjorn /wait 0.3",
+                    "/as Bjorn /mouse click", "/as Bjorn /wait 3");
+                Assert.Contains("[Bjorn] [screen] Name: Мунін в атаці", o);
+                o = _g.Type("/key Q", "/wait 1", "/mouse 781 640", "/wait 0.3", "/mouse 790 658", "/wait 0.3", "/mouse click", "/wait 3", "raven bond");
+                Assert.Contains("[corner] Удар в очі: $enemy_greydwarf", o);
+                Assert.Contains("[console] Хугін → Bjorn Мунін: 62", o);   // the pair's bond grows by the pack's blow
+            }
+            finally
+            {
+                Pack.PackSeconds = gap;
+                _g.Type("/mouse 0 0", "/as Bjorn /mouse 0 0");
+                Leave("Bjorn");
+                if (foe != null) Game.Run(() => { if (foe != null) ZNetScene.instance.Destroy(foe.gameObject); });
+            }
+        }
+
         [Fact] // J71, J44: a joined player's blow goes to the creature's owner (us); we finish it, and his Munin gets a helper's share
         public void KillCredit_ReachesAJoinedHelper()
         {
