@@ -110,7 +110,7 @@ namespace WeldaVex
                 && !Trust.Stranger(item, p)
                 && !Trust.Away(item)
                 && Satiety.Zone(Satiety.Value(item)) > Satiety.Hungry
-                && Orders.Of(p, munin) == Orders.Ship
+                && Orders.Of(p, munin) == Orders.None
                 && Outing.ReadyRaven(p, munin);
         }
 

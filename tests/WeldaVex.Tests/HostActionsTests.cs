@@ -298,5 +298,33 @@ namespace WeldaVex.Tests
             finally { _g.Type("/key S", "/key S", "/key E", "/wait 1"); Remove("Karve"); Home(); }
             Assert.False(P.IsAttached());
         }
+
+        [Fact] // J56: sailing with both ravens on the shoulder, now and then they fly their play behind the stern (its chance forced)
+        public void Sailing_BothRavensFlyTheShipPlay()
+        {
+            Home();
+            float chance = ShipPlay.Chance, every = ShipPlay.CheckEvery, foreign = ShipPlay.ForeignShare;
+            Game.Run(() => { EnvMan.instance.m_debugTimeOfDay = true; EnvMan.instance.m_debugTime = 0.5f; });   // by day: a raven sleeps at night
+            Seat(false, 5); Seat(true, 5);   // both on the shoulder: the play is the pair's
+            try
+            {
+                ShipPlay.Chance = 1f; ShipPlay.CheckEvery = 5f; ShipPlay.ForeignShare = 0f;
+                var o = _g.Type("/build Karve", "/wait 1", "/look rudder", "/key E", "/key W", "/key W");
+                for (int i = 0; i < 40 && Orders.Of(P, false) != Orders.Ship; i++) o += _g.Type("/wait 5");
+                Assert.Equal(Orders.Ship, Orders.Of(P, false));
+                Assert.Equal(Orders.Ship, Orders.Of(P, true));
+                o += _g.Type("/wait 2");
+                Assert.Contains("[screen] Name: Хугін в польоті", o);
+                Assert.Contains("[screen] Name: Мунін в польоті", o);
+            }
+            finally
+            {
+                ShipPlay.Chance = chance; ShipPlay.CheckEvery = every; ShipPlay.ForeignShare = foreign;
+                Game.Run(() => EnvMan.instance.m_debugTimeOfDay = false);
+                _g.Type("/key S", "/key S", "/key E", "/wait 1");
+                Orders.ReturnQuiet(P, false); Orders.ReturnQuiet(P, true);
+                Remove("Karve"); Home(); _g.Type("/wait 10");
+            }
+        }
     }
 }
