@@ -313,9 +313,7 @@ namespace WeldaVex.Tests
                 for (int i = 0; i < 40 && Orders.Of(P, false) != Orders.Ship; i++) o += _g.Type("/wait 5");
                 Assert.Equal(Orders.Ship, Orders.Of(P, false));
                 Assert.Equal(Orders.Ship, Orders.Of(P, true));
-                o += _g.Type("/wait 2");
-                Assert.Contains("[screen] Name: Хугін в польоті", o);
-                Assert.Contains("[screen] Name: Мунін в польоті", o);
+                Assert.Contains("ship play: own pair", o);   // the pair's own play, flown out
             }
             finally
             {
