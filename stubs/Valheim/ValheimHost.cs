@@ -41,8 +41,8 @@ public static class ValheimHost
             Prefab("Player_tombstone", typeof(ZNetView), typeof(TombStone), typeof(Container)),   // E on the stone is the stone's
             Prefab("piece_cookingstation", typeof(ZNetView), typeof(Piece), typeof(CookingStation)),   // the spit: raw meat cooks into a dish
         };
-        others[^1].GetComponent<CookingStation>().m_conversion.Add(new CookingStation.ItemConversion { m_from = items.Find(g => g.name == "RawMeat").GetComponent<ItemDrop>(), m_to = items.Find(g => g.name == "CookedMeat").GetComponent<ItemDrop>() });
-        others[^5].GetComponent<Player>().m_tombstone = others[^2];
+        others.Find(g => g.name == "piece_cookingstation").GetComponent<CookingStation>().m_conversion.Add(new CookingStation.ItemConversion { m_from = items.Find(g => g.name == "RawMeat").GetComponent<ItemDrop>(), m_to = items.Find(g => g.name == "CookedMeat").GetComponent<ItemDrop>() });
+        others.Find(g => g.name == "Player").GetComponent<Player>().m_tombstone = others.Find(g => g.name == "Player_tombstone");
         others.Find(g => g.name == "Boar").AddComponent<Tameable>();   // a boar can be tamed
         foreach (var (creature, trophy) in new[] { ("Deer", "TrophyDeer"), ("Greydwarf", "TrophyGreydwarf") })   // the trophy a slain one leaves
             others.Find(g => g.name == creature).AddComponent<CharacterDrop>().m_drops.Add(new CharacterDrop.Drop { m_prefab = items.Find(g => g.name == trophy), m_levelMultiplier = false });
@@ -51,7 +51,7 @@ public static class ValheimHost
         others.Find(g => g.name == "RaspberryBush").GetComponent<Pickable>().m_itemPrefab = items.Find(g => g.name == "Raspberry");
         var fists = Item("PlayerUnarmed", "$item_unarmed", ItemDrop.ItemData.ItemType.Hands, 1, 0f, 0).GetComponent<ItemDrop>();   // bare hands: the blow of a player with no weapon
         fists.m_itemData.m_shared.m_skillType = Skills.SkillType.Unarmed; fists.m_itemData.m_shared.m_damages.m_blunt = 10f;
-        others[^5].GetComponent<Player>().m_unarmedWeapon = fists;
+        others.Find(g => g.name == "Player").GetComponent<Player>().m_unarmedWeapon = fists;
         var fire = others.Find(g => g.name == "fire_pit").GetComponent<EffectArea>(); fire.m_type = EffectArea.Type.Heat | EffectArea.Type.Burning; fire.m_radius = 3f;   // its warmth and its flame
         var main = new GameObject("_GameMain");
         main.SetActive(false);

@@ -19,12 +19,7 @@ namespace WeldaVex.Tests
         void Clear()
         {
             _g.Type("raven errand drop", "raven trial reset", "raven roost", "/wait 3");
-            Game.Run(() =>
-            {
-                foreach (var m in new[] { false, true }) { var on = RavenSeat.On(P, m); if (on != null) RavenSeat.TakeOff(P, on, false); }
-                foreach (var it in P.GetInventory().GetAllItems().ToList())
-                    if (it.m_dropPrefab != null && it.m_dropPrefab.name.StartsWith("RavenWatch_")) P.GetInventory().RemoveItem(it);
-            });
+            Game.Run(Game.NoRavens);
         }
 
         string Seat(string who, int trust)

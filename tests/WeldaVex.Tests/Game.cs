@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using Host;
 using Xunit;
 
@@ -24,6 +25,27 @@ namespace WeldaVex.Tests
 
         // Runs typed lines through the host and returns what it printed.
         public string Type(params string[] lines) => Run(() => { foreach (var l in lines) HostStart.Line(l); });
+
+        // Both shoulders emptied and the raven goods taken out of the bag (run inside Run).
+        public static void NoRavens()
+        {
+            var p = Player.m_localPlayer;
+            foreach (var m in new[] { false, true }) { var on = RavenSeat.On(p, m); if (on != null) RavenSeat.TakeOff(p, on, false); }
+            foreach (var it in p.GetInventory().GetAllItems().ToList())
+                if (it.m_dropPrefab != null && it.m_dropPrefab.name.StartsWith("RavenWatch_")) p.GetInventory().RemoveItem(it);
+        }
+
+        // The raven given and worn (unless he is on already), trusted, awake, strong, fed (70: a stuffed one stays put) and of a
+        // quirk that never keeps him away, waited onto the shoulder.
+        public ItemDrop.ItemData Seat(bool munin, int trust)
+        {
+            var p = Player.m_localPlayer;
+            var name = munin ? "munin" : "hugin";
+            if (RavenSeat.On(p, munin) == null) Type("raven give " + name, "/use RavenWatch_" + (munin ? "Munin" : "Hugin"), "/wait 3");
+            Type("raven trust " + name + " " + trust, "raven power " + name + " 1000", "raven sat 70 " + name[0], "raven norov " + name + " - - grumbler", "/wait 5");
+            for (int k = 0; k < 30 && !Shoulder.Arrived(p, munin); k++) Type("/wait 1");
+            return RavenSeat.On(p, munin);
+        }
 
         public static string Run(Action a)
         {

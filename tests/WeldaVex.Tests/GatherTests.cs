@@ -19,9 +19,7 @@ namespace WeldaVex.Tests
         {
             Game.Run(() =>
             {
-                foreach (var m in new[] { false, true }) { var on = RavenSeat.On(P, m); if (on != null) RavenSeat.TakeOff(P, on, false); }
-                foreach (var it in P.GetInventory().GetAllItems().ToList())
-                    if (it.m_dropPrefab != null && it.m_dropPrefab.name.StartsWith("RavenWatch_")) P.GetInventory().RemoveItem(it);
+                Game.NoRavens();
                 Plugin.Instance.RemoveOurTexts();
             });
             foreach (var n in names) _g.Type("raven give " + n, "/use RavenWatch_" + (n == "hugin" ? "Hugin" : "Munin"), "raven trust " + n + " 5", "raven sat 100 " + n);

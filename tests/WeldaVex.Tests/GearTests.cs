@@ -12,12 +12,7 @@ namespace WeldaVex.Tests
         public GearTests(Game g)
         {
             _g = g;
-            Game.Run(() =>
-            {
-                foreach (var m in new[] { false, true }) { var on = RavenSeat.On(P, m); if (on != null) RavenSeat.TakeOff(P, on, false); }
-                foreach (var it in P.GetInventory().GetAllItems().ToList())
-                    if (it.m_dropPrefab != null && it.m_dropPrefab.name.StartsWith("RavenWatch_")) P.GetInventory().RemoveItem(it);
-            });
+            Game.Run(Game.NoRavens);
         }
 
         static Player P => Player.m_localPlayer;
@@ -30,17 +25,10 @@ namespace WeldaVex.Tests
             return o;
         }
 
-        ItemDrop.ItemData Hugin(int trust)
-        {
-            _g.Type("raven give hugin", "/use RavenWatch_Hugin", "/wait 2", "raven trust hugin " + trust, "raven sat 70 h", "raven norov hugin - - grumbler", "/wait 10");   // fed, of a quirk that never keeps him away
-            for (int k = 0; k < 30 && !Shoulder.Arrived(P, false); k++) _g.Type("/wait 1");   // on the shoulder
-            return RavenSeat.On(P, false);
-        }
-
         [Fact] // J36
         public void UsingGear_DressesTheRaven_AndAddsItsEffect()
         {
-            var raven = Hugin(3);
+            var raven = _g.Seat(false, 3);
             Game.Run(() => P.SetHealth(P.GetMaxHealth()));   // below 30% health the necklace adds more
             Assert.Contains("Кігтясте намисто", Craft(Necklace));
             _g.Type("/use " + Necklace, "/wait 3");
@@ -53,7 +41,7 @@ namespace WeldaVex.Tests
         [Fact] // J36: the 005 pouch
         public void ThePouch_FeedsAHungryRaven()
         {
-            var raven = Hugin(3);
+            var raven = _g.Seat(false, 3);
             Craft(Pouch);
             _g.Type("/use " + Pouch, "/wait 3");
             var food = Trust.EdibleFoods(false, raven)[0].Prefab;
@@ -74,7 +62,7 @@ namespace WeldaVex.Tests
         {
             Craft(Necklace);
             Assert.Contains("Хугін не сидить у тебе на плечі.", _g.Type("/use " + Necklace, "/wait 3"));
-            var raven = Hugin(2);
+            var raven = _g.Seat(false, 2);
             Assert.Contains("спорядження — з 3-го рівня довіри", _g.Type("/use " + Necklace, "/wait 3"));
             Assert.Equal("", Outfits.Worn(raven, Outfits.Neck));
             Assert.Equal(1, P.GetInventory().GetAllItems().Count(i => i.m_dropPrefab != null && i.m_dropPrefab.name == Necklace));

@@ -64,19 +64,11 @@ namespace WeldaVex.Tests
             Assert.Null(Object.FindObjectsOfType<Piece>().FirstOrDefault(v => v.name.StartsWith("Spawner_GreydwarfNest")));
         }
 
-        void Seat(bool munin, int trust)
-        {
-            var name = munin ? "munin" : "hugin";
-            if (RavenSeat.On(P, munin) == null) _g.Type("raven give " + name, "/use RavenWatch_" + (munin ? "Munin" : "Hugin"), "/wait 3");
-            _g.Type("raven trust " + name + " " + trust, "raven power " + name + " 1000", "raven sat 70 " + name[0], "raven norov " + name + " - - grumbler", "/wait 5");   // awake, strong, fed, and of a quirk that never keeps him home
-            for (int k = 0; k < 30 && !Shoulder.Arrived(P, munin); k++) _g.Type("/wait 1");   // back on the shoulder
-        }
-
         [Fact] // J61: the rest step, sitting on the ground by a fire at night
         public void Sitting_ByAFireAtNight_CountsForARestStep()
         {
             Home();
-            Seat(false, 3);
+            _g.Seat(false, 3);
             _g.Type("raven errand drop", "raven errand give h_fire");
             for (int k = 0; k < 30 && !EnvMan.IsNight(); k++) _g.Type("/wait 10");
             _g.Type("/build fire_pit", "/wait 1");
@@ -102,7 +94,7 @@ namespace WeldaVex.Tests
         public void AnEmotePickedInTheRing_GetsARavenLine()
         {
             Home();
-            Seat(false, 3);
+            _g.Seat(false, 3);
             float chance = EmoteTalk.Chance, pause = EmoteTalk.KindPauseMinutes;
             EmoteTalk.Chance = 1f; EmoteTalk.KindPauseMinutes = 0f;
             try
@@ -122,7 +114,7 @@ namespace WeldaVex.Tests
         public void ShiftAndUseGear_DressesMunin()
         {
             Home();
-            Seat(true, 3);
+            _g.Seat(true, 3);
             _g.Type("/spawn Wood 20", "/build RavenWatch_table_voroniachyi_stil", "/look RavenWatch_table", "/key E", "/craft RavenWatch_gear_kihtiaste_namysto", "/key Escape");   // made at a raven table
             Game.Run(() => ZNetScene.instance.Destroy(Object.FindObjectsOfType<Piece>().Last(v => v.name.StartsWith("RavenWatch_table_")).gameObject));
             _g.Type("/hold LeftShift", "/use RavenWatch_gear_kihtiaste_namysto", "/release LeftShift", "/wait 3");
@@ -133,7 +125,7 @@ namespace WeldaVex.Tests
         public void ShiftAndE_OnAPerch_SendsMunin()
         {
             Home();
-            Seat(false, 3); Seat(true, 3);
+            _g.Seat(false, 3); _g.Seat(true, 3);
             _g.Type("/wait 10", "/build RavenWatch_perch_zherdyna", "/wait 1", "/look RavenWatch_perch");
             var o = _g.Type("/hold LeftShift", "/key E", "/release LeftShift", "/wait 5");
             _g.Type("raven roost", "/wait 5");
@@ -146,7 +138,7 @@ namespace WeldaVex.Tests
         public void OdinsWings_ClimbOnJump_SinkOnCrouch()
         {
             Home();
-            Seat(false, 7);
+            _g.Seat(false, 7);
             _g.Type("raven ready", "/key G", "/click Ворони", "/wait 1", "/click Крила Одіна", "/wait 3");
             try
             {
@@ -165,7 +157,7 @@ namespace WeldaVex.Tests
         public void Leap_JumpInTheAir_Boosts()
         {
             Home();
-            Seat(false, 7);
+            _g.Seat(false, 7);
             _g.Type("raven ready", "/key G", "/click Ворони", "/wait 1", "/click Злет Хугіна", "/wait 2", "/key Space", "/wait 0.5");
             float before = Height;
             _g.Type("/key Space", "/wait 0.5");
@@ -196,7 +188,7 @@ namespace WeldaVex.Tests
         public void TheTameCheat_GivesABeastToPlayWith()
         {
             Home();
-            Seat(false, 3);
+            _g.Seat(false, 3);
             var o = _g.Type("/spawn Boar", "tame", "raven beastplay", "/wait 5");
             Remove("Boar");
             Assert.Contains("[console] Tamed 1", o);
@@ -269,7 +261,7 @@ namespace WeldaVex.Tests
         [Fact] // J53: a sign written on with E, and a raven's world visit reads it aloud
         public void ASignWrittenOn_IsReadAloudByTheRaven()
         {
-            Seat(false, 3);
+            _g.Seat(false, 3);
             Go(120f, -120f);
             _g.Type("/build sign", "/wait 1", "/look sign", "/key E", "/type Тут живе Рагнар", "/key Return");
             Assert.Equal("Тут живе Рагнар", Object.FindObjectsOfType<Sign>().Last().GetText());
@@ -305,7 +297,7 @@ namespace WeldaVex.Tests
             Home();
             float chance = ShipPlay.Chance, every = ShipPlay.CheckEvery, foreign = ShipPlay.ForeignShare;
             Game.Run(() => { EnvMan.instance.m_debugTimeOfDay = true; EnvMan.instance.m_debugTime = 0.5f; });   // by day: a raven sleeps at night
-            Seat(false, 5); Seat(true, 5);   // both on the shoulder: the play is the pair's
+            _g.Seat(false, 5); _g.Seat(true, 5);   // both on the shoulder: the play is the pair's
             try
             {
                 ShipPlay.Chance = 1f; ShipPlay.CheckEvery = 5f; ShipPlay.ForeignShare = 0f;

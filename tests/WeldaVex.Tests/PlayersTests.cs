@@ -19,12 +19,11 @@ namespace WeldaVex.Tests
         {
             Game.Run(() =>
             {
-                foreach (var m in new[] { false, true }) { var on = RavenSeat.On(P, m); if (on != null) RavenSeat.TakeOff(P, on, false); }
-                foreach (var it in P.GetInventory().GetAllItems().ToList())
-                    if (it.m_dropPrefab != null && it.m_dropPrefab.name.StartsWith("RavenWatch_")) P.GetInventory().RemoveItem(it);
+                Game.NoRavens();
                 Plugin.Instance.RemoveOurTexts();
             });
-            _g.Type("raven ready", "raven give hugin", "/use RavenWatch_Hugin", "raven trust hugin 5", "raven sat 100 hugin", "raven norov hugin - - grumbler", "/wait 15");
+            _g.Type("raven ready");
+            _g.Seat(false, 5);
         }
 
         // A player joins beside us (the server's admin list names him), his own client seats his Munin (published

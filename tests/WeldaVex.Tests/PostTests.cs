@@ -21,9 +21,7 @@ namespace WeldaVex.Tests
             {
                 foreach (var m in new[] { false, true }) Post.Back(P, m, null);   // no trip or mail of an earlier test left waiting
                 Post.Reset(); Post.AskedAt = -100f;
-                foreach (var m in new[] { false, true }) { var on = RavenSeat.On(P, m); if (on != null) RavenSeat.TakeOff(P, on, false); }
-                foreach (var it in P.GetInventory().GetAllItems().ToList())
-                    if (it.m_dropPrefab != null && it.m_dropPrefab.name.StartsWith("RavenWatch_")) P.GetInventory().RemoveItem(it);
+                Game.NoRavens();
                 if (RavenBook.IsOpen) RavenBook.Close();
             });
             _g.Type(get);

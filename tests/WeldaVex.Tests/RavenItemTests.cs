@@ -17,12 +17,7 @@ namespace WeldaVex.Tests
         // Both shoulders empty, no raven goods in the bag, no offence or cooldown left over.
         void Clear()
         {
-            Game.Run(() =>
-            {
-                foreach (var m in new[] { false, true }) { var on = RavenSeat.On(P, m); if (on != null) RavenSeat.TakeOff(P, on, false); }
-                foreach (var it in P.GetInventory().GetAllItems().ToList())
-                    if (it.m_dropPrefab != null && it.m_dropPrefab.name.StartsWith("RavenWatch_")) P.GetInventory().RemoveItem(it);
-            });
+            Game.Run(Game.NoRavens);
             _g.Type("raven ready");
         }
 

@@ -20,15 +20,10 @@ namespace WeldaVex.Tests
             _g.Type("raven errand drop", "raven bind clear", "raven runes reset", "raven roost", "/wait 3");
             Game.Run(() =>
             {
-                foreach (var m in new[] { false, true }) { var on = RavenSeat.On(P, m); if (on != null) RavenSeat.TakeOff(P, on, false); }
-                foreach (var it in P.GetInventory().GetAllItems().ToList())
-                    if (it.m_dropPrefab != null && it.m_dropPrefab.name.StartsWith("RavenWatch_")) P.GetInventory().RemoveItem(it);
+                Game.NoRavens();
                 RavenBook.CloseTreeWindow(); RavenBook.CloseNestWindow();
             });
         }
-
-        // Hugin given, worn and flown in to the shoulder, with the trust asked.
-        void Hugin(int trust) => _g.Type("raven give hugin", "/use RavenWatch_Hugin", "/wait 20", "raven trust hugin " + trust);
 
         static T Near<T>() where T : Component => UnityEngine.Object.FindObjectsOfType<T>().OrderBy(c => Vector3.Distance(c.transform.position, P.transform.position)).First();
 
@@ -61,7 +56,7 @@ namespace WeldaVex.Tests
         public void Arena_RunesLaidOnTheRoots_WavesStood_WeaveTheBind()
         {
             _g.Type("raven tree go green", "/wait 2");
-            Hugin(3);
+            _g.Seat(false, 3);
             var tree = Near<TreeView>();
             Use(tree.GetComponentInChildren<SeatZone>());
             _g.Type("/wait 10");
@@ -82,7 +77,7 @@ namespace WeldaVex.Tests
         [Fact] // J63
         public void Siege_OfTheNestTheRavenFlewFrom_StartsInTheRingByNight_AndIsHeld()
         {
-            Hugin(3);
+            _g.Seat(false, 3);
             _g.Type("/build RavenWatch_nest_hnizdo_odina");
             var nest = Near<NestView>();
             Use(nest.GetComponentInChildren<SeatZone>());

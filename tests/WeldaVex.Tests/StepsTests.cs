@@ -87,12 +87,7 @@ namespace WeldaVex.Tests
         public void Rest_SittingByAFireAtNightWithTheRaven_Counts()
         {
             // Only Hugin worn (every raven worn must be on the shoulder), flown in; and night, whatever the clock says.
-            Game.Run(() =>
-            {
-                foreach (var m in new[] { false, true }) { var on = RavenSeat.On(P, m); if (on != null) RavenSeat.TakeOff(P, on, false); }
-                foreach (var it in P.GetInventory().GetAllItems().ToList())
-                    if (it.m_dropPrefab != null && it.m_dropPrefab.name.StartsWith("RavenWatch_")) P.GetInventory().RemoveItem(it);
-            });
+            Game.Run(Game.NoRavens);
             _g.Type("raven ready", "raven give hugin", "/use RavenWatch_Hugin", "/wait 3", "raven trust hugin 3");
             Give("h_fire", null);
             for (int k = 0; k < 30 && !Shoulder.Arrived(P, false); k++) _g.Type("/wait 1");

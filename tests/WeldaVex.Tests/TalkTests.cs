@@ -30,9 +30,7 @@ namespace WeldaVex.Tests
         {
             Game.Run(() =>
             {
-                foreach (var m in new[] { false, true }) { var on = RavenSeat.On(P, m); if (on != null) RavenSeat.TakeOff(P, on, false); }
-                foreach (var it in P.GetInventory().GetAllItems().ToList())
-                    if (it.m_dropPrefab != null && it.m_dropPrefab.name.StartsWith("RavenWatch_")) P.GetInventory().RemoveItem(it);
+                Game.NoRavens();
                 Plugin.Instance.RemoveOurTexts();
             });
             _g.Type("raven ready", "/wait 1");
