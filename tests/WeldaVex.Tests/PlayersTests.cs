@@ -14,16 +14,14 @@ namespace WeldaVex.Tests
         static Player P => Player.m_localPlayer;
         static Player Other(string name) => Player.GetAllPlayers().First(o => o.GetPlayerName() == name);
 
-        // Our shoulders and bag emptied of ravens, then Hugin seated, trusted, fed and of a biddable quirk.
+        // Our shoulders and bag emptied of ravens, then Hugin seated, trusted and of a biddable quirk, and stuffed as his raven is (a
+        // hungrier one moves the bond by itself).
         void Hugin()
         {
-            Game.Run(() =>
-            {
-                Game.NoRavens();
-                Plugin.Instance.RemoveOurTexts();
-            });
+            Game.Run(() => { Game.NoRavens(); Plugin.Instance.RemoveOurTexts(); });
             _g.Type("raven ready");
             _g.Seat(false, 5);
+            _g.Type("raven sat 100 hugin");
         }
 
         // A player joins beside us (the server's admin list names him), his own client seats his Munin (published
