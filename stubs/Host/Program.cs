@@ -208,13 +208,15 @@ namespace Host
                     Frames(3);
                     return;
                 case "/spawn":
-                    // What the game's spawn cheat does: the thing put 1.5 m ahead of the player ("/spawn Coins 100": a stack that is picked up).
+                    // What the game's spawn cheat does: the thing put 1.5 m ahead of the player ("/spawn Coins 100": a stack that is picked up;
+                    // "/spawn Greydwarf 1 5": a creature of level 5).
                     var sp = arg.Split(' ');
                     var proto = ZNetScene.instance.GetPrefab(sp[0]);
                     if (proto == null) { Out.WriteLine("[host] no prefab " + sp[0]); return; }
                     var by2 = Player.m_localPlayer.transform;
                     var thing = UnityEngine.Object.Instantiate(proto, by2.position + by2.forward * 1.5f, Quaternion.identity);
                     if (sp.Length > 1 && thing.GetComponent<ItemDrop>() is ItemDrop d) d.m_itemData.m_stack = int.Parse(sp[1]);
+                    if (sp.Length > 2 && thing.GetComponent<Character>() is Character lv) lv.SetLevel(int.Parse(sp[2]));
                     Out.WriteLine("[host] spawned " + sp[0]);
                     Frames(3);
                     return;
