@@ -25,15 +25,28 @@ namespace WeldaVex.Tests
         }
 
         // A player joins beside us (the server's admin list names him), his own client seats his Munin (published
-        // on his character), then ours is seated.
+        // on his character; of a quirk that never keeps him from an order), then ours is seated. No foe of an
+        // earlier test is left about: one near keeps his client in a fight, too busy for a chase.
         void Meet(string name, bool hisRaven)
         {
+            Game.Run(() => { foreach (var c in Character.GetAllCharacters().ToList()) if (c.GetComponent<MonsterAI>() != null && BaseAI.IsEnemy(P, c)) ZNetScene.instance.Destroy(c.gameObject); });
             Game.Run(() => ZNet.instance.m_adminList.Add("remote-" + name));
             _g.Type("/join " + name);
             if (hisRaven)
                 _g.Type("/as " + name + " raven give munin", "/as " + name + " /use RavenWatch_Munin", "/as " + name + " raven trust munin 5",
-                    "/as " + name + " raven sat 100 munin", "/as " + name + " /wait 15");   // his Munin's fly-in done
+                    "/as " + name + " raven sat 100 munin", "/as " + name + " raven norov munin - - grumbler", "/as " + name + " /wait 15");   // his Munin's fly-in done
             Hugin();
+        }
+
+        // "Talks with other players ravens" off on our side (we start the pair's scenes): no greeting of the newcomer
+        // busies the beaks or moves the bond at a time the talk of earlier tests decides. Gives back the old value.
+        static bool NoCrossTalk() { bool was = CrossTalk.Enabled; CrossTalk.Enabled = false; return was; }
+
+        // His client has our seated Hugin's id (our bonds, published every few seconds, reach it): only then can
+        // his Munin's view of ours be set.
+        void HeKnowsOurHugin(string name)
+        {
+            for (int i = 0; i < 30 && !_g.Type("/as " + name + " raven bond").Contains("[" + name + "] [console] Мунін → Ragnar Хугін: "); i++) _g.Type("/wait 1");
         }
 
         // The joined player quits: his character and his peer are gone.
@@ -48,6 +61,7 @@ namespace WeldaVex.Tests
                 _g.Type("raven breed h none");   // a plain Hugin: an albino's bond moves half as fast again, past the 60 asked
                 Assert.Contains("[console] Хугін → Bjorn Мунін: ", _g.Type("raven bond"));
                 Assert.Contains("[console] Твої ворони до Мунін: 60.", _g.Type("raven bond Bjorn m friend"));
+                HeKnowsOurHugin("Bjorn");
                 _g.Type("/as Bjorn raven breed m none", "/as Bjorn raven bond Ragnar h friend", "/wait 10");   // his plain Munin's own view of ours, on his client
                 Assert.Equal(Bonds.State.Pals, Bonds.StateOf(Bonds.PairScore(P, false, Other("Bjorn"), true)));
                 Assert.Contains("[Bjorn] [console] Мунін: благо ", _g.Type("/as Bjorn /wait 2", "/as Bjorn raven info"));   // his own client keeps his raven
@@ -58,28 +72,30 @@ namespace WeldaVex.Tests
         [Fact] // J57, J11
         public void ChaseInvite_GoesToTheJoinedPlayer_AndHisClientAnswers()
         {
+            bool talk = NoCrossTalk();
             Meet("Astrid", true);
             try
             {
-                for (int i = 0; i < 30 && !JointPlay.CanPlayWith(Other("Astrid")); i++) _g.Type("/wait 1");
+                for (int i = 0; i < 60 && !JointPlay.CanPlayWith(Other("Astrid")); i++) _g.Type("/wait 1");
                 var o = _g.Type("raven joint invite Astrid", "/wait 1");
                 Assert.Contains("[console] Хугін кличе Astrid в догонялки. Чекаємо відповіді…", o);
                 Assert.Contains("[Astrid] [screen] Text: Ragnar кличе: Хугін хоче погратися з твоїм вороном.", o);
                 Assert.Contains("[centre] Astrid: ні, без догонялок.", _g.Type("/as Astrid /click Ні", "/wait 1"));
                 Assert.False(JointPlay.Waiting);
             }
-            finally { Leave("Astrid"); }
+            finally { CrossTalk.Enabled = talk; Leave("Astrid"); }
         }
 
         [Fact] // J57: our Hugin and a joined player's Munin play it out, each on his own machine; the winner may earn coins (ours forced)
         public void Chase_WithAJoinedPlayersRaven_RunsToItsEnd()
         {
+            bool talk = NoCrossTalk();
             Meet("Solveig", true);
             float coin = JointPlay.CoinChance;
             try
             {
                 JointPlay.CoinChance = 1f;
-                for (int i = 0; i < 30 && !JointPlay.CanPlayWith(Other("Solveig")); i++) _g.Type("/wait 1");
+                for (int i = 0; i < 60 && !JointPlay.CanPlayWith(Other("Solveig")); i++) _g.Type("/wait 1");
                 _g.Type("raven joint invite Solveig", "/wait 1");
                 var o = _g.Type("/as Solveig /click Мунін", "/wait 2");
                 Assert.Contains("[corner] Хугін: Догонялки", o);
@@ -92,7 +108,7 @@ namespace WeldaVex.Tests
                 Assert.True(JointPlay.RecordWith(P, false, Other("Solveig"), out _, out int wins, out int losses) || ours == his);
                 Assert.Equal(ours > his ? 1 : 0, wins); Assert.Equal(ours < his ? 1 : 0, losses);
             }
-            finally { JointPlay.CoinChance = coin; Leave("Solveig"); }
+            finally { JointPlay.CoinChance = coin; CrossTalk.Enabled = talk; Leave("Solveig"); }
         }
 
         [Fact] // J70, J2, J16: a joined player not on the server's admin list is told so by the server, and refused
@@ -134,12 +150,14 @@ namespace WeldaVex.Tests
         [Fact] // J56: a joined player's Munin strikes a foe, then our Hugin strikes it too (each from his Q ring): the pack's double strike
         public void PackDoubleStrike_OurRavenFollowsAJoinedPlayersRaven()
         {
+            bool talk = NoCrossTalk();
             Meet("Bjorn", true);
             float gap = Pack.PackSeconds;
             Character foe = null;
             try
             {
                 Pack.PackSeconds = 30f;   // the two clients take turns on the host's input
+                HeKnowsOurHugin("Bjorn");
                 _g.Type("raven breed h none", "raven bond Bjorn m friend", "raven power h 100",
                     "/as Bjorn raven breed m none", "/as Bjorn raven bond Ragnar h friend", "/as Bjorn raven power m 100", "/wait 10");
                 _g.Type("/spawn Greydwarf", "/wait 1");
@@ -154,7 +172,7 @@ namespace WeldaVex.Tests
             }
             finally
             {
-                Pack.PackSeconds = gap;
+                Pack.PackSeconds = gap; CrossTalk.Enabled = talk;
                 _g.Type("/mouse 0 0", "/as Bjorn /mouse 0 0");
                 Leave("Bjorn");
                 if (foe != null) Game.Run(() => { if (foe != null) ZNetScene.instance.Destroy(foe.gameObject); });
