@@ -160,9 +160,8 @@ namespace WeldaVex.Tests
                 HeKnowsOurHugin("Bjorn");
                 _g.Type("raven breed h none", "raven bond Bjorn m friend", "raven power h 100",
                     "/as Bjorn raven breed m none", "/as Bjorn raven bond Ragnar h friend", "/as Bjorn raven power m 100", "/wait 10");
-                _g.Type("/spawn Greydwarf", "/wait 1");
+                _g.Type("/spawn Greydwarf 1 100", "/wait 1");   // of a level that both blows land on alive
                 foe = Object.FindObjectsOfType<Character>().Last(c => c.name.StartsWith("Greydwarf"));
-                Game.Run(() => { foe.SetMaxHealth(1000f); foe.SetHealth(1000f); });   // both blows land on it alive
                 var o = _g.Type("/as Bjorn /key Q", "/as Bjorn /wait 1", "/as Bjorn /mouse 781 640", "/as Bjorn /wait 0.3", "/as Bjorn /mouse 790 658", "/as Bjorn /wait 0.3",
                     "/as Bjorn /mouse click", "/as Bjorn /wait 3");
                 Assert.Contains("[Bjorn] [screen] Name: Мунін в атаці", o);
