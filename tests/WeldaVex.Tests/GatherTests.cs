@@ -37,6 +37,9 @@ namespace WeldaVex.Tests
             if (both) Ours("hugin", "munin"); else Ours("hugin");
         }
 
+        // What the share looks at, for a failure's message.
+        static string Why(string name) { var h = Other(name); var r = RavenSeat.On(P, false); return "victim " + Victim.Busy + " visiting " + Bonds.Visiting + " settled " + Shoulder.Settled(P, false, 3f) + " sat " + Satiety.Value(r) + " away " + Trust.Away(r) + " perch " + Perches.On(r) + " sulk " + Quirks.Sulk(P, false) + " hungry " + Share.HungryOn(h, true) + " his " + (Shoulder.ModelOf(h, true) != null) + " pair " + Bonds.PairScore(P, false, h, true) + " dist " + Vector3.Distance(h.transform.position, P.transform.position) + " sit " + SitOn.WhyNot(h) + " shadow " + Shadow.Flagged(h); }
+
         void Leave(string name) { _g.Type("/leave " + name); Game.Run(() => ZNet.instance.m_adminList.Remove("remote-" + name)); }
 
         [Fact] // J11, J56
@@ -67,20 +70,27 @@ namespace WeldaVex.Tests
         {
             // His client seats his hungry Munin and publishes the hunger; then ours is seated; the pair are friends.
             Meet("Hakon", 10, false);
+            bool mock = Victim.Enabled;
             try
             {
-                _g.Type("raven bond Hakon m friend", "/as Hakon raven bond Ragnar h friend", "/wait 10");   // each side's view, each on his own machine
+                // A raven busy mocking someone (a day's roll, or an earlier test's) sends nobody on a visit: no mockery now.
+                Victim.Enabled = false;
+                _g.Type("raven victim stop");
+                // Each side's view, each on his own machine; his view of ours reaches us in his note: set both till the pair reads as friends.
+                for (int i = 0; i < 6 && (i == 0 || Bonds.PairScore(P, false, Other("Hakon"), true) < Bonds.FriendAt); i++) _g.Type("raven bond Hakon m friend", "/as Hakon raven bond Ragnar h friend", "/wait 10");
                 // No share in a fight: a creature a blow of an earlier test turned on us is sent off.
                 Game.Run(() => { foreach (var c in Character.GetAllCharacters().Where(c => c.GetBaseAI() != null && c.GetBaseAI().IsAlerted()).ToList()) ZNetScene.instance.Destroy(c.gameObject); });
-                // A raven busy with an idle act does not give: wait till Hugin sits calm.
-                for (int i = 0; i < 30 && !Shoulder.Settled(P, false, 3f); i++) _g.Type("/wait 1");
-                var o = _g.Type("raven share", "/wait 15");
-                // His side's view of ours reaches us as a note now and then: ask again a little later.
-                for (int i = 0; i < 4 && !o.Contains("[console] Share: off to a friend."); i++) o += _g.Type("/wait 10", "raven share", "/wait 15");
-                Assert.Contains("[console] Share: off to a friend.", o);
+                var o = "";
+                for (int i = 0; i < 4 && !o.Contains("[console] Share: off to a friend."); i++)
+                {
+                    // His Munin's hunger as his client publishes it, his Munin on his shoulder, and ours sitting calm (an idle act keeps him from giving).
+                    for (int k = 0; k < 30 && !(Share.HungryOn(Other("Hakon"), true) && Shoulder.ModelOf(Other("Hakon"), true) != null && Shoulder.Settled(P, false, 3f)); k++) _g.Type("/wait 1");
+                    o += _g.Type("raven share", "/wait 15");
+                }
+                Assert.True(o.Contains("[console] Share: off to a friend."), Why("Hakon"));
                 Assert.Contains("Хугін відніс поїсти Муніну гравця Hakon", o);
             }
-            finally { Leave("Hakon"); }
+            finally { Victim.Enabled = mock; Leave("Hakon"); }
         }
 
         [Fact] // J11, J56
