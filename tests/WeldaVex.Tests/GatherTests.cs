@@ -70,11 +70,13 @@ namespace WeldaVex.Tests
         {
             // His client seats his hungry Munin and publishes the hunger; then ours is seated; the pair are friends.
             Meet("Hakon", 10, false);
-            bool mock = Victim.Enabled;
+            bool mock = Victim.Enabled, bonds = Bonds.Enabled;
             try
             {
                 // A raven busy mocking someone (a day's roll, or an earlier test's) sends nobody on a visit: no mockery now.
                 Victim.Enabled = false;
+                // Nor does one that flew off on a visit of his own (a roll of the bonds' tick): no such visits now.
+                Bonds.Enabled = false;
                 _g.Type("raven victim stop");
                 // Each side's view, each on his own machine; his view of ours reaches us in his note: set both till the pair reads as friends.
                 for (int i = 0; i < 6 && (i == 0 || Bonds.PairScore(P, false, Other("Hakon"), true) < Bonds.FriendAt); i++) _g.Type("raven bond Hakon m friend", "/as Hakon raven bond Ragnar h friend", "/wait 10");
@@ -83,14 +85,14 @@ namespace WeldaVex.Tests
                 var o = "";
                 for (int i = 0; i < 4 && !o.Contains("[console] Share: off to a friend."); i++)
                 {
-                    // His Munin's hunger as his client publishes it, his Munin on his shoulder, and ours sitting calm (an idle act keeps him from giving).
-                    for (int k = 0; k < 30 && !(Share.HungryOn(Other("Hakon"), true) && Shoulder.ModelOf(Other("Hakon"), true) != null && Shoulder.Settled(P, false, 3f)); k++) _g.Type("/wait 1");
+                    // His Munin's hunger as his client publishes it, his Munin on his shoulder, and ours back from any visit and sitting calm (an idle act keeps him from giving).
+                    for (int k = 0; k < 90 && !(Share.HungryOn(Other("Hakon"), true) && Shoulder.ModelOf(Other("Hakon"), true) != null && !Bonds.Visiting && Shoulder.Settled(P, false, 3f)); k++) _g.Type("/wait 1");
                     o += _g.Type("raven share", "/wait 15");
                 }
                 Assert.True(o.Contains("[console] Share: off to a friend."), Why("Hakon"));
                 Assert.Contains("Хугін відніс поїсти Муніну гравця Hakon", o);
             }
-            finally { Victim.Enabled = mock; Leave("Hakon"); }
+            finally { Victim.Enabled = mock; Bonds.Enabled = bonds; Leave("Hakon"); }
         }
 
         [Fact] // J11, J56
