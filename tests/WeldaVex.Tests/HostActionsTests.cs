@@ -68,12 +68,14 @@ namespace WeldaVex.Tests
         public void Sitting_ByAFireAtNight_CountsForARestStep()
         {
             Home();
+            Game.Run(() => { EnvMan.instance.m_debugTimeOfDay = true; EnvMan.instance.m_debugTime = 0f; });   // midnight: the night doesn't end while he sits
             _g.Seat(false, 3);
             _g.Type("raven errand drop", "raven errand give h_fire");
-            for (int k = 0; k < 30 && !EnvMan.IsNight(); k++) _g.Type("/wait 10");
             _g.Type("/build fire_pit", "/wait 1");
             var o = _g.Type("/sit", "/wait 140", "/sit");
             _g.Type("raven errand drop");
+            Remove("fire_pit");   // no fire left by the house to make later tests cosy
+            Game.Run(() => EnvMan.instance.m_debugTimeOfDay = false);
             Assert.Contains("[host] sitting", o);
             Assert.Contains("Доручення «Вогонь і ворони» виконано", o);
             Assert.False(P.IsSitting());
@@ -94,18 +96,27 @@ namespace WeldaVex.Tests
         public void AnEmotePickedInTheRing_GetsARavenLine()
         {
             Home();
+            Game.Run(() => { EnvMan.instance.m_debugTimeOfDay = true; EnvMan.instance.m_debugTime = 0.5f; });   // by day: a raven sleeps at night
             _g.Seat(false, 3);
             float chance = EmoteTalk.Chance, pause = EmoteTalk.KindPauseMinutes;
-            EmoteTalk.Chance = 1f; EmoteTalk.KindPauseMinutes = 0f;
+            EmoteTalk.Chance = 1f; EmoteTalk.KindPauseMinutes = 0f; EmoteTalk.OursUntil = 0f;
+            var line = new System.Text.RegularExpressions.Regex("(Хугін|Мунін)</color></b><b><color=#[0-9A-F]+>:</color></b>");
+            string o = "";
             try
             {
                 _g.Type("/wait 50");   // 45 s after any other emote word
-                var o = _g.Type("/key G", "/click $emote_wave", "/wait 10");
+                // A word still showing, or said between the emote and its word, holds the emote's word back: wait for quiet, and pick it again.
+                for (int k = 0; k < 3 && !line.IsMatch(o); k++)
+                {
+                    for (int i = 0; i < 30 && (RavenSpeech.Has(P.gameObject) || Cozy.Quieted || Senses.Fight); i++) _g.Type("/wait 1");
+                    o = _g.Type("/key G", "/click $emote_wave", "/wait 10");
+                    o = o.Substring(o.IndexOf("$emote_wave"));
+                }
                 Assert.Equal("wave", P.m_nview.GetZDO().GetString(ZDOVars.s_emote, ""));
-                Assert.Matches("(Хугін|Мунін)</color></b><b><color=#[0-9A-F]+>:</color></b>", o.Substring(o.IndexOf("$emote_wave")));   // a word from a raven on the shoulder
+                Assert.Matches(line, o);   // a word from a raven on the shoulder
                 Assert.False(Hud.InRadial());
             }
-            finally { EmoteTalk.Chance = chance; EmoteTalk.KindPauseMinutes = pause; }
+            finally { EmoteTalk.Chance = chance; EmoteTalk.KindPauseMinutes = pause; Game.Run(() => { EnvMan.instance.m_debugTimeOfDay = false; P.StopEmote(); }); }
         }
 
         static float Height => P.transform.position.y - ZoneSystem.instance.GetGroundHeight(P.transform.position);
@@ -188,9 +199,13 @@ namespace WeldaVex.Tests
         public void TheTameCheat_GivesABeastToPlayWith()
         {
             Home();
+            Game.Run(() => { EnvMan.instance.m_debugTimeOfDay = true; EnvMan.instance.m_debugTime = 0.5f; });   // by day: a raven sleeps at night
             _g.Seat(false, 3);
-            var o = _g.Type("/spawn Boar", "tame", "raven beastplay", "/wait 5");
+            var o = _g.Type("/spawn Boar", "tame", "raven beastplay");
+            for (int k = 0; k < 6 && o.Contains("не готовий"); k++) o += _g.Type("/wait 2", "raven beastplay");   // busy with a move of his own
+            o += _g.Type("/wait 5");
             Remove("Boar");
+            Game.Run(() => EnvMan.instance.m_debugTimeOfDay = false);
             Assert.Contains("[console] Tamed 1", o);
             Assert.Contains("Хугін грається з: $enemy_boar", o);
         }
@@ -261,15 +276,18 @@ namespace WeldaVex.Tests
         [Fact] // J53: a sign written on with E, and a raven's world visit reads it aloud
         public void ASignWrittenOn_IsReadAloudByTheRaven()
         {
+            Game.Run(() => { EnvMan.instance.m_debugTimeOfDay = true; EnvMan.instance.m_debugTime = 0.5f; });   // by day: a raven sleeps at night
             _g.Seat(false, 3);
             Go(120f, -120f);
             _g.Type("/build sign", "/wait 1", "/look sign", "/key E", "/type Тут живе Рагнар", "/key Return");
-            Assert.Equal("Тут живе Рагнар", Object.FindObjectsOfType<Sign>().Last().GetText());
+            Assert.Equal("Тут живе Рагнар", Object.FindObjectsOfType<Sign>().OrderBy(s => (s.transform.position - P.transform.position).sqrMagnitude).First().GetText());   // the one built here (the world may hold others)
             Game.Run(() => P.SetHealth(P.GetMaxHealth()));
+            Outing.LastAt = -1000f; Director.Reset();   // no order just given, no line just spoken
             var o = _g.Type("raven world");
-            for (int k = 0; k < 6 && o.Contains("Зараз не можна"); k++) o = _g.Type("/wait 10", "raven world");   // not in a fight, nor right after an order
+            for (int k = 0; k < 6 && (o.Contains("Зараз не можна") || o.Contains("не готовий")); k++) o = _g.Type("/wait 10", "raven world");   // not in a fight, nor right after an order, nor busy with a move of his own
             o += _g.Type("/wait 40");
             Remove("sign");
+            Game.Run(() => EnvMan.instance.m_debugTimeOfDay = false);
             Home();
             Assert.Contains("табличка «Тут живе Рагнар»", o);
             Assert.Contains("«Тут живе Рагнар».", o);

@@ -51,16 +51,20 @@ namespace WeldaVex.Tests
         [Fact] // J51
         public void GameEmote_GetsARavenLine()
         {
-            Seat();
+            _g.Seat(false, 5);
             float was = EmoteTalk.Chance, pause = EmoteTalk.KindPauseMinutes;
             EmoteTalk.Chance = 1f; EmoteTalk.OursUntil = 0f; EmoteTalk.KindPauseMinutes = 0f;   // no pause left by an earlier wave
-            string o;
+            string o = "";
             try
             {
                 _g.Type("/wait 60");
-                for (int i = 0; i < 30 && (RavenSpeech.Has(P.gameObject) || Cozy.Quieted); i++) _g.Type("/wait 1");   // no raven's word showing: it would hold the emote's back
-                Game.Run(() => P.StartEmote("wave"));
-                o = _g.Type("/wait 5");
+                // A word said between the emote and its own holds it back: wave again.
+                for (int k = 0; k < 3 && !o.Contains("[screen] text: <b><color="); k++)
+                {
+                    for (int i = 0; i < 30 && (RavenSpeech.Has(P.gameObject) || Cozy.Quieted || Senses.Fight); i++) _g.Type("/wait 1");   // no raven's word showing: it would hold the emote's back
+                    Game.Run(() => { P.StopEmote(); P.StartEmote("wave"); });
+                    o = _g.Type("/wait 5");
+                }
             }
             finally { EmoteTalk.Chance = was; EmoteTalk.KindPauseMinutes = pause; Game.Run(() => P.StopEmote()); }
             Assert.Contains("[screen] text: <b><color=", o);

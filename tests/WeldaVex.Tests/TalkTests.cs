@@ -90,7 +90,9 @@ namespace WeldaVex.Tests
             var o = _g.Type("raven talk", "/wait 12");
             Assert.Contains("[console] Розмова: idle", o);
             Assert.Contains("[chat] <color=#6EC1FF>Хугін</color><color=#8A93A0> → Мунін</color>: ", o);
-            o = _g.Type("/wait 10", "raven emote dance", "/wait 6");
+            _g.Type("/wait 10");
+            for (int i = 0; i < 30 && (RavenSpeech.Has(P.gameObject) || Cozy.Quieted); i++) _g.Type("/wait 1");   // no raven's word showing: it would hold the forced word back
+            o = _g.Type("raven emote dance", "/wait 6");
             Assert.Contains("[console] Слово про емоцію: dance.", o);
             Assert.Contains("[screen] text: ", o);
             o = _g.Type("/wait 10", "raven dummy", "/wait 15");
@@ -140,6 +142,7 @@ namespace WeldaVex.Tests
         public void Mockery_PicksAVictim()
         {
             Ravens(true);
+            _g.Type("raven victim stop");   // a mockery still running answers with its time left
             var o = _g.Type("raven victim me", "/wait 3");
             Assert.Contains("обрав жертвою… тебе", o);
             Assert.Contains("дражнить Ragnar.", o);
