@@ -83,7 +83,8 @@ namespace WeldaVex.Tests
                 // No share in a fight: a creature a blow of an earlier test turned on us is sent off.
                 Game.Run(() => { foreach (var c in Character.GetAllCharacters().Where(c => c.GetBaseAI() != null && c.GetBaseAI().IsAlerted()).ToList()) ZNetScene.instance.Destroy(c.gameObject); });
                 var o = "";
-                for (int i = 0; i < 4 && !o.Contains("[console] Share: off to a friend."); i++)
+                // A visit that does not land in time ends with no gift: share again.
+                for (int i = 0; i < 4 && !o.Contains("Хугін відніс поїсти Муніну гравця Hakon"); i++)
                 {
                     // His Munin's hunger as his client publishes it, his Munin on his shoulder, and ours back from any visit and sitting calm (an idle act keeps him from giving).
                     for (int k = 0; k < 90 && !(Share.HungryOn(Other("Hakon"), true) && Shoulder.ModelOf(Other("Hakon"), true) != null && !Bonds.Visiting && Shoulder.Settled(P, false, 3f)); k++) _g.Type("/wait 1");

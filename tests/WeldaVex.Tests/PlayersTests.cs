@@ -165,8 +165,10 @@ namespace WeldaVex.Tests
                 var o = _g.Type("/as Bjorn /key Q", "/as Bjorn /wait 1", "/as Bjorn /mouse 781 640", "/as Bjorn /wait 0.3", "/as Bjorn /mouse 790 658", "/as Bjorn /wait 0.3",
                     "/as Bjorn /mouse click", "/as Bjorn /wait 3");
                 Assert.Contains("[Bjorn] [screen] Name: Мунін в атаці", o);
-                o = _g.Type("/key Q", "/wait 1", "/mouse 781 640", "/wait 0.3", "/mouse 790 658", "/wait 0.3", "/mouse click", "/wait 3", "raven bond");
-                Assert.Contains("[corner] Удар в очі: $enemy_greydwarf", o);
+                o = _g.Type("/key Q", "/wait 1", "/mouse 781 640", "/wait 0.3", "/mouse 790 658", "/wait 0.3", "/mouse click", "/wait 3");
+                for (int i = 0; i < 12 && !o.Contains("[corner] Удар в очі: $enemy_greydwarf"); i++) o += _g.Type("/wait 1");   // a foe on the move is a longer flight
+                Assert.True(o.Contains("[corner] Удар в очі: $enemy_greydwarf"), o);
+                o += _g.Type("raven bond");
                 Assert.Contains("[console] Хугін → Bjorn Мунін: 62", o);   // the pair's bond grows by the pack's blow
             }
             finally
