@@ -100,10 +100,12 @@ namespace WeldaVex.Tests
                 _g.Type("/build sign");
                 sign = Object.FindObjectsByType<Sign>(FindObjectsSortMode.None).OrderBy(s => (s.transform.position - P.transform.position).sqrMagnitude).First();
                 sign.SetText(text);
-                _g.Type("raven sat 70 munin", "/wait 20");
+                _g.Seat(true, 5);
                 Game.Run(() => RavenSeat.TakeOff(P, RavenSeat.On(P, false), false));   // Hugin in the bag: his own word (the arm's opening) would hold Munin's back
                 Outing.LastAt = -1000f; Director.Reset();   // no order just given, no line just spoken
-                o = _g.Type("raven world munin", "/wait 30");
+                o = _g.Type("raven world munin");
+                for (int k = 0; k < 6 && o.Contains("не готовий"); k++) { _g.Type("/wait 10"); Outing.LastAt = -1000f; Director.Reset(); o = _g.Type("raven world munin"); }   // busy with a move of his own
+                o += _g.Type("/wait 30");
                 _g.Type("/wait 30");   // the stay ends, Munin is back on the shoulder
             }
             finally
