@@ -77,6 +77,7 @@ namespace WeldaVex.Tests
             try
             {
                 for (int i = 0; i < 60 && !JointPlay.CanPlayWith(Other("Astrid")); i++) _g.Type("/wait 1");
+                _g.Type("raven bond Astrid m friend");   // our view of his Munin a friend's: a raven won't play with one he counts a foe
                 var o = _g.Type("raven joint invite Astrid", "/wait 1");
                 Assert.Contains("[console] Хугін кличе Astrid в догонялки. Чекаємо відповіді…", o);
                 Assert.Contains("[Astrid] [screen] Text: Ragnar кличе: Хугін хоче погратися з твоїм вороном.", o);
@@ -96,6 +97,7 @@ namespace WeldaVex.Tests
             {
                 JointPlay.CoinChance = 1f;
                 for (int i = 0; i < 60 && !JointPlay.CanPlayWith(Other("Solveig")); i++) _g.Type("/wait 1");
+                _g.Type("raven bond Solveig m friend");   // our view of his Munin a friend's: a raven won't play with one he counts a foe
                 _g.Type("raven joint invite Solveig", "/wait 1");
                 var o = _g.Type("/as Solveig /click Мунін", "/wait 2");
                 Assert.Contains("[corner] Хугін: Догонялки", o);
