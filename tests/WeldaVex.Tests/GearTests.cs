@@ -25,14 +25,22 @@ namespace WeldaVex.Tests
             return o;
         }
 
+        // The gear used from the bag, again while the raven is off on a move of his own ("зараз не на плечі", "зараз далеко").
+        string Use(string prefab)
+        {
+            var o = _g.Type("/use " + prefab, "/wait 3");
+            for (int k = 0; k < 10 && o.Contains("зараз"); k++) o = _g.Type("/wait 3", "/use " + prefab, "/wait 3");
+            return o;
+        }
+
         [Fact] // J36
         public void UsingGear_DressesTheRaven_AndAddsItsEffect()
         {
             var raven = _g.Seat(false, 3);
             Game.Run(() => P.SetHealth(P.GetMaxHealth()));   // below 30% health the necklace adds more
             Assert.Contains("Кігтясте намисто", Craft(Necklace));
-            _g.Type("/use " + Necklace, "/wait 3");
-            Assert.Equal("gear_kihtiaste_namysto", Outfits.Worn(raven, Outfits.Neck));
+            var o = Use(Necklace);
+            Assert.True(Outfits.Worn(raven, Outfits.Neck) == "gear_kihtiaste_namysto", o);
             Assert.NotNull(Shoulder.LocalModel(false).transform.Find("Spine/Spine1/RavenWatch_Outfit_gear_kihtiaste_namysto"));
             Assert.Equal(10f, GearFx.DamagePct(raven));
             Assert.Contains("«Кігтясте намисто»: +10%", Strike.Why(false, raven));
@@ -43,7 +51,7 @@ namespace WeldaVex.Tests
         {
             var raven = _g.Seat(false, 3);
             Craft(Pouch);
-            _g.Type("/use " + Pouch, "/wait 3");
+            Use(Pouch);
             var food = Trust.EdibleFoods(false, raven)[0].Prefab;
             Game.Run(() =>
             {

@@ -22,9 +22,9 @@ namespace WeldaVex.Tests
 
         static Player P => Player.m_localPlayer;
 
-        // The raven on the shoulder at that trust and satiety.
+        // The raven on the shoulder at that trust and satiety, of a quirk that eats what the feeder holds (a picky one may refuse it).
         void Seat(string who, int trust, int sat)
-            => _g.Type("raven give " + who, "/use RavenWatch_" + char.ToUpper(who[0]) + who.Substring(1), "/wait 3", "raven trust " + who + " " + trust, "raven sat " + sat + " " + who, "/wait 10");
+            => _g.Type("raven give " + who, "/use RavenWatch_" + char.ToUpper(who[0]) + who.Substring(1), "/wait 3", "raven trust " + who + " " + trust, "raven sat " + sat + " " + who, "raven norov " + who + " - - grumbler", "/wait 10");
 
         // What the hammer places 2 m ahead (the newest of that piece).
         GameObject Build(string prefab)
@@ -33,7 +33,7 @@ namespace WeldaVex.Tests
             return Object.FindObjectsOfType<Piece>().Last(v => v.name.StartsWith(prefab)).gameObject;
         }
 
-        static void Remove(params GameObject[] pieces) => Game.Run(() => { foreach (var go in pieces) ZNetScene.instance.Destroy(go); });
+        static void Remove(params GameObject[] pieces) => Game.Run(() => { foreach (var go in pieces) if (go != null) ZNetScene.instance.Destroy(go); });
 
         [Fact] // J20, J55, J45, J28
         public void HomeKey_LeavesHuginAtHome_WhereHeGainsStrength_EatsAtTheFeeder_AndBringsAFind()
@@ -42,13 +42,14 @@ namespace WeldaVex.Tests
             _g.Type("raven power hugin 60");
             var share = Home.StoreShare;
             Home.StoreShare = 0f;   // no guard store: all he gains goes into strength
+            GameObject perch = null, feeder = null;
             try
             {
-                var perch = Build("RavenWatch_perch_zherdyna");
+                perch = Build("RavenWatch_perch_zherdyna");
                 var o = _g.Type("/look Жердина", "/key R", "/wait 15");
                 Assert.Contains("Хугін лишився вдома на «Жердина».", o);
                 Assert.Null(RavenSeat.On(P, false));
-                var feeder = Build("RavenWatch_feeder_hodivnytsia");
+                feeder = Build("RavenWatch_feeder_hodivnytsia");
                 _g.Type("/spawn Raspberry 20", "/look RavenWatch_feeder", "/key E", "/move Raspberry", "/key Escape");
                 o = _g.Type("/wait 1250", "/look RavenWatch_feeder", "/key E");
                 Assert.Contains("Name: Хугін <size=80%><color=#7A5630>· вдома</color></size>", o);
@@ -58,9 +59,8 @@ namespace WeldaVex.Tests
                 Assert.Contains("їв із годівниці: ", o);
                 Assert.Contains("знахідки в годівниці: ", o);
                 Assert.True(Power.Get(RavenSeat.On(P, false)) > 60f);
-                Remove(perch, feeder);
             }
-            finally { Home.StoreShare = share; }
+            finally { Home.StoreShare = share; _g.Type("raven roost", "/wait 5"); Remove(perch, feeder); }   // no raven left at home, nor pieces, for the next test
         }
 
         [Fact] // J20, J55
