@@ -47,6 +47,15 @@ namespace WeldaVex.Tests
             return RavenSeat.On(p, munin);
         }
 
+        // The clock held at that part of the day (0 midnight, 0.5 noon, 0.9 night), or let run again with null.
+        public static void Clock(float? at) => Run(() => { EnvMan.instance.m_debugTimeOfDay = at != null; if (at != null) EnvMan.instance.m_debugTime = at.Value; });
+
+        // Waits (up to 30 s) till no raven's word shows and nothing holds words back (a quieting, a fight).
+        public void Quiet()
+        {
+            for (int i = 0; i < 30 && (RavenSpeech.Has(Player.m_localPlayer.gameObject) || Cozy.Quieted || Senses.Fight); i++) Type("/wait 1");
+        }
+
         public static string Run(Action a)
         {
             var old = System.Console.Out;

@@ -48,7 +48,7 @@ namespace WeldaVex.Tests
             Meet("Gunnar", 100, true);
             try
             {
-                Game.Run(() => { EnvMan.instance.m_debugTimeOfDay = true; EnvMan.instance.m_debugTime = 0.9f; });
+                Game.Clock(0.9f);
                 _g.Type("/build fire_pit", "/wait 45");
                 // Ravens busy in a talk don't come, and the director holds the fireside while anyone speaks: wait that out.
                 for (int i = 0; i < 60 && !(CrossTalk.CanTalk(P, false) && CrossTalk.CanTalk(P, true) && CrossTalk.CanTalk(Other("Gunnar"), true) && !Cozy.Quieted); i++) _g.Type("/wait 1");
@@ -58,7 +58,7 @@ namespace WeldaVex.Tests
             }
             finally
             {
-                Game.Run(() => { EnvMan.instance.m_debugTimeOfDay = false; foreach (var f in Object.FindObjectsByType<Fireplace>(FindObjectsSortMode.None)) if (Utils.DistanceXZ(f.transform.position, P.transform.position) < 10f) ZNetScene.instance.Destroy(f.gameObject); });   // the fire it built, not a story place's
+                Game.Clock(null); Game.Run(() => { foreach (var f in Object.FindObjectsByType<Fireplace>(FindObjectsSortMode.None)) if (Utils.DistanceXZ(f.transform.position, P.transform.position) < 10f) ZNetScene.instance.Destroy(f.gameObject); });   // the fire it built, not a story place's
                 _g.Type("/wait 3");
                 Game.Run(() => Gathering.Reset());
                 Leave("Gunnar");

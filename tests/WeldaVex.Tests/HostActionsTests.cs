@@ -68,14 +68,14 @@ namespace WeldaVex.Tests
         public void Sitting_ByAFireAtNight_CountsForARestStep()
         {
             Home();
-            Game.Run(() => { EnvMan.instance.m_debugTimeOfDay = true; EnvMan.instance.m_debugTime = 0f; });   // midnight: the night doesn't end while he sits
+            Game.Clock(0f);   // midnight: the night doesn't end while he sits
             _g.Seat(false, 3);
             _g.Type("raven errand drop", "raven errand give h_fire");
             _g.Type("/build fire_pit", "/wait 1");
             var o = _g.Type("/sit", "/wait 140", "/sit");
             _g.Type("raven errand drop");
             Remove("fire_pit");   // no fire left by the house to make later tests cosy
-            Game.Run(() => EnvMan.instance.m_debugTimeOfDay = false);
+            Game.Clock(null);
             Assert.Contains("[host] sitting", o);
             Assert.Contains("Доручення «Вогонь і ворони» виконано", o);
             Assert.False(P.IsSitting());
@@ -96,7 +96,7 @@ namespace WeldaVex.Tests
         public void AnEmotePickedInTheRing_GetsARavenLine()
         {
             Home();
-            Game.Run(() => { EnvMan.instance.m_debugTimeOfDay = true; EnvMan.instance.m_debugTime = 0.5f; });   // by day: a raven sleeps at night
+            Game.Clock(0.5f);   // by day: a raven sleeps at night
             _g.Seat(false, 3);
             float chance = EmoteTalk.Chance, pause = EmoteTalk.KindPauseMinutes;
             EmoteTalk.Chance = 1f; EmoteTalk.KindPauseMinutes = 0f; EmoteTalk.OursUntil = 0f;
@@ -108,7 +108,7 @@ namespace WeldaVex.Tests
                 // A word still showing, or said between the emote and its word, holds the emote's word back: wait for quiet, and pick it again.
                 for (int k = 0; k < 3 && !line.IsMatch(o); k++)
                 {
-                    for (int i = 0; i < 30 && (RavenSpeech.Has(P.gameObject) || Cozy.Quieted || Senses.Fight); i++) _g.Type("/wait 1");
+                    _g.Quiet();
                     o = _g.Type("/key G", "/click $emote_wave", "/wait 10");
                     o = o.Substring(o.IndexOf("$emote_wave"));
                 }
@@ -116,7 +116,7 @@ namespace WeldaVex.Tests
                 Assert.Matches(line, o);   // a word from a raven on the shoulder
                 Assert.False(Hud.InRadial());
             }
-            finally { EmoteTalk.Chance = chance; EmoteTalk.KindPauseMinutes = pause; Game.Run(() => { EnvMan.instance.m_debugTimeOfDay = false; P.StopEmote(); }); }
+            finally { EmoteTalk.Chance = chance; EmoteTalk.KindPauseMinutes = pause; Game.Clock(null); Game.Run(() => P.StopEmote()); }
         }
 
         static float Height => P.transform.position.y - ZoneSystem.instance.GetGroundHeight(P.transform.position);
@@ -199,13 +199,13 @@ namespace WeldaVex.Tests
         public void TheTameCheat_GivesABeastToPlayWith()
         {
             Home();
-            Game.Run(() => { EnvMan.instance.m_debugTimeOfDay = true; EnvMan.instance.m_debugTime = 0.5f; });   // by day: a raven sleeps at night
+            Game.Clock(0.5f);   // by day: a raven sleeps at night
             _g.Seat(false, 3);
             var o = _g.Type("/spawn Boar", "tame", "raven beastplay");
             for (int k = 0; k < 6 && o.Contains("не готовий"); k++) o += _g.Type("/wait 2", "raven beastplay");   // busy with a move of his own
             o += _g.Type("/wait 5");
             Remove("Boar");
-            Game.Run(() => EnvMan.instance.m_debugTimeOfDay = false);
+            Game.Clock(null);
             Assert.Contains("[console] Tamed 1", o);
             Assert.Contains("Хугін грається з: $enemy_boar", o);
         }
@@ -276,7 +276,7 @@ namespace WeldaVex.Tests
         [Fact] // J53: a sign written on with E, and a raven's world visit reads it aloud
         public void ASignWrittenOn_IsReadAloudByTheRaven()
         {
-            Game.Run(() => { EnvMan.instance.m_debugTimeOfDay = true; EnvMan.instance.m_debugTime = 0.5f; });   // by day: a raven sleeps at night
+            Game.Clock(0.5f);   // by day: a raven sleeps at night
             _g.Seat(false, 3);
             Go(120f, -120f);
             _g.Type("/build sign", "/wait 1", "/look sign", "/key E", "/type Тут живе Рагнар", "/key Return");
@@ -287,7 +287,7 @@ namespace WeldaVex.Tests
             for (int k = 0; k < 6 && (o.Contains("Зараз не можна") || o.Contains("не готовий")); k++) o = _g.Type("/wait 10", "raven world");   // not in a fight, nor right after an order, nor busy with a move of his own
             o += _g.Type("/wait 40");
             Remove("sign");
-            Game.Run(() => EnvMan.instance.m_debugTimeOfDay = false);
+            Game.Clock(null);
             Home();
             Assert.Contains("табличка «Тут живе Рагнар»", o);
             Assert.Contains("«Тут живе Рагнар».", o);
@@ -314,7 +314,7 @@ namespace WeldaVex.Tests
         {
             Home();
             float chance = ShipPlay.Chance, every = ShipPlay.CheckEvery, foreign = ShipPlay.ForeignShare;
-            Game.Run(() => { EnvMan.instance.m_debugTimeOfDay = true; EnvMan.instance.m_debugTime = 0.5f; });   // by day: a raven sleeps at night
+            Game.Clock(0.5f);   // by day: a raven sleeps at night
             _g.Seat(false, 5); _g.Seat(true, 5);   // both on the shoulder: the play is the pair's
             try
             {
@@ -328,7 +328,7 @@ namespace WeldaVex.Tests
             finally
             {
                 ShipPlay.Chance = chance; ShipPlay.CheckEvery = every; ShipPlay.ForeignShare = foreign;
-                Game.Run(() => EnvMan.instance.m_debugTimeOfDay = false);
+                Game.Clock(null);
                 _g.Type("/key S", "/key S", "/key E", "/wait 1");
                 Orders.ReturnQuiet(P, false); Orders.ReturnQuiet(P, true);
                 Remove("Karve"); Home(); _g.Type("/wait 10");

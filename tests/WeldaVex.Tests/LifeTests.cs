@@ -61,7 +61,7 @@ namespace WeldaVex.Tests
                 // A word said between the emote and its own holds it back: wave again.
                 for (int k = 0; k < 3 && !o.Contains("[screen] text: <b><color="); k++)
                 {
-                    for (int i = 0; i < 30 && (RavenSpeech.Has(P.gameObject) || Cozy.Quieted || Senses.Fight); i++) _g.Type("/wait 1");   // no raven's word showing: it would hold the emote's back
+                    _g.Quiet();   // no raven's word showing: it would hold the emote's back
                     Game.Run(() => { P.StopEmote(); P.StartEmote("wave"); });
                     o = _g.Type("/wait 5");
                 }
@@ -94,7 +94,7 @@ namespace WeldaVex.Tests
             {
                 WorldVisit.Mul = 0f;   // no visit of its own choosing meanwhile
                 Gutter.On = false;     // Munin's rough voice off: its chance word could fall inside the sign's words
-                Game.Run(() => { EnvMan.instance.m_debugTimeOfDay = true; EnvMan.instance.m_debugTime = 0.5f; });   // by day: a raven sleeps at night
+                Game.Clock(0.5f);   // by day: a raven sleeps at night
                 Seat();
                 P.transform.position = new Vector3(60f, ZoneSystem.instance.GetGroundHeight(new Vector3(60f, 0f, -60f)), -60f);   // away from what other tests put down
                 _g.Type("/build sign");
@@ -111,7 +111,7 @@ namespace WeldaVex.Tests
             finally
             {
                 P.transform.position = was;
-                Game.Run(() => EnvMan.instance.m_debugTimeOfDay = false);
+                Game.Clock(null);
                 WorldVisit.Mul = mul; Gutter.On = rough;
                 if (sign != null) Object.Destroy(sign.gameObject);
             }
@@ -122,7 +122,7 @@ namespace WeldaVex.Tests
         [Fact] // J53
         public void Outing_FishingByDeepWater_BringsAFishToTheBag()
         {
-            Game.Run(() => { EnvMan.instance.m_debugTimeOfDay = true; EnvMan.instance.m_debugTime = 0.5f; });
+            Game.Clock(0.5f);
             Seat();
             var was = P.transform.position;
             P.transform.position = new Vector3(-157f, ZoneSystem.instance.GetGroundHeight(new Vector3(-157f, 0f, 0f)), 0f);   // a shore: deep water within 6 m
@@ -132,7 +132,7 @@ namespace WeldaVex.Tests
             var o = _g.Type("raven bath fish", "/wait 40");
             WorldVisit.Mul = 0f;
             P.transform.position = was;
-            Game.Run(() => EnvMan.instance.m_debugTimeOfDay = false);
+            Game.Clock(null);
             var fish = P.GetInventory().GetAllItems().FirstOrDefault(i => i.m_dropPrefab != null && i.m_dropPrefab.name == "Fish1");
             if (fish != null) P.GetInventory().RemoveItem(fish);
             Assert.Contains("[console] off fishing", o);

@@ -88,9 +88,9 @@ namespace WeldaVex.Tests
             var stake = Near<ErrandStake>();
             try
             {
-                Game.Run(() => { EnvMan.instance.m_debugTimeOfDay = true; EnvMan.instance.m_debugTime = 0.5f; });
+                Game.Clock(0.5f);
                 Assert.Contains("Почати облогу — лише уночі", Use(stake));
-                Game.Run(() => EnvMan.instance.m_debugTime = 0.9f);
+                Game.Clock(0.9f);
                 var o = Use(stake) + _g.Type("/wait 10");
                 Assert.Contains("Облога почалася.", o);
                 Assert.Contains("Хвиля 1 з 3", o);
@@ -98,7 +98,7 @@ namespace WeldaVex.Tests
                 Assert.Contains("Хвилю відбито (1 з 3).", o);
                 Assert.Contains("Облогу відбито! Гніздо встояло.", o);
             }
-            finally { Game.Run(() => EnvMan.instance.m_debugTimeOfDay = false); Clear(); }
+            finally { Game.Clock(null); Clear(); }
         }
     }
 }

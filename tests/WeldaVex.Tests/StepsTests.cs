@@ -88,12 +88,12 @@ namespace WeldaVex.Tests
         {
             // Only Hugin worn (every raven worn must be on the shoulder), flown in; and night, whatever the clock says.
             Game.Run(Game.NoRavens);
-            _g.Type("raven ready", "raven give hugin", "/use RavenWatch_Hugin", "/wait 3", "raven trust hugin 3");
+            _g.Type("raven ready");
             Give("h_fire", null);
-            for (int k = 0; k < 30 && !Shoulder.Arrived(P, false); k++) _g.Type("/wait 1");
+            _g.Seat(false, 3);
             try
             {
-                Game.Run(() => { EnvMan.instance.m_debugTimeOfDay = true; EnvMan.instance.m_debugTime = 0.9f; });
+                Game.Clock(0.9f);
                 _g.Type("/build fire_pit", "/wait 2");
                 Game.Run(() => P.StartEmote("sit", false));
                 var o = _g.Type("/wait 140");
@@ -103,7 +103,7 @@ namespace WeldaVex.Tests
             }
             finally
             {
-                Game.Run(() => { EnvMan.instance.m_debugTimeOfDay = false; foreach (var f in Object.FindObjectsByType<Fireplace>(FindObjectsSortMode.None)) if (Utils.DistanceXZ(f.transform.position, P.transform.position) < 10f) ZNetScene.instance.Destroy(f.gameObject); });   // the fire it built, not a story place's
+                Game.Clock(null); Game.Run(() => { foreach (var f in Object.FindObjectsByType<Fireplace>(FindObjectsSortMode.None)) if (Utils.DistanceXZ(f.transform.position, P.transform.position) < 10f) ZNetScene.instance.Destroy(f.gameObject); });   // the fire it built, not a story place's
             }
             Done("h_fire");
         }

@@ -91,7 +91,7 @@ namespace WeldaVex.Tests
             Assert.Contains("[console] Розмова: idle", o);
             Assert.Contains("[chat] <color=#6EC1FF>Хугін</color><color=#8A93A0> → Мунін</color>: ", o);
             _g.Type("/wait 10");
-            for (int i = 0; i < 30 && (RavenSpeech.Has(P.gameObject) || Cozy.Quieted); i++) _g.Type("/wait 1");   // no raven's word showing: it would hold the forced word back
+            _g.Quiet();   // no raven's word showing: it would hold the forced word back
             o = _g.Type("raven emote dance", "/wait 6");
             Assert.Contains("[console] Слово про емоцію: dance.", o);
             Assert.Contains("[screen] text: ", o);
