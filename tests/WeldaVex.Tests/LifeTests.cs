@@ -106,7 +106,7 @@ namespace WeldaVex.Tests
                 o = _g.Type("raven world munin");
                 for (int k = 0; k < 6 && o.Contains("не готовий"); k++) { _g.Type("/wait 10"); Outing.LastAt = -1000f; Director.Reset(); o = _g.Type("raven world munin"); }   // busy with a move of his own
                 o += _g.Type("/wait 30");
-                _g.Type("/wait 30");   // the stay ends, Munin is back on the shoulder
+                o += _g.Type("/wait 30");   // the stay ends, Munin is back on the shoulder (a word just spoken holds the reading back till its gap ends)
             }
             finally
             {
@@ -116,7 +116,7 @@ namespace WeldaVex.Tests
                 if (sign != null) Object.Destroy(sign.gameObject);
             }
             Assert.Contains("[console] Мунін летить: табличка «" + text + "».", o);
-            Assert.Matches(@"\[screen\] text: .*Мунін.*«" + text + "»", o);
+            Assert.True(System.Text.RegularExpressions.Regex.IsMatch(o, @"\[screen\] text: .*Мунін.*«" + text + "»"), o);
         }
 
         [Fact] // J53
