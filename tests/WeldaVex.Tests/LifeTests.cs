@@ -102,6 +102,8 @@ namespace WeldaVex.Tests
                 sign.SetText(text);
                 _g.Seat(true, 5);
                 Game.Run(() => RavenSeat.TakeOff(P, RavenSeat.On(P, false), false));   // Hugin in the bag: his own word (the arm's opening) would hold Munin's back
+                var munin = RavenSeat.On(P, true).m_customData;   // Munin's own arm news (its opening, then the newest trick) said first: said on the sign, they would hold the reading back
+                for (int k = 0; k < 60 && !(munin.ContainsKey("RavenWatch_armTold") && (munin.TryGetValue("RavenWatch_armTricksTold", out var told) ? int.Parse(told) : 0) >= ArmTricks.Open(RavenSeat.On(P, true))); k++) _g.Type("/wait 1");
                 Outing.LastAt = -1000f; Director.Reset();   // no order just given, no line just spoken
                 o = _g.Type("raven world munin");
                 for (int k = 0; k < 6 && o.Contains("не готовий"); k++) { _g.Type("/wait 10"); Outing.LastAt = -1000f; Director.Reset(); o = _g.Type("raven world munin"); }   // busy with a move of his own
