@@ -12,12 +12,7 @@ namespace WeldaVex.Tests
         public HomeTests(Game g)
         {
             _g = g;
-            Game.Run(() =>
-            {
-                foreach (var m in new[] { false, true }) { var on = RavenSeat.On(P, m); if (on != null) RavenSeat.TakeOff(P, on, false); }
-                foreach (var it in P.GetInventory().GetAllItems().ToList())
-                    if (it.m_dropPrefab != null && (it.m_dropPrefab.name.StartsWith("RavenWatch_") || it.m_dropPrefab.name == "Wood")) P.GetInventory().RemoveItem(it);
-            });
+            Game.Run(() => { Game.NoRavens(); P.GetInventory().RemoveItem("$item_wood", 999); });
         }
 
         static Player P => Player.m_localPlayer;

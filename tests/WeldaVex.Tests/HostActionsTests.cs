@@ -185,11 +185,7 @@ namespace WeldaVex.Tests
         void NoRavens()
         {
             _g.Type("raven roost", "/wait 5", "raven errand drop");
-            Game.Run(() =>
-            {
-                foreach (var m in new[] { false, true }) { var on = RavenSeat.On(P, m); if (on != null) RavenSeat.TakeOff(P, on, false); }
-                foreach (var it in P.GetInventory().GetAllItems().ToList()) if (RavenItem.IsRaven(it, out bool _)) P.GetInventory().RemoveItem(it);
-            });
+            Game.Run(Game.NoRavens);
             _g.Type("raven trial reset");
         }
 
