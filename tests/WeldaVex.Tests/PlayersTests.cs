@@ -98,9 +98,11 @@ namespace WeldaVex.Tests
                 JointPlay.CoinChance = 1f;
                 for (int i = 0; i < 60 && !JointPlay.CanPlayWith(Other("Solveig")); i++) _g.Type("/wait 1");
                 _g.Type("raven bond Solveig m friend");   // our view of his Munin a friend's: a raven won't play with one he counts a foe
-                _g.Type("raven joint invite Solveig", "/wait 1");
-                var o = _g.Type("/as Solveig /click Мунін", "/wait 2");
-                Assert.Contains("[corner] Хугін: Догонялки", o);
+                HeKnowsOurHugin("Solveig");
+                _g.Type("/as Solveig raven bond Ragnar h friend");   // and his Munin's of ours, on his client: he weighs both views when he accepts
+                var o = _g.Type("raven joint invite Solveig", "/wait 1");
+                o += _g.Type("/as Solveig /click Мунін", "/wait 2");
+                Assert.True(o.Contains("[corner] Хугін: Догонялки"), o);
                 for (int i = 0; i < 40 && !o.Contains("[Solveig] [centre] Догонялки: твій"); i++) o += _g.Type("/wait 10");
                 var end = System.Text.RegularExpressions.Regex.Match(o, @"\[centre\] Догонялки: твій Хугін — (\d+), Мунін гравця Solveig — (\d+)");
                 Assert.True(end.Success, o);
