@@ -102,13 +102,15 @@ namespace WeldaVex.Tests
                 sign.SetText(text);
                 _g.Seat(true, 5);
                 Game.Run(() => RavenSeat.TakeOff(P, RavenSeat.On(P, false), false));   // Hugin in the bag: his own word (the arm's opening) would hold Munin's back
-                var munin = RavenSeat.On(P, true).m_customData;   // Munin's own arm news (its opening, then the newest trick) said first: said on the sign, they would hold the reading back
-                for (int k = 0; k < 60 && !(munin.ContainsKey("RavenWatch_armTold") && (munin.TryGetValue("RavenWatch_armTricksTold", out var told) ? int.Parse(told) : 0) >= ArmTricks.Open(RavenSeat.On(P, true))); k++) _g.Type("/wait 1");
+                // Munin's own arm news (its opening, then the newest trick) said first: said on the sign, they would hold the reading back.
+                var munin = RavenSeat.On(P, true);
+                bool Told() => munin.m_customData.ContainsKey("RavenWatch_armTold")
+                    && (munin.m_customData.TryGetValue("RavenWatch_armTricksTold", out var tricks) ? int.Parse(tricks) : 0) >= ArmTricks.Open(munin);
+                for (int k = 0; k < 60 && !Told(); k++) _g.Type("/wait 1");
                 Outing.LastAt = -1000f; Director.Reset();   // no order just given, no line just spoken
                 o = _g.Type("raven world munin");
                 for (int k = 0; k < 6 && o.Contains("не готовий"); k++) { _g.Type("/wait 10"); Outing.LastAt = -1000f; Director.Reset(); o = _g.Type("raven world munin"); }   // busy with a move of his own
-                o += _g.Type("/wait 30");
-                o += _g.Type("/wait 30");   // the stay ends, Munin is back on the shoulder (a word just spoken holds the reading back till its gap ends)
+                o += _g.Type("/wait 60");   // the stay ends, Munin is back on the shoulder (a word just spoken holds the reading back till its gap ends)
             }
             finally
             {
