@@ -1,4 +1,4 @@
-// Stand-in for Unity's Application, SystemInfo, Screen and Cursor (no engine here): fixed console values; data folders under the game folder.
+// Stand-in for Unity's Application, SystemInfo, Screen and Cursor (no engine here): fixed console values, the system's graphics device; data folders under the game folder.
 using System;
 using System.IO;
 namespace UnityEngine
@@ -19,7 +19,11 @@ namespace UnityEngine
     public static class SystemInfo
     {
         public static int processorCount => Environment.ProcessorCount;
-        public static UnityEngine.Rendering.GraphicsDeviceType graphicsDeviceType => UnityEngine.Rendering.GraphicsDeviceType.Null;
+        // A player's machine draws with its system's device; Null only in a process started without graphics (-nographics).
+        public static UnityEngine.Rendering.GraphicsDeviceType graphicsDeviceType =>
+            Array.IndexOf(Environment.GetCommandLineArgs(), "-nographics") >= 0 ? UnityEngine.Rendering.GraphicsDeviceType.Null
+            : OperatingSystem.IsWindows() ? UnityEngine.Rendering.GraphicsDeviceType.Direct3D11
+            : OperatingSystem.IsMacOS() ? UnityEngine.Rendering.GraphicsDeviceType.Metal : UnityEngine.Rendering.GraphicsDeviceType.Vulkan;
     }
 
     public static class Screen
