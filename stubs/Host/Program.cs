@@ -15,20 +15,25 @@ namespace Host
         public const float Dt = 1f / 30f;
         static string _lastGui = "";
 
-        // Loads the plug-in as BepInEx does, then builds the world and the local player.
-        public static BepInEx.BaseUnityPlugin Boot(string player = "Ragnar")
+        // Loads the plug-in as BepInEx does (and, if asked, that many copies of the stand-in voice mod beside it),
+        // then builds the world and the local player.
+        public static BepInEx.BaseUnityPlugin Boot(string player = "Ragnar", int voices = 0)
         {
             var dir = Path.Combine(AppContext.BaseDirectory, "game");
             Directory.CreateDirectory(dir);
             Directory.SetCurrentDirectory(dir);
             UnityEngine.UI.UiLog.OnText += (c, t) => Out.WriteLine("[screen] " + c.gameObject.name + ": " + t);
             var plugin = BepInEx.Bootstrap.Chainloader.LoadPlugin(Path.Combine(AppContext.BaseDirectory, "WeldaVex.dll"));
+            for (int i = 0; i < voices; i++) Voice();
             Frames(1);
             ValheimHost.StartWorld("Midgard");
             ValheimHost.SpawnLocalPlayer(player);
             Frames(2);
             return plugin;
         }
+
+        // A voice mod in the plug-ins folder: the stand-in voice engine (stubs/VoiceEngine), loaded as BepInEx loads a plug-in.
+        public static void Voice() => BepInEx.Bootstrap.Chainloader.LoadPlugin(Path.Combine(AppContext.BaseDirectory, "RavenVoiceStandIn.dll"));
 
         // A joined player's own machine (a process of his own, see ValheimHost.JoinPlayer): his game folder and plug-in,
         // the world as a client of the server, his character beside the host's player. It reads the host's commands on
@@ -309,7 +314,7 @@ namespace Host
         public static void Main(string[] args)
         {
             if (args.Length > 0 && args[0] == "--client") { Client(args); return; }
-            Boot();
+            Boot(voices: args.Count(a => a == "--voice"));
             Out.WriteLine("[host] world ready; type console lines (raven help), or /key B (/key LeftShift+R), /wait 60, /use <prefab>, /build <piece>, /die [creature], /join <name>, /as <name> <line>, /leave <name>, /look <name>, /buy <prefab>, /spawn <prefab> [n], /hit <prefab> [damage], /move <prefab>, /hover <prefab>, /attack, /sit, /hold <key>, /release <key>, /where, /useon <prefab>, /craft <prefab>, /type <text>, /click <text>, /mouse <x> <y>, /mouse click");
             string line;
             while ((line = Out.ReadLine()) != null)
