@@ -1,8 +1,10 @@
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using BepInEx.Configuration;
 using HarmonyLib;
+using Host;
 using UnityEngine;
 using Xunit;
 
@@ -178,6 +180,46 @@ namespace WeldaVex.Tests
             var text = File.ReadAllText(file);
             Assert.Contains("[mead_sip]", text);
             Assert.Contains("[arm_hint]", text);
+        }
+
+        [Fact] // J73
+        public void VoiceEngine_Connected_SpeaksEachCardInItsBirdsVoice_TillSwitchedOff()
+        {
+            // The stand-in voice mod loaded beside the plug-in, as the host's --voice does.
+            var o = Game.Run(() => HostStart.Voice());
+            Assert.Contains("Voice: Raven voice stand-in connected (Ukrainian)", o);
+            var cfg = File.ReadAllText(Plugin.Instance.Config.ConfigFilePath);
+            Assert.Contains("[8. Voice]", cfg);
+            Assert.Contains("Voice volume = ", cfg);
+            var aloud = (ConfigEntry<bool>)Plugin.Instance.Config[new ConfigDefinition("8. Voice", "Ravens speak aloud")];
+            try
+            {
+                aloud.Value = true;
+                Ravens(true);
+                for (int i = 0; i < 40 && TalkBubble.Playing(P); i++) _g.Type("/wait 1");
+                o = _g.Type("raven talk");
+                for (int i = 0; i < 30 && !o.Contains("[chat] "); i++) o += _g.Type("/wait 0.5");
+                // Each line made in its bird's voice; the first card shows with its clip playing, as long as the engine made it.
+                var made = Regex.Matches(o, @"line \d+ \(([hm]), voice (\d+), \d+ Hz\): \d+ syllables, ([\d.]+) s: ([^\r\n]+)").ToList();
+                var first = made.First(m => o.Contains("</color>: " + m.Groups[4].Value));
+                var playing = Object.FindObjectsByType<AudioSource>(FindObjectsSortMode.None).Where(a => a.name == "RavenWatch_VoiceLine" && a.isPlaying).ToList();
+                Assert.Contains(playing, a => a.clip.length.ToString("0.00", CultureInfo.InvariantCulture) == first.Groups[3].Value);
+                Assert.NotEqual(made.First(m => m.Groups[1].Value == "h").Groups[2].Value, made.First(m => m.Groups[1].Value == "m").Groups[2].Value);
+
+                // Switched off: the engine stops, the cards come at once and silent.
+                aloud.Value = false;
+                for (int i = 0; i < 40 && TalkBubble.Playing(P); i++) _g.Type("/wait 1");
+                o = _g.Type("raven talk", "/wait 12");
+                Assert.Contains("[chat] ", o);
+                Assert.DoesNotContain("Raven voice stand-in: line", o);
+                Assert.Contains("already speaks: refused", Game.Run(() => HostStart.Voice()));
+            }
+            finally
+            {
+                aloud.Value = false;
+                for (int i = 0; i < 40 && TalkBubble.Playing(P); i++) _g.Type("/wait 1");
+                Game.Run(() => { Game.NoRavens(); Plugin.Instance.RemoveOurTexts(); });
+            }
         }
 
         [Fact] // J50
