@@ -49,9 +49,9 @@ namespace WeldaVex
             // director this client was watching, since it now runs its own scene.
             _scene = s.Id; _shared = !s.Alone; _take = _takeCam = false;
             Leave();
-            // Zero makes the first Tick pulse at once, so nearby clients learn of the scene
-            // without waiting a full PulseEvery.
-            _pulseAt = 0f;
+            // The first pulse goes out at once, before the scene's first step, so nearby clients
+            // follow the scene in time for its first line.
+            _pulseAt = 0f; Tick();
         }
 
         internal static void Tick()

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using BepInEx;
 using Xunit;
 
@@ -218,6 +219,23 @@ namespace WeldaVex.Tests
             Assert.Matches(@"\d+ Б, [0-9.,]+ КБ/с у русі", o);
             Assert.Contains("Не міряю: raven jolt on.", o);
             Assert.Contains("Нічого не звучить.", o);
+        }
+
+        [Fact] // J68
+        public void StoryScene_AJoinedPlayerBeside_SeesItsFirstLine()
+        {
+            if (ZNet.instance.GetPeerByPlayerName("Bjorn") == null) _g.Type("/join Bjorn", "/wait 3");
+            var hearts = NpcHeart.Loaded.ToList();
+            try
+            {
+                var o = _g.Type("raven story forget sertse_oseli", "/build RavenWatch_heart_sertse_oseli", "/wait 6");
+                Assert.Contains("[Bjorn] Серце оселі ожило.", o);   // the scene's first line, on his screen too
+            }
+            finally
+            {
+                _g.Type("/leave Bjorn");
+                Game.Run(() => { foreach (var h in NpcHeart.Loaded.Except(hearts).ToList()) ZNetScene.instance.Destroy(h.gameObject); });
+            }
         }
     }
 }
