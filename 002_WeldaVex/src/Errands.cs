@@ -577,7 +577,7 @@ namespace WeldaVex
         static void Moved(Player p, ErrandRun r)
         {
             // The big counts tick up quietly: one line after every kill at 100 is the game talking more than the work. The step still says where it stands.
-            if (r.Current != null && (r.Current.Need <= 20 || r.Count[r.Step] % 5 == 0 || r.Current.Done(r, r.Step))) Log("counted for " + p.GetPlayerName() + ": " + r.Id + " step " + (r.Step + 1) + " — " + r.Current.Describe(r, r.Step, p));
+            if (r.Current != null && (r.Current.Need <= 20 || r.Count[r.Step] % 5 == 0 || r.Current.Done(r, r.Step))) Log("counted for " + p.GetPlayerName() + ": " + r.Id + " step " + (r.Step + 1) + " — " + Grammar.Fix(r.Current.Describe(r, r.Step, p), p));
             if (r.Current != null && !r.Current.Done(r, r.Step)) ErrandTalk.Count(r.Munin);
             else if (r.Step + 1 < r.Steps.Length) ErrandTalk.Step(r.Munin);
             // The loop can pass several steps that are already satisfied at once. Each new step is
