@@ -202,15 +202,17 @@ public static class ValheimHost
         return player;
     }
 
-    // The player's body: a bare bone tree with the game's bone names, for things that sit on or follow a bone.
+    // The player's body: a bare bone tree with the game's bone names, for things that sit on or follow a bone,
+    // under its visual with the animator that poses it.
     static GameObject Skeleton(GameObject go)
     {
         var spine = Chain(go.transform, "Visual/Armature/Hips/Spine/Spine1/Spine2");
+        go.transform.Find("Visual").gameObject.AddComponent<Animator>();
         Chain(spine, "Neck/Head");
         foreach (var side in new[] { "Left", "Right" })
         {
             Chain(spine, side + "Shoulder/" + side + "Arm/" + side + "ForeArm/" + side + "Hand");
-            Chain(spine.parent.parent.parent, side + "UpLeg/" + side + "Leg/" + side + "Foot");
+            Chain(spine.parent.parent.parent, side + "UpLeg/" + side + "Leg/" + side + "Foot/" + side + "ToeBase");
         }
         return go;
     }
