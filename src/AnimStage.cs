@@ -5,7 +5,8 @@ namespace WeldaVex
 {
     /// <summary>
     /// "raven stage": puts one of the body clips on the local player, on its own layer, to see it
-    /// played in the world. Without a clip name it lists them; "stop" takes it off again.
+    /// played in the world, and by the other players through the player's ZDO. Without a clip name
+    /// it lists them; "stop" takes it off again.
     /// </summary>
     internal static class AnimStage
     {
@@ -24,12 +25,12 @@ namespace WeldaVex
             }
             if (w[1].ToLowerInvariant() == "stop")
             {
-                body.Stop(Slot, 0.3f, BodyAnimator.Source.Code);
+                BodyClips.Stop(p, Slot, 0.3f);
                 return "Сцену знято.";
             }
             if (BodyClips.Find(w[1]) == null) return "Нема кліпу «" + w[1] + "».";
             float speed = w.Length > 2 && float.TryParse(w[2], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float s) ? Mathf.Clamp(s, 0.1f, 4f) : 1f;
-            body.Play(Slot, w[1], ZNet.instance != null ? ZNet.instance.GetTimeSeconds() : Time.time, speed, 0.3f, BodyAnimator.Source.Code);
+            BodyClips.Play(p, Slot, w[1], 0.3f, speed);
             return "На сцені: " + w[1] + " ×" + speed.ToString("0.##") + " (шар " + Slot + ").";
         }
     }

@@ -355,7 +355,7 @@ namespace WeldaVex
                 {
                     c.DriveMin = dmin; c.DriveMax = dmax; _dirty = true;
                 }
-                var pa = Me != null ? PlayerAnimator.For(Me) : null;
+                var pa = Me != null ? BodyAnimator.For(Me) : null;
                 if (pa != null)
                     GUILayout.Label("Зараз «" + c.Drive + "» = " + pa.ValueOf(c.Drive).ToString("0.0"));
             }
@@ -378,7 +378,7 @@ namespace WeldaVex
             GUILayout.EndHorizontal();
             var sp = Num("Швидкість", _speed, 0.1f, 3f, 0.05f);
             if (Mathf.Abs(sp - _speed) > 1e-4f) { _speed = sp; Show(); }
-            var pa = Me != null ? PlayerAnimator.Of(Me) : null;
+            var pa = Me != null ? BodyAnimator.Of(Me) : null;
             // While the preview plays, the slider follows the clip's own time on layer 3.
             if (_play && pa != null) _scrub = pa.TimeIn(3);
             GUILayout.BeginHorizontal();
@@ -407,7 +407,7 @@ namespace WeldaVex
             var c = Sel;
             var pc = Me;
             if (c == null || pc == null) return;
-            var pa = PlayerAnimator.For(pc);
+            var pa = BodyAnimator.For(pc);
             if (pa.ClipIn(3) != c.Name || !pa.Playing(3))
                 PlayerAnims.Play(pc, 3, c.Name, 0.2f, _speed);
             else if (_play) PlayerAnims.Play(pc, 3, c.Name, 0.01f, _speed);
@@ -418,7 +418,7 @@ namespace WeldaVex
         void Restart()
         {
             if (Me == null || Sel == null) return;
-            var pa = PlayerAnimator.Of(Me);
+            var pa = BodyAnimator.Of(Me);
             // After switching the frozen base, the base pose on layer 3 is captured again before
             // the clip is shown.
             if (pa != null) pa.Refreeze(3);
@@ -667,7 +667,7 @@ namespace WeldaVex
                 }
             }
             GUILayout.EndHorizontal();
-            var pa = Me != null ? PlayerAnimator.For(Me) : null;
+            var pa = Me != null ? BodyAnimator.For(Me) : null;
             GUILayout.BeginHorizontal();
             foreach (var b in PlayerAnims.Groups[_group])
             {
@@ -1022,7 +1022,7 @@ namespace WeldaVex
         void Rules(float h)
         {
             var p = Me;
-            var pa = p != null ? PlayerAnimator.For(p) : null;
+            var pa = p != null ? BodyAnimator.For(p) : null;
             _rules = GUILayout.BeginScrollView(_rules, GUILayout.Height(h));
             GUILayout.Label("<b>Стани</b>  <color=#9a9a9a>Кожна гра сама вибирає кожному гравцю кліпи за його рухом. У шарі грає перше правило згори, умова якого справджується; жодне — шар згасає. Що грає код (дар), має перевагу над правилами свого шару.</color>");
             GUILayout.BeginHorizontal();
