@@ -294,6 +294,15 @@ namespace Host
                     Out.WriteLine(crafter.GetInventory().CountItems(recipe.m_item.m_itemData.m_shared.m_name) > had ? "[host] crafted " + arg + (bench != null ? " at " + Localization.instance.Localize(bench.m_name) : "") : "[host] not crafted " + arg + ": it takes " + string.Join(", ", recipe.m_resources.Where(r => r.m_resItem != null).Select(r => r.m_resItem.name + " " + r.GetAmount(1))));
                     Frames(3);
                     return;
+                case "/drop":
+                    // Dragging a bag item out of the bag: it drops on the ground ahead ("/drop Raspberry 3": three of the stack).
+                    var dw = arg.Split(' ');
+                    var dropper = Player.m_localPlayer;
+                    var dropped = dropper.GetInventory().GetAllItems().FirstOrDefault(i => i.m_dropPrefab != null && i.m_dropPrefab.name == dw[0]);
+                    if (dropped == null) Out.WriteLine("[host] no " + dw[0] + " in the bag");
+                    else if (dropper.DropItem(dropper.GetInventory(), dropped, dw.Length > 1 ? int.Parse(dw[1]) : dropped.m_stack)) Out.WriteLine("[host] dropped " + dw[0]);
+                    Frames(3);
+                    return;
                 case "/use":
                     var p = Player.m_localPlayer;
                     var item = p.GetInventory().GetAllItems().FirstOrDefault(i => i.m_dropPrefab != null && i.m_dropPrefab.name == arg);
@@ -310,7 +319,7 @@ namespace Host
         {
             if (args.Length > 0 && args[0] == "--client") { Client(args); return; }
             Boot();
-            Out.WriteLine("[host] world ready; type console lines (raven help), or /key B (/key LeftShift+R), /wait 60, /use <prefab>, /build <piece>, /die [creature], /join <name>, /as <name> <line>, /leave <name>, /look <name>, /buy <prefab>, /spawn <prefab> [n], /hit <prefab> [damage], /move <prefab>, /hover <prefab>, /attack, /sit, /hold <key>, /release <key>, /where, /useon <prefab>, /craft <prefab>, /type <text>, /click <text>, /mouse <x> <y>, /mouse click");
+            Out.WriteLine("[host] world ready; type console lines (raven help), or /key B (/key LeftShift+R), /wait 60, /use <prefab>, /build <piece>, /die [creature], /join <name>, /as <name> <line>, /leave <name>, /look <name>, /buy <prefab>, /spawn <prefab> [n], /hit <prefab> [damage], /move <prefab>, /hover <prefab>, /attack, /sit, /hold <key>, /release <key>, /where, /useon <prefab>, /craft <prefab>, /drop <prefab> [n], /type <text>, /click <text>, /mouse <x> <y>, /mouse click");
             string line;
             while ((line = Out.ReadLine()) != null)
             {

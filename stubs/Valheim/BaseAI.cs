@@ -60,11 +60,13 @@ public class BaseAI : MonoBehaviour
     public virtual bool IsEnemy(Character other) { return IsEnemy(m_character, other); }
     public bool IsEventCreature() { return false; }
 
-    protected void MoveTo(float dt, Vector3 point, float dist, bool run)
+    // True once within dist of the point.
+    protected bool MoveTo(float dt, Vector3 point, float dist, bool run)
     {
         m_moveTarget = point;
         m_moving = Vector3.Distance(transform.position, point) > dist;
         if (m_character != null) m_character.SetMoveDir(m_moving ? (point - transform.position).normalized : Vector3.zero);
+        return !m_moving;
     }
     public void StopMoving() { m_moving = false; if (m_character != null) m_character.SetMoveDir(Vector3.zero); }
     protected void LookAt(Vector3 point) { if (m_character != null) m_character.SetLookDir((point - transform.position).normalized); }

@@ -39,6 +39,21 @@ public class Humanoid : Character
         return true;
     }
 
+    // Dropping from the bag (an item dragged out of it): the amount leaves the bag and lies on the ground ahead, not picked up again on its own.
+    public bool DropItem(Inventory inventory, ItemDrop.ItemData item, int amount)
+    {
+        if (amount == 0 || item == null) return false;
+        if (item.m_shared.m_questItem) { Message(MessageHud.MessageType.Center, "$msg_cantdrop"); return false; }
+        amount = Mathf.Min(amount, item.m_stack);
+        UnequipItem(item, false);
+        ItemDrop drop = ItemDrop.DropItem(item, amount, transform.position + transform.forward + transform.up, transform.rotation);
+        if (drop == null) return false;
+        inventory.RemoveItem(item, amount);
+        if (IsPlayer()) drop.OnPlayerDrop();
+        Message(MessageHud.MessageType.TopLeft, "$msg_dropped " + drop.m_itemData.m_shared.m_name, drop.m_itemData.m_stack, drop.m_itemData.GetIcon());
+        return true;
+    }
+
     public bool EquipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
     {
         if (item == null || IsItemEquiped(item) || !item.IsEquipable()) return false;

@@ -134,6 +134,7 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
     }
     public void SetStack(int stack) { m_itemData.m_stack = Mathf.Clamp(stack, 1, m_itemData.m_shared.m_maxStackSize); }
     public bool CanPickup(bool autoPickupDelay = true) { return true; }
+    public void OnPlayerDrop() { m_autoPickup = false; }   // what a player drops stays where it lies till picked by hand
     public void Pickup(Humanoid character) { character.Pickup(gameObject); }
     public bool RemoveOne()
     {

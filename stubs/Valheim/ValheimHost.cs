@@ -43,7 +43,8 @@ public static class ValheimHost
         };
         others.Find(g => g.name == "piece_cookingstation").GetComponent<CookingStation>().m_conversion.Add(new CookingStation.ItemConversion { m_from = items.Find(g => g.name == "RawMeat").GetComponent<ItemDrop>(), m_to = items.Find(g => g.name == "CookedMeat").GetComponent<ItemDrop>() });
         others.Find(g => g.name == "Player").GetComponent<Player>().m_tombstone = others.Find(g => g.name == "Player_tombstone");
-        others.Find(g => g.name == "Boar").AddComponent<Tameable>();   // a boar can be tamed
+        others.Find(g => g.name == "Boar").GetComponent<Tameable>().m_fedDuration = 600f;   // a boar can be tamed: a meal keeps it fed 10 minutes
+        others.Find(g => g.name == "Boar").GetComponent<MonsterAI>().m_consumeItems.AddRange(new[] { "Raspberry", "Blueberries", "Mushroom", "Carrot" }.Select(n => items.Find(g => g.name == n).GetComponent<ItemDrop>()));   // what it eats
         foreach (var (creature, trophy) in new[] { ("Deer", "TrophyDeer"), ("Greydwarf", "TrophyGreydwarf") })   // the trophy a slain one leaves
             others.Find(g => g.name == creature).AddComponent<CharacterDrop>().m_drops.Add(new CharacterDrop.Drop { m_prefab = items.Find(g => g.name == trophy), m_levelMultiplier = false });
         others.Find(g => g.name == "piece_workbench").GetComponent<CraftingStation>().m_name = "$piece_workbench";

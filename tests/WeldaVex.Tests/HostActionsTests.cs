@@ -206,6 +206,21 @@ namespace WeldaVex.Tests
             Assert.Contains("Хугін грається з: $enemy_boar", o);
         }
 
+        [Fact] // J41: a boar eats the raspberries dropped before it and, fed, tames; Munin's taming on its head makes it sooner than its 30 minutes
+        public void ABoarFedRaspberries_TamesSooner_UnderMuninsTaming()
+        {
+            Home();
+            Game.Clock(0.5f);   // by day: a raven sleeps at night
+            _g.Seat(true, 6);
+            try
+            {
+                var o = _g.Type("raven ready", "/spawn Raspberry 5", "/wait 1", "/spawn Boar", "/drop Raspberry 5", "/wait 12", "/key Q", "/mouse 1100 782", "/mouse click", "/wait 1700");
+                Assert.Contains("приручення йде в", o);
+                Assert.Contains("[centre] $enemy_boar $hud_tamedone", o);   // about 1800 s fed without him
+            }
+            finally { _g.Type("/mouse 0 0"); Remove("Boar"); Remove("Raspberry("); Game.Clock(null); }
+        }
+
         [Fact] // J62: after the setkey cheat the trial starts on its own at a nest; the trophy it names is won from the beast and laid in the bowl
         public void AfterEikthyr_TheTrialStartsAtANest_AndEndsWithTheTrophyInTheBowl()
         {
