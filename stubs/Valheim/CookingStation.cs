@@ -19,7 +19,7 @@ public class CookingStation : MonoBehaviour, Hoverable, Interactable
     ZDO Z => m_nview != null ? m_nview.GetZDO() : null;
     void Update()
     {
-        if (Z == null || !m_nview.IsOwner()) return;
+        if (Z == null || !m_nview.IsOwner() || m_requireFire && !IsFireLit()) return;   // it cooks over a burning fire
         for (int i = 0; i < m_slots.Length; i++)
         {
             string item = Z.GetString("slot" + i); if (item.Length == 0) continue;
@@ -28,6 +28,8 @@ public class CookingStation : MonoBehaviour, Hoverable, Interactable
             if (conv != null && t > conv.m_cookTime) { Z.Set("slot" + i, conv.m_to.gameObject.name); Z.Set("slot" + i, 0f); }
         }
     }
+    int GetFreeSlot() { for (int i = 0; i < m_slots.Length; i++) if (Z.GetString("slot" + i).Length == 0) return i; return -1; }
+    bool IsFireLit() => EffectArea.IsPointPlus025InsideBurningArea(transform.position);
     ItemConversion GetItemConversion(string itemName) => m_conversion.Find(c => c.m_from != null && c.m_from.gameObject.name == itemName);
     bool HaveDoneItem() { for (int i = 0; i < m_slots.Length; i++) { string s = Z?.GetString("slot" + i) ?? ""; if (s.Length > 0 && GetItemConversion(s) == null) return true; } return false; }
     Status NextItemStatus() { return HaveDoneItem() ? Status.Done : Status.NotDone; }
@@ -46,6 +48,8 @@ public class CookingStation : MonoBehaviour, Hoverable, Interactable
     {
         var conv = m_conversion.Find(c => c.m_from != null && c.m_from.m_itemData.m_shared.m_name == item.m_shared.m_name);
         if (conv == null) return false;
+        if (m_requireFire && !IsFireLit()) { user.Message(MessageHud.MessageType.Center, "$msg_needfire"); return false; }
+        if (GetFreeSlot() < 0) { user.Message(MessageHud.MessageType.Center, "$msg_nocookroom"); return false; }
         user.GetInventory().RemoveOneItem(item);
         m_nview.InvokeRPC("RPC_AddItem", conv.m_from.gameObject.name);
         return true;

@@ -41,7 +41,9 @@ public static class ValheimHost
             Prefab("Player_tombstone", typeof(ZNetView), typeof(TombStone), typeof(Container)),   // E on the stone is the stone's
             Prefab("piece_cookingstation", typeof(ZNetView), typeof(Piece), typeof(CookingStation)),   // the spit: raw meat cooks into a dish
         };
-        others.Find(g => g.name == "piece_cookingstation").GetComponent<CookingStation>().m_conversion.Add(new CookingStation.ItemConversion { m_from = items.Find(g => g.name == "RawMeat").GetComponent<ItemDrop>(), m_to = items.Find(g => g.name == "CookedMeat").GetComponent<ItemDrop>() });
+        var spit = others.Find(g => g.name == "piece_cookingstation").GetComponent<CookingStation>();
+        spit.m_conversion.Add(new CookingStation.ItemConversion { m_from = items.Find(g => g.name == "RawMeat").GetComponent<ItemDrop>(), m_to = items.Find(g => g.name == "CookedMeat").GetComponent<ItemDrop>(), m_cookTime = 25f });
+        spit.m_name = "$piece_cookingstation"; spit.m_slots = new[] { Chain(spit.transform, "slot0"), Chain(spit.transform, "slot1"), Chain(spit.transform, "slot2") };   // three pieces at a time
         others.Find(g => g.name == "Player").GetComponent<Player>().m_tombstone = others.Find(g => g.name == "Player_tombstone");
         others.Find(g => g.name == "Boar").GetComponent<Tameable>().m_fedDuration = 600f;   // a boar can be tamed: a meal keeps it fed 10 minutes
         others.Find(g => g.name == "Boar").GetComponent<MonsterAI>().m_consumeItems.AddRange(new[] { "Raspberry", "Blueberries", "Mushroom", "Carrot" }.Select(n => items.Find(g => g.name == n).GetComponent<ItemDrop>()));   // what it eats
