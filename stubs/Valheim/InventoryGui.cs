@@ -118,6 +118,7 @@ public class InventoryGui : MonoBehaviour
         foreach (Piece.Requirement req in m_craftRecipe.m_resources)
             if (req.m_resItem != null) inv.RemoveItem(req.m_resItem.m_itemData.m_shared.m_name, req.GetAmount(1));
         inv.AddItem(m_craftRecipe.m_item.gameObject, m_craftRecipe.m_amount);
+        player.AddStat(PlayerStatType.CraftsOrUpgrades);   // the player's stats count what he made
     }
 
     void RepairOneItem()

@@ -18,7 +18,7 @@ public class Pickable : MonoBehaviour, Hoverable, Interactable
         m_picked = true; m_nview.GetZDO().Set(ZDOVars.s_picked, true); m_nview.GetZDO().Set(ZDOVars.s_pickedTime, ZNet.instance.GetTime().Ticks);
         if (m_respawnTimeMinutes <= 0f) ZNetScene.instance.Destroy(gameObject);
     }
-    public bool Interact(Humanoid character, bool repeat, bool alt) { if (repeat || !CanBePicked()) return false; m_nview.InvokeRPC("RPC_Pick", 0); return true; }
+    public bool Interact(Humanoid character, bool repeat, bool alt) { if (repeat || !CanBePicked()) return false; m_nview.InvokeRPC("RPC_Pick", 0); if (character is Player p) p.AddStat(PlayerStatType.PickedItems); return true; }
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
     public string GetHoverText() => GetHoverName();
     public string GetHoverName() => m_overrideName.Length > 0 ? m_overrideName : m_itemPrefab != null ? m_itemPrefab.GetComponent<ItemDrop>()?.m_itemData.m_shared.m_name ?? m_itemPrefab.name : name;

@@ -26,7 +26,7 @@ public static class ValheimHost
             Food("Mushroom", "$item_mushroomcommon", 15f), Food("Carrot", "$item_carrot", 10f), Food("FishRaw", "$item_fish_raw", 0f), Food("CookedMeat", "$item_boar_meat_cooked", 30f), Item("Fish1", "$animal_fish1", ItemDrop.ItemData.ItemType.Fish, 1, 1f, 0),
             Item("TrophyEikthyr", "$item_trophy_eikthyr", ItemDrop.ItemData.ItemType.Trophy, 20, 2f, 0), Item("TrophyDeer", "$item_trophy_deer", ItemDrop.ItemData.ItemType.Trophy, 20, 2f, 0),
             Item("TrophyGreydwarf", "$item_trophy_greydwarf", ItemDrop.ItemData.ItemType.Trophy, 20, 2f, 0),
-            Item("HelmetStrawHat", "$item_helmet_strawhat", ItemDrop.ItemData.ItemType.Helmet, 1, 1f, 0),
+            Item("HelmetStrawHat", "$item_helmet_strawhat", ItemDrop.ItemData.ItemType.Helmet, 1, 1f, 0), Item("Bow", "$item_bow", ItemDrop.ItemData.ItemType.Bow, 1, 1f, 0),
         };
         new GameObject("attach").transform.SetParent(items[^1].transform, false);
         items.Find(g => g.name == "Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces = Prefab("_HammerPieceTable", typeof(PieceTable)).GetComponent<PieceTable>();
@@ -60,6 +60,10 @@ public static class ValheimHost
         main.SetActive(false);
         main.AddComponent<ZNet>();
         main.AddComponent<ObjectDB>().m_items.AddRange(items);
+        var bow = ScriptableObject.CreateInstance<Recipe>(); bow.name = "Recipe_Bow"; bow.m_item = items.Find(g => g.name == "Bow").GetComponent<ItemDrop>();   // the crude bow, made at the workbench
+        bow.m_craftingStation = others.Find(g => g.name == "piece_workbench").GetComponent<CraftingStation>();
+        bow.m_resources = new[] { new Piece.Requirement { m_resItem = items.Find(g => g.name == "Wood").GetComponent<ItemDrop>(), m_amount = 10 }, new Piece.Requirement { m_resItem = items.Find(g => g.name == "LeatherScraps").GetComponent<ItemDrop>(), m_amount = 8 } };
+        main.GetComponent<ObjectDB>().m_recipes.Add(bow);
         var scene = main.AddComponent<ZNetScene>();
         scene.m_prefabs.AddRange(items); scene.m_prefabs.AddRange(others);
         var zones = main.AddComponent<ZoneSystem>(); zones.AddLocation("StartTemple", Vector3.zero);
