@@ -25,8 +25,8 @@ public static class ValheimHost
             Food("Raspberry", "$item_raspberries", 7f), Food("Blueberries", "$item_blueberries", 8f), Food("Honey", "$item_honey", 8f),
             Food("Mushroom", "$item_mushroomcommon", 15f), Food("Carrot", "$item_carrot", 10f), Food("FishRaw", "$item_fish_raw", 0f), Food("CookedMeat", "$item_boar_meat_cooked", 30f), Item("Fish1", "$animal_fish1", ItemDrop.ItemData.ItemType.Fish, 1, 1f, 0),
             Item("TrophyEikthyr", "$item_trophy_eikthyr", ItemDrop.ItemData.ItemType.Trophy, 20, 2f, 0), Item("TrophyDeer", "$item_trophy_deer", ItemDrop.ItemData.ItemType.Trophy, 20, 2f, 0),
-            Item("TrophyGreydwarf", "$item_trophy_greydwarf", ItemDrop.ItemData.ItemType.Trophy, 20, 2f, 0),
-            Item("HelmetStrawHat", "$item_helmet_strawhat", ItemDrop.ItemData.ItemType.Helmet, 1, 1f, 0), Item("Bow", "$item_bow", ItemDrop.ItemData.ItemType.Bow, 1, 1f, 0),
+            Item("TrophyGreydwarf", "$item_trophy_greydwarf", ItemDrop.ItemData.ItemType.Trophy, 20, 2f, 0), Item("Bow", "$item_bow", ItemDrop.ItemData.ItemType.Bow, 1, 1f, 0),
+            Item("HelmetStrawHat", "$item_helmet_strawhat", ItemDrop.ItemData.ItemType.Helmet, 1, 1f, 0),
         };
         new GameObject("attach").transform.SetParent(items[^1].transform, false);
         items.Find(g => g.name == "Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces = Prefab("_HammerPieceTable", typeof(PieceTable)).GetComponent<PieceTable>();
