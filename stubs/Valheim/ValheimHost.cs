@@ -25,7 +25,7 @@ public static class ValheimHost
             Food("Raspberry", "$item_raspberries", 7f), Food("Blueberries", "$item_blueberries", 8f), Food("Honey", "$item_honey", 8f),
             Food("Mushroom", "$item_mushroomcommon", 15f), Food("Carrot", "$item_carrot", 10f), Food("FishRaw", "$item_fish_raw", 0f), Food("CookedMeat", "$item_boar_meat_cooked", 30f), Item("Fish1", "$animal_fish1", ItemDrop.ItemData.ItemType.Fish, 1, 1f, 0),
             Item("TrophyEikthyr", "$item_trophy_eikthyr", ItemDrop.ItemData.ItemType.Trophy, 20, 2f, 0), Item("TrophyDeer", "$item_trophy_deer", ItemDrop.ItemData.ItemType.Trophy, 20, 2f, 0),
-            Item("TrophyGreydwarf", "$item_trophy_greydwarf", ItemDrop.ItemData.ItemType.Trophy, 20, 2f, 0),
+            Item("TrophyGreydwarf", "$item_trophy_greydwarf", ItemDrop.ItemData.ItemType.Trophy, 20, 2f, 0), Item("Bow", "$item_bow", ItemDrop.ItemData.ItemType.Bow, 1, 1f, 0),
             Item("HelmetStrawHat", "$item_helmet_strawhat", ItemDrop.ItemData.ItemType.Helmet, 1, 1f, 0),
         };
         new GameObject("attach").transform.SetParent(items[^1].transform, false);
@@ -41,9 +41,12 @@ public static class ValheimHost
             Prefab("Player_tombstone", typeof(ZNetView), typeof(TombStone), typeof(Container)),   // E on the stone is the stone's
             Prefab("piece_cookingstation", typeof(ZNetView), typeof(Piece), typeof(CookingStation)),   // the spit: raw meat cooks into a dish
         };
-        others.Find(g => g.name == "piece_cookingstation").GetComponent<CookingStation>().m_conversion.Add(new CookingStation.ItemConversion { m_from = items.Find(g => g.name == "RawMeat").GetComponent<ItemDrop>(), m_to = items.Find(g => g.name == "CookedMeat").GetComponent<ItemDrop>() });
+        var spit = others.Find(g => g.name == "piece_cookingstation").GetComponent<CookingStation>();
+        spit.m_conversion.Add(new CookingStation.ItemConversion { m_from = items.Find(g => g.name == "RawMeat").GetComponent<ItemDrop>(), m_to = items.Find(g => g.name == "CookedMeat").GetComponent<ItemDrop>(), m_cookTime = 25f });
+        spit.m_name = "$piece_cookingstation"; spit.m_slots = new[] { Chain(spit.transform, "slot0"), Chain(spit.transform, "slot1"), Chain(spit.transform, "slot2") };   // three pieces at a time
         others.Find(g => g.name == "Player").GetComponent<Player>().m_tombstone = others.Find(g => g.name == "Player_tombstone");
-        others.Find(g => g.name == "Boar").AddComponent<Tameable>();   // a boar can be tamed
+        others.Find(g => g.name == "Boar").GetComponent<Tameable>().m_fedDuration = 600f;   // a boar can be tamed: a meal keeps it fed 10 minutes
+        others.Find(g => g.name == "Boar").GetComponent<MonsterAI>().m_consumeItems.AddRange(new[] { "Raspberry", "Blueberries", "Mushroom", "Carrot" }.Select(n => items.Find(g => g.name == n).GetComponent<ItemDrop>()));   // what it eats
         foreach (var (creature, trophy) in new[] { ("Deer", "TrophyDeer"), ("Greydwarf", "TrophyGreydwarf") })   // the trophy a slain one leaves
             others.Find(g => g.name == creature).AddComponent<CharacterDrop>().m_drops.Add(new CharacterDrop.Drop { m_prefab = items.Find(g => g.name == trophy), m_levelMultiplier = false });
         others.Find(g => g.name == "piece_workbench").GetComponent<CraftingStation>().m_name = "$piece_workbench";
@@ -57,6 +60,10 @@ public static class ValheimHost
         main.SetActive(false);
         main.AddComponent<ZNet>();
         main.AddComponent<ObjectDB>().m_items.AddRange(items);
+        var bow = ScriptableObject.CreateInstance<Recipe>(); bow.name = "Recipe_Bow"; bow.m_item = items.Find(g => g.name == "Bow").GetComponent<ItemDrop>();   // the crude bow, made at the workbench
+        bow.m_craftingStation = others.Find(g => g.name == "piece_workbench").GetComponent<CraftingStation>();
+        bow.m_resources = new[] { new Piece.Requirement { m_resItem = items.Find(g => g.name == "Wood").GetComponent<ItemDrop>(), m_amount = 10 }, new Piece.Requirement { m_resItem = items.Find(g => g.name == "LeatherScraps").GetComponent<ItemDrop>(), m_amount = 8 } };
+        main.GetComponent<ObjectDB>().m_recipes.Add(bow);
         var scene = main.AddComponent<ZNetScene>();
         scene.m_prefabs.AddRange(items); scene.m_prefabs.AddRange(others);
         var zones = main.AddComponent<ZoneSystem>(); zones.AddLocation("StartTemple", Vector3.zero);
