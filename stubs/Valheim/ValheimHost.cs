@@ -73,6 +73,8 @@ public static class ValheimHost
             var spine = Chain(raven.m_visual.transform, "Spine");   // the bird's bones that the mod hangs things on
             Chain(spine, "Spine1/Neck/Jaw/Jaw1/Jaw1_end"); Chain(spine, "Leg3.L"); Chain(spine, "Leg3.R");
             SkinnedBody(raven.m_visual.transform);
+            // Its animator's controller, with the raven's clips as blank placeholders (idle first: the default state).
+            raven.m_visual.AddComponent<Animator>().runtimeAnimatorController = new RuntimeAnimatorController { m_clips = new[] { "idle", "idle2", "idle3", "idle4", "talk", "turnleft", "turnright" }.Select(n => new AnimationClip { name = n, wrapMode = WrapMode.Loop }).ToArray() };
         }
         // The start temple's sacrificial stone of the first boss: its item stand takes Eikthyr's trophy.
         var stone = new GameObject("BossStone_Eikthyr", typeof(BossStone));
@@ -206,6 +208,7 @@ public static class ValheimHost
     static GameObject Skeleton(GameObject go)
     {
         var spine = Chain(go.transform, "Visual/Armature/Hips/Spine/Spine1/Spine2");
+        go.transform.Find("Visual").gameObject.AddComponent<Animator>();
         Chain(spine, "Neck/Head");
         foreach (var side in new[] { "Left", "Right" })
         {

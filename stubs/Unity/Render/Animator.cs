@@ -1,4 +1,4 @@
-// Stand-in for Unity's Animator and its controller and clip assets (no engine here): parameters, speed and the playing state kept; state time runs with Time, no poses are applied.
+// Stand-in for Unity's Animator and its controller and clip assets (no engine here): parameters, speed and the playing state kept (a controller's first clip is its default state); state time runs with Time, no poses are applied.
 using System.Collections.Generic;
 using System.Linq;
 namespace UnityEngine
@@ -65,7 +65,9 @@ namespace UnityEngine
         Dictionary<string, object> m_p = new Dictionary<string, object>();
         readonly Dictionary<int, string> m_names = new Dictionary<int, string>();
         int m_state; AnimationClip m_clip; float m_start, m_played; float[] m_weights = { 1f };
-        public RuntimeAnimatorController runtimeAnimatorController { get; set; }
+        RuntimeAnimatorController m_controller;
+        // A new controller starts the animator over, in its default state (the first clip it lists).
+        public RuntimeAnimatorController runtimeAnimatorController { get => m_controller; set { m_controller = value; Rebind(); } }
         public float speed { get; set; } = 1f;
         public bool applyRootMotion { get; set; }
         public bool fireEvents { get; set; } = true;
@@ -107,7 +109,7 @@ namespace UnityEngine
             m_played = float.IsInfinity(normalizedTime) ? 0f : normalizedTime * (m_clip != null ? m_clip.length : 1f); m_start = Now;
         }
         public void Update(float deltaTime) => m_played += deltaTime * speed;
-        public void Rebind() { m_p = new Dictionary<string, object>(); m_state = 0; m_clip = null; m_played = 0f; m_start = Now; }
+        public void Rebind() { m_p = new Dictionary<string, object>(); var d = m_controller?.animationClips.FirstOrDefault(c => c != null); if (d != null) Play(d.name, 0, 0f); else { m_state = 0; m_clip = null; m_played = 0f; m_start = Now; } }
         public bool IsInTransition(int layerIndex) => false;
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) => new AnimatorStateInfo
         {
