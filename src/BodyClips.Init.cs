@@ -12,7 +12,7 @@ namespace WeldaVex
             ModeWords = new[] { "" };
             ModeNamesSrc = new[] { "" };
             Next = new Dictionary<string, string>();
-            Values = new string[0];
+            Values = new[] { "speed", "forward", "side", "vy", "turn", "ground", "water", "air", "height", "attack", "accel", "aim", "armed" };   // BodyAnimator's measured slots, in order
             ValueNamesSrc = new string[0];
             GroupNamesSrc = new string[0];
             Groups = new string[0][];
