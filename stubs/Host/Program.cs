@@ -233,6 +233,19 @@ namespace Host
                     Out.WriteLine("[host] hit " + foe.name);
                     Frames(3);
                     return;
+                case "/blow":
+                    // The nearest creature of that prefab strikes the player ("/blow Greydwarf 5": 5 damage), through the game's Damage (a held block, /hold Mouse1, meets it).
+                    var bw = arg.Split(' ');
+                    var victim = Player.m_localPlayer;
+                    var assailant = Character.GetAllCharacters().Where(c => !(c is Player) && c.name.StartsWith(bw[0]))
+                        .OrderBy(c => Vector3.Distance(c.transform.position, victim.transform.position)).FirstOrDefault();
+                    if (assailant == null) { Out.WriteLine("[host] no " + bw[0] + " here"); return; }
+                    var strike = new HitData(bw.Length > 1 ? float.Parse(bw[1], System.Globalization.CultureInfo.InvariantCulture) : 10f) { m_point = victim.GetCenterPoint(), m_dir = (victim.transform.position - assailant.transform.position).normalized, m_blockable = true, m_dodgeable = true };
+                    strike.SetAttacker(assailant);
+                    victim.Damage(strike);
+                    Out.WriteLine("[host] " + assailant.name + " hit you");
+                    Frames(3);
+                    return;
                 case "/move":
                     // A ctrl-click on a bag item while a chest is open: the screen's own OnSelectedItem moves it into the chest.
                     var bagged = Player.m_localPlayer.GetInventory().GetAllItems().FirstOrDefault(i => i.m_dropPrefab != null && i.m_dropPrefab.name == arg);
@@ -310,7 +323,7 @@ namespace Host
         {
             if (args.Length > 0 && args[0] == "--client") { Client(args); return; }
             Boot();
-            Out.WriteLine("[host] world ready; type console lines (raven help), or /key B (/key LeftShift+R), /wait 60, /use <prefab>, /build <piece>, /die [creature], /join <name>, /as <name> <line>, /leave <name>, /look <name>, /buy <prefab>, /spawn <prefab> [n], /hit <prefab> [damage], /move <prefab>, /hover <prefab>, /attack, /sit, /hold <key>, /release <key>, /where, /useon <prefab>, /craft <prefab>, /type <text>, /click <text>, /mouse <x> <y>, /mouse click");
+            Out.WriteLine("[host] world ready; type console lines (raven help), or /key B (/key LeftShift+R), /wait 60, /use <prefab>, /build <piece>, /die [creature], /join <name>, /as <name> <line>, /leave <name>, /look <name>, /buy <prefab>, /spawn <prefab> [n], /hit <prefab> [damage], /blow <prefab> [damage], /move <prefab>, /hover <prefab>, /attack, /sit, /hold <key>, /release <key>, /where, /useon <prefab>, /craft <prefab>, /type <text>, /click <text>, /mouse <x> <y>, /mouse click");
             string line;
             while ((line = Out.ReadLine()) != null)
             {

@@ -18,6 +18,7 @@ public class Humanoid : Character
     protected Attack m_currentAttack;
     protected bool m_currentAttackIsSecondary;
     protected float m_blockTimer = 9999f;
+    protected bool m_blocking;   // the block held (the right mouse button for a player)
     public ItemDrop.ItemData m_rightItem, m_leftItem, m_chestItem, m_legItem, m_helmetItem, m_shoulderItem, m_utilityItem, m_trinketItem, m_ammoItem;
     protected ItemDrop.ItemData m_hiddenRightItem, m_hiddenLeftItem;
 
@@ -139,11 +140,12 @@ public class Humanoid : Character
     public bool IsWeaponLoaded() { return true; }
     public bool IsDrawingBow() { return false; }
     public override bool InAttack() { return m_currentAttack != null; }
-    // A swing that has run its time ends, and the next can start.
+    // A swing that has run its time ends, and the next can start. A held block counts its time from 0 (-1: none held).
     protected override void FixedUpdate()
     {
         base.FixedUpdate();
         if (m_currentAttack != null && m_currentAttack.Update(Time.fixedDeltaTime)) m_currentAttack = null;
+        m_blockTimer = !m_blocking ? -1f : m_blockTimer < 0f || m_blockTimer >= 9999f ? 0f : m_blockTimer + Time.fixedDeltaTime;
     }
 
     public bool StartAttack(Character target, bool secondaryAttack)

@@ -201,6 +201,7 @@ public class Player : Humanoid
     {
         m_moveDir = movedir;
         m_run = run;
+        m_blocking = blockHold;
         if (crouch) m_crouchToggled = !m_crouchToggled;
         SetCrouch(m_crouchToggled);
         if (attack) StartAttack(null, false);
