@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using BepInEx;
 using UnityEngine;
 using Xunit;
@@ -75,6 +76,30 @@ namespace WeldaVex.Tests
                 Assert.Equal(1, RavenItem.Hugin.GetComponent<ItemDrop>().m_itemData.m_shared.m_icons[0].texture.width);
             }
             finally { File.Delete(file); _g.Type("raven icons"); }
+        }
+
+        [Fact] // J47 shoulder life: the seated raven's sit system runs, and a blow taken on the block makes him jolt
+        public void SeatedRaven_JoltsAtABlockedBlow()
+        {
+            _g.Seat(false, 3);
+            try
+            {
+                Assert.Contains("Хугін: сидить: ", _g.Type("raven sit"));
+                var o = _g.Type("/spawn Greydwarf", "/hold Mouse1", "/wait 1", "/blow Greydwarf 1", "/wait 0.2", "raven sit", "raven anim");
+                Assert.Contains("[host] Greydwarf(Clone) hit you", o);
+                Assert.Contains("«Здригається»", o);
+                Assert.Contains("остання дія: React", o);
+            }
+            finally
+            {
+                _g.Type("/release Mouse1");
+                Game.Run(() =>
+                {
+                    foreach (var c in Character.GetAllCharacters().Where(c => c.name.StartsWith("Greydwarf")).ToList()) ZNetScene.instance.Destroy(c.gameObject);
+                    Player.m_localPlayer.SetHealth(Player.m_localPlayer.GetMaxHealth());
+                    Game.NoRavens();
+                });
+            }
         }
     }
 }
