@@ -33,7 +33,7 @@ public class Container : MonoBehaviour, Hoverable, Interactable
     public void SetInUse(bool inUse) { m_inUse = inUse; (inUse ? m_openEffects : m_closeEffects).Create(transform.position, transform.rotation); }
     public bool CheckAccess(long playerID) { return m_privacy != PrivacySetting.Private || GetComponent<Piece>() == null || GetComponent<Piece>().GetCreator() == playerID; }
     public string GetHoverName() { return m_name; }
-    public string GetHoverText() { return m_name + (m_inventory.NrOfItems() == 0 ? " ( $piece_container_empty )" : ""); }
+    public string GetHoverText() { return Localization.instance.Localize(m_name + (m_inventory.NrOfItems() == 0 ? " ( $piece_container_empty )" : "")); }
     public bool Interact(Humanoid character, bool hold, bool alt)
     {
         if (hold || m_inUse) return false;

@@ -26,7 +26,7 @@ public class CraftingStation : MonoBehaviour, Hoverable, Interactable
     public int GetLevel(bool checkExtensions = true) => 1 + (checkExtensions ? GetComponentsInChildren<StationExtension>().Length : 0);
     public void PokeInUse() { m_useTimer = 0f; }
     public bool IsInUse() => m_useTimer < 1f;
-    public string GetHoverText() { return m_name; }
+    public string GetHoverText() { return Localization.instance.Localize(m_name); }
     public string GetHoverName() => m_name;
     // Using a station makes it the player's station and opens the crafting screen (the bag) at it.
     public bool Interact(Humanoid user, bool repeat, bool alt)

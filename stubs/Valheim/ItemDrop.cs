@@ -146,7 +146,7 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         if (m_nview != null && m_nview.IsValid() && ZNetScene.instance != null) m_nview.Destroy(); else Destroy(gameObject);
     }
     public string GetHoverName() { return m_itemData.m_shared.m_name; }
-    public string GetHoverText() { return m_itemData.m_shared.m_name + (m_itemData.m_stack > 1 ? " x" + m_itemData.m_stack : ""); }
+    public string GetHoverText() { return Localization.instance.Localize(m_itemData.m_shared.m_name + (m_itemData.m_stack > 1 ? " x" + m_itemData.m_stack : "")); }
     public bool Interact(Humanoid character, bool repeat, bool alt) { return character.Pickup(gameObject); }
     public bool UseItem(Humanoid user, ItemData item) { return false; }
 }

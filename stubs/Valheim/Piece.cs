@@ -27,7 +27,7 @@ public class Piece : MonoBehaviour, Hoverable
     public void SetCreator(long uid, Splatform.PlatformUserID platformUserID = default) { m_creator = uid; if (m_nview != null && m_nview.GetZDO() != null) m_nview.GetZDO().Set(ZDOVars.s_creator, uid); }
     public long GetCreator() => m_creator;
     public bool IsPlacedByPlayer() => m_creator != 0L;
-    public string GetHoverText() => GetHoverName();
+    public string GetHoverText() => Localization.instance.Localize(GetHoverName());
     public string GetHoverName() => m_name;
     public static void GetAllPiecesInRadius(Vector3 p, float radius, List<Piece> pieces) { foreach (var pc in s_allPieces) if (pc != null && Vector3.Distance(p, pc.transform.position) < radius) pieces.Add(pc); }
     public static List<Piece> GetAllComfortPiecesInRadius(Vector3 p, float radius, List<Piece> pieces)
