@@ -17,7 +17,7 @@ public class EnvMan : MonoBehaviour
     public static EnvMan instance;
     static bool s_isCold, s_isFreezing, s_isWet;
     public long m_dayLengthSec = 1200L;
-    public long m_environmentDuration = 20L;
+    public long m_environmentDuration = 666L;
     public long m_windPeriodDuration = 10L;
     public bool m_debugTimeOfDay;
     public float m_debugTime = 0.5f;
