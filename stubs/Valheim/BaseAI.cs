@@ -46,7 +46,8 @@ public class BaseAI : MonoBehaviour
         if (to.magnitude > viewRange) return false;
         return isAlerted || Vector3.Angle(me.forward, to) <= viewAngle / 2f;
     }
-    public static bool CanHearTarget(Transform me, float hearRange, Character target) { return target != null && Vector3.Distance(me.position, target.transform.position) < hearRange; }
+    // Heard: within its ears' range and within the range the target's sound carries.
+    public static bool CanHearTarget(Transform me, float hearRange, Character target) { return target != null && Vector3.Distance(me.position, target.transform.position) < Mathf.Min(hearRange, target.GetNoiseRange()); }
 
     public bool IsAlerted() { return m_alerted; }
     protected void SetAlerted(bool alert)

@@ -159,6 +159,8 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     public bool IsPVPEnabled() { return m_pvp; }
     public void SetPVP(bool enabled) { m_pvp = enabled; }
     public void AddNoise(float range) { m_noise = Mathf.Max(m_noise, range); }
+    // How far its sound carries now: a noise it made fades (10 m a second), down to a player's own body and steps (5 m; none while he sneaks).
+    public float GetNoiseRange() { return m_noise; }
     public float GetSkillFactor(Skills.SkillType skill) { Skills s = GetComponent<Skills>(); return s != null ? s.GetSkillFactor(skill) : 0f; }
     public bool IsFlying() { return m_flying; }
     public bool IsCrouching() { return m_crouch; }
@@ -197,6 +199,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     protected virtual void FixedUpdate()
     {
         float dt = Time.fixedDeltaTime;
+        m_noise = Mathf.Max(m_noise - 10f * dt, IsPlayer() && !IsCrouching() ? 5f : 0f);
         m_seman.Update(dt);
         UpdateSwimming(dt);
         UpdateMotion(dt);

@@ -1,4 +1,4 @@
-// Stand-in for Valheim's MonsterAI (no engine here): a target creature or static target picked among enemies in sight.
+// Stand-in for Valheim's MonsterAI (no engine here): a target creature or static target picked among enemies it sees or hears.
 using UnityEngine;
 
 public class MonsterAI : BaseAI
@@ -44,7 +44,7 @@ public class MonsterAI : BaseAI
         {
             if (c.IsDead() || !IsEnemy(c)) continue;
             float d = Vector3.Distance(transform.position, c.transform.position);
-            if (d < bestD && CanSeeTarget(transform, m_character.GetEyePoint(), m_viewRange, m_viewAngle, m_alerted, m_passiveAggresive, c)) { bestD = d; best = c; }
+            if (d < bestD && (CanSeeTarget(transform, m_character.GetEyePoint(), m_viewRange, m_viewAngle, m_alerted, m_passiveAggresive, c) || CanHearTarget(transform, m_hearRange, c))) { bestD = d; best = c; }
         }
         return best;
     }
