@@ -136,7 +136,9 @@ namespace Host
                     Frames(Mathf.CeilToInt(float.Parse(arg, System.Globalization.CultureInfo.InvariantCulture) / Dt));
                     return;
                 case "/click":
-                    HostLoop.Click(arg);
+                    // "/click #2 <text>": the second control of that text (in the order drawn), as one row's tick among several.
+                    var nth = System.Text.RegularExpressions.Regex.Match(arg, @"^#(\d+)\s+(.+)$");
+                    HostLoop.Click(nth.Success ? nth.Groups[2].Value : arg, nth.Success ? int.Parse(nth.Groups[1].Value) : 0);
                     Frames(2);
                     return;
                 case "/join":

@@ -1,4 +1,4 @@
-// Stand-in for Unity's IMGUI GUI and GUIUtility (no engine here): nothing is drawn; texts go to HostLoop.GuiTexts, buttons fire on HostLoop.Click(text),
+// Stand-in for Unity's IMGUI GUI and GUIUtility (no engine here): nothing is drawn; texts go to HostLoop.GuiTexts, buttons fire on HostLoop.Click(text) (a disabled one does not),
 // a text field takes the keyboard focus when its label (the text just before it) or its own text is clicked, and the host's typed text goes into the focused one.
 using System;
 namespace UnityEngine
@@ -21,7 +21,7 @@ namespace UnityEngine
         internal static void Text(string s) { if (!string.IsNullOrEmpty(s)) HostLoop.GuiTexts.Add(s); s_lastText = s; }
         static bool Layout => Event.current != null && Event.current.type == EventType.Layout;
         // A button fires on its click, never in the layout pass; a click elsewhere takes the focus off the text fields.
-        internal static bool Clicked(string s) { Text(s); if (!enabled || Layout || !HostLoop.TakeClick(s) && !HostLoop.TakeClick(FirstLine(s))) return false; changed = true; s_focus = null; return true; }
+        internal static bool Clicked(string s) { Text(s); if (Layout || !HostLoop.TakeClick(enabled, s, FirstLine(s))) return false; changed = true; s_focus = null; return true; }
         // A button of several lines is clicked by its first line, as read without its rich-text tags.
         static string FirstLine(string s) { var plain = UI.UiLog.Plain(s); int n = plain.IndexOf('\n'); return n > 0 && n < plain.Length - 1 ? plain.Substring(0, n) : null; }
         internal static bool FieldFocused => s_focus != null && s_focusSeen >= Time.frameCount - 1;
@@ -31,7 +31,7 @@ namespace UnityEngine
             string label = s_lastText == null ? "" : UI.UiLog.Plain(s_lastText).Trim(), name = s_nextName;
             s_nextName = null;
             text = text ?? "";
-            if (enabled && !Layout && (label.Length > 0 && HostLoop.TakeClick(label) || text.Length > 0 && HostLoop.TakeClick(text))) s_focus = label;
+            if (!Layout && HostLoop.TakeClick(enabled, label.Length > 0 ? label : null, text.Length > 0 ? text : null)) s_focus = label;
             if (s_focus == label && !Layout)
             {
                 s_focusSeen = Time.frameCount; s_focusName = name ?? "";
