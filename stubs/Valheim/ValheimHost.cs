@@ -53,6 +53,9 @@ public static class ValheimHost
         fists.m_itemData.m_shared.m_skillType = Skills.SkillType.Unarmed; fists.m_itemData.m_shared.m_damages.m_blunt = 10f;
         others.Find(g => g.name == "Player").GetComponent<Player>().m_unarmedWeapon = fists;
         var fire = others.Find(g => g.name == "fire_pit").GetComponent<EffectArea>(); fire.m_type = EffectArea.Type.Heat | EffectArea.Type.Burning; fire.m_radius = 3f;   // its warmth and its flame
+        others.Find(g => g.name == "RaspberryBush").AddComponent<BoxCollider>().center = Vector3.up * 0.5f;   // the bush's body, found by what looks around it
+        var chest = Prefab("piece_chest_private", typeof(ZNetView), typeof(Piece), typeof(Container)); others.Add(chest);   // the private chest: only its builder opens it
+        chest.GetComponent<Piece>().m_name = chest.GetComponent<Container>().m_name = "$piece_chestprivate"; chest.GetComponent<Container>().m_privacy = Container.PrivacySetting.Private;
         var main = new GameObject("_GameMain");
         main.SetActive(false);
         main.AddComponent<ZNet>();
@@ -60,7 +63,8 @@ public static class ValheimHost
         var scene = main.AddComponent<ZNetScene>();
         scene.m_prefabs.AddRange(items); scene.m_prefabs.AddRange(others);
         var zones = main.AddComponent<ZoneSystem>(); zones.AddLocation("StartTemple", Vector3.zero);
-        zones.AddLocation("Runestone", new Vector3(-400f, 0f, 0f)); zones.AddLocation("Crypt", new Vector3(0f, 0f, 600f));   // a stone to read (on dry land) and a crypt to clear
+        var runestone = Prefab("Runestone", typeof(Location)); Object.Instantiate(others.Find(g => g.name == "Runestone"), runestone.transform, false).name = "Runestone";   // the place holds its stone
+        zones.AddLocation("Runestone", new Vector3(-400f, 0f, 0f), runestone); zones.AddLocation("Crypt", new Vector3(0f, 0f, 600f));   // a stone to read (on dry land) and a crypt to clear
         foreach (var t in new[] { typeof(EnvMan), typeof(Game), typeof(RandEventSystem), typeof(Pathfinding), typeof(DungeonDB), typeof(ClutterSystem), typeof(CinematicsManager) }) main.AddComponent(t);
         main.SetActive(true);
         for (int x = -2; x <= 2; x++) for (int z = -2; z <= 2; z++) { var t = new GameObject("Terrain", typeof(Heightmap), typeof(HeightmapCollider)); t.layer = LayerMask.NameToLayer("terrain"); t.transform.position = new Vector3(x * 64f, 0f, z * 64f); }

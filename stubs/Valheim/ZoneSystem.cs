@@ -1,11 +1,12 @@
-// Stand-in for Valheim's ZoneSystem (no engine here): 64 m zones (the ground of those around the player, or poked, loaded as he moves), the world's global keys, ground heights from WorldGenerator, placed locations.
+// Stand-in for Valheim's ZoneSystem (no engine here): 64 m zones (the ground of those around the player, or poked, loaded as he moves, a placed location's prefab put down with its zone), the world's global keys, ground heights from WorldGenerator, placed locations.
 using System.Collections.Generic;
 using System.Linq;
+using SoftReferenceableAssets;
 using UnityEngine;
 public class ZoneSystem : MonoBehaviour
 {
     public struct SectorIndex { public int x, y; }
-    public class ZoneLocation { public string m_prefabName = ""; public float m_exteriorRadius = 20f; public float m_interiorRadius; }
+    public class ZoneLocation { public string m_prefabName = ""; public SoftReference<GameObject> m_prefab; public float m_exteriorRadius = 20f; public float m_interiorRadius; }
     public struct LocationInstance { public ZoneLocation m_location; public Vector3 m_position; public bool m_placed; }
     public static ZoneSystem instance;
     public float m_waterLevel = 30f;
@@ -30,6 +31,9 @@ public class ZoneSystem : MonoBehaviour
         var at = GetZonePos(zone);
         if (Heightmap.FindHeightmap(at) != null) return;
         var t = new GameObject("Terrain", typeof(Heightmap), typeof(HeightmapCollider)); t.layer = LayerMask.NameToLayer("terrain"); t.transform.position = at;
+        // The zone's location comes with it: its prefab (the place and what it holds, e.g. a runestone) stands on the ground at its spot.
+        if (m_locationInstances.TryGetValue(zone, out var li) && li.m_location.m_prefab.IsValid)
+            Instantiate(li.m_location.m_prefab.Asset, new Vector3(li.m_position.x, GetGroundHeight(li.m_position), li.m_position.z), Quaternion.identity);
     }
     public static Vector2s GetZone(Vector3 point) => new Vector2s(Mathf.FloorToInt((point.x + 32f) / 64f), Mathf.FloorToInt((point.z + 32f) / 64f));
     public static Vector3 GetZonePos(Vector2s id) => new Vector3(id.x * 64f, 0f, id.y * 64f);
@@ -68,5 +72,5 @@ public class ZoneSystem : MonoBehaviour
         return best < float.MaxValue;
     }
     public bool GetLocationIcon(string name, out Vector3 pos) { bool ok = FindClosestLocation(name, Vector3.zero, out var li); pos = li.m_position; return ok; }
-    internal void AddLocation(string prefabName, Vector3 at) { m_locationInstances[GetZone(at)] = new LocationInstance { m_location = new ZoneLocation { m_prefabName = prefabName }, m_position = at, m_placed = true }; }
+    internal void AddLocation(string prefabName, Vector3 at, GameObject prefab = null) { m_locationInstances[GetZone(at)] = new LocationInstance { m_location = new ZoneLocation { m_prefabName = prefabName, m_prefab = new SoftReference<GameObject>(prefab) }, m_position = at, m_placed = true }; }
 }
