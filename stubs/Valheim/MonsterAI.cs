@@ -49,6 +49,8 @@ public class MonsterAI : BaseAI
         return best;
     }
     protected ItemDrop.ItemData SelectBestAttack(Humanoid humanoid, float dt) { return humanoid.GetCurrentWeapon(); }
+    // Tamed: it calms down and lets go of what it was after.
+    public void MakeTame() { m_character.SetTamed(true); SetAlerted(false); m_targetCreature = null; m_targetStatic = null; }
     public void SetTarget(Character attacker) { if (attacker != null && !attacker.IsDead()) m_targetCreature = attacker; }
     public Character GetTargetCreature() { return m_targetCreature; }
     public void SetFollowTarget(GameObject go) { m_follow = go; }

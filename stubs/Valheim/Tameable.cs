@@ -32,7 +32,7 @@ public class Tameable : MonoBehaviour, Interactable, Hoverable
     public void Tame()
     {
         if (m_character == null || m_character.IsTamed()) return;
-        m_character.SetTamed(true);
+        if (m_monsterAI != null) m_monsterAI.MakeTame(); else m_character.SetTamed(true);
         m_tamedEffect.Create(transform.position, transform.rotation);
         Player p = Player.GetClosestPlayer(transform.position, 30f);
         if (p != null) { p.Message(MessageHud.MessageType.Center, m_character.m_name + " $hud_tamedone"); p.AddStat(PlayerStatType.CreatureTamed); }
