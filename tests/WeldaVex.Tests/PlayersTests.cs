@@ -156,11 +156,12 @@ namespace WeldaVex.Tests
         {
             bool talk = NoCrossTalk();
             Meet("Bjorn", true);
-            float gap = Pack.PackSeconds;
+            float gap = Pack.PackSeconds, pals = Pack.GoChancePals, close = Pack.GoChanceClose;
             Character foe = null;
             try
             {
                 Pack.PackSeconds = 30f;   // the two clients take turns on the host's input
+                Pack.GoChancePals = Pack.GoChanceClose = 0f;   // the foe hears us beside it: no pack run of its own takes the beaks meanwhile
                 HeKnowsOurHugin("Bjorn");
                 _g.Type("raven breed h none", "raven bond Bjorn m friend", "raven power h 100",
                     "/as Bjorn raven breed m none", "/as Bjorn raven bond Ragnar h friend", "/as Bjorn raven power m 100", "/wait 10");
@@ -177,7 +178,7 @@ namespace WeldaVex.Tests
             }
             finally
             {
-                Pack.PackSeconds = gap; CrossTalk.Enabled = talk;
+                Pack.PackSeconds = gap; Pack.GoChancePals = pals; Pack.GoChanceClose = close; CrossTalk.Enabled = talk;
                 _g.Type("/mouse 0 0", "/as Bjorn /mouse 0 0");
                 Leave("Bjorn");
                 if (foe != null) Game.Run(() => { if (foe != null) ZNetScene.instance.Destroy(foe.gameObject); });
