@@ -1,4 +1,4 @@
-// Stand-in for Valheim's MonsterAI (no engine here): a target creature or static target picked among enemies in sight; with none, a near food it likes is eaten.
+// Stand-in for Valheim's MonsterAI (no engine here): a target creature or static target picked among enemies it sees or hears; with none, a near food it likes is eaten.
 using System.Linq;
 using UnityEngine;
 
@@ -72,11 +72,13 @@ public class MonsterAI : BaseAI
         {
             if (c.IsDead() || !IsEnemy(c)) continue;
             float d = Vector3.Distance(transform.position, c.transform.position);
-            if (d < bestD && CanSeeTarget(transform, m_character.GetEyePoint(), m_viewRange, m_viewAngle, m_alerted, m_passiveAggresive, c)) { bestD = d; best = c; }
+            if (d < bestD && (CanSeeTarget(transform, m_character.GetEyePoint(), m_viewRange, m_viewAngle, m_alerted, m_passiveAggresive, c) || CanHearTarget(transform, m_hearRange, c))) { bestD = d; best = c; }
         }
         return best;
     }
     protected ItemDrop.ItemData SelectBestAttack(Humanoid humanoid, float dt) { return humanoid.GetCurrentWeapon(); }
+    // Tamed: it calms down and lets go of what it was after.
+    public void MakeTame() { m_character.SetTamed(true); SetAlerted(false); m_targetCreature = null; m_targetStatic = null; }
     public void SetTarget(Character attacker) { if (attacker != null && !attacker.IsDead()) m_targetCreature = attacker; }
     public Character GetTargetCreature() { return m_targetCreature; }
     public void SetFollowTarget(GameObject go) { m_follow = go; }

@@ -214,11 +214,12 @@ namespace WeldaVex.Tests
             _g.Seat(true, 6);
             try
             {
-                var o = _g.Type("raven ready", "/spawn Raspberry 5", "/wait 1", "/spawn Boar", "/drop Raspberry 5", "/wait 12", "/key Q", "/mouse 1100 782", "/mouse click", "/wait 1700");
+                // Sneaking behind it, as the game's tamer does: a boar that hears or sees the player is alerted and eats nothing.
+                var o = _g.Type("raven ready", "/spawn Raspberry 5", "/wait 1", "/key LeftControl", "/spawn Boar", "/drop Raspberry 5", "/wait 12", "/key Q", "/mouse 1100 782", "/mouse click", "/wait 1700");
                 Assert.Contains("приручення йде в", o);
                 Assert.Contains("[centre] $enemy_boar $hud_tamedone", o);   // about 1800 s fed without him
             }
-            finally { _g.Type("/mouse 0 0"); Remove("Boar"); Remove("Raspberry("); Game.Clock(null); }
+            finally { _g.Type("/mouse 0 0"); if (P.IsCrouching()) _g.Type("/key LeftControl"); Remove("Boar"); Remove("Raspberry("); Game.Clock(null); }
         }
 
         [Fact] // J62: after the setkey cheat the trial starts on its own at a nest; the trophy it names is won from the beast and laid in the bowl
