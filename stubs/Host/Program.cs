@@ -105,6 +105,14 @@ namespace Host
             ZNet.x_Flush();
         }
 
+        // The first item in the player's bag made from that prefab (null: none).
+        static ItemDrop.ItemData InBag(string prefab) => Player.m_localPlayer.GetInventory().GetAllItems().FirstOrDefault(i => i.m_dropPrefab != null && i.m_dropPrefab.name == prefab);
+
+        // The creature of that prefab nearest the player (null: none), and a blow's damage typed after it (10 by default).
+        static Character Nearest(string prefab) => Character.GetAllCharacters().Where(c => !(c is Player) && c.name.StartsWith(prefab))
+            .OrderBy(c => Vector3.Distance(c.transform.position, Player.m_localPlayer.transform.position)).FirstOrDefault();
+        static float BlowDamage(string[] w) => w.Length > 1 ? float.Parse(w[1], System.Globalization.CultureInfo.InvariantCulture) : 10f;
+
         // One typed line: a console command, or a player action that starts with '/'.
         public static void Line(string line)
         {
@@ -231,10 +239,9 @@ namespace Host
                     // A blow of the player's at the nearest creature of that prefab ("/hit Greydwarf 40": 40 damage), through the game's Damage.
                     var hw = arg.Split(' ');
                     var striker = Player.m_localPlayer;
-                    var foe = Character.GetAllCharacters().Where(c => c != striker && !(c is Player) && c.name.StartsWith(hw[0]))
-                        .OrderBy(c => Vector3.Distance(c.transform.position, striker.transform.position)).FirstOrDefault();
+                    var foe = Nearest(hw[0]);
                     if (foe == null) { Out.WriteLine("[host] no " + hw[0] + " here"); return; }
-                    var struck = new HitData(hw.Length > 1 ? float.Parse(hw[1], System.Globalization.CultureInfo.InvariantCulture) : 10f) { m_point = foe.transform.position, m_dir = (foe.transform.position - striker.transform.position).normalized };
+                    var struck = new HitData(BlowDamage(hw)) { m_point = foe.transform.position, m_dir = (foe.transform.position - striker.transform.position).normalized };
                     struck.SetAttacker(striker);
                     foe.Damage(struck);
                     Out.WriteLine("[host] hit " + foe.name);
@@ -244,10 +251,9 @@ namespace Host
                     // The nearest creature of that prefab strikes the player ("/blow Greydwarf 5": 5 damage), through the game's Damage (a held block, /hold Mouse1, meets it).
                     var bw = arg.Split(' ');
                     var victim = Player.m_localPlayer;
-                    var assailant = Character.GetAllCharacters().Where(c => !(c is Player) && c.name.StartsWith(bw[0]))
-                        .OrderBy(c => Vector3.Distance(c.transform.position, victim.transform.position)).FirstOrDefault();
+                    var assailant = Nearest(bw[0]);
                     if (assailant == null) { Out.WriteLine("[host] no " + bw[0] + " here"); return; }
-                    var strike = new HitData(bw.Length > 1 ? float.Parse(bw[1], System.Globalization.CultureInfo.InvariantCulture) : 10f) { m_point = victim.GetCenterPoint(), m_dir = (victim.transform.position - assailant.transform.position).normalized, m_blockable = true, m_dodgeable = true };
+                    var strike = new HitData(BlowDamage(bw)) { m_point = victim.GetCenterPoint(), m_dir = (victim.transform.position - assailant.transform.position).normalized, m_blockable = true, m_dodgeable = true };
                     strike.SetAttacker(assailant);
                     victim.Damage(strike);
                     Out.WriteLine("[host] " + assailant.name + " hit you");
@@ -255,7 +261,7 @@ namespace Host
                     return;
                 case "/move":
                     // A ctrl-click on a bag item while a chest is open: the screen's own OnSelectedItem moves it into the chest.
-                    var bagged = Player.m_localPlayer.GetInventory().GetAllItems().FirstOrDefault(i => i.m_dropPrefab != null && i.m_dropPrefab.name == arg);
+                    var bagged = InBag(arg);
                     if (bagged == null) Out.WriteLine("[host] no " + arg + " in the bag");
                     else typeof(InventoryGui).GetMethod("OnSelectedItem", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
                         .Invoke(InventoryGui.instance, new object[] { InventoryGui.instance.m_playerGrid, bagged, bagged.m_gridPos, InventoryGrid.Modifier.Move });
@@ -263,7 +269,7 @@ namespace Host
                     return;
                 case "/hover":
                     // The pointer resting on a bag item while the bag is open (Tab): its cell's tooltip shows.
-                    var hovered = Player.m_localPlayer.GetInventory().GetAllItems().FirstOrDefault(i => i.m_dropPrefab != null && i.m_dropPrefab.name == arg);
+                    var hovered = InBag(arg);
                     var cell = hovered == null || !InventoryGui.IsVisible() ? null : InventoryGui.instance.m_playerGrid.GetComponentsInChildren<InventoryElement>().FirstOrDefault(e => e.Position.x == hovered.m_gridPos.x && e.Position.y == hovered.m_gridPos.y);
                     if (cell == null) Out.WriteLine(hovered == null ? "[host] no " + arg + " in the bag" : "[host] the bag is not open");
                     else cell.m_tooltip.OnPointerEnter(new UnityEngine.EventSystems.PointerEventData(null));
@@ -296,7 +302,7 @@ namespace Host
                 case "/useon":
                     // Using a bag item by its hotbar key with the crosshair on a thing (/look): a trophy hung on a stand, and the like.
                     var user = Player.m_localPlayer;
-                    var given = user.GetInventory().GetAllItems().FirstOrDefault(i => i.m_dropPrefab != null && i.m_dropPrefab.name == arg);
+                    var given = InBag(arg);
                     if (given == null) Out.WriteLine("[host] no " + arg + " in the bag");
                     else user.UseItem(null, given, false);
                     Frames(3);
@@ -318,14 +324,14 @@ namespace Host
                     // Dragging a bag item out of the bag: it drops on the ground ahead ("/drop Raspberry 3": three of the stack).
                     var dw = arg.Split(' ');
                     var dropper = Player.m_localPlayer;
-                    var dropped = dropper.GetInventory().GetAllItems().FirstOrDefault(i => i.m_dropPrefab != null && i.m_dropPrefab.name == dw[0]);
+                    var dropped = InBag(dw[0]);
                     if (dropped == null) Out.WriteLine("[host] no " + dw[0] + " in the bag");
                     else if (dropper.DropItem(dropper.GetInventory(), dropped, dw.Length > 1 ? int.Parse(dw[1]) : dropped.m_stack)) Out.WriteLine("[host] dropped " + dw[0]);
                     Frames(3);
                     return;
                 case "/use":
                     var p = Player.m_localPlayer;
-                    var item = p.GetInventory().GetAllItems().FirstOrDefault(i => i.m_dropPrefab != null && i.m_dropPrefab.name == arg);
+                    var item = InBag(arg);
                     if (item == null) Out.WriteLine("[host] no " + arg + " in the bag");
                     else p.UseItem(p.GetInventory(), item, true);
                     Frames(3);

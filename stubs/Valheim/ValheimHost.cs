@@ -45,8 +45,9 @@ public static class ValheimHost
         spit.m_conversion.Add(new CookingStation.ItemConversion { m_from = items.Find(g => g.name == "RawMeat").GetComponent<ItemDrop>(), m_to = items.Find(g => g.name == "CookedMeat").GetComponent<ItemDrop>(), m_cookTime = 25f });
         spit.m_name = "$piece_cookingstation"; spit.m_slots = new[] { Chain(spit.transform, "slot0"), Chain(spit.transform, "slot1"), Chain(spit.transform, "slot2") };   // three pieces at a time
         others.Find(g => g.name == "Player").GetComponent<Player>().m_tombstone = others.Find(g => g.name == "Player_tombstone");
-        others.Find(g => g.name == "Boar").GetComponent<Tameable>().m_fedDuration = 600f;   // a boar can be tamed: a meal keeps it fed 10 minutes
-        others.Find(g => g.name == "Boar").GetComponent<MonsterAI>().m_consumeItems.AddRange(new[] { "Raspberry", "Blueberries", "Mushroom", "Carrot" }.Select(n => items.Find(g => g.name == n).GetComponent<ItemDrop>()));   // what it eats
+        var boar = others.Find(g => g.name == "Boar");
+        boar.GetComponent<Tameable>().m_fedDuration = 600f;   // a boar can be tamed: a meal keeps it fed 10 minutes
+        boar.GetComponent<MonsterAI>().m_consumeItems.AddRange(new[] { "Raspberry", "Blueberries", "Mushroom", "Carrot" }.Select(n => items.Find(g => g.name == n).GetComponent<ItemDrop>()));   // what it eats
         foreach (var (creature, trophy) in new[] { ("Deer", "TrophyDeer"), ("Greydwarf", "TrophyGreydwarf") })   // the trophy a slain one leaves
             others.Find(g => g.name == creature).AddComponent<CharacterDrop>().m_drops.Add(new CharacterDrop.Drop { m_prefab = items.Find(g => g.name == trophy), m_levelMultiplier = false });
         others.Find(g => g.name == "piece_workbench").GetComponent<CraftingStation>().m_name = "$piece_workbench";
