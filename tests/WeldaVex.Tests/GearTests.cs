@@ -60,7 +60,9 @@ namespace WeldaVex.Tests
                 InventoryGui.instance.Hide();
             });
             var o = _g.Type("raven starve h", "/wait 10");
-            Assert.Contains("Хугін сам поїв із торби", o);
+            // A raven off on a move of his own (a flight, a hop off the shoulder) eats once he is back on it.
+            for (int i = 0; i < 3 && !o.Contains("Хугін сам поїв із торби"); i++) o += _g.Type("raven sit", "/wait 10");
+            Assert.True(o.Contains("Хугін сам поїв із торби"), o);
             Assert.Equal(food + ":2", RavenPouch.InRaven(raven));
             Assert.True(Satiety.Value(raven) > 0f);
         }

@@ -82,10 +82,10 @@ namespace WeldaVex.Tests
             var o = _g.Type("/look Вартова", "/key LeftShift+R", "/wait 15");
             Assert.Contains("Мунін на варті на «Вартова жердина».", o);
             _g.Type("/wait 900");   // he settles in (10 min) and fills his guard store for a blow
-            _g.Type("/spawn Greydwarf");
+            _g.Type("/key LeftControl", "/spawn Greydwarf");   // sneaking: the foe does not hear the player beside it and turn on him of itself
             var foe = Object.FindObjectsOfType<Character>().Last(c => c.name.StartsWith("Greydwarf"));
             // He strikes only a foe on the attack: a light blow of the player's (fists would slay it) turns it on him.
-            _g.Type("/hit Greydwarf 1", "/wait 20");
+            _g.Type("/hit Greydwarf 1", "/key LeftControl", "/wait 20");
             Assert.True(foe == null || foe.GetHealth() < foe.GetMaxHealth());
             o = _g.Type("/look Вартова", "/key LeftShift+E", "/wait 10");
             Assert.Contains("ударів: ", o);
