@@ -82,7 +82,7 @@ namespace WeldaVex.Tests
             var o = _g.Type("/look Вартова", "/key LeftShift+R", "/wait 15");
             Assert.Contains("Мунін на варті на «Вартова жердина».", o);
             _g.Type("/wait 900");   // he settles in (10 min) and fills his guard store for a blow
-            _g.Type("/key LeftControl", "/spawn Greydwarf");   // sneaking: the foe does not hear the player beside it and turn on him of itself
+            _g.Type("/key LeftControl", "/wait 1", "/spawn Greydwarf");   // sneaking (his steps' sound dies down): the foe does not hear the player beside it and turn on him of itself
             var foe = Object.FindObjectsOfType<Character>().Last(c => c.name.StartsWith("Greydwarf"));
             // He strikes only a foe on the attack: a light blow of the player's (fists would slay it) turns it on him.
             _g.Type("/hit Greydwarf 1", "/key LeftControl", "/wait 20");
