@@ -730,11 +730,11 @@ namespace WeldaVex
                 bool fire = shoulder && EffectArea.IsPointInsideArea(p.transform.position,
                     EffectArea.Type.Heat, 1f) != null;
                 if (!fire && !NearOwnPerch(p, munin)) return;
-                // Each slow tick adds 2 s. Saving only on whole 30 s steps limits writes, so a
-                // reload can lose up to 28 s.
+                // Each slow tick adds 2 s and is saved, since the request is read again from the
+                // item on every tick.
                 r.Have += 2;
                 if (r.Have >= r.Need) Complete(p, munin, item, r);
-                else if (r.Have % 30 == 0) Save(item, r);
+                else Save(item, r);
             }
             else if (r.Type == "meet")
             {
