@@ -56,7 +56,7 @@ internal class BeastLook : MonoBehaviour
             // A player at size 1 is skipped entirely unless he is still tracked. A tracked one
             // keeps being driven for 3 seconds at size 1, then gets one final raven reset and is
             // dropped.
-            if (Mathf.Abs(grow - 1f) < 0.001f && (!was || Time.time - at > 3f))
+            if (Mathf.Abs(grow - 1f) < 0.001f && (!was || (at >= 0f && Time.time - at > 3f)))
             {
                 if (!was) continue;
                 Scaled.Remove(pl);
@@ -152,12 +152,12 @@ internal class BeastLook : MonoBehaviour
             if (parent == null) continue;
             var ps = parent.lossyScale;
             // Sets the local scale from the stored world size divided by the parent's lossy scale,
-            // so the bird's on-screen size does not depend on what it hangs from. Growth itself is
-            // not applied here, so the grown look comes through the parent scale.
+            // so the bird's on-screen size does not depend on what it hangs from. Growth is
+            // applied on top of the stored size.
             t.localScale = new Vector3(
-                size.x / Mathf.Max(0.0001f, Mathf.Abs(ps.x)),
-                size.y / Mathf.Max(0.0001f, Mathf.Abs(ps.y)),
-                size.z / Mathf.Max(0.0001f, Mathf.Abs(ps.z)));
+                size.x * s / Mathf.Max(0.0001f, Mathf.Abs(ps.x)),
+                size.y * s / Mathf.Max(0.0001f, Mathf.Abs(ps.y)),
+                size.z * s / Mathf.Max(0.0001f, Mathf.Abs(ps.z)));
             // Once back at size 1 the recorded size is forgotten, so the next growth takes a fresh
             // measurement.
             if (Mathf.Abs(s - 1f) < 0.001f) RavenSize.Remove(model);
