@@ -512,7 +512,7 @@ namespace WeldaVex
             // Any blow from a lured creature counts as harmless.
             if (Decoy.Lured.Count == 0 || hit == null) return false;
             Character a = hit.GetAttacker();
-            return a != null && Decoy.Lured.ContainsKey(a.GetZDOID());
+            return a != null && Decoy.IsLured(a.GetZDOID());
         }
 
         internal static void Struck(Character c, HitData hit)
