@@ -446,11 +446,11 @@ namespace WeldaVex
                 string folder = dir;
                 // Walks upward until the parent folder is the assets directory, so the search
                 // covers the whole top-level pack folder containing this model. If the walk
-                // reaches a filesystem root, it searches from there.
+                // reaches a filesystem root, it searches from the model's own folder instead.
                 while (folder != null && Path.GetDirectoryName(folder) != null
                     && !string.Equals(Path.GetFullPath(Path.GetDirectoryName(folder)).TrimEnd('\\', '/'), Path.GetFullPath(WsAssets.Dir).TrimEnd('\\', '/'), StringComparison.OrdinalIgnoreCase))
                     folder = Path.GetDirectoryName(folder);
-                if (folder == null) folder = dir;
+                if (folder == null || Path.GetDirectoryName(folder) == null) folder = dir;
                 // An exact file beside the model is preferred over a recursive search, where the
                 // first hit wins.
                 string found = File.Exists(Path.Combine(dir, name)) ? Path.Combine(dir, name) : null;
