@@ -250,7 +250,7 @@ namespace WeldaVex
         /// </summary>
         internal void Swoop(Player p)
         {
-            if (p == null) return;
+            if (p == null || _state == StateUp) return;
             if (_state == 0) TakeOff();
             if (_state == 0 || _state == 4) return;
             // A bird already flying home or setting down starts a new flight leg, so it stops
