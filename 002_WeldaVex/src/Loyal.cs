@@ -32,7 +32,7 @@ static class Loyal
   {
     var z = ZoneSystem.instance;
     return z != null && z.m_globalKeysEnums != null
-      && (z.m_globalKeysEnums.Contains(GlobalKeys.NoMap) || z.m_globalKeysEnums.Contains(GlobalKeys.PassiveMobs));
+      && z.m_globalKeysEnums.Contains(GlobalKeys.DeathKeepEquip);
   }
 
   internal static void Forget(Player p)
