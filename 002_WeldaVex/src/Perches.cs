@@ -81,6 +81,7 @@ namespace WeldaVex
 
         private static GameObject _holder;
         private static GameObject _spot;
+        private static Def _spotDef;
         private static bool Moving;
         private static int _wallMask;
         private static float _nextCharge;
@@ -267,8 +268,9 @@ namespace WeldaVex
                 ByPrefab[d.Prefab] = d;
                 o.AddComponent<PerchView>();
                 o.AddComponent<SpotFollow>();
-                d.Built = o; _spot = o;
+                d.Built = o; _spot = o; _spotDef = d;
             }
+            ByPrefab[_spotDef.Prefab] = _spotDef;
             if (!scene.m_prefabs.Contains(_spot)) scene.m_prefabs.Add(_spot);
             var named = Traverse.Create(scene).Field("m_namedPrefabs").GetValue<Dictionary<int, GameObject>>();
             if (named != null) named["RavenWatch_Spot".GetStableHashCode()] = _spot;
