@@ -109,7 +109,7 @@ namespace WeldaVex
             var c = Sel;
             // These sections show only when a clip is selected. Sel looks the clip up by name on
             // every pass, so a clip that was deleted or reloaded away simply hides them.
-            if (c != null) { Clip(c); Preview(c); Keys(c); Events(c); }
+            if (c != null) { Clip(c); c = Sel; if (c != null) { Preview(c); Keys(c); Events(c); } }
             GUILayout.EndScrollView();
             GUILayout.EndVertical();
 
@@ -254,6 +254,7 @@ namespace WeldaVex
                     // skips drawing the rest of a clip that no longer exists.
                     Closed();
                     _note = "Видалено (і файл).";
+                    GUILayout.EndHorizontal();
                     return;
                 }
             }
@@ -802,6 +803,7 @@ namespace WeldaVex
                 c.RemoveBone(_bone);
                 _dirty = true;
                 Show();
+                GUILayout.EndHorizontal();
                 return;
             }
             GUILayout.EndHorizontal();
