@@ -375,7 +375,7 @@ namespace WeldaVex
             if (_cam == null || _stageCanvas == null) return;
             // After a resolution change the target is rebuilt. StageOn calls StageTick again, so
             // this pass returns early.
-            if (_rt != null && (_rt.width != Screen.width || _rt.height != Screen.height))
+            if (_rt != null && (_rt.width != Mathf.Max(16, Screen.width) || _rt.height != Mathf.Max(16, Screen.height)))
             {
                 Rescale();
                 StageOn();
