@@ -722,6 +722,10 @@ namespace WeldaVex
                 return null;
             }
             Source source = SourceOf(munin);
+            if (source != null && (source.W != w || source.H != h))
+            {
+                source = null;
+            }
             pic = NewPic(w, h);
             pic.filterMode = FilterMode.Point;
             Color32[] pixels = new Color32[w * h];
