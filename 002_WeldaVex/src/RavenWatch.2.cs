@@ -295,7 +295,7 @@ namespace WeldaVex
             }
             // The earlier speed is put back only if the animator still holds the value set here. A
             // speed changed by other code is left alone.
-            if (_set > 0f && (attacking || reloading) && Mathf.Abs(anim.speed - _set) <= 0.0001f)
+            if (_set > 0f && Mathf.Abs(anim.speed - _set) <= 0.0001f)
                 anim.speed = _before;
             // Forgetting the set value makes the next boosted action capture a fresh base speed.
             _set = -1f;
