@@ -317,7 +317,7 @@ namespace WeldaVex
             if (prefab == null) return Lang.T("Не вийшло: місця для ворона нема в грі.");
 
             if (paid && Power.Get(RavenSeat.On(p, munin)) < Power.Price(munin, CostOf(munin)))
-            { Power.Spend(p, munin, CostOf(munin)); return null; }
+                return Lang.F("Мало сили: треба {0}.", Mathf.RoundToInt(Power.Price(munin, CostOf(munin))));
 
             GameObject o = UnityEngine.Object.Instantiate(prefab, at, rot);
             v = o.GetComponent<PerchView>();
