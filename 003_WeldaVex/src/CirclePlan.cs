@@ -76,7 +76,7 @@ namespace WeldaVex
             long bucket = (long)(Net / ThermalEvery);
             double into = Net - bucket * ThermalEvery;
             bool roll = FlightPlan.Dice(pin, 3, bucket) < (muninov ? ThermalChanceM : ThermalChanceH) && into < ThermalSeconds
-                && ClearSky.Room(pin.Player) <= 0f;
+                && ClearSky.Room(pin.Player) > 0f;
             // Lift ramps up over the first 1/1.4 of ThermalSeconds, about 8.6 seconds at 12, and
             // is fully off after that.
             float targetLift = roll ? ThermalUp * Mathf.Clamp01((float)into / ThermalSeconds * 1.4f) : 0f;
