@@ -88,9 +88,10 @@ namespace WeldaVex
             float now = Time.time;
             // Grants older than the window are pruned first, so they never count.
             Grants.RemoveAll(g => now - g.Time > WindowSeconds);
-            int near = 0;
+            var nearUids = new HashSet<long>();
             foreach (var g in Grants)
-                if (g.Uid != sender && Vector3.Distance(g.Pos, pos) <= Radius) near++;
+                if (g.Uid != sender && Vector3.Distance(g.Pos, pos) <= Radius) nearUids.Add(g.Uid);
+            int near = nearUids.Count;
             // Mathf.Max keeps at least one visit per area possible even if MaxPerGroup is set to
             // zero or below. With the default of 2, a third nearby asker within ten minutes is
             // refused.
