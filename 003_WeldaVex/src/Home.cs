@@ -1110,11 +1110,13 @@ namespace WeldaVex
             Seen s = SeenAt(v, seat);
             string raw = v.Zdo.GetString(KeyB(seat), "");
             if (raw.Length == 0) return null;
-            // The cached item is rebuilt only when the perch's blob differs and no unsaved local
-            // change is pending; while Dirty, the local copy wins over whatever the ZDO holds, so
+            // The cached item is rebuilt when another raven holds the seat, or when the perch's blob
+            // differs and no unsaved local change is pending; while Dirty, the local copy wins over whatever the ZDO holds, so
             // edits made here are never overwritten before Write sends them.
-            if (s.Item == null || !object.ReferenceEquals(raw, s.Raw) && raw != s.Raw && !s.Dirty)
+            if (s.Item == null || s.Token != o.Token || !object.ReferenceEquals(raw, s.Raw) && raw != s.Raw && !s.Dirty)
             {
+                s.Token = o.Token;
+                s.Dirty = false;
                 s.Raw = raw;
                 s.Item = new ItemDrop.ItemData { m_customData = Backup.Unpack(raw) };
                 GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(o.Munin ? "RavenWatch_Munin" : "RavenWatch_Hugin") : null;
@@ -1701,6 +1703,7 @@ namespace WeldaVex
         {
             internal string Raw;
             internal string HuntRaw;
+            internal string Token;
             internal double HuntUntil;
             internal ItemDrop.ItemData Item;
             internal bool Dirty;
