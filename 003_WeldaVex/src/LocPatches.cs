@@ -134,6 +134,7 @@ using UnityEngine;
          if(!ReferenceEquals(l, Of) && Of != null) {
       //a new view opens: the old one mustn't linger
              State = 0; Sub = 0; Off();
+             _layer.Clear();
          }
          Of = l;
          Vector3 pos; Quaternion rot;
