@@ -11,6 +11,8 @@ namespace WeldaVex
 
         private void OnEnable() { StartCoroutine(Steps()); }
 
+        private void OnDisable() { StopAllCoroutines(); }
+
         /// <summary>
         /// Yields WaitForFixedUpdate so FixedDone fires after each physics step, zero or several
         /// times per rendered frame.
