@@ -291,6 +291,8 @@ namespace WeldaVex
                     b._dirty = true;
                     b._dirtySince = Time.time;
                 }
+                b._dx0 = b._dy0 = 0;
+                b._dx1 = b._dy1 = -1;
                 b._touchedAt = Time.time;
             }
         }
@@ -308,6 +310,7 @@ namespace WeldaVex
             // no cells.
             if (x0 > x1 || y0 > y1) return;
             if (!_dirty) _dirtySince = Time.time;
+            if (_dirty && _dx1 < _dx0) return;
             // Starts a new rectangle when none is pending; otherwise grows the pending one to
             // cover both.
             if (!_dirty || _dx1 < _dx0)
