@@ -618,8 +618,9 @@ namespace WeldaVex
             if (!b.Ready)
             {
                 if (p != null) { p.Message(MessageHud.MessageType.Center, Lang.T("Межі рахуються — покажу, щойно будуть."), 0, null); }
-                if (_edgesFor == null && Plugin.Instance != null) { Plugin.Instance.StartCoroutine(EdgesWhenReady(b)); }
+                bool idle = _edgesFor == null;
                 _edgesFor = b;
+                if (idle && Plugin.Instance != null) { Plugin.Instance.StartCoroutine(EdgesWhenReady(b)); }
                 return;
             }
             // The 30 passed to b.Show is presumably a display duration in seconds.
