@@ -157,7 +157,7 @@ namespace WeldaVex
             // more than one kind. These are substring tests, so a name only has to contain the
             // fragment to land here. A name that matches none of them falls to "other".
             if (n.Contains("wood") || n.Contains("log") || n.Contains("bark")) return "wood";
-            if (n.EndsWith("ore") || n.Contains("scrap") || n.Contains("ingot") || n.Contains("bar") ||
+            if ((n.EndsWith("ore") && !n.EndsWith("core")) || n.Contains("scrap") || n.Contains("ingot") || n.Contains("bar") ||
                 n.Contains("nails")) return "ore";
             if (n.Contains("stone") || n.Contains("marble") || n.Contains("crystal")) return "stone";
             if (n.Contains("resin") || n.Contains("coal") || n.Contains("tar")) return "fuel";
