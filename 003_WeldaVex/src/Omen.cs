@@ -646,7 +646,7 @@ namespace WeldaVex
             }
             catch (Exception) { return null; }
 
-            bool ashlands = WorldGenerator.IsAshlands(at.x, at.z), deepNorth = WorldGenerator.IsDeepnorth(at.x, at.y);
+            bool ashlands = WorldGenerator.IsAshlands(at.x, at.z), deepNorth = WorldGenerator.IsDeepnorth(at.x, at.z);
             // The global random state is saved, seeded with the period number for a repeatable
             // pick, then restored in finally so the game's own random draws are not shifted.
             UnityEngine.Random.State was = UnityEngine.Random.state;
