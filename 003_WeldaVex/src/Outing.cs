@@ -251,6 +251,8 @@ namespace WeldaVex
             int mm = huginFirst ? (sail ? WideLeft : CircleLeft) : (sail ? WideRight : CircleRight);
             Set(p, false, hm);
             Set(p, true, mm);
+            Looted[0] = Looted[1] = false;
+            Tossed[0] = Tossed[1] = false;
             Until[0] = Time.time + len * Norov.OutLength(RavenSeat.On(p, false));
             // Munin comes back 0.5 to 2.5 seconds later, so the two do not land together.
             Until[1] = Time.time + len * Norov.OutLength(RavenSeat.On(p, true)) + Random.Range(0.5f, 2.5f);
