@@ -526,7 +526,7 @@ namespace WeldaVex
             // A home bird can only go onto an empty seat, or replace a non-home bird, when the
             // ledger part (the fourth line) is present; an existing home occupant may change
             // without it.
-            if (want.Home && (cur == null || parts.Length < 4 || parts[3].Length == 0) && (cur == null || !cur.Home)) return;
+            if (want.Home && (parts.Length < 4 || parts[3].Length == 0) && (cur == null || !cur.Home)) return;
             z.Set(Perches.SeatKey(seat), parts[0]);
             z.Set(Perches.SeatKey(seat) + "o", parts.Length > 1 ? parts[1] : "");
             z.Set(Perches.SeatKey(seat) + "w", parts.Length > 2 ? parts[2] : "");
