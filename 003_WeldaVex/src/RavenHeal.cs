@@ -48,6 +48,9 @@ namespace WeldaVex
             // Only the local player heals here, so a heal is applied once, not on every client.
             if (c == null || c != Player.m_localPlayer || c.IsDead())
                 return;
+            // A recast restarts the effect time, so the next tick follows it back.
+            if (_nextTick > m_time + Interval)
+                _nextTick = m_time;
             if (m_time < _nextTick)
                 return;
             // Ticks every half second of effect time, not of frames.
