@@ -351,6 +351,8 @@ static class RuneRing
             }
         }
 
+        // The copy is stripped by now; renderers report their bounds only once active.
+        shell.SetActive(true);
         // The height of the remaining renderers above the ground, clamped to 0.3..3 m.
         float height = 1f;
         Renderer[] renderers = mesh.GetComponentsInChildren<Renderer>(true);
