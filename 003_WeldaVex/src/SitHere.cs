@@ -328,7 +328,7 @@ namespace WeldaVex
             var prefab = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(Prefab) : null;
             if (prefab == null) return Lang.T("Не вийшло: місця для ворона нема в грі.");
 
-            if (paid && Power.Get(RavenSeat.On(p, munin)) < Power.Price(munin, CostOf(munin))) { Power.Spend(p, munin, CostOf(munin)); return null; }
+            if (paid && Power.Get(RavenSeat.On(p, munin)) < Power.Price(munin, CostOf(munin))) return Lang.F("Мало сили: треба {0}.", Mathf.RoundToInt(Power.Price(munin, CostOf(munin))));
 
             // The perch is spawned before power is spent, so a spawn that fails costs nothing.
             var go = Object.Instantiate(prefab, at, rot);
