@@ -427,7 +427,8 @@ namespace WeldaVex
                 return;
             }
 
-            idle.SampleAnimation(_go, Mathf.Repeat(_clock + _idlePhase, idle.length));
+            if (idle != null)
+                idle.SampleAnimation(_go, Mathf.Repeat(_clock + _idlePhase, idle.length));
             // Idle alone needs no blending. Otherwise the idle pose is captured, and each clip is
             // layered over it by its weight.
             if (wPrev <= 0f && wCur <= 0f) return;
