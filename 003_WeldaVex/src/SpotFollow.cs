@@ -102,6 +102,7 @@ namespace WeldaVex
                 // string from scratch. An unparsable string leaves the view with no target.
                 _raw = raw;
                 _who = null;
+                _anchor = null;
                 _bone = null;
                 Target = ZDOID.None;
                 Slot = -1;
@@ -149,7 +150,8 @@ namespace WeldaVex
 
             // The host is looked up again while missing, such as when it is out of range. Finding
             // it resets the cached bones so they are taken from the new instance.
-            if (Target != ZDOID.None && _who == null && ZNetScene.instance != null)
+            if (Target != ZDOID.None && _who == null && (Slot != 5 || _anchor == null) &&
+                ZNetScene.instance != null)
             {
                 GameObject g = ZNetScene.instance.FindInstance(Target);
                 _who = g != null ? g.GetComponent<Character>() : null;
