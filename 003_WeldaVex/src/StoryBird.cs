@@ -109,6 +109,7 @@ internal class StoryBird : MonoBehaviour, IRavenUser
     public void Yield()
     {
         _yielded = true;
+        if (Seat != null && transform.parent == Seat) transform.SetParent(null, true);
         UnityEngine.Object.Destroy(this);
     }
 
