@@ -147,7 +147,8 @@ namespace WeldaVex
             // and therefore always holds.
             text = text ?? "";
             List<Cond> cached;
-            if (_cached.TryGetValue(text, out cached)) return cached;
+            string key = (world ? "w|" : "p|") + text;
+            if (_cached.TryGetValue(key, out cached)) return cached;
             // Registration runs before parsing so that conditions added by StoryTrackConds are
             // known on a cache miss; Register overwrites by name, so repeating it is harmless.
             StoryTrackConds.Register();
@@ -161,7 +162,7 @@ namespace WeldaVex
             // Помилки — у лог один раз; зламаний текст запам'ятовується
             // як null, щоб не розбирати його щокадру.
             if (errs.Count > 0) { if (log != null) foreach (string e in errs) log(e); cached = null; }
-            _cached[text] = cached;
+            _cached[key] = cached;
             return cached;
         }
 
