@@ -29,8 +29,9 @@ namespace WeldaVex
             GUI.enabled = _dirLoc.Length > 0;
             if (GUILayout.Button("Зняти кадр тут"))
             {
-                // no name = "shot" and the next number
-                var nm = _shotName.Length > 0 ? _shotName : "shot" + (StoryShots.Of(_dirLoc).Count + 1);
+                // no name = "shot" and the next free number
+                var nm = _shotName;
+                if (nm.Length == 0) { var n = StoryShots.Of(_dirLoc).Count + 1; do nm = "shot" + n++; while (ShotNamed(_dirLoc, nm)); }
                 Note = StoryShots.Take(_dirLoc, nm, StoryCamera.Now());
                 // The first shot taken fills A and the next fills B. Later shots leave both as
                 // they are.
@@ -288,6 +289,13 @@ namespace WeldaVex
         }
 
         static string Or(string shot) { return shot.Length > 0 ? shot : "<кадр>"; }
+
+        // whether the place already has a shot of that name
+        static bool ShotNamed(string loc, string name)
+        {
+            foreach (var sh in StoryShots.Of(loc)) if (sh.Name == name) return true;
+            return false;
+        }
 
         // a cast's name in the line: an empty cell leaves a gap to fill
         static string OrWho(string who) { return who.Length > 0 ? who : "<хто>"; }
