@@ -327,12 +327,13 @@ namespace WeldaVex
             {
                 GUILayout.Label("Сцена чекає тут, поки гравцю до місця лишиться стільки метрів (0 — поки дійде зовсім):", _hint);
                 // The arrive distance is read from the fourth word once per row, after the shared
-                // buffer was set from the second word. _edArriveFor stops the slider from being
-                // reset every frame.
-                if (_edFor == _dirStep && st.W.Length > 3 && _edArriveFor != _dirStep)
+                // buffer was set from the second word, or set to 0 when there is no fourth word.
+                // _edArriveFor stops the slider from being reset every frame.
+                if (_edFor == _dirStep && _edArriveFor != _dirStep)
                 {
                     float v;
-                    if (float.TryParse(st.W[3], NumberStyles.Float, CultureInfo.InvariantCulture, out v)) _edSecs = v;
+                    if (st.W.Length <= 3) _edSecs = 0f;
+                    else if (float.TryParse(st.W[3], NumberStyles.Float, CultureInfo.InvariantCulture, out v)) _edSecs = v;
                     _edArriveFor = _dirStep;
                 }
                 Slider("Лишається, м", ref _edSecs, 0f, 12f, 0.5f);
