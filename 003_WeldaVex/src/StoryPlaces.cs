@@ -21,6 +21,8 @@ namespace WeldaVex {
         /// -1 matches no world uid, so the first read always loads the file.
         /// </summary>
         static long _world = -1;
+        // whether _world's file was read (false while the feature is off)
+        static bool _read;
         /// <summary>
         /// Every read checks the world first, so a list kept from another world is never returned.
         /// </summary>
@@ -37,10 +39,12 @@ namespace WeldaVex {
         static void Sync() {
             // 0 stands for "no world": the list stays empty and Write does nothing.
             long w = ZNet.instance != null && ZNet.World != null ? ZNet.instance.GetWorldUID() : 0;
-            if (w == _world) return;
+            // A world seen while the feature was off is read once it comes on.
+            if (w == _world && (_read || !Blueprint.On)) return;
             _world = w;
             _all.Clear();
-            if (w == 0 || !Blueprint.On) return;
+            _read = Blueprint.On;
+            if (w == 0 || !_read) return;
             string f = FileOf(w);
             if (!File.Exists(f)) return;
             foreach (var raw in File.ReadAllLines(f, Encoding.UTF8)) {
