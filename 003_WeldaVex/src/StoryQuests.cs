@@ -1150,6 +1150,14 @@ namespace WeldaVex
                     if (StoryCond.All(p, f.When))
                         { Ask(q, s.Id, f.To, false, false); return; }
             }
+            // A stage with ways moves only through a way; the first way in file order that has
+            // passed wins.
+            if (s.Ways.Count > 0)
+            {
+                foreach (StageDef way in s.Ways)
+                    if (Passed(p, way)) { Choose(p, ChoiceOf(q, s), way.Id); Ask(q, s.Id, way.Next, true, false); return; }
+                return;
+            }
             // Leaving a stage by next: runs its done actions; leaving by a fork does not.
             if (q.Latch == s.Id) { Ask(q, s.Id, s.Next, true, false); return; }
             if (s.Scene.Length > 0 && !playing) StoryScenes.TryPlay(s.Scene);
