@@ -81,7 +81,7 @@ namespace WeldaVex
         Test=(p,a) => StoryCond.Compare(Played(p)/60, a, 1)
       });
       StoryCond.Register("before", new StoryCond.Kind {
-        Dry="at {1}", Usage="before <річ> [метрів=6] [пів-ширини=2]   (прямо перед нею, із зовнішнього боку)", Min=2,
+        Dry="at {1}", Usage="before <річ> [метрів=6] [пів-ширини=2]   (прямо перед нею, із зовнішнього боку)", Min=1,
         Check=(a) => a.Length>2&&Errands.I(a[2], -1)<1||a.Length>3&&Errands.I(a[3], -1)<1?"before: метри — числа від 1":null,
         Test=(p,a) => { float near=a.Length>2?Errands.I(a[2], 6):6f, half=a.Length>3?Errands.I(a[3], 2):2f;
                         Vector3 at;
