@@ -98,6 +98,7 @@ internal static class StoryWalk {
         delta.y = 0f;
         _softTurn = false;
         _haltAt = -1f;
+        _settleAt = -1f;
         _back = false;
         _contact = before;
         _heldPutAt = -1f;
@@ -176,6 +177,7 @@ internal static class StoryWalk {
         Outcome = null; _start = p.transform.position; _began = Time.time;
         _run = _soft = _keep = _shuffle = _softTurn = false;
         _haltAt = -1f;
+        _settleAt = -1f;
         _back = true;
         _slow = true;
         _contact = false;
