@@ -697,7 +697,9 @@ namespace WeldaVex
         {
             if (object.ReferenceEquals(_owner, Player.m_localPlayer))
                 RavenFlight.Note(_munin, -1f, 0f, false);
-            Flying[_munin ? 1 : 0].Remove(_owner);
+            StrikeFlight flight;
+            if (Flying[_munin ? 1 : 0].TryGetValue(_owner, out flight) && flight == this)
+                Flying[_munin ? 1 : 0].Remove(_owner);
             ReportHome();
             AnimDirector.Release(gameObject, this);
             Feathers.EndTrail(_trail);
