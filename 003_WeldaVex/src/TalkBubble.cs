@@ -40,6 +40,10 @@ namespace WeldaVex
         // cuts into. Both are stopped once the overlap has run out.
         private GameObject _cutVoice;
         private Row _cutRow;
+        // The voice and row being overlapped right now, stopped when the
+        // overlap ends.
+        private GameObject _endVoice;
+        private Row _endRow;
         private static readonly Dictionary<Player, TalkBubble> Shown = new Dictionary<Player, TalkBubble>();
         private static readonly Dictionary<PerchView, TalkBubble> ShownPerch = new Dictionary<PerchView, TalkBubble>();
 
@@ -482,7 +486,11 @@ namespace WeldaVex
             {
                 // The overlap timer only starts when there is a previous voice or row to stop.
                 if (_cutVoice != null || _cutRow != null)
+                {
                     _cutEndAt = Time.time + CutOverlap;
+                    _endVoice = _cutVoice; _endRow = _cutRow;
+                    _cutVoice = null; _cutRow = null;
+                }
             }
 
             Row row = AddRow(line.Munin, line.Text, line.Name);
@@ -612,9 +620,9 @@ namespace WeldaVex
             if (_cutEndAt > 0f && Time.time >= _cutEndAt)
             {
                 _cutEndAt = -1f;
-                RavenVoice.Cut(_cutVoice); _cutVoice = null;
-                if (_cutRow != null) WordReveal.Stop(_cutRow.Body);
-                _cutRow = null;
+                RavenVoice.Cut(_endVoice); _endVoice = null;
+                if (_endRow != null) WordReveal.Stop(_endRow.Body);
+                _endRow = null;
             }
 
             if (!_ending && Time.time >= _at)
