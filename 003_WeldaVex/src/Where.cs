@@ -196,7 +196,7 @@ internal static class StoryHold
     {
         // Tokens split on spaces. «by» is taken only when a token follows it, and «then» ends the
         // list when nothing follows it.
-        string[] t = (text ?? "").Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+        string[] t = (text ?? "").ToLowerInvariant().Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
         Word w = new Word { Text = text ?? "" };
         if (t.Length == 0) return w;
         int i = 0;
