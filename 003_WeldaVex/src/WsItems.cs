@@ -196,7 +196,7 @@ namespace WeldaVex
             // component is destroyed, never the clone. DestroyImmediate is used because the clone
             // never becomes active.
             foreach (var ps in go.GetComponentsInChildren<ParticleSystem>(true))
-                UnityEngine.Object.DestroyImmediate(ps.gameObject == go ? (UnityEngine.Object)ps : ps.gameObject);
+                if (ps != null) UnityEngine.Object.DestroyImmediate(ps.gameObject == go ? (UnityEngine.Object)ps : ps.gameObject);
             foreach (var lit in go.GetComponentsInChildren<Light>(true))
                 UnityEngine.Object.DestroyImmediate(lit.gameObject == go ? (UnityEngine.Object)lit : lit.gameObject);
 
