@@ -43,7 +43,7 @@ internal static class StoryCamera
     private static float _phase, _stepping;
 
     private static readonly MethodInfo SetVisibleM = AccessTools.Method(typeof(Character), "SetVisible");
-    private static readonly object[] VisibleArgs = new object[] { true };
+    private static readonly object[] VisibleArgs = new object[] { false };
     private static readonly FieldInfo CamF = AccessTools.Field(typeof(GameCamera), "m_camera");
     private static readonly MethodInfo GamePose = AccessTools.Method(typeof(GameCamera), "GetCameraPosition");
     private static readonly object[] _shakeArgs = new object[1];
@@ -224,7 +224,7 @@ internal static class StoryCamera
         Camera cam = CamF != null ? CamF.GetValue(gc) as Camera : null;
         if (cam != null) { cam.fieldOfView = fov; cam.nearClipPlane = NearClip; }
         if (gc.m_skyCamera != null) gc.m_skyCamera.fieldOfView = fov;
-        // This passes true to SetVisible when the lens is within HideWithin of the player.
+        // This passes false to SetVisible when the lens is within HideWithin of the player.
         if (SetVisibleM != null && Vector3.Distance(pos, p.transform.position) < HideWithin)
             SetVisibleM.Invoke(p, VisibleArgs);
         try
