@@ -109,7 +109,7 @@ namespace WeldaVex
             "> {@say_about} => no_bond ?hired & !(about gone) = 0\n" +
             "> {@say_who} => no_near ?hired & !(who_near gone) = 0\n" +
             "> {@say_like} => talk ?(about gone and who_gone gone) & !((speak and hired) and fond) | !(mood lifted) @no_bond\n" +
-            "[talk _default]\n" +
+            "[talk _default+]\n" +
             "@no_work = ?(asking or (hired and (sits not_sat lay not_lay))) !(asking no_work)\n" +
             "@no_stay = ?asking !(asking no_stay)\n" +
             "> {@say_do} => no_work ?hired @no_work\n" +
