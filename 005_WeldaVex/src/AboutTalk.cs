@@ -149,7 +149,7 @@ static class AboutTalk
     {
       seen = ever[Random.Range(0, ever.Count)];
       foreach (var i in ever)
-        if (Nicks.Of(c, i == 1, out _, out _, out var what) && what > fKind) seen = i;
+        if (Nicks.Of(c, i == 1, out _, out _, out var what) && what > fKind) { seen = i; fKind = what; }
       // With no nick, the raven is named by its kind and counts as Simple.
       if (!Nicks.Of(c, seen == 1, out fName, out fCall, out fKind))
       {
