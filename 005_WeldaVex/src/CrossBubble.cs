@@ -585,13 +585,13 @@ namespace WeldaVex
             // Somebody far from a talk that is not their own did not hear it.
             if (!_mine && Vector3.Distance(local.transform.position, Middle()) > 30f) return;
 
-            ChatLine(_whos[l.Who], _whos[l.To], l.Text);
+            ChatLine(_whos[l.Who], l.To >= 0 && l.To < _whos.Count ? _whos[l.To] : null, l.Text);
         }
 
         internal static void ChatLine(CrossTalk.Who w, CrossTalk.Who to, string text)
         {
             var chat = Chat.instance;
-            if (chat == null || w.P == null || to.P == null) return;
+            if (chat == null || w.P == null || (to != null && to.P == null)) return;
 
             string tag = "<b><color=" + Hex(OwnerColor(w.P.GetPlayerName())) + ">" + Esc(w.P.GetPlayerName()) + "</color></b>"
                        + "<color=#5C6470> · </color>"
