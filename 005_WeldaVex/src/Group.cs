@@ -60,8 +60,9 @@ namespace WeldaVex {
       // Grants older than WindowSeconds are purged first, so only the last window is counted.
       Grants.RemoveAll(g => now - g.Time > WindowSeconds);
       int within = 0;
+      var seen = new HashSet<long>();
       foreach (var g in Grants)
-        if (g.Uid != sender && Vector3.Distance(g.Pos, pos) <= Radius) within++;
+        if (g.Uid != sender && Vector3.Distance(g.Pos, pos) <= Radius && seen.Add(g.Uid)) within++;
       // Math.Max keeps at least one grant possible even if MaxPerGroup is set to zero or below.
       bool allowed = within < Math.Max(1, MaxPerGroup);
       if (allowed) {
