@@ -151,6 +151,7 @@ namespace WeldaVex
                 PerchTurn.Hold = PerchTurn.Keys[_key].T;
             }
             GUILayout.BeginHorizontal();
+            bool paused = !PerchTurnStage.Playing;
             bool play = GUILayout.Toggle(PerchTurnStage.Playing,
                 PerchTurnStage.Playing ? " ⏸ Пауза" : " ▶ Програти", "Button", GUILayout.Width(120f));
             if (play != PerchTurnStage.Playing)
@@ -175,14 +176,14 @@ namespace WeldaVex
             GUILayout.Label("×" + PerchTurn.Speed.ToString("0.0"), GUILayout.Width(40f));
             GUILayout.EndHorizontal();
 
-            if (!PerchTurnStage.Playing)
+            if (paused)
             {
                 GUILayout.BeginHorizontal();
                 GUILayout.Label("Позиція", GUILayout.Width(60f));
                 float vv = GUILayout.HorizontalSlider(PerchTurn.Hold, 0f, 1f, GUILayout.Width(330f));
                 // The slider writes back only on a real change. This stops float noise from
                 // overwriting a Hold that a key button set in the same frame.
-                if (Mathf.Abs(vv - PerchTurn.Hold) > 0.0001f)
+                if (!PerchTurnStage.Playing && Mathf.Abs(vv - PerchTurn.Hold) > 0.0001f)
                 {
                     PerchTurn.Hold = vv;
                 }
