@@ -308,7 +308,8 @@ namespace WeldaVex
 
             // A changed screen size triggers a rescale and a new texture. The field of view is set
             // again inside StageOn, so this frame returns early.
-            if (_rt != null && (_rt.width != Screen.width || _rt.height != Screen.height))
+            if (_rt != null && (_rt.width != Mathf.Max(16, Screen.width)
+                || _rt.height != Mathf.Max(16, Screen.height)))
             {
                 Rescale();
                 StageOn();
