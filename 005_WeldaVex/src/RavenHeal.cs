@@ -35,6 +35,7 @@ namespace WeldaVex {
       Character c = m_character;
       if (c == null || c != Player.m_localPlayer || c.IsDead()) return;
       // Heals in steps every Interval seconds instead of each frame.
+      if (_nextTick > m_time + Interval) _nextTick = 0f;
       if (m_time < _nextTick) return;
       _nextTick = m_time + Interval;
       float missing = c.GetMaxHealth() - c.GetHealth();
