@@ -417,7 +417,7 @@ namespace WeldaVex
                 return;
             }
             // Mathf.Repeat loops the idle; the clip weights are then mixed on top of it in turn.
-            idle.SampleAnimation(_go, Mathf.Repeat(_clock + _idlePhase, idle.length));
+            if (idle != null) idle.SampleAnimation(_go, Mathf.Repeat(_clock + _idlePhase, idle.length));
             if (prevW <= 0f && curW <= 0f) return;
             Capture();
             if (prevW > 0f)
