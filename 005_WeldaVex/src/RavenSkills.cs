@@ -326,7 +326,7 @@ namespace WeldaVex
         {
             // Delay adds time on top of what is left, and the sum is also saved so it survives a
             // relog.
-            float remain = Left(id) + Mathf.Max(0f, seconds);
+            float remain = Mathf.Max(0f, Left(id)) + Mathf.Max(0f, seconds);
             ReadyAt[id] = Time.time + remain;
             Player player = Player.m_localPlayer;
             if (player != null) WorldTime.Set(player.m_customData, CooldownKey + id, remain);
