@@ -21,6 +21,9 @@ internal sealed class SitPanel
     private Vector2 _list, _scroll, _left;
     private string _name = "";
     private string _note = "";
+    private string _suitsText = "";
+    private string _suitsSeen;
+    private SitTemplate _suitsOf;
     private int _key;
     private int _bone;
     private bool _munin;
@@ -461,16 +464,25 @@ internal sealed class SitPanel
 
         GUILayout.BeginHorizontal();
         GUILayout.Label("Пасує:", GUILayout.Width(60f));
-        // The list is rebuilt only when the text really differs from its current joined form. The
-        // rebuild trims, lowercases and drops empty entries, so "A, ,b" becomes ["a","b"].
-        string suits = GUILayout.TextField(string.Join(",", t.Suits));
-        if (suits != string.Join(",", t.Suits))
+        // The typed text is kept as it is and the list is rebuilt whenever it changes. The rebuild
+        // trims, lowercases and drops empty entries, so "A, ,b" becomes ["a","b"].
+        string joined = string.Join(",", t.Suits);
+        if (!ReferenceEquals(_suitsOf, t) || joined != _suitsSeen)
         {
+            _suitsOf = t;
+            _suitsText = joined;
+            _suitsSeen = joined;
+        }
+        string suits = GUILayout.TextField(_suitsText);
+        if (suits != _suitsText)
+        {
+            _suitsText = suits;
             List<string> sl = new List<string>();
             foreach (string s in suits.Split(','))
                 if (s.Trim().Length > 0)
                     sl.Add(s.Trim().ToLowerInvariant());
             t.Suits = sl.ToArray();
+            _suitsSeen = string.Join(",", t.Suits);
             _dirty = true;
         }
         Flag(" лише їм", ref t.Need);
