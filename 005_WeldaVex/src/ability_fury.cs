@@ -92,7 +92,7 @@ namespace WeldaVex
             }
             // Restores the old speed only while the speed still equals the boosted value. A change
             // made elsewhere is left alone.
-            if (_set > 0f && (atk || drawing) && Mathf.Abs(anim.speed - _set) <= 0.0001f) anim.speed = _before;
+            if (_set > 0f && Mathf.Abs(anim.speed - _set) <= 0.0001f) anim.speed = _before;
             _set = -1f;
         }
         private static float _set = -1f, _before = 1f;
