@@ -119,8 +119,8 @@ namespace WeldaVex
         // The other end of the line being said: when this raven is the speaker it looks at the
         // listener, and otherwise it looks at the speaker.
         int other = owner == line.Who ? line.To : line.Who;
-        // A line that a raven says to itself gives no look target.
-        if (other == owner) return null;
+        // A line that a raven says to itself, or to everyone, gives no look target.
+        if (other < 0 || other == owner) return null;
         var raven = Shoulder.ModelOf(b._whos[other].P, b._whos[other].Munin);
         return raven != null ? raven.transform : null;
       }
@@ -629,14 +629,14 @@ namespace WeldaVex
       // When the card is not the local player's own, its lines reach chat only for a player within
       // Pic units of the middle of the speakers.
       if (!_mine && Vector3.Distance(me.transform.position, Middle()) > Pic) return;
-      ChatLine(_whos[l.Who], _whos[l.To], l.Text);
+      ChatLine(_whos[l.Who], l.To >= 0 ? _whos[l.To] : null, l.Text);
     }
 
     internal static void ChatLine(CrossTalk.Who w, CrossTalk.Who to, string text)
     {
       var chat = Chat.instance;
       // A line whose listener has left, or whose player is null, is not written to chat.
-      if (chat == null || w.P == null || to.P == null) return;
+      if (chat == null || w.P == null || (to != null && to.P == null)) return;
       string who = "<b><color=" + Hex(OwnerColor(w.P.GetPlayerName())) + ">" + Esc(w.P.GetPlayerName()) + "</color></b>"
                    + "<color=#5C6470> · </color>"
                    + Nicks.Plain(w.P, w.Munin, w.Munin ? "#FF6A55" : "#6EC1FF")
