@@ -50,6 +50,8 @@ namespace WeldaVex
             Character c = m_character;
             // Only the local player's copy heals; other clients run their own players.
             if (c == null || c != Player.m_localPlayer || c.IsDead()) return;
+            // A restart sets the effect's time back to zero, so a gate further ahead than one interval is from the earlier round.
+            if (_nextTick - m_time > Interval) _nextTick = m_time;
             if (m_time < _nextTick) return;
             // Ticks run every 0.5 s of the effect's time, not once per frame.
             _nextTick = m_time + Interval;
