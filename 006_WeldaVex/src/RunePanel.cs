@@ -278,7 +278,7 @@ namespace WeldaVex
         {
             // Changing selection while the open edit is unsaved only records the wish; the click's
             // wear toggle runs later, from Details, after the user chooses.
-            if (!ReferenceEquals(_sel, e)) { if (EdChanged && _pendingSel == null) { _pendingSel = e; return; } _sel = e; BeginEdit(e); }
+            if (!ReferenceEquals(_sel, e)) { if (EdChanged) { _pendingSel = e; return; } _sel = e; BeginEdit(e); }
             _confirmDelete = false;
             int k = (int)e.Kind;
             // A second click on a worn entry takes it off; selection still moves to it.
@@ -1103,7 +1103,7 @@ namespace WeldaVex
                 float w = GUILayout.HorizontalSlider(_mix.W(k), 0f, 1f, GUILayout.Width(90f));
                 GUILayout.Label(w.ToString("0.00", CultureInfo.InvariantCulture), _small, GUILayout.Width(34f));
                 // The 0.001 threshold keeps slider noise from marking the mix dirty every frame.
-                if (Mathf.Abs(w - _mix.W(k)) > 0.001f) { _mix.Weight[k] = w; MixChanged(); }
+                if (Mathf.Abs(w - _mix.W(k)) > 0.001f) { while (_mix.Weight.Count <= k) _mix.Weight.Add(_mix.W(_mix.Weight.Count)); _mix.Weight[k] = w; MixChanged(); }
                 if (GUILayout.Button("×", GUILayout.Width(24f))) rm = k;
                 GUILayout.EndHorizontal();
             }
