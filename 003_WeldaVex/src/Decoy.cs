@@ -534,7 +534,7 @@ namespace WeldaVex
         {
             if (Lured.Count == 0 || hit == null) return false;
             var attacker = hit.GetAttacker();
-            return attacker != null && Lured.ContainsKey(attacker.GetZDOID());
+            return attacker != null && IsLured(attacker.GetZDOID());
         }
 
         // Удари гравця по обдуреному: HitsToBreak справжніх — і обман зламано.
