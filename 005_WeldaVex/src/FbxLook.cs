@@ -436,14 +436,14 @@ namespace WeldaVex
                 // The search climbs to the direct child of the assets folder, which is the mod folder, and stops there.
                 string walk = dir;
                 // If no ancestor sits directly under the assets folder, the walk ends at the
-                // filesystem root. The recursive search below would then cover the whole drive.
+                // filesystem root, and the search starts from the model's own folder instead.
                 while (walk != null && Path.GetDirectoryName(walk) != null)
                 {
                     string pp = Path.GetFullPath(Path.GetDirectoryName(walk)).TrimEnd('\\', '/');
                     if (string.Equals(pp, Path.GetFullPath(WsAssets.Dir).TrimEnd('\\', '/'), StringComparison.OrdinalIgnoreCase)) break;
                     walk = Path.GetDirectoryName(walk);
                 }
-                if (walk == null) walk = dir;
+                if (walk == null || Path.GetDirectoryName(walk) == null) walk = dir;
                 string found = File.Exists(Path.Combine(dir, name)) ? Path.Combine(dir, name) : null;
                 if (found == null)
                 {
