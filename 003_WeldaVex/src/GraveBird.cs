@@ -301,7 +301,7 @@ namespace WeldaVex
         // take the grave's bird up to swoop at a player, or refresh a swoop already running
         internal void Swoop(Player p)
         {
-            if (p == null) return;
+            if (p == null || _state == 5) return;
             if (_state == 0) TakeOff();
             if (_state == 0 || _state == 4) return;                          // couldn't take off, or landing
             if (_state != 1 && _motor != null && _motor.Body != null)        // out of the approach on a new leg
