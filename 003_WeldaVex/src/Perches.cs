@@ -64,6 +64,7 @@ namespace WeldaVex
         private static GameObject _holder;
         private static bool _loaded;
         private static GameObject _spot;
+        private static Def _spotDef;
         private static readonly Dictionary<string, Material> Baked = new Dictionary<string, Material>();
         private static System.Collections.Generic.List<ItemDrop.ItemData> _mine
             = new System.Collections.Generic.List<ItemDrop.ItemData>(4);
@@ -328,7 +329,9 @@ namespace WeldaVex
                 b.AddComponent<SpotFollow>();
                 def.Built = b;
                 _spot = b;
+                _spotDef = def;
             }
+            ByPrefab[_spotDef.Prefab] = _spotDef;
             if (!scene.m_prefabs.Contains(_spot))
                 scene.m_prefabs.Add(_spot);
             var named = Traverse.Create(scene).Field("m_namedPrefabs").GetValue<Dictionary<int, GameObject>>();
