@@ -155,6 +155,24 @@ namespace WeldaVex.Tests
             finally { RavenKeys.Set("mberserk", KeyboardShortcut.Empty); Game.Run(() => Beast.End(Player.m_localPlayer, true)); _g.Type("/wait 3", "raven ready"); }
         }
 
+        [Fact] // J41: Munin on the shoulder swells with the beast, and the player shrinks all the way back when it ends
+        public void MuninsBeast_SwellsMunin_AndEndsAtThePlayersOwnSize()
+        {
+            Munin();
+            RavenKeys.Set("mberserk", new KeyboardShortcut(KeyCode.K));
+            try
+            {
+                float bird = Shoulder.ModelOf(Player.m_localPlayer, true).transform.lossyScale.x;
+                var o = _g.Type("/key K", "/wait 3");
+                Assert.True(Player.m_localPlayer.transform.localScale.x > 1.5f, o);
+                Assert.True(Shoulder.ModelOf(Player.m_localPlayer, true).transform.lossyScale.x > bird * 1.5f, o);
+                Game.Run(() => Beast.End(Player.m_localPlayer, true));
+                _g.Type("/wait 5");
+                Assert.Equal(1f, Player.m_localPlayer.transform.localScale.x);
+            }
+            finally { RavenKeys.Set("mberserk", KeyboardShortcut.Empty); Game.Run(() => Beast.End(Player.m_localPlayer, true)); _g.Type("/wait 3", "raven ready"); }
+        }
+
         [Fact] // J22: Odin's Wings from a gift key lift the player; Crouch is held off in the air
         public void OdinsWings_FromItsKey_LiftThePlayer_AndCrouchWaitsForTheGround()
         {

@@ -151,6 +151,22 @@ namespace WeldaVex.Tests
             _g.Type("raven victim stop");
         }
 
+        [Fact] // J58: when the raven's own person falls, the mockery says whole sentences, never a bare verb or a sentence inside a sentence
+        public void Mockery_OfTheOwnPersonFalling_IsWholeSentences()
+        {
+            foreach (var f in new[] { "hugin_patterns.txt", "munin_patterns.txt" }) File.Delete(Path.Combine(Plugin.Instance.PhraseDir, f));
+            Game.Run(() => { using (Lang.Phrase()) Composer.EnsureDefaults(Plugin.Instance.PhraseDir); });
+            _g.Type("/wait 3");   // the phrase books are read again
+            foreach (bool munin in new[] { false, true })
+                for (int i = 0; i < 40; i++)
+                {
+                    string line = null;
+                    Game.Run(() => line = Composer.ComposeTag(Plugin.Instance.PhraseDir, P, munin, "victim_own_ev_fall"));
+                    Assert.Matches(@"[.!?…]$", line);
+                    Assert.DoesNotMatch(@"Ти \p{Lu}", line);
+                }
+        }
+
         [Fact] // J72
         public void Language_ReadsItsWordsFile_AndFallsBackToTheText()
         {
