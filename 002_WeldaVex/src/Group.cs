@@ -81,8 +81,9 @@ namespace WeldaVex
             // Expired grants are pruned on each ask.
             Grants.RemoveAll(g => now - g.Time > WindowSeconds);
             int alike = 0;
+            var seen = new HashSet<long>();
             foreach (var g in Grants)
-                if (g.Uid != sender && Vector3.Distance(g.Pos, pos) <= Radius) alike++;
+                if (g.Uid != sender && Vector3.Distance(g.Pos, pos) <= Radius && seen.Add(g.Uid)) alike++;
             // At least one other player's grant is always allowed, even if MaxPerGroup is zero or
             // less.
             bool allow = alike < Math.Max(1, MaxPerGroup);
