@@ -74,6 +74,28 @@ namespace WeldaVex.Tests
             Remove(perch);
         }
 
+        [Fact] // J20, J55: Hugin taken home and back, then Munin left on that same seat comes back as himself, not with Hugin's data
+        public void HomeKey_AnotherRavenOnTheSameSeat_KeepsHisOwnData()
+        {
+            Seat("hugin", 3, 60);
+            Seat("munin", 1, 60);
+            var rid = Backup.Id(RavenSeat.On(P, true));
+            var perch = Build("RavenWatch_perch_zherdyna");
+            try
+            {
+                Assert.Contains("Хугін лишився вдома на «Жердина».", _g.Type("/look Жердина", "/key R", "/wait 15"));
+                _g.Type("/look Жердина", "/key E", "/wait 10");
+                Assert.NotNull(RavenSeat.On(P, false));
+                Assert.Contains("Мунін лишився вдома на «Жердина».", _g.Type("/look Жердина", "/key LeftShift+R", "/wait 15"));
+                _g.Type("/wait 40", "/look Жердина", "/key LeftShift+E", "/wait 10");
+                var munin = RavenSeat.On(P, true);
+                Assert.NotNull(munin);
+                Assert.Equal(rid, Backup.Id(munin));
+                Assert.Equal(1, Trust.Level(munin));
+            }
+            finally { _g.Type("raven roost", "/wait 5"); Remove(perch); }
+        }
+
         [Fact] // J39, J55
         public void GuardPerch_ShiftAndTheHomeKey_LeaveMuninOnGuard_AndHeStrikesAFoe()
         {
