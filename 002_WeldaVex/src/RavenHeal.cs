@@ -60,6 +60,8 @@ namespace WeldaVex
             var c = m_character;
             // Heals only the local player; other clients' copies do nothing.
             if (c == null || c != Player.m_localPlayer || c.IsDead()) return;
+            // A restart sets the effect's time back to zero, so a tick gate left from the earlier round follows it back.
+            if (_nextTick > m_time + Interval) _nextTick = m_time;
             if (m_time < _nextTick) return;
             _nextTick = m_time + Interval;
 
