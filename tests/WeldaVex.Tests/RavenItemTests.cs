@@ -132,6 +132,19 @@ namespace WeldaVex.Tests
             Assert.True(P.GetSEMan().HaveStatusEffect(WeakPassive.AngerName.GetStableHashCode()));
         }
 
+        [Fact] // J40: Munin's heal started again while it runs heals at once, not only when its time catches up with the earlier round
+        public void Heal_StartedAgainWhileItRuns_HealsAtOnce()
+        {
+            Game.Run(() => { P.SetHealth(P.GetMaxHealth() * 0.5f); RavenHeal.Start(P, 10f); });
+            _g.Type("/wait 7");
+            float low = P.GetMaxHealth() * 0.3f;
+            Game.Run(() => { P.SetHealth(low); RavenHeal.Start(P, 10f); });
+            _g.Type("/wait 2");
+            float now = P.GetHealth();
+            Game.Run(() => { P.GetSEMan().RemoveStatusEffect(RavenHeal.Hash, true); P.SetHealth(P.GetMaxHealth()); });
+            Assert.True(now > low + 1f, "health " + now + " after 2 s of a restarted heal, from " + low);
+        }
+
         [Fact] // J43 + J44
         public void TrustAndPower_CommandsSetTheWornRaven()
         {
