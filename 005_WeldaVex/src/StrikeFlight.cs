@@ -635,7 +635,11 @@ namespace WeldaVex
                 RavenFlight.Note(_munin, -1f, 0f, false);
             }
             // Removed before the callback so code it runs sees the bird as no longer out.
-            Flying[_munin ? 1 : 0].Remove(_owner);
+            StrikeFlight f;
+            if (Flying[_munin ? 1 : 0].TryGetValue(_owner, out f) && ReferenceEquals(f, this))
+            {
+                Flying[_munin ? 1 : 0].Remove(_owner);
+            }
             if (_onHome != null)
             {
                 Action home = _onHome;
