@@ -163,7 +163,11 @@ namespace WeldaVex
                 if (GUILayout.Button("Зняти кадр сюди", _sel, GUILayout.Height(30f))) DirShotHere(loc);
             }
             else if (GUILayout.Button("Зняти кадр у «" + loc + "»", GUILayout.Height(30f)))
-                Note = StoryShots.Take(loc, "shot" + (StoryShots.Of(loc).Count + 1), StoryCamera.Now());
+            {
+                int n = StoryShots.Of(loc).Count + 1;
+                while (StoryShots.Of(loc).Exists(x => x.Name == "shot" + n)) n++;
+                Note = StoryShots.Take(loc, "shot" + n, StoryCamera.Now());
+            }
             if (GUILayout.Button("Готово", GUILayout.Height(30f))) { StoryShots.Fly(false); _dirAdding = false; }
             if (GUILayout.Button("Більше…", GUILayout.Height(30f))) _dirMore = true;
             GUILayout.EndHorizontal();
