@@ -48,6 +48,21 @@ namespace WeldaVex.Tests
             Assert.Contains("Стан: active | done | failed | -", _g.Type("raven story quest rs_road maybe"));
         }
 
+        [Fact] // «before» takes the thing alone, its metres left to the defaults
+        public void Condition_BeforeAThing_NeedsNoMetres()
+        {
+            Assert.DoesNotContain("мало слів", _g.Type("raven story check before hall"));
+        }
+
+        [Fact] // a text read first for the world (where it cannot hold) still holds for the player
+        public void Condition_ReadForTheWorldFirst_StillHoldsForThePlayer()
+        {
+            bool me = false;
+            Game.Run(() => { StoryCond.Holds(null, "!flag rs_cache_never", null, true);
+                             me = StoryCond.Holds(Player.m_localPlayer, "!flag rs_cache_never", null, false); });
+            Assert.True(me);
+        }
+
         [Fact]
         public void Quest_FromTheStoryFiles_StartsJumpsAndIsForgotten()
         {
@@ -56,6 +71,16 @@ namespace WeldaVex.Tests
             Assert.Contains("rs_road: active · go — Дійди до каменю", o);
             Assert.Contains("rs_road: done", o);
             Assert.Contains("rs_road: не почато", o);
+        }
+
+        [Fact] // a server quest's stage with ways waits for a way and goes where that way leads
+        public void ServerQuest_AStageWithWays_GoesByTheWayTaken()
+        {
+            var o = WithStory("quests", "[quest rs_ways]\nname: Розвилка\nowner: server\n[stage pick]\nchoice: rs_ways_pick\n"
+                + "[way left]\ngoal: Ліворуч\nwait: flag rs_ways_left\nnext: went_left\n[way right]\ngoal: Праворуч\nwait: flag rs_ways_right\nnext: went_right\n"
+                + "[stage went_right]\ngoal: Праворуч\nwait: flag rs_never\n[stage went_left]\ngoal: Ліворуч\nwait: flag rs_never\n",
+                "raven story start rs_ways", "/wait 2", "raven story flag rs_ways_left", "/wait 3", "raven story quests");
+            Assert.Contains("rs_ways: active · went_left", o);
         }
 
         [Fact]
