@@ -133,7 +133,7 @@ namespace WeldaVex
             "> {?asking @cant => need_cant}\n" +
             "> {?!asking @say_yes => good_work}\n" +
             "> {?!asking @no => gift_left}\n" +
-            "[talk agree]\n" +
+            "[talk agree+]\n" +
             "> {?(when naming) @say_yes => who_more_still}\n" +
             "[talk deeds]\n" +
             "> {?(near hired) @say_sit => sit_yes}\n",
