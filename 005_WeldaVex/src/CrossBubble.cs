@@ -111,7 +111,7 @@ namespace WeldaVex
                 // If this raven spoke the line it looks at the addressee; otherwise it looks at
                 // the speaker.
                 int to = me == l.Who ? l.To : l.Who;
-                if (to == me) return null;
+                if (to < 0 || to >= b._whos.Count || to == me) return null;
                 var model = Shoulder.ModelOf(b._whos[to].P, b._whos[to].Munin);
                 return model != null ? model.transform : null;
             }
