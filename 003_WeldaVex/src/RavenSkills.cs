@@ -944,7 +944,7 @@ namespace WeldaVex
             // The delay is added to whatever remains, not to the full cooldown. Example: 40
             // seconds left plus a delay of 30 keeps 70. A negative delay is treated as zero, so
             // this can never shorten a cooldown.
-            float kept = Left(id) + Mathf.Max(0f, seconds);
+            float kept = Mathf.Max(0f, Left(id)) + Mathf.Max(0f, seconds);
             ReadyAt[id] = Time.time + kept;
             Player me = Player.m_localPlayer;
             if (me != null)
