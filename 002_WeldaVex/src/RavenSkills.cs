@@ -780,7 +780,7 @@ namespace WeldaVex
         /// </summary>
         internal static void Delay(string id, float seconds)
         {
-            float left = Left(id) + Mathf.Max(0f, seconds);
+            float left = Mathf.Max(0f, Left(id)) + Mathf.Max(0f, seconds);
             ReadyAt[id] = Time.time + left;
             Player player = Player.m_localPlayer;
             if (player != null)
