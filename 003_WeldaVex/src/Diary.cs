@@ -154,7 +154,7 @@ namespace WeldaVex
             if (plant && !cheated) { HuginChores.OnPlanted(); }
             StoryHeart.Placed(p, from);
             // made names the NEW piece - a stakebox, an altar upgraded in place -
-            // so an errand may name the thing you came back and finished (#95)
+            // so an errand may name the thing you came back and finished
             if (made != null) { StoryBus.Raise("piece_placed", Utils.GetPrefabName(made.gameObject), 0, made.transform.position); }
             NpcPromises.Built(p, made);
             NpcGoals.Built(p, made, false);

@@ -4,7 +4,7 @@ using UnityEngine;
 
 namespace WeldaVex
 {
-    /// <summary>A resident works at the job he is given (#61). He has a base (#25),
+    /// <summary>A resident works at the job he is given. He has a base,
     /// an assigned job, a chest and, as a guard, a post. He walks to the work, does
     /// it, carries the results to his chest, takes the materials out of it, and
     /// comes back to work when there is more to do. All of it is saved on him.</summary>
@@ -15,9 +15,9 @@ namespace WeldaVex
         private Inventory _carry;
         private string _carryLoaded;
         /// <summary>What he carries changed but is not saved yet — the locker was not
-        /// ready for it (#63).</summary>
+        /// ready for it.</summary>
         private bool _carryDirty;
-        /// <summary>Both looked up once a second (#63).</summary>
+        /// <summary>Both looked up once a second.</summary>
         private Container _chestNow, _supplyNow;
         private float _chestLook;
 
@@ -67,10 +67,10 @@ namespace WeldaVex
         /// him.</summary>
         internal const float StoreReach = 6f;
 
-        /// <summary>How far around his post a guard walks (#172).</summary>
+        /// <summary>How far around his post a guard walks.</summary>
         internal const float PostRound = 10f;
 
-        /// <summary>How near his post an enemy must come for a guard to strike (#207).</summary>
+        /// <summary>How near his post an enemy must come for a guard to strike.</summary>
         internal const float PostReach = 25f;
 
         private static readonly NpcMenu.Button ChangeJob = new NpcMenu.Button
@@ -82,7 +82,7 @@ namespace WeldaVex
             Sub = a => JobRing()
         };
 
-        /// <summary>The settings ring (#145), built once and sorted by order.</summary>
+        /// <summary>The settings ring, built once and sorted by order.</summary>
         private static List<NpcMenu.Button> _settings;
         private static List<NpcMenu.Button> _jobRing;
 
@@ -127,7 +127,7 @@ namespace WeldaVex
             };
         }
 
-        /// <summary>The settings that fit his job (#145), led by the button to change
+        /// <summary>The settings that fit his job, led by the button to change
         /// the job; where none fit, the job ring itself.</summary>
         private static List<NpcMenu.Button> WorkRing(NpcActor a)
         {
@@ -177,7 +177,7 @@ namespace WeldaVex
                 Now = a => a.Worker != null && !a.Worker.SupplyId.IsNone(),
                 AtPlace = (a, at) => NpcMenu.OnOwner(a, "supply", at)
             };
-            yield return NpcKitchen.Button(); // (#123): where he cooks and where he eats.
+            yield return NpcKitchen.Button(); // where he cooks and where he eats.
             yield return new NpcMenu.Button
             {
                 Order = 92, Title = Lang.K("Пост"), Icon = "n-post", Place = Lang.K("на місце посту"),
@@ -224,7 +224,7 @@ namespace WeldaVex
                 Now = a => NpcHew.Area(a, out Vector3 _),
                 AtPlace = (a, at) => NpcMenu.OnOwner(a, "area", at)
             };
-            yield return NpcTidy.Button(); // (#179)
+            yield return NpcTidy.Button();
             yield return new NpcMenu.Button
             {
                 Order = 93, Title = Lang.K("Обхід бази"), Icon = "n-patrol",
@@ -240,7 +240,7 @@ namespace WeldaVex
 
         private static bool IsCook(NpcActor a) => a.Worker != null && a.Worker.JobId == "cook";
 
-        /// <summary>Every job he can be put to, and none (#145). Built once.</summary>
+        /// <summary>Every job he can be put to, and none. Built once.</summary>
         private static List<NpcMenu.Button> JobRing()
         {
             if (_jobRing != null) return _jobRing;
@@ -279,7 +279,7 @@ namespace WeldaVex
             return _jobRing;
         }
 
-        /// <summary>Why he cannot take this job, or null when he can (#207). No job
+        /// <summary>Why he cannot take this job, or null when he can. No job
         /// is always allowed.</summary>
         internal static string WhyNot(NpcActor a, Job j)
         {
@@ -317,7 +317,7 @@ namespace WeldaVex
                 // Without a job, anything he was carrying is put down.
                 if (j == null) w.DropCarry(); // no work is all that is left of carrying
             }
-            if (j != null && giver != null) NpcGoals.JobGiven(a, giver, j.Id); // (#13)
+            if (j != null && giver != null) NpcGoals.JobGiven(a, giver, j.Id);
             if (j == null) return Lang.T("Без роботи.");
             // A job that needs a chest, given to a resident without one, is reported with a
             // request for it.
@@ -344,7 +344,7 @@ namespace WeldaVex
             return at != Vector3.zero;
         }
 
-        /// <summary>The house he keeps (#173), if he has one.</summary>
+        /// <summary>The house he keeps, if he has one.</summary>
         internal bool HouseAt(out Vector3 at)
         {
             var z = _a != null ? _a.Zdo : null;
@@ -385,7 +385,7 @@ namespace WeldaVex
             return Lang.T("Скриня для розбору: що покладеш сюди, він рознесе на склад.");
         }
 
-        /// <summary>What his tidying has no room for (#200) — told as the goods, or not
+        /// <summary>What his tidying has no room for — told as the goods, or not
         /// at all.</summary>
         internal static string Nowhere(NpcActor a)
         {
@@ -397,7 +397,7 @@ namespace WeldaVex
             return string.Join(", ", names.ToArray());
         }
 
-        /// <summary>What he reported he could not put away (#200), written only when it
+        /// <summary>What he reported he could not put away, written only when it
         /// changes. Owner only.</summary>
         internal void SetNowhere(ICollection<string> names)
         {
@@ -410,7 +410,7 @@ namespace WeldaVex
         /// <summary>A copy of what he is carrying right now.</summary>
         internal List<ItemDrop.ItemData> Carried() => new List<ItemDrop.ItemData>(Carry.GetAllItems());
 
-        /// <summary>Not his to move (#200): quest items, things with no drop prefab,
+        /// <summary>Not his to move: quest items, things with no drop prefab,
         /// and this mod's own things.</summary>
         internal static bool Untouchable(ItemDrop.ItemData it)
         {
@@ -423,7 +423,7 @@ namespace WeldaVex
             return false;
         }
 
-        /// <summary>The same for a thing lying on the ground (#200, #201): quest items
+        /// <summary>The same for a thing lying on the ground: quest items
         /// and this mod's own, by object name or by its data.</summary>
         internal static bool Untouchable(ItemDrop d)
         {
@@ -463,7 +463,7 @@ namespace WeldaVex
             return n > 0 ? Lang.F("Тут склад: скринь довкола — {0}.", n) : Lang.T("Тут склад — але скринь довкола поки нема.");
         }
 
-        /// <summary>Give him a house to keep (#173), close to his base. The spot is
+        /// <summary>Give him a house to keep, close to his base. The spot is
         /// moved a step toward the owner who points at it.</summary>
         internal static string SetHouse(NpcActor a, Vector3 aim)
         {
@@ -485,12 +485,12 @@ namespace WeldaVex
             NpcLocker.Put(a.Zdo, KHouse, aim);
             var w = a.Worker;
             if (w != null) w.Reset();
-            NpcHouse.For(aim).ShowSoon(); // (#208)
+            NpcHouse.For(aim).ShowSoon();
             return Lang.T("Цей дім тепер його турбота. Межі дому — бірюзові вогники.");
         }
 
         /// <summary>Whether the guard does the rounds of the whole base, like an
-        /// ordinary worker, instead of holding a post (#100).</summary>
+        /// ordinary worker, instead of holding a post.</summary>
         internal static bool Patrols(NpcActor a)
         {
             var z = a != null ? a.Zdo : null;
@@ -513,12 +513,12 @@ namespace WeldaVex
         {
             string busy = NpcKit.Busy(a);
             if (busy != null) return busy;
-            // A post must lie within his own base (#112).
+            // A post must lie within his own base.
             string far = NpcBase.For(NpcRules.Home(a)).Refuse(aim);
             if (far != null) return far;
             NpcLocker.Put(a.Zdo, KPost, aim);
             // Setting a post turns patrol off.
-            NpcLocker.Put(a.Zdo, KPatrol, false); // one choice at a time (#100)
+            NpcLocker.Put(a.Zdo, KPatrol, false); // one choice at a time
             var w = a.Worker;
             if (w != null) w.Reset();
             return Lang.T("Тут його пост.");
@@ -540,7 +540,7 @@ namespace WeldaVex
             return Lang.T("Тепер це його ящик запасів.");
         }
 
-        /// <summary>Give him a chest he takes his raw things from (#91): the one the
+        /// <summary>Give him a chest he takes his raw things from: the one the
         /// owner is looking at.</summary>
         internal static string SetSupply(NpcActor a, Vector3 aim)
         {
@@ -553,7 +553,7 @@ namespace WeldaVex
             if (view == null || !view.IsValid()) return Lang.T("Цей ящик ще не готовий.");
             var w = a.GetComponent<NpcWorker>();
             var id = view.GetZDO().m_uid;
-            // Pointing at either of his own chests clears the supply chest (#229).
+            // Pointing at either of his own chests clears the supply chest.
             bool same = w != null && (id == w.ChestId || id == w.SupplyId);
             NpcLocker.PutRef(a.Zdo, KSupply, same ? ZDOID.None : id);
             if (w != null) w.Reset();
@@ -562,7 +562,7 @@ namespace WeldaVex
                 : Lang.T("Тепер це його скриня інгредієнтів: звідси бере, а готове несе в комору.");
         }
 
-        // ---- the reason he cannot keep a job (#202) -------------------------
+        // ---- the reason he cannot keep a job -------------------------------
 
         /// <summary>What he needs for his work that he does not have, or null.</summary>
         internal static List<string> Lacks(NpcActor a)
@@ -582,7 +582,7 @@ namespace WeldaVex
             return lacks.Count > 0 ? lacks : null;
         }
 
-        /// <summary>The deeds the menu runs on the owner's side (#145), bound once by
+        /// <summary>The deeds the menu runs on the owner's side, bound once by
         /// name.</summary>
         internal static void Deeds()
         {
@@ -595,7 +595,7 @@ namespace WeldaVex
             NpcMenu.Deeds["area"] = (a, at, arg) => NpcHew.SetArea(a, at);
             NpcMenu.Deeds["patrol"] = (a, at, arg) => SetPatrol(a, !Patrols(a));
             NpcMenu.Deeds["job"] = (a, at, arg) => SetJob(a, arg, NpcMenu.By);
-            NpcMenu.Deeds["jobat"] = (a, at, arg) => { var j = Jobs.Find(arg); return j != null ? j.Assign(a, at) : null; }; // (#219): the job's own rule
+            NpcMenu.Deeds["jobat"] = (a, at, arg) => { var j = Jobs.Find(arg); return j != null ? j.Assign(a, at) : null; }; // the job's own rule
         }
 
         /// <summary>The id of his job; empty without one.</summary>
@@ -634,15 +634,15 @@ namespace WeldaVex
             }
         }
 
-        /// <summary>What he works from right now (#213) — his supply chest where there is
+        /// <summary>What he works from right now — his supply chest where there is
         /// one, else his own chest.</summary>
         private Container From => _supplyNow != null ? _supplyNow : ChestNow;
 
         /// <summary>Where his raw things are: his supply chest where he has one,
-        /// his own chest otherwise (#91).</summary>
+        /// his own chest otherwise.</summary>
         internal Container Source => Supply is Container s && s != null ? s : Chest;
 
-        /// <summary>His chest as last looked up, else looked up now (#158).</summary>
+        /// <summary>His chest as last looked up, else looked up now.</summary>
         internal Container ChestNow => _chestNow != null ? _chestNow : Chest;
 
         internal string Describe()
