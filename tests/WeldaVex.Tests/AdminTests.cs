@@ -4,7 +4,7 @@ using Xunit;
 
 namespace WeldaVex.Tests
 {
-    // The admin's "raven ..." console verbs (J2, J4-J9) and the "send a raven" window (J16).
+    // The admin's "raven ..." console verbs and the "send a raven" window.
     [Collection("game")]
     public sealed class AdminTests
     {
@@ -151,7 +151,7 @@ namespace WeldaVex.Tests
             finally { _g.Type("/leave Bjorn"); }
         }
 
-        [Fact] // J16: the title and the text typed into the window's fields are what Munin says
+        [Fact] // The title and the text typed into the window's fields are what Munin says
         public void SendWindow_TheTypedTitleAndText_AreWhatMuninSays()
         {
             if (!Plugin.Instance.WindowOpen) _g.Type("/key Insert");

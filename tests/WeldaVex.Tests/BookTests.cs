@@ -122,7 +122,7 @@ namespace WeldaVex.Tests
             Game.Run(() => { Player.m_localPlayer.transform.rotation = Quaternion.identity; Player.m_localPlayer.SetLookDir(Vector3.forward); });
         }
 
-        [Fact] // J41: Munin's taming from its key finds the boar in the crosshair and flies to its head
+        [Fact] // Munin's taming from its key finds the boar in the crosshair and flies to its head
         public void MuninsTaming_FromItsKey_FindsTheBoarAhead()
         {
             Munin();
@@ -141,7 +141,7 @@ namespace WeldaVex.Tests
             }
         }
 
-        [Fact] // J41: Munin's beast form from its key grows the player, with no fault at its burning eyes
+        [Fact] // Munin's beast form from its key grows the player, with no fault at its burning eyes
         public void MuninsBeast_FromItsKey_Grows()
         {
             Munin();
@@ -155,7 +155,7 @@ namespace WeldaVex.Tests
             finally { RavenKeys.Set("mberserk", KeyboardShortcut.Empty); Game.Run(() => Beast.End(Player.m_localPlayer, true)); _g.Type("/wait 3", "raven ready"); }
         }
 
-        [Fact] // J41: Munin on the shoulder swells with the beast, and the player shrinks all the way back when it ends
+        [Fact] // Munin on the shoulder swells with the beast, and the player shrinks all the way back when it ends
         public void MuninsBeast_SwellsMunin_AndEndsAtThePlayersOwnSize()
         {
             Munin();
@@ -173,7 +173,7 @@ namespace WeldaVex.Tests
             finally { RavenKeys.Set("mberserk", KeyboardShortcut.Empty); Game.Run(() => Beast.End(Player.m_localPlayer, true)); _g.Type("/wait 3", "raven ready"); }
         }
 
-        [Fact] // J22: Odin's Wings from a gift key lift the player; Crouch is held off in the air
+        [Fact] // Odin's Wings from a gift key lift the player; Crouch is held off in the air
         public void OdinsWings_FromItsKey_LiftThePlayer_AndCrouchWaitsForTheGround()
         {
             Hugin();
@@ -229,7 +229,7 @@ namespace WeldaVex.Tests
             Assert.Contains("values from the server", o);
         }
 
-        [Fact] // J69: a value of `5. Raven items` set otherwise in the joined player's own file follows the server on his client (Haldor's price)
+        [Fact] // A value of `5. Raven items` set otherwise in the joined player's own file follows the server on his client (Haldor's price)
         public void AJoiningPlayersOwnConfig_FollowsTheServersSyncedValues()
         {
             string dir = Path.Combine(BepInEx.Paths.GameRootPath, "clients", "Torvald", "BepInEx", "config");

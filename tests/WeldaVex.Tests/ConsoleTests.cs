@@ -26,7 +26,7 @@ namespace WeldaVex.Tests
             Assert.Equal(20f, WeldaVex.TalmeVikShoulders.Size);
         }
 
-        [Fact] // J30, J15: the Character tab's clip, keyed on a bone of the player, saved, staged, seen by a joined player
+        [Fact] // The Character tab's clip, keyed on a bone of the player, saved, staged, seen by a joined player
         public void CharacterTab_KeysABone_TheStagedClipIsSeenByAJoinedPlayer()
         {
             var file = Path.Combine(BepInEx.Paths.ConfigPath, "RavenWatch", "player_anims", "pose39.txt");

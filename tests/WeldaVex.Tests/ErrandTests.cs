@@ -6,7 +6,7 @@ using Xunit;
 namespace WeldaVex.Tests
 {
     // Errands, Odin's nest, the trial, teleports, runes, binds, outfits, keepsakes, perches,
-    // home and the feeder (J12, J13, J28, J38, J39, J55, J61-J65), run through the host.
+    // home and the feeder, run through the host.
     [Collection("game")]
     public sealed class ErrandTests
     {
@@ -39,7 +39,7 @@ namespace WeldaVex.Tests
             return Object.FindObjectsOfType<T>().Last(v => v.name.StartsWith(prefab));
         }
 
-        [Fact] // J12, J61
+        [Fact]
         public void Errand_GivenByARaven_StepsForward_AndIsDone()
         {
             var o = _g.Type("raven errand give starter_hunt", "raven errand");
@@ -52,7 +52,7 @@ namespace WeldaVex.Tests
             Assert.Null(Errands.Of(P));
         }
 
-        [Fact] // J61 loot step, J26 errand marks
+        [Fact] // Loot step, errand marks
         public void Errand_LootPickedUpByHand_CountsAndIsMarkedInTheBag()
         {
             _g.Type("raven errand give h_ooze");
@@ -70,7 +70,7 @@ namespace WeldaVex.Tests
             Game.Run(() => P.GetInventory().RemoveItem(ooze));
         }
 
-        [Fact] // J12
+        [Fact]
         public void Errand_StepLines_AreInThePlayersForm()
         {
             _g.Type("raven errand give h_ooze");
@@ -83,14 +83,14 @@ namespace WeldaVex.Tests
             finally { Game.Run(() => P.SetPlayerModel(0)); _g.Type("raven errand drop"); }
         }
 
-        [Fact] // J12
+        [Fact]
         public void Errand_UnknownId_IsRefused()
         {
             Assert.Contains("Нема доручення «nosuch» (raven errand list).", _g.Type("raven errand give nosuch"));
             Assert.Null(Errands.Of(P));
         }
 
-        [Fact] // J12
+        [Fact]
         public void Home_TakesThePlayerToTheWorldStart_AndBackReturns()
         {
             var was = P.transform.position;
@@ -100,7 +100,7 @@ namespace WeldaVex.Tests
             Assert.True(Vector3.Distance(was, P.transform.position) < 1f);
         }
 
-        [Fact] // J12, J64
+        [Fact]
         public void Tree_ListsTheRavenTreesTheServerPlaced_AndGoesToOne()
         {
             var o = _g.Type("raven tree");
@@ -111,7 +111,7 @@ namespace WeldaVex.Tests
             _g.Type("raven back");
         }
 
-        [Fact] // J12
+        [Fact]
         public void Favour_SetsWhatOdinLeansTo()
         {
             var o = _g.Type("raven favour blood 60");
@@ -120,7 +120,7 @@ namespace WeldaVex.Tests
             _g.Type("raven favour blood 0");
         }
 
-        [Fact] // J62
+        [Fact]
         public void Trial_Done_GivesTheRaven()
         {
             var o = _g.Type("raven errand give trial_hugin", "raven trial");
@@ -132,7 +132,7 @@ namespace WeldaVex.Tests
             Shut();
         }
 
-        [Fact] // J62
+        [Fact]
         public void Trial_OutOfTime_Fails_AndOdinLeaves()
         {
             _g.Type("raven errand give trial_munin");
@@ -143,7 +143,7 @@ namespace WeldaVex.Tests
             Shut();
         }
 
-        [Fact] // J13, J64
+        [Fact]
         public void Runes_OpenStarGoldNotch_AndReset()
         {
             _g.Type("raven runes reset");
@@ -157,7 +157,7 @@ namespace WeldaVex.Tests
             Assert.Contains("відкрито 0/24", _g.Type("raven runes reset", "raven runes"));
         }
 
-        [Fact] // J13, J64
+        [Fact]
         public void Bind_MadeFromLitRunes_FiresAndUnweaves()
         {
             _g.Type("raven runes reset");
@@ -175,7 +175,7 @@ namespace WeldaVex.Tests
             _g.Type("raven runes reset");
         }
 
-        [Fact] // J13
+        [Fact]
         public void Wear_ListsTheRuneLooks_AndOpensTheRuneWorkshop()
         {
             Assert.Contains("Фрея (f, 8): f_inii", _g.Type("raven wear list"));
@@ -183,7 +183,7 @@ namespace WeldaVex.Tests
             _g.Type("raven wear ui");
         }
 
-        [Fact] // J65
+        [Fact]
         public void Gift_OdinDressesTheRavenInAHat()
         {
             Seat("hugin", 3);
@@ -192,7 +192,7 @@ namespace WeldaVex.Tests
             Assert.Equal("HelmetStrawHat", Outfits.Worn(RavenSeat.On(P, false), 0));
         }
 
-        [Fact] // J38
+        [Fact]
         public void LostKeepsakes_AreItemsOfTheGame()
         {
             foreach (var (prefab, name) in new[] { ("RavenWatch_LostNecklace", "Загублене намисто"), ("RavenWatch_LostCharm", "Загублений оберіг"), ("RavenWatch_LostPearl", "Загублена перлина") })
@@ -204,7 +204,7 @@ namespace WeldaVex.Tests
             }
         }
 
-        [Fact] // J39, J55
+        [Fact]
         public void Hammer_BuildsAPerch_TheRavenFliesToIt_AndRoostCallsItBack()
         {
             var table = ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces.m_pieces.Select(p => p.name).ToList();
@@ -220,7 +220,7 @@ namespace WeldaVex.Tests
             Assert.Contains("Покликано з жердин: 1.", _g.Type("raven roost"));
         }
 
-        [Fact] // J12, J61
+        [Fact]
         public void Nest_OdinComesToTheRavens_AndTheBowlOffersHisWill()
         {
             Seat("munin", 2);
@@ -241,7 +241,7 @@ namespace WeldaVex.Tests
             _g.Type("raven roost", "/wait 5");
         }
 
-        [Fact] // J55, J28
+        [Fact]
         public void HomeKey_LeavesTheRavenAtHome_AndTheFeederShowsItsCard()
         {
             Seat("munin", 2);

@@ -42,7 +42,7 @@ namespace WeldaVex.Tests
 
         void Leave(string name) { _g.Type("/leave " + name); Game.Run(() => ZNet.instance.m_adminList.Remove("remote-" + name)); }
 
-        [Fact] // J11, J56
+        [Fact]
         public void Gather_AtANightFire_TheRavensOfTwoPlayersFlyToTheRow()
         {
             Meet("Gunnar", 100, true);
@@ -65,7 +65,7 @@ namespace WeldaVex.Tests
             }
         }
 
-        [Fact] // J11, J45, J56
+        [Fact]
         public void Share_OurFedRaven_CarriesFoodToAJoinedPlayersHungryRaven()
         {
             // His client seats his hungry Munin and publishes the hunger; then ours is seated; the pair are friends.
@@ -96,7 +96,7 @@ namespace WeldaVex.Tests
             finally { Victim.Enabled = mock; Bonds.Enabled = bonds; Leave("Hakon"); }
         }
 
-        [Fact] // J11, J56
+        [Fact]
         public void Pass_OurRavenThrowsAWordToAJoinedPlayersRaven()
         {
             Meet("Leif", 100, false);
@@ -109,7 +109,7 @@ namespace WeldaVex.Tests
             finally { Leave("Leif"); }
         }
 
-        [Fact] // J42, J59
+        [Fact]
         public void BloodRevenge_KillingTheKiller_GivesTheSkillsBack()
         {
             Ours("munin");

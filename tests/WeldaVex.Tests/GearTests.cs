@@ -3,7 +3,7 @@ using Xunit;
 
 namespace WeldaVex.Tests
 {
-    // J36: raven gear made at the raven table, used from the bag: it dresses the worn raven and adds its effect; the pouch feeds him.
+    // Raven gear made at the raven table, used from the bag: it dresses the worn raven and adds its effect; the pouch feeds him.
     [Collection("game")]
     public sealed class GearTests
     {
@@ -33,7 +33,7 @@ namespace WeldaVex.Tests
             return o;
         }
 
-        [Fact] // J36
+        [Fact]
         public void UsingGear_DressesTheRaven_AndAddsItsEffect()
         {
             var raven = _g.Seat(false, 3);
@@ -46,7 +46,7 @@ namespace WeldaVex.Tests
             Assert.Contains("«Кігтясте намисто»: +10%", Strike.Why(false, raven));
         }
 
-        [Fact] // J36: the 005 pouch
+        [Fact] // The feeding pouch
         public void ThePouch_FeedsAHungryRaven()
         {
             var raven = _g.Seat(false, 3);

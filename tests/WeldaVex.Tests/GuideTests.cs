@@ -2,7 +2,7 @@ using Xunit;
 
 namespace WeldaVex.Tests
 {
-    // The Guide raven (J52) and the gain notes in the top-left corner (J25), run through the host.
+    // The Guide raven and the gain notes in the top-left corner, run through the host.
     [Collection("game")]
     public sealed class GuideTests
     {
@@ -11,7 +11,7 @@ namespace WeldaVex.Tests
 
         static string Data(string key) => Player.m_localPlayer.m_customData.TryGetValue(key, out var v) ? v : "";
 
-        [Fact] // J52
+        [Fact]
         public void RavenGuide_GuideComesAfterTheQuietTime_AndIsToldOnce()
         {
             float quiet = Guide.QuietSeconds;
@@ -27,7 +27,7 @@ namespace WeldaVex.Tests
             finally { Guide.QuietSeconds = quiet; }
         }
 
-        [Fact] // J25
+        [Fact]
         public void Deed_ShowsOneGainLineInTheCorner()
         {
             _g.Type("raven give munin", "/use RavenWatch_Munin", "/wait 2", "raven trust munin 1", "raven power munin 0", "/wait 1");

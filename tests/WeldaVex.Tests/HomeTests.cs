@@ -4,7 +4,7 @@ using Xunit;
 
 namespace WeldaVex.Tests
 {
-    // The home key (J20, J55), the raven at home (J45, J28), the guard perch and the raven table (J39), run through the host.
+    // The home key, the raven at home, the guard perch and the raven table, run through the host.
     [Collection("game")]
     public sealed class HomeTests
     {
@@ -30,7 +30,7 @@ namespace WeldaVex.Tests
 
         static void Remove(params GameObject[] pieces) => Game.Run(() => { foreach (var go in pieces) if (go != null) ZNetScene.instance.Destroy(go); });
 
-        [Fact] // J20, J55, J45, J28
+        [Fact]
         public void HomeKey_LeavesHuginAtHome_WhereHeGainsStrength_EatsAtTheFeeder_AndBringsAFind()
         {
             Seat("hugin", 2, 40);   // hungry enough to eat at the feeder
@@ -58,7 +58,7 @@ namespace WeldaVex.Tests
             finally { Home.StoreShare = share; _g.Type("raven roost", "/wait 5"); Remove(perch, feeder); }   // no raven left at home, nor pieces, for the next test
         }
 
-        [Fact] // J20, J55
+        [Fact]
         public void HomeKey_AwayFromAPerch_DoesNothing_AndAFullPerchTakesNoOther()
         {
             Seat("hugin", 2, 60);
@@ -74,7 +74,7 @@ namespace WeldaVex.Tests
             Remove(perch);
         }
 
-        [Fact] // J20, J55: Hugin taken home and back, then Munin left on that same seat comes back as himself, not with Hugin's data
+        [Fact] // Hugin taken home and back, then Munin left on that same seat comes back as himself, not with Hugin's data
         public void HomeKey_AnotherRavenOnTheSameSeat_KeepsHisOwnData()
         {
             Seat("hugin", 3, 60);
@@ -96,7 +96,7 @@ namespace WeldaVex.Tests
             finally { _g.Type("raven roost", "/wait 5"); Remove(perch); }
         }
 
-        [Fact] // J39, J55
+        [Fact]
         public void GuardPerch_ShiftAndTheHomeKey_LeaveMuninOnGuard_AndHeStrikesAFoe()
         {
             Seat("munin", 2, 100);
@@ -116,7 +116,7 @@ namespace WeldaVex.Tests
             if (foe != null) Remove(foe.gameObject);   // an angry foe about keeps ravens off perches near it
         }
 
-        [Fact] // J39
+        [Fact]
         public void RavenTable_StandsOnTheHammer_AndMakesRavenGear()
         {
             var pieces = ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces.m_pieces.Select(p => p.name).ToList();

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace WeldaVex.Tests
 {
-    // Jobs reached through the host's player actions: the attack, sitting, held keys, the bag's tooltip, cheats and the world's pieces.
+    // Tests reached through the host's player actions: the attack, sitting, held keys, the bag's tooltip, cheats and the world's pieces.
     [Collection("game")]
     public sealed class HostActionsTests : System.IDisposable
     {
@@ -20,7 +20,7 @@ namespace WeldaVex.Tests
 
         static void Drop(string prefab) => Game.Run(() => { foreach (var i in P.GetInventory().GetAllItems().Where(i => i.m_dropPrefab != null && i.m_dropPrefab.name == prefab).ToList()) P.GetInventory().RemoveItem(i); });
 
-        [Fact] // J26
+        [Fact]
         public void HoveringARavenInTheOpenBag_ShowsItsTooltip()
         {
             Game.Run(() => InventoryGui.instance.Hide());
@@ -31,7 +31,7 @@ namespace WeldaVex.Tests
             Assert.False(InventoryGui.IsVisible());
         }
 
-        [Fact] // J37 through the spawn cheat: a spawned mod item, picked up, is used from the bag
+        [Fact] // Through the spawn cheat: a spawned mod item, picked up, is used from the bag
         public void ASpawnedModItem_IsUsedFromTheBag()
         {
             Home();
@@ -42,7 +42,7 @@ namespace WeldaVex.Tests
             Assert.Contains("Посади ворона на плече", o);   // the stone's own answer with no raven worn
         }
 
-        [Fact] // J61: a kill step counts the player's own blows
+        [Fact] // A kill step counts the player's own blows
         public void TheAttack_KillsABoar_ForAKillStep()
         {
             Home();
@@ -53,7 +53,7 @@ namespace WeldaVex.Tests
             Assert.Contains("— 1/40", o);
         }
 
-        [Fact] // J61: a destroy step counts a nest broken by the player's blows
+        [Fact] // A destroy step counts a nest broken by the player's blows
         public void TheAttack_BreaksANest_ForADestroyStep()
         {
             Home();
@@ -64,7 +64,7 @@ namespace WeldaVex.Tests
             Assert.Null(Object.FindObjectsOfType<Piece>().FirstOrDefault(v => v.name.StartsWith("Spawner_GreydwarfNest")));
         }
 
-        [Fact] // J61: the rest step, sitting on the ground by a fire at night
+        [Fact] // The rest step, sitting on the ground by a fire at night
         public void Sitting_ByAFireAtNight_CountsForARestStep()
         {
             Home();
@@ -92,7 +92,7 @@ namespace WeldaVex.Tests
             Game.Run(() => ZNetScene.instance.Destroy(Object.FindObjectsOfType<Chair>().Last().gameObject));
         }
 
-        [Fact] // J51: an emote picked in the G ring starts, and a raven on the shoulder has a word about it
+        [Fact] // An emote picked in the G ring starts, and a raven on the shoulder has a word about it
         public void AnEmotePickedInTheRing_GetsARavenLine()
         {
             Home();
@@ -121,7 +121,7 @@ namespace WeldaVex.Tests
 
         static float Height => P.transform.position.y - ZoneSystem.instance.GetGroundHeight(P.transform.position);
 
-        [Fact] // J22: Shift held while using raven gear dresses Munin
+        [Fact] // Shift held while using raven gear dresses Munin
         public void ShiftAndUseGear_DressesMunin()
         {
             Home();
@@ -132,7 +132,7 @@ namespace WeldaVex.Tests
             Assert.Equal("gear_kihtiaste_namysto", Outfits.Worn(RavenSeat.On(P, true), Outfits.Neck));
         }
 
-        [Fact] // J55: E with Shift held on a perch sends Munin there, not Hugin
+        [Fact] // E with Shift held on a perch sends Munin there, not Hugin
         public void ShiftAndE_OnAPerch_SendsMunin()
         {
             Home();
@@ -145,7 +145,7 @@ namespace WeldaVex.Tests
             Assert.DoesNotContain("Хугін полетів на жердину", o);
         }
 
-        [Fact] // J22: on Odin's Wings, Jump held climbs and Crouch held sinks; the body keeps its speed in the air
+        [Fact] // On Odin's Wings, Jump held climbs and Crouch held sinks; the body keeps its speed in the air
         public void OdinsWings_ClimbOnJump_SinkOnCrouch()
         {
             Home();
@@ -164,7 +164,7 @@ namespace WeldaVex.Tests
             Assert.True(P.IsOnGround());
         }
 
-        [Fact] // J22: Jump in the air on Hugin's leap flaps again and lifts higher
+        [Fact] // Jump in the air on Hugin's leap flaps again and lifts higher
         public void Leap_JumpInTheAir_Boosts()
         {
             Home();
@@ -191,7 +191,7 @@ namespace WeldaVex.Tests
 
         static void Remove(string prefabStart) => Game.Run(() => { foreach (var b in Object.FindObjectsOfType<ZNetView>().Where(v => v.name.StartsWith(prefabStart)).ToList()) ZNetScene.instance.Destroy(b.gameObject); });
 
-        [Fact] // J11, J54: the game's tame cheat tames a boar, and the raven plays with the tame beast
+        [Fact] // The game's tame cheat tames a boar, and the raven plays with the tame beast
         public void TheTameCheat_GivesABeastToPlayWith()
         {
             Home();
@@ -206,7 +206,7 @@ namespace WeldaVex.Tests
             Assert.Contains("Хугін грається з: $enemy_boar", o);
         }
 
-        [Fact] // J41: a boar eats the raspberries dropped before it and, fed, tames; Munin's taming on its head makes it sooner than its 30 minutes
+        [Fact] // A boar eats the raspberries dropped before it and, fed, tames; Munin's taming on its head makes it sooner than its 30 minutes
         public void ABoarFedRaspberries_TamesSooner_UnderMuninsTaming()
         {
             Home();
@@ -222,7 +222,7 @@ namespace WeldaVex.Tests
             finally { _g.Type("/mouse 0 0"); if (P.IsCrouching()) _g.Type("/key LeftControl"); Remove("Boar"); Remove("Raspberry("); Game.Clock(null); }
         }
 
-        [Fact] // J62: after the setkey cheat the trial starts on its own at a nest; the trophy it names is won from the beast and laid in the bowl
+        [Fact] // After the setkey cheat the trial starts on its own at a nest; the trophy it names is won from the beast and laid in the bowl
         public void AfterEikthyr_TheTrialStartsAtANest_AndEndsWithTheTrophyInTheBowl()
         {
             Home();
@@ -252,7 +252,7 @@ namespace WeldaVex.Tests
             }
         }
 
-        [Fact] // J37: at a workbench, E opens its crafting and the call stone is crafted from its recipe
+        [Fact] // At a workbench, E opens its crafting and the call stone is crafted from its recipe
         public void AtAWorkbench_TheCallStoneIsCrafted()
         {
             Home();
@@ -266,7 +266,7 @@ namespace WeldaVex.Tests
             Assert.Contains("[host] crafted RavenWatch_item_poklyk_odina", o);
         }
 
-        [Fact] // J43: Eikthyr's trophy hung on the start temple's stone, the book's wake button raises a sleeping raven
+        [Fact] // Eikthyr's trophy hung on the start temple's stone, the book's wake button raises a sleeping raven
         public void TheTrophyOnTheBossStone_LetsTheBookWakeTheRaven()
         {
             Home();
@@ -285,7 +285,7 @@ namespace WeldaVex.Tests
             NoRavens();
         }
 
-        [Fact] // J53: a sign written on with E, and a raven's world visit reads it aloud
+        [Fact] // A sign written on with E, and a raven's world visit reads it aloud
         public void ASignWrittenOn_IsReadAloudByTheRaven()
         {
             Game.Clock(0.5f);   // by day: a raven sleeps at night
@@ -305,7 +305,7 @@ namespace WeldaVex.Tests
             Assert.Contains("«Тут живе Рагнар».", o);
         }
 
-        [Fact] // J56's ship: E at the rudder takes the helm, the forward key sets sail, and the player sails with the boat
+        [Fact] // The ship: E at the rudder takes the helm, the forward key sets sail, and the player sails with the boat
         public void AtTheRudder_TheForwardKeySetsSail()
         {
             Home();
@@ -321,7 +321,7 @@ namespace WeldaVex.Tests
             Assert.False(P.IsAttached());
         }
 
-        [Fact] // J56: sailing with both ravens on the shoulder, now and then they fly their play behind the stern (its chance forced)
+        [Fact] // Sailing with both ravens on the shoulder, now and then they fly their play behind the stern (its chance forced)
         public void Sailing_BothRavensFlyTheShipPlay()
         {
             Home();

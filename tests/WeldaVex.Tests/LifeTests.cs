@@ -22,7 +22,7 @@ namespace WeldaVex.Tests
             _g.Type("raven trust hugin 5", "raven trust munin 5", "raven sat 100 hugin", "raven sat 100 munin", "/wait 20");
         }
 
-        [Fact] // J47
+        [Fact]
         public void ShoulderLife_SitAndAnimLog_ShowWhatTheRavensDo()
         {
             Seat();
@@ -36,7 +36,7 @@ namespace WeldaVex.Tests
             _g.Type("raven anim log");
         }
 
-        [Fact] // J48
+        [Fact]
         public void ArmPerch_FromTheRing_PutsTheRavenOnTheArm()
         {
             Seat();
@@ -48,7 +48,7 @@ namespace WeldaVex.Tests
             Assert.False(ArmPerch.Holding(P, true));
         }
 
-        [Fact] // J51
+        [Fact]
         public void GameEmote_GetsARavenLine()
         {
             _g.Seat(false, 5);
@@ -70,7 +70,7 @@ namespace WeldaVex.Tests
             Assert.Contains("[screen] text: <b><color=", o);
         }
 
-        [Fact] // J53
+        [Fact]
         public void Loot_RavenBringsSomethingToTheBag()
         {
             Seat();
@@ -81,7 +81,7 @@ namespace WeldaVex.Tests
             Assert.True(P.GetInventory().GetAllItems().Count >= before);
         }
 
-        [Fact] // J53
+        [Fact]
         public void WorldVisit_AFedRaven_ReadsANearSignAloud()
         {
             float mul = WorldVisit.Mul;
@@ -123,7 +123,7 @@ namespace WeldaVex.Tests
             Assert.True(System.Text.RegularExpressions.Regex.IsMatch(o, @"\[screen\] text: .*Мунін.*«" + text + "»"), o);
         }
 
-        [Fact] // J53
+        [Fact]
         public void Outing_FishingByDeepWater_BringsAFishToTheBag()
         {
             Game.Clock(0.5f);
@@ -144,7 +144,7 @@ namespace WeldaVex.Tests
             Assert.NotNull(fish);
         }
 
-        [Fact] // J54
+        [Fact]
         public void WishesAndHabits_ReportAndMeadMakesTipsy()
         {
             Seat();

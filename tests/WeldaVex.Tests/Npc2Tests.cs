@@ -11,7 +11,7 @@ namespace WeldaVex.Tests
         readonly Game _g;
         public Npc2Tests(Game g) { _g = g; }
 
-        [Fact] // J38
+        [Fact]
         public void LostKeepsake_PickedUp_GoesBackToItsNamedOwner()
         {
             NpcActor owner = null;

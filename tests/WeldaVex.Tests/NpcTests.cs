@@ -15,7 +15,7 @@ namespace WeldaVex.Tests
 
         static string Pick(string o, string pattern) => Regex.Match(o, pattern).Groups[1].Value;
 
-        [Fact] // J66
+        [Fact]
         public void Settler_SentToTheHeart_LivesThere()
         {
             _g.Type("/build RavenWatch_heart_sertse_oseli", "/wait 25"); // the world's census of Hearts is walked every 20 s
@@ -33,7 +33,7 @@ namespace WeldaVex.Tests
             finally { _g.Type("/key Escape", "raven npc removeall"); }
         }
 
-        [Fact] // J68
+        [Fact]
         public void HeartQuest_StartsWhenAHeartStands_AndPlaysItsScene()
         {
             var o = _g.Type("raven story forget sertse_oseli", "/build RavenWatch_heart_sertse_oseli", "/wait 6");
@@ -42,7 +42,7 @@ namespace WeldaVex.Tests
             Assert.Equal("done", Story.Quest(Player.m_localPlayer, "sertse_oseli"));
         }
 
-        [Fact] // J67
+        [Fact]
         public void AstrayOne_IsLedOut_AndOnlyThenMayBeHired()
         {
             try
@@ -57,7 +57,7 @@ namespace WeldaVex.Tests
             finally { _g.Type("/key Escape", "/look", "raven npc removeall"); }
         }
 
-        [Fact] // J29
+        [Fact]
         public void GiftsKey_OverAHiredSettler_OpensHisActionRing()
         {
             try

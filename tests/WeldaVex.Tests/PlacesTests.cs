@@ -9,7 +9,7 @@ using Xunit;
 namespace WeldaVex.Tests
 {
     // A settlement's Heart, the settlers' phrase book, a hungry one in need, the story place, the vigil and follow
-    // errands, the body clips and author mode (J14, J27, J29, J31, J61, J66-J68), as a player meets them.
+    // errands, the body clips and author mode, as a player meets them.
     [Collection("game")]
     public sealed class PlacesTests
     {
@@ -18,7 +18,7 @@ namespace WeldaVex.Tests
 
         static Player P => Player.m_localPlayer;
 
-        [Fact] // J66
+        [Fact]
         public void Heart_ShiftE_NamesIt_E_ShowsItsBoard_AndASettlerIsOfferedIt()
         {
             _g.Type("/build RavenWatch_heart_sertse_oseli", "/wait 1");
@@ -40,7 +40,7 @@ namespace WeldaVex.Tests
             }
         }
 
-        [Fact] // J29, J66
+        [Fact]
         public void Settler_Replies_ArePhrasesOfTheBook()
         {
             try
@@ -54,7 +54,7 @@ namespace WeldaVex.Tests
             finally { _g.Type("/key Escape", "/look", "raven npc removeall"); }
         }
 
-        [Fact] // J67
+        [Fact]
         public void Rescue_Hungry_IsFedADish_AndSaved()
         {
             var bag = P.GetInventory();
@@ -75,7 +75,7 @@ namespace WeldaVex.Tests
             finally { _g.Type("/key Escape", "/look", "raven npc removeall"); }
         }
 
-        [Fact] // J68, J27
+        [Fact]
         public void StoryPlace_IsBuiltWhereTheWorldPlacedIt_ShowsItsPin_AndKeepsRaidsOff()
         {
             var was = P.transform.position;
@@ -97,7 +97,7 @@ namespace WeldaVex.Tests
             finally { Game.Run(() => P.transform.position = was); _g.Type("/wait 1"); }
         }
 
-        [Fact] // J61
+        [Fact]
         public void Errands_OfTheVigil_AndOfTheGuide_AreBuiltIn()
         {
             _g.Type("raven errand drop");
@@ -121,7 +121,7 @@ namespace WeldaVex.Tests
             finally { _g.Type("raven errand drop"); }
         }
 
-        [Fact] // J14
+        [Fact]
         public void Stage_ListsTheClipsTheCodePlays_AndPlaysOne()
         {
             var o = _g.Type("raven stage");
@@ -131,7 +131,7 @@ namespace WeldaVex.Tests
             Assert.Contains("Сцену знято.", _g.Type("/wait 1", "raven stage stop"));
         }
 
-        [Fact] // J14, J31
+        [Fact]
         public void AuthorMode_TheFolder_OpensTheWindows_AndBlueprintsAreSavedPlacedAndUndone()
         {
             var was = P.transform.position;

@@ -52,7 +52,7 @@ namespace WeldaVex.Tests
         // The joined player quits: his character and his peer are gone.
         void Leave(string name) { _g.Type("/leave " + name); Game.Run(() => ZNet.instance.m_adminList.Remove("remote-" + name)); }
 
-        [Fact] // J56, J11
+        [Fact]
         public void JoinedPlayersRaven_IsSeen_AndBondsWithOurs()
         {
             Meet("Bjorn", true);
@@ -69,7 +69,7 @@ namespace WeldaVex.Tests
             finally { Leave("Bjorn"); }
         }
 
-        [Fact] // J57, J11
+        [Fact]
         public void ChaseInvite_GoesToTheJoinedPlayer_AndHisClientAnswers()
         {
             bool talk = NoCrossTalk();
@@ -87,7 +87,7 @@ namespace WeldaVex.Tests
             finally { CrossTalk.Enabled = talk; Leave("Astrid"); }
         }
 
-        [Fact] // J57: our Hugin and a joined player's Munin play it out, each on his own machine; the winner may earn coins (ours forced)
+        [Fact] // Our Hugin and a joined player's Munin play it out, each on his own machine; the winner may earn coins (ours forced)
         public void Chase_WithAJoinedPlayersRaven_RunsToItsEnd()
         {
             bool talk = NoCrossTalk();
@@ -115,7 +115,7 @@ namespace WeldaVex.Tests
             finally { JointPlay.CoinChance = coin; CrossTalk.Enabled = talk; Leave("Solveig"); }
         }
 
-        [Fact] // J70, J2, J16: a joined player not on the server's admin list is told so by the server, and refused
+        [Fact] // A joined player not on the server's admin list is told so by the server, and refused
         public void AJoinedNonAdmin_IsRefusedTheCommandAndThePanel()
         {
             _g.Type("/join Ingrid");
@@ -127,7 +127,7 @@ namespace WeldaVex.Tests
             finally { Leave("Ingrid"); }
         }
 
-        [Fact] // J71, J39: our Hugin, in the necklace and Odin's gift, perched: a joined player's own client sees him and what he wears
+        [Fact] // Our Hugin, in the necklace and Odin's gift, perched: a joined player's own client sees him and what he wears
         public void OurPerchedRaven_AndWhatItWears_AreSeenOnAJoinedPlayersClient()
         {
             Hugin();
@@ -151,7 +151,7 @@ namespace WeldaVex.Tests
             }
         }
 
-        [Fact] // J56: a joined player's Munin strikes a foe, then our Hugin strikes it too (each from his Q ring): the pack's double strike
+        [Fact] // A joined player's Munin strikes a foe, then our Hugin strikes it too (each from his Q ring): the pack's double strike
         public void PackDoubleStrike_OurRavenFollowsAJoinedPlayersRaven()
         {
             bool talk = NoCrossTalk();
@@ -185,7 +185,7 @@ namespace WeldaVex.Tests
             }
         }
 
-        [Fact] // J71, J44: a joined player's blow goes to the creature's owner (us); we finish it, and his Munin gets a helper's share
+        [Fact] // A joined player's blow goes to the creature's owner (us); we finish it, and his Munin gets a helper's share
         public void KillCredit_ReachesAJoinedHelper()
         {
             Meet("Helga", true);
@@ -200,7 +200,7 @@ namespace WeldaVex.Tests
             finally { Leave("Helga"); }
         }
 
-        [Fact] // J57
+        [Fact]
         public void ChaseAccept_WithoutAnInvite_SaysItIsGone()
         {
             Meet("Sigrid", false);
@@ -208,7 +208,7 @@ namespace WeldaVex.Tests
             finally { Leave("Sigrid"); }
         }
 
-        [Fact] // J58, J11
+        [Fact]
         public void Mockery_OfAJoinedPlayer_IsToldOnHisScreen()
         {
             Meet("Ulf", false);
@@ -243,7 +243,7 @@ namespace WeldaVex.Tests
             finally { LastChance.Enabled = last; Loyal.Chance = c; Loyal.ChanceTop = top; }
         }
 
-        [Fact] // J43
+        [Fact]
         public void Death_CostsTheWornRavensTrust_AndGivesMuninStrength()
         {
             Hugin();
@@ -267,7 +267,7 @@ namespace WeldaVex.Tests
             Assert.True(Power.Get(munin) > 10f);
         }
 
-        [Fact] // J59
+        [Fact]
         public void Death_RavenWaitsOnTheGrave_AndOpeningItTakesHimBack()
         {
             Die(0f);
@@ -279,7 +279,7 @@ namespace WeldaVex.Tests
             Assert.NotNull(RavenSeat.On(P, false));
         }
 
-        [Fact] // J59
+        [Fact]
         public void Death_AStrangerAtTheGrave_IsPecked()
         {
             Die(0f);
@@ -293,7 +293,7 @@ namespace WeldaVex.Tests
             finally { Game.Run(() => InventoryGui.instance.Hide()); Leave("Eirik"); NoGraves(); }
         }
 
-        [Fact] // J59
+        [Fact]
         public void Death_ALoyalRaven_StaysOnTheShoulder()
         {
             Assert.Contains("Хугін stays on the shoulder after the death", Die(1f));
@@ -315,14 +315,14 @@ namespace WeldaVex.Tests
             finally { Omen.ChanceFirst = first; Omen.ChanceTop = top; Omen.BadChance = was; }
         }
 
-        [Fact] // J60
+        [Fact]
         public void MorningOmen_ABadSign_IsForetold()
         {
             Assert.Contains("Недобрий знак: загинеш до ранку — ворони втратять менше довіри.", Morning(100f, 100f));
             Assert.True(P.m_customData.ContainsKey("RavenWatch_badOmen"));
         }
 
-        [Fact] // J60
+        [Fact]
         public void MorningOmen_HuginMayKeepQuiet()
         {
             Morning(0f, 0f);

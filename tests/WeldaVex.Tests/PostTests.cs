@@ -4,7 +4,7 @@ using Xunit;
 
 namespace WeldaVex.Tests
 {
-    // J35 raven post through the book's mail corner and its popup, to a joined player (his client played with /as).
+    // Raven post through the book's mail corner and its popup, to a joined player (his client played with /as).
     [Collection("game")]
     public sealed class PostTests
     {
@@ -34,7 +34,7 @@ namespace WeldaVex.Tests
 
         void Leave(string name) => _g.Type("/leave " + name);
 
-        [Fact] // J35
+        [Fact]
         public void ALetter_WrittenInTheBooksPost_ReachesTheJoinedPlayer()
         {
             try
@@ -50,7 +50,7 @@ namespace WeldaVex.Tests
             finally { Leave("Eirik"); }
         }
 
-        [Fact] // J35
+        [Fact]
         public void AParcel_PutInTheParcelBox_IsCarriedToTheJoinedPlayer()
         {
             try
@@ -64,7 +64,7 @@ namespace WeldaVex.Tests
             finally { Leave("Leif"); }
         }
 
-        [Fact] // J35, refusal: the parcel box takes only small things
+        [Fact] // Refusal: the parcel box takes only small things
         public void AParcelBox_RefusesATool()
         {
             try
@@ -78,7 +78,7 @@ namespace WeldaVex.Tests
             finally { Leave("Sven"); }
         }
 
-        [Fact] // J35, refusal
+        [Fact] // Refusal
         public void AParcel_WithARavenAtTrustTwo_IsRefusedInThePopup()
         {
             try

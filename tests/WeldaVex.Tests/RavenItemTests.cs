@@ -31,7 +31,7 @@ namespace WeldaVex.Tests
         static void Add(string prefab, int n) => Game.Run(() => P.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(prefab), n));
         static int Count(string prefab) => P.GetInventory().GetAllItems().Where(i => i.m_dropPrefab != null && i.m_dropPrefab.name == prefab).Sum(i => i.m_stack);
 
-        [Fact] // J33
+        [Fact]
         public void Haldor_SellsTheRavensAndTheirGoods()
         {
             var haldor = Object.FindObjectsOfType<Trader>().First(t => t.name == "Haldor");
@@ -48,7 +48,7 @@ namespace WeldaVex.Tests
             Assert.Equal(1, Count("RavenWatch_Letter"));
         }
 
-        [Fact] // J33
+        [Fact]
         public void UsingARaven_SeatsItOnItsShoulder_AndTakingItOffOffendsIt()
         {
             Seat("hugin");
@@ -67,7 +67,7 @@ namespace WeldaVex.Tests
             Assert.Null(RavenSeat.On(P, false));
         }
 
-        [Fact] // J34
+        [Fact]
         public void FateStone_RerollsTheWornRavensFate()
         {
             Seat("hugin");
@@ -81,7 +81,7 @@ namespace WeldaVex.Tests
             Assert.NotEqual(bonus, hugin.m_customData["RavenWatch_bonus"] + hugin.m_customData["RavenWatch_minus"]);
         }
 
-        [Fact] // J34, refusal
+        [Fact] // Refusal
         public void FateStone_WithNoRavenOnTheShoulder_AsksForOne()
         {
             _g.Type("raven give stone");
@@ -90,14 +90,14 @@ namespace WeldaVex.Tests
             Assert.Equal(1, Count("RavenWatch_FateStone"));
         }
 
-        [Fact] // J35, refusal
+        [Fact] // Refusal
         public void Post_ARavenBelowTrustTwo_WillNotCarryALetter()
         {
             Seat("hugin", 1);
             Assert.Equal("Лист — з 2-го рівня довіри.", Post.RavenWhyNot(P, false, Post.Letter));
         }
 
-        [Fact] // J37
+        [Fact]
         public void OdinsCallStone_SendsTheWornRavenToOdin()
         {
             Seat("hugin", 3);
@@ -109,7 +109,7 @@ namespace WeldaVex.Tests
             Assert.True(OdinCall.FlownAt(RavenSeat.On(P, false), 3));
         }
 
-        [Fact] // J41
+        [Fact]
         public void Gifts_TheQRingOpens_AndAThoughtIsSaid()
         {
             Seat("hugin", 3);
@@ -122,7 +122,7 @@ namespace WeldaVex.Tests
             Assert.Contains("[screen] text: <b><color=#6EC1FF>Хугін</color></b>", o); // his speech card
         }
 
-        [Fact] // J40 + J42
+        [Fact]
         public void Passives_AWornRavenShowsItsBuff_AndMuninsAngerFollowsAHit()
         {
             Seat("munin", 2);
@@ -132,7 +132,7 @@ namespace WeldaVex.Tests
             Assert.True(P.GetSEMan().HaveStatusEffect(WeakPassive.AngerName.GetStableHashCode()));
         }
 
-        [Fact] // J40: Munin's heal started again while it runs heals at once, not only when its time catches up with the earlier round
+        [Fact] // Munin's heal started again while it runs heals at once, not only when its time catches up with the earlier round
         public void Heal_StartedAgainWhileItRuns_HealsAtOnce()
         {
             Game.Run(() => { P.SetHealth(P.GetMaxHealth() * 0.5f); RavenHeal.Start(P, 10f); });
@@ -145,7 +145,7 @@ namespace WeldaVex.Tests
             Assert.True(now > low + 1f, "health " + now + " after 2 s of a restarted heal, from " + low);
         }
 
-        [Fact] // J43 + J44
+        [Fact]
         public void TrustAndPower_CommandsSetTheWornRaven()
         {
             Seat("hugin");
@@ -156,7 +156,7 @@ namespace WeldaVex.Tests
             Assert.Equal(50, (int)Power.Get(hugin));
         }
 
-        [Fact] // J45
+        [Fact]
         public void Feeding_FillsAHungryRaven()
         {
             Seat("hugin", 2);
@@ -169,7 +169,7 @@ namespace WeldaVex.Tests
             Assert.True(Satiety.Value(hugin) > 20f, said);
         }
 
-        [Fact] // J46
+        [Fact]
         public void Character_NickNorovAndVoice_AreRolledForTheRaven()
         {
             Seat("munin", 1);

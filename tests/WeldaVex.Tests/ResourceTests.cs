@@ -4,14 +4,14 @@ using Xunit;
 
 namespace WeldaVex.Tests
 {
-    // The data shipped in res/ (embedded as RavenWatch.*): jobs that only work with it.
+    // The data shipped in res/ (embedded as RavenWatch.*): tests that only work with it.
     [Collection("game")]
     public sealed class ResourceTests
     {
         readonly Game _g;
         public ResourceTests(Game g) { _g = g; }
 
-        [Fact] // J39
+        [Fact]
         public void Hammer_OffersThePerchFromItsResource_AndAPlacedPerchSaysWhatItIs()
         {
             var pieces = ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces.m_pieces;

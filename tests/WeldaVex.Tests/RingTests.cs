@@ -3,7 +3,7 @@ using Xunit;
 
 namespace WeldaVex.Tests
 {
-    // The rings pick with the mouse (J18, J19, J29): the screen is 1920×1080, points are from the bottom left.
+    // The rings pick with the mouse: the screen is 1920×1080, points are from the bottom left.
     [Collection("game")]
     public sealed class RingTests
     {
@@ -21,7 +21,7 @@ namespace WeldaVex.Tests
             Player.m_localPlayer.SetHoverObject(null);
         }
 
-        [Fact] // J18: Hugin's "Поруч" sits at 86° on the inner row (r 196), right of the centre (960, 560)
+        [Fact] // Hugin's "Поруч" sits at 86° on the inner row (r 196), right of the centre (960, 560)
         public void OrdersRing_PointAndClick_FliesBeside()
         {
             Both();
@@ -37,7 +37,7 @@ namespace WeldaVex.Tests
             finally { Orders.ReturnQuiet(Player.m_localPlayer, false); _g.Type("/mouse 0 0"); }
         }
 
-        [Fact] // J19: Hugin's thought sits at 69° on the inner row
+        [Fact] // Hugin's thought sits at 69° on the inner row
         public void GiftsCircle_PointAndClick_CastsTheThought()
         {
             Both();
@@ -51,7 +51,7 @@ namespace WeldaVex.Tests
             finally { _g.Type("/mouse 0 0"); }
         }
 
-        [Fact] // J29: six entries, one per 60° from the top at r 140 round (960, 540); "Накази" opens its own four
+        [Fact] // Six entries, one per 60° from the top at r 140 round (960, 540); "Накази" opens its own four
         public void NpcRing_PickOrders_ThenStay()
         {
             try

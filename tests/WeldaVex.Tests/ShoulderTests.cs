@@ -7,7 +7,7 @@ using Xunit;
 
 namespace WeldaVex.Tests
 {
-    // J10: how the ravens sit on the shoulder (seat, lean, live poses, item icons), run through the host.
+    // How the ravens sit on the shoulder (seat, lean, live poses, item icons), run through the host.
     [Collection("game")]
     public sealed class ShoulderTests
     {
@@ -16,7 +16,7 @@ namespace WeldaVex.Tests
 
         static string Tuning => File.ReadAllText(Path.Combine(Paths.ConfigPath, "RavenWatch", "tuning.cfg"));
 
-        [Fact] // J10 shoulder, tilt
+        [Fact] // Shoulder, tilt
         public void ShoulderAndTilt_SaveToTheConfig()
         {
             float sc = Shoulder.Scale, ht = Shoulder.HuginTilt, mt = Shoulder.MuninTilt;
@@ -36,7 +36,7 @@ namespace WeldaVex.Tests
             finally { Game.Run(() => { Plugin.Instance.SaveShoulder(sc, off, rot); Plugin.Instance.SaveTilt(ht, mt); }); }
         }
 
-        [Fact] // J10 fit, perch, legs, wings, stroke, pose: live until restart
+        [Fact] // Fit, perch, legs, wings, stroke, pose: live until restart
         public void LiveVerbs_ChangeThePoseAndSayIt()
         {
             _g.Type("raven give hugin", "/use RavenWatch_Hugin", "/wait 3", "raven trust hugin 3");
@@ -63,7 +63,7 @@ namespace WeldaVex.Tests
             }
         }
 
-        [Fact] // J10 icons
+        [Fact] // Icons
         public void Icons_TakeThePlayersOwnPicture()
         {
             string file = Path.Combine(RavenItem.IconDir, "hugin.png");
@@ -78,7 +78,7 @@ namespace WeldaVex.Tests
             finally { File.Delete(file); _g.Type("raven icons"); }
         }
 
-        [Fact] // J47 shoulder life: the seated raven's sit system runs, and a blow taken on the block makes him jolt
+        [Fact] // Shoulder life: the seated raven's sit system runs, and a blow taken on the block makes him jolt
         public void SeatedRaven_JoltsAtABlockedBlow()
         {
             _g.Seat(false, 3);

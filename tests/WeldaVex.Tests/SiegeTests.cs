@@ -5,7 +5,7 @@ using Xunit;
 
 namespace WeldaVex.Tests
 {
-    // The arena at a raven tree, the siege at a nest by night, the raven trees (J63, J64), run through the host.
+    // The arena at a raven tree, the siege at a nest by night, the raven trees, run through the host.
     [Collection("game")]
     public sealed class SiegeTests
     {
@@ -32,7 +32,7 @@ namespace WeldaVex.Tests
         // What the player's blows do to the foes that match: they fall.
         static void Kill(Func<Character, bool> which) => Game.Run(() => { foreach (var c in Character.GetAllCharacters().ToList()) if (!c.IsPlayer() && !c.IsDead() && which(c)) c.SetHealth(0f); });
 
-        [Fact] // J64
+        [Fact]
         public void Tree_Green_TakesThePlayerToTheMeadowTreeTheServerPlaced()
         {
             var o = _g.Type("raven tree go green", "/wait 3");
@@ -44,7 +44,7 @@ namespace WeldaVex.Tests
             _g.Type("raven back");
         }
 
-        [Fact] // J64
+        [Fact]
         public void Tree_UnknownName_AndBindWithNoRunes_AreRefused()
         {
             Assert.Contains("Не знаю такого дерева: nosuch (green, icy, charred).", _g.Type("raven tree go nosuch"));
@@ -52,7 +52,7 @@ namespace WeldaVex.Tests
             Assert.Equal("", RuneBook.Of(P).Bind);
         }
 
-        [Fact] // J63, J64
+        [Fact]
         public void Arena_RunesLaidOnTheRoots_WavesStood_WeaveTheBind()
         {
             _g.Type("raven tree go green", "/wait 2");
@@ -74,7 +74,7 @@ namespace WeldaVex.Tests
             Assert.False(RavenBook.BindResultOpen);
         }
 
-        [Fact] // J63
+        [Fact]
         public void Siege_OfTheNestTheRavenFlewFrom_StartsInTheRingByNight_AndIsHeld()
         {
             _g.Seat(false, 3);

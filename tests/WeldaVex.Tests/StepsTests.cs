@@ -4,7 +4,7 @@ using Xunit;
 
 namespace WeldaVex.Tests
 {
-    // The steps of Odin's errands, made to count by what the player does in the world (J61).
+    // The steps of Odin's errands, made to count by what the player does in the world.
     [Collection("game")]
     public sealed class StepsTests
     {

@@ -93,7 +93,7 @@ namespace WeldaVex.Tests
             Assert.Matches(@"прапорці: .*rs_scene_seen", o);
         }
 
-        [Fact] // J68: a scene's step walks the player to its place
+        [Fact] // A scene's step walks the player to its place
         public void Scene_WalksThePlayerToItsPlace()
         {
             var o = WithStory("scenes", "[scene rs_walk]\nplayer go sky 1\n", "raven story scene rs_walk", "/wait 20");
@@ -200,7 +200,7 @@ namespace WeldaVex.Tests
             _g.Type("raven workshop");
         }
 
-        [Fact] // J32: a model of a game part, named in its field, is saved as models/<name>.txt
+        [Fact] // A model of a game part, named in its field, is saved as models/<name>.txt
         public void Workshop_AModelOfAGamePart_IsNamedAndSaved()
         {
             string file = Path.Combine(Mod, "models", "rs_model.txt");
@@ -217,7 +217,7 @@ namespace WeldaVex.Tests
             finally { File.Delete(file); _g.Type("/click Нова", "raven workshop"); }
         }
 
-        [Fact] // J15: the raven's body is read for its zones and bones, and its icon is made from the model
+        [Fact] // The raven's body is read for its zones and bones, and its icon is made from the model
         public void Looks_DiagAndBones_ReadTheRavensBody()
         {
             var o = _g.Type("raven looks diag", "raven looks bones", "raven icons");
@@ -246,7 +246,7 @@ namespace WeldaVex.Tests
             Assert.Contains("Нічого не звучить.", o);
         }
 
-        [Fact] // J68
+        [Fact]
         public void StoryScene_AJoinedPlayerBeside_SeesItsFirstLine()
         {
             if (ZNet.instance.GetPeerByPlayerName("Bjorn") == null) _g.Type("/join Bjorn", "/wait 3");

@@ -41,7 +41,7 @@ namespace WeldaVex.Tests
                     "raven trust hugin 5", "raven trust munin 5", "raven sat 100 hugin", "raven sat 100 munin", "/wait 15");
         }
 
-        [Fact] // J3, J24
+        [Fact]
         public void Visit_FliesIn_ShowsItsCard_AndLeaves()
         {
             Calm();
@@ -53,7 +53,7 @@ namespace WeldaVex.Tests
             Assert.True(GameRaven(false).IsAway());
         }
 
-        [Fact] // J3
+        [Fact]
         public void Quick_AndDiary_SayTheirLines()
         {
             Ravens(false);
@@ -66,7 +66,7 @@ namespace WeldaVex.Tests
             Assert.Contains("Хугін сказав би: ", o);
         }
 
-        [Fact] // J49
+        [Fact]
         public void PlannedVisit_IsDrawn_AndComesWhenItsDayPasses()
         {
             Calm();
@@ -84,7 +84,7 @@ namespace WeldaVex.Tests
             Assert.True(double.Parse(P.m_customData["WeldaVex.nextVisit"], CultureInfo.InvariantCulture) > at);
         }
 
-        [Fact] // J11, J56
+        [Fact]
         public void ForcedTalks_ShowTheRavensLines()
         {
             Ravens(true);
@@ -105,7 +105,7 @@ namespace WeldaVex.Tests
             Assert.Contains("<nobr>→  ", o);
         }
 
-        [Fact] // J11, J51, J56
+        [Fact]
         public void PassTalk_MannerClosingOnItsLastPhrase_SaysIt()
         {
             // The guide raven stays out of it, so a long run leaves no guide visit due behind.
@@ -133,14 +133,14 @@ namespace WeldaVex.Tests
             }
         }
 
-        [Fact] // J11
+        [Fact]
         public void ForcedTalk_WithoutBothRavens_SaysWhyNot()
         {
             Ravens(false);
             Assert.Contains("[console] Для розмови потрібні обидва ворони на плечах.", _g.Type("raven talk"));
         }
 
-        [Fact] // J58
+        [Fact]
         public void Mockery_PicksAVictim()
         {
             Ravens(true);
@@ -151,7 +151,7 @@ namespace WeldaVex.Tests
             _g.Type("raven victim stop");
         }
 
-        [Fact] // J58: when the raven's own person falls, the mockery says whole sentences, never a bare verb or a sentence inside a sentence
+        [Fact] // When the raven's own person falls, the mockery says whole sentences, never a bare verb or a sentence inside a sentence
         public void Mockery_OfTheOwnPersonFalling_IsWholeSentences()
         {
             foreach (var f in new[] { "hugin_patterns.txt", "munin_patterns.txt" }) File.Delete(Path.Combine(Plugin.Instance.PhraseDir, f));
@@ -167,7 +167,7 @@ namespace WeldaVex.Tests
                 }
         }
 
-        [Fact] // J72
+        [Fact]
         public void Language_ReadsItsWordsFile_AndFallsBackToTheText()
         {
             var dir = Path.Combine(BepInEx.Paths.ConfigPath, "RavenWatch", "lang", "Testish");
@@ -187,7 +187,7 @@ namespace WeldaVex.Tests
                 Calm();
             }
         }
-        [Fact] // J72: the ravens' phrase file, as the mod writes it when it is missing, holds every list of their lines
+        [Fact] // The ravens' phrase file, as the mod writes it when it is missing, holds every list of their lines
         public void PhraseFile_WrittenAnew_HoldsTheLaterListsToo()
         {
             var file = Path.Combine(Plugin.Instance.PhraseDir, "hugin_patterns.txt");
@@ -198,7 +198,7 @@ namespace WeldaVex.Tests
             Assert.Contains("[arm_hint]", text);
         }
 
-        [Fact] // J73
+        [Fact]
         public void VoiceEngine_Connected_SpeaksEachCardInItsBirdsVoice_TillSwitchedOff()
         {
             // The stand-in voice mod loaded beside the plug-in, as the host's --voice does.
@@ -238,7 +238,7 @@ namespace WeldaVex.Tests
             }
         }
 
-        [Fact] // J50
+        [Fact]
         public void Reactive_AfterANotableEvent_ARavenSpeaksOfIt()
         {
             Ravens(true);
