@@ -37,7 +37,7 @@ public class Terminal : MonoBehaviour
 
     public static readonly Dictionary<string, ConsoleCommand> commands = new Dictionary<string, ConsoleCommand>(StringComparer.OrdinalIgnoreCase);
 
-    // The game's own console cheats that the jobs need: taming the creatures around, and setting a world key.
+    // The game's own console cheats that the tests need: taming the creatures around, and setting a world key.
     protected static void InitTerminal()
     {
         new ConsoleCommand("tame", "tame all nearby tameable creatures", args =>
