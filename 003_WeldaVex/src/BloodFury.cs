@@ -119,7 +119,7 @@ namespace WeldaVex
             stats.m_icon = AbilityIcons.ForEffect("bloodfury", strong: true);
             // Duration is kept at least 1 s so the effect does not expire immediately.
             stats.m_ttl = Mathf.Max(1f, Duration());
-            stats.m_modifyAttackSkill = (Skills.SkillType)999;
+            stats.m_modifyAttackSkill = Skills.SkillType.All;
             // A percent becomes a multiplier: 30% gives 1.3. Negative percents are clamped to no
             // bonus.
             stats.m_damageModifier = 1f + Mathf.Max(0f, DamageNow()) / 100f;
