@@ -403,7 +403,7 @@ namespace WeldaVex
         // people near us — shared time, emotes, jabs, pecks, alarms
         // ---------------------------------------------------------------
 
-        private sealed class Near1
+        private sealed class Neighbour
         {
             public float Fight, Fire, Travel, Ship;
             public Vector3 Was;
@@ -416,22 +416,22 @@ namespace WeldaVex
             public float PeckNext = -1f, JabNext = -1f, WarmNext = -1f;   // next peck / jab / greeting, in seconds of gameplay
         }
         /// <summary>What the local player's birds noticed about people nearby, by player id.</summary>
-        private static readonly Dictionary<long, Near1> Seen1 = new Dictionary<long, Near1>();
+        private static readonly Dictionary<long, Neighbour> Neighbours = new Dictionary<long, Neighbour>();
         private static float _emoteAt, _lookAt;
         private static readonly HashSet<string> Kindly = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
         { "wave", "bow", "kneel", "thumbsup", "cheer", "blowkiss", "loveyou", "toast" };
-        private static readonly HashSet<string> Rude1 = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
+        private static readonly HashSet<string> RudeEmotes = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
         { "roar", "challenge", "nonono", "point" };
 
-        private static Near1 Of1(Player o)
+        private static Neighbour NeighbourOf(Player o)
         {
             long pid = o.GetPlayerID();
-            Near1 n;
-            if (!Seen1.TryGetValue(pid, out n))
+            Neighbour n;
+            if (!Neighbours.TryGetValue(pid, out n))
             {
-                if (Seen1.Count > 32) Seen1.Clear();
-                n = new Near1();
-                Seen1[pid] = n;
+                if (Neighbours.Count > 32) Neighbours.Clear();
+                n = new Neighbour();
+                Neighbours[pid] = n;
             }
             return n;
         }
@@ -456,7 +456,7 @@ namespace WeldaVex
                 if (o == null || o == me || o.IsDead() || Dummy.Is(o) || o.GetPlayerID() == 0L) continue;
                 float d = Vector3.Distance(o.transform.position, me.transform.position);
                 if (d > Near) continue;
-                Near1 n = Of1(o);
+                Neighbour n = NeighbourOf(o);
                 if (!n.Seen) Back(me, o);
                 if (Senses.Ready && Senses.Fight && d <= 15f)
                 {
@@ -501,14 +501,14 @@ namespace WeldaVex
                 if (d > Near) continue;
                 ZDO zdo = NetFlag.Zdo(o, false);
                 if (zdo == null) continue;
-                Near1 n = Of1(o);
+                Neighbour n = NeighbourOf(o);
                 int now = zdo.GetInt(ZDOVars.s_emoteID, 0);
                 if (n.Emote < 0) { n.Emote = now; continue; }
                 if (now == n.Emote) continue;
                 n.Emote = now;
                 if (d > 6f || Time.time < n.EmoteNext) continue;
                 string em = zdo.GetString(ZDOVars.s_emote, "");
-                bool warm = Kindly.Contains(em), cool = Rude1.Contains(em);
+                bool warm = Kindly.Contains(em), cool = RudeEmotes.Contains(em);
                 if (!warm && !cool) continue;
                 n.EmoteNext = Time.time + 180f;
                 ChangeAll(o, warm ? 2f : -2f, warm ? Friendly : Rude);
@@ -519,7 +519,7 @@ namespace WeldaVex
         /// For a disliked or hated person now and then a peck, a grudge or a jab; for a respected one an alarm when
         /// they are nearly dead, or a warm word. At most one bird acts per look.
         /// </summary>
-        private static void Act(Player me, Player o, Near1 n, float d)
+        private static void Act(Player me, Player o, Neighbour n, float d)
         {
             float now = Time.time;
             foreach (bool my in new[] { true, false })
@@ -840,7 +840,7 @@ namespace WeldaVex
                 Change(mine, munin, o, 0f, Guarded);   // nothing, but the counters and the first impression are created
                 r = Find(mine, o.GetPlayerID());
                 if (r != null) Change(mine, munin, o, (v - r.Score) / Mathf.Max(0.1f, Mul(CharId(mine), v - r.Score, -1)), -1);
-                Seen1.Clear();
+                Neighbours.Clear();
                 return Plugin.RavenName(munin) + " → " + o.GetPlayerName() + ": " + Mathf.RoundToInt(ScoreOf(me, munin, o)) + " (was " + Mathf.RoundToInt(was) + ")";
             }
             return Plugin.RavenName(munin) + " → " + o.GetPlayerName() + ": " + Mathf.RoundToInt(ScoreOf(me, munin, o)) + " (" + StateTo(me, munin, o) + ")";
@@ -850,7 +850,7 @@ namespace WeldaVex
         internal static void Reset()
         {
             Cache.Clear();
-            Seen1.Clear();
+            Neighbours.Clear();
             _peck = null;
             _styleAt = 0f;
         }
