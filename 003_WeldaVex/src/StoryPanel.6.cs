@@ -146,8 +146,8 @@ private void TestRowsMade(){
       HashSet<string>Seen=new();
       foreach(StoryQuests.QuestDef One in StoryQuests.Quests){
         Forget.Add(new TestRow("Забути: "+One.Id,"story forget "+One.Id,true));
-        foreach(StoryQuests.StageDef One2 in One.Stages){
-          List<string>Spots=new(One2.Start);Spots.AddRange(One2.Done);
+        foreach(StoryQuests.StageDef Stage in One.Stages){
+          List<string>Spots=new(Stage.Start);Spots.AddRange(Stage.Done);
           // Only entries of the form "spot <name> ..." count as custom spots, and the second word
           // is the spot name. The HashSet keeps a spot used by several stages or quests from
           // getting more than one teleport button.
@@ -162,7 +162,7 @@ private void TestRowsMade(){
       _testMade.Add(new KeyValuePair<string,List<TestRow>>("Перенестись",Go));
       foreach(StoryQuests.QuestDef One in StoryQuests.Quests){
         List<TestRow>Stages=new();
-        foreach(StoryQuests.StageDef One2 in One.Stages)Stages.Add(new TestRow(One2.Id,"story jump "+One.Id+" "+One2.Id,false));
+        foreach(StoryQuests.StageDef Stage in One.Stages)Stages.Add(new TestRow(Stage.Id,"story jump "+One.Id+" "+Stage.Id,false));
         _testMade.Add(new KeyValuePair<string,List<TestRow>>((One.Name.Length>0?One.Name:One.Id)+": стати на етап",Stages));}
       _testMade.Add(new KeyValuePair<string,List<TestRow>>("Зіграти сцену",Scenes));
       AuthorRows();}
@@ -272,17 +272,17 @@ void AuthorRows(){
     // Each early return closes the vertical and horizontal groups it opened, so the IMGUI layout
     // stays balanced.
     if(Quest==null){GUILayout.Label("Обери квест зліва.",_hint);GUILayout.EndVertical();GUILayout.EndHorizontal();return;}
-    string State2=StoryQuests.State(Me,Quest),At=StoryQuests.At(Me,Quest);
+    string QuestState=StoryQuests.State(Me,Quest),At=StoryQuests.At(Me,Quest);
     GUILayout.Label(Quest.Id+(Quest.Name.Length>0?" — "+Quest.Name:"")+" · "+Quest.From
       +(Quest.Server?" · сервера"+(StoryQuests.Leads(Me,Quest)?"":" · тебе ще не веде"):""),_head);
-    GUILayout.Label("Стан: "+(State2.Length>0?State2:"не почато")+(At.Length>0?" · етап: "+At:"")
+    GUILayout.Label("Стан: "+(QuestState.Length>0?QuestState:"не почато")+(At.Length>0?" · етап: "+At:"")
       +(Quest.StartsText.Length>0?" · почнеться сам, коли: "+Quest.StartsText+(Quest.Starts!=null&&StoryCond.All(Me,Quest.Starts)?" ✓":" ✗"):" · сам не почнеться"));
     GUILayout.BeginHorizontal();
     if(GUILayout.Button("Почати з початку"))StoryQuests.Start(Me,Quest);
     StoryQuests.StageDef Stage=Quest.Stage(At);
     // Skipping a stage or finishing a scene is allowed only while the quest is active and its
     // current stage resolves.
-    GUI.enabled=Stage!=null&&State2=="active";
+    GUI.enabled=Stage!=null&&QuestState=="active";
     if(GUILayout.Button("Пройти етап зараз")&&Stage!=null)StoryQuests.Jump(Me,Quest,Stage.Next);
     if (GUILayout.Button("Завершити сцену") && Stage != null && Stage.Scene.Length > 0) {
       if (StoryScenes.Playing == Stage.Scene) StoryScenes.Stop("автор завершив");
@@ -297,7 +297,7 @@ void AuthorRows(){
     if(_editKind==1){FileEditor();GUILayout.EndVertical();GUILayout.EndHorizontal();return;}
     _trackStages=GUILayout.BeginScrollView(_trackStages,GUILayout.Height(380f));
     foreach(StoryQuests.StageDef One in Quest.Stages){
-      bool Now=One.Id==At&&State2=="active";
+      bool Now=One.Id==At&&QuestState=="active";
       GUILayout.BeginHorizontal();
       if(GUILayout.Button("→",GUILayout.Width(30f)))StoryQuests.Jump(Me,Quest,One.Id);
       GUILayout.Label((Now?"▶ ":"")+One.Id+" — "+One.Goal,Now?_head:GUI.skin.label);
