@@ -30,7 +30,7 @@ namespace WeldaVex
         internal static float GroundFrom = 2.2f;
 
         private static float _lookAt, _next = 0f;
-        private static float _talkAt = -1f, _talk2At = -1f;
+        private static float _talkAt = -1f, _secondTalkAt = -1f;
         private static float _until = -1f;   // they stay up to here
         private static float _activeUntil = -1f; // a gathering is on
         private static float _acceptedAt = -999f; // when last one came in
@@ -138,7 +138,7 @@ namespace WeldaVex
             _talkAt = Time.time + TalkAfter;
             _waits = 0;
             // Maybe a second talk, later in the stay.
-            _talk2At = Random.value < SecondTalk
+            _secondTalkAt = Random.value < SecondTalk
                 ? Time.time + stay * 0.55f : -1f;
         }
 
@@ -343,7 +343,7 @@ namespace WeldaVex
 
         private static void Talk(Player me)
         {
-            float due = _talkAt >= 0f ? _talkAt : _talk2At;
+            float due = _talkAt >= 0f ? _talkAt : _secondTalkAt;
             if (due < 0f || Time.time < due) return;
             bool first = _talkAt >= 0f;
             List<CrossTalk.Who> live = _whos.FindAll(w =>
@@ -356,7 +356,7 @@ namespace WeldaVex
                 if (first && _waits++ < 3)
                 { _talkAt = Time.time + 5f; return; }
             }
-            if (first) _talkAt = -1f; else _talk2At = -1f;
+            if (first) _talkAt = -1f; else _secondTalkAt = -1f;
             if (live.Count < 2 || RavenSkills.Hushed(me)) return;
             // Bonds come only from the first talk, and only when it took place.
             if (CrossTalk.Gather(live) && first) Bonds.AtFire(me, live);
@@ -397,7 +397,7 @@ namespace WeldaVex
         {
             // Here _acceptedAt is not reset, so the grace after an accepted call outlasts a Reset.
             _next = 0f;
-            _activeUntil = _until = _talk2At = _talkAt = -1f;
+            _activeUntil = _until = _secondTalkAt = _talkAt = -1f;
             _sent[0] = _sent[1] = false;
             _whos.Clear();
         }
