@@ -232,8 +232,7 @@ namespace WeldaVex
         private void Set(Color c)
         {
             Graphic component = base.GetComponent<Graphic>();
-            bool flag = component != null;
-            if (flag)
+            if (component != null)
             {
                 component.color = c;
             }
@@ -252,11 +251,9 @@ namespace WeldaVex
         public void OnPointerClick(PointerEventData e)
         {
             // Only left clicks act. Right and middle clicks are ignored.
-            bool flag = e.button != PointerEventData.InputButton.Left;
-            if (!flag)
+            if (e.button == PointerEventData.InputButton.Left)
             {
-                bool flag2 = this.Click != null;
-                if (flag2)
+                if (this.Click != null)
                 {
                     this.Click();
                 }
@@ -299,17 +296,14 @@ namespace WeldaVex
         {
             // Rest colours are captured on the first pointer enter, not when the component is
             // created. Colours set before that first hover count as rest.
-            bool rested = this._rested;
-            if (!rested)
+            if (!this._rested)
             {
                 this._rested = true;
-                bool flag = this.Fill != null;
-                if (flag)
+                if (this.Fill != null)
                 {
                     this._fillRest = this.Fill.color;
                 }
-                bool flag2 = this.Line != null;
-                if (flag2)
+                if (this.Line != null)
                 {
                     this._lineRest = this.Line.color;
                 }
@@ -338,12 +332,10 @@ namespace WeldaVex
         {
             // Until a rest colour is captured there is nothing to blend from, so Update does
             // nothing.
-            bool flag = !this._rested;
-            if (!flag)
+            if (this._rested)
             {
                 float b = this._on ? 1f : 0f;
-                bool flag2 = Mathf.Approximately(this._k, b);
-                if (!flag2)
+                if (!Mathf.Approximately(this._k, b))
                 {
                     // A full transition takes 0.1 s. unscaledDeltaTime keeps it moving while the
                     // game is paused.
@@ -355,19 +347,16 @@ namespace WeldaVex
 
         private void Apply()
         {
-            bool rested = this._rested;
-            if (rested)
+            if (this._rested)
             {
                 // The eased value drives a scale of up to 4% larger, plus the colour blends.
                 float t = Mathf.SmoothStep(0f, 1f, this._k);
                 base.transform.localScale = Vector3.one * (1f + 0.04f * t);
-                bool flag = this.Fill != null;
-                if (flag)
+                if (this.Fill != null)
                 {
                     this.Fill.color = Color.Lerp(this._fillRest, this.FillOn, t);
                 }
-                bool flag2 = this.Line != null;
-                if (flag2)
+                if (this.Line != null)
                 {
                     this.Line.color = Color.Lerp(this._lineRest, this.LineOn, t);
                 }
@@ -464,8 +453,7 @@ namespace WeldaVex
         private void Update()
         {
             // Repainting happens only while the hover or press value is still moving.
-            bool flag = Mathf.Approximately(this._w, this._want) && Mathf.Approximately(this._press, this._pressWant);
-            if (!flag)
+            if (!(Mathf.Approximately(this._w, this._want) && Mathf.Approximately(this._press, this._pressWant)))
             {
                 this._w = Mathf.MoveTowards(this._w, this._want, Time.unscaledDeltaTime / 0.1f);
                 // Press eases over 0.06 s, faster than the 0.1 s hover, so clicks feel immediate.
@@ -478,25 +466,21 @@ namespace WeldaVex
         {
             // Smoothstep: for example, w = 0.25 gives 0.156 and w = 0.5 gives 0.5.
             float num = this._w * this._w * (3f - 2f * this._w);
-            bool flag = this._bg != null;
-            if (flag)
+            if (this._bg != null)
             {
                 // The press tint blends over the hovered background, so pressing darkens whatever
                 // hover state is showing.
                 this._bg.color = Color.Lerp(Color.Lerp(this._bg0, this._bg1, num), this._press1, this._press);
             }
-            bool flag2 = this._edge != null;
-            if (flag2)
+            if (this._edge != null)
             {
                 this._edge.color = Color.Lerp(this._edge0, SwitchHover.Gold, num);
             }
-            bool flag3 = this._ring != null;
-            if (flag3)
+            if (this._ring != null)
             {
                 this._ring.color = Color.Lerp(this._ring0, SwitchHover.Gold, num);
             }
-            bool flag4 = this._text != null;
-            if (flag4)
+            if (this._text != null)
             {
                 this._text.color = Color.Lerp(this._text0, this._text1, num);
             }
@@ -513,8 +497,7 @@ namespace WeldaVex
         private void Start()
         {
             Graphic component = base.GetComponent<Graphic>();
-            bool flag = component != null;
-            if (flag)
+            if (component != null)
             {
                 // Zero duration applies the resting tint at once. CrossFadeColor tints on top of
                 // the graphic's own colour rather than replacing it.
@@ -525,8 +508,7 @@ namespace WeldaVex
         public void OnPointerEnter(PointerEventData e)
         {
             Graphic component = base.GetComponent<Graphic>();
-            bool flag = component != null;
-            if (flag)
+            if (component != null)
             {
                 // The hover fades the tint to white, which shows the graphic's own colour, over
                 // 0.08 s.
@@ -537,8 +519,7 @@ namespace WeldaVex
         public void OnPointerExit(PointerEventData e)
         {
             Graphic component = base.GetComponent<Graphic>();
-            bool flag = component != null;
-            if (flag)
+            if (component != null)
             {
                 component.CrossFadeColor(BookGlow.Rest, 0.08f, true, true);
             }
@@ -547,8 +528,7 @@ namespace WeldaVex
         private void OnDisable()
         {
             Graphic component = base.GetComponent<Graphic>();
-            bool flag = component != null;
-            if (flag)
+            if (component != null)
             {
                 component.CrossFadeColor(BookGlow.Rest, 0f, true, true);
             }
@@ -571,13 +551,11 @@ namespace WeldaVex
         {
             // Makes the game treat any of these book windows as an open store window. The patch
             // only ever turns the result to true; it never hides a real store.
-            bool flag = RavenBook.IsOpen || RavenBook.NestWindowOpen || RavenBook.TreeWindowOpen || RavenBook.LetterOpen || RavenBook.BindResultOpen || RavenBook.InviteOpen || RavenBook.PickOpen || RavenBook.OmenOpen;
-            if (flag)
+            if (RavenBook.IsOpen || RavenBook.NestWindowOpen || RavenBook.TreeWindowOpen || RavenBook.LetterOpen || RavenBook.BindResultOpen || RavenBook.InviteOpen || RavenBook.PickOpen || RavenBook.OmenOpen)
             {
                 __result = true;
             }
-            bool flag2 = RavenBook.TalkOpen || RavenBook.SheetOpen;
-            if (flag2)
+            if (RavenBook.TalkOpen || RavenBook.SheetOpen)
             {
                 __result = true;
             }
@@ -676,8 +654,7 @@ namespace WeldaVex
         {
             // Only the local player's attacks and blocks are cleared, and only while the invite,
             // pick or omen window is open. Other players' controls pass through untouched.
-            bool flag = !RavenBook.InviteOpen && !RavenBook.PickOpen && !RavenBook.OmenOpen || __instance != Player.m_localPlayer;
-            if (!flag)
+            if ((RavenBook.InviteOpen || RavenBook.PickOpen || RavenBook.OmenOpen) && __instance == Player.m_localPlayer)
             {
                 attack = (attackHold = (secondaryAttack = (secondaryAttackHold = (block = (blockHold = false)))));
             }
@@ -750,8 +727,7 @@ namespace WeldaVex
 
         private void Update()
         {
-            bool flag = Mathf.Approximately(this._w, this._want);
-            if (!flag)
+            if (!Mathf.Approximately(this._w, this._want))
             {
                 // A rate of 7 per second, so a full transition takes about 0.14 s.
                 this._w = Mathf.MoveTowards(this._w, this._want, Time.unscaledDeltaTime * 7f);
@@ -762,13 +738,11 @@ namespace WeldaVex
         private void Paint()
         {
             float num = this._w * this._w * (3f - 2f * this._w);
-            bool flag = this._fill != null;
-            if (flag)
+            if (this._fill != null)
             {
                 this._fill.color = Color.Lerp(this._fill0, new Color(1f, 0.93f, 0.74f, 0.75f), num);
             }
-            bool flag2 = this._line != null;
-            if (flag2)
+            if (this._line != null)
             {
                 // The line brightens toward a warmer gold, with red and green boosted. Colour
                 // components above 1 are passed to Lerp as they are.
@@ -800,18 +774,15 @@ namespace WeldaVex
             float unscaledTime = Time.unscaledTime;
             // num swings between 0 and 1 with a period of 2π/3.6, about 1.75 s.
             float num = 0.5f + 0.5f * Mathf.Sin(unscaledTime * 3.6f);
-            bool flag = this.Face != null;
-            if (flag)
+            if (this.Face != null)
             {
                 this.Face.localScale = Vector3.one * (1f + 0.08f * num);
             }
-            bool flag2 = this.FaceImg != null;
-            if (flag2)
+            if (this.FaceImg != null)
             {
                 this.FaceImg.color = Color.Lerp(this.FaceColor, SealPulse.Bright, 0.35f * num);
             }
-            bool flag3 = this.Halo != null;
-            if (flag3)
+            if (this.Halo != null)
             {
                 this.Halo.color = new Color(SealPulse.Bright.r, SealPulse.Bright.g, SealPulse.Bright.b, 0.35f + 0.45f * num);
             }
@@ -823,8 +794,7 @@ namespace WeldaVex
 
         private static void Wave(Image ring, float x)
         {
-            bool flag = ring == null;
-            if (!flag)
+            if (ring != null)
             {
                 float num = Mathf.Repeat(x, 1f);
                 ring.rectTransform.localScale = Vector3.one * (1f + 0.45f * num);
@@ -859,8 +829,7 @@ namespace WeldaVex
         {
             // If a morph is interrupted, the page it was fading out is destroyed at once, so at
             // most one outgoing page exists.
-            bool flag = this._old != null;
-            if (flag)
+            if (this._old != null)
             {
                 Object.Destroy(this._old.gameObject);
             }
@@ -873,15 +842,13 @@ namespace WeldaVex
             // Starts the fade from the old page's current alpha, so a page already partly faded
             // does not jump back to full.
             this._oldFrom = ((this._oldG != null) ? this._oldG.alpha : 1f);
-            bool flag2 = this._oldG != null;
-            if (flag2)
+            if (this._oldG != null)
             {
                 // The outgoing page stops taking clicks as soon as the morph begins.
                 this._oldG.blocksRaycasts = false;
             }
             this._newG = page.GetComponent<CanvasGroup>();
-            bool flag3 = this._newG != null;
-            if (flag3)
+            if (this._newG != null)
             {
                 // The incoming page starts invisible. Update then reveals it on the schedule
                 // above.
@@ -896,8 +863,7 @@ namespace WeldaVex
         private void Update()
         {
             // The component turns itself off if the layout target is gone.
-            bool flag = this._body == null;
-            if (flag)
+            if (this._body == null)
             {
                 base.enabled = false;
             }
@@ -910,15 +876,13 @@ namespace WeldaVex
                 // Both values get the same eased height, so the layout cannot settle on a
                 // different size while the page animates.
                 this._body.minHeight = (this._body.preferredHeight = Mathf.Lerp(this._from, this._to, num));
-                bool flag2 = this._oldG != null;
-                if (flag2)
+                if (this._oldG != null)
                 {
                     // The old page fades during the first 45% of the run, about 0.117 s. For
                     // example, at a = 0.2 it keeps 1 - 0.2/0.45 ≈ 0.56 of its starting alpha.
                     this._oldG.alpha = this._oldFrom * (1f - Mathf.Clamp01(a / 0.45f));
                 }
-                bool flag3 = this._newG != null;
-                if (flag3)
+                if (this._newG != null)
                 {
                     // The new page stays hidden until a = 0.35, then fades in over the rest. At a
                     // = 0.5 its alpha is 0.15/0.65 ≈ 0.23. The two fades overlap between 0.35 and
@@ -927,11 +891,9 @@ namespace WeldaVex
                 }
                 // At the end the old page is destroyed and the component disables itself. It stays
                 // off until the next Begin.
-                bool flag4 = a >= 1f;
-                if (flag4)
+                if (a >= 1f)
                 {
-                    bool flag5 = this._old != null;
-                    if (flag5)
+                    if (this._old != null)
                     {
                         Object.Destroy(this._old.gameObject);
                     }
@@ -950,8 +912,7 @@ namespace WeldaVex
         {
             // While mail text is being typed, the game is told a text input is visible. The game's
             // own true result is left as it is.
-            bool flag = !__result && RavenBook.MailTyping;
-            if (flag)
+            if (!__result && RavenBook.MailTyping)
             {
                 __result = true;
             }
@@ -988,8 +949,7 @@ namespace WeldaVex
             this._im = base.GetComponent<Image>();
             // A random phase in 0..2π, so sparks sharing the same settings do not pulse in step.
             this._phase = UnityEngine.Random.value * 6.28f;
-            bool flag = this._im != null;
-            if (flag)
+            if (this._im != null)
             {
                 // Sparks never catch pointer events, so they cannot block clicks on what lies
                 // beneath.
@@ -997,8 +957,7 @@ namespace WeldaVex
             }
             // An own Canvas is added when none exists on this object. Alpha changes then rebuild
             // only this canvas, not the parent's.
-            bool flag2 = base.GetComponent<Canvas>() == null;
-            if (flag2)
+            if (base.GetComponent<Canvas>() == null)
             {
                 base.gameObject.AddComponent<Canvas>();
             }
@@ -1006,8 +965,7 @@ namespace WeldaVex
 
         private void Update()
         {
-            bool flag = this._im == null;
-            if (!flag)
+            if (this._im != null)
             {
                 Color color = this._im.color;
                 // Alpha breathes between Low and High with a period of about 2.86 s. Low greater
