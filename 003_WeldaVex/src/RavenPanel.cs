@@ -465,26 +465,26 @@ namespace WeldaVex
         private void Paint()
         {
             // Smoothstep: for example, w = 0.25 gives 0.156 and w = 0.5 gives 0.5.
-            float num = this._w * this._w * (3f - 2f * this._w);
+            float eased = this._w * this._w * (3f - 2f * this._w);
             if (this._bg != null)
             {
                 // The press tint blends over the hovered background, so pressing darkens whatever
                 // hover state is showing.
-                this._bg.color = Color.Lerp(Color.Lerp(this._bg0, this._bg1, num), this._press1, this._press);
+                this._bg.color = Color.Lerp(Color.Lerp(this._bg0, this._bg1, eased), this._press1, this._press);
             }
             if (this._edge != null)
             {
-                this._edge.color = Color.Lerp(this._edge0, SwitchHover.Gold, num);
+                this._edge.color = Color.Lerp(this._edge0, SwitchHover.Gold, eased);
             }
             if (this._ring != null)
             {
-                this._ring.color = Color.Lerp(this._ring0, SwitchHover.Gold, num);
+                this._ring.color = Color.Lerp(this._ring0, SwitchHover.Gold, eased);
             }
             if (this._text != null)
             {
-                this._text.color = Color.Lerp(this._text0, this._text1, num);
+                this._text.color = Color.Lerp(this._text0, this._text1, eased);
             }
-            base.transform.localScale = Vector3.one * (1f + 0.04f * num);
+            base.transform.localScale = Vector3.one * (1f + 0.04f * eased);
         }
     }
 
@@ -737,16 +737,16 @@ namespace WeldaVex
 
         private void Paint()
         {
-            float num = this._w * this._w * (3f - 2f * this._w);
+            float eased = this._w * this._w * (3f - 2f * this._w);
             if (this._fill != null)
             {
-                this._fill.color = Color.Lerp(this._fill0, new Color(1f, 0.93f, 0.74f, 0.75f), num);
+                this._fill.color = Color.Lerp(this._fill0, new Color(1f, 0.93f, 0.74f, 0.75f), eased);
             }
             if (this._line != null)
             {
                 // The line brightens toward a warmer gold, with red and green boosted. Colour
                 // components above 1 are passed to Lerp as they are.
-                this._line.color = Color.Lerp(this._line0, new Color(this._gold.r * 1.25f, this._gold.g * 1.2f, this._gold.b, 1f), num);
+                this._line.color = Color.Lerp(this._line0, new Color(this._gold.r * 1.25f, this._gold.g * 1.2f, this._gold.b, 1f), eased);
             }
         }
     }
@@ -872,10 +872,10 @@ namespace WeldaVex
                 // a runs from 0 to 1 over 0.26 s of unscaled time, so the morph also plays while
                 // the game clock is paused.
                 float a = Mathf.Clamp01((Time.unscaledTime - this._start) / 0.26f);
-                float num = a * a * (3f - 2f * a);
+                float eased = a * a * (3f - 2f * a);
                 // Both values get the same eased height, so the layout cannot settle on a
                 // different size while the page animates.
-                this._body.minHeight = (this._body.preferredHeight = Mathf.Lerp(this._from, this._to, num));
+                this._body.minHeight = (this._body.preferredHeight = Mathf.Lerp(this._from, this._to, eased));
                 if (this._oldG != null)
                 {
                     // The old page fades during the first 45% of the run, about 0.117 s. For
