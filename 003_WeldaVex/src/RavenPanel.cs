@@ -404,19 +404,19 @@ namespace WeldaVex
 
         internal static void On(RectTransform r, Image bg, Image edge, Image ring, TMP_Text text, Color raven, Color deep)
         {
-            SwitchHover _switchHover = r.gameObject.AddComponent<SwitchHover>();
-            _switchHover._bg = bg;
-            _switchHover._edge = edge;
-            _switchHover._ring = ring;
-            _switchHover._text = text;
-            _switchHover._bg0 = bg.color;
-            _switchHover._edge0 = edge.color;
+            SwitchHover hover = r.gameObject.AddComponent<SwitchHover>();
+            hover._bg = bg;
+            hover._edge = edge;
+            hover._ring = ring;
+            hover._text = text;
+            hover._bg0 = bg.color;
+            hover._edge0 = edge.color;
             // ring may be null. Its rest colour is then unused, because Paint skips a null ring.
-            _switchHover._ring0 = ((ring != null) ? ring.color : Color.clear);
-            _switchHover._text0 = text.color;
-            _switchHover._bg1 = new Color(raven.r, raven.g, raven.b, 0.25f);
-            _switchHover._press1 = new Color(deep.r, deep.g, deep.b, 0.4f);
-            _switchHover._text1 = Color.Lerp(text.color, deep, 0.5f);
+            hover._ring0 = ((ring != null) ? ring.color : Color.clear);
+            hover._text0 = text.color;
+            hover._bg1 = new Color(raven.r, raven.g, raven.b, 0.25f);
+            hover._press1 = new Color(deep.r, deep.g, deep.b, 0.4f);
+            hover._text1 = Color.Lerp(text.color, deep, 0.5f);
         }
 
         public void OnPointerEnter(PointerEventData e)
@@ -606,18 +606,18 @@ namespace WeldaVex
         {
             // When Source is set, this element follows that one's hover state instead of its own.
             // This lets one hovered element light up several.
-            bool flag = Source != null ? Source.Over : Over;
-            float num = flag ? 1f : 0f;
+            bool hovered = Source != null ? Source.Over : Over;
+            float target = hovered ? 1f : 0f;
 
-            if (_k == num)
+            if (_k == target)
                 return;
 
             // _k starts at -1, so the first Update jumps straight to the target state with no
             // animation.
             if (_k < 0f)
-                _k = num;
+                _k = target;
             else
-                _k = Mathf.MoveTowards(_k, num, Time.unscaledDeltaTime / 0.12f);
+                _k = Mathf.MoveTowards(_k, target, Time.unscaledDeltaTime / 0.12f);
 
             Apply();
         }
@@ -699,13 +699,13 @@ namespace WeldaVex
 
         internal static void On(RectTransform r, Color gold)
         {
-            ChoiceGlow _choiceGlow = r.gameObject.AddComponent<ChoiceGlow>();
-            _choiceGlow._fill = r.GetComponent<Image>();
-            Transform transform = r.Find("Line");
-            _choiceGlow._line = ((transform != null) ? transform.GetComponent<Image>() : null);
-            _choiceGlow._fill0 = ((_choiceGlow._fill != null) ? _choiceGlow._fill.color : Color.clear);
-            _choiceGlow._line0 = ((_choiceGlow._line != null) ? _choiceGlow._line.color : Color.clear);
-            _choiceGlow._gold = gold;
+            ChoiceGlow glow = r.gameObject.AddComponent<ChoiceGlow>();
+            glow._fill = r.GetComponent<Image>();
+            Transform line = r.Find("Line");
+            glow._line = ((line != null) ? line.GetComponent<Image>() : null);
+            glow._fill0 = ((glow._fill != null) ? glow._fill.color : Color.clear);
+            glow._line0 = ((glow._line != null) ? glow._line.color : Color.clear);
+            glow._gold = gold;
         }
 
         public void OnPointerEnter(PointerEventData e)
@@ -772,19 +772,19 @@ namespace WeldaVex
         private void Update()
         {
             float unscaledTime = Time.unscaledTime;
-            // num swings between 0 and 1 with a period of 2π/3.6, about 1.75 s.
-            float num = 0.5f + 0.5f * Mathf.Sin(unscaledTime * 3.6f);
+            // pulse swings between 0 and 1 with a period of 2π/3.6, about 1.75 s.
+            float pulse = 0.5f + 0.5f * Mathf.Sin(unscaledTime * 3.6f);
             if (this.Face != null)
             {
-                this.Face.localScale = Vector3.one * (1f + 0.08f * num);
+                this.Face.localScale = Vector3.one * (1f + 0.08f * pulse);
             }
             if (this.FaceImg != null)
             {
-                this.FaceImg.color = Color.Lerp(this.FaceColor, SealPulse.Bright, 0.35f * num);
+                this.FaceImg.color = Color.Lerp(this.FaceColor, SealPulse.Bright, 0.35f * pulse);
             }
             if (this.Halo != null)
             {
-                this.Halo.color = new Color(SealPulse.Bright.r, SealPulse.Bright.g, SealPulse.Bright.b, 0.35f + 0.45f * num);
+                this.Halo.color = new Color(SealPulse.Bright.r, SealPulse.Bright.g, SealPulse.Bright.b, 0.35f + 0.45f * pulse);
             }
             // Both rings repeat every 1.4 s. The second runs half a cycle behind, so one ring is
             // always mid-expansion.
@@ -796,11 +796,11 @@ namespace WeldaVex
         {
             if (ring != null)
             {
-                float num = Mathf.Repeat(x, 1f);
-                ring.rectTransform.localScale = Vector3.one * (1f + 0.45f * num);
-                // Each ring grows to 1.45 times its size while alpha falls as (1 - n)². At n = 0.5
+                float progress = Mathf.Repeat(x, 1f);
+                ring.rectTransform.localScale = Vector3.one * (1f + 0.45f * progress);
+                // Each ring grows to 1.45 times its size while alpha falls as (1 - progress)². At progress = 0.5
                 // the alpha is 0.25, so rings vanish as they reach full size.
-                ring.color = new Color(SealPulse.Bright.r, SealPulse.Bright.g, SealPulse.Bright.b, 1f * (1f - num) * (1f - num));
+                ring.color = new Color(SealPulse.Bright.r, SealPulse.Bright.g, SealPulse.Bright.b, 1f * (1f - progress) * (1f - progress));
             }
         }
     }
@@ -1119,9 +1119,9 @@ namespace WeldaVex
             {
                 // The unboxing casts need every public instance field to be a float. A field of
                 // any other type makes the cast throw.
-                float num = (float)fieldInfo.GetValue(a);
-                float num2 = (float)fieldInfo.GetValue(b);
-                fieldInfo.SetValue(flightCharacter, num + (num2 - num) * t);
+                float aValue = (float)fieldInfo.GetValue(a);
+                float bValue = (float)fieldInfo.GetValue(b);
+                fieldInfo.SetValue(flightCharacter, aValue + (bValue - aValue) * t);
             }
             return flightCharacter;
         }
