@@ -164,14 +164,14 @@ internal static class Orders
 
 	internal static string PriceText(bool munin, int order)
 	{
-		float num = CostOf(munin, order);
+		float cost = CostOf(munin, order);
 		// The satiety shown is the order's own hunger, scaled by trust, plus a share of the power
 		// cost. For example, hunger 1.25 × mul 1 + cost 1 × GiftShare 0.5 gives 1.75, which rounds
 		// to 1.8.
-		float num2 = HungerOf(order) * Satiety.HungerMul(Trust.Worn(munin)) + num * Satiety.GiftShare;
-		float num3 = WaitOf(order);
+		float hunger = HungerOf(order) * Satiety.HungerMul(Trust.Worn(munin)) + cost * Satiety.GiftShare;
+		float wait = WaitOf(order);
 		// The cooldown part is left off when WaitOf is 0. Follow and Circle have no wait.
-		return Lang.F("{0} сили · ситість −{1}{2}", Mathf.RoundToInt(Power.Price(munin, num)), Satiety.Num(Mathf.Round(num2 * 10f) / 10f), (!(num3 > 0f)) ? "" : Lang.F(" · чекати {0} с", Mathf.RoundToInt(num3)));
+		return Lang.F("{0} сили · ситість −{1}{2}", Mathf.RoundToInt(Power.Price(munin, cost)), Satiety.Num(Mathf.Round(hunger * 10f) / 10f), (!(wait > 0f)) ? "" : Lang.F(" · чекати {0} с", Mathf.RoundToInt(wait)));
 	}
 
 	internal static string[] Names => Lang.Arr(Orders.NamesSrc);
@@ -214,8 +214,8 @@ internal static class Orders
 	/// </summary>
 	private static void Speak(Player p, bool munin, string tag, string trick, float chance)
 	{
-		int num = (munin ? 1 : 0);
-		if ((UnityEngine.Object)(object)p == (UnityEngine.Object)null || Time.time - SpokeAt[num] < SpeakGap || UnityEngine.Random.value >= chance)
+		int slot = (munin ? 1 : 0);
+		if ((UnityEngine.Object)(object)p == (UnityEngine.Object)null || Time.time - SpokeAt[slot] < SpeakGap || UnityEngine.Random.value >= chance)
 		{
 			return;
 		}
@@ -224,7 +224,7 @@ internal static class Orders
 		{
 			// The timestamp is only updated when a line was actually produced, so an empty line
 			// does not start the gap.
-			SpokeAt[num] = Time.time;
+			SpokeAt[slot] = Time.time;
 			RavenSkills.SayFromShoulder(p, munin, text);
 		}
 	}
@@ -240,12 +240,12 @@ internal static class Orders
 
 	internal static string BusyText(Player p, bool munin)
 	{
-		int num = (((UnityEngine.Object)(object)p != (UnityEngine.Object)null) ? Of(p, munin) : 0);
-		if (num == 0)
+		int order = (((UnityEngine.Object)(object)p != (UnityEngine.Object)null) ? Of(p, munin) : 0);
+		if (order == 0)
 		{
 			return "";
 		}
-		return Lang.F("виконує «{0}»", Names[num]);
+		return Lang.F("виконує «{0}»", Names[order]);
 	}
 
 	internal static float TimeLeft(bool munin)
@@ -255,9 +255,9 @@ internal static class Orders
 
 	internal static float TimeShare(bool munin)
 	{
-		int num = (munin ? 1 : 0);
+		int slot = (munin ? 1 : 0);
 		// The 0.01 floor keeps this from dividing by zero when Span was set to 0 seconds.
-		return Mathf.Clamp01(TimeLeft(munin) / Mathf.Max(0.01f, Span[num]));
+		return Mathf.Clamp01(TimeLeft(munin) / Mathf.Max(0.01f, Span[slot]));
 	}
 
 	internal static int Of(Player p, bool munin)
@@ -452,36 +452,36 @@ internal static class Orders
 		Trust.Ordered(munin);
 		GameObject go = Shoulder.ModelOf(p, munin);
 		ShoulderPin shoulderPin = (((UnityEngine.Object)(object)go != (UnityEngine.Object)null) ? go.GetComponent<ShoulderPin>() : null);
-		float num = (((UnityEngine.Object)(object)shoulderPin != (UnityEngine.Object)null) ? shoulderPin.FigureLeft : 0f);
+		float figureLeft = (((UnityEngine.Object)(object)shoulderPin != (UnityEngine.Object)null) ? shoulderPin.FigureLeft : 0f);
 		// The chase length is rolled only for Hugin. When both are ordered, Munin reuses the same
 		// _chaseFor, so their tag ends together.
 		if (order == 14 && !munin)
 		{
 			_chaseFor = UnityEngine.Random.Range(ChaseMin, ChaseMax);
 		}
-		float num2 = 0f;
+		float reach = 0f;
 		// The scout reach is stored on the player's ZDO so other clients can read it through
 		// ScoutReach. The flat forward direction is kept so Report scans along the heading at the
 		// moment of the order, not at its end.
 		if (order == 3)
 		{
-			num2 = Strike.RangeOf(RavenSeat.On(p, munin));
-			ZDO zDO = NetFlag.Zdo(p, true);
-			if (zDO != null)
+			reach = Strike.RangeOf(RavenSeat.On(p, munin));
+			ZDO zdo = NetFlag.Zdo(p, true);
+			if (zdo != null)
 			{
-				zDO.Set(munin ? "RavenWatch_OrdDM" : "RavenWatch_OrdDH", num2);
+				zdo.Set(munin ? "RavenWatch_OrdDM" : "RavenWatch_OrdDH", reach);
 			}
-			Vector3 vector = Vector3.ProjectOnPlane(((Component)p).transform.forward, Vector3.up);
+			Vector3 flat = Vector3.ProjectOnPlane(((Component)p).transform.forward, Vector3.up);
 			// Looking straight up or down leaves no flat direction, so world forward is used
 			// instead.
-			ScoutDir[munin ? 1 : 0] = ((vector.sqrMagnitude > 0.0001f) ? vector.normalized : Vector3.forward);
+			ScoutDir[munin ? 1 : 0] = ((flat.sqrMagnitude > 0.0001f) ? flat.normalized : Vector3.forward);
 		}
 		// These are read before Set, because after Set, Of returns the new order and a tag being
 		// left would no longer be detected.
-		bool num3 = order != 14 && Of(p, munin) == 14;
-		bool flag = ArmPerch.Stage(p, munin);
+		bool leftTag = order != 14 && Of(p, munin) == 14;
+		bool armStaged = ArmPerch.Stage(p, munin);
 		Set(p, munin, order);
-		if (num3)
+		if (leftTag)
 		{
 			NoTagAlone(p, munin);
 		}
@@ -490,19 +490,19 @@ internal static class Orders
 		int num4 = (munin ? 1 : 0);
 		// The order's time starts after the current figure ends. For scout, the length is 8 +
 		// range / ScoutPace; for example, a range of 70 gives 8 + 70 / 7 = 18 s.
-		float num5 = Time.time + num;
-		float num6 = ((order == 1 || order == 2) ? LastSeconds : ((order == 15) ? RavenFetch.Seconds(p, munin) : ((order == 14) ? _chaseFor : ((order != 3) ? TrickPlan.Seconds(order) : (8f + num2 / ScoutPace)))));
+		float num5 = Time.time + figureLeft;
+		float num6 = ((order == 1 || order == 2) ? LastSeconds : ((order == 15) ? RavenFetch.Seconds(p, munin) : ((order == 14) ? _chaseFor : ((order != 3) ? TrickPlan.Seconds(order) : (8f + reach / ScoutPace)))));
 		until[num4] = num5 + num6;
 		// Span includes the remaining figure time, so TimeShare starts at 1.
 		Span[munin ? 1 : 0] = Until[munin ? 1 : 0] - Time.time;
-		float num7 = WaitOf(order);
-		if (num7 > 0f)
+		float wait = WaitOf(order);
+		if (wait > 0f)
 		{
-			ReadyAt[Slot(munin, order)] = Time.time + num7;
+			ReadyAt[Slot(munin, order)] = Time.time + wait;
 		}
 		Say(p, munin, Plugin.RavenName(munin) + ": " + Names[order]);
 		// No hand gesture is played when ArmPerch staged one.
-		if (!flag)
+		if (!armStaged)
 		{
 			BodyClips.Gesture(p, munin, (order == 2) ? "order_circle_" : ((order == 1) ? "order_follow_" : "order_send_"));
 		}
@@ -562,15 +562,15 @@ internal static class Orders
 			Say(p, Why(p, munin: false, order) == null, Names[order] + " — " + text);
 			return false;
 		}
-		bool flag = Give(p, munin: false, order);
-		bool num = flag && Give(p, munin: true, order);
+		bool huginGiven = Give(p, munin: false, order);
+		bool bothGiven = huginGiven && Give(p, munin: true, order);
 		// If Hugin took the order but Munin failed, Hugin is recalled so the pair never splits.
-		if (flag && !num)
+		if (huginGiven && !bothGiven)
 		{
 			Return(p, munin: false, speak: false);
 			return false;
 		}
-		if (!flag)
+		if (!huginGiven)
 		{
 			return false;
 		}
@@ -720,10 +720,10 @@ internal static class Orders
 	/// </summary>
 	private static void FlyNote(bool munin, string text)
 	{
-		int num = (munin ? 1 : 0);
-		if (!(_flyNote[num] == text))
+		int slot = (munin ? 1 : 0);
+		if (!(_flyNote[slot] == text))
 		{
-			_flyNote[num] = text;
+			_flyNote[slot] = text;
 			PAnimLog.Event(text);
 		}
 	}
@@ -744,12 +744,12 @@ internal static class Orders
 		{
 			return;
 		}
-		int num = Of(p, munin);
-		if (num != 0)
+		int order = Of(p, munin);
+		if (order != 0)
 		{
 			Set(p, munin, 0);
 			Until[munin ? 1 : 0] = 0f;
-			Ended(p, munin, num, Lang.T("— повертаюсь на плече"));
+			Ended(p, munin, order, Lang.T("— повертаюсь на плече"));
 			if (speak)
 			{
 				Speak(p, munin, "order_return", null, 1f);
@@ -762,14 +762,14 @@ internal static class Orders
 	/// </summary>
 	internal static void ReturnBoth(Player p)
 	{
-		bool flag = UnityEngine.Random.value < 0.5f;
-		bool num = false;
-		bool[] array = new bool[2] { flag, !flag };
-		foreach (bool flag2 in array)
+		bool huginFirst = UnityEngine.Random.value < 0.5f;
+		bool spoke = false;
+		bool[] order = new bool[2] { huginFirst, !huginFirst };
+		foreach (bool munin in order)
 		{
-			bool flag3 = Of(p, flag2) != 0;
-			Return(p, flag2, !num);
-			num = num || flag3;
+			bool hadOrder = Of(p, munin) != 0;
+			Return(p, munin, !spoke);
+			spoke = spoke || hadOrder;
 		}
 	}
 
@@ -778,16 +778,16 @@ internal static class Orders
 	/// </summary>
 	internal static void GiveWay(Player p, bool munin, string what)
 	{
-		int num = Of(p, munin);
-		if (num != 0)
+		int order = Of(p, munin);
+		if (order != 0)
 		{
 			Set(p, munin, 0);
 			Until[munin ? 1 : 0] = 0f;
-			if (!IsTrick(num))
+			if (!IsTrick(order))
 			{
-				Ended(p, munin, num, Lang.F("перервано — {0}", what));
+				Ended(p, munin, order, Lang.F("перервано — {0}", what));
 			}
-			if (num == 14)
+			if (order == 14)
 			{
 				NoTagAlone(p, munin);
 			}
@@ -802,16 +802,16 @@ internal static class Orders
 		ShoulderPin shoulderPin = (((UnityEngine.Object)(object)model != (UnityEngine.Object)null) ? model.GetComponent<ShoulderPin>() : null);
 		if (!((UnityEngine.Object)(object)shoulderPin == (UnityEngine.Object)null) && object.ReferenceEquals(shoulderPin.Player, Player.m_localPlayer))
 		{
-			int num = Of(shoulderPin.Player, shoulderPin.Munin);
+			int order = Of(shoulderPin.Player, shoulderPin.Munin);
 			Set(shoulderPin.Player, shoulderPin.Munin, 0);
 			Until[shoulderPin.Munin ? 1 : 0] = 0f;
-			if (num != 0 && !IsTrick(num))
+			if (order != 0 && !IsTrick(order))
 			{
-				if (num == 14)
+				if (order == 14)
 				{
 					NoTagAlone(shoulderPin.Player, shoulderPin.Munin);
 				}
-				Ended(shoulderPin.Player, shoulderPin.Munin, num, Lang.F("перервано — {0}", (by == RavenAct.Strike) ? Lang.T("лечу в атаку") : ((by == RavenAct.FlyOff) ? Lang.T("відлітаю") : ((by != RavenAct.Dome) ? ((object)by).ToString() : Lang.T("кружляю над куполом")))));
+				Ended(shoulderPin.Player, shoulderPin.Munin, order, Lang.F("перервано — {0}", (by == RavenAct.Strike) ? Lang.T("лечу в атаку") : ((by == RavenAct.FlyOff) ? Lang.T("відлітаю") : ((by != RavenAct.Dome) ? ((object)by).ToString() : Lang.T("кружляю над куполом")))));
 			}
 		}
 	}
@@ -866,58 +866,58 @@ internal static class Orders
 			text = Lang.T("ти спиш");
 		}
 		// The Ship order ends as soon as the player is off a ship, even before its time runs out.
-		bool flag = !Senses.OnShip;
-		bool flag2 = false;
+		bool offShip = !Senses.OnShip;
+		bool tagEnded = false;
 		for (int i = 0; i < 2; i++)
 		{
-			bool flag3 = i == 1;
-			int num = Of(player, flag3);
-			if (num == 0)
+			bool munin = i == 1;
+			int order = Of(player, munin);
+			if (order == 0)
 			{
 				continue;
 			}
-			if (text == null && Time.time < Until[i] && (num != 16 || !flag))
+			if (text == null && Time.time < Until[i] && (order != 16 || !offShip))
 			{
 				continue;
 			}
 			// The flag is cleared before the end handlers run, so Report and the messages see an
 			// idle raven.
-			Set(player, flag3, 0);
+			Set(player, munin, 0);
 			if (text != null)
 			{
 				if (AnimDirector.LogOn && (UnityEngine.Object)(object)Plugin.Instance != (UnityEngine.Object)null)
 				{
-					Plugin.Instance.Log("Raven anim: " + (flag3 ? "Munin" : "Hugin") + " order called off: " + text);
+					Plugin.Instance.Log("Raven anim: " + (munin ? "Munin" : "Hugin") + " order called off: " + text);
 				}
 				// A dead player gets no cancellation message, only the log entry.
 				if (!player.IsDead())
 				{
-					Ended(player, flag3, num, Lang.F("скасовано — {0}", text));
+					Ended(player, munin, order, Lang.F("скасовано — {0}", text));
 				}
 			}
-			else if (num == 3)
+			else if (order == 3)
 			{
-				Report(player, flag3);
+				Report(player, munin);
 			}
-			else if (num == 15)
+			else if (order == 15)
 			{
-				RavenFetch.Missed(flag3);
-				Ended(player, flag3, num, Lang.T("— не дістав, повертаюсь"));
+				RavenFetch.Missed(munin);
+				Ended(player, munin, order, Lang.T("— не дістав, повертаюсь"));
 			}
-			else if (num == 14)
+			else if (order == 14)
 			{
 				// A single "returning" line is used for both ravens. It is skipped for tag started
 				// by Play.
-				if (!flag2 && !_play)
+				if (!tagEnded && !_play)
 				{
-					Say(player, flag3, Lang.F("{0} — повертаємось на плечі", Names[num]));
+					Say(player, munin, Lang.F("{0} — повертаємось на плечі", Names[order]));
 				}
-				flag2 = true;
+				tagEnded = true;
 			}
-			else if (num == 1 || num == 2)
+			else if (order == 1 || order == 2)
 			{
-				Ended(player, flag3, num, Lang.T("— повертаюсь на плече"));
-				Speak(player, flag3, "order_end", null, 0.6f);
+				Ended(player, munin, order, Lang.T("— повертаюсь на плече"));
+				Speak(player, munin, "order_end", null, 0.6f);
 			}
 		}
 	}
@@ -965,42 +965,42 @@ internal static class Orders
 		// Pins from the previous scout are removed before new ones are placed.
 		ClearPins();
 		Vector3 position = ((Component)p).transform.position;
-		Vector3 vector = ScoutDir[munin ? 1 : 0];
+		Vector3 heading = ScoutDir[munin ? 1 : 0];
 		// A zero direction means no scout heading was stored, so the player's current facing is
 		// used.
-		if (vector == Vector3.zero)
+		if (heading == Vector3.zero)
 		{
-			vector = Vector3.ProjectOnPlane(((Component)p).transform.forward, Vector3.up).normalized;
+			heading = Vector3.ProjectOnPlane(((Component)p).transform.forward, Vector3.up).normalized;
 		}
-		int num = 0;
-		string text = null;
-		bool flag = false;
-		float num2 = ScoutRange * Norov.ScoutMul(RavenSeat.On(p, munin));
+		int foes = 0;
+		string named = null;
+		bool boss = false;
+		float range = ScoutRange * Norov.ScoutMul(RavenSeat.On(p, munin));
 		foreach (Character allCharacter in Character.GetAllCharacters())
 		{
 			if (!((UnityEngine.Object)(object)allCharacter == (UnityEngine.Object)null) && !allCharacter.IsPlayer() && !allCharacter.IsDead() && !allCharacter.IsTamed() && BaseAI.IsEnemy((Character)p, allCharacter))
 			{
-				Vector3 vector2 = ((Component)allCharacter).transform.position - position;
+				Vector3 toFoe = ((Component)allCharacter).transform.position - position;
 				// The target must be in range and fall within a cone of about 72° either side of
 				// the heading, since the dot product must be at least 0.3.
-				if (!(vector2.sqrMagnitude > num2 * num2) && !(Vector3.Dot(vector2.normalized, vector) < 0.3f))
+				if (!(toFoe.sqrMagnitude > range * range) && !(Vector3.Dot(toFoe.normalized, heading) < 0.3f))
 				{
-					string text2 = (((UnityEngine.Object)(object)Localization.instance != (UnityEngine.Object)null) ? Lang.Game(allCharacter.m_name) : allCharacter.m_name);
+					string name = (((UnityEngine.Object)(object)Localization.instance != (UnityEngine.Object)null) ? Lang.Game(allCharacter.m_name) : allCharacter.m_name);
 					if (allCharacter.IsBoss())
 					{
-						text2 = "‼ " + text2;
-						flag = true;
+						name = "‼ " + name;
+						boss = true;
 					}
 					// A boss always becomes the named enemy; otherwise the first one found is
 					// named.
-					if (text == null || allCharacter.IsBoss())
+					if (named == null || allCharacter.IsBoss())
 					{
-						text = text2;
+						named = name;
 					}
-					num++;
+					foes++;
 					if ((UnityEngine.Object)(object)Minimap.instance != (UnityEngine.Object)null)
 					{
-						Minimap.PinData pinData = Minimap.instance.AddPin(((Component)allCharacter).transform.position, (Minimap.PinType)7, text2, false, false);
+						Minimap.PinData pinData = Minimap.instance.AddPin(((Component)allCharacter).transform.position, (Minimap.PinType)7, name, false, false);
 						RavenSkills.Icon(pinData, RavenSkills.Trophy(allCharacter));
 						if (allCharacter.IsBoss())
 						{
@@ -1011,10 +1011,10 @@ internal static class Orders
 				}
 			}
 		}
-		string text3 = RavenSkills.PinDungeons(position, num2, vector, Pins);
+		string entrance = RavenSkills.PinDungeons(position, range, heading, Pins);
 		// All pins, including dungeon entrances, are removed together after ScoutMarkSeconds.
 		_pinsUntil = Time.time + ScoutMarkSeconds;
-		Say(p, munin, Plugin.RavenName(munin) + ": " + ((num == 0) ? Lang.T("попереду чисто") : Lang.F("попереду {0}{1}", (num == 1) ? text : Lang.F("{0} і ще {1}", text, num - 1), flag ? Lang.T(". Обережно!") : "")) + ((text3 != null) ? Lang.F("{0}вхід під землю: {1}", (num == 0) ? Lang.T(", але ") : "; ", text3) : "") + ((num > 0 || text3 != null) ? Lang.F(" (на карті {0} с)", Mathf.RoundToInt(ScoutMarkSeconds)) : "."));
+		Say(p, munin, Plugin.RavenName(munin) + ": " + ((foes == 0) ? Lang.T("попереду чисто") : Lang.F("попереду {0}{1}", (foes == 1) ? named : Lang.F("{0} і ще {1}", named, foes - 1), boss ? Lang.T(". Обережно!") : "")) + ((entrance != null) ? Lang.F("{0}вхід під землю: {1}", (foes == 0) ? Lang.T(", але ") : "; ", entrance) : "") + ((foes > 0 || entrance != null) ? Lang.F(" (на карті {0} с)", Mathf.RoundToInt(ScoutMarkSeconds)) : "."));
 	}
 
 	private static void ClearPins()
