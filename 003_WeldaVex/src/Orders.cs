@@ -55,7 +55,7 @@ internal static class Orders
 	/// <summary>
 	/// Trick orders are 4 to 13; these are the same values IsTrick accepts.
 	/// </summary>
-	internal static readonly int[] Tricks = new int[10] { 4, 5, 6, 7, 8, 9, 10, 11, 12, 13 };
+	internal static readonly int[] Tricks = new int[] { 4, 5, 6, 7, 8, 9, 10, 11, 12, 13 };
 
 	internal static float Cost = 1f;
 
@@ -99,7 +99,7 @@ internal static class Orders
 
 	private static readonly string[] DescSrc = Lang.Keys("", "Летить поруч, трохи позаду й вище свого плеча, скільки триває наказ або доки не скажеш «Повернись».", "Кружляє над тобою, скільки триває наказ або доки не скажеш «Повернись».", "Облітає місцину: летить майже по прямій туди, куди ти дивишся, так далеко, як дозволяє вишкіл, і плавно повертається на плече. Вороги й входи під землю попереду — на карті на 10 с.", "Бочка: летить уздовж твого шляху, обертаючись навколо себе.", "Повне коло вгору й через голову.", "Злітає високо, круто пірнає перед тобою й виходить над самою землею.", "Вісімка над тобою, з креном у кожному повороті.", "Тугою спіраллю вгору метрів на дванадцять, а тоді довго ширяє донизу широким колом.", "Падає з висоти, гойдаючись з боку в бік, як листок, і перед самою землею ловить повітря.", "Півпетлі вгору й переворот нагорі: летить назад, вище, ніж був.", "Стрімко вгору до зупинки, розворот на місці, донизу й назад до тебе.", "Низько над землею далеко вперед, розворот із підйомом і назад до тебе.", "Кружляє довкола тебе низько, пірнаючи й злітаючи, як на гойдалці.", "Обидва ворони грають у квача довкола тебе: хто наздогнав — розвертається й тікає, тепер ловлять його. Близько двох хвилин.", "Летить до дрібниці, на яку ти дивишся, хапає одну штуку й приносить тобі в сумку.", "Граються парою за кормою корабля: три фігури, а тоді додому.", "Грається з твоїм прирученим звіром у квача: смикає за хвіст, тікає, тоді сам ганяється за звіром.");
 
-	internal static readonly string[] Plans = new string[18]
+	internal static readonly string[] Plans = new string[Count]
 	{
 		"", "слідом", "коло", "розвідка", "бочка", "петля", "пікірування", "вісімка", "свічка", "лист", "імельман",
 		"гірка", "бриючий", "хвилі", "догонялки", "принести", "за кормою", "гра зі звіром"
@@ -139,19 +139,19 @@ internal static class Orders
 	/// </summary>
 	internal static float CostOf(bool munin, int order)
 	{
-		return ((order == 3) ? ScoutCost : Cost) * Norov.CostMul(Trust.Worn(munin));
+		return ((order == Scout) ? ScoutCost : Cost) * Norov.CostMul(Trust.Worn(munin));
 	}
 
 	internal static float HungerOf(int order)
 	{
 		switch (order)
 		{
-		case 1:
-		case 2:
+		case Follow:
+		case Circle:
 			return HungerStay;
-		case 17:
+		case Beast:
 			return HungerTrick * 2f;
-		case 14:
+		case Chase:
 			return HungerChase;
 		default:
 			if (!IsTrick(order) && order != Fetch)
@@ -199,12 +199,12 @@ internal static class Orders
 	{
 		// Values outside the range of 4 up to Count are also rejected, so None and Follow are
 		// never treated as tricks.
-		return o >= 4 && o < 18 && o != 14 && o != 15 && o != 16 && o != 17;
+		return o >= Roll && o < Count && o != Chase && o != Fetch && o != Ship && o != Beast;
 	}
 
 	private static void Voice(Player p, bool munin, int order)
 	{
-		string tag = ((order == 14) ? "order_chase" : ((order == 3) ? "order_scout" : ((order == 2) ? "order_circle" : ((order == 1) ? "order_follow" : "order_trick"))));
+		string tag = ((order == Chase) ? "order_chase" : ((order == Scout) ? "order_scout" : ((order == Circle) ? "order_circle" : ((order == Follow) ? "order_follow" : "order_trick"))));
 		Speak(p, munin, tag, IsTrick(order) ? Names[order] : null, IsTrick(order) ? TrickSpeaks : 1f);
 	}
 
@@ -291,11 +291,11 @@ internal static class Orders
 	{
 		switch (order)
 		{
-		case 17:
+		case Beast:
 			return BeastWait;
-		case 14:
+		case Chase:
 			return ChaseWait;
-		case 3:
+		case Scout:
 			return ScoutWait;
 		default:
 			if (!IsTrick(order) && order != Fetch)
@@ -433,7 +433,7 @@ internal static class Orders
 			}
 			// The sleepy line is added only when the refusal text came from Quirks' scout block,
 			// not from an earlier check.
-			if (order == 3 && Quirks.AsleepForScout(p, munin) && text == Quirks.OrderBlock(p, munin, order))
+			if (order == Scout && Quirks.AsleepForScout(p, munin) && text == Quirks.OrderBlock(p, munin, order))
 			{
 				Quirks.SaySleepy(p, munin);
 			}
@@ -444,7 +444,7 @@ internal static class Orders
 			return false;
 		}
 		_play = false;
-		if (order == 3)
+		if (order == Scout)
 		{
 			Nicks.OnScout(p, munin);
 		}
@@ -455,7 +455,7 @@ internal static class Orders
 		float figureLeft = (((UnityEngine.Object)(object)shoulderPin != (UnityEngine.Object)null) ? shoulderPin.FigureLeft : 0f);
 		// The chase length is rolled only for Hugin. When both are ordered, Munin reuses the same
 		// _chaseFor, so their tag ends together.
-		if (order == 14 && !munin)
+		if (order == Chase && !munin)
 		{
 			_chaseFor = UnityEngine.Random.Range(ChaseMin, ChaseMax);
 		}
@@ -463,7 +463,7 @@ internal static class Orders
 		// The scout reach is stored on the player's ZDO so other clients can read it through
 		// ScoutReach. The flat forward direction is kept so Report scans along the heading at the
 		// moment of the order, not at its end.
-		if (order == 3)
+		if (order == Scout)
 		{
 			reach = Strike.RangeOf(RavenSeat.On(p, munin));
 			ZDO zdo = NetFlag.Zdo(p, true);
@@ -478,7 +478,7 @@ internal static class Orders
 		}
 		// These are read before Set, because after Set, Of returns the new order and a tag being
 		// left would no longer be detected.
-		bool leftTag = order != 14 && Of(p, munin) == 14;
+		bool leftTag = order != Chase && Of(p, munin) == Chase;
 		bool armStaged = ArmPerch.Stage(p, munin);
 		Set(p, munin, order);
 		if (leftTag)
@@ -491,7 +491,7 @@ internal static class Orders
 		// The order's time starts after the current figure ends. For scout, the length is 8 +
 		// range / ScoutPace; for example, a range of 70 gives 8 + 70 / 7 = 18 s.
 		float num5 = Time.time + figureLeft;
-		float num6 = ((order == 1 || order == 2) ? LastSeconds : ((order == 15) ? RavenFetch.Seconds(p, munin) : ((order == 14) ? _chaseFor : ((order != 3) ? TrickPlan.Seconds(order) : (8f + reach / ScoutPace)))));
+		float num6 = ((order == Follow || order == Circle) ? LastSeconds : ((order == Fetch) ? RavenFetch.Seconds(p, munin) : ((order == Chase) ? _chaseFor : ((order != Scout) ? TrickPlan.Seconds(order) : (8f + reach / ScoutPace)))));
 		until[num4] = num5 + num6;
 		// Span includes the remaining figure time, so TimeShare starts at 1.
 		Span[munin ? 1 : 0] = Until[munin ? 1 : 0] - Time.time;
@@ -504,10 +504,10 @@ internal static class Orders
 		// No hand gesture is played when ArmPerch staged one.
 		if (!armStaged)
 		{
-			BodyClips.Gesture(p, munin, (order == 2) ? "order_circle_" : ((order == 1) ? "order_follow_" : "order_send_"));
+			BodyClips.Gesture(p, munin, (order == Circle) ? "order_circle_" : ((order == Follow) ? "order_follow_" : "order_send_"));
 		}
 		// Chase, Fetch and Beast do not use the order voice line.
-		if (order != 14 && order != 15 && order != 17)
+		if (order != Chase && order != Fetch && order != Beast)
 		{
 			Voice(p, munin, order);
 		}
@@ -534,7 +534,7 @@ internal static class Orders
 	/// </summary>
 	private static void NoTagAlone(Player p, bool munin)
 	{
-		if (!JointPlay.InGame(p, munin) && Of(p, !munin) == 14)
+		if (!JointPlay.InGame(p, munin) && Of(p, !munin) == Chase)
 		{
 			Return(p, !munin, speak: false);
 		}
@@ -608,7 +608,7 @@ internal static class Orders
 		{
 			bool munin2 = j == 1;
 			Satiety.Flew(munin2, PlayHunger);
-			Set(p, munin2, 14);
+			Set(p, munin2, Chase);
 			// Munin may end up to 2 s later so the two do not land at the same instant.
 			Until[j] = Time.time + num + (munin2 ? UnityEngine.Random.Range(0f, 2f) : 0f);
 			Span[j] = Until[j] - Time.time;
@@ -642,7 +642,7 @@ internal static class Orders
 	{
 		if (!((UnityEngine.Object)(object)p == (UnityEngine.Object)null))
 		{
-			Set(p, munin, 16);
+			Set(p, munin, Ship);
 			Until[munin ? 1 : 0] = Time.time + seconds;
 			Span[munin ? 1 : 0] = seconds;
 			Outing.LastAt = Time.time;
@@ -653,7 +653,7 @@ internal static class Orders
 	{
 		if (!((UnityEngine.Object)(object)p == (UnityEngine.Object)null))
 		{
-			Set(p, munin, 17);
+			Set(p, munin, Beast);
 			Until[munin ? 1 : 0] = Time.time + seconds;
 			Span[munin ? 1 : 0] = seconds;
 			Outing.LastAt = Time.time;
@@ -662,7 +662,7 @@ internal static class Orders
 
 	internal static void FlyWith(Player p, bool munin, float seconds)
 	{
-		FlyWith(p, munin, seconds, 1);
+		FlyWith(p, munin, seconds, Follow);
 	}
 
 	/// <summary>
@@ -698,7 +698,7 @@ internal static class Orders
 
 	internal static void FlyWithEnd(Player p, bool munin)
 	{
-		FlyWithEnd(p, munin, 1);
+		FlyWithEnd(p, munin, Follow);
 	}
 
 	/// <summary>
@@ -787,7 +787,7 @@ internal static class Orders
 			{
 				Ended(p, munin, order, Lang.F("перервано — {0}", what));
 			}
-			if (order == 14)
+			if (order == Chase)
 			{
 				NoTagAlone(p, munin);
 			}
@@ -807,7 +807,7 @@ internal static class Orders
 			Until[shoulderPin.Munin ? 1 : 0] = 0f;
 			if (order != 0 && !IsTrick(order))
 			{
-				if (order == 14)
+				if (order == Chase)
 				{
 					NoTagAlone(shoulderPin.Player, shoulderPin.Munin);
 				}
@@ -821,7 +821,7 @@ internal static class Orders
 	/// </summary>
 	private static void Ended(Player p, bool munin, int o, string how)
 	{
-		if (!((UnityEngine.Object)(object)p == (UnityEngine.Object)null) && o > 0 && o < 18)
+		if (!((UnityEngine.Object)(object)p == (UnityEngine.Object)null) && o > 0 && o < Count)
 		{
 			Say(p, munin, Plugin.RavenName(munin) + ": «" + Names[o] + "» " + how);
 		}
@@ -876,7 +876,7 @@ internal static class Orders
 			{
 				continue;
 			}
-			if (text == null && Time.time < Until[i] && (order != 16 || !offShip))
+			if (text == null && Time.time < Until[i] && (order != Ship || !offShip))
 			{
 				continue;
 			}
@@ -895,16 +895,16 @@ internal static class Orders
 					Ended(player, munin, order, Lang.F("скасовано — {0}", text));
 				}
 			}
-			else if (order == 3)
+			else if (order == Scout)
 			{
 				Report(player, munin);
 			}
-			else if (order == 15)
+			else if (order == Fetch)
 			{
 				RavenFetch.Missed(munin);
 				Ended(player, munin, order, Lang.T("— не дістав, повертаюсь"));
 			}
-			else if (order == 14)
+			else if (order == Chase)
 			{
 				// A single "returning" line is used for both ravens. It is skipped for tag started
 				// by Play.
@@ -914,7 +914,7 @@ internal static class Orders
 				}
 				tagEnded = true;
 			}
-			else if (order == 1 || order == 2)
+			else if (order == Follow || order == Circle)
 			{
 				Ended(player, munin, order, Lang.T("— повертаюсь на плече"));
 				Speak(player, munin, "order_end", null, 0.6f);
@@ -938,7 +938,7 @@ internal static class Orders
 
 	internal static void Fetched(Player p, bool munin)
 	{
-		if (!((UnityEngine.Object)(object)p == (UnityEngine.Object)null) && object.ReferenceEquals(p, Player.m_localPlayer) && Of(p, munin) == 15)
+		if (!((UnityEngine.Object)(object)p == (UnityEngine.Object)null) && object.ReferenceEquals(p, Player.m_localPlayer) && Of(p, munin) == Fetch)
 		{
 			Set(p, munin, 0);
 			Until[munin ? 1 : 0] = 0f;
@@ -951,7 +951,7 @@ internal static class Orders
 	/// </summary>
 	internal static void ScoutTurned(Player p, bool munin)
 	{
-		if ((UnityEngine.Object)(object)p == (UnityEngine.Object)null || !object.ReferenceEquals(p, Player.m_localPlayer) || Of(p, munin) != 3)
+		if ((UnityEngine.Object)(object)p == (UnityEngine.Object)null || !object.ReferenceEquals(p, Player.m_localPlayer) || Of(p, munin) != Scout)
 		{
 			return;
 		}
