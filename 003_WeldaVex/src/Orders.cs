@@ -262,17 +262,17 @@ internal static class Orders
 
 	internal static int Of(Player p, bool munin)
 	{
-		return NetFlag.Mode(p, munin ? "RavenWatch_OrdM" : "RavenWatch_OrdH");
+		return NetFlag.Mode(p, munin ? KeyM : KeyH);
 	}
 
 	internal static float RingOf(Player p, bool munin)
 	{
-		return NetFlag.Ring(p, munin ? "RavenWatch_OrdM" : "RavenWatch_OrdH");
+		return NetFlag.Ring(p, munin ? KeyM : KeyH);
 	}
 
 	private static void Set(Player p, bool munin, int order)
 	{
-		NetFlag.SetMode(p, munin ? "RavenWatch_OrdM" : "RavenWatch_OrdH", order);
+		NetFlag.SetMode(p, munin ? KeyM : KeyH, order);
 	}
 
 	/// <summary>
@@ -469,7 +469,7 @@ internal static class Orders
 			ZDO zdo = NetFlag.Zdo(p, true);
 			if (zdo != null)
 			{
-				zdo.Set(munin ? "RavenWatch_OrdDM" : "RavenWatch_OrdDH", reach);
+				zdo.Set(munin ? DistM : DistH, reach);
 			}
 			Vector3 flat = Vector3.ProjectOnPlane(((Component)p).transform.forward, Vector3.up);
 			// Looking straight up or down leaves no flat direction, so world forward is used
@@ -933,7 +933,7 @@ internal static class Orders
 		{
 			return Strike.Range;
 		}
-		return zDO.GetFloat(munin ? "RavenWatch_OrdDM" : "RavenWatch_OrdDH", Strike.Range);
+		return zDO.GetFloat(munin ? DistM : DistH, Strike.Range);
 	}
 
 	internal static void Fetched(Player p, bool munin)
