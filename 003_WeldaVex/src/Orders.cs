@@ -182,7 +182,7 @@ internal static class Orders
 	{
 		if ((UnityEngine.Object)(object)p != (UnityEngine.Object)null)
 		{
-			p.Message((MessageHud.MessageType)1, Grammar.Fix(text, p), 0, RavenItem.Icon(munin));
+			p.Message(MessageHud.MessageType.TopLeft, Grammar.Fix(text, p), 0, RavenItem.Icon(munin));
 		}
 	}
 
