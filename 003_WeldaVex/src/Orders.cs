@@ -180,7 +180,7 @@ internal static class Orders
 
 	private static void Say(Player p, bool munin, string text)
 	{
-		if ((UnityEngine.Object)(object)p != (UnityEngine.Object)null)
+		if (p != null)
 		{
 			p.Message(MessageHud.MessageType.TopLeft, Grammar.Fix(text, p), 0, RavenItem.Icon(munin));
 		}
@@ -215,7 +215,7 @@ internal static class Orders
 	private static void Speak(Player p, bool munin, string tag, string trick, float chance)
 	{
 		int slot = (munin ? 1 : 0);
-		if ((UnityEngine.Object)(object)p == (UnityEngine.Object)null || Time.time - SpokeAt[slot] < SpeakGap || UnityEngine.Random.value >= chance)
+		if (p == null || Time.time - SpokeAt[slot] < SpeakGap || UnityEngine.Random.value >= chance)
 		{
 			return;
 		}
@@ -231,7 +231,7 @@ internal static class Orders
 
 	internal static bool Busy(Player p, bool munin)
 	{
-		if ((UnityEngine.Object)(object)p != (UnityEngine.Object)null)
+		if (p != null)
 		{
 			return Of(p, munin) != 0;
 		}
@@ -240,7 +240,7 @@ internal static class Orders
 
 	internal static string BusyText(Player p, bool munin)
 	{
-		int order = (((UnityEngine.Object)(object)p != (UnityEngine.Object)null) ? Of(p, munin) : 0);
+		int order = ((p != null) ? Of(p, munin) : 0);
 		if (order == 0)
 		{
 			return "";
@@ -321,7 +321,7 @@ internal static class Orders
 	/// </summary>
 	internal static string Why(Player p, bool munin, int order)
 	{
-		if ((UnityEngine.Object)(object)p == (UnityEngine.Object)null || p.IsDead())
+		if (p == null || p.IsDead())
 		{
 			return Lang.T("ти не тут");
 		}
@@ -375,12 +375,12 @@ internal static class Orders
 			return Lang.T("уже виконує");
 		}
 		GameObject go = Shoulder.ModelOf(p, munin);
-		if ((UnityEngine.Object)(object)go == (UnityEngine.Object)null)
+		if (go == null)
 		{
 			return Lang.T("не видно");
 		}
 		ShoulderPin shoulderPin = go.GetComponent<ShoulderPin>();
-		if ((UnityEngine.Object)(object)shoulderPin == (UnityEngine.Object)null || !((Behaviour)shoulderPin).enabled)
+		if (shoulderPin == null || !shoulderPin.enabled)
 		{
 			return Lang.T("зайнятий");
 		}
@@ -424,7 +424,7 @@ internal static class Orders
 		if (text != null)
 		{
 			Say(p, munin, Lang.F("{0}: {1} — {2}", Plugin.RavenName(munin), Lang.Lower(Names[order]), text));
-			ItemDrop.ItemData itemData = (((UnityEngine.Object)(object)p != (UnityEngine.Object)null) ? RavenSeat.On(p, munin) : null);
+			ItemDrop.ItemData itemData = ((p != null) ? RavenSeat.On(p, munin) : null);
 			// A hungry raven pecks the player whenever an order is refused, whatever the actual
 			// reason was.
 			if (itemData != null && Hungry(itemData))
@@ -451,8 +451,8 @@ internal static class Orders
 		Satiety.Flew(munin, HungerOf(order));
 		Trust.Ordered(munin);
 		GameObject go = Shoulder.ModelOf(p, munin);
-		ShoulderPin shoulderPin = (((UnityEngine.Object)(object)go != (UnityEngine.Object)null) ? go.GetComponent<ShoulderPin>() : null);
-		float figureLeft = (((UnityEngine.Object)(object)shoulderPin != (UnityEngine.Object)null) ? shoulderPin.FigureLeft : 0f);
+		ShoulderPin shoulderPin = ((go != null) ? go.GetComponent<ShoulderPin>() : null);
+		float figureLeft = ((shoulderPin != null) ? shoulderPin.FigureLeft : 0f);
 		// The chase length is rolled only for Hugin. When both are ordered, Munin reuses the same
 		// _chaseFor, so their tag ends together.
 		if (order == Chase && !munin)
@@ -471,7 +471,7 @@ internal static class Orders
 			{
 				zdo.Set(munin ? DistM : DistH, reach);
 			}
-			Vector3 flat = Vector3.ProjectOnPlane(((Component)p).transform.forward, Vector3.up);
+			Vector3 flat = Vector3.ProjectOnPlane(p.transform.forward, Vector3.up);
 			// Looking straight up or down leaves no flat direction, so world forward is used
 			// instead.
 			ScoutDir[munin ? 1 : 0] = ((flat.sqrMagnitude > 0.0001f) ? flat.normalized : Vector3.forward);
@@ -586,7 +586,7 @@ internal static class Orders
 	/// </summary>
 	internal static bool Play(Player p)
 	{
-		if ((UnityEngine.Object)(object)p == (UnityEngine.Object)null || !object.ReferenceEquals(p, Player.m_localPlayer) || Of(p, munin: false) != 0 || Of(p, munin: true) != 0 || !Outing.CanGo(p))
+		if (p == null || !object.ReferenceEquals(p, Player.m_localPlayer) || Of(p, munin: false) != 0 || Of(p, munin: true) != 0 || !Outing.CanGo(p))
 		{
 			return false;
 		}
@@ -629,7 +629,7 @@ internal static class Orders
 	/// </summary>
 	internal static void ChaseCaught(Player p, bool catcherMunin)
 	{
-		if ((UnityEngine.Object)(object)p == (UnityEngine.Object)null || !object.ReferenceEquals(p, Player.m_localPlayer) || Time.time - _chaseSaidAt < ChaseTalkGap || UnityEngine.Random.value >= ChaseTalk)
+		if (p == null || !object.ReferenceEquals(p, Player.m_localPlayer) || Time.time - _chaseSaidAt < ChaseTalkGap || UnityEngine.Random.value >= ChaseTalk)
 		{
 			return;
 		}
@@ -640,7 +640,7 @@ internal static class Orders
 
 	internal static void StartShip(Player p, bool munin, float seconds)
 	{
-		if (!((UnityEngine.Object)(object)p == (UnityEngine.Object)null))
+		if (!(p == null))
 		{
 			Set(p, munin, Ship);
 			Until[munin ? 1 : 0] = Time.time + seconds;
@@ -651,7 +651,7 @@ internal static class Orders
 
 	internal static void StartBeast(Player p, bool munin, float seconds)
 	{
-		if (!((UnityEngine.Object)(object)p == (UnityEngine.Object)null))
+		if (!(p == null))
 		{
 			Set(p, munin, Beast);
 			Until[munin ? 1 : 0] = Time.time + seconds;
@@ -671,7 +671,7 @@ internal static class Orders
 	/// </summary>
 	internal static void FlyWith(Player p, bool munin, float seconds, int order)
 	{
-		if ((UnityEngine.Object)(object)p == (UnityEngine.Object)null)
+		if (p == null)
 		{
 			return;
 		}
@@ -683,10 +683,10 @@ internal static class Orders
 			return;
 		}
 		GameObject gameObject = Shoulder.ModelOf(p, munin);
-		ShoulderPin shoulderPin = ((!((UnityEngine.Object)(object)gameObject != (UnityEngine.Object)null)) ? null : gameObject.GetComponent<ShoulderPin>());
-		if ((UnityEngine.Object)(object)shoulderPin == (UnityEngine.Object)null || !((Behaviour)shoulderPin).enabled || (int)AnimDirector.Of(gameObject) > 5)
+		ShoulderPin shoulderPin = ((!(gameObject != null)) ? null : gameObject.GetComponent<ShoulderPin>());
+		if (shoulderPin == null || !shoulderPin.enabled || (int)AnimDirector.Of(gameObject) > 5)
 		{
-			FlyNote(munin, Lang.F("{0} не летить за спину: {1}", arg, ((UnityEngine.Object)(object)shoulderPin == (UnityEngine.Object)null) ? Lang.T("нема моделі") : (((Behaviour)shoulderPin).enabled ? Lang.F("зайнятий ({0})", AnimDirector.Of(gameObject)) : Lang.T("зайнятий"))));
+			FlyNote(munin, Lang.F("{0} не летить за спину: {1}", arg, (shoulderPin == null) ? Lang.T("нема моделі") : (shoulderPin.enabled ? Lang.F("зайнятий ({0})", AnimDirector.Of(gameObject)) : Lang.T("зайнятий"))));
 			return;
 		}
 		FlyNote(munin, Lang.F("{0} летить за спину", arg));
@@ -707,7 +707,7 @@ internal static class Orders
 	/// </summary>
 	internal static void FlyWithEnd(Player p, bool munin, int order)
 	{
-		if (!((UnityEngine.Object)(object)p == (UnityEngine.Object)null) && Of(p, munin) == order)
+		if (!(p == null) && Of(p, munin) == order)
 		{
 			Set(p, munin, 0);
 			Until[munin ? 1 : 0] = 0f;
@@ -740,7 +740,7 @@ internal static class Orders
 
 	private static void Return(Player p, bool munin, bool speak)
 	{
-		if ((UnityEngine.Object)(object)p == (UnityEngine.Object)null)
+		if (p == null)
 		{
 			return;
 		}
@@ -799,8 +799,8 @@ internal static class Orders
 	/// </summary>
 	internal static void Interrupted(GameObject model, RavenAct by)
 	{
-		ShoulderPin shoulderPin = (((UnityEngine.Object)(object)model != (UnityEngine.Object)null) ? model.GetComponent<ShoulderPin>() : null);
-		if (!((UnityEngine.Object)(object)shoulderPin == (UnityEngine.Object)null) && object.ReferenceEquals(shoulderPin.Player, Player.m_localPlayer))
+		ShoulderPin shoulderPin = ((model != null) ? model.GetComponent<ShoulderPin>() : null);
+		if (!(shoulderPin == null) && object.ReferenceEquals(shoulderPin.Player, Player.m_localPlayer))
 		{
 			int order = Of(shoulderPin.Player, shoulderPin.Munin);
 			Set(shoulderPin.Player, shoulderPin.Munin, 0);
@@ -811,7 +811,7 @@ internal static class Orders
 				{
 					NoTagAlone(shoulderPin.Player, shoulderPin.Munin);
 				}
-				Ended(shoulderPin.Player, shoulderPin.Munin, order, Lang.F("перервано — {0}", (by == RavenAct.Strike) ? Lang.T("лечу в атаку") : ((by == RavenAct.FlyOff) ? Lang.T("відлітаю") : ((by != RavenAct.Dome) ? ((object)by).ToString() : Lang.T("кружляю над куполом")))));
+				Ended(shoulderPin.Player, shoulderPin.Munin, order, Lang.F("перервано — {0}", (by == RavenAct.Strike) ? Lang.T("лечу в атаку") : ((by == RavenAct.FlyOff) ? Lang.T("відлітаю") : ((by != RavenAct.Dome) ? by.ToString() : Lang.T("кружляю над куполом")))));
 			}
 		}
 	}
@@ -821,7 +821,7 @@ internal static class Orders
 	/// </summary>
 	private static void Ended(Player p, bool munin, int o, string how)
 	{
-		if (!((UnityEngine.Object)(object)p == (UnityEngine.Object)null) && o > 0 && o < Count)
+		if (!(p == null) && o > 0 && o < Count)
 		{
 			Say(p, munin, Plugin.RavenName(munin) + ": «" + Names[o] + "» " + how);
 		}
@@ -838,7 +838,7 @@ internal static class Orders
 		}
 		Player player = Player.m_localPlayer;
 		RavenFetch.Tick(player);
-		if ((UnityEngine.Object)(object)player == (UnityEngine.Object)null)
+		if (player == null)
 		{
 			return;
 		}
@@ -885,7 +885,7 @@ internal static class Orders
 			Set(player, munin, 0);
 			if (text != null)
 			{
-				if (AnimDirector.LogOn && (UnityEngine.Object)(object)Plugin.Instance != (UnityEngine.Object)null)
+				if (AnimDirector.LogOn && Plugin.Instance != null)
 				{
 					Plugin.Instance.Log("Raven anim: " + (munin ? "Munin" : "Hugin") + " order called off: " + text);
 				}
@@ -938,7 +938,7 @@ internal static class Orders
 
 	internal static void Fetched(Player p, bool munin)
 	{
-		if (!((UnityEngine.Object)(object)p == (UnityEngine.Object)null) && object.ReferenceEquals(p, Player.m_localPlayer) && Of(p, munin) == Fetch)
+		if (!(p == null) && object.ReferenceEquals(p, Player.m_localPlayer) && Of(p, munin) == Fetch)
 		{
 			Set(p, munin, 0);
 			Until[munin ? 1 : 0] = 0f;
@@ -951,7 +951,7 @@ internal static class Orders
 	/// </summary>
 	internal static void ScoutTurned(Player p, bool munin)
 	{
-		if ((UnityEngine.Object)(object)p == (UnityEngine.Object)null || !object.ReferenceEquals(p, Player.m_localPlayer) || Of(p, munin) != Scout)
+		if (p == null || !object.ReferenceEquals(p, Player.m_localPlayer) || Of(p, munin) != Scout)
 		{
 			return;
 		}
@@ -964,13 +964,13 @@ internal static class Orders
 	{
 		// Pins from the previous scout are removed before new ones are placed.
 		ClearPins();
-		Vector3 position = ((Component)p).transform.position;
+		Vector3 position = p.transform.position;
 		Vector3 heading = ScoutDir[munin ? 1 : 0];
 		// A zero direction means no scout heading was stored, so the player's current facing is
 		// used.
 		if (heading == Vector3.zero)
 		{
-			heading = Vector3.ProjectOnPlane(((Component)p).transform.forward, Vector3.up).normalized;
+			heading = Vector3.ProjectOnPlane(p.transform.forward, Vector3.up).normalized;
 		}
 		int foes = 0;
 		string named = null;
@@ -978,9 +978,9 @@ internal static class Orders
 		float range = ScoutRange * Norov.ScoutMul(RavenSeat.On(p, munin));
 		foreach (Character allCharacter in Character.GetAllCharacters())
 		{
-			if (!((UnityEngine.Object)(object)allCharacter == (UnityEngine.Object)null) && !allCharacter.IsPlayer() && !allCharacter.IsDead() && !allCharacter.IsTamed() && BaseAI.IsEnemy((Character)p, allCharacter))
+			if (!(allCharacter == null) && !allCharacter.IsPlayer() && !allCharacter.IsDead() && !allCharacter.IsTamed() && BaseAI.IsEnemy(p, allCharacter))
 			{
-				Vector3 toFoe = ((Component)allCharacter).transform.position - position;
+				Vector3 toFoe = allCharacter.transform.position - position;
 				// The target must be in range and fall within a cone of about 72° either side of
 				// the heading, since the dot product must be at least 0.3.
 				if (!(toFoe.sqrMagnitude > range * range) && !(Vector3.Dot(toFoe.normalized, heading) < 0.3f))
@@ -998,9 +998,9 @@ internal static class Orders
 						named = name;
 					}
 					foes++;
-					if ((UnityEngine.Object)(object)Minimap.instance != (UnityEngine.Object)null)
+					if (Minimap.instance != null)
 					{
-						Minimap.PinData pinData = Minimap.instance.AddPin(((Component)allCharacter).transform.position, (Minimap.PinType)7, name, false, false);
+						Minimap.PinData pinData = Minimap.instance.AddPin(allCharacter.transform.position, (Minimap.PinType)7, name, false, false);
 						RavenSkills.Icon(pinData, RavenSkills.Trophy(allCharacter));
 						if (allCharacter.IsBoss())
 						{
@@ -1019,7 +1019,7 @@ internal static class Orders
 
 	private static void ClearPins()
 	{
-		if ((UnityEngine.Object)(object)Minimap.instance != (UnityEngine.Object)null)
+		if (Minimap.instance != null)
 		{
 			foreach (Minimap.PinData pin in Pins)
 			{
