@@ -486,13 +486,9 @@ internal static class Orders
 			NoTagAlone(p, munin);
 		}
 		Outing.LastAt = Time.time;
-		float[] until = Until;
-		int num4 = (munin ? 1 : 0);
 		// The order's time starts after the current figure ends. For scout, the length is 8 +
 		// range / ScoutPace; for example, a range of 70 gives 8 + 70 / 7 = 18 s.
-		float num5 = Time.time + figureLeft;
-		float num6 = ((order == Follow || order == Circle) ? LastSeconds : ((order == Fetch) ? RavenFetch.Seconds(p, munin) : ((order == Chase) ? _chaseFor : ((order != Scout) ? TrickPlan.Seconds(order) : (8f + reach / ScoutPace)))));
-		until[num4] = num5 + num6;
+		Until[munin ? 1 : 0] = Time.time + figureLeft + ((order == Follow || order == Circle) ? LastSeconds : ((order == Fetch) ? RavenFetch.Seconds(p, munin) : ((order == Chase) ? _chaseFor : ((order != Scout) ? TrickPlan.Seconds(order) : (8f + reach / ScoutPace)))));
 		// Span includes the remaining figure time, so TimeShare starts at 1.
 		Span[munin ? 1 : 0] = Until[munin ? 1 : 0] - Time.time;
 		float wait = WaitOf(order);
