@@ -924,12 +924,12 @@ internal static class Orders
 	/// </summary>
 	internal static float ScoutReach(Player p, bool munin)
 	{
-		ZDO zDO = NetFlag.Zdo(p, false);
-		if (zDO == null)
+		ZDO zdo = NetFlag.Zdo(p, false);
+		if (zdo == null)
 		{
 			return Strike.Range;
 		}
-		return zDO.GetFloat(munin ? DistM : DistH, Strike.Range);
+		return zdo.GetFloat(munin ? DistM : DistH, Strike.Range);
 	}
 
 	internal static void Fetched(Player p, bool munin)
