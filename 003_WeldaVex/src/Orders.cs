@@ -981,7 +981,7 @@ internal static class Orders
 				// the heading, since the dot product must be at least 0.3.
 				if (!(toFoe.sqrMagnitude > range * range) && !(Vector3.Dot(toFoe.normalized, heading) < 0.3f))
 				{
-					string name = (((UnityEngine.Object)(object)Localization.instance != (UnityEngine.Object)null) ? Lang.Game(allCharacter.m_name) : allCharacter.m_name);
+					string name = ((Localization.instance != null) ? Lang.Game(allCharacter.m_name) : allCharacter.m_name);
 					if (allCharacter.IsBoss())
 					{
 						name = "‼ " + name;
