@@ -369,8 +369,8 @@ internal static class Orders
 		{
 			return text;
 		}
-		int num = Of(p, munin);
-		if (num == order)
+		int current = Of(p, munin);
+		if (current == order)
 		{
 			return Lang.T("уже виконує");
 		}
@@ -399,10 +399,10 @@ internal static class Orders
 		{
 			return Lang.T("під дахом не полетить");
 		}
-		float num2 = LeftOf(munin, order);
-		if (num2 > 0f)
+		float left = LeftOf(munin, order);
+		if (left > 0f)
 		{
-			return Lang.F("ще {0} с", Mathf.CeilToInt(num2));
+			return Lang.F("ще {0} с", Mathf.CeilToInt(left));
 		}
 		// Power is compared against the raven-adjusted price, which is the same amount Power.Spend
 		// is asked to take in Give.
@@ -538,14 +538,14 @@ internal static class Orders
 
 	internal static string WhyBoth(Player p, int order)
 	{
-		string text = Why(p, munin: false, order);
-		string text2 = Why(p, munin: true, order);
-		if (text == null && text2 == null)
+		string huginWhy = Why(p, munin: false, order);
+		string muninWhy = Why(p, munin: true, order);
+		if (huginWhy == null && muninWhy == null)
 		{
 			return null;
 		}
 		// Produces "Hugin: x; Munin: y", leaving out whichever raven has no reason.
-		return ((text != null) ? Lang.F("Хугін: {0}", text) : "") + ((text != null && text2 != null) ? "; " : "") + ((text2 != null) ? Lang.F("Мунін: {0}", text2) : "");
+		return ((huginWhy != null) ? Lang.F("Хугін: {0}", huginWhy) : "") + ((huginWhy != null && muninWhy != null) ? "; " : "") + ((muninWhy != null) ? Lang.F("Мунін: {0}", muninWhy) : "");
 	}
 
 	internal static bool GiveBoth(Player p, int order)
@@ -599,14 +599,14 @@ internal static class Orders
 				return false;
 			}
 		}
-		float num = UnityEngine.Random.Range(PlayMin, PlayMax);
+		float length = UnityEngine.Random.Range(PlayMin, PlayMax);
 		for (int j = 0; j < 2; j++)
 		{
-			bool munin2 = j == 1;
-			Satiety.Flew(munin2, PlayHunger);
-			Set(p, munin2, Chase);
+			bool munin = j == 1;
+			Satiety.Flew(munin, PlayHunger);
+			Set(p, munin, Chase);
 			// Munin may end up to 2 s later so the two do not land at the same instant.
-			Until[j] = Time.time + num + (munin2 ? UnityEngine.Random.Range(0f, 2f) : 0f);
+			Until[j] = Time.time + length + (munin ? UnityEngine.Random.Range(0f, 2f) : 0f);
 			Span[j] = Until[j] - Time.time;
 		}
 		_play = true;
@@ -630,8 +630,8 @@ internal static class Orders
 			return;
 		}
 		_chaseSaidAt = Time.time;
-		bool num = UnityEngine.Random.value < 0.4f;
-		Speak(p, munin: num ? (!catcherMunin) : catcherMunin, num ? "chase_got" : "chase_caught", null, 1f);
+		bool otherSpeaks = UnityEngine.Random.value < 0.4f;
+		Speak(p, munin: otherSpeaks ? (!catcherMunin) : catcherMunin, otherSpeaks ? "chase_got" : "chase_caught", null, 1f);
 	}
 
 	internal static void StartShip(Player p, bool munin, float seconds)
