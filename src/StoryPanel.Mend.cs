@@ -163,11 +163,7 @@ namespace WeldaVex
                 if (GUILayout.Button("Зняти кадр сюди", _sel, GUILayout.Height(30f))) DirShotHere(loc);
             }
             else if (GUILayout.Button("Зняти кадр у «" + loc + "»", GUILayout.Height(30f)))
-            {
-                int n = StoryShots.Of(loc).Count + 1;
-                while (StoryShots.Of(loc).Exists(x => x.Name == "shot" + n)) n++;
-                Note = StoryShots.Take(loc, "shot" + n, StoryCamera.Now());
-            }
+                Note = StoryShots.Take(loc, FreeShot(loc), StoryCamera.Now());
             if (GUILayout.Button("Готово", GUILayout.Height(30f))) { StoryShots.Fly(false); _dirAdding = false; }
             if (GUILayout.Button("Більше…", GUILayout.Height(30f))) _dirMore = true;
             GUILayout.EndHorizontal();
@@ -177,9 +173,7 @@ namespace WeldaVex
         void DirShotHere(string loc)
         {
             StoryScenes.SceneDef s = StoryScenes.Find(_dirScene);
-            int n = StoryShots.Of(loc).Count + 1;
-            while (StoryShots.Of(loc).Exists(x => x.Name == "shot" + n)) n++;
-            string name = "shot" + n;
+            string name = FreeShot(loc);
             Note = StoryShots.Take(loc, name, StoryCamera.Now());
             if (!StoryShots.Find(loc + "." + name, out StoryCamera.Pose _)) return;
             if (s != null) Note = PutLine(s, _dirStep, "camera shot " + loc + "." + name, false);

@@ -30,8 +30,7 @@ namespace WeldaVex
             if (GUILayout.Button("Зняти кадр тут"))
             {
                 // no name = "shot" and the next free number
-                var nm = _shotName;
-                if (nm.Length == 0) { var n = StoryShots.Of(_dirLoc).Count + 1; do nm = "shot" + n++; while (ShotNamed(_dirLoc, nm)); }
+                var nm = _shotName.Length > 0 ? _shotName : FreeShot(_dirLoc);
                 Note = StoryShots.Take(_dirLoc, nm, StoryCamera.Now());
                 // The first shot taken fills A and the next fills B. Later shots leave both as
                 // they are.
@@ -290,11 +289,12 @@ namespace WeldaVex
 
         static string Or(string shot) { return shot.Length > 0 ? shot : "<кадр>"; }
 
-        // whether the place already has a shot of that name
-        static bool ShotNamed(string loc, string name)
+        // "shot" and the place's next number that no shot of it holds yet
+        static string FreeShot(string loc)
         {
-            foreach (var sh in StoryShots.Of(loc)) if (sh.Name == name) return true;
-            return false;
+            int n = StoryShots.Of(loc).Count + 1;
+            while (StoryShots.Of(loc).Exists(x => x.Name == "shot" + n)) n++;
+            return "shot" + n;
         }
 
         // a cast's name in the line: an empty cell leaves a gap to fill
