@@ -697,9 +697,7 @@ namespace WeldaVex
         {
             if (object.ReferenceEquals(_owner, Player.m_localPlayer))
                 RavenFlight.Note(_munin, -1f, 0f, false);
-            StrikeFlight flight;
-            if (Flying[_munin ? 1 : 0].TryGetValue(_owner, out flight) && flight == this)
-                Flying[_munin ? 1 : 0].Remove(_owner);
+            Unlist();
             ReportHome();
             AnimDirector.Release(gameObject, this);
             Feathers.EndTrail(_trail);
@@ -732,16 +730,19 @@ namespace WeldaVex
                 _life.Apply();
         }
 
+        // Removes the registry entry only if it is this flight, so a replacement flight for the
+        // same owner keeps its entry.
+        private void Unlist()
+        {
+            StrikeFlight flight;
+            if (Flying[_munin ? 1 : 0].TryGetValue(_owner, out flight) && flight == this)
+                Flying[_munin ? 1 : 0].Remove(_owner);
+        }
+
         private void OnDestroy()
         {
             if (_owner != null)
-            {
-                StrikeFlight flight;
-                // Removes the registry entry only if it is this flight, so a replacement flight
-                // for the same owner keeps its entry.
-                if (Flying[_munin ? 1 : 0].TryGetValue(_owner, out flight) && flight == this)
-                    Flying[_munin ? 1 : 0].Remove(_owner);
-            }
+                Unlist();
             if (_hook != null)
             {
                 _hook.Back();
