@@ -1110,9 +1110,10 @@ namespace WeldaVex
             Seen s = SeenAt(v, seat);
             string raw = v.Zdo.GetString(KeyB(seat), "");
             if (raw.Length == 0) return null;
-            // The cached item is rebuilt when another raven holds the seat, or when the perch's blob
-            // differs and no unsaved local change is pending; while Dirty, the local copy wins over whatever the ZDO holds, so
-            // edits made here are never overwritten before Write sends them.
+            // The cached item is rebuilt when another raven holds the seat, or when the perch's
+            // blob differs and no unsaved local change is pending; while Dirty, the local copy wins
+            // over whatever the ZDO holds, so edits made here are never overwritten before Write
+            // sends them.
             if (s.Item == null || s.Token != o.Token || !object.ReferenceEquals(raw, s.Raw) && raw != s.Raw && !s.Dirty)
             {
                 s.Token = o.Token;
