@@ -1057,9 +1057,9 @@ namespace WeldaVex
                 foreach (var kv in Smoothed) if (kv.Key == null) gone.Add(kv.Key);
                 foreach (var k in gone)
                 {
-                    cached = Smoothed[k]; Smoothed.Remove(k);
-                    if (cached != null && cached.texture != null) UnityEngine.Object.Destroy(cached.texture);
-                    if (cached != null) UnityEngine.Object.Destroy(cached);
+                    var stale = Smoothed[k]; Smoothed.Remove(k);
+                    if (stale != null && stale.texture != null) UnityEngine.Object.Destroy(stale.texture);
+                    if (stale != null) UnityEngine.Object.Destroy(stale);
                 }
             }
             Smoothed[s] = cached;
@@ -1113,9 +1113,9 @@ namespace WeldaVex
                 foreach (var kv in BlurredOf) if (kv.Key == null) gone.Add(kv.Key);
                 foreach (var k in gone)
                 {
-                    cached = BlurredOf[k]; BlurredOf.Remove(k);
-                    if (cached != null && cached.texture != null) UnityEngine.Object.Destroy(cached.texture);
-                    if (cached != null) UnityEngine.Object.Destroy(cached);
+                    var stale = BlurredOf[k]; BlurredOf.Remove(k);
+                    if (stale != null && stale.texture != null) UnityEngine.Object.Destroy(stale.texture);
+                    if (stale != null) UnityEngine.Object.Destroy(stale);
                 }
             }
             BlurredOf[from] = cached;

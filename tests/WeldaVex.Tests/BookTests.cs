@@ -247,6 +247,18 @@ namespace WeldaVex.Tests
             finally { _g.Type("/leave Torvald"); }
         }
 
+        [Fact] // The book's icon copies whose source sprite is gone are dropped now and then: the copy asked for at that moment stays
+        public void IconCopies_DroppingThoseOfGoneSprites_KeepsTheNewCopy()
+        {
+            static Sprite New() => Sprite.Create(new Texture2D(8, 8), new Rect(0, 0, 8, 8), new Vector2(0.5f, 0.5f));
+            var made = new System.Collections.Generic.List<Sprite>();
+            Game.Run(() => { var gone = New(); BookArt.Smooth(gone); BookArt.Blurred(gone); Object.Destroy(gone); });
+            _g.Type("/wait 0.1");
+            Game.Run(() => { for (int i = 0; i < 200; i++) { var s = New(); made.Add(BookArt.Smooth(s)); made.Add(BookArt.Blurred(s)); } });
+            _g.Type("/wait 0.1");
+            Assert.All(made, s => Assert.True(s != null));
+        }
+
         [Fact]
         public void AdminWindowTick_MutesAndUnmutesAPlayer_InMutedPlayersTxt()
         {
