@@ -277,9 +277,8 @@ namespace WeldaVex
             {
                 _instead = Harder(step >= 4 ? "repeat_3" : "repeat_2", dear, p);
             }
-            // Patience spent grows with the step: 2 at step 2, 5 at step 3, and FriendNearM
-            // beyond.
-            NpcPatience.Spend(With, p, step == 2 ? 2f : step == 3 ? 5f : FriendNearM);
+            // Patience spent grows with the step: 2 at step 2, 5 at step 3, and 10 beyond.
+            NpcPatience.Spend(With, p, step == 2 ? 2f : step == 3 ? 5f : 10f);
             if (step >= 3) { NpcPatience.Irritate(With, p, step == 3 ? 3f : 8f); }
             if (step >= 4)
             {
