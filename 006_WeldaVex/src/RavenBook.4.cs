@@ -285,7 +285,7 @@ internal static partial class RavenBook
         // left of it today.
         if (level > 0 && need > 0f)
         {
-            var note = T(left, Lang.F("<color={0}><b>Їжа дає довіру</b></color>: лише голодному (ситість нижче {1}), до {2} за день — сьогодні лишилось {3}", GoldInkHex, RavenAbilities.R(NwColTop), RavenAbilities.R(Trust.FoodDailyCap), RavenAbilities.R(Trust.FoodLeftToday(item))), 14, InkSoft, F.Body, TextAlignmentOptions.TopLeft);
+            var note = T(left, Lang.F("<color={0}><b>Їжа дає довіру</b></color>: лише голодному (ситість нижче {1}), до {2} за день — сьогодні лишилось {3}", GoldInkHex, RavenAbilities.R(40f), RavenAbilities.R(Trust.FoodDailyCap), RavenAbilities.R(Trust.FoodLeftToday(item))), 14, InkSoft, F.Body, TextAlignmentOptions.TopLeft);
             Tip(note.gameObject, () => HungerTip(growMunin, item));
         }
 
