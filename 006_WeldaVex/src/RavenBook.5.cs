@@ -37,7 +37,7 @@ namespace WeldaVex
                 words.enableAutoSizing = true;
                 words.fontSizeMin = 10f; words.fontSizeMax = 14f;
             }
-            var name = T(cell, Lang.UpperFirst(Outfits.SlotWhere[slot]), 15f, Ink, F.Head, nameAbove ? TextAlignmentOptions.Bottom : TextAlignmentOptions.Top);
+            var name = T(cell, Lang.UpperFirst(Outfits.SlotWhere[slot]), 15f, Ink, F.Head, nameAbove ? TextAlignmentOptions.Top : TextAlignmentOptions.Bottom);
             Stretch(name.rectTransform, Vector2.zero, Vector2.one, Vector2.zero, Vector2.zero);
             if (worn == null) return;
             var s = slot;
