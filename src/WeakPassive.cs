@@ -296,7 +296,7 @@ namespace WeldaVex
             e.m_icon = AbilityIcons.ForEffect("lightstep", false);
             e.m_ttl = SecondsOf(false);
             e.m_staminaRegenMultiplier = 1f + pct / 100f;
-            e.m_runStaminaDrainModifier = Facets.On("") ? -0.15f : 0f;
+            e.m_runStaminaDrainModifier = Facets.On("lightstep") ? -0.15f : 0f;
             p.GetSEMan().AddStatusEffect(e, true);
             p.Message(MessageHud.MessageType.TopLeft,
                 Lang.F("Легкий крок: витривалість відновлюється на {0}% швидше, {1}",

@@ -150,7 +150,7 @@ namespace WeldaVex
             s.m_icon = AbilityIcons.ForEffect("lightstep", false);
             s.m_ttl = SecondsOf(false);
             s.m_staminaRegenMultiplier = 1f + pct / 100f;
-            s.m_runStaminaDrainModifier = Facets.On("") ? -0.15f : 0f;
+            s.m_runStaminaDrainModifier = Facets.On("lightstep") ? -0.15f : 0f;
             p.GetSEMan().AddStatusEffect(s, true);
             p.Message(MessageHud.MessageType.TopLeft,
                 Lang.F("Легкий крок: витривалість відновлюється на {0}% швидше, {1}",

@@ -132,6 +132,16 @@ namespace WeldaVex.Tests
             Assert.True(P.GetSEMan().HaveStatusEffect(WeakPassive.AngerName.GetStableHashCode()));
         }
 
+        [Fact] // Hugin's light step at gift level 3 (its facet): running also drains 15% less stamina
+        public void LightStep_WithItsFacet_RunningDrainsLess()
+        {
+            var hugin = _g.Seat(false, 2);
+            Game.Run(() => { hugin.m_customData[GiftUp.Key] = "lightstep:3"; P.GetSEMan().RemoveStatusEffect(WeakPassive.StepName.GetStableHashCode(), true); });
+            _g.Type("/hold LeftShift", "/wait 3", "/release LeftShift");
+            var step = (SE_Stats)P.GetSEMan().GetStatusEffect(WeakPassive.StepName.GetStableHashCode());
+            Assert.Equal(-0.15f, step.m_runStaminaDrainModifier);
+        }
+
         [Fact] // Munin's heal started again while it runs heals at once, not only when its time catches up with the earlier round
         public void Heal_StartedAgainWhileItRuns_HealsAtOnce()
         {
