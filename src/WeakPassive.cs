@@ -110,15 +110,16 @@ namespace WeldaVex
             return true;
         }
 
-        private static void Begin(Player p, bool munin, string key,
+        private static bool Begin(Player p, bool munin, string key,
             string tag, string fallback)
         {
             string gift = munin ? "anger" : "lightstep";
-            if (!Power.Spend(p, munin, Cost * GiftUp.CostMul(gift))) return;
+            if (!Power.Spend(p, munin, Cost * GiftUp.CostMul(gift))) return false;
             WorldTime.Set(p.m_customData, key,
                 Mathf.Max(10f, Trust.Sooner(munin, Cooldown() * GiftUp.CooldownMul(gift))));
-            if (!RavenSkills.PassiveSpeaks()) return;
+            if (!RavenSkills.PassiveSpeaks()) return true;
             Say(p, munin, tag, fallback);
+            return true;
         }
 
         private static void Say(Player p, bool munin, string tag, string fallback)
@@ -188,7 +189,7 @@ namespace WeldaVex
             if (p == null || c.GetHealth() >= before || !JustHit) return;
             Owe(p, before - c.GetHealth());
             if (!Ready(p, true, AngerKey)) return;
-            Begin(p, true, AngerKey, "anger", AngerLine);
+            if (!Begin(p, true, AngerKey, "anger", AngerLine)) return;
             Anger(p);
             Twists.ShareAnger(p, PercentOf(true), SecondsOf(true));
         }
@@ -282,7 +283,7 @@ namespace WeldaVex
                 if (Vector3.Distance(c.transform.position,
                         p.transform.position) < 25f) return;
             }
-            Begin(p, false, StepKey, "lightstep", StepLine);
+            if (!Begin(p, false, StepKey, "lightstep", StepLine)) return;
             Step(p);
         }
 

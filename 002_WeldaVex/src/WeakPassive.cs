@@ -47,14 +47,15 @@ namespace WeldaVex
             if (Power.Current(munin) < Mathf.Round(Cost * GiftUp.CostMul(munin ? "anger" : "lightstep") * Satiety.CostMul(munin))) return false;
             return true;
         }
-        static void Begin(Player p, bool munin, string key, string tag, string fallback)
+        static bool Begin(Player p, bool munin, string key, string tag, string fallback)
         {
             string effect = munin ? "anger" : "lightstep";
-            if (!Power.Spend(p, munin, Cost * GiftUp.CostMul(effect))) return;
+            if (!Power.Spend(p, munin, Cost * GiftUp.CostMul(effect))) return false;
             WorldTime.Set(p.m_customData, key,
                 Mathf.Max(10f, Trust.Sooner(munin, Cooldown() * GiftUp.CooldownMul(effect))));
-            if (!RavenSkills.PassiveSpeaks()) return;
+            if (!RavenSkills.PassiveSpeaks()) return true;
             Say(p, munin, tag, fallback);
+            return true;
         }
         static void Say(Player p, bool munin, string tag, string fallback)
         {
@@ -110,7 +111,7 @@ namespace WeldaVex
         {
             Player p = c as Player;
             if (p == null || c.GetHealth() >= before || !JustHit || !Ready(p, true, AngerKey)) return;
-            Begin(p, true, AngerKey, "anger", AngerLine);
+            if (!Begin(p, true, AngerKey, "anger", AngerLine)) return;
             Anger(p);
         }
         static void Anger(Player p)
@@ -138,7 +139,7 @@ namespace WeldaVex
                 if (c == null || c.IsPlayer() || c.IsDead() || c.IsTamed() || !BaseAI.IsEnemy(p, c)) continue;
                 if (Vector3.Distance(c.transform.position, p.transform.position) < 25f) return;
             }
-            Begin(p, false, StepKey, "lightstep", StepLine);
+            if (!Begin(p, false, StepKey, "lightstep", StepLine)) return;
             Step(p);
         }
         static void Step(Player p)

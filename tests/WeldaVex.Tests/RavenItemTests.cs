@@ -132,6 +132,17 @@ namespace WeldaVex.Tests
             Assert.True(P.GetSEMan().HaveStatusEffect(WeakPassive.AngerName.GetStableHashCode()));
         }
 
+        [Fact] // Strength for the cost shown but short of the price (a night bird by day pays ×1.1): Munin's anger is not given free
+        public void Anger_WhenMuninCannotPayThePrice_IsNotGiven()
+        {
+            _g.Seat(true, 2);
+            Game.Clock(0.5f);
+            _g.Type("raven habits m lean night 100", "raven habits m day", "raven power munin 10");
+            Game.Run(() => { P.GetSEMan().RemoveStatusEffect(WeakPassive.AngerName.GetStableHashCode(), true); P.Damage(new HitData(5f) { m_hitType = HitData.HitType.EnemyHit }); });
+            Game.Clock(null);
+            Assert.False(P.GetSEMan().HaveStatusEffect(WeakPassive.AngerName.GetStableHashCode()));
+        }
+
         [Fact] // Hugin's light step at gift level 3 (its facet): running also drains 15% less stamina
         public void LightStep_WithItsFacet_RunningDrainsLess()
         {
