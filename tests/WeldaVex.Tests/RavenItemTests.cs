@@ -137,9 +137,10 @@ namespace WeldaVex.Tests
         {
             _g.Seat(true, 2);
             Game.Clock(0.5f);
-            _g.Type("raven habits m lean night 100", "raven habits m day", "raven power munin 10");
+            _g.Type("raven ready", "raven habits m lean night 100", "raven habits m day", "raven power munin 10");   // no cooldown of an earlier anger
             Game.Run(() => { P.GetSEMan().RemoveStatusEffect(WeakPassive.AngerName.GetStableHashCode(), true); P.Damage(new HitData(5f) { m_hitType = HitData.HitType.EnemyHit }); });
             Game.Clock(null);
+            _g.Type("raven habits m clear");
             Assert.False(P.GetSEMan().HaveStatusEffect(WeakPassive.AngerName.GetStableHashCode()));
         }
 
@@ -148,7 +149,7 @@ namespace WeldaVex.Tests
         {
             var hugin = _g.Seat(false, 2);
             Game.Run(() => { hugin.m_customData[GiftUp.Key] = "lightstep:3"; P.GetSEMan().RemoveStatusEffect(WeakPassive.StepName.GetStableHashCode(), true); });
-            _g.Type("/hold LeftShift", "/wait 3", "/release LeftShift");
+            _g.Type("raven ready", "/hold LeftShift", "/wait 3", "/release LeftShift");
             var step = (SE_Stats)P.GetSEMan().GetStatusEffect(WeakPassive.StepName.GetStableHashCode());
             Assert.Equal(-0.15f, step.m_runStaminaDrainModifier);
         }
