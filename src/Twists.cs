@@ -13,6 +13,7 @@ namespace WeldaVex
         private const string RpcGuard = "RavenWatch_NoGuard";
         internal const string TrailKey = "RavenWatch_WindTrail";
         internal const string SailKey = "RavenWatch_WindSail";
+        internal const string TrailSpeedKey = "RavenWatch_WindTrailSpeed";
         internal const string TameKey = "RavenWatch_MuninTamed";
         internal const string GrowKey = "RavenWatch_ClearGrow";
         internal const string MoonKey = "RavenWatch_ClearMoon";
@@ -622,9 +623,9 @@ namespace WeldaVex
                 mod.m_tooltip = Lang.F("Вітер Муніна гравця {0} несе й тебе", pl.GetPlayerName());
                 mod.m_icon = AbilityIcons.ForEffect("wings", true);
                 mod.m_ttl = 2f;
-                // This is a fraction of the ally's wing speed. For example, a SpeedNow of 40 gives
-                // 0.4 × 0.5 = 0.2.
-                mod.m_speedModifier = Wings.SpeedNow() / 100f * TrailShare;
+                // This is a fraction of the ally's wing speed, as his client stored it. For example,
+                // a SpeedNow of 40 gives 0.4 × 0.5 = 0.2.
+                mod.m_speedModifier = zdo.GetFloat(TrailSpeedKey, 0f) / 100f * TrailShare;
                 me.GetSEMan().AddStatusEffect(mod);
                 // Only the first qualifying ally gives the effect, so trails from several allies
                 // never stack.
@@ -641,6 +642,7 @@ namespace WeldaVex
             // on.
             zdo.Set(TrailKey, on && Two("wings"));
             zdo.Set(SailKey, on && Facets.On("wings"));
+            zdo.Set(TrailSpeedKey, Wings.SpeedNow());
         }
 
         /// <summary>Чи точка в межах хмари з ростом.</summary>

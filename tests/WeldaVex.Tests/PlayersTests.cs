@@ -200,6 +200,24 @@ namespace WeldaVex.Tests
             finally { Leave("Helga"); }
         }
 
+        [Fact] // A joined player casts wings II (two gold runes from his book) beside us: our wind trail is half of HIS wing speed
+        public void WindTrail_OfAJoinedPlayer_IsHalfHisWingSpeed()
+        {
+            Meet("Gudrun", true);
+            try
+            {
+                _g.Type("/as Gudrun raven runes gold 2", "/as Gudrun raven book", "/as Gudrun /click Шлях Одіна");
+                for (int i = 0; i < 2; i++) _g.Type("/as Gudrun /click вільна", "/as Gudrun /click Мунін (" + i + "/5)", "/as Gudrun /click Попутний вітер", "/as Gudrun /click Так, назавжди");
+                var o = _g.Type("/as Gudrun /key Escape", "/as Gudrun raven power m 100", "/as Gudrun raven ready", "/as Gudrun /key Q", "/as Gudrun /wait 1",
+                    "/as Gudrun /mouse 687 659", "/as Gudrun /wait 0.3", "/as Gudrun /mouse click", "/wait 2");   // the wings from his Q ring
+                Assert.Contains("[Gudrun] [screen] Name: Попутний вітер", o);
+                float speed = 0f;
+                Game.Run(() => speed = P.GetSEMan().GetStatusEffect(Twists.TrailName.GetStableHashCode()) is SE_Stats se ? se.m_speedModifier : -1f);
+                Assert.Equal(0.3f, speed, 3);   // his 50% × 1.2 at trust 5, halved (ours, with no Munin worn, would give 0.25)
+            }
+            finally { _g.Type("/as Gudrun /mouse 0 0"); Leave("Gudrun"); }
+        }
+
         [Fact]
         public void ChaseAccept_WithoutAnInvite_SaysItIsGone()
         {
