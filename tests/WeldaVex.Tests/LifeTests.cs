@@ -106,7 +106,7 @@ namespace WeldaVex.Tests
                 var munin = RavenSeat.On(P, true);
                 bool Told() => munin.m_customData.ContainsKey("RavenWatch_armTold")
                     && (munin.m_customData.TryGetValue("RavenWatch_armTricksTold", out var tricks) ? int.Parse(tricks) : 0) >= ArmTricks.Open(munin);
-                for (int k = 0; k < 60 && !Told(); k++) _g.Type("/wait 1");
+                for (int k = 0; k < 60 && !Told(); k++) { if (k % 15 == 14) Director.Reset(); _g.Type("/wait 1"); }   // a line of his just spoken holds the news back
                 Outing.LastAt = -1000f; Director.Reset();   // no order just given, no line just spoken
                 o = _g.Type("raven world munin");
                 for (int k = 0; k < 6 && o.Contains("не готовий"); k++) { _g.Type("/wait 10"); Outing.LastAt = -1000f; Director.Reset(); o = _g.Type("raven world munin"); }   // busy with a move of his own

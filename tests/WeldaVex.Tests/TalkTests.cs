@@ -90,6 +90,7 @@ namespace WeldaVex.Tests
             Ravens(true);
             for (int i = 0; i < 40 && TalkBubble.Playing(P); i++) _g.Type("/wait 1");
             var o = _g.Type("raven talk", "/wait 12");
+            for (int i = 0; i < 3 && !o.Contains("[chat] <color=#6EC1FF>Хугін"); i++) o += _g.Type("/wait 4");   // a long opening word of Munin's (up to 10 s) holds Hugin's reply
             Assert.Contains("[console] Розмова: idle", o);
             Assert.Contains("[chat] <color=#6EC1FF>Хугін</color><color=#8A93A0> → Мунін</color>: ", o);
             _g.Type("/wait 10");
