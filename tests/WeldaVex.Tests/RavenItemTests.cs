@@ -151,6 +151,7 @@ namespace WeldaVex.Tests
             Game.Run(() => { hugin.m_customData[GiftUp.Key] = "lightstep:3"; P.GetSEMan().RemoveStatusEffect(WeakPassive.StepName.GetStableHashCode(), true); });
             _g.Type("raven ready", "/hold LeftShift", "/wait 3", "/release LeftShift");
             var step = (SE_Stats)P.GetSEMan().GetStatusEffect(WeakPassive.StepName.GetStableHashCode());
+            Game.Run(() => hugin.m_customData.Remove(GiftUp.Key));   // his gifts back as the later tests know them
             Assert.Equal(-0.15f, step.m_runStaminaDrainModifier);
         }
 
